@@ -1,0 +1,16 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.Monitoring.Application.Commands.AcknowledgeIncident;
+
+/// <summary>
+/// Project access is resolved through the incident named by IncidentPublicId, requiring the
+/// Developer role. Note may be null.
+/// </summary>
+[RequirePermission("monitoring:write")]
+[RequireProjectAccessVia(ProjectScopedResource.Incident, "IncidentPublicId", TeamProjectRole.Developer)]
+public record AcknowledgeIncidentCommand(
+    long OrganizationId,
+    Guid IncidentPublicId,
+    long UserId,
+    string? Note = null) : ICommand;

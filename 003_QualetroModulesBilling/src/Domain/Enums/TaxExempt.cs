@@ -1,0 +1,8 @@
+namespace Qualetro.Modules.Billing.Domain.Enums;
+
+public enum TaxExempt
+{
+    None,
+    Exempt,
+    Reverse
+}

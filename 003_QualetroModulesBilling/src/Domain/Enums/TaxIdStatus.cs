@@ -1,0 +1,9 @@
+namespace Qualetro.Modules.Billing.Domain.Enums;
+
+public enum TaxIdStatus
+{
+    Pending,
+    Valid,
+    Invalid,
+    Unavailable
+}

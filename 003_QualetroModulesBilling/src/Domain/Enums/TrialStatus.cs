@@ -1,0 +1,8 @@
+namespace Qualetro.Modules.Billing.Domain.Enums;
+
+public enum TrialStatus
+{
+    Active,
+    Expired,
+    Converted
+}

@@ -1,0 +1,14 @@
+using Qualetro.Modules.Identity.Infrastructure.Configuration;
+
+namespace Qualetro.Modules.Identity.Infrastructure.Handlers.Scim;
+
+/// <summary>
+/// BE-15 — Resolves the public SCIM base URL for an organization.
+/// </summary>
+public interface IScimBaseUrlProvider
+{
+    /// <summary>
+    /// Returns the SCIM root for the organization identified by this slug.
+    /// </summary>
+    string GetBaseUrl(string organizationSlug);
+}

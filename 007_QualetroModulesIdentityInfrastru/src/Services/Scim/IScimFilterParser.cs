@@ -1,0 +1,12 @@
+namespace Qualetro.Modules.Identity.Infrastructure.Services.Scim;
+
+/// <summary>
+/// BE-15 — SCIM filter parser for GET /Users?filter=...
+/// </summary>
+public interface IScimFilterParser
+{
+    /// <summary>
+    /// Turns a raw filter query value into a ScimFilter.
+    /// </summary>
+    ScimFilter Parse(string filter);
+}

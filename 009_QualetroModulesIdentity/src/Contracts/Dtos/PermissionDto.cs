@@ -1,0 +1,8 @@
+namespace Qualetro.Modules.Identity.Contracts.Dtos;
+
+/// <summary>
+/// Represents a single permission entry with its description.
+/// </summary>
+public record PermissionDto(
+    string Permission,
+    string Description);

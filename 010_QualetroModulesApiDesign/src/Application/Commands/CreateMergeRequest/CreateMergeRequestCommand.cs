@@ -1,0 +1,20 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateMergeRequest;
+
+/// <summary>
+/// Needs the branch permission plus project access at guest role or higher; IProjectScoped ties the
+/// access check to ProjectPublicId.
+/// </summary>
+[RequirePermission("specs:branch")]
+[RequireProjectAccess(TeamProjectRole.Guest)]
+public record CreateMergeRequestCommand(
+    long OrganizationId,
+    Guid ProjectPublicId,
+    Guid SpecPublicId,
+    Guid BranchPublicId,
+    string Title,
+    string? Description,
+    List<long> ReviewerUserIds,
+    long CreatorUserId) : ICommand<MergeRequestDto>, IProjectScoped;

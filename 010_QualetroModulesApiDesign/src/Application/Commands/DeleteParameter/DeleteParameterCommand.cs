@@ -1,0 +1,18 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+using Qualetro.Shared.MultiTenancy;
+
+namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteParameter;
+
+/// <summary>
+/// Carries no OrganizationId, unlike the component command, so scope comes from the project
+/// identifier alone; needs Contributor and SpecsDelete.
+/// </summary>
+[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequirePermission(ProjectPermission.SpecsDelete)]
+public record DeleteParameterCommand(
+    Guid ProjectPublicId,
+    Guid SpecPublicId,
+    Guid EndpointPublicId,
+    Guid ParameterPublicId,
+    long DeleterUserId) : ICommand, IProjectScoped;

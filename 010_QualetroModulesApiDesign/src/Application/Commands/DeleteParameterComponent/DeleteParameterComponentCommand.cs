@@ -1,0 +1,19 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+using Qualetro.Shared.MultiTenancy;
+
+namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteParameterComponent;
+
+/// <summary>
+/// Needs both Contributor access to the project and the SpecsDelete permission; the component is
+/// addressed within one spec version.
+/// </summary>
+[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequirePermission(ProjectPermission.SpecsDelete)]
+public record DeleteParameterComponentCommand(
+    long OrganizationId,
+    Guid ProjectPublicId,
+    Guid SpecPublicId,
+    Guid VersionPublicId,
+    Guid ParameterComponentPublicId,
+    long DeleterUserId) : ICommand, IProjectScoped;

@@ -1,0 +1,17 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.ApiDesign.Application.Commands.LinkResponseHeader;
+
+/// <summary>
+/// Unlike the other commands here, this one carries no OrganizationId. Project scope comes from
+/// ProjectPublicId alone, with Contributor access and "specs:write" required.
+/// </summary>
+[RequirePermission("specs:write")]
+[RequireProjectAccess(TeamProjectRole.Contributor)]
+public record LinkResponseHeaderCommand(
+    Guid ProjectPublicId,
+    Guid SpecPublicId,
+    Guid ResponseHeaderPublicId,
+    Guid HeaderComponentPublicId,
+    long ModifierUserId) : ICommand, IProjectScoped;

@@ -1,0 +1,17 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.ApiDesign.Application.Commands.MergeBranch;
+
+/// <summary>
+/// Merging needs the "specs:branch" permission rather than "specs:write", plus Contributor access
+/// to the project given by ProjectPublicId. It returns no result.
+/// </summary>
+[RequirePermission("specs:branch")]
+[RequireProjectAccess(TeamProjectRole.Contributor)]
+public record MergeBranchCommand(
+    long OrganizationId,
+    Guid ProjectPublicId,
+    Guid SpecPublicId,
+    Guid BranchPublicId,
+    long UserId) : ICommand, IProjectScoped;

@@ -1,0 +1,21 @@
+using MediatR;
+
+using Qualetro.Modules.ApiDesign.Contracts.Dtos;
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+
+namespace Qualetro.Modules.ApiDesign.Application.Commands.PromoteSchemaToLibrary;
+
+// Doc 17 Phase G — authority to promote a spec-local schema into the reusable
+// library. Parity with NewVersionCommand: manager-floor specs:write + server
+// project-access floor.
+[RequirePermission("specs:write")]
+[RequireProjectAccess(TeamProjectRole.Manager)]
+public record PromoteSchemaToLibraryCommand(
+    long   OrganizationId,
+    Guid   ProjectPublicId,
+    Guid   SpecPublicId,
+    Guid   SchemaPublicId,
+    long   CreatorUserId
+) : ICommand<SharedSchemaDetailDto>, IProjectScoped;

@@ -1,0 +1,17 @@
+namespace Qualetro.Modules.ApiDesign.Application.Commands.RejectDeprecationPlan;
+
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+/// <summary>
+/// Rejecting requires "specs:publish" rather than "specs:write", with Member project access; the
+/// rejector's comment travels with the command.
+/// </summary>
+[RequirePermission("specs:publish")]
+[RequireProjectAccess(TeamProjectRole.Member)]
+public record RejectDeprecationPlanCommand(
+    Guid ProjectPublicId,
+    Guid SpecPublicId,
+    Guid DeprecationPlanPublicId,
+    string Comment,
+    long RejectorUserId) : ICommand, IProjectScoped;

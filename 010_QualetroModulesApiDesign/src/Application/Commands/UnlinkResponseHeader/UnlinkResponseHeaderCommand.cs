@@ -1,0 +1,17 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.ApiDesign.Application.Commands.UnlinkResponseHeader;
+
+/// <summary>
+/// Needs specs:write and Maintainer access on ProjectPublicId; unlike the component command it
+/// carries no OrganizationId and names the modifier, not the user.
+/// </summary>
+[RequirePermission("specs:write")]
+[RequireProjectAccess(TeamProjectRole.Maintainer)]
+public record UnlinkResponseHeaderCommand(
+    Guid ProjectPublicId,
+    Guid SpecPublicId,
+    Guid ResponseHeaderPublicId,
+    long ModifierUserId
+) : ICommand, IProjectScoped;

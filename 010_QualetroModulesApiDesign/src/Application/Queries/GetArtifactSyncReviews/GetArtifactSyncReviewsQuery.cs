@@ -1,0 +1,13 @@
+using Qualetro.Modules.ApiDesign.Contracts.Dtos;
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.ApiDesign.Application.Queries.GetArtifactSyncReviews;
+
+/// <summary>
+/// Callers need the specs:read permission and at least Member role on the project identified by
+/// ProjectPublicId.
+/// </summary>
+[RequirePermission("specs:read")]
+[RequireProjectAccess(TeamProjectRole.Member)]
+public record GetArtifactSyncReviewsQuery(Guid ProjectPublicId, long OrganizationId) : IQuery<IReadOnlyList<ArtifactSyncReviewDto>>, IProjectScoped;

@@ -1,0 +1,11 @@
+namespace Qualetro.Modules.ApiDesign.Domain.Enums;
+
+/// <summary>
+/// State of a review.
+/// </summary>
+public enum ReviewStatus
+{
+    Pending,
+    Approved,
+    ChangesRequested,
+}

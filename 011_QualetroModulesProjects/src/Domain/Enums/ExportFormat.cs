@@ -1,0 +1,7 @@
+namespace Qualetro.Modules.Projects.Domain.Enums;
+
+public enum ExportFormat
+{
+    Env,
+    Json
+}

@@ -1,0 +1,8 @@
+namespace Qualetro.Modules.Projects.Domain.Enums;
+
+public enum SampleDataSet
+{
+    None,
+    HelloWorld,
+    PetStore
+}

@@ -1,0 +1,9 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.Testing.Application.Commands.DeleteTestSchedule;
+
+// SEC-5: project resolved from the owning TestSchedule.
+[RequirePermission("tests:write")]
+[RequireProjectAccessVia(ProjectScopedResource.TestSchedule, "SchedulePublicId", TeamProjectRole.Member)]
+public record DeleteTestScheduleCommand(long OrganizationId, Guid SchedulePublicId, long DeleterUserId) : ICommand;

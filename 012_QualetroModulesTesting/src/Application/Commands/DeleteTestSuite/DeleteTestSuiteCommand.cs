@@ -1,0 +1,9 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.Testing.Application.Commands.DeleteTestSuite;
+
+// SEC-5: project resolved from the owning TestSuite.
+[RequirePermission("tests:write")]
+[RequireProjectAccessVia(ProjectScopedResource.TestSuite, "TestSuitePublicId", TeamProjectRole.Member)]
+public record DeleteTestSuiteCommand(long OrganizationId, Guid TestSuitePublicId, long DeleterUserId) : ICommand;

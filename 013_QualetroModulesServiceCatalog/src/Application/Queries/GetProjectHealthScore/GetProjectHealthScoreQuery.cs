@@ -1,0 +1,13 @@
+using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetProjectHealthScore;
+
+/// <summary>
+/// Needs catalog read permission and access to ProjectPublicId, which IProjectScoped provides to
+/// the access check.
+/// </summary>
+[RequirePermission(SharedPermissions.Catalog.Read)]
+[RequireProjectAccess]
+public record GetProjectHealthScoreQuery(long OrganizationId, Guid ProjectPublicId) : IQuery<ProjectHealthScoreDto>, IProjectScoped;

@@ -1,0 +1,42 @@
+using MediatR;
+
+namespace Qualetro.Shared.Events;
+
+/// <summary>
+/// Base class for all cross-service events. Uses MediatR notifications so they can be
+/// observed locally, and serialized as JSON into Service Bus messages.
+/// </summary>
+public abstract record IntegrationEvent : INotification
+{
+    /// <summary>
+    /// New events get a fresh identity and a UTC timestamp at construction.
+    /// </summary>
+    protected IntegrationEvent()
+    {
+        EventId = Guid.NewGuid();
+        OccurredAt = DateTime.UtcNow;
+    }
+
+    /// <summary>
+    /// Copy path keeps EventId and OccurredAt, so a "with" copy stays the same logical event for
+    /// deduplication.
+    /// </summary>
+    protected IntegrationEvent(IntegrationEvent original)
+    {
+        EventId = original.EventId;
+        OccurredAt = original.OccurredAt;
+    }
+
+    /// <summary>
+    /// Get-only with no init, so only the constructors set these; initializers cannot override
+    /// them.
+    /// </summary>
+    public Guid EventId { get; }
+    public DateTime OccurredAt { get; }
+
+    /// <summary>
+    /// Derived from the runtime type name, so renaming a subclass changes this value for every
+    /// consumer.
+    /// </summary>
+    public string EventType => GetType().Name;
+}

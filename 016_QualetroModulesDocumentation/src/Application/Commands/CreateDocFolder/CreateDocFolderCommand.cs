@@ -1,0 +1,24 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.Documentation.Application.Commands.CreateDocFolder;
+
+/// <summary>
+/// Needs the docs:write permission and at least collaborator access on the project. IsSection
+/// defaults to false and Slug may be null, so callers can omit both.
+/// </summary>
+[RequirePermission("docs:write")]
+[RequireProjectAccess(TeamProjectRole.Collaborator)]
+public record CreateDocFolderCommand(
+    Guid ProjectPublicId,
+    Guid DocumentationPublicId,
+    Guid VersionPublicId,
+    string Name,
+    string Icon,
+    string Description,
+    Guid? ParentFolderPublicId,
+    long CreatedByUserId,
+    bool IsSection = false,
+    string? Slug = null) : ICommand<CreateDocFolderResult>, IProjectScoped;
+
+public record CreateDocFolderResult(Guid Id, string Slug);

@@ -1,0 +1,16 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.Documentation.Application.Queries.GetPortalBuild;
+
+/// <summary>
+/// Needs the portal-management permission plus any access to the project; TeamProjectRole.None sets
+/// no minimum team role.
+/// </summary>
+[RequirePermission("docs:manage-portal")]
+[RequireProjectAccess(TeamProjectRole.None)]
+public record GetPortalBuildQuery(
+    Guid ProjectPublicId,
+    Guid DocumentationPublicId,
+    Guid BuildPublicId,
+    long OrganizationId) : IQuery<PortalBuildDetailDto>, IProjectScoped;

@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ApiDesignDbContext))]
+    [Migration("20260707124707_AddDeprecationUsageTimestampIndex")]
+    public partial class AddDeprecationUsageTimestampIndex : Migration
+    {
+    }
+}

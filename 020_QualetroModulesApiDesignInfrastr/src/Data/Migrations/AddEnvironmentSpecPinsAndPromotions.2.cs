@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ApiDesignDbContext))]
+    [Migration("20260714171915_AddEnvironmentSpecPinsAndPromotions")]
+    public partial class AddEnvironmentSpecPinsAndPromotions : Migration
+    {
+    }
+}

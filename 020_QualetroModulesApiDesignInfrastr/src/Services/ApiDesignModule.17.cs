@@ -1,0 +1,98 @@
+using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.ApiDesign.Contracts;
+using Qualetro.Modules.ApiDesign.Contracts.Dtos;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
+
+namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
+
+public partial class ApiDesignModule :
+    IApiDesignModule,
+    IApiDesignLookup,
+    IApiDesignSpecMetadata,
+    IApiDesignContracts,
+    IApiDesignGovernance,
+    IApiDesignAiContext,
+    IApiDesignAuthoring
+{
+    /// <summary>
+    /// Resolves the baseline for an endpoint by its specification's earliest active, non-deleted
+    /// version, not by the version the endpoint was read from.
+    /// </summary>
+    public async Task<LinkedEndpointBaselineDto> ResolveLinkedEndpointBaselineAsync(
+        long linkedEndpointId,
+        CancellationToken cancellationToken = default)
+    {
+        // Only the specification id, path and method are read, because the baseline is matched by
+        // path and method rather than by endpoint id.
+        var linked = await _dbContext.Endpoints
+            .AsNoTracking()
+            .Where(e => e.Id == linkedEndpointId)
+            .Select(e => new { e.ApiSpecificationId, e.Path, e.Method })
+            .FirstOrDefaultAsync(cancellationToken);
+
+        // A missing endpoint is reported as not found and stale, with every other field left null
+        // or false.
+        if (linked is null)
+            return new LinkedEndpointBaselineDto(Found: false, Baseline: null, DriftStatus: null,
+                IsStale: true, IsResolvedViaFallback: false, ResolvedAtVersionPublishedAt: null);
+
+        // "Earliest published version that contains this endpoint" — ordered by PublishedAt ascending
+        // so stacked versions (v1, v2, v3) resolve to the original introduction version.
+        var earliestPublishedVersion = await _dbContext.SpecVersions
+            .AsNoTracking()
+            .Where(v => v.ApiSpecificationId == linked.ApiSpecificationId
+                        && v.Status == ApiSpecVersionStatus.Active
+                        && !v.IsDeleted)
+            .OrderBy(v => v.PublishedAt)
+            .Select(v => new { v.Id, v.VersionNumber, v.PublishedAt })
+            .FirstOrDefaultAsync(cancellationToken);
+
+        // A specification with no active, non-deleted version gets the same not-found, stale
+        // result as a missing endpoint.
+        if (earliestPublishedVersion is null)
+            return new LinkedEndpointBaselineDto(Found: false, Baseline: null, DriftStatus: null,
+                IsStale: true, IsResolvedViaFallback: false, ResolvedAtVersionPublishedAt: null);
+
+        // Every result built here is flagged as resolved via fallback.
+        var baseline = await BuildBaselineAsync(
+            linked.ApiSpecificationId, linked.Path, linked.Method,
+            earliestPublishedVersion.Id, earliestPublishedVersion.VersionNumber,
+            isResolvedViaFallback: true, isDeleted: false,
+            earliestPublishedVersion.PublishedAt, cancellationToken);
+
+        return baseline;
+    }
+
+    public async Task<IReadOnlyDictionary<long, LatestPublishedVersionInfo>> GetLatestPublishedVersionsAsync(
+        IReadOnlyCollection<long> specIds,
+        CancellationToken cancellationToken = default)
+    {
+        // Empty input returns an empty map without querying.
+        if (specIds.Count == 0)
+            return new Dictionary<long, LatestPublishedVersionInfo>();
+
+        // Yields at most one row per specification; specifications with no active published
+        // version are absent from the map.
+        var latestPerSpec = await _dbContext.SpecVersions
+            .AsNoTracking()
+            .Where(v => specIds.Contains(v.ApiSpecificationId)
+                        && v.Status == ApiSpecVersionStatus.Active
+                        && !v.IsDeleted
+                        && v.PublishedAt != null)
+            .GroupBy(v => v.ApiSpecificationId)
+            .Select(g => g.OrderByDescending(v => v.PublishedAt).First())
+            .Select(v => new
+            {
+                v.Id,
+                v.ApiSpecificationId,
+                v.VersionNumber,
+                v.PublishedAt
+            })
+            .ToListAsync(cancellationToken);
+
+        // Keys are unique because rows were grouped by specification id.
+        return latestPerSpec.ToDictionary(
+            v => v.ApiSpecificationId,
+            v => new LatestPublishedVersionInfo(v.Id, v.VersionNumber, v.PublishedAt));
+    }
+}

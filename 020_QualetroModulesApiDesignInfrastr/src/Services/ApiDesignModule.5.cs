@@ -1,0 +1,994 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using MediatR;
+using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.ApiDesign.Contracts;
+using Qualetro.Modules.ApiDesign.Contracts.Dtos;
+using Qualetro.Modules.ApiDesign.Contracts.Extensions;
+using Qualetro.Modules.ApiDesign.Domain.Events;
+using Qualetro.Modules.ApiDesign.Domain.Schemas;
+using Qualetro.Modules.ApiDesign.Infrastructure.Data;
+using Qualetro.Modules.Identity.Contracts;
+
+namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
+
+public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiDesignSpecMetadata, IApiDesignContracts, IApiDesignGovernance, IApiDesignAiContext, IApiDesignAuthoring
+{
+    public async Task<bool> UpdateSchemaExamplesAsync(
+        long schemaId,
+        Dictionary<string, string> propertyExamples,
+        long userId,
+        CancellationToken cancellationToken = default)
+    {
+        var schema = await _dbContext.Schemas
+            .FirstOrDefaultAsync(s => s.Id == schemaId && !s.IsDeleted, cancellationToken);
+
+        if (schema == null) return false;
+
+        var currentJson = schema.JsonSchema;
+
+        // Each example is applied on top of the previous result. A property that is missing or
+        // unparsable is skipped and leaves the running JSON as it is. The loop still runs to the
+        // end and the schema is saved even if nothing changed.
+        foreach (var (propName, exampleValue) in propertyExamples)
+        {
+            var updated = SetPropertyField(currentJson, propName, "example", exampleValue);
+            if (updated != null) currentJson = updated;
+        }
+
+        schema.Update(schema.Name, currentJson, schema.Description, schema.RefPath);
+        schema.SetModified(userId);
+        await _dbContext.SaveChangesAsync(cancellationToken);
+
+        // The spec version id is read after the save. If no version row matches, Guid.Empty is
+        // published as the spec id.
+        var specPublicId = await _dbContext.SpecVersions
+            .Where(v => v.Id == schema.SpecVersionId)
+            .Select(v => v.PublicId)
+            .FirstOrDefaultAsync(cancellationToken);
+        // The change event carries the caller's SignalR connection id, which lets the client that
+        // made the edit be told apart from other listeners.
+        await _publisher.Publish(new EntityChangedIntegrationEvent(
+            specPublicId,
+            "schema",
+            schema.PublicId,
+            "updated",
+            _currentUser.SignalRConnectionId), cancellationToken);
+        return true;
+    }
+
+    // Phase 5.26 Batch 5.26.2 (U1 + U10) — core analysis context loader with
+    // organization-scoped enrichment via cross-module repositories.
+    public async Task<SpecAnalysisContextDto?> GetSpecAnalysisContextAsync(long specId, CancellationToken cancellationToken = default)
+    {
+        var spec = await _dbContext.ApiSpecifications
+            .FirstOrDefaultAsync(s => s.Id == specId && !s.IsDeleted, cancellationToken);
+        if (spec == null) return null;
+
+        // Latest version drives endpoints + schemas
+        var latestVersion = await _dbContext.SpecVersions
+            .Where(v => v.ApiSpecificationId == specId)
+            .OrderByDescending(v => v.VersionNumber)
+            .FirstOrDefaultAsync(cancellationToken);
+        long? versionId = latestVersion?.Id;
+
+        List<EndpointContextDto> endpointDtos = new();
+        if (versionId.HasValue)
+        {
+            var endpoints = await _dbContext.Endpoints
+                .Where(e => e.SpecVersionId == versionId.Value)
+                .ToListAsync(cancellationToken);
+            var endpointIds = endpoints.Select(e => e.Id).ToList();
+
+            // N+1 fix E1 — batch-load relationship counts
+            var paramCounts = await _dbContext.Parameters
+                .Where(p => endpointIds.Contains(p.EndpointId))
+                .GroupBy(p => p.EndpointId)
+                .Select(g => new { EndpointId = g.Key, Count = g.Count() })
+                .ToDictionaryAsync(x => x.EndpointId, x => x.Count, cancellationToken);
+
+            var responseCounts = await _dbContext.ApiResponses
+                .Where(r => endpointIds.Contains(r.EndpointId))
+                .GroupBy(r => r.EndpointId)
+                .Select(g => new { EndpointId = g.Key, Count = g.Count() })
+                .ToDictionaryAsync(x => x.EndpointId, x => x.Count, cancellationToken);
+
+            endpointDtos = endpoints.ConvertAll(e => new EndpointContextDto(
+                e.Path,
+                e.HttpMethod.ToString().ToUpperInvariant(),
+                e.OperationId,
+                e.Summary,
+                paramCounts.TryGetValue(e.Id, out var pct) ? pct : 0,
+                responseCounts.TryGetValue(e.Id, out var rct) ? rct : 0));
+        }
+
+        // When the spec has no versions, versionId is null and this compares against null, so only
+        // schemas without a version are matched.
+        var schemaRows = await _dbContext.Schemas
+            .Where(s => s.SpecVersionId == versionId && !s.IsDeleted)
+            .Select(s => new { s.PublicId, s.Name, s.JsonSchema })
+            .ToListAsync(cancellationToken);
+
+        var schemaDtos = schemaRows.ConvertAll(s => new SchemaContextDto(
+            s.PublicId,
+            s.Name,
+            ExtractCrossProjectRefs(s.JsonSchema).Distinct().ToList()));
+
+        var securityRows = await _dbContext.SecuritySchemes
+            .Where(s => s.ApiSpecificationId == specId && !s.IsDeleted)
+            .Select(s => new { s.Name, s.Type, s.In })
+            .ToListAsync(cancellationToken);
+
+        var securitySchemeDtos = securityRows.ConvertAll(s => new SecuritySchemeContextDto(
+            s.Name,
+            s.Type.ToString(),
+            s.In.HasValue ? s.In.Value.ToString() : null));
+
+        // Phase 5.26 Batch 5.26.2 (U10) — organization-scoped enrichment goes through
+        // cross-module lookup interfaces. Projects module is the owner of ProjectSpec;
+        // Solution module is the owner of SolutionApi.
+        IReadOnlyList<long> usedByProjectIds =
+            await _projectSpecLookup.GetProjectIdsBySpecIdAsync(specId, cancellationToken);
+
+        IReadOnlyList<long> usedBySolutionIds =
+            await _solutionApiLookup.GetSolutionIdsBySpecIdAsync(spec.OrganizationId, specId, cancellationToken);
+
+        // Deprecations are resolved against the same latest version used for endpoints and
+        // schemas. A null versionId lets the callee pick the latest itself.
+        IReadOnlyList<SpecDeprecationInfoDto> deprecations = await GetActiveDeprecationsForSpecAsync(specId, versionId, cancellationToken);
+
+        return new SpecAnalysisContextDto(
+            spec.PublicId,
+            spec.Name,
+            latestVersion?.VersionLabel,
+            spec.Description,
+            endpointDtos,
+            schemaDtos,
+            securitySchemeDtos,
+            usedByProjectIds,
+            usedBySolutionIds,
+            deprecations);
+    }
+
+    public async Task<long?> GetSchemaIdByPublicIdAsync(Guid schemaPublicId, CancellationToken cancellationToken = default)
+    {
+        return await _dbContext.Schemas
+            .AsNoTracking()
+            .Where(s => s.PublicId == schemaPublicId && !s.IsDeleted)
+            .Select(s => (long?)s.Id)
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    public async Task<long?> GetSchemaIdInProjectAsync(Guid schemaPublicId, long projectId, CancellationToken cancellationToken = default)
+    {
+        return await _dbContext.Schemas
+            .AsNoTracking()
+            .Where(s => s.PublicId == schemaPublicId && s.ProjectId == projectId && !s.IsDeleted)
+            .Select(s => (long?)s.Id)
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// Parses a JSON Schema string and extracts property metadata.
+    /// Handles typical OpenAPI schema format with "type", "properties", "required".
+    /// </summary>
+    private static IReadOnlyList<SchemaPropertyContextDto> ParseSchemaProperties(string jsonSchema)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(jsonSchema);
+            var root = doc.RootElement;
+
+            // A schema without a "properties" member, such as a primitive or array schema, yields
+            // an empty list rather than an error.
+            if (!root.TryGetProperty("properties", out var properties))
+                return Array.Empty<SchemaPropertyContextDto>();
+
+            // Required names are matched case-insensitively. So "ID" in "required" marks a
+            // property named "id" as required.
+            var requiredSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+            if (root.TryGetProperty("required", out var required) && required.ValueKind == JsonValueKind.Array)
+            {
+                foreach (var item in required.EnumerateArray())
+                {
+                    var name = item.GetString();
+                    if (name != null) requiredSet.Add(name);
+                }
+            }
+
+            var result = new List<SchemaPropertyContextDto>();
+
+            foreach (var prop in properties.EnumerateObject())
+            {
+                // A missing "type", or one the reader cannot reduce to a base type, is reported as
+                // "object".
+                var type = prop.Value.TryGetProperty("type", out var typeEl)
+                    ? Qualetro.Modules.ApiDesign.Domain.Schemas.JsonSchemaTypeReader.ReadBaseType(typeEl) ?? "object"
+                    : "object";
+
+                var description = prop.Value.TryGetProperty("description", out var descEl)
+                    ? descEl.GetString()
+                    : null;
+
+                var format = prop.Value.TryGetProperty("format", out var fmtEl)
+                    ? fmtEl.GetString()
+                    : null;
+
+                // ToString keeps the raw text of non-string examples. For example 5 gives "5", and
+                // an object example gives its JSON text.
+                var example = prop.Value.TryGetProperty("example", out var exEl)
+                    ? exEl.ToString()
+                    : null;
+
+                IReadOnlyList<string>? enumValues = null;
+                if (prop.Value.TryGetProperty("enum", out var enumEl) && enumEl.ValueKind == JsonValueKind.Array)
+                {
+                    enumValues = enumEl.EnumerateArray()
+                        .Select(e => e.ToString())
+                        .ToList();
+                }
+
+                result.Add(new SchemaPropertyContextDto(
+                    prop.Name,
+                    type,
+                    requiredSet.Contains(prop.Name),
+                    description,
+                    format,
+                    example,
+                    enumValues));
+            }
+
+            return result;
+        }
+        catch (JsonException)
+        {
+            // Malformed schema JSON yields no properties instead of failing the whole context
+            // build. Note that GetString on a non-string "description" or "format" throws
+            // InvalidOperationException, which this catch does not cover.
+            return Array.Empty<SchemaPropertyContextDto>();
+        }
+    }
+
+    private static string? SetPropertyField(string jsonSchema, string propertyName, string fieldName, string value)
+    {
+        try
+        {
+            // Rebuilds the whole schema document rather than patching it in place, because
+            // JsonDocument is read-only. Returning null means "leave the schema unchanged", which
+            // happens when the root has no "properties", the property isn't present or the input
+            // isn't valid JSON.
+            using var doc = JsonDocument.Parse(jsonSchema);
+            var root = doc.RootElement;
+
+            if (!root.TryGetProperty("properties", out var properties))
+                return null;
+
+            if (!properties.TryGetProperty(propertyName, out var prop))
+                return null;
+
+            using var ms = new System.IO.MemoryStream();
+            using (var writer = new Utf8JsonWriter(ms, new JsonWriterOptions { Indented = false }))
+            {
+                writer.WriteStartObject();
+
+                // Root members keep their original order and values. Only the "properties" object
+                // is rewritten, and inside it only the one matching property.
+                foreach (var rootProp in root.EnumerateObject())
+                {
+                    if (rootProp.Name == "properties")
+                    {
+                        writer.WritePropertyName("properties");
+                        writer.WriteStartObject();
+
+                        foreach (var p in properties.EnumerateObject())
+                        {
+                            writer.WritePropertyName(p.Name);
+
+                            if (p.Name == propertyName)
+                            {
+                                writer.WriteStartObject();
+                                bool fieldWritten = false;
+                                foreach (var field in p.Value.EnumerateObject())
+                                {
+                                    // Names are matched by ordinal, case-sensitive comparison. An
+                                    // existing field is replaced where it stands, so the field
+                                    // order of the property stays as it was.
+                                    if (field.Name == fieldName)
+                                    {
+                                        if (value != null)
+                                        {
+                                            writer.WritePropertyName(fieldName);
+                                            // The example is always written as a JSON string. A
+                                            // numeric example like 42 is stored as "42", not as
+                                            // 42.
+                                            writer.WriteStringValue(value);
+                                        }
+                                        fieldWritten = true;
+                                    }
+                                    else
+                                    {
+                                        field.WriteTo(writer);
+                                    }
+                                }
+                                // If the field wasn't there before, it is appended as the
+                                // property's last member. Example: {"type":"string"} with example
+                                // "abc" becomes {"type":"string","example":"abc"}.
+                                if (!fieldWritten && value != null)
+                                {
+                                    writer.WritePropertyName(fieldName);
+                                    writer.WriteStringValue(value);
+                                }
+                                writer.WriteEndObject();
+                            }
+                            else
+                            {
+                                p.Value.WriteTo(writer);
+                            }
+                        }
+
+                        writer.WriteEndObject();
+                    }
+                    else
+                    {
+                        rootProp.WriteTo(writer);
+                    }
+                }
+
+                writer.WriteEndObject();
+            }
+
+            // The writer must be disposed (flushed) by the end of the using block before the
+            // stream is read, or the output would be truncated.
+            return System.Text.Encoding.UTF8.GetString(ms.ToArray());
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    // Phase 5.21 Batch B — translation persistence
+    public async Task SaveSpecTranslationAsync(
+        long specId,
+        string locale,
+        string sourceLocale,
+        string translatedContentJson,
+        int itemCount,
+        long userId,
+        CancellationToken cancellationToken = default)
+    {
+        var existing = await _dbContext.SpecificationTranslations
+            .FirstOrDefaultAsync(t => t.ApiSpecificationId == specId && t.Locale == locale, cancellationToken);
+
+        if (existing != null)
+        {
+            existing.Update(translatedContentJson, itemCount, userId);
+        }
+        else
+        {
+            var orgId = await _dbContext.ApiSpecifications
+                .Where(s => s.Id == specId)
+                .Select(s => s.OrganizationId)
+                .FirstOrDefaultAsync(cancellationToken);
+
+            var entity = Domain.Entities.SpecificationTranslation.Create(
+                specId, locale, sourceLocale, translatedContentJson, itemCount, userId, orgId);
+            _dbContext.SpecificationTranslations.Add(entity);
+        }
+
+        await _dbContext.SaveChangesAsync(cancellationToken);
+    }
+
+    public async Task<IReadOnlyList<SpecTranslationDto>> GetSpecTranslationsAsync(
+        long specId, CancellationToken cancellationToken = default)
+    {
+        return await _dbContext.SpecificationTranslations
+            .Where(t => t.ApiSpecificationId == specId)
+            .OrderBy(t => t.Locale)
+            .Select(t => new SpecTranslationDto(
+                t.Locale, t.SourceLocale, t.TranslatedContentJson, t.ItemCount, t.TranslatedAt))
+            .ToListAsync(cancellationToken);
+    }
+
+    public async Task<SpecTranslationDto?> GetSpecTranslationAsync(
+        long specId, string locale, CancellationToken cancellationToken = default)
+    {
+        return await _dbContext.SpecificationTranslations
+            .Where(t => t.ApiSpecificationId == specId && t.Locale == locale)
+            .Select(t => new SpecTranslationDto(
+                t.Locale, t.SourceLocale, t.TranslatedContentJson, t.ItemCount, t.TranslatedAt))
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    // Phase 5.17 Domain B Batch B.2 — Inverse of ParseGeneratedSpec.
+    // Builds a fully-populated API specification from a GeneratedSpecPayload returned by
+    // the LLM through GenerateApiSpecCommand. Mirrors CreateSpecificationFromParsedFileAsync's
+    // shape but reads from a typed payload instead of a ParsedApiSpec output parameter.
+    public async Task<CreatedSpecFromAiDto> CreateSpecFromGeneratedContentAsync(
+        long organizationId,
+        Guid projectPublicId,
+        long userId,
+        string generatedSpecJson,
+        CancellationToken cancellationToken = default)
+    {
+        // The project must belong to the given organization and not be deleted. Otherwise nothing
+        // is created.
+        var projectId = await _dbContext.Projects
+            .Where(p => p.PublicId == projectPublicId && p.OrganizationId == organizationId && !p.IsDeleted)
+            .Select(p => (long?)p.Id)
+            .FirstOrDefaultAsync(cancellationToken)
+            ?? throw new InvalidOperationException($"No active project found with public id {projectPublicId}.");
+
+        GeneratedSpecPayload payload;
+        try
+        {
+            payload = JsonSerializer.Deserialize<GeneratedSpecPayload>(
+                generatedSpecJson,
+                new JsonSerializerOptions
+                {
+                    PropertyNameCaseInsensitive = true,
+                    AllowTrailingCommas = true,
+                }) ?? throw new InvalidOperationException("Generated spec payload deserialized to null.");
+        }
+        catch (Exception ex) when (ex is not InvalidOperationException)
+        {
+            throw new InvalidOperationException("Generated spec payload is not valid JSON.", ex);
+        }
+
+        // Build the synthetic OpenAPI JSON the editor spec parser expects.
+        var syntheticDoc = new
+        {
+            openapi = "3.1.0",
+            info = new { title = payload.Title, description = payload.Description ?? "", version = "1.0.0" },
+            paths = new Dictionary<string, object?>(),
+            components = new
+            {
+                schemas = (payload.Schemas ?? new()).ToDictionary(
+                    s => s.Name,
+                    s => (object?)BuildJsonSchemaString(s)!),
+                securitySchemes = payload.SecuritySchemes?.ToDictionary(
+                    ss => ss.Name,
+                    ss => (object?)new Dictionary<string, string?>
+                    {
+                        ["type"] = ss.Type,
+                        ["in"] = ss.Location,
+                        ["scheme"] = ss.Scheme,
+                    }!),
+            },
+        };
+
+        // This same serialized text is stored as the spec's raw content below.
+        var rawSpecJson = JsonSerializer.Serialize(syntheticDoc);
+
+        // Re-parse the synthetic document into the editor model.
+        EditorParseResult editorResult;
+        try
+        {
+            editorResult = Qualetro.Modules.ApiDesign.Infrastructure.Services.Generation.OpenApiEditorSpecParser
+                .ParseSpec(rawSpecJson);
+        }
+        catch (Exception ex)
+        {
+            throw new InvalidOperationException("Failed to re-parse the generated spec into the editor model.", ex);
+        }
+
+        var spec = Qualetro.Modules.ApiDesign.Domain.Entities.ApiSpecification.Create(
+            editorResult.Title,
+            payload.Description ?? editorResult.Title,
+            organizationId,
+            projectId,
+            userId,
+            code: Qualetro.Modules.ApiDesign.Domain.Entities.ApiSpecification.GenerateCodeFromTitle(editorResult.Title));
+        spec.UpdateFromParsedSpecification(
+            editorResult.Title,
+            payload.Description ?? editorResult.Title,
+            rawSpecJson,
+            editorResult.SpecFormat == SpecFormatDto.Swagger ? Domain.Enums.SpecFormat.Swagger : Domain.Enums.SpecFormat.OpenApi,
+            editorResult.Version);
+
+        // The spec is saved first so that it has a database id before the editor blocks that refer
+        // to it are persisted.
+        _dbContext.ApiSpecifications.Add(spec);
+        await _dbContext.SaveChangesAsync(cancellationToken);
+
+        var blocks = BuildEditorBlocks(editorResult);
+        var persistResult = Qualetro.Modules.ApiDesign.Infrastructure.Services.Sync.SpecSyncEditorOperations
+            .PersistEditorBlocks(_dbContext, spec, blocks, userId);
+        // A second save commits the blocks. The change-history row needs spec.Id, and it is
+        // committed in a third save. The three saves are separate, so a failure in a later step
+        // leaves the earlier rows in place.
+        await _dbContext.SaveChangesAsync(cancellationToken);
+
+        _dbContext.ChangeHistories.Add(Qualetro.Modules.ApiDesign.Domain.Entities.ChangeHistory.Create(
+            Qualetro.Modules.ApiDesign.Domain.Enums.ChangedEntityType.Specification,
+            spec.Id,
+            userId,
+            Qualetro.Modules.ApiDesign.Domain.Enums.ChangeType.Created,
+            changesDescription: $"Generated from NL prompt ({persistResult.EndpointsCreated} endpoints, {persistResult.SchemasCreated} schemas)"));
+        await _dbContext.SaveChangesAsync(cancellationToken);
+
+        return new CreatedSpecFromAiDto(spec.PublicId, persistResult.EndpointsCreated, persistResult.SchemasCreated);
+    }
+
+    private partial record GeneratedSpecPayload(
+        string Title,
+        string? Description,
+        List<GeneratedSchemaPayload>? Schemas,
+        List<GeneratedEndpointPayload>? Endpoints,
+        List<GeneratedSecuritySchemePayload>? SecuritySchemes);
+
+    private static string BuildJsonSchemaString(GeneratedSchemaPayload schema)
+    {
+        var properties = new Dictionary<string, object?>();
+        var required = new List<string>();
+
+        if (schema.Properties != null)
+        {
+            foreach (var prop in schema.Properties)
+            {
+                // A property with no type defaults to "string", whereas the parser above defaults
+                // a missing type to "object".
+                var propObj = new Dictionary<string, object?>
+                {
+                    ["type"] = prop.Type ?? "string",
+                };
+
+                if (prop.Format != null) propObj["format"] = prop.Format;
+                if (prop.Description != null) propObj["description"] = prop.Description;
+                if (prop.EnumValues is { Count: > 0 })
+                    propObj["enum"] = prop.EnumValues;
+                // "items" is only emitted for array properties, and only when an item type is
+                // given. An array without ItemsType has no "items".
+                if (prop.Type == "array" && prop.ItemsType != null)
+                    propObj["items"] = new Dictionary<string, string?> { ["type"] = prop.ItemsType };
+
+                // When two properties share a name, the later one overwrites the earlier one. The
+                // name is still added to "required" twice if both are required.
+                properties[prop.Name] = propObj;
+
+                if (prop.Required) required.Add(prop.Name);
+            }
+        }
+
+        var schemaObj = new Dictionary<string, object?>
+        {
+            ["type"] = "object",
+            ["properties"] = properties,
+        };
+
+        // An empty "required" array is left out instead of being written as [].
+        if (required.Count > 0) schemaObj["required"] = required;
+        if (schema.Description != null) schemaObj["description"] = schema.Description;
+
+        return JsonSerializer.Serialize(schemaObj, new JsonSerializerOptions { WriteIndented = false });
+    }
+
+    // Phase 5.25 Domain B Batch B.5 — Cross-spec refs detector. Looks for "$ref": "<url-or-path>"
+    // patterns in the raw JsonSchema blob. Internal component refs ("#/components/schemas/X")
+    // are excluded because those point inside the same spec.
+    private static IEnumerable<string> ExtractCrossProjectRefs(string? schemaJson)
+    {
+        if (string.IsNullOrWhiteSpace(schemaJson)) yield break;
+        // A textual scan, not a JSON parse. It only matches the compact form "$ref": "...", and it
+        // cannot see escaped quotes inside the value, since the capture stops at the first quote.
+        var matches = Regex.Matches(schemaJson, @"""\$ref""\s*:\s*""([^""]+)""");
+        foreach (Match m in matches)
+        {
+            var refValue = m.Groups[1].Value;
+            if (string.IsNullOrWhiteSpace(refValue)) continue;
+            // Refs starting with '#' point inside the same document and are skipped. Every other
+            // value, whether a relative file path or a URL, counts as cross-project.
+            if (refValue.StartsWith('#')) continue;
+            yield return refValue;
+        }
+    }
+
+    // Phase 5.19 Batch A.3 — Spec-level documentation coverage analysis.
+    // Walks endpoints + schemas of the latest spec version, calculates coverage %, and
+    // returns per-endpoint/schema gap lists sorted worst-first for the quick-fix panel.
+    public async Task<DocumentationCoverageDto> GetSpecDocumentationCoverageAsync(long specId, CancellationToken cancellationToken = default)
+    {
+        var latestVersionId = await _dbContext.SpecVersions
+            .Where(v => v.ApiSpecificationId == specId)
+            .OrderByDescending(v => v.VersionNumber)
+            .Select(v => v.Id)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        // No version means the id defaults to 0. An empty spec is reported as fully documented
+        // (score 100), not as 0.
+        if (latestVersionId == 0)
+        {
+            return new DocumentationCoverageDto(
+                Score: 100,
+                TotalEndpoints: 0,
+                DocumentedEndpoints: 0,
+                TotalSchemas: 0,
+                DocumentedSchemas: 0,
+                EndpointsMissingSummary: Array.Empty<EndpointCoverageGapDto>(),
+                EndpointsMissingDescription: Array.Empty<EndpointCoverageGapDto>(),
+                EndpointsMissingExamples: Array.Empty<EndpointCoverageGapDto>(),
+                SchemasMissingDescription: Array.Empty<SchemaCoverageGapDto>(),
+                SchemasMissingExamples: Array.Empty<SchemaCoverageGapDto>());
+        }
+
+        var endpoints = await _dbContext.Endpoints
+            .Where(e => e.SpecVersionId == latestVersionId)
+            .Select(e => new { e.Id, e.PublicId, e.Path, e.HttpMethod, e.Summary, e.Description, e.Examples })
+            .AsNoTracking()
+            .ToListAsync(cancellationToken);
+
+        var schemas = await _dbContext.Schemas
+            .Where(s => s.SpecVersionId == latestVersionId && !s.IsDeleted)
+            .Select(s => new { s.PublicId, s.Name, s.Description, s.Examples })
+            .AsNoTracking()
+            .ToListAsync(cancellationToken);
+
+        int totalEndpoints = endpoints.Count;
+        int documentedEndpoints = 0;
+        var endpointsMissingSummary = new List<EndpointCoverageGapDto>();
+        var endpointsMissingDescription = new List<EndpointCoverageGapDto>();
+        var endpointsMissingExamples = new List<EndpointCoverageGapDto>();
+
+        foreach (var e in endpoints)
+        {
+            bool hasSummary = !string.IsNullOrWhiteSpace(e.Summary);
+            bool hasDescription = !string.IsNullOrWhiteSpace(e.Description);
+            bool hasExamples = e.Examples is { Count: > 0 };
+
+            // An endpoint only counts as documented when it has all three: summary, description
+            // and at least one example. Each missing part still lands in its own gap list, so one
+            // endpoint can appear in up to three lists.
+            if (hasSummary && hasDescription && hasExamples)
+                documentedEndpoints++;
+            if (!hasSummary)
+                endpointsMissingSummary.Add(new EndpointCoverageGapDto(e.PublicId, e.Path, e.HttpMethod.ToString(), "summary"));
+            if (!hasDescription)
+                endpointsMissingDescription.Add(new EndpointCoverageGapDto(e.PublicId, e.Path, e.HttpMethod.ToString(), "description"));
+            if (!hasExamples)
+                endpointsMissingExamples.Add(new EndpointCoverageGapDto(e.PublicId, e.Path, e.HttpMethod.ToString(), "examples"));
+        }
+
+        int totalSchemas = schemas.Count;
+        int documentedSchemas = 0;
+        var schemasMissingDescription = new List<SchemaCoverageGapDto>();
+        var schemasMissingExamples = new List<SchemaCoverageGapDto>();
+
+        foreach (var s in schemas)
+        {
+            bool hasDescription = !string.IsNullOrWhiteSpace(s.Description);
+            bool hasExamples = s.Examples is { Count: > 0 };
+
+            if (hasDescription && hasExamples)
+                documentedSchemas++;
+            if (!hasDescription)
+                schemasMissingDescription.Add(new SchemaCoverageGapDto(s.PublicId, s.Name, "description"));
+            if (!hasExamples)
+                schemasMissingExamples.Add(new SchemaCoverageGapDto(s.PublicId, s.Name, "examples"));
+        }
+
+        int total = totalEndpoints + totalSchemas;
+        int documented = documentedEndpoints + documentedSchemas;
+        // Endpoints and schemas are weighted equally per item. For example, 3 documented out of 8
+        // gives 37.5, which rounds to 38, because Math.Round uses banker's rounding on .5 (4.5
+        // would round to 4).
+        int score = total == 0 ? 100 : (int)Math.Round(documented * 100.0 / total);
+
+        return new DocumentationCoverageDto(
+            Score: score,
+            TotalEndpoints: totalEndpoints,
+            DocumentedEndpoints: documentedEndpoints,
+            TotalSchemas: totalSchemas,
+            DocumentedSchemas: documentedSchemas,
+            EndpointsMissingSummary: endpointsMissingSummary,
+            EndpointsMissingDescription: endpointsMissingDescription,
+            EndpointsMissingExamples: endpointsMissingExamples,
+            SchemasMissingDescription: schemasMissingDescription,
+            SchemasMissingExamples: schemasMissingExamples);
+    }
+
+    // Phase 5.19 Batch B.2 — Batch endpoint-count surface for solution canvas hydrator.
+    // Counts every endpoint across the latest spec version of each requested spec.
+    // Specs without endpoints are absent from the result dictionary.
+    public async Task<IReadOnlyDictionary<long, int>> GetEndpointCountsBySpecAsync(IEnumerable<long> specIds, CancellationToken cancellationToken = default)
+    {
+        var ids = specIds?.ToList() ?? new List<long>();
+        if (ids.Count == 0) return new Dictionary<long, int>();
+
+        // This counts endpoints across every version of each spec, not just the latest, and it
+        // does not filter out deleted endpoints or versions.
+        var counts = await _dbContext.Endpoints
+            .Join(_dbContext.SpecVersions,
+                e => e.SpecVersionId,
+                v => v.Id,
+                (e, v) => new { e, v })
+            .Where(x => ids.Contains(x.v.ApiSpecificationId))
+            .GroupBy(x => x.v.ApiSpecificationId)
+            .Select(g => new { SpecId = g.Key, Count = g.Count() })
+            .ToListAsync(cancellationToken);
+
+        // Specs without endpoints produce no group, so they are absent from the result rather than
+        // mapped to 0.
+        return counts.ToDictionary(x => x.SpecId, x => x.Count);
+    }
+
+    // Phase 5.18 Batch 5.18.1 — narrow visibility surface for client lifecycle lookups.
+    // Returns the subset of specIds whose spec is currently PUBLISHED and exposed
+    // at InitialRelease OR ActiveProduction (which the SpecStatus transition metadata treats
+    // as "publicly visible"). Caller checks membership in the returned set rather than
+    // pulling spec bodies — this is a hot path on the public mock-server lookup.
+    public async Task<IReadOnlySet<long>> GetPubliclyPublishedSpecIdsAsync(IReadOnlyCollection<long> specIds, CancellationToken cancellationToken = default)
+    {
+        if (specIds is null || specIds.Count == 0) return new HashSet<long>();
+
+        // Project the spec's current version status + visibility flag. We do NOT pull
+        // the whole spec entity — caller only needs the id set.
+        var visibleSpecIds = await _dbContext.ApiSpecifications
+            .Where(s => specIds.Contains(s.Id) && !s.IsDeleted)
+            .Select(s => new
+            {
+                s.Id,
+                VisibilityIsPublic = s.VisibilityIsPublic,
+                CurrentVersionPublicId = s.CurrentVersionPublicId
+            })
+            .ToListAsync(cancellationToken);
+
+        // For each remaining candidate, resolve the current version's lifecycle status.
+        // Two-step project keeps the EF translation simple and avoids cross-context
+        // nullable navigation gymnastics.
+        var candidateVersionIds = visibleSpecIds
+            .Where(s => s.CurrentVersionPublicId != null)
+            .Select(s => s.CurrentVersionPublicId)
+            .ToList();
+
+        if (candidateVersionIds.Count == 0) return new HashSet<long>();
+
+        var statusByVersionId = await _dbContext.SpecVersions
+            .Where(v => candidateVersionIds.Contains(v.PublicId))
+            .Select(v => new { v.PublicId, Status = v.CurrentVersionStatus })
+            .ToListAsync(cancellationToken);
+
+        // ToDictionary throws if two versions share a PublicId.
+        var statusByPublicId = statusByVersionId.ToDictionary(x => x.PublicId, x => x.Status);
+
+        // Decide visibility per-spec: spec.VisibilityIsPublic AND version status is
+        // InitialRelease or ActiveProduction.
+        var publicVersionStatuses = new HashSet<CurrentVersionStatus>
+        {
+            CurrentVersionStatus.InitialRelease,
+            CurrentVersionStatus.ActiveProduction,
+        };
+
+        var result = new HashSet<long>();
+        foreach (var spec in visibleSpecIds)
+        {
+            // Both conditions must hold: the spec is flagged public, and its current version is in
+            // a released status. A current version id that matches no row excludes the spec.
+            if (!spec.VisibilityIsPublic) continue;
+            if (spec.CurrentVersionPublicId is null) continue;
+            if (!statusByPublicId.TryGetValue(spec.CurrentVersionPublicId, out var status)) continue;
+            if (!publicVersionStatuses.Contains(status)) continue;
+            result.Add(spec.Id);
+        }
+
+        return result;
+    }
+
+    // Phase 5.14.5 Domain D — Reverse index for Mock Server Configuration Center heatmap.
+    // ProjectSpec mappings live in Projects module (Projects.ProjectSpecs not defined in ApiDesign context),
+    // so we project raw rows and fan them out in memory.
+    public async Task<IReadOnlyDictionary<long, SpecProjectMappingDto>> GetSpecProjectMappingAsync(
+        long organizationId,
+        CancellationToken cancellationToken = default)
+    {
+        // ProjectSpecs are loaded for every organization. The organization filter is applied only
+        // through the project-name lookup, and the Where below drops rows whose project is outside
+        // the organization.
+        var rows = await _dbContext.ProjectSpecs
+            .Where(ps => !ps.IsDeleted)
+            .Select(ps => new { ps.SpecificationId, ps.ProjectId, ps.SpecificationRole })
+            .ToListAsync(cancellationToken);
+
+        if (rows.Count == 0) return new Dictionary<long, SpecProjectMappingDto>();
+
+        var projectIds = rows.Select(r => r.ProjectId).Distinct().ToList();
+        var projectNames = await _dbContext.Projects
+            .Where(p => projectIds.Contains(p.Id) && p.OrganizationId == organizationId && !p.IsDeleted)
+            .Select(p => new { p.Id, p.Name })
+            .ToDictionaryAsync(x => x.Id, x => x.Name, cancellationToken);
+
+        // The role comes from the first mapping row in each group, and row order is not specified.
+        // When a spec has different roles across projects, the one reported is arbitrary.
+        return rows
+            .Where(r => projectNames.ContainsKey(r.ProjectId))
+            .GroupBy(r => r.SpecificationId)
+            .ToDictionary(
+                g => g.Key,
+                g => new SpecProjectMappingDto(
+                    g.Select(x => x.ProjectId).ToList(),
+                    g.Select(x => projectNames[x.ProjectId]).ToList(),
+                    ExtractRole(g.Select(x => x.SpecificationRole.ToString()).FirstOrDefault())));
+    }
+
+    // Phase 5.14.5 Domain F — Auth sub-row source. ApiDesign doesn't link Spec↔Solution directly;
+    // the linkage passes through Projects.Projects.SolutionId for any project tied to this spec.
+    public async Task<IReadOnlyList<SpecBasePathDto>> GetSpecsWithBasePathAsync(long organizationId, CancellationToken cancellationToken = default)
+    {
+        // Projects tied to this organization
+        var projects = await _dbContext.Projects
+            .Where(p => p.OrganizationId == organizationId && !p.IsDeleted)
+            .Select(p => new { p.Id, p.SolutionId })
+            .ToListAsync(cancellationToken);
+
+        var projectIds = projects.Select(p => p.Id).ToList();
+        if (projectIds.Count == 0) return Array.Empty<SpecBasePathDto>();
+
+        // Distinct specs mapped into those projects
+        var specIds = await _dbContext.ProjectSpecs
+            .Where(ps => !ps.IsDeleted && projectIds.Contains(ps.ProjectId))
+            .Select(ps => ps.SpecificationId)
+            .Distinct()
+            .ToListAsync(cancellationToken);
+
+        if (specIds.Count == 0) return Array.Empty<SpecBasePathDto>();
+
+        var specs = await _dbContext.ApiSpecifications
+            .Where(s => specIds.Contains(s.Id) && !s.IsDeleted)
+            .Select(s => new { s.Id, s.Name, s.BaseUrl })
+            .ToListAsync(cancellationToken);
+
+        // Build a reverse lookup: specId → solution that owns the project mapping it
+        var specToSolution = await _dbContext.ProjectSpecs
+            .Where(ps => !ps.IsDeleted && projectIds.Contains(ps.ProjectId))
+            .Select(ps => new { ps.SpecificationId, ps.ProjectId })
+            .ToListAsync(cancellationToken);
+
+        var projectToSolution = projects.ToDictionary(p => p.Id, p => p.SolutionId);
+
+        return specs.Select(s =>
+        {
+            var link = specToSolution.FirstOrDefault(l => l.SpecificationId == s.Id);
+            // The solution is null when the spec has no link or the linked project has no
+            // solution.
+            long? solutionId = link is not null && projectToSolution.TryGetValue(link.ProjectId, out var sol) ? sol : null;
+            return new SpecBasePathDto(s.Id, s.Name, s.BaseUrl, solutionId);
+        }).ToList();
+    }
+
+    public async Task<IReadOnlyDictionary<long, long>> GetSpecIdsByEndpointIdsAsync(IEnumerable<long> endpointIds, CancellationToken cancellationToken = default)
+    {
+        if (endpointIds is null) return new Dictionary<long, long>();
+        // Non-positive and duplicate ids are dropped before querying. Endpoints that are deleted,
+        // or whose version is deleted, are absent from the result.
+        var idList = endpointIds.Where(id => id > 0).Distinct().ToList();
+        if (idList.Count == 0) return new Dictionary<long, long>();
+
+        var rows = await _dbContext.Endpoints
+            .Where(e => idList.Contains(e.Id) && !e.IsDeleted)
+            .Join(
+                _dbContext.SpecVersions.Where(sv => !sv.IsDeleted),
+                e => e.SpecVersionId,
+                sv => sv.Id,
+                (e, sv) => new { e.Id, sv.ApiSpecificationId })
+            .ToListAsync(cancellationToken);
+
+        return rows.ToDictionary(r => r.Id, r => r.ApiSpecificationId);
+    }
+
+    public async Task<IReadOnlyList<SpecDeprecationInfoDto>> GetActiveDeprecationsForSpecAsync(
+        long specId,
+        long? specVersionId = null,
+        CancellationToken cancellationToken = default)
+    {
+        // Resolve target version: explicit > latest > none.
+        long targetVersionId;
+        // An explicit version id is trusted as given, and it is not checked to belong to specId.
+        if (specVersionId.HasValue)
+        {
+            targetVersionId = specVersionId.Value;
+        }
+        else
+        {
+            var latest = await _dbContext.SpecVersions
+                .Where(v => v.ApiSpecificationId == specId)
+                .OrderByDescending(v => v.VersionNumber)
+                .FirstOrDefaultAsync(cancellationToken);
+            if (latest is null) return Array.Empty<SpecDeprecationInfoDto>();
+            targetVersionId = latest.Id;
+        }
+
+        // For a missing or deleted spec, orgKey defaults to 0, so the organization branch only
+        // matches rows whose OrganizationId is 0.
+        var orgKey = await _dbContext.ApiSpecifications
+            .Where(s => s.Id == specId && !s.IsDeleted)
+            .Select(s => s.OrganizationId)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        // Only deprecations that are already in effect count: either they have no scheduled date,
+        // or that date has passed in UTC.
+        var now = DateTime.UtcNow;
+
+        var rows = await _dbContext.ApiDeprecations
+            .Where(d => d.ResolutionStatus == Domain.Enums.DeprecationResolutionStatus.Active)
+            .Where(d => d.ScheduledDate == null || d.ScheduledDate <= now)
+            .Where(d => d.ApiSpecificationId == specId || (d.OrganizationId == orgKey));
+
+        // Targeted by version id, by version label, OR globally targeted (no specVersionId, no version label).
+        var versionLabel = await _dbContext.SpecVersions
+            .Where(v => v.Id == targetVersionId)
+            .Select(v => v.VersionLabel)
+            .FirstAsync(cancellationToken);
+
+        // A row matches when it targets this version by id, or by label without an id, or when it
+        // targets neither and so applies to every version.
+        var matching = await rows
+            .Where(d => d.SpecVersionId == targetVersionId
+                || (d.SpecVersionId == null && d.SpecVersion == versionLabel)
+                || (d.SpecVersionId == null && d.SpecVersion == null))
+            .Select(d => new
+            {
+                d.PublicId,
+                d.DeprecationType,
+                d.ScheduledDate,
+                d.MigrationGuideUrl,
+                d.AlternativeEndpoint,
+            })
+            .ToListAsync(cancellationToken);
+
+        return matching.Select(d => new SpecDeprecationInfoDto(
+            DeprecationPublicId: d.PublicId,
+            DeprecationType: d.DeprecationType.ToString(),
+            ScheduledDate: d.ScheduledDate,
+            MigrationGuideUrl: d.MigrationGuideUrl,
+            AlternativeEndpoint: d.AlternativeEndpoint)).ToList();
+    }
+
+    public async Task<VersioningDisciplineDto> GetSpecVersioningDisciplineAsync(
+        long specId, CancellationToken cancellationToken = default)
+    {
+        var latest = await _dbContext.SpecVersions
+            .Where(v => v.ApiSpecificationId == specId)
+            .OrderByDescending(v => v.VersionNumber)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        if (latest is null)
+        {
+            return new VersioningDisciplineDto(
+                HasSemverMismatch: false,
+                UsesFloatingVersion: false,
+                VersioningBurstCount30d: 0,
+                LastVersionSuccessorId: null,
+                LastVersionSuccessorLabel: null,
+                OccurredAtUtc: DateTime.UtcNow);
+        }
+
+        // Sum count-deltas across recent VersionSuccessionEvent rows.
+        var cutoff30d = DateTime.UtcNow.AddDays(-30);
+        var events30d = await _dbContext.VersionSuccessionEvents
+            .Where(e => e.ApiSpecificationId == specId && e.OccurredAtUtc >= cutoff30d)
+            .Select(e => new { e.AddedCount, e.RemovedCount, e.UpdatedCount })
+            .ToListAsync(cancellationToken);
+
+        // The burst count is the total number of items changed (added, removed and updated) over
+        // 30 days, not the number of events. For example, events (2,1,0) and (0,0,3) give 6. Null
+        // counts count as zero.
+        var burstCount = events30d.Sum(e => (e.AddedCount ?? 0) + (e.RemovedCount ?? 0) + (e.UpdatedCount ?? 0));
+
+        // Find the most recent successor (this spec's version was superseded BY a newer event).
+        var lastSuccession = await _dbContext.VersionSuccessionEvents
+            .Where(e => e.ApiSpecificationId == specId)
+            .OrderByDescending(e => e.OccurredAtUtc)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        // No first-class semver/floating flags live on SpecVersion — both default to false.
+        return new VersioningDisciplineDto(
+            HasSemverMismatch: false,
+            UsesFloatingVersion: false,
+            VersioningBurstCount30d: burstCount,
+            LastVersionSuccessorId: lastSuccession?.CurrentVersionId,
+            LastVersionSuccessorLabel: lastSuccession?.CurrentVersionLabel,
+            OccurredAtUtc: DateTime.UtcNow);
+    }
+}

@@ -1,0 +1,98 @@
+using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.ApiDesign.Contracts;
+using Qualetro.Modules.ApiDesign.Contracts.Dtos;
+using Qualetro.Modules.ApiDesign.Domain.Entities;
+
+namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
+
+public partial class ApiDesignModule
+{
+    public async Task<SpecAnalysisContextDto?> GetSpecAnalysisContextAsync(long specId, CancellationToken cancellationToken)
+    {
+        var spec = await _dbContext.ApiSpecifications.AsNoTracking()
+                                .FirstOrDefaultAsync(s => s.Id == specId && !s.IsDeleted, cancellationToken);
+        // A missing or soft-deleted specification yields null rather than an empty context, so
+        // callers can tell "not found" from "no endpoints".
+        if (spec == null) return null;
+
+        var endpoints = await _dbContext.Endpoints.AsNoTracking()
+                               .Where(e => e.ApiSpecificationId == specId && !e.IsDeleted)
+                               .OrderBy(e => e.SortOrder)
+                               .Select(e => new EndpointAnalysisItemDto(
+                                    e.Id,
+                                    e.PublicId,
+                                    e.Path,
+                                    e.Method.ToString().ToLowerInvariant(),
+                                    e.Summary,
+                                    e.Description))
+                               .ToListAsync(cancellationToken);
+
+        var schemas = await _dbContext.Schemas.AsNoTracking()
+                               .Where(s => s.ApiSpecificationId == specId && !s.IsDeleted)
+                               .ToListAsync(cancellationToken);
+        // Schemas are materialised first because ParseSchemaProperties runs in memory and cannot
+        // be translated to SQL; the list keeps the database order, as no OrderBy is applied here.
+        var schemaItems = schemas.Select(s => new SchemaAnalysisItemDto(
+            s.Id,
+            s.PublicId,
+            s.Name,
+            s.Description,
+            ParseSchemaProperties(s.JsonSchema))).ToList();
+
+        return new SpecAnalysisContextDto(
+            spec.Id,
+            spec.PublicId,
+            spec.Name,
+            endpoints,
+            schemaItems);
+    }
+
+    public async Task<SpecBasicInfoDto?> GetSpecBasicInfoAsync(Guid specPublicId, CancellationToken cancellationToken)
+    {
+        // Lookup is by public ID but the internal Id is returned too; soft-deleted specifications
+        // give null.
+        return await _dbContext.ApiSpecifications.AsNoTracking()
+            .Where(s => s.PublicId == specPublicId && !s.IsDeleted)
+            .Select(s => new SpecBasicInfoDto(
+                s.Id,
+                s.PublicId,
+                s.Name))
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// A missing specification is not checked, so an unknown id returns all-zero counts rather than
+    /// null.
+    /// </summary>
+    public async Task<DocumentationCoverageDto?> GetDocumentationCoverageAsync(long specId, CancellationToken cancellationToken)
+    {
+        // Only two booleans per endpoint are fetched, so summary and description text never leaves
+        // the database; an empty string counts the same as null.
+        var endpointResults = await _dbContext.Endpoints.AsNoTracking()
+            .Where(e => e.ApiSpecificationId == specId && !e.IsDeleted)
+            .Select(e => new
+            {
+                HasSummary = e.Summary != null && e.Summary != "",
+                HasDescription = e.Description != null && e.Description != ""
+            })
+            .ToListAsync(cancellationToken);
+
+        var endpointsWithSummary = endpointResults.Count(r => r.HasSummary);
+        var endpointsWithDescription = endpointResults.Count(r => r.HasDescription);
+
+        var schemaResults = await _dbContext.Schemas.AsNoTracking()
+            .Where(s => s.ApiSpecificationId == specId && !s.IsDeleted)
+            .Select(s => s.Description != null && s.Description != "")
+            .ToListAsync(cancellationToken);
+
+        var schemasWithDescription = schemaResults.Count(has => has);
+
+        return new DocumentationCoverageDto(
+            endpointResults.Count,
+            endpointsWithSummary,
+            endpointsWithDescription,
+            schemaResults.Count,
+            schemasWithDescription,
+            0, 0);
+    }
+}

@@ -1,0 +1,413 @@
+using MediatR;
+using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.ApiDesign.Contracts;
+using Qualetro.Modules.ApiDesign.Contracts.Dtos;
+using Qualetro.Modules.ApiDesign.Contracts.Requests;
+using Qualetro.Modules.ApiDesign.Domain.Entities;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
+using Qualetro.Modules.ApiDesign.Domain.Parsing;
+using Qualetro.Modules.ApiDesign.Domain.Events;
+using Qualetro.Modules.ApiDesign.Infrastructure.Data;
+using Qualetro.Modules.Identity.Contracts;
+using Qualetro.Modules.Projects.Contracts;
+using Qualetro.Modules.Projects.Infrastructure.Data;
+using Qualetro.Modules.ServiceCatalog.Contracts;
+using Qualetro.Modules.ServiceCatalog.Domain.Enums;
+using Qualetro.Modules.Billing.Contracts;
+using Qualetro.Modules.Notifications.Contracts;
+
+namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
+
+public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiDesignSpecMetadata, IApiDesignContracts, IApiDesignGovernance, IApiDesignAiContext, IApiDesignAuthoring
+{
+    private readonly ApiDesignDbContext _dbContext;
+    private readonly ProjectsDbContext _projectsDbContext;
+    private readonly IPublisher _publisher;
+    private readonly ICurrentUserService _currentUser;
+    private readonly ISender _mediator;
+    private readonly IProjectsModule _projectsModule;
+
+    /// <summary>
+    /// This prefix is the OpenAPI $ref path for shared component schemas. It is used only to detect
+    /// references, not to resolve them.
+    /// </summary>
+    private const string ComponentSchemaRefPrefix = "#/components/schemas/";
+
+    public ApiDesignModule(ApiDesignDbContext dbContext, ProjectsDbContext projectsDbContext, IPublisher publisher, ICurrentUserService currentUser, ISender mediator, IProjectsModule projectsModule)
+    {
+        _dbContext = dbContext;
+        _projectsDbContext = projectsDbContext;
+        _publisher = publisher;
+        _currentUser = currentUser;
+        _mediator = mediator;
+        _projectsModule = projectsModule;
+    }
+
+    public async Task<long?> GetProjectIdBySpecIdAsync(long specId, long organizationId, CancellationToken cancellationToken = default)
+    {
+        // Scoping by organization means a spec that belongs to another organization returns null,
+        // the same result as a missing one.
+        return await _dbContext.ApiSpecifications
+            .AsNoTracking()
+            .Where(s => s.Id == specId && s.OrganizationId == organizationId && !s.IsDeleted)
+            .Select(s => (long?)s.ProjectId)
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    public async Task<long?> GetProjectIdByEndpointIdAsync(long endpointId, long organizationId, CancellationToken cancellationToken = default)
+    {
+        // Organization scoping follows the endpoint's ApiSpecification navigation. A spec id that
+        // does not match, or a soft-deleted endpoint, returns null.
+        return await _dbContext.Endpoints
+            .AsNoTracking()
+            .Where(e => e.Id == endpointId && e.ApiSpecification.OrganizationId == organizationId && !e.IsDeleted)
+            .Select(e => (long?)e.ApiSpecification.ProjectId)
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    public async Task<PublishedSpecSnapshotDto?> GetDocsSpecSnapshotAsync(long specId, CancellationToken cancellationToken = default)
+    {
+        // Latest version preferred — Docs content should
+        // reflect unpublished drafts; published snapshot is the fallback.
+        var latestVersion = await _dbContext.SpecVersions
+            .AsNoTracking()
+            .Where(sv => sv.ApiSpecificationId == specId)
+            .OrderByDescending(sv => sv.VersionNumber)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        // Any existing version wins, whatever its status, so the snapshot fallback below is
+        // reached only when the spec has no SpecVersion rows at all.
+        if (latestVersion != null)
+        {
+            return new PublishedSpecSnapshotDto(latestVersion.Id, Qualetro.Shared.Constants.SpecVersionStatus.Published, latestVersion.PublishedAt);
+        }
+
+        // The join keeps only snapshots whose version belongs to this spec. No ordering is
+        // applied, so if several snapshots match, which one is returned is left to the database.
+        var publishedSnapshot = await _dbContext.SpecPublishedSnapshots
+            .AsNoTracking()
+            .Join(
+                _dbContext.SpecVersions.AsNoTracking(),
+                snap => snap.SpecVersionId,
+                v => v.Id,
+                (snap, v) => new { snap.SpecVersionId, v.ApiSpecificationId })
+            .Where(x => x.ApiSpecificationId == specId)
+            .Select(x => (long?)x.SpecVersionId)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        if (publishedSnapshot != null)
+        {
+            // The publish time is not available on this path, so it is returned as null.
+            return new PublishedSpecSnapshotDto(publishedSnapshot.Value, Qualetro.Shared.Constants.SpecVersionStatus.Published, null);
+        }
+
+        return null;
+    }
+
+    public async Task<PublishedSpecSnapshotDto?> GetPublishedSpecSnapshotAsync(long specId, CancellationToken cancellationToken = default)
+    {
+        // SDK govern uses "last manually-published snapshot" semantics: only
+        // versions with Status=Published qualify. This intentionally differs
+        // from GetDocsSpecSnapshotAsync which also accepts SpecPublishedSnapshots
+        // (e.g. rows seeded by tests without a matching SpecVersion transition).
+        var latestManualPublish = await _dbContext.SpecVersions
+            .AsNoTracking()
+            .Where(sv => sv.ApiSpecificationId == specId && sv.Status == Qualetro.Shared.Constants.SpecVersionStatus.Published)
+            .OrderByDescending(sv => sv.VersionNumber)
+            .FirstOrDefaultAsync(cancellationToken);
+
+        // Returns null when the spec has never had a version reach Published status, even if
+        // snapshot rows exist.
+        if (latestManualPublish == null)
+        {
+            return null;
+        }
+
+        return new PublishedSpecSnapshotDto(latestManualPublish.Id, Qualetro.Shared.Constants.SpecVersionStatus.Published, latestManualPublish.PublishedAt);
+    }
+
+    public async Task<IReadOnlyList<EndpointOrderDto>> GetEndpointDisplayOrderAsync(long specVersionId, CancellationToken cancellationToken = default)
+    {
+        var rows = await _dbContext.Endpoints
+            .AsNoTracking()
+            .Where(e => e.SpecVersionId == specVersionId && !e.IsDeleted)
+            .OrderBy(e => e.Tags != null && e.Tags.Length > 0 ? e.Tags[0] : "Untagged")
+            .ThenBy(e => e.Path)
+            .ThenBy(e => (int)e.Method)
+            .Select(e => new { e.Id, e.PublicId, e.Path, e.Method })
+            .ToListAsync(cancellationToken);
+
+        var result = new List<EndpointOrderDto>(rows.Count);
+        for (var i = 0; i < rows.Count; i++)
+        {
+            var r = rows[i];
+            // Positions are 1-based and follow the query order. For example, three endpoints come
+            // back as 1, 2 and 3, and a deleted endpoint leaves no gap because it is filtered out
+            // before numbering.
+            result.Add(new EndpointOrderDto(
+                r.PublicId,
+                r.Path,
+                r.Method.ToString().ToLowerInvariant(),
+                i + 1));
+        }
+
+        return result;
+    }
+
+    public async Task<IReadOnlyList<ApiSpecSummaryDto>> GetProjectSpecsAsync(long projectId, CancellationToken cancellationToken = default)
+    {
+        // Results are ordered by creation time, oldest first, so the list order stays stable
+        // across calls.
+        return await _dbContext.ApiSpecifications
+            .AsNoTracking()
+            .Where(s => s.ProjectId == projectId && !s.IsDeleted)
+            .OrderBy(s => s.CreatedAt)
+            .Select(s => new ApiSpecSummaryDto(
+                s.Id,
+                s.PublicId,
+                s.ProjectId,
+                s.Name,
+                s.Slug,
+                s.ApiBasePath,
+                s.CreatedAt,
+                s.CreaterUserId))
+            .ToListAsync(cancellationToken);
+    }
+
+    public async Task<IReadOnlyDictionary<long, LatestPublishedVersionInfo>> GetLatestPublishedVersionsAsync(
+        IReadOnlyCollection<long> specIds,
+        CancellationToken cancellationToken = default)
+    {
+        // An empty input returns an empty map without querying the database.
+        if (specIds.Count == 0)
+            return new Dictionary<long, LatestPublishedVersionInfo>();
+
+        // Walk SpecVersions for the requested specs in version-number-descending order;
+        // the first Published row per spec is its latest manual publish. Snapshot-based
+        // publishes (Status remains Draft after IPublishSpecService.PublishAsync) are
+        // intentionally excluded — they are modeled separately via SpecPublishedSnapshot
+        // and surfaced by IApiDesignGovernance.GetSpecVersions when callers need them.
+        var publishedVersions = await _dbContext.SpecVersions
+            .AsNoTracking()
+            .Where(v => specIds.Contains(v.ApiSpecificationId)
+                && v.Status == Qualetro.Shared.Constants.SpecVersionStatus.Published
+                && !v.IsDeleted)
+            .OrderByDescending(v => v.VersionNumber)
+            .Select(v => new { v.ApiSpecificationId, v.PublicId, v.VersionNumber, v.PublishedAt })
+            .ToListAsync(cancellationToken);
+
+        // Specs with no qualifying published version get no entry in the map. Callers must treat a
+        // missing key as "never published".
+        var result = new Dictionary<long, LatestPublishedVersionInfo>(specIds.Count);
+        // The rows arrive sorted by version number descending across all requested specs, so the
+        // first row seen for a spec is its highest published version. Later rows for the same spec
+        // are skipped. For example, published versions 7 and 4 of one spec yield 7.
+        foreach (var pv in publishedVersions)
+        {
+            if (!result.ContainsKey(pv.ApiSpecificationId))
+            {
+                result[pv.ApiSpecificationId] = new LatestPublishedVersionInfo(
+                    pv.PublicId,
+                    pv.VersionNumber,
+                    pv.PublishedAt);
+            }
+        }
+
+        return result;
+    }
+
+    public async Task<long?> GetSpecIdByPublicIdAsync(Guid specPublicId, CancellationToken cancellationToken = default)
+    {
+        return await _dbContext.ApiSpecifications
+            .AsNoTracking()
+            .Where(s => s.PublicId == specPublicId && !s.IsDeleted)
+            .Select(s => (long?)s.Id)
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    public async Task<long?> GetSpecIdInProjectAsync(Guid specPublicId, long projectId, CancellationToken cancellationToken = default)
+    {
+        return await _dbContext.ApiSpecifications
+            .AsNoTracking()
+            .Where(s => s.PublicId == specPublicId && s.ProjectId == projectId && !s.IsDeleted)
+            .Select(s => (long?)s.Id)
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    public async Task<long?> GetEndpointIdByPublicIdAsync(Guid endpointPublicId, CancellationToken cancellationToken = default)
+    {
+        return await _dbContext.Endpoints
+            .AsNoTracking()
+            .Where(e => e.PublicId == endpointPublicId)
+            .Select(e => (long?)e.Id)
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    public async Task<long?> GetEndpointIdInProjectAsync(Guid endpointPublicId, long projectId, CancellationToken cancellationToken = default)
+    {
+        // Both the project and the soft-delete filter must match, otherwise the result is null.
+        return await _dbContext.Endpoints
+            .AsNoTracking()
+            .Where(e => e.PublicId == endpointPublicId &&
+                        e.SpecVersion.ApiSpecification.ProjectId == projectId &&
+                        !e.IsDeleted)
+            .Select(e => (long?)e.Id)
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    public async Task<Guid?> GetEndpointPublicIdByIdAsync(long endpointId, CancellationToken cancellationToken = default)
+    {
+        return await _dbContext.Endpoints
+            .AsNoTracking()
+            .Where(e => e.Id == endpointId)
+            .Select(e => (Guid?)e.PublicId)
+            .FirstOrDefaultAsync(cancellationToken);
+    }
+
+    public async Task<IReadOnlyDictionary<long, Guid>> GetEndpointPublicIdsByIdsAsync(
+        IReadOnlyCollection<long> endpointIds,
+        CancellationToken cancellationToken = default)
+    {
+        if (endpointIds.Count == 0)
+            return new Dictionary<long, Guid>();
+
+        // ToDictionaryAsync throws if two rows share a key. Ids are primary keys, so they are
+        // unique here.
+        return await _dbContext.Endpoints
+            .AsNoTracking()
+            .Where(e => endpointIds.Contains(e.Id))
+            .ToDictionaryAsync(e => e.Id, e => e.PublicId, cancellationToken);
+    }
+
+    public async Task<IReadOnlyDictionary<Guid, long>> GetEndpointIdsByPublicIdsAsync(
+        IReadOnlyCollection<Guid> endpointPublicIds,
+        CancellationToken cancellationToken = default)
+    {
+        if (endpointPublicIds.Count == 0)
+            return new Dictionary<Guid, long>();
+
+        // Missing or soft-deleted public ids simply get no entry. The caller compares the counts
+        // to detect unknown ids.
+        return await _dbContext.Endpoints
+            .AsNoTracking()
+            .Where(e => endpointPublicIds.Contains(e.PublicId) && !e.IsDeleted)
+            .ToDictionaryAsync(e => e.PublicId, e => e.Id, cancellationToken);
+    }
+
+    public async Task<IReadOnlyDictionary<Guid, long>> GetEndpointIdsInProjectAsync(
+        IReadOnlyCollection<Guid> endpointPublicIds,
+        long projectId,
+        CancellationToken cancellationToken = default)
+    {
+        if (endpointPublicIds.Count == 0)
+            return new Dictionary<Guid, long>();
+
+        // Endpoints are matched to the project through SpecVersion.ApiSpecification, so an
+        // endpoint whose version belongs to another project is left out of the map.
+        return await _dbContext.Endpoints
+            .AsNoTracking()
+            .Where(e => endpointPublicIds.Contains(e.PublicId)
+                && e.SpecVersion.ApiSpecification.ProjectId == projectId
+                && !e.IsDeleted)
+            .ToDictionaryAsync(e => e.PublicId, e => e.Id, cancellationToken);
+    }
+
+    public async Task<IReadOnlyDictionary<long, SpecVersionDto>> GetSpecVersionsByIdsAsync(
+        IReadOnlyCollection<long> specVersionIds,
+        CancellationToken cancellationToken = default)
+    {
+        if (specVersionIds.Count == 0)
+            return new Dictionary<long, SpecVersionDto>();
+
+        // The last argument of the DTO is always null here, so callers of this batch lookup never
+        // receive that field.
+        return await _dbContext.SpecVersions
+            .AsNoTracking()
+            .Where(v => specVersionIds.Contains(v.Id) && !v.IsDeleted)
+            .ToDictionaryAsync(
+                v => v.Id,
+                v => new SpecVersionDto(
+                    v.PublicId,
+                    v.VersionNumber,
+                    v.Status,
+                    v.CreatedAt,
+                    v.PublishedAt,
+                    v.PublishTarget,
+                    null),
+                cancellationToken);
+    }
+
+    public async Task<EndpointContractDto?> GetEndpointContractAsync(long endpointId, CancellationToken cancellationToken = default)
+    {
+        var endpoint = await _dbContext.Endpoints
+            .AsNoTracking()
+            .Include(e => e.RequestBody)
+                .ThenInclude(rb => rb!.Schema)
+            .Include(e => e.Responses.Where(r => !r.IsDeleted))
+                .ThenInclude(r => r.Schema)
+            .FirstOrDefaultAsync(e => e.Id == endpointId && !e.IsDeleted, cancellationToken);
+
+        if (endpoint == null)
+            return null;
+
+        string? requestBodySchemaJson = null;
+        if (endpoint.RequestBody != null)
+        {
+            // Single Schema row per body — JsonSchema is sourced from it.
+            // SchemaJson remains as a read-path fallback for rows without a linked Schema.
+            requestBodySchemaJson = endpoint.RequestBody.Schema?.JsonSchema ?? endpoint.RequestBody.SchemaJson;
+        }
+
+        // Only non-deleted responses are loaded by the filtered Include above, so deleted
+        // responses never appear here.
+        var responseSchemas = endpoint.Responses.Select(r => new EndpointResponseSchemaDto(
+            r.StatusCode,
+            r.Schema?.JsonSchema ?? r.SchemaJson,
+            r.Schema?.PublicId)).ToList();
+
+        // When any response references #/components/schemas/, include the
+        // spec-level component map so consumers don't have to fetch
+        // the snapshot again to resolve $refs.
+        string? componentSchemasJson = null;
+        // The check is a plain ordinal substring match on the raw JSON text, so any response whose
+        // schema text contains the prefix triggers the extra component query. The request body is
+        // not inspected here, so a $ref that appears only in the request body does not trigger it,
+        // and the component map stays null.
+        if (responseSchemas.Any(r => r.SchemaJson?.Contains(ComponentSchemaRefPrefix, StringComparison.Ordinal) == true))
+        {
+            // The component map is built at the spec level, so it can include schemas that this
+            // endpoint does not reference.
+            componentSchemasJson = await BuildComponentSchemasJsonAsync(endpoint.ApiSpecificationId, cancellationToken);
+        }
+
+        return new EndpointContractDto(
+            endpoint.Id,
+            endpoint.PublicId,
+            endpoint.Path,
+            endpoint.Method.ToString().ToLowerInvariant(),
+            requestBodySchemaJson,
+            responseSchemas,
+            endpoint.SpecVersionId,
+            componentSchemasJson);
+    }
+
+    public async Task<IReadOnlyDictionary<long, EndpointBasicInfoDto>> GetEndpointBasicInfoByIdsAsync(
+        IReadOnlyCollection<long> endpointIds,
+        CancellationToken cancellationToken = default)
+    {
+        if (endpointIds.Count == 0)
+            return new Dictionary<long, EndpointBasicInfoDto>();
+
+        return await _dbContext.Endpoints
+            .AsNoTracking()
+            .Where(e => endpointIds.Contains(e.Id) && !e.IsDeleted)
+            .ToDictionaryAsync(
+                e => e.Id,
+                e => new EndpointBasicInfoDto(
+                    e.Id,
+                    e.PublicId,
+                    e.Path,
+                    e.Method.ToString().ToLowerInvariant()),
+                cancellationToken);
+    }
+}

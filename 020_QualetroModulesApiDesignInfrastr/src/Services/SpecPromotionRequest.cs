@@ -1,0 +1,18 @@
+using Qualetro.Modules.ApiDesign.Domain.Enums;
+
+namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
+
+/// <summary>
+/// One inbound promotion intent.
+/// </summary>
+public sealed record SpecPromotionRequest(
+    long OrganizationId,
+    Guid ProjectPublicId,
+    Guid SpecPublicId,
+    Guid VersionPublicId,
+    Guid EnvironmentPublicId,
+    PinSource Source,
+    long? ActorUserId,
+    PublishTarget PublishTarget = PublishTarget.Both,
+    bool ImpactAcknowledged = false,
+    bool EnforceFreezePermission = true);

@@ -1,0 +1,12 @@
+using System;
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.MockServer.Application.Commands.ClearRequestLogs;
+
+/// <summary>
+/// Clears the request logs of a mock server.
+/// </summary>
+[RequirePermission("mock-server:manage")]
+[RequireProjectAccessVia(ProjectScopedResource.MockServer, nameof(MockServerPublicId), TeamProjectRole.Lead)]
+public record ClearRequestLogsCommand(long OrganizationId, Guid MockServerPublicId) : ICommand;

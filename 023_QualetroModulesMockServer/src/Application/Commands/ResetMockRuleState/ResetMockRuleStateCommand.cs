@@ -1,0 +1,14 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.MockServer.Application.Commands.ResetMockRuleState;
+
+/// <summary>
+/// Access is checked through the rule's project; the boolean result reports the reset outcome to
+/// the caller.
+/// </summary>
+[RequirePermission("mock-server:manage")]
+[RequireProjectAccessVia(ProjectScopedResource.MockServerRule, nameof(RulePublicId))]
+public record ResetMockRuleStateCommand(
+    long OrganizationId,
+    Guid RulePublicId) : ICommand<bool>;

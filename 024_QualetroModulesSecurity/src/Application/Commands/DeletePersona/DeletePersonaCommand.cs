@@ -1,0 +1,17 @@
+using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Modules.Security.Application.Commands.DeletePersona;
+
+/// <summary>
+/// Same checks as deleting a scan profile: security:write and the Lead role. Returns no result
+/// payload.
+/// </summary>
+[RequirePermission("security:write")]
+[RequireProjectAccess(TeamProjectRole.Lead)]
+public record DeletePersonaCommand(
+    long OrganizationId,
+    Guid ProjectPublicId,
+    Guid PersonaPublicId,
+    long DeletedByUserId
+) : ICommand, IProjectScoped;

@@ -1,0 +1,9 @@
+namespace Qualetro.Modules.Security.Domain.Enums;
+
+public enum FuzzingIntensity
+{
+    Off,
+    Low,
+    Medium,
+    High,
+}

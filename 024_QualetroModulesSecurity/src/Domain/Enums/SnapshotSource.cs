@@ -1,0 +1,8 @@
+namespace Qualetro.Modules.Security.Domain.Enums;
+
+public enum SnapshotSource
+{
+    EndOfDay,
+    LatestScan,
+    Manual,
+}
