@@ -8,11 +8,11 @@ namespace Qualetro.Shared.Authorization;
 public sealed class RequireProjectAccessAttribute : Attribute
 {
     /// <summary>
-    /// The lowest TeamProjectRole the caller must hold on the project.
+    /// The lowest TeamProjectRole the caller must hold on the project; Viewer when not given.
     /// </summary>
     public TeamProjectRole MinimumRole { get; }
 
-    public RequireProjectAccessAttribute(TeamProjectRole minimumRole)
+    public RequireProjectAccessAttribute(TeamProjectRole minimumRole = TeamProjectRole.Viewer)
     {
         MinimumRole = minimumRole;
     }

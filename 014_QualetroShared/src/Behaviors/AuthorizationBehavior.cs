@@ -319,9 +319,9 @@ public class AuthorizationBehavior<TRequest, TResponse> : IPipelineBehavior<TReq
                     "You do not have the required access level for this project.", "PROJECT_ACCESS_DENIED");
             }
 
-            // Relies on ProjectRole ordering: Editor and any role ranked above it count as writes.
+            // Relies on TeamProjectRole ordering: Editor and any role ranked above it count as writes.
             // Lower minimum roles can still read a locked project.
-            if (projectAccessAttribute.MinimumRole >= ProjectRole.Editor && resolvedProject.IsLocked)
+            if (projectAccessAttribute.MinimumRole >= TeamProjectRole.Editor && resolvedProject.IsLocked)
             {
                 // Locked projects are read-only; Admin/Owner are blocked here too.
                 _logger.LogInformation(
@@ -401,7 +401,7 @@ public class AuthorizationBehavior<TRequest, TResponse> : IPipelineBehavior<TReq
 
             // Applies the same read-only rule as the direct path, so the two project-scoping
             // mechanisms cannot diverge on locked projects.
-            if (projectAccessViaAttribute.MinimumRole >= ProjectRole.Editor && resolvedProject.IsLocked)
+            if (projectAccessViaAttribute.MinimumRole >= TeamProjectRole.Editor && resolvedProject.IsLocked)
             {
                 // Locked projects are read-only; Admin/Owner are blocked here too.
                 _logger.LogInformation(

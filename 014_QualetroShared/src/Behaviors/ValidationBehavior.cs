@@ -1,6 +1,7 @@
 using FluentValidation;
 using MediatR;
 using Qualetro.Shared.Exceptions;
+using ValidationException = Qualetro.Shared.Exceptions.ValidationException;
 
 namespace Qualetro.Shared.Behaviors;
 

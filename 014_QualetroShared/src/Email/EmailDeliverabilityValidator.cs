@@ -99,7 +99,7 @@ public class EmailDeliverabilityValidator : IEmailDeliverabilityValidator
 
             // A confirmed non-existent domain is the one definitive
             // negative — reject it.
-            if (response.Header.ResponseCode == DnsHeaderResponseCode.NameError)
+            if (response.Header.ResponseCode == DnsHeaderResponseCode.NotExistentDomain)
             {
                 // NXDOMAIN is checked before the answer section because with ThrowDnsErrors off it
                 // arrives as a normal response rather than an exception.

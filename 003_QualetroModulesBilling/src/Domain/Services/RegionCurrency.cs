@@ -12,7 +12,7 @@ public static class RegionCurrency
     /// </summary>
     public static string ForRegion(RegionCode region) => region switch
     {
-        RegionCode.EU => "eur",
+        RegionCode.Eu => "eur",
         _ => "usd"
     };
 }

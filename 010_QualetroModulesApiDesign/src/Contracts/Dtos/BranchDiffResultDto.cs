@@ -22,7 +22,7 @@ public record FolderDiffEntry(
     DiffChangeType ChangeType,
     FolderDiffInfo? Source,
     FolderDiffInfo? Target,
-    List<string> ChangedFields);
+    List<string>? ChangedFields = null);
 
 public record FolderDiffInfo(
     Guid Id,

@@ -4,4 +4,4 @@ namespace Qualetro.Modules.ApiDesign.Contracts.Dtos;
 /// PropertyChanges and EnumChanges default to null, so callers must check for null before
 /// iterating.
 /// </summary>
-public record SchemaDiffEntry(DiffChangeType ChangeType, SchemaDto? Source, SchemaDto? Target, List<string> ChangedFields, List<SchemaPropertyDiffEntry>? PropertyChanges = null, List<EnumValueDiffEntry>? EnumChanges = null);
+public record SchemaDiffEntry(DiffChangeType ChangeType, SchemaDto? Source, SchemaDto? Target, List<string>? ChangedFields = null, List<SchemaPropertyDiffEntry>? PropertyChanges = null, List<EnumValueDiffEntry>? EnumChanges = null);

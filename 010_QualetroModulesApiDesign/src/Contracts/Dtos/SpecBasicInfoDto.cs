@@ -1,4 +1,3 @@
-using Qualetro.Shared.Domain;
 namespace Qualetro.Modules.ApiDesign.Contracts.Dtos;
 
 /// <summary>

@@ -9,4 +9,4 @@ public record ClassifiedChange(
     DiffTarget Target,
     string Description,
     string? AffectedEntity,
-    string? MigrationHint);
+    string? MigrationHint = null);

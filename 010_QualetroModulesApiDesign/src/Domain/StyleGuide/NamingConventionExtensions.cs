@@ -49,7 +49,7 @@ public static class NamingConventionExtensions
     /// <summary>
     /// Returns true when <paramref name="value"/> satisfies the given convention.
     /// </summary>
-    public static bool Matches(string value, NamingConvention convention) => convention switch
+    public static bool Matches(this string value, NamingConvention convention) => convention switch
     {
         NamingConvention.KebabCase => value.IsKebabCase(),
         NamingConvention.CamelCase => value.IsCamelCase(),
@@ -61,7 +61,7 @@ public static class NamingConventionExtensions
     /// <summary>
     /// Converts a word sequence into a string of the given convention.
     /// </summary>
-    public static string Convert(string value, NamingConvention convention) => convention switch
+    public static string Convert(this string value, NamingConvention convention) => convention switch
     {
         NamingConvention.KebabCase => value.ToKebabCase(),
         NamingConvention.CamelCase => value.ToCamelCase(),

@@ -11,7 +11,7 @@ namespace Qualetro.Modules.Billing.Application.Commands.GrantCredits;
 [RequirePermission("app-admin:billing:manage")]
 public record GrantCreditsCommand(
     long OrganizationId,
-    BillingCreditType Type,
+    CreditSource Type,
     int Amount,
     string? Description) : ICommand<GrantCreditsResult>;
 

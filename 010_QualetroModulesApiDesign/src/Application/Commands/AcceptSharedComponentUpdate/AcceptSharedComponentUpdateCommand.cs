@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.AcceptSharedComponentU
 /// <summary>
 /// Accepts a shared component update and applies the new version to the usage.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("specs:write")]
 public record AcceptSharedComponentUpdateCommand(
     long OrganizationId,

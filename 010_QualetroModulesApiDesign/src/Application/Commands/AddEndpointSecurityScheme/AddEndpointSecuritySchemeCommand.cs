@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.AddEndpointSecuritySch
 /// <summary>
 /// Adds a security scheme requirement to an endpoint.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("specs:write")]
 public record AddEndpointSecuritySchemeCommand(
     Guid ProjectPublicId,

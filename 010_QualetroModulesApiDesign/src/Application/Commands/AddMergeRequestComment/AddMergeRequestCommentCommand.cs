@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.AddMergeRequestComment
 /// Requires both Contributor access to the project and the specs:review permission. The optional
 /// entity type, public id and field pin the comment to a spec element.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("specs:review")]
 public record AddMergeRequestCommentCommand(
     long OrganizationId,

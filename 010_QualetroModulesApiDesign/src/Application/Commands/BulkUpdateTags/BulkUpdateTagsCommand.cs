@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.BulkUpdateTags;
 /// Command to bulk update tags for multiple endpoints.
 /// </summary>
 [RequirePermission(new[] { "specs:write" })]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record BulkUpdateTagsCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CalculateGovernanceSco
 /// Command to calculate a governance score for a spec.
 /// </summary>
 [RequirePermission(new[] { "specs:read" })]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CalculateGovernanceScoreCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CloseMergeRequest;
 /// Closing a merge request needs only Member access and the same "specs:branch" permission that
 /// creating a branch requires.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("specs:branch")]
 public record CloseMergeRequestCommand(
     long OrganizationId,

@@ -2,7 +2,6 @@ using FluentValidation;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
-using Qualetro.Modules.ApiDesign.Domain.Exceptions;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
 
@@ -11,7 +10,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateApiSpec;
 /// <summary>
 /// Cria um ApiSpec.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("specs:write")]
 public record CreateApiSpecCommand(
     long OrganizationId,

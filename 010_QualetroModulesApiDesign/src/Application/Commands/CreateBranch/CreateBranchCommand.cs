@@ -10,7 +10,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateBranch;
 /// <summary>
 /// Cria um branch a partir de uma versão existente.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("specs:branch")]
 public record CreateBranchCommand(
     long OrganizationId,

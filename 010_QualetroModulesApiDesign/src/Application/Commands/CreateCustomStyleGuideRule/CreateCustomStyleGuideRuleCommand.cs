@@ -1,4 +1,3 @@
-using Qualetro.Modules.ApiDesign.Application.CrossDomain;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;

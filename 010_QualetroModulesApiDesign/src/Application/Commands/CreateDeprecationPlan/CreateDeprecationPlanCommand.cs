@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateDeprecationPlan;
 /// specified by the caller, as distinct from an explicit false or zero.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.SpecEditor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateDeprecationPlanCommand(
     Guid ProjectPublicId,
     Guid SpecPublicId,

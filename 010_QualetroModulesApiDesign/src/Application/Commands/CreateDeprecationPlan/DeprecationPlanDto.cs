@@ -1,6 +1,5 @@
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
-using Qualetro.Modules.ApiDesign.Domain.Repositories;
 using Qualetro.Shared.CQRS;
 
 namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateDeprecationPlan;

@@ -11,7 +11,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateEndpoint;
 /// view.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.SpecEditor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateEndpointCommand(
     long OrganizationId,
     Guid ProjectPublicId,

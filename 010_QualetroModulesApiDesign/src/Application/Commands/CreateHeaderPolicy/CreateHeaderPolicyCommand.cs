@@ -14,7 +14,7 @@ public record HeaderPolicyScopeInput(
 
 /// <param name="HeaderComponentIds">public_ids of header components to attach.</param>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateHeaderPolicyCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateMergeRequest;
 /// access check to ProjectPublicId.
 /// </summary>
 [RequirePermission("specs:branch")]
-[RequireProjectAccess(TeamProjectRole.Guest)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateMergeRequestCommand(
     long OrganizationId,
     Guid ProjectPublicId,

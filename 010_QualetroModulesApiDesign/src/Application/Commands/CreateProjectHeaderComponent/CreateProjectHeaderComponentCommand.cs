@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateProjectHeaderCom
 /// SchemaType, and IsDeprecated has no default here, so every caller must pass it explicitly.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Builder)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateProjectHeaderComponentCommand(
     long OrganizationId,
     Guid ProjectPublicId,

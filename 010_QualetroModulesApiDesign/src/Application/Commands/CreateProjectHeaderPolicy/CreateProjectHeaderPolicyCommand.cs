@@ -11,7 +11,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateProjectHeaderPol
 /// Scopes.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Builder)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateProjectHeaderPolicyCommand(
     long OrganizationId,
     Guid ProjectPublicId,

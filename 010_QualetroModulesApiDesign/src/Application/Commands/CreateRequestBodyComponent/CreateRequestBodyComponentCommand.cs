@@ -10,7 +10,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateRequestBodyCompo
 /// and the component starts non-deprecated unless IsDeprecated is given.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Builder)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateRequestBodyComponentCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateResponseComponen
 /// component.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateResponseComponentCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateSchema;
 /// it keep compiling; JsonSchema is the only non-nullable content field.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateSchemaCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateSharedResponse;
 /// ProjectPublicId. Unlike the other create commands, it carries no spec or version id.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateSharedResponseCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteEndpointTag;
 /// Command to delete a tag.
 /// </summary>
 [RequirePermission("specs:delete")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record DeleteEndpointTagCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteFolder;
 /// Command to delete a folder.
 /// </summary>
 [RequirePermission("specs:delete")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record DeleteFolderCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteHeaderComponent;
 /// Command to delete a header component.
 /// </summary>
 [RequirePermission("specs:delete")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record DeleteHeaderComponentCommand(
     long OrganizationId,
     Guid ProjectPublicId,

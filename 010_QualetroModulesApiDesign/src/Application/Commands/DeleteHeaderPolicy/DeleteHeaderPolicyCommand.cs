@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteHeaderPolicy;
 /// Command to delete a header policy.
 /// </summary>
 [RequirePermission("specs:delete")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record DeleteHeaderPolicyCommand(
     long OrganizationId,
     Guid ProjectPublicId,

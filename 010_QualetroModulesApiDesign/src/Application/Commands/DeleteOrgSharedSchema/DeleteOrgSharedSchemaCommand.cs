@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteOrgSharedSchema;
 /// Organisation-wide, not project-scoped; only ManageGovernance permission is required, no project
 /// role.
 /// </summary>
-[RequirePermission(GovernancePermission.ManageGovernance)]
+[RequirePermission(Permissions.OrgManageGovernance)]
 public record DeleteOrgSharedSchemaCommand(
     long OrganizationId,
     Guid SharedSchemaPublicId,

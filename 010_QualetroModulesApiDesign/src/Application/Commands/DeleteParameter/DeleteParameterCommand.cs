@@ -1,6 +1,5 @@
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
-using Qualetro.Shared.MultiTenancy;
 
 namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteParameter;
 
@@ -8,8 +7,8 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteParameter;
 /// Carries no OrganizationId, unlike the component command, so scope comes from the project
 /// identifier alone; needs Contributor and SpecsDelete.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Contributor)]
-[RequirePermission(ProjectPermission.SpecsDelete)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
+[RequirePermission(Permissions.SpecsDelete)]
 public record DeleteParameterCommand(
     Guid ProjectPublicId,
     Guid SpecPublicId,

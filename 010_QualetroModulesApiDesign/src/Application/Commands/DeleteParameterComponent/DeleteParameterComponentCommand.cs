@@ -1,6 +1,5 @@
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
-using Qualetro.Shared.MultiTenancy;
 
 namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteParameterComponent;
 
@@ -8,8 +7,8 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteParameterCompone
 /// Needs both Contributor access to the project and the SpecsDelete permission; the component is
 /// addressed within one spec version.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Contributor)]
-[RequirePermission(ProjectPermission.SpecsDelete)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
+[RequirePermission(Permissions.SpecsDelete)]
 public record DeleteParameterComponentCommand(
     long OrganizationId,
     Guid ProjectPublicId,

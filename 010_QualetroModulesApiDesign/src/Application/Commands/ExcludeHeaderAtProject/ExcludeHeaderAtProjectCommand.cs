@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.ExcludeHeaderAtProject
 /// Command to exclude a header at the project scope.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ExcludeHeaderAtProjectCommand(
     long OrganizationId,
     Guid ProjectPublicId,

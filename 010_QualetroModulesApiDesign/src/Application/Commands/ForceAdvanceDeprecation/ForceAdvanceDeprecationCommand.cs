@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.ForceAdvanceDeprecatio
 /// Command to force-advance a deprecation schedule to the next phase.
 /// </summary>
 [RequirePermission("org:manage-governance")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ForceAdvanceDeprecationCommand(
     long OrganizationId,
     Guid ProjectPublicId,

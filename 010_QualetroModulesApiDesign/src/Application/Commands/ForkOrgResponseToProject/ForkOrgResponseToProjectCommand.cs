@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.ForkOrgResponseToProje
 /// Command to fork a shared response from org into a project scope
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ForkOrgResponseToProjectCommand(
     long OrganizationId,
     Guid ProjectPublicId,

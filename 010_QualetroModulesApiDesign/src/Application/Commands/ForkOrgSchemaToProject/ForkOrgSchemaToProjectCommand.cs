@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.ForkOrgSchemaToProject
 /// Command to fork a shared schema from org into a project scope
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ForkOrgSchemaToProjectCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.GenerateTagsFromPaths;
 /// Command to generate endpoint tags from path segments.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record GenerateTagsFromPathsCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -12,7 +12,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.ImportApiSpec;
 /// validating.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ImportApiSpecCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.LinkResponseHeader;
 /// ProjectPublicId alone, with Contributor access and "specs:write" required.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record LinkResponseHeaderCommand(
     Guid ProjectPublicId,
     Guid SpecPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.LinkSharedComponent;
 /// specific spec version. The call returns the created usage as a SharedComponentUsageDto.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record LinkSharedComponentCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.MergeBranch;
 /// to the project given by ProjectPublicId. It returns no result.
 /// </summary>
 [RequirePermission("specs:branch")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record MergeBranchCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -12,7 +12,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.NotifyDependentOwners;
 /// gates who may send the nudge.
 /// </summary>
 [RequirePermission("specs:publish")]
-[RequireProjectAccess(TeamProjectRole.Manager)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record NotifyDependentOwnersCommand(
     long OrganizationId,
     Guid ProjectPublicId,

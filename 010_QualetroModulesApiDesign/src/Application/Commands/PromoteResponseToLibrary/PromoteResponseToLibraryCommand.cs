@@ -11,7 +11,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.PromoteResponseToLibra
 // reusable library. Parity with NewVersionCommand: manager-floor specs:write
 // + server project-access floor.
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Manager)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record PromoteResponseToLibraryCommand(
     long   OrganizationId,
     Guid   ProjectPublicId,

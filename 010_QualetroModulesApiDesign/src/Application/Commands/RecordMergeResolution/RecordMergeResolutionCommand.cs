@@ -8,7 +8,7 @@ using Qualetro.Shared.CQRS;
 /// conflicting fields, the per-field choices keyed by field name, and fields merged automatically.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record RecordMergeResolutionCommand(
     long OrganizationId,
     Guid ProjectPublicId,

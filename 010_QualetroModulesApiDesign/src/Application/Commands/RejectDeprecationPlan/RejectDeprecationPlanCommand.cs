@@ -8,7 +8,7 @@ using Qualetro.Shared.CQRS;
 /// rejector's comment travels with the command.
 /// </summary>
 [RequirePermission("specs:publish")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record RejectDeprecationPlanCommand(
     Guid ProjectPublicId,
     Guid SpecPublicId,

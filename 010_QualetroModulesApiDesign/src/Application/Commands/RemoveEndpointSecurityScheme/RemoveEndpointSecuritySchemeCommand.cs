@@ -8,7 +8,7 @@ using Qualetro.Shared.CQRS;
 /// no organization id, only public ids and the deleting user.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record RemoveEndpointSecuritySchemeCommand(
     Guid ProjectPublicId,
     Guid SpecPublicId,

@@ -8,7 +8,7 @@ using Qualetro.Shared.CQRS;
 /// exclusion is addressed through spec and response public ids, with the acting user.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record RemoveHeaderExclusionCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.ResolveConflicts;
 /// Command to resolve conflicts in a branch before merging.
 /// </summary>
 [RequirePermission("specs:branch")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ResolveConflictsCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.ResolveGovernanceAlert
 /// Marks a governance alert as resolved, setting ResolvedAt and ResolvedByUserId.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccessVia(ProjectScopedResource.GovernanceAlert, "AlertPublicId", TeamProjectRole.Contributor)]
+[RequireProjectAccessVia(ProjectScopedResource.GovernanceAlert, "AlertPublicId", TeamProjectRole.Editor)]
 public record ResolveGovernanceAlertCommand(
     long OrganizationId,
     Guid AlertPublicId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.RestoreEndpoint;
 /// Restores a soft-deleted endpoint, clearing the deleted marker fields.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record RestoreEndpointCommand(
     long OrganizationId,
     Guid ProjectPublicId,

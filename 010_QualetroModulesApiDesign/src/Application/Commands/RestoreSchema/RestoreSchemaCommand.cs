@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.RestoreSchema;
 /// Restores a soft-deleted schema, clearing the deleted marker fields.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record RestoreSchemaCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.RetireDeprecation;
 ///     Guarded by an explicit confirmation flag when active consumers are tracked.
 /// </summary>
 [RequirePermission("specs:delete")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record RetireDeprecationCommand(
     Guid ProjectPublicId,
     Guid SpecPublicId,

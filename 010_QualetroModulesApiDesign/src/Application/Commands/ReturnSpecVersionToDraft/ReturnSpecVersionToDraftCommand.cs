@@ -6,7 +6,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.ReturnSpecVersionToDra
 /// Returns a spec version to Draft status so it can be amended and re-submitted.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ReturnSpecVersionToDraftCommand(
     Guid ProjectPublicId,
     Guid SpecPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.ReviewMergeRequest;
 /// and Comment may be null.
 /// </summary>
 [RequirePermission("specs:review")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ReviewMergeRequestCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.RollbackEnvironmentPin
 /// Rolls an environment pin back to a previously deployed version.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(Shared.Authorization.TeamProjectRole.Contributor)]
+[RequireProjectAccess(Shared.Authorization.TeamProjectRole.Editor)]
 public record RollbackEnvironmentPinCommand(
     Guid ProjectPublicId,
     Guid SpecPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.SecuritySchemeComponen
 /// in a spec version of a project: name and type plus the common descriptive and
 /// scheme-specific fields.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("specs:write")]
 public record CreateSecuritySchemeComponentCommand(
     long OrganizationId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.SetRequestBody;
 /// ExpectedRowVersion sends no concurrency token, while a supplied one is meant to match the stored
 /// row.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("specs:write")]
 public record SetRequestBodyCommand(
     Guid ProjectPublicId,

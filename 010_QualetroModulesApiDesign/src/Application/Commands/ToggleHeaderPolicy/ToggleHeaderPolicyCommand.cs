@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.ToggleHeaderPolicy;
 /// states the wanted state for SpecPublicId.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Maintainer)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record ToggleHeaderPolicyCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.ToggleProjectHeaderPol
 /// the current one.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Maintainer)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record ToggleProjectHeaderPolicyCommand(
     long OrganizationId,
     Guid ProjectPublicId,

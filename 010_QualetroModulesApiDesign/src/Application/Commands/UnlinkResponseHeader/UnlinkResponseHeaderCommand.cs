@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.UnlinkResponseHeader;
 /// carries no OrganizationId and names the modifier, not the user.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Maintainer)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record UnlinkResponseHeaderCommand(
     Guid ProjectPublicId,
     Guid SpecPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.UnlinkSharedComponent;
 /// check to ProjectPublicId, and UsagePublicId names the component usage to unlink.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Maintainer)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record UnlinkSharedComponentCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.UpdateDocSettings;
 /// Upserts the branding + access configuration for a spec's published docs page.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateDocSettingsCommand(
     long OrganizationId,
     Guid ProjectPublicId,

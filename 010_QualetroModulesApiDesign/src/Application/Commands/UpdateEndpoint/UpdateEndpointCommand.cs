@@ -10,7 +10,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.UpdateEndpoint;
 /// via <see cref="ExpectedRowVersion"/>.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateEndpointCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.UpdateRequestBodyCompo
 /// Command to update a shared request-body definition; ExpectedRowVersion must match the stored row
 /// version, otherwise the result reports a concurrency conflict instead of overwriting.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("specs:write")]
 public record UpdateRequestBodyComponentCommand(
     long OrganizationId,

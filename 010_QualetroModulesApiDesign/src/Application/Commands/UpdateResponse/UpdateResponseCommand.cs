@@ -6,7 +6,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.UpdateResponse;
 /// <summary>
 /// Command to update an existing response.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("specs:write")]
 public record UpdateResponseCommand(
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.UpdateSharedResponse;
 /// Example may be null. ExpectedRowVersion must match the row version the caller read.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateSharedResponseCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.UpdateSharedSchema;
 /// ExpectedRowVersion is the version the caller read, for the optimistic concurrency check.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateSharedSchemaCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.UpdateSpecVersion;
 /// ConcurrencyResult.
 /// </summary>
 [RequirePermission("specs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateSpecVersionCommand(
     Guid ProjectPublicId,
     Guid SpecPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.ClassifyVersionChanges;
 /// Classifies diffs as breaking/non-breaking/semantic.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record ClassifyVersionChangesQuery(
     long OrganizationId,
     Guid ProjectPublicId,

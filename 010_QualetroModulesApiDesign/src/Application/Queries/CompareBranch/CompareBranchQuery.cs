@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.CompareBranch;
 /// Compares a branch's latest version to its parent branch.
 /// </summary>
 [RequireOrgMembership]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record CompareBranchQuery(
     long OrganizationId,
     Guid ProjectPublicId,

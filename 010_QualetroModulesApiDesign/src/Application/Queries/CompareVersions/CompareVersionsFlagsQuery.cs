@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.CompareVersions;
 /// Returns agent-friendly flags and metadata for a version diff.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record CompareVersionsFlagsQuery(
     long OrganizationId,
     Guid ProjectPublicId,

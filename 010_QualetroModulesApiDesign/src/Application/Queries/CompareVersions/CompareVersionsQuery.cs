@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.CompareVersions;
 /// Compares two spec versions and produces a diff.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record CompareVersionsQuery(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -11,7 +11,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.ExportApiSpec;
 /// ProjectPublicId.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record ExportApiSpecQuery(
     Guid ProjectPublicId,
     Guid SpecPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.ExportMergeRequestAudit
 /// optional, and null means no limit on that side.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record ExportMergeRequestAuditTrailQuery(
     long OrganizationId,
     Guid ProjectPublicId,

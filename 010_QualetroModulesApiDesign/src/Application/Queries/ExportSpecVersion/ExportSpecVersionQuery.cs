@@ -11,7 +11,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.ExportSpecVersion;
 /// access is checked against ProjectPublicId.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record ExportSpecVersionQuery(
     Guid ProjectPublicId,
     Guid SpecPublicId,

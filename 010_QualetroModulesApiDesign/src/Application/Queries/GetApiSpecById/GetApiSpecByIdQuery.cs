@@ -9,5 +9,5 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetApiSpecById;
 /// Member role.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetApiSpecByIdQuery(Guid ProjectPublicId, Guid SpecPublicId, long UserId) : IQuery<ApiSpecDetailDto>, IProjectScoped;

@@ -9,5 +9,5 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetApiSpecs;
 /// first 50.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetApiSpecsQuery(long OrganizationId, Guid ProjectPublicId, long UserId, int Skip = 0, int Take = 50) : IQuery<ApiSpecListDto>, IProjectScoped;

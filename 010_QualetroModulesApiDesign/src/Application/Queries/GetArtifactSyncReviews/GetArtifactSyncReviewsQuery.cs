@@ -9,5 +9,5 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetArtifactSyncReviews;
 /// ProjectPublicId.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetArtifactSyncReviewsQuery(Guid ProjectPublicId, long OrganizationId) : IQuery<IReadOnlyList<ArtifactSyncReviewDto>>, IProjectScoped;

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetDeprecationUsage;
 /// specs can see usage. DaysBack defaults to 30 when not given.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetDeprecationUsageQuery(
     Guid ProjectPublicId,
     Guid SpecPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetEndpointTagById;
 /// version out.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetEndpointTagByIdQuery(
     long OrganizationId,
     Guid ProjectPublicId,

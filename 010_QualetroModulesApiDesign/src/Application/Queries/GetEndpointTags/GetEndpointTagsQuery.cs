@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetEndpointTags;
 /// the version.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetEndpointTagsQuery(
     long OrganizationId,
     Guid ProjectPublicId,

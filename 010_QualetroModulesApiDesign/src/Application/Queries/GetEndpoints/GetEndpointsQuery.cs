@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetEndpoints;
 /// BranchPublicId defaults to null.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetEndpointsQuery(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetEndpointsByIds;
 /// duplicates.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetEndpointsByIdsQuery(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetFolderById;
 /// organization, project and spec.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetFolderByIdQuery(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetFolders;
 /// project. Version and branch are optional.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetFoldersQuery(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetRebasePreview;
 /// project.
 /// </summary>
 [RequireOrgMembership]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetRebasePreviewQuery(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetRequestBodyComponent
 /// and Member project access.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetRequestBodyComponentByIdQuery(
     Guid ProjectPublicId,
     Guid SpecPublicId,

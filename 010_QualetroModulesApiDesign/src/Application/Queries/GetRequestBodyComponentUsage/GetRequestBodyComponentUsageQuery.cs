@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetRequestBodyComponent
 /// omit it.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetRequestBodyComponentUsageQuery(
     Guid ProjectPublicId,
     Guid SpecPublicId,

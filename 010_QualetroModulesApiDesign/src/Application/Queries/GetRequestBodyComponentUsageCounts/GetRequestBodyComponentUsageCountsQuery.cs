@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetRequestBodyComponent
 /// unrestricted to one version.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetRequestBodyComponentUsageCountsQuery(
     long OrganizationId,
     Guid ProjectPublicId,

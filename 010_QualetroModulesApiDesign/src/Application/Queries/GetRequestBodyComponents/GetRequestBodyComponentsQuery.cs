@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetRequestBodyComponent
 /// that project-access check. A null VersionPublicId leaves the version unspecified.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetRequestBodyComponentsQuery(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetResolvedHeaders;
 /// list.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetResolvedHeadersQuery(
     Guid ProjectPublicId,
     Guid SpecPublicId,

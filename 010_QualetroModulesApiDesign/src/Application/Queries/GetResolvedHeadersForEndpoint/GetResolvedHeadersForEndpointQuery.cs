@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetResolvedHeadersForEn
 /// one DTO.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetResolvedHeadersForEndpointQuery(
     Guid ProjectPublicId,
     Guid SpecPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetResponseComponentByI
 /// the given project and spec.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetResponseComponentByIdQuery(
     Guid ProjectPublicId,
     Guid SpecPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetSharedSchemaUsedBy;
 /// Reports where a shared schema is used, as a mutable List rather than a read-only list.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetSharedSchemaUsedByQuery(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetSpecEnvironmentPins;
 /// Lists the version each environment currently pins for this spec; it takes no paging parameters.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetSpecEnvironmentPinsQuery(
     Guid ProjectPublicId,
     Guid SpecPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetSpecPromotions;
 /// rather than one.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetSpecPromotionsQuery(
     Guid ProjectPublicId,
     Guid SpecPublicId,

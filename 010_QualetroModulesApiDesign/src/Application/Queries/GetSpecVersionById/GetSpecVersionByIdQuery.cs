@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetSpecVersionById;
 /// scopes it.
 /// </summary>
 [RequirePermission("specs:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetSpecVersionByIdQuery(
     Guid ProjectPublicId,
     Guid SpecPublicId,

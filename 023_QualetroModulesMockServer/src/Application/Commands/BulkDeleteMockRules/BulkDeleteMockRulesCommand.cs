@@ -9,7 +9,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.BulkDeleteMockRules;
 /// Deletes the supplied rule public-ids in a mock server. Returns the count deleted.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServer, nameof(MockServerPublicId), TeamProjectRole.Lead)]
+[RequireProjectAccessVia(ProjectScopedResource.MockServer, nameof(MockServerPublicId), TeamProjectRole.Admin)]
 public record BulkDeleteMockRulesCommand(
     long OrganizationId,
     Guid MockServerPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.BulkRegenerateMockRul
 /// Regenerates the mock rules of a project in one pass and returns the outcome.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccess(TeamProjectRole.Lead)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record BulkRegenerateMockRulesCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,5 +8,5 @@ namespace Qualetro.Modules.MockServer.Application.Commands.ClearRequestLogs;
 /// Clears the request logs of a mock server.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServer, nameof(MockServerPublicId), TeamProjectRole.Lead)]
+[RequireProjectAccessVia(ProjectScopedResource.MockServer, nameof(MockServerPublicId), TeamProjectRole.Admin)]
 public record ClearRequestLogsCommand(long OrganizationId, Guid MockServerPublicId) : ICommand;

@@ -12,7 +12,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.CreateMockRule;
 /// handler; the last three default to null so callers may omit them.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId", TeamProjectRole.Editor)]
 public record CreateMockRuleCommand(
     long OrganizationId,
     Guid MockServerPublicId,

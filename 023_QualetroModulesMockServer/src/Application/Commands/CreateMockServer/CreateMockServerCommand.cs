@@ -10,7 +10,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.CreateMockServer;
 /// ProjectPublicId, which the IProjectScoped marker exposes.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateMockServerCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.CreateSmartMockMatchi
 /// 命令：创建一条 Mock Server 智能匹配规则。
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId", requiredRole: TeamProjectRole.ProjectAdmin)]
+[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId", TeamProjectRole.Admin)]
 public record CreateSmartMockMatchingRuleCommand(
     long OrganizationId,
     Guid MockServerPublicId,

@@ -7,5 +7,5 @@ namespace Qualetro.Modules.MockServer.Application.Commands.DeleteMockRule;
 /// 删除 Mock Server 层的静态匹配规则。(双重拦截：权限基准 + 项目隔离)
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockRule, "MockRulePublicId", requiredRole: TeamProjectRole.ProjectAdmin)]
+[RequireProjectAccessVia(ProjectScopedResource.MockRule, "MockRulePublicId", TeamProjectRole.Admin)]
 public record DeleteMockRuleCommand(long OrganizationId, Guid MockRulePublicId, long DeleterUserId) : ICommand;

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.DeleteMockServer;
 /// resolve the server.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId", TeamProjectRole.ProjectOwner)]
+[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId", TeamProjectRole.Admin)]
 public record DeleteMockServerCommand(
     long OrganizationId,
     Guid MockServerPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.DeleteSmartMockMatchi
 /// with the parameter name.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockSmartMatchingRule, "RulePublicId", TeamProjectRole.ProjectOwner)]
+[RequireProjectAccessVia(ProjectScopedResource.SmartMockMatchingRule, "RulePublicId", TeamProjectRole.Admin)]
 public record DeleteSmartMockMatchingRuleCommand(
     long OrganizationId,
     Guid RulePublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.GenerateMockRulesFrom
 /// through the spec, so both must belong to one project.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccess(TeamProjectRole.ProjectOwner)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record GenerateMockRulesFromSpecCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.RegenerateMockRule;
 /// updating the attribute breaks the project-access lookup.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockRule, "RulePublicId", TeamProjectRole.ProjectOwner)]
+[RequireProjectAccessVia(ProjectScopedResource.MockRule, "RulePublicId", TeamProjectRole.Admin)]
 public record RegenerateMockRuleCommand(
     long OrganizationId,
     Guid RulePublicId,

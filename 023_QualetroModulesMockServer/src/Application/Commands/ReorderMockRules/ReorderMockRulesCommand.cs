@@ -8,7 +8,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.ReorderMockRules;
 /// by these attributes.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServer, nameof(MockServerPublicId))]
+[RequireProjectAccessVia(ProjectScopedResource.MockServer, nameof(MockServerPublicId), TeamProjectRole.Editor)]
 public record ReorderMockRulesCommand(
     long OrganizationId,
     Guid MockServerPublicId,

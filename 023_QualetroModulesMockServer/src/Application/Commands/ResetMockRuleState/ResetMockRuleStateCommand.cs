@@ -8,7 +8,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.ResetMockRuleState;
 /// the caller.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServerRule, nameof(RulePublicId))]
+[RequireProjectAccessVia(ProjectScopedResource.MockRule, nameof(RulePublicId), TeamProjectRole.Editor)]
 public record ResetMockRuleStateCommand(
     long OrganizationId,
     Guid RulePublicId) : ICommand<bool>;

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.SyncMockRuleFromSpec;
 /// project before the handler runs.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServerRule, nameof(RulePublicId))]
+[RequireProjectAccessVia(ProjectScopedResource.MockRule, nameof(RulePublicId), TeamProjectRole.Editor)]
 public record SyncMockRuleFromSpecCommand(
     long OrganizationId,
     Guid RulePublicId,

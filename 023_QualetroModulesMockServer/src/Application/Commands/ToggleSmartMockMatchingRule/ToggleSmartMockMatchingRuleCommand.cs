@@ -15,8 +15,8 @@ namespace Qualetro.Modules.MockServer.Application.Commands.ToggleSmartMockMatchi
 [RequirePermission("mock-server:manage")]
 [RequireProjectAccessVia(
     ProjectScopedResource.SmartMockMatchingRule,
-    qualetroIdParamName: nameof(RulePublicId),
-    minimumRole: TeamProjectRole.Owner)]
+    nameof(RulePublicId),
+    TeamProjectRole.Editor)]
 public record ToggleSmartMockMatchingRuleCommand(
     long OrganizationId,
     Guid RulePublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.UpdateMockRule;
 /// member'lık — sahiplik kuralı <see cref="UpdateMockRuleCommandValidator"/> + handler tarafında.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.MockRule, qualetroIdParamName: nameof(MockRulePublicId), minimumRole: TeamProjectRole.Owner)]
+[RequireProjectAccessVia(ProjectScopedResource.MockRule, nameof(MockRulePublicId), TeamProjectRole.Editor)]
 public record UpdateMockRuleCommand(
     long OrganizationId,
     Guid MockRulePublicId,

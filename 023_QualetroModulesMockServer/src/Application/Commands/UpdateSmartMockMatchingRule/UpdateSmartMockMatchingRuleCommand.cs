@@ -10,7 +10,7 @@ namespace Qualetro.Modules.MockServer.Application.Commands.UpdateSmartMockMatchi
 /// project owning RulePublicId; renaming that field breaks the access lookup.
 /// </summary>
 [RequirePermission("mock-server:manage")]
-[RequireProjectAccessVia(ProjectScopedResource.SmartMockMatchingRule, "RulePublicId", TeamProjectRole.Contributor)]
+[RequireProjectAccessVia(ProjectScopedResource.SmartMockMatchingRule, "RulePublicId", TeamProjectRole.Editor)]
 public record UpdateSmartMockMatchingRuleCommand(
     long OrganizationId,
     Guid RulePublicId,

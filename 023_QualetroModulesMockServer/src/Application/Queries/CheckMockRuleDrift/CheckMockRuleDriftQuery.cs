@@ -9,7 +9,7 @@ namespace Qualetro.Modules.MockServer.Application.Queries.CheckMockRuleDrift;
 /// rights.
 /// </summary>
 [RequirePermission("mock-server:read")]
-[RequireProjectAccessVia(ProjectScopedResource.MockRule, "MockRulePublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.MockRule, "MockRulePublicId", TeamProjectRole.Viewer)]
 public record CheckMockRuleDriftQuery(
     long OrganizationId,
     Guid MockRulePublicId

@@ -9,5 +9,5 @@ namespace Qualetro.Modules.MockServer.Application.Queries.GetMockRuleById;
 /// record's field.
 /// </summary>
 [RequirePermission("mock-server:read")]
-[RequireProjectAccessVia(ProjectScopedResource.MockRule, "MockRulePublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.MockRule, "MockRulePublicId", TeamProjectRole.Viewer)]
 public record GetMockRuleByIdQuery(long OrganizationId, Guid MockRulePublicId) : IQuery<MockRuleDetailDto>;

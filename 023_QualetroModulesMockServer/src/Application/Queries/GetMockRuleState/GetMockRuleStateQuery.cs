@@ -8,7 +8,7 @@ namespace Qualetro.Modules.MockServer.Application.Queries.GetMockRuleState;
 /// Returns the current state map for a mock rule.
 /// </summary>
 [RequirePermission("mock-server:read")]
-[RequireProjectAccessVia(ProjectScopedResource.MockRule, "RulePublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.MockRule, "RulePublicId", TeamProjectRole.Viewer)]
 public record GetMockRuleStateQuery(
     long OrganizationId,
     Guid RulePublicId

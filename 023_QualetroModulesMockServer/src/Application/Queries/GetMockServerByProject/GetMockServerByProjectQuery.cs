@@ -9,7 +9,7 @@ namespace Qualetro.Modules.MockServer.Application.Queries.GetMockServerByProject
 /// BaseUrl is nullable.
 /// </summary>
 [RequirePermission("mock-server:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetMockServerByProjectQuery(
     long OrganizationId,
     Guid ProjectPublicId,

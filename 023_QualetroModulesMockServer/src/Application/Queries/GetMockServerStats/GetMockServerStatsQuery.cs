@@ -9,7 +9,7 @@ namespace Qualetro.Modules.MockServer.Application.Queries.GetMockServerStats;
 /// ProjectPublicId within OrganizationId.
 /// </summary>
 [RequirePermission("mock-server:read")]
-[RequireProjectAccess]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetMockServerStatsQuery(
     long OrganizationId,
     Guid ProjectPublicId) : IQuery<MockServerStatsDto>, IProjectScoped;

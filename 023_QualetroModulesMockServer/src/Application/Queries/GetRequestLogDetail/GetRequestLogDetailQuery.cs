@@ -9,7 +9,7 @@ namespace Qualetro.Modules.MockServer.Application.Queries.GetRequestLogDetail;
 /// the project check.
 /// </summary>
 [RequirePermission("mock-server:read")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServerRequestLog, "LogPublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.MockRequestLog, "LogPublicId", TeamProjectRole.Viewer)]
 public record GetRequestLogDetailQuery(
     long OrganizationId,
     Guid MockServerPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.MockServer.Application.Queries.GetRequestLogs;
 /// defaults to the first 50 logs.
 /// </summary>
 [RequirePermission("mock-server:read")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId", TeamProjectRole.Viewer)]
 public record GetRequestLogsQuery(
     long OrganizationId,
     Guid MockServerPublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.MockServer.Application.Queries.GetSmartMockMatchingRu
 /// name must match this attribute's string.
 /// </summary>
 [RequirePermission("mock-server:read")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId", TeamProjectRole.Viewer)]
 public record GetSmartMockMatchingRulesQuery(
     long OrganizationId,
     Guid MockServerPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.MockServer.Application.Queries.TestSmartMockMatching;
 /// MockServerPublicId, which must name an existing server.
 /// </summary>
 [RequirePermission("mock-server:read")]
-[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.MockServer, "MockServerPublicId", TeamProjectRole.Viewer)]
 public record TestSmartMockMatchingQuery(
     long OrganizationId,
     Guid MockServerPublicId,

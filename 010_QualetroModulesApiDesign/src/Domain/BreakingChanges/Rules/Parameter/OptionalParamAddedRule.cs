@@ -24,7 +24,7 @@ public class OptionalParamAddedRule : IBreakingChangeRule
 					yield return new ClassifiedChange(
 						ChangeClassification.NonBreaking, RuleId, Target,
 						$"A new optional {p.Target.Location} parameter '{p.Target.Name}' was added to {endpoint.Method} {endpoint.Path}.",
-						EndpointPath: $"{endpoint.Method} {endpoint.Path}");
+						AffectedEntity: $"{endpoint.Method} {endpoint.Path}");
 				}
 			}
 		}

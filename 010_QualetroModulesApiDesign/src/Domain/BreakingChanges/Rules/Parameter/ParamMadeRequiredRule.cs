@@ -26,8 +26,8 @@ public class ParamMadeRequiredRule : IBreakingChangeRule
 					yield return new ClassifiedChange(
 						ChangeClassification.Breaking, RuleId, Target,
 						$"Parameter '{p.Target.Name}' was made required on {endpoint.Method} {endpoint.Path}.",
-						EndpointPath: $"{endpoint.Method} {endpoint.Path}",
-						SuggestedMigration: $"Ensure your client always includes the '{p.Target.Name}' parameter when calling {endpoint.Method} {endpoint.Path}.");
+						AffectedEntity: $"{endpoint.Method} {endpoint.Path}",
+						MigrationHint: $"Ensure your client always includes the '{p.Target.Name}' parameter when calling {endpoint.Method} {endpoint.Path}.");
 				}
 			}
 		}

@@ -21,7 +21,7 @@ public class EnumValueRemovedRule : SchemaBreakingChangeRule
 					ChangeClassification.Breaking,
 					$"Enum value '{ev.Value}' was removed from schema '{schemaName}'.",
 					schemaName,
-					suggestedMigration: $"Remove usage of '{ev.Value}'. Check the schema for valid values.");
+					migrationHint: $"Remove usage of '{ev.Value}'. Check the schema for valid values.");
 			}
 		}
 	}

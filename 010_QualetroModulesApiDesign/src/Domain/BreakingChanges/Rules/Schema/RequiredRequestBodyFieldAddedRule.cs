@@ -29,8 +29,8 @@ public class RequiredRequestBodyFieldAddedRule : IBreakingChangeRule
 					yield return new ClassifiedChange(
 						ChangeClassification.Breaking, RuleId, Target,
 						$"A new required field '{p.PropertyName}' ({p.TargetType}) was added to the request body of {endpoint.Method} {endpoint.Path}.",
-						EndpointPath: $"{endpoint.Method} {endpoint.Path}",
-						SuggestedMigration: $"Update your client to include the '{p.PropertyName}' field in the request body of {endpoint.Method} {endpoint.Path}.");
+						AffectedEntity: $"{endpoint.Method} {endpoint.Path}",
+						MigrationHint: $"Update your client to include the '{p.PropertyName}' field in the request body of {endpoint.Method} {endpoint.Path}.");
 				}
 			}
 		}

@@ -22,7 +22,7 @@ public class RequiredRequestFieldAddedRule : SchemaBreakingChangeRule
 					ChangeClassification.Breaking,
 					$"A new required field '{p.PropertyName}' ({p.TargetType}) was added to schema '{schemaName}'.",
 					schemaName,
-					suggestedMigration: $"Update your client to include the '{p.PropertyName}' field in requests using the '{schemaName}' schema.");
+					migrationHint: $"Update your client to include the '{p.PropertyName}' field in requests using the '{schemaName}' schema.");
 			}
 		}
 	}

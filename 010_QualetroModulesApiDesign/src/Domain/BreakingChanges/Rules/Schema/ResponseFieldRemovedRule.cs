@@ -21,7 +21,7 @@ public class ResponseFieldRemovedRule : SchemaBreakingChangeRule
 					ChangeClassification.Breaking,
 					$"The field '{p.PropertyName}' was removed from schema '{schemaName}'.",
 					schemaName,
-					suggestedMigration: $"Remove references to the '{p.PropertyName}' field in your client code.");
+					migrationHint: $"Remove references to the '{p.PropertyName}' field in your client code.");
 			}
 		}
 	}

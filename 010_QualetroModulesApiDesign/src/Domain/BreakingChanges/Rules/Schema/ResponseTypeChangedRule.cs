@@ -21,7 +21,7 @@ public class ResponseTypeChangedRule : SchemaBreakingChangeRule
 					ChangeClassification.Breaking,
 					$"Field '{p.PropertyName}' type changed from '{p.SourceType}' to '{p.TargetType}' in schema '{schemaName}'.",
 					schemaName,
-					suggestedMigration: $"Update your client to handle '{p.PropertyName}' as '{p.TargetType}' instead of '{p.SourceType}'.");
+					migrationHint: $"Update your client to handle '{p.PropertyName}' as '{p.TargetType}' instead of '{p.SourceType}'.");
 			}
 		}
 	}

@@ -21,7 +21,7 @@ public class SchemaFieldMadeRequiredRule : SchemaBreakingChangeRule
 					ChangeClassification.Breaking,
 					$"Field '{p.PropertyName}' was made required on schema '{schemaName}'.",
 					schemaName,
-					suggestedMigration: $"Ensure your client always includes the '{p.PropertyName}' field when using the '{schemaName}' schema.");
+					migrationHint: $"Ensure your client always includes the '{p.PropertyName}' field when using the '{schemaName}' schema.");
 			}
 		}
 	}

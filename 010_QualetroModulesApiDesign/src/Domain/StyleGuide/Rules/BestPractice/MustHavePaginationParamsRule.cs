@@ -27,7 +27,7 @@ public class MustHavePaginationParamsRule : EndpointRule
 
     protected override IEnumerable<Violation> ValidateEndpoint(Endpoint endpoint, ValidationContext context)
     {
-        if (endpoint.Method != HttpMethod.Get)
+        if (endpoint.Method != HttpMethodType.Get)
             yield break;
 
         // Only the first 2xx response is examined; a later 2xx returning an array is not

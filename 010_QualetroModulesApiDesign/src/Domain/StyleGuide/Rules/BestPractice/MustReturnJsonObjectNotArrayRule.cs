@@ -21,7 +21,7 @@ public class MustReturnJsonObjectNotArrayRule : EndpointRule
 
     protected override IEnumerable<Violation> ValidateEndpoint(Endpoint endpoint, ValidationContext context)
     {
-        if (endpoint.Method != HttpMethod.Get)
+        if (endpoint.Method != HttpMethodType.Get)
             yield break;
 
         // Only status 200 counts here, unlike the pagination rule, which accepts any 2xx.

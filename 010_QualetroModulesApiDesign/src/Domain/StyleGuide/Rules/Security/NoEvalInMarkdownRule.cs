@@ -17,7 +17,7 @@ public class NoEvalInMarkdownRule : IStyleGuideRule
     public IEnumerable<Violation> Validate(ValidationContext context)
     {
         if (ContainsEval(context.Specification.Description))
-            yield return new Violation(Id, DefaultSeverity, "API specification description contains eval().", PublicId: context.Specification.PublicId);
+            yield return new Violation(Id, DefaultSeverity, "API specification description contains eval().", null, context.Specification.PublicId);
 
         foreach (var endpoint in context.Endpoints)
         {

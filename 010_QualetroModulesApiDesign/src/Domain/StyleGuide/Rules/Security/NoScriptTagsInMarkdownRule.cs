@@ -17,7 +17,7 @@ public class NoScriptTagsInMarkdownRule : IStyleGuideRule
     public IEnumerable<Violation> Validate(ValidationContext context)
     {
         if (ContainsScript(context.Specification.Description))
-            yield return new Violation(Id, DefaultSeverity, "API specification description contains a <script> tag.", PublicId: context.Specification.PublicId);
+            yield return new Violation(Id, DefaultSeverity, "API specification description contains a <script> tag.", null, context.Specification.PublicId);
 
         foreach (var endpoint in context.Endpoints)
         {
