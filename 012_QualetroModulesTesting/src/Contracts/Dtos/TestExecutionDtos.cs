@@ -1,4 +1,5 @@
 using Qualetro.Modules.Testing.Contracts.Enums;
+using Qualetro.Modules.Testing.Domain.Entities;
 
 namespace Qualetro.Modules.Testing.Contracts.Dtos;
 
@@ -26,36 +27,15 @@ public record StepExecutionResultDto(
     int? ThreadNumber = null
 );
 
-public record AssertionResultDto(
-    Guid AssertionPublicId,
-    string? Description,
-    AssertionType AssertionType,
-    string? ExpectedValue,
-    string? ActualValue,
-    bool IsPassed,
-    string? ErrorMessage
-);
-
 public record ExtractionResultDto(
     Guid ExtractionPublicId,
-    VariableExtractionType ExtractionType,
+    ExtractionSource ExtractionType,
     string VariableName,
     string? ExpectedValue,
     string? ActualValue,
     bool IsVariableSet,
     bool HasSucceeded,
     string? ErrorMessage
-);
-
-/// <summary>
-/// ExtractionResults may be null, while AssertionResults is always a list, so consumers must
-/// null-check only the extraction list.
-/// </summary>
-public record TestCaseExecutionResultDto(
-    StepExecutionResultDto StepResult,
-    string? ExecutionError,
-    List<ExtractionResultDto>? ExtractionResults,
-    List<AssertionResultDto> AssertionResults
 );
 
 /// <summary>

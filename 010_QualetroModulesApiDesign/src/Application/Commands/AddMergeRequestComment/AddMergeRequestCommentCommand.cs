@@ -6,7 +6,7 @@ using Qualetro.Modules.ApiDesign.Application.Commands.CreateMergeRequest;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.AddMergeRequestComment;
 
 /// <summary>
-/// Requires both Contributor access to the project and the specs:review permission. The optional
+/// Requires both Editor access to the project and the specs:review permission. The optional
 /// entity type, public id and field pin the comment to a spec element.
 /// </summary>
 [RequireProjectAccess(TeamProjectRole.Editor)]

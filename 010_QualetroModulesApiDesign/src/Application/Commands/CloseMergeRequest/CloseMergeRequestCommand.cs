@@ -6,7 +6,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.CloseMergeRequest;
 
 /// <summary>
-/// Closing a merge request needs only Member access and the same "specs:branch" permission that
+/// Closing a merge request needs only Editor access and the same "specs:branch" permission that
 /// creating a branch requires.
 /// </summary>
 [RequireProjectAccess(TeamProjectRole.Editor)]

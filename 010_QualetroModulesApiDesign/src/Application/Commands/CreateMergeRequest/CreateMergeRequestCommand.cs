@@ -4,7 +4,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateMergeRequest;
 
 /// <summary>
-/// Needs the branch permission plus project access at guest role or higher; IProjectScoped ties the
+/// Needs the branch permission plus project access at Editor role or higher; IProjectScoped ties the
 /// access check to ProjectPublicId.
 /// </summary>
 [RequirePermission("specs:branch")]

@@ -5,7 +5,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateProjectHeaderComponent;
 
 /// <summary>
-/// Requires specs:write and Builder project access. The header is defined at project level with a
+/// Requires specs:write and Editor project access. The header is defined at project level with a
 /// SchemaType, and IsDeprecated has no default here, so every caller must pass it explicitly.
 /// </summary>
 [RequirePermission("specs:write")]

@@ -6,7 +6,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateProjectHeaderPolicy;
 
 /// <summary>
-/// Requires specs:write and Builder project access. The policy is project-wide, with no spec or
+/// Requires specs:write and Editor project access. The policy is project-wide, with no spec or
 /// version ids, and groups the header components listed in HeaderComponentIds under the given
 /// Scopes.
 /// </summary>

@@ -5,7 +5,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateRequestBodyComponent;
 
 /// <summary>
-/// Caller needs the specs:write permission and Builder access on the project named by
+/// Caller needs the specs:write permission and Editor access on the project named by
 /// ProjectPublicId. The body schema can come as inline SchemaJson or as a SchemaPublicId reference,
 /// and the component starts non-deprecated unless IsDeprecated is given.
 /// </summary>

@@ -5,7 +5,7 @@ using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateResponseComponent;
 
 /// <summary>
-/// Needs specs:write and project Member role. SchemaJson and SchemaPublicId are both optional and
+/// Needs specs:write and project Editor role. SchemaJson and SchemaPublicId are both optional and
 /// both may be set. IsDeprecated defaults to false, so callers that omit it create a non-deprecated
 /// component.
 /// </summary>

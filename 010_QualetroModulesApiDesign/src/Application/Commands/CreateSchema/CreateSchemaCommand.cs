@@ -5,7 +5,7 @@ using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateSchema;
 
 /// <summary>
-/// Needs specs:write and project Member role. BranchPublicId defaults to null, so callers that omit
+/// Needs specs:write and project Editor role. BranchPublicId defaults to null, so callers that omit
 /// it keep compiling; JsonSchema is the only non-nullable content field.
 /// </summary>
 [RequirePermission("specs:write")]

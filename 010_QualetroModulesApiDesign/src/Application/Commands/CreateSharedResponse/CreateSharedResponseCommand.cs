@@ -5,7 +5,7 @@ using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.CreateSharedResponse;
 
 /// <summary>
-/// Needs the specs:write permission and at least Member role on the project named by
+/// Needs the specs:write permission and at least Editor role on the project named by
 /// ProjectPublicId. Unlike the other create commands, it carries no spec or version id.
 /// </summary>
 [RequirePermission("specs:write")]

@@ -5,7 +5,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteParameter;
 
 /// <summary>
 /// Carries no OrganizationId, unlike the component command, so scope comes from the project
-/// identifier alone; needs Contributor and SpecsDelete.
+/// identifier alone; needs Editor and SpecsDelete.
 /// </summary>
 [RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission(Permissions.SpecsDelete)]

@@ -4,7 +4,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.DeleteParameterComponent;
 
 /// <summary>
-/// Needs both Contributor access to the project and the SpecsDelete permission; the component is
+/// Needs both Editor access to the project and the SpecsDelete permission; the component is
 /// addressed within one spec version.
 /// </summary>
 [RequireProjectAccess(TeamProjectRole.Editor)]

@@ -5,7 +5,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Commands.LinkResponseHeader;
 
 /// <summary>
 /// Unlike the other commands here, this one carries no OrganizationId. Project scope comes from
-/// ProjectPublicId alone, with Contributor access and "specs:write" required.
+/// ProjectPublicId alone, with Editor access and "specs:write" required.
 /// </summary>
 [RequirePermission("specs:write")]
 [RequireProjectAccess(TeamProjectRole.Editor)]

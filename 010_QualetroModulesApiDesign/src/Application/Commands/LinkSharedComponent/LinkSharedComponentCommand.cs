@@ -5,7 +5,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.LinkSharedComponent;
 
 /// <summary>
-/// Needs "specs:write" and Contributor access. A null VersionPublicId leaves the link without a
+/// Needs "specs:write" and Editor access. A null VersionPublicId leaves the link without a
 /// specific spec version. The call returns the created usage as a SharedComponentUsageDto.
 /// </summary>
 [RequirePermission("specs:write")]

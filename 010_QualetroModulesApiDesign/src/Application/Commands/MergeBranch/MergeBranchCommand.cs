@@ -4,7 +4,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.MergeBranch;
 
 /// <summary>
-/// Merging needs the "specs:branch" permission rather than "specs:write", plus Contributor access
+/// Merging needs the "specs:branch" permission rather than "specs:write", plus Editor access
 /// to the project given by ProjectPublicId. It returns no result.
 /// </summary>
 [RequirePermission("specs:branch")]

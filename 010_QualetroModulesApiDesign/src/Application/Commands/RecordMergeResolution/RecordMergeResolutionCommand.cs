@@ -4,7 +4,7 @@ using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
 
 /// <summary>
-/// Needs "specs:write" and Member project access. Records the chosen resolution for one entity, its
+/// Needs "specs:write" and Editor project access. Records the chosen resolution for one entity, its
 /// conflicting fields, the per-field choices keyed by field name, and fields merged automatically.
 /// </summary>
 [RequirePermission("specs:write")]

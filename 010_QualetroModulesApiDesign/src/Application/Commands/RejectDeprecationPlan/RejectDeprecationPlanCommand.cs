@@ -4,7 +4,7 @@ using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
 
 /// <summary>
-/// Rejecting requires "specs:publish" rather than "specs:write", with Member project access; the
+/// Rejecting requires "specs:publish" rather than "specs:write", with Editor project access; the
 /// rejector's comment travels with the command.
 /// </summary>
 [RequirePermission("specs:publish")]

@@ -4,7 +4,7 @@ using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
 
 /// <summary>
-/// Needs "specs:write" and Member project access. Unlike the header exclusion command, it carries
+/// Needs "specs:write" and Editor project access. Unlike the header exclusion command, it carries
 /// no organization id, only public ids and the deleting user.
 /// </summary>
 [RequirePermission("specs:write")]

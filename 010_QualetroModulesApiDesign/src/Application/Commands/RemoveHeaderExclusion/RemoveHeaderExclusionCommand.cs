@@ -4,7 +4,7 @@ using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
 
 /// <summary>
-/// Needs the "specs:write" permission and Member access to the project the command targets. The
+/// Needs the "specs:write" permission and Editor access to the project the command targets. The
 /// exclusion is addressed through spec and response public ids, with the acting user.
 /// </summary>
 [RequirePermission("specs:write")]

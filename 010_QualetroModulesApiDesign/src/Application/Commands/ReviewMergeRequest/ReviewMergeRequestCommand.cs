@@ -4,7 +4,7 @@ using Qualetro.Shared.Authorization;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.ReviewMergeRequest;
 
 /// <summary>
-/// Needs "specs:review" plus project Contributor access; Decision carries the reviewer's verdict,
+/// Needs "specs:review" plus project Editor access; Decision carries the reviewer's verdict,
 /// and Comment may be null.
 /// </summary>
 [RequirePermission("specs:review")]

@@ -5,7 +5,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.SetRequestBody;
 
 /// <summary>
-/// Callers need Member access to the project and the specs:write permission; a null
+/// Callers need Editor access to the project and the specs:write permission; a null
 /// ExpectedRowVersion sends no concurrency token, while a supplied one is meant to match the stored
 /// row.
 /// </summary>

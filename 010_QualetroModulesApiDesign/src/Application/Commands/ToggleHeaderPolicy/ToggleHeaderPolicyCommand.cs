@@ -4,7 +4,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.ToggleHeaderPolicy;
 
 /// <summary>
-/// Specification-level toggle; needs specs:write and Maintainer on ProjectPublicId, and IsEnabled
+/// Specification-level toggle; needs specs:write and Admin on ProjectPublicId, and IsEnabled
 /// states the wanted state for SpecPublicId.
 /// </summary>
 [RequirePermission("specs:write")]

@@ -4,7 +4,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.UnlinkResponseHeader;
 
 /// <summary>
-/// Needs specs:write and Maintainer access on ProjectPublicId; unlike the component command it
+/// Needs specs:write and Admin access on ProjectPublicId; unlike the component command it
 /// carries no OrganizationId and names the modifier, not the user.
 /// </summary>
 [RequirePermission("specs:write")]

@@ -4,7 +4,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.UnlinkSharedComponent;
 
 /// <summary>
-/// Needs the specs:write permission and a Maintainer role on the project; IProjectScoped ties the
+/// Needs the specs:write permission and an Admin role on the project; IProjectScoped ties the
 /// check to ProjectPublicId, and UsagePublicId names the component usage to unlink.
 /// </summary>
 [RequirePermission("specs:write")]

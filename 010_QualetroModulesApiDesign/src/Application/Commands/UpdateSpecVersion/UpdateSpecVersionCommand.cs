@@ -4,7 +4,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Commands.UpdateSpecVersion;
 
 /// <summary>
-/// Needs the specs:write permission plus member access to the project. ExpectedRowVersion carries
+/// Needs the specs:write permission plus Editor access to the project. ExpectedRowVersion carries
 /// the row version the caller last read, so a concurrent edit is reported through
 /// ConcurrencyResult.
 /// </summary>

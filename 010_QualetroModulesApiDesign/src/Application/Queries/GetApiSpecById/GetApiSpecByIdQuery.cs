@@ -6,7 +6,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetApiSpecById;
 
 /// <summary>
 /// The spec is looked up by its public id within ProjectPublicId, gated by specs:read and project
-/// Member role.
+/// Viewer role.
 /// </summary>
 [RequirePermission("specs:read")]
 [RequireProjectAccess(TeamProjectRole.Viewer)]

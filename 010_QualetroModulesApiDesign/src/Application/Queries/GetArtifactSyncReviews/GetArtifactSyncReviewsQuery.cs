@@ -5,7 +5,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Queries.GetArtifactSyncReviews;
 
 /// <summary>
-/// Callers need the specs:read permission and at least Member role on the project identified by
+/// Callers need the specs:read permission and at least Viewer role on the project identified by
 /// ProjectPublicId.
 /// </summary>
 [RequirePermission("specs:read")]

@@ -4,7 +4,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Queries.GetRebasePreview;
 
 /// <summary>
-/// Asks for organization membership rather than a named permission, plus Member access to the
+/// Asks for organization membership rather than a named permission, plus Viewer access to the
 /// project.
 /// </summary>
 [RequireOrgMembership]

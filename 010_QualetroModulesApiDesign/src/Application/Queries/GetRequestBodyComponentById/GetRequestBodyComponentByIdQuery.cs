@@ -6,7 +6,7 @@ namespace Qualetro.Modules.ApiDesign.Application.Queries.GetRequestBodyComponent
 
 /// <summary>
 /// Takes no OrganizationId, unlike the list query, yet is held to the same specs:read permission
-/// and Member project access.
+/// and Viewer project access.
 /// </summary>
 [RequirePermission("specs:read")]
 [RequireProjectAccess(TeamProjectRole.Viewer)]

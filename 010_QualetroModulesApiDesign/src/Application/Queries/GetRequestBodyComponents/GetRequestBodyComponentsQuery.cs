@@ -5,7 +5,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Queries.GetRequestBodyComponents;
 
 /// <summary>
-/// Needs the specs:read permission and Member access to the project; IProjectScoped marks it for
+/// Needs the specs:read permission and Viewer access to the project; IProjectScoped marks it for
 /// that project-access check. A null VersionPublicId leaves the version unspecified.
 /// </summary>
 [RequirePermission("specs:read")]
