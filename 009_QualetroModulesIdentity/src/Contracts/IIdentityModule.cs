@@ -1,3 +1,5 @@
+using Qualetro.Modules.Identity.Contracts.Dtos;
+
 namespace Qualetro.Modules.Identity.Contracts;
 
 /// <summary>

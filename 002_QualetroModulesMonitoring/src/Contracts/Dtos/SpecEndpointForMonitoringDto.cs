@@ -13,4 +13,4 @@ public record SpecEndpointForMonitoringDto(
     bool HasPathParameters,
     IReadOnlyList<string> PathParameters,
     bool HasResponseSchema,
-    Guid? ExistingMonitorId);
+    Guid? ExistingMonitorId = null);

@@ -218,7 +218,7 @@ public record MonitoringLifecycleEvent : LifecycleEvent
             ActorUserId = actorUserId,
             ActorUserName = actorUserName,
             RelatedEntityId = specPublicId,
-            RelatedEntityType = nameof(Domain.Entities.ApiSpecification),
+            RelatedEntityType = "ApiSpecification",
             MonitorName = specName,
             NewEndpointCount = newEndpointCount,
             SpecName = specName,

@@ -2,11 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Qualetro.Modules.Identity.Contracts.Dtos;
 
-/// <summary>Minimal member reference in SCIM Group JSON (RFC 7644 §3.3).</summary>
-public sealed record ScimGroupMemberRef(
-    [property: JsonPropertyName("value")] string Value,
-    [property: JsonPropertyName("display")] string? Display);
-
 /// <summary>SCIM 2.0 Group resource (RFC 7644 §3.3).</summary>
 public sealed record ScimGroupDto(
     [property: JsonPropertyName("schemas")] string[] Schemas,
@@ -14,7 +9,7 @@ public sealed record ScimGroupDto(
     [property: JsonPropertyName("externalId")] string? ExternalId,
     [property: JsonPropertyName("displayName")] string DisplayName,
     [property: JsonPropertyName("members")] ScimGroupMemberRef[] Members,
-    [property: JsonPropertyName("meta")] ScimMetaDto Meta)
+    [property: JsonPropertyName("meta")] ScimMeta Meta)
 {
     /// <summary>
     /// URI that SCIM clients expect in "schemas" to mark the resource as a Group; a mismatch makes

@@ -10,7 +10,11 @@ public enum AssertionType
     Header,
     Latency,
     JsonPath,
-    SchemaValidation
+    SchemaValidation,
+    /// <summary>Response body matches the schema of the linked endpoint's response.</summary>
+    ResponseSchemaMatch,
+    /// <summary>Response (status and body) matches the linked endpoint's contract.</summary>
+    ResponseMatchesContract
 }
 
 /// <summary>

@@ -48,7 +48,7 @@ public record SchemaDriftLifecycleEvent : LifecycleEvent
             ActorUserId = actorUserId,
             ActorUserName = actorUserName,
             RelatedEntityId = specPublicId,
-            RelatedEntityType = nameof(Domain.Entities.ApiSpecification),
+            RelatedEntityType = "ApiSpecification",
             SpecPublicId = specPublicId,
             SpecName = specName,
             TestCasesWithDrift = testCasesWithDrift,

@@ -5,10 +5,10 @@ namespace Qualetro.Modules.Monitoring.Application.Commands.AcknowledgeIncident;
 
 /// <summary>
 /// Project access is resolved through the incident named by IncidentPublicId, requiring the
-/// Developer role. Note may be null.
+/// Editor role. Note may be null.
 /// </summary>
 [RequirePermission("monitoring:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Incident, "IncidentPublicId", TeamProjectRole.Developer)]
+[RequireProjectAccessVia(ProjectScopedResource.Incident, "IncidentPublicId", TeamProjectRole.Editor)]
 public record AcknowledgeIncidentCommand(
     long OrganizationId,
     Guid IncidentPublicId,

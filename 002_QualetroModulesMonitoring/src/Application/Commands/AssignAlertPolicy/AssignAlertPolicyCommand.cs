@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Monitoring.Application.Commands.AssignAlertPolicy;
 /// the three optional ids are target candidates.
 /// </summary>
 [RequirePermission("monitoring:write")]
-[RequireProjectAccessVia(ProjectScopedResource.AlertPolicy, "PolicyPublicId", TeamProjectRole.Developer)]
+[RequireProjectAccessVia(ProjectScopedResource.AlertPolicy, "PolicyPublicId", TeamProjectRole.Editor)]
 public record AssignAlertPolicyCommand(
     long OrganizationId,
     Guid PolicyPublicId,

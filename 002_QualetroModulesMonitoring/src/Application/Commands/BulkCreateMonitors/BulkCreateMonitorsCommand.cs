@@ -5,10 +5,10 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Monitoring.Application.Commands.BulkCreateMonitors;
 
 /// <summary>
-/// Project access is checked through IProjectScoped with at least the Developer role. Defaults are
+/// Project access is checked through IProjectScoped with at least the Editor role. Defaults are
 /// 300-second interval and 30-second timeout, and "warn" schema mode when the caller omits them.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Developer)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("monitoring:write")]
 public record BulkCreateMonitorsCommand(
     long OrganizationId,

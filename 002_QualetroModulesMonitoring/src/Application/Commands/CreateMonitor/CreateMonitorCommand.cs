@@ -5,11 +5,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Monitoring.Application.Commands.CreateMonitor;
 
 /// <summary>
-/// Needs monitoring:write and Member role; unlike the other commands, the project comes straight
+/// Needs monitoring:write and Editor role; unlike the other commands, the project comes straight
 /// from ProjectPublicId through IProjectScoped, since no monitor exists yet.
 /// </summary>
 [RequirePermission("monitoring:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateMonitorCommand(
   long OrganizationId,
   Guid ProjectPublicId,

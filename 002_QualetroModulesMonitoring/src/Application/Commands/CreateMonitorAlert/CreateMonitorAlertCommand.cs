@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Monitoring.Application.Commands.CreateMonitorAlert;
 /// renaming that property breaks the nameof lookup.
 /// </summary>
 [RequirePermission("monitoring:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Monitor, nameof(MonitorPublicId), TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.Monitor, nameof(MonitorPublicId), TeamProjectRole.Editor)]
 public record CreateMonitorAlertCommand(
   long OrganizationId,
   Guid MonitorPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Monitoring.Application.Commands.TriggerMonitorCheck;
 [RequirePermission("monitoring:write")]
 [RequireProjectAccessVia(
     resource: ProjectScopedResource.Monitor,
-    routeValue: "MonitorPublicId",
+    idProperty: "MonitorPublicId",
     minimumRole: TeamProjectRole.Editor)]
 public record TriggerMonitorCheckCommand(
     long OrganizationId,

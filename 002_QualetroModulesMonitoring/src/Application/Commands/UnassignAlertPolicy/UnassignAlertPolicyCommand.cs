@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Monitoring.Application.Commands.UnassignAlertPolicy;
 [RequirePermission("monitoring:write")]
 [RequireProjectAccessVia(
     resource: ProjectScopedResource.AlertPolicyAssignment,
-    routeValue: "AssignmentPublicId",
+    idProperty: "AssignmentPublicId",
     minimumRole: TeamProjectRole.Editor)]
 public record UnassignAlertPolicyCommand(
     long OrganizationId,

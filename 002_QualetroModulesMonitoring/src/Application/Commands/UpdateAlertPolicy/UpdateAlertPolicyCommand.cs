@@ -12,7 +12,7 @@ namespace Qualetro.Modules.Monitoring.Application.Commands.UpdateAlertPolicy;
 [RequirePermission("monitoring:write")]
 [RequireProjectAccessVia(
     resource: ProjectScopedResource.AlertPolicy,
-    routeValue: "PolicyPublicId",
+    idProperty: "PolicyPublicId",
     minimumRole: TeamProjectRole.Editor)]
 public record UpdateAlertPolicyCommand(
     long OrganizationId,

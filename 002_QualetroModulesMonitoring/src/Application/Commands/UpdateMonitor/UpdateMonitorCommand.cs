@@ -11,7 +11,7 @@ namespace Qualetro.Modules.Monitoring.Application.Commands.UpdateMonitor;
 [RequirePermission("monitoring:write")]
 [RequireProjectAccessVia(
     resource: ProjectScopedResource.Monitor,
-    routeValue: "MonitorPublicId",
+    idProperty: "MonitorPublicId",
     minimumRole: TeamProjectRole.Editor)]
 public record UpdateMonitorCommand(
     long OrganizationId,

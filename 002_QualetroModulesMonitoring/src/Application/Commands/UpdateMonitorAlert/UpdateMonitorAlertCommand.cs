@@ -6,10 +6,10 @@ namespace Qualetro.Modules.Monitoring.Application.Commands.UpdateMonitorAlert;
 
 /// <summary>
 /// Project access is resolved through the alert named by AlertPublicId rather than a project id.
-/// Callers need monitoring:write and Lead on that alert's project.
+/// Callers need monitoring:write and Admin on that alert's project.
 /// </summary>
 [RequirePermission("monitoring:write")]
-[RequireProjectAccessVia(ProjectScopedResource.MonitorAlert, "AlertPublicId", TeamProjectRole.Lead)]
+[RequireProjectAccessVia(ProjectScopedResource.MonitorAlert, "AlertPublicId", TeamProjectRole.Admin)]
 public record UpdateMonitorAlertCommand(
     long OrganizationId,
     Guid MonitorPublicId,

@@ -5,12 +5,12 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Monitoring.Application.Commands.UpdateMonitoringSettings;
 
 /// <summary>
-/// Callers need the monitoring:write permission and Lead access to the project named by
+/// Callers need the monitoring:write permission and Admin access to the project named by
 /// ProjectPublicId. All six defaults are replaced together, so callers send every value, not only
 /// the changed ones.
 /// </summary>
 [RequirePermission("monitoring:write")]
-[RequireProjectAccess(TeamProjectRole.Lead)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record UpdateMonitoringSettingsCommand(
     long OrganizationId,
     Guid ProjectPublicId,

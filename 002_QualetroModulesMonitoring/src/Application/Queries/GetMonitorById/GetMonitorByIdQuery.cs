@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Monitoring.Application.Queries.GetMonitorById;
 /// so project access is resolved through the monitor via [RequireProjectAccessVia].
 /// </summary>
 [RequirePermission("monitoring:read")]
-[RequireProjectAccessVia(ProjectScopedResource.Monitoring, "MonitorPublicId", TeamProjectRole.Viewer)]
+[RequireProjectAccessVia(ProjectScopedResource.Monitor, "MonitorPublicId", TeamProjectRole.Viewer)]
 public record GetMonitorByIdQuery(
     long OrganizationId,
     Guid MonitorPublicId) : IQuery<MonitorDetailDto>;

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Monitoring.Application.Queries.GetMonitorChecks;
 /// Paginated list of recent check runs for one monitor.
 /// </summary>
 [RequirePermission("monitoring:read")]
-[RequireProjectAccessVia(ProjectScopedResource.Monitoring, "MonitorPublicId", TeamProjectRole.Viewer)]
+[RequireProjectAccessVia(ProjectScopedResource.Monitor, "MonitorPublicId", TeamProjectRole.Viewer)]
 public record GetMonitorChecksQuery(
     long OrganizationId,
     Guid MonitorPublicId,

@@ -2,7 +2,6 @@ using MediatR;
 
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
-using RequireOrgMembership = Qualetro.Shared.Authorization.RequireOrgMembershipAttribute;
 
 namespace Qualetro.Modules.Identity.Application.Commands.RevokeApiKey;
 

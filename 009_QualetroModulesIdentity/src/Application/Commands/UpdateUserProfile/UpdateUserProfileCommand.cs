@@ -1,4 +1,3 @@
-using Qualetro.Modules.Identity.Application.Interfaces;
 using Qualetro.Modules.Identity.Contracts.Dtos;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;

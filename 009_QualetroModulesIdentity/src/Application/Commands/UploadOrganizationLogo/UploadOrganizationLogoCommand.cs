@@ -1,4 +1,3 @@
-using Qualetro.Modules.Identity.Application.Interfaces;
 using Qualetro.Shared.Authorization;
 
 namespace Qualetro.Modules.Identity.Application.Commands.UploadOrganizationLogo;

@@ -1,8 +1,6 @@
 using System;
-using Qualetro.Modules.Identity.Application.Interfaces;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
-using Qualetro.Shared.Messaging;
 
 namespace Qualetro.Modules.Identity.Application.Commands.VerifyEmail;
 

@@ -6,11 +6,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Projects.Application.Commands.CreateEnvironment;
 
 /// <summary>
-/// Requires both the projects:write permission and at least Member role on the project identified
+/// Requires both the projects:write permission and at least Editor role on the project identified
 /// through IProjectScoped.
 /// </summary>
 [RequirePermission("projects:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateEnvironmentCommand(
     Guid ProjectPublicId,
     string Name,

@@ -8,8 +8,8 @@ namespace Qualetro.Modules.Projects.Application.Commands.ImportVariables;
 /// Content is parsed according to Format, and DuplicateStrategy decides what happens to keys that
 /// already exist. SecretKeys names the imported keys to treat as secrets.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
-[RequirePermission(PermissionKeys.Projects.Write)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
+[RequirePermission(Permissions.ProjectsWrite)]
 public record ImportVariablesCommand(
     Guid ProjectPublicId,
     Guid EnvironmentPublicId,

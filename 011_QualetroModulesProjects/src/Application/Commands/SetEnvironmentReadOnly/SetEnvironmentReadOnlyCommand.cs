@@ -4,11 +4,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Projects.Application.Commands.SetEnvironmentReadOnly;
 
 /// <summary>
-/// Needs only project Member role, but the permission is the organisation's governance key rather
+/// Needs only project Editor role, but the permission is the organisation's governance key rather
 /// than projects write. IsReadOnly both locks and unlocks.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
-[RequirePermission(OrgPermissionKeys.OrgManageGovernance)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
+[RequirePermission(Permissions.OrgManageGovernance)]
 public record SetEnvironmentReadOnlyCommand(
     Guid ProjectPublicId,
     Guid EnvironmentPublicId,

@@ -6,11 +6,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Projects.Application.Commands.SetEnvironmentVariables;
 
 /// <summary>
-/// Needs project Member role and the projects write permission. The whole Variables list arrives in
+/// Needs project Editor role and the projects write permission. The whole Variables list arrives in
 /// one command, and the reply is a list of environment variable DTOs.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
-[RequirePermission(PermissionKeys.Projects.Write)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
+[RequirePermission(Permissions.ProjectsWrite)]
 public record SetEnvironmentVariablesCommand(
     Guid ProjectPublicId,
     Guid EnvironmentPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Projects.Application.Queries.RevealPersonalVariable;
 /// Reveal user-scope variable's plaintext. Gates: org membership + project access.
 /// </summary>
 [RequireOrgMembership]
-[RequireProjectAccess(TeamProjectRole.Usr)]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record RevealPersonalVariableQuery(
     Guid ProjectPublicId,
     Guid EnvironmentPublicId,

@@ -11,7 +11,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.AddResponseExtraction;
 /// freshly-created DTO.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.TestCase, testCaseParam: "TestCasePublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestCase, idProperty: "TestCasePublicId", TeamProjectRole.Editor)]
 public record AddResponseExtractionCommand(
     long OrganizationId,
     Guid TestCasePublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.AddScenarioStep;
 /// access to the scenario's project; returns the created step.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Scenario, scenarioParam: "ScenarioPublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestScenario, idProperty: "ScenarioPublicId", TeamProjectRole.Editor)]
 public record AddScenarioStepCommand(
     long OrganizationId,
     Guid ScenarioPublicId,

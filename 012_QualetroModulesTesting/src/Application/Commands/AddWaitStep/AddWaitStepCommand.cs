@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.AddWaitStep;
 /// returns the created step. Duration is in milliseconds.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Scenario, scenarioParam: "ScenarioPublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestScenario, idProperty: "ScenarioPublicId", TeamProjectRole.Editor)]
 public record AddWaitStepCommand(
     long OrganizationId,
     Guid ScenarioPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.CreateScriptSnippet;
 /// tests:write and Member role are required.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateScriptSnippetCommand(
     long OrganizationId,
     Guid ProjectPublicId,

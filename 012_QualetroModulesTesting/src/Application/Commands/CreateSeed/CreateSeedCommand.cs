@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.CreateSeed;
 /// rather than resolving a parent resource.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateSeedCommand(
     long OrganizationId,
     Guid ProjectPublicId,

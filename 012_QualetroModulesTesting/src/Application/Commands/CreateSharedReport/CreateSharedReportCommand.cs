@@ -16,7 +16,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.CreateSharedReport;
 /// `Project` is the allowlist vocabulary — Member (not Admin) so junior QA can
 /// share run links.
 /// </summary>
-[RequireProjectAccessVia(ProjectScopedResource.TestRun, nameof(TestRunPublicId), TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestRun, nameof(TestRunPublicId), TeamProjectRole.Editor)]
 public record CreateSharedReportCommand(
     long OrganizationId,
     Guid TestRunPublicId,

@@ -12,7 +12,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.CreateTestCase;
 /// <summary>
 /// Resolves its parent TestSuite's ProjectPublicId, then requires Member.
 /// </summary>
-[RequireProjectAccessVia(ProjectScopedResource.TestSuite, nameof(TestSuitePublicId), TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestSuite, nameof(TestSuitePublicId), TeamProjectRole.Editor)]
 public record CreateTestCaseCommand(
     long OrganizationId,
     Guid TestSuitePublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.CreateTestScenario;
 /// <summary>
 /// Creates a test scenario in the named project.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("tests:write")]
 public record CreateTestScenarioCommand(
     long OrganizationId,

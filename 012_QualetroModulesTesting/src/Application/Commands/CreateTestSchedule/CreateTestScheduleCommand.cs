@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.CreateTestSchedule;
 /// Creates a test schedule attached to a test suite. Cron + timezone are required; environment is
 /// optional. Returns the schedule DTO.
 /// </summary>
-[RequireProjectAccessVia(ProjectScopedResource.TestSuite, "TestSuitePublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestSuite, "TestSuitePublicId", TeamProjectRole.Editor)]
 [RequirePermission("tests:write")]
 public record CreateTestScheduleCommand(
     long OrganizationId,

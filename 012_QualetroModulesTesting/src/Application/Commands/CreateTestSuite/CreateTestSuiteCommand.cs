@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.CreateTestSuite;
 /// <summary>
 /// Creates a test suite in the named project.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("tests:write")]
 public record CreateTestSuiteCommand(
     long OrganizationId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.CreateTestSuiteFolder;
 /// <summary>
 /// Creates a test-suite folder in the named project, optionally under a parent folder.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("tests:write")]
 public record CreateTestSuiteFolderCommand(
     long OrganizationId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.DebugTestCase;
 /// debug run go without a chosen environment; the run returns a TestCaseExecutionResultDto.
 /// </summary>
 [RequirePermission("tests:execute")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record DebugTestCaseCommand(
     long OrganizationId,
     Guid ProjectPublicId,

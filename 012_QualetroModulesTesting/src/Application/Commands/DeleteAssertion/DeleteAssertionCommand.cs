@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.DeleteAssertion;
 /// assertion itself via "AssertionPublicId"; renaming that property would break the lookup.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Assertion, "AssertionPublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.Assertion, "AssertionPublicId", TeamProjectRole.Editor)]
 public record DeleteAssertionCommand(
     long OrganizationId,
     Guid TestCasePublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.DeleteEnvironmentAuth;
 /// "tests:write" and Member role on ProjectPublicId.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record DeleteEnvironmentAuthCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.DeleteFixture;
 /// DeleterUserId is named differently from UserId in the sibling commands.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record DeleteFixtureCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.DeleteOAuth2Token;
 /// ProjectPublicId; being IProjectScoped is what exposes that project id to the access check.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record DeleteOAuth2TokenCommand(
     long OrganizationId,
     Guid ProjectPublicId,

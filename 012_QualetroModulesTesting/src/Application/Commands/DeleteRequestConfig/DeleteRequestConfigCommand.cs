@@ -7,6 +7,6 @@ namespace Qualetro.Modules.Testing.Application.Commands.DeleteRequestConfig;
 /// Deletes a test case's request configuration. Access is checked through the test case's project;
 /// <c>tests:write</c> permission.
 /// </summary>
-[RequireProjectAccessVia(ProjectScopedResource.RequestConfig, idProperty: "TestCasePublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.TestCase, idProperty: "TestCasePublicId")]
 [RequirePermission("tests:write")]
 public record DeleteRequestConfigCommand(long OrganizationId, Guid TestCasePublicId, long UserId) : ICommand;

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.DeleteTestScenario;
 /// Resources/Actions: <see cref="ScenarioPermissionManifest"/> (<c>tests:write</c>, project via scenario).
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Scenario, "ScenarioPublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.TestScenario, "ScenarioPublicId")]
 public record DeleteTestScenarioCommand(
     long OrganizationId,
     Guid ScenarioPublicId,

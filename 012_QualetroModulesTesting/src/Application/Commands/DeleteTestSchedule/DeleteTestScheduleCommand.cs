@@ -5,5 +5,5 @@ namespace Qualetro.Modules.Testing.Application.Commands.DeleteTestSchedule;
 
 // SEC-5: project resolved from the owning TestSchedule.
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.TestSchedule, "SchedulePublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestSchedule, "SchedulePublicId", TeamProjectRole.Editor)]
 public record DeleteTestScheduleCommand(long OrganizationId, Guid SchedulePublicId, long DeleterUserId) : ICommand;

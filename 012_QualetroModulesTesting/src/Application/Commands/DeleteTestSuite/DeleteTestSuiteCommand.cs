@@ -5,5 +5,5 @@ namespace Qualetro.Modules.Testing.Application.Commands.DeleteTestSuite;
 
 // SEC-5: project resolved from the owning TestSuite.
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.TestSuite, "TestSuitePublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestSuite, "TestSuitePublicId", TeamProjectRole.Editor)]
 public record DeleteTestSuiteCommand(long OrganizationId, Guid TestSuitePublicId, long DeleterUserId) : ICommand;

@@ -7,5 +7,5 @@ namespace Qualetro.Modules.Testing.Application.Commands.DeleteTestSuiteFolder;
 /// Project access is checked against ProjectPublicId, which comes from the command itself.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record DeleteTestSuiteFolderCommand(long OrganizationId, Guid ProjectPublicId, Guid FolderPublicId, long ModifierUserId) : ICommand, IProjectScoped;

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.DryRunSeed;
 /// Dry run of a seed for the given environment and phase.
 /// </summary>
 [RequirePermission("tests:execute")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record DryRunSeedCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.ExecuteTestCase;
 /// Ad-hoc execution of one TestCase against a TestEnvironment.
 /// </summary>
 [RequirePermission("tests:execute")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ExecuteTestCaseCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.ExecuteTestScenario;
 /// unless the caller overrides either one.
 /// </summary>
 [RequirePermission("tests:execute")]
-[RequireProjectAccess(TeamProjectRole.Tester)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ExecuteTestScenarioCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.ExecuteTestSuite;
 /// errors. A null CaseIds passes no case list to the run.
 /// </summary>
 [RequirePermission("tests:execute")]
-[RequireProjectAccess(TeamProjectRole.Tester)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ExecuteTestSuiteCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.ExtendSharedReportExpiry
 /// public id, and the caller needs at least the Tester role on that report's project.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.SharedReport, nameof(SharedReportPublicId), TeamProjectRole.Tester)]
+[RequireProjectAccessVia(ProjectScopedResource.TestReport, nameof(SharedReportPublicId), TeamProjectRole.Editor)]
 public record ExtendSharedReportExpiryCommand(
     long OrganizationId,
     Guid SharedReportPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.MoveScenarioToFolder;
 /// Re-parents a <see cref="Domain.Entities.Scenario"/> between folders, or to the
 /// root when <paramref name="FolderPublicId"/> is null.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("tests:write")]
 public record MoveScenarioToFolderCommand(
     long OrganizationId,

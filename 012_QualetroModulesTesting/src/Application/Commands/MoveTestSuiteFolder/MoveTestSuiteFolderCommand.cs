@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.MoveTestSuiteFolder;
 /// <c>ParentFolderPublicId</c>. Pass <c>null</c> to drop the folder at project
 /// root.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("tests:write")]
 public record MoveTestSuiteFolderCommand(
     long OrganizationId,

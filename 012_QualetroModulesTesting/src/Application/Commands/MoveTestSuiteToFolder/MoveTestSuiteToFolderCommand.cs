@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.MoveTestSuiteToFolder;
 /// <see cref="Domain.Entities.TestSuiteFolder"/> rows (or to project root when
 /// <paramref name="FolderPublicId"/> is null).
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("tests:write")]
 public record MoveTestSuiteToFolderCommand(
     long OrganizationId,

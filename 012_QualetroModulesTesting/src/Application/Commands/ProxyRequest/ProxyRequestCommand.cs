@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.ProxyRequest;
 /// Any project member with test-write permission can send a request to an arbitrary URL through the
 /// server. The body is optional, and the response comes back as a ProxyResponseDto.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 [RequirePermission("tests:write")]
 public record ProxyRequestCommand(
     long OrganizationId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.ReorderResponseExtractio
 ///     (drag-and-drop).
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.TestCase, "TestCasePublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestCase, "TestCasePublicId", TeamProjectRole.Editor)]
 public record ReorderResponseExtractionsCommand(
     long OrganizationId,
     Guid TestCasePublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.ReorderScenarioFolders;
 ///     <see cref="Qualetro.Modules.Testing.Application.Commands.ReorderTestSuiteFolders.ReorderTestSuiteFoldersCommand"/>.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ReorderScenarioFoldersCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.ReorderScenarioSteps;
 ///     reorder.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Scenario, "ScenarioPublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestScenario, "ScenarioPublicId", TeamProjectRole.Editor)]
 public record ReorderScenarioStepsCommand(
     long OrganizationId,
     Guid ScenarioPublicId,

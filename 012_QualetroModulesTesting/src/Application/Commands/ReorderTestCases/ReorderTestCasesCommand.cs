@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.ReorderTestCases;
 ///     Command to reorder test cases within a test suite using drag and drop.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.TestSuite, "TestSuitePublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestSuite, "TestSuitePublicId", TeamProjectRole.Editor)]
 public record ReorderTestCasesCommand(
     long OrganizationId,
     Guid TestSuitePublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.ReorderTestSuiteFolders;
 ///     (a project's root or a folder).
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record ReorderTestSuiteFoldersCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.RevokeSharedReport;
 /// SharedReportPublicId; nothing is returned.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.SharedReport, nameof(SharedReportPublicId), TeamProjectRole.Owner)]
+[RequireProjectAccessVia(ProjectScopedResource.TestReport, nameof(SharedReportPublicId), TeamProjectRole.Admin)]
 public record RevokeSharedReportCommand(
     long OrganizationId,
     Guid SharedReportPublicId,

@@ -13,7 +13,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.RunSeed;
 /// EnvironmentPublicId is optional, and Phase selects which seed phase runs.
 /// </summary>
 [RequirePermission("tests:execute")]
-[RequireProjectAccess(TeamProjectRole.Owner)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record RunSeedCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -12,7 +12,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.SetEnvironmentAuth;
 /// the command carries directly through IProjectScoped.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Owner)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record SetEnvironmentAuthCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -13,7 +13,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.SetRequestConfig;
 /// callers that omit them keep both enabled.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.TestCase, nameof(TestCasePublicId), TeamProjectRole.Owner)]
+[RequireProjectAccessVia(ProjectScopedResource.TestCase, nameof(TestCasePublicId), TeamProjectRole.Admin)]
 public record SetRequestConfigCommand(
     long OrganizationId,
     Guid TestCasePublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.SetSuiteAuth;
 /// plus tests:write.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Suite, nameof(SuitePublicId), TeamProjectRole.Collaborator)]
+[RequireProjectAccessVia(ProjectScopedResource.TestSuite, nameof(SuitePublicId), TeamProjectRole.Editor)]
 public record SetSuiteAuthCommand(
     long OrganizationId,
     Guid SuitePublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.SetTestCaseAuth;
 /// test case for authorization to resolve.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.TestCase, nameof(TestCasePublicId), TeamProjectRole.Collaborator)]
+[RequireProjectAccessVia(ProjectScopedResource.TestCase, nameof(TestCasePublicId), TeamProjectRole.Editor)]
 public record SetTestCaseAuthCommand(
     long OrganizationId,
     Guid TestCasePublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.SyncFromSpec;
 /// defaults to null when omitted.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.TestCase, nameof(TestCasePublicId), TeamProjectRole.Collaborator)]
+[RequireProjectAccessVia(ProjectScopedResource.TestCase, nameof(TestCasePublicId), TeamProjectRole.Editor)]
 public record SyncFromSpecCommand(
     long OrganizationId,
     Guid TestCasePublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.TestAuthConfig;
 /// from ProjectPublicId via IProjectScoped.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Collaborator)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record TestAuthConfigCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -11,7 +11,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.ToggleTestSchedule;
 /// leaves it unchanged.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Schedule, nameof(SchedulePublicId), TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestSchedule, nameof(SchedulePublicId), TeamProjectRole.Editor)]
 public record ToggleTestScheduleCommand(
     long OrganizationId,
     Guid SchedulePublicId,

@@ -13,7 +13,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.TriggerTestSchedule;
 /// resulting TestRunDto, so callers get the run created by this trigger.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Schedule, nameof(SchedulePublicId), TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestSchedule, nameof(SchedulePublicId), TeamProjectRole.Editor)]
 public record TriggerTestScheduleCommand(
     long OrganizationId,
     Guid SchedulePublicId,

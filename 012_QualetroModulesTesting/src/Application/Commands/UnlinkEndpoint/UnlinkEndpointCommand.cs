@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.UnlinkEndpoint;
 /// case id is carried, so the endpoint is not named.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.TestCase, nameof(TestCasePublicId), TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.TestCase, nameof(TestCasePublicId), TeamProjectRole.Editor)]
 public record UnlinkEndpointCommand(
     long OrganizationId,
     Guid TestCasePublicId,

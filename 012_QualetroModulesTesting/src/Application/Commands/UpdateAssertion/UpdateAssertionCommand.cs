@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.UpdateAssertion;
 /// assertion's own project decides membership. Renaming that property breaks the nameof link.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Assertion, nameof(AssertionPublicId), TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.Assertion, nameof(AssertionPublicId), TeamProjectRole.Editor)]
 public record UpdateAssertionCommand(
     long OrganizationId,
     Guid TestCasePublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.UpdateRequestHeader;
 /// </summary>
 [RequirePermission("tests:write")]
 [RequireProjectAccessVia(
-    ProjectScopedResource.RequestHeader,
+    ProjectScopedResource.TestRequestHeader,
     nameof(HeaderPublicId),
     TeamProjectRole.Editor)]
 public record UpdateRequestHeaderCommand(

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.UpdateScenarioStep;
 /// TestCasePublicId, IsEnabled or ConditionJson each mean no value was sent.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.ScenarioStep, "StepPublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.ScenarioStep, "StepPublicId", TeamProjectRole.Editor)]
 public record UpdateScenarioStepCommand(
     long OrganizationId,
     Guid StepPublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.UpdateScriptSnippet;
 /// SnippetPublicId property name or the Member check cannot resolve it.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.ScriptSnippet, "SnippetPublicId", TeamProjectRole.Member)]
+[RequireProjectAccessVia(ProjectScopedResource.ScriptSnippet, "SnippetPublicId", TeamProjectRole.Editor)]
 public record UpdateScriptSnippetCommand(
     long OrganizationId,
     Guid SnippetPublicId,

@@ -11,7 +11,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.UpdateSeed;
 /// compare.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateSeedCommand(
     long OrganizationId,
     Guid ProjectPublicId,

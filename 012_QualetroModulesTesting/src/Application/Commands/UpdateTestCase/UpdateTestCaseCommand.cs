@@ -16,7 +16,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.UpdateTestCase;
 /// </para>
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.TestCase, routeKey: "TestCasePublicId", TeamProjectRole.Editor)]
+[RequireProjectAccessVia(ProjectScopedResource.TestCase, idProperty: "TestCasePublicId", TeamProjectRole.Editor)]
 public record UpdateTestCaseCommand(
     long OrganizationId,
     Guid TestCasePublicId,

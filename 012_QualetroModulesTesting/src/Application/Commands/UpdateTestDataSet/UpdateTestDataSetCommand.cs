@@ -11,7 +11,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.UpdateTestDataSet;
 /// <c>TestDataSetPublicId</c>.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccessVia(ProjectScopedResource.TestDataSet, routeKey: "TestDataSetPublicId", TeamProjectRole.Editor)]
+[RequireProjectAccessVia(ProjectScopedResource.TestDataSet, idProperty: "TestDataSetPublicId", TeamProjectRole.Editor)]
 public record UpdateTestDataSetCommand(
     long OrganizationId,
     Guid TestDataSetPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Commands.UpdateTestSuiteFolder;
 /// containing project. Requires at least Member-level TeamProject role.
 /// </summary>
 [RequirePermission("tests:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateTestSuiteFolderCommand(
     long OrganizationId,
     Guid ProjectPublicId,

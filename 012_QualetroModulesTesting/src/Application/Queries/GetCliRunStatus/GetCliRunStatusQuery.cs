@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetCliRunStatus;
 /// Access is resolved through the test run; the string must match the TestRunPublicId property
 /// name.
 /// </summary>
-[RequireProjectAccessVia(ProjectScopedResource.CliTestRun, "TestRunPublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.TestRun, "TestRunPublicId")]
 [RequirePermission("tests:read")]
 public record GetCliRunStatusQuery(
     long OrganizationId,

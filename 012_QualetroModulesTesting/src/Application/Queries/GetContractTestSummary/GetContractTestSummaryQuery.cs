@@ -7,7 +7,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetContractTestSummary;
 /// <summary>
 /// No project id here; access is resolved from the suite, so the string must stay "SuitePublicId".
 /// </summary>
-[RequireProjectAccessVia(ProjectScopedResource.ApiContractTestSuite, "SuitePublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.TestSuite, "SuitePublicId")]
 [RequirePermission("tests:read")]
 public record GetContractTestSummaryQuery(
     long OrganizationId,

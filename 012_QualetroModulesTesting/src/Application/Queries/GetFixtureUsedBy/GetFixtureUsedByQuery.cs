@@ -12,7 +12,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetFixtureUsedBy;
 /// Tests-read permission and project Viewer role; returns a read-only list of the fixture's
 /// consumers.
 /// </summary>
-[RequirePermission(SystemPermissions.TestsRead)]
+[RequirePermission(Permissions.TestsRead)]
 [RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetFixtureUsedByQuery(long OrganizationId, Guid ProjectPublicId, Guid FixturePublicId)
     : IQuery<IReadOnlyList<FixtureConsumerDto>>, IProjectScoped;

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetFixtureVersions;
 /// Tests-read permission and project Viewer role; the fixture's versions are listed within that
 /// project.
 /// </summary>
-[RequirePermission(SystemPermissions.TestsRead)]
+[RequirePermission(Permissions.TestsRead)]
 [RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetFixtureVersionsQuery(long OrganizationId, Guid ProjectPublicId, Guid FixturePublicId)
     : IQuery<FixtureVersionListDto>, IProjectScoped;

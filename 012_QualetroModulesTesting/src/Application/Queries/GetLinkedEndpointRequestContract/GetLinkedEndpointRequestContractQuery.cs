@@ -12,7 +12,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetLinkedEndpointRequestC
 /// There is no project id here, so project access is resolved through the test case named by the
 /// "TestCasePublicId" property. Renaming that property breaks the lookup.
 /// </summary>
-[RequirePermission(SystemPermissions.TestsRead)]
+[RequirePermission(Permissions.TestsRead)]
 [RequireProjectAccessVia(ProjectScopedResource.TestCase, "TestCasePublicId", TeamProjectRole.Viewer)]
 public record GetLinkedEndpointRequestContractQuery(long OrganizationId, Guid TestCasePublicId)
     : IQuery<LinkedEndpointRequestContractDto>;

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetOAuth2Tokens;
 /// Viewer access on the project is required; the environment id selects whose OAuth2 tokens are
 /// returned.
 /// </summary>
-[RequirePermission(SystemPermissions.TestsRead)]
+[RequirePermission(Permissions.TestsRead)]
 [RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetOAuth2TokensQuery(
     long OrganizationId,

@@ -10,5 +10,5 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetOrgFixtureById;
 /// Same governance permission as the list query; the fixture is addressed by public id within the
 /// organisation.
 /// </summary>
-[RequirePermission(SystemPermissions.OrgManageGovernance)]
+[RequirePermission(Permissions.OrgManageGovernance)]
 public record GetOrgFixtureByIdQuery(long OrganizationId, Guid FixturePublicId) : IQuery<FixtureDetailDto>;

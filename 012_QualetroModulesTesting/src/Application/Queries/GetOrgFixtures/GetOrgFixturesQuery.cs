@@ -9,5 +9,5 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetOrgFixtures;
 /// Organisation-wide governance permission only, with no project role check. Skip and Take page
 /// results, defaulting to 100.
 /// </summary>
-[RequirePermission(SystemPermissions.OrgManageGovernance)]
+[RequirePermission(Permissions.OrgManageGovernance)]
 public record GetOrgFixturesQuery(long OrganizationId, string? TagFilter = null, int Skip = 0, int Take = 100) : IQuery<FixtureListDto>;

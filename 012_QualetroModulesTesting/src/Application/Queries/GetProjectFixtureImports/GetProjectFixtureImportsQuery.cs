@@ -12,6 +12,6 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetProjectFixtureImports;
 /// Needs the tests-read permission plus at least Viewer role on the project named by
 /// ProjectPublicId, which IProjectScoped exposes.
 /// </summary>
-[RequirePermission(SystemPermissions.TestsRead)]
+[RequirePermission(Permissions.TestsRead)]
 [RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetProjectFixtureImportsQuery(long OrganizationId, Guid ProjectPublicId) : IQuery<ProjectFixtureImportListDto>, IProjectScoped;

@@ -8,5 +8,5 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetResolvedAuth;
 /// Authorization: resource-scoped via EntityPublicId.
 /// </summary>
 [RequirePermission("tests:read")]
-[RequireProjectAccessVia(ProjectScopedResource.Seed, "EntityPublicId")]
+[RequireProjectAccessVia(ProjectScopedResource.PreTestStep, "EntityPublicId")]
 public record GetResolvedAuthQuery(long OrganizationId, Guid EntityPublicId, string EntityType, Guid? EnvironmentPublicId = null) : IQuery<ResolvedAuthDto>;

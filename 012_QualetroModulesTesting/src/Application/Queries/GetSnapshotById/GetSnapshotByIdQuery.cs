@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetSnapshotById;
 /// snapshot.
 /// </summary>
 [RequirePermission("tests:read")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record GetSnapshotByIdQuery(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetSnapshots;
 /// least Member role.
 /// </summary>
 [RequirePermission("tests:read")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record GetSnapshotsQuery(
     long OrganizationId,
     Guid ProjectPublicId,

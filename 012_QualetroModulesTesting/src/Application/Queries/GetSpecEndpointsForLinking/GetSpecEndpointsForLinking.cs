@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetSpecEndpointsForLinkin
 /// to null when omitted.
 /// </summary>
 [RequirePermission("tests:read")]
-[RequireProjectAccessVia(ProjectScopedResource.Spec, nameof(SpecPublicId))]
+[RequireProjectAccessVia(ProjectScopedResource.ApiSpecification, nameof(SpecPublicId))]
 public record GetSpecEndpointsForLinkingQuery(
     long OrganizationId,
     Guid SpecPublicId,

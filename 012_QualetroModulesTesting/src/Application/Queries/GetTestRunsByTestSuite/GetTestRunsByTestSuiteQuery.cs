@@ -11,7 +11,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetTestRunsByTestSuite;
 /// them.
 /// </summary>
 [RequirePermission("tests:read")]
-[RequireProjectAccessVia(ProjectScopedResource.TestSuitePublicId, "TestSuitePublicId", TeamProjectRole.Viewer)]
+[RequireProjectAccessVia(ProjectScopedResource.TestSuite, "TestSuitePublicId", TeamProjectRole.Viewer)]
 public record GetTestRunsByTestSuiteQuery(
     long OrganizationId,
     Guid TestSuitePublicId,

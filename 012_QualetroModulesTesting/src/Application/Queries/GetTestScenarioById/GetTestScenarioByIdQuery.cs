@@ -8,5 +8,5 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetTestScenarioById;
 /// Same access rule as the scenario runs query: "ScenarioPublicId" has to match the property name.
 /// </summary>
 [RequirePermission("tests:read")]
-[RequireProjectAccessVia(ProjectScopedResource.ScenarioPublicId, "ScenarioPublicId", TeamProjectRole.Viewer)]
+[RequireProjectAccessVia(ProjectScopedResource.TestScenario, "ScenarioPublicId", TeamProjectRole.Viewer)]
 public record GetTestScenarioByIdQuery(long OrganizationId, Guid ScenarioPublicId) : IQuery<TestScenarioDetailDto>;

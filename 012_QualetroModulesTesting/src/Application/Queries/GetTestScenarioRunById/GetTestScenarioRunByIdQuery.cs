@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetTestScenarioRunById;
 /// name below.
 /// </summary>
 [RequirePermission("tests:read")]
-[RequireProjectAccessVia(ProjectScopedResource.RunPublicId, "RunPublicId", TeamProjectRole.Viewer)]
+[RequireProjectAccessVia(ProjectScopedResource.ScenarioRun, "RunPublicId", TeamProjectRole.Viewer)]
 public record GetTestScenarioRunByIdQuery(
     long OrganizationId,
     Guid RunPublicId) : IQuery<TestScenarioRunDetailDto>;

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetTestScenarioRuns;
 /// property. Paging defaults to the first 20 runs.
 /// </summary>
 [RequirePermission("tests:read")]
-[RequireProjectAccessVia(ProjectScopedResource.ScenarioPublicId, "ScenarioPublicId", TeamProjectRole.Viewer)]
+[RequireProjectAccessVia(ProjectScopedResource.TestScenario, "ScenarioPublicId", TeamProjectRole.Viewer)]
 public record GetTestScenarioRunsQuery(
     long OrganizationId,
     Guid ScenarioPublicId,

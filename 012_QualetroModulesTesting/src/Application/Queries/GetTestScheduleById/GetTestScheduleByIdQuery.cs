@@ -9,6 +9,6 @@ namespace Qualetro.Modules.Testing.Application.Queries.GetTestScheduleById;
 /// matching the property name if it is renamed.
 /// </summary>
 [RequirePermission("tests:read")]
-[RequireProjectAccessVia(ProjectScopedResource.SchedulePublicId, "SchedulePublicId", TeamProjectRole.Viewer)]
+[RequireProjectAccessVia(ProjectScopedResource.TestSchedule, "SchedulePublicId", TeamProjectRole.Viewer)]
 public record GetTestScheduleByIdQuery(long OrganizationId, Guid SchedulePublicId)
     : IQuery<TestScheduleDto>;

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.AddApiSpecSnapshot
 /// Adding a snapshot needs only DocsWrite plus Editor access; ParentFolderPublicId is optional, and
 /// the command returns the new snapshot's Id and SpecName.
 /// </summary>
-[RequirePermission(ProjectPermissions.DocsWrite)]
+[RequirePermission(Permissions.DocsWrite)]
 [RequireProjectAccess(TeamProjectRole.Editor)]
 public record AddApiSpecSnapshotCommand(
     Guid ProjectPublicId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.ApproveDocVersion;
 /// Approval needs both the DocsPublish permission and at least Editor access on the project, so
 /// write access alone is not enough.
 /// </summary>
-[RequirePermission(ProjectPermissions.DocsPublish)]
+[RequirePermission(Permissions.DocsPublish)]
 [RequireProjectAccess(TeamProjectRole.Editor)]
 public record ApproveDocVersionCommand(
     Guid ProjectPublicId,

@@ -8,6 +8,6 @@ namespace Qualetro.Modules.Documentation.Application.Commands.CheckDomainHealth;
 /// optional error and the check time.
 /// </summary>
 [RequirePermission("docs:manage-portal")]
-[RequireProjectAccess(TeamProjectRole.Collaborator)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CheckDomainHealthCommand(Guid ProjectPublicId, Guid DocumentationPublicId) : ICommand<DomainHealthResult>, IProjectScoped;
 public record DomainHealthResult(bool DnsValid, bool SslValid, string? Error, DateTime CheckedAt);

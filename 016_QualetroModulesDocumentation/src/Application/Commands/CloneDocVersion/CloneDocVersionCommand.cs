@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.CloneDocVersion;
 /// are refreshed in the clone; an empty list refreshes none.
 /// </summary>
 [RequirePermission("docs:publish")]
-[RequireProjectAccess(TeamProjectRole.Collaborator)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CloneDocVersionCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

@@ -4,11 +4,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Documentation.Application.Commands.CreateDocFolder;
 
 /// <summary>
-/// Needs the docs:write permission and at least collaborator access on the project. IsSection
+/// Needs the docs:write permission and at least Editor access on the project. IsSection
 /// defaults to false and Slug may be null, so callers can omit both.
 /// </summary>
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Collaborator)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateDocFolderCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.CreateDocPage;
 /// ParentFolderPublicId means no folder, and PageType defaults to Custom.
 /// </summary>
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateDocPageCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

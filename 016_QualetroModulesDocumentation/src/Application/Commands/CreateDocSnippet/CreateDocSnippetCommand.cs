@@ -4,11 +4,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Documentation.Application.Commands.CreateDocSnippet;
 
 /// <summary>
-/// Both attributes must be met: the caller needs the docs:write permission and at least Contributor
+/// Both attributes must be met: the caller needs the docs:write permission and at least Editor
 /// access to the project named by ProjectPublicId.
 /// </summary>
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Contributor)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateDocSnippetCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

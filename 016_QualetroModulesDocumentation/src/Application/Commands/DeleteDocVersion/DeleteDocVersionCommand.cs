@@ -6,7 +6,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.DeleteDocVersion;
 // Only `docs:publish` is the permission key — not `docs:write` — combined
 // with the `Member` project tier.
 [RequirePermission("docs:publish")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record DeleteDocVersionCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

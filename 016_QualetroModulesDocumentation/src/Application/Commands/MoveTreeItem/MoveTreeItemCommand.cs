@@ -6,7 +6,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.MoveTreeItem;
 // Role tier is `Member` (not `Admin`) — moving an item in the tree is part
 // of normal authoring, not administrative housekeeping.
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record MoveTreeItemCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

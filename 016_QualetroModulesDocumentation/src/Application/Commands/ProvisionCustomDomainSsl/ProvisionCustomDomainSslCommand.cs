@@ -5,10 +5,10 @@ namespace Qualetro.Modules.Documentation.Application.Commands.ProvisionCustomDom
 
 /// <summary>
 /// Unlike the other commands here, this one returns a ProvisionCustomDomainSslResult. Requires
-/// docs:manage-portal and owner access.
+/// docs:manage-portal and admin access.
 /// </summary>
 [RequirePermission("docs:manage-portal")]
-[RequireProjectAccess(TeamProjectRole.Owner)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record ProvisionCustomDomainSslCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

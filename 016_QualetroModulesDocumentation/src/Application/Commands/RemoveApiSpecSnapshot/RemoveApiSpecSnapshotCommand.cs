@@ -4,11 +4,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Documentation.Application.Commands.RemoveApiSpecSnapshot;
 
 /// <summary>
-/// Deleting a snapshot needs docs:write and owner access; the version and snapshot ids together
+/// Deleting a snapshot needs docs:write and admin access; the version and snapshot ids together
 /// locate it.
 /// </summary>
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Owner)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record RemoveApiSpecSnapshotCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

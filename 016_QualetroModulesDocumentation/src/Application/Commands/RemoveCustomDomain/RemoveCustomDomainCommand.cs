@@ -4,11 +4,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Documentation.Application.Commands.RemoveCustomDomain;
 
 /// <summary>
-/// Portal settings need docs:manage-portal, not docs:write. Only project owners may remove the
+/// Portal settings need docs:manage-portal, not docs:write. Only project admins may remove the
 /// domain.
 /// </summary>
 [RequirePermission("docs:manage-portal")]
-[RequireProjectAccess(TeamProjectRole.Owner)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record RemoveCustomDomainCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

@@ -4,11 +4,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Documentation.Application.Commands.ReorderEndpoints;
 
 /// <summary>
-/// Needs docs:write plus owner access. OrderedEndpointIds lists endpoint identifiers as strings, in
+/// Needs docs:write plus admin access. OrderedEndpointIds lists endpoint identifiers as strings, in
 /// wanted order, for one snapshot.
 /// </summary>
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Owner)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record ReorderEndpointsCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

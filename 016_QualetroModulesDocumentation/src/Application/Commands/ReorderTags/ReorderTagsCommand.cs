@@ -4,11 +4,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Documentation.Application.Commands.ReorderTags;
 
 /// <summary>
-/// Needs docs:write plus owner access. OrderedTagNames gives the wanted tag sequence within one
+/// Needs docs:write plus admin access. OrderedTagNames gives the wanted tag sequence within one
 /// spec snapshot.
 /// </summary>
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Owner)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record ReorderTagsCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

@@ -1,10 +1,7 @@
 using MediatR;
 using Qualetro.Modules.Documentation.Domain.Entities;
-using Qualetro.Modules.Documentation.Domain.Repositories;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
-using Qualetro.Shared.Types;
-using Qualetro.Shared.Utilities;
 
 namespace Qualetro.Modules.Documentation.Application.Commands.ReorderTreeItems
 {
@@ -12,7 +9,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.ReorderTreeItems
     /// Reorders items (folders and pages) within a given parent scope.
     /// </summary>
     [RequirePermission("docs:write")]
-    [RequireProjectAccess(TeamProjectRole.Developer)]
+    [RequireProjectAccess(TeamProjectRole.Editor)]
     public record ReorderTreeItemsCommand(
         Guid ProjectPublicId,
         Guid DocumentationPublicId,

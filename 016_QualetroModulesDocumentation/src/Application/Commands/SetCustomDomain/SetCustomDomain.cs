@@ -1,17 +1,15 @@
 using MediatR;
-using Qualetro.Modules.Documentation.Domain.Repositories;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
-using Qualetro.Shared.Types;
 
 namespace Qualetro.Modules.Documentation.Application.Commands.SetCustomDomain
 {
     /// <summary>
     /// Attaches a custom domain to a documentation portal. Needs the portal-management permission
-    /// and Developer access to the project that ProjectPublicId names.
+    /// and Editor access to the project that ProjectPublicId names.
     /// </summary>
     [RequirePermission("docs:manage-portal")]
-    [RequireProjectAccess(TeamProjectRole.Developer)]
+    [RequireProjectAccess(TeamProjectRole.Editor)]
     public record SetCustomDomainCommand(
         Guid ProjectPublicId,
         Guid DocumentationPublicId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.UpdateDocPage;
 /// between them, so positional callers must keep this parameter order.
 /// </summary>
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateDocPageCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

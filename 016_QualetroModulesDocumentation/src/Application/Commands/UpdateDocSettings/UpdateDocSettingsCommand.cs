@@ -11,7 +11,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.UpdateDocSettings;
 /// public ids, not the numeric ModifiedByUserId form.
 /// </summary>
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateDocSettingsCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.UpdateDocSnippet;
 /// skips the concurrency token.
 /// </summary>
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateDocSnippetCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

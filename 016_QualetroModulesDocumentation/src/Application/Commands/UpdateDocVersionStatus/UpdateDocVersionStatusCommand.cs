@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.UpdateDocVersionSt
 /// and a non-null ExpectedRowVersion guards against concurrent edits to this version.
 /// </summary>
 [RequirePermission("docs:publish")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateDocVersionStatusCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

@@ -10,7 +10,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.UpdateDocVersionVi
 /// concurrent-edit check, and a non-null one guards against another update to this version.
 /// </summary>
 [RequirePermission("docs:manage-portal")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateDocVersionVisibilityCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

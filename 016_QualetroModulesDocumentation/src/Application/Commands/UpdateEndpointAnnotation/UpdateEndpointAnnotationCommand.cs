@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.UpdateEndpointAnno
 /// carries no row version, so it cannot detect concurrent edits.
 /// </summary>
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateEndpointAnnotationCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.Documentation.Application.Commands.UploadDocImage;
 /// The command carries an open stream, so it should be handled once and not retried after reading.
 /// </summary>
 [RequirePermission("docs:write")]
-[RequireProjectAccess(TeamProjectRole.Write)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UploadDocImageCommand(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

@@ -8,5 +8,5 @@ namespace Qualetro.Modules.Documentation.Application.Commands.VerifyCustomDomain
 /// Both attributes must pass: the caller needs the portal permission and write role on the project.
 /// </summary>
 [RequirePermission("docs:manage-portal")]
-[RequireProjectAccess(TeamProjectRole.Write)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record VerifyCustomDomainCommand(Guid ProjectPublicId, Guid DocumentationPublicId, long ModifiedByUserId) : ICommand<VerifyCustomDomainResult>;

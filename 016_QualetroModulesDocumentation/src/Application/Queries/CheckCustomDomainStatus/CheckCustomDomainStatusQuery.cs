@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Documentation.Application.Queries.CheckCustomDomainSt
 /// Query to check the verification status of a pending custom domain target.
 /// </summary>
 [RequirePermission("docs:manage-portal")]
-[RequireProjectAccess(TeamProjectRole.Owner)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record CheckCustomDomainStatusQuery(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Documentation.Application.Queries.GetDocPageDetail;
 /// permission.
 /// </summary>
 [RequireProjectAccess]
-[RequirePermission(DocumentationPermissions.DocsRead)]
+[RequirePermission(Permissions.DocsRead)]
 public record GetDocPageDetailQuery(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

@@ -8,7 +8,7 @@ namespace Qualetro.Modules.Documentation.Application.Queries.GetDocPageRevisions
 /// project access plus documentation read permission.
 /// </summary>
 [RequireProjectAccess]
-[RequirePermission(DocumentationPermissions.DocsRead)]
+[RequirePermission(Permissions.DocsRead)]
 public record GetDocPageRevisionDetailQuery(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

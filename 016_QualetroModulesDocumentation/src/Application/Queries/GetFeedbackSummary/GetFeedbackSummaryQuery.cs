@@ -8,13 +8,13 @@ namespace Qualetro.Modules.Documentation.Application.Queries.GetFeedbackSummary;
 ///
 /// AUTHORIZATION FILTERS:
 /// - RequirePermission    :  docs:manage-portal
-/// - RequireProjectAccess :  TeamMember role on the project
+/// - RequireProjectAccess :  Viewer role on the project
 /// - ProjectPublicId      :  is the project for which project role is checked
 /// - DocumentationPublicId:  is the target documentation
 /// - OrganizationId       :  is the organization owning the project
 /// </summary>
 [RequirePermission("docs:manage-portal")]
-[RequireProjectAccess(TeamProjectRole.TeamMember)]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetFeedbackSummaryQuery(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.Documentation.Application.Queries.GetPageFeedback;
 /// Callers need both project membership and the docs:manage-portal permission. Each null filter is
 /// left unapplied, and Page is 1-based with a default of 20 rows per page.
 /// </summary>
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 [RequirePermission("docs:manage-portal")]
 public record GetPageFeedbackQuery(
     Guid ProjectPublicId,

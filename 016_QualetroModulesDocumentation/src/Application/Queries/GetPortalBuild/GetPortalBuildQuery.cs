@@ -4,11 +4,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Documentation.Application.Queries.GetPortalBuild;
 
 /// <summary>
-/// Needs the portal-management permission plus any access to the project; TeamProjectRole.None sets
-/// no minimum team role.
+/// Needs the portal-management permission plus any access to the project; TeamProjectRole.Viewer, the lowest role,
+/// is the minimum team role.
 /// </summary>
 [RequirePermission("docs:manage-portal")]
-[RequireProjectAccess(TeamProjectRole.None)]
+[RequireProjectAccess(TeamProjectRole.Viewer)]
 public record GetPortalBuildQuery(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,

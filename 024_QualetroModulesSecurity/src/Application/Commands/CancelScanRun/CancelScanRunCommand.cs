@@ -7,10 +7,10 @@ namespace Qualetro.Modules.Security.Application.Commands.CancelScanRun;
 
 /// <summary>
 /// Cancels an in-flight ScanRun. Requires security:execute permission and at least
-/// Member access to the project.
+/// Editor access to the project.
 /// </summary>
 [RequirePermission("security:execute")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CancelScanRunCommand(
     long OrganizationId,
     Guid ProjectPublicId,

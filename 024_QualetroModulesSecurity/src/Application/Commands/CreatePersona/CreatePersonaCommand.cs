@@ -7,10 +7,10 @@ namespace Qualetro.Modules.Security.Application.Commands.CreatePersona;
 
 /// <summary>
 /// Creates a SecurityPersona for a project. Requires security:write permission and at least
-/// Member access to the project.
+/// Editor access to the project.
 /// </summary>
 [RequirePermission("security:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreatePersonaCommand(
     // Required by pipeline behaviors (tenant isolation + IProjectScoped filter)
     long OrganizationId,

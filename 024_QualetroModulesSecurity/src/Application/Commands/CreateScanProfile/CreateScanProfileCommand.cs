@@ -8,10 +8,10 @@ namespace Qualetro.Modules.Security.Application.Commands.CreateScanProfile;
 
 /// <summary>
 /// Creates a new ScanProfile for a project. Requires security:write permission and at least
-/// Member access to the project.
+/// Editor access to the project.
 /// </summary>
 [RequirePermission("security:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record CreateScanProfileCommand(
     // Required by pipeline behaviors (tenant isolation + IProjectScoped filter)
     long OrganizationId,

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.Security.Application.Commands.EnqueueScanRun;
 /// run as a ScanRunDto.
 /// </summary>
 [RequirePermission("security:execute")]
-[RequireProjectAccess(TeamProjectRole.Lead)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record EnqueueScanRunCommand(
     long OrganizationId,
     Guid ProjectPublicId,

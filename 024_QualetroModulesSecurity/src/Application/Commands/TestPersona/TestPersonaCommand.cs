@@ -5,11 +5,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Security.Application.Commands.TestPersona;
 
 /// <summary>
-/// Asks only for security:read, yet still requires the Lead role. ProbePath is the endpoint probed
+/// Asks only for security:read, yet still requires the Admin role. ProbePath is the endpoint probed
 /// as this persona within the given environment.
 /// </summary>
 [RequirePermission("security:read")]
-[RequireProjectAccess(TeamProjectRole.Lead)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public record TestPersonaCommand(
     long   OrganizationId,
     Guid   ProjectPublicId,

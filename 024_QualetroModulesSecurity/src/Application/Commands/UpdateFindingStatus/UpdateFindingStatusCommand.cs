@@ -6,11 +6,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Security.Application.Commands.UpdateFindingStatus;
 
 /// <summary>
-/// Needs the security:write permission and the Lead project role. The finding is identified by
+/// Needs the security:write permission and the Admin project role. The finding is identified by
 /// FindingPublicId, and the updated finding comes back as a SecurityFindingDto.
 /// </summary>
 [RequirePermission("security:write")]
-[RequireProjectAccess(TeamProjectRole.Lead)]
+[RequireProjectAccess(TeamProjectRole.Admin)]
 public sealed record UpdateFindingStatusCommand(
     long OrganizationId,
     Guid ProjectPublicId,

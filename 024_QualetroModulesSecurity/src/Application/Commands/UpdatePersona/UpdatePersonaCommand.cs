@@ -15,7 +15,7 @@ namespace Qualetro.Modules.Security.Application.Commands.UpdatePersona;
 /// <param name="AuthConfigJson">Updated JSON string describing auth headers and tokens.</param>
 /// <param name="ModifierUserId">Numeric ID of the updating user.</param>
 [RequirePermission("security:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdatePersonaCommand(
     long OrganizationId,
     Guid ProjectPublicId,

@@ -30,7 +30,7 @@ namespace Qualetro.Modules.Security.Application.Commands.UpdateScanProfile;
 /// <param name="FuzzingIntensity">Updated fuzzing intensity level.</param>
 /// <param name="ModifierUserId">Numeric ID of the updating user.</param>
 [RequirePermission("security:write")]
-[RequireProjectAccess(TeamProjectRole.Member)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public record UpdateScanProfileCommand(
     long OrganizationId,
     Guid ProjectPublicId,
