@@ -47,3 +47,47 @@ public record WebhookDeliveryDto(
 public record WebhookDeliveryListDto(
     IReadOnlyList<WebhookDeliveryDto> Items,
     int TotalCount);
+
+/// <summary>
+/// A webhook without its signing secret. Scope is "organization" or "project"; ProjectId is the
+/// project's public id for project webhooks.
+/// </summary>
+public record WebhookDto(
+    Guid Id,
+    string Name,
+    string? Description,
+    string Url,
+    string[] Events,
+    bool IsEnabled,
+    int MaxRetries,
+    string Scope,
+    Guid? ProjectId,
+    DateTime CreatedAt,
+    DateTime? ModifiedAt,
+    WebhookProvider? Provider);
+
+/// <summary>
+/// Same shape as WebhookDto plus the signing secret; returned only on create and on secret
+/// regeneration.
+/// </summary>
+public record WebhookDetailDto(
+    Guid Id,
+    string Name,
+    string? Description,
+    string Url,
+    string Secret,
+    string[] Events,
+    bool IsEnabled,
+    int MaxRetries,
+    string Scope,
+    Guid? ProjectId,
+    DateTime CreatedAt,
+    DateTime? ModifiedAt,
+    WebhookProvider? Provider);
+
+/// <summary>
+/// TotalCount counts every matching webhook, so it can exceed Items.Count.
+/// </summary>
+public record WebhookListDto(
+    IReadOnlyList<WebhookDto> Items,
+    int TotalCount);

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Commands.ArchiveSpecDepend
 /// renaming that property breaks the check; the caller needs Editor role and catalog:write.
 /// </summary>
 [RequireProjectAccessVia(
-    ProjectScopedResource.Spec,
+    ProjectScopedResource.ApiSpecification,
     "SpecPublicId",
     TeamProjectRole.Editor)]
 [RequirePermission("catalog:write")]

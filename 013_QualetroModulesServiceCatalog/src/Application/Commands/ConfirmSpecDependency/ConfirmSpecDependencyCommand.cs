@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Commands.ConfirmSpecDepend
 /// against the owning Spec given by <see cref="SpecPublicId"/>.
 /// </summary>
 [RequirePermission("catalog:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Spec, "SpecPublicId", TeamProjectRole.Owner)]
+[RequireProjectAccessVia(ProjectScopedResource.ApiSpecification, "SpecPublicId", TeamProjectRole.Editor)]
 public record ConfirmSpecDependencyCommand(
     long OrganizationId,
     Guid SpecPublicId,                   // owning Spec

@@ -11,7 +11,7 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Commands.CreateSpecDepende
 /// (<see cref="ExternalServicePublicId"/>).
 /// </summary>
 [RequirePermission("catalog:write")]
-[RequireProjectAccessVia(ProjectScopedResource.Spec, "SpecPublicId", TeamProjectRole.Owner)]
+[RequireProjectAccessVia(ProjectScopedResource.ApiSpecification, "SpecPublicId", TeamProjectRole.Editor)]
 public record CreateSpecDependencyCommand(
     long OrganizationId,
     Guid SpecPublicId,                   // source (owning) Spec

@@ -8,11 +8,11 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Commands.RecalculateSpecSc
 /// Recalculates the scorecard of a single <c>ServiceSpec</c>.
 ///
 /// Access is resolved through the spec's parent project (see <see cref="RequireProjectAccessViaAttribute"/>,
-/// <see cref="ProjectScopedResource.ServiceSpec"/>) using SpecPublicId.
+/// <see cref="ProjectScopedResource.ApiSpecification"/>) using SpecPublicId.
 /// </summary>
 [RequirePermission("catalog:write")]
 [RequireProjectAccessVia(
-    ProjectScopedResource.ServiceSpec,
+    ProjectScopedResource.ApiSpecification,
     "SpecPublicId",
     TeamProjectRole.Editor)]
 public record RecalculateSpecScorecardCommand(long OrganizationId, Guid SpecPublicId)

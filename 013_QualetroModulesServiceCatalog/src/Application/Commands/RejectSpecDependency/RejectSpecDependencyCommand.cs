@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Commands.RejectSpecDepende
 /// </summary>
 [RequirePermission("catalog:write")]
 [RequireProjectAccessVia(
-    ProjectScopedResource.ServiceSpec,
+    ProjectScopedResource.ApiSpecification,
     "SpecPublicId",
     TeamProjectRole.Editor)]
 public record RejectSpecDependencyCommand(

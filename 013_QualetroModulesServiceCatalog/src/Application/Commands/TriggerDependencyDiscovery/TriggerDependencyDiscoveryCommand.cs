@@ -6,11 +6,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ServiceCatalog.Application.Commands.TriggerDependencyDiscovery;
 
 /// <summary>
-/// Needs catalog write permission and Maintainer role on the project given directly by
+/// Needs catalog write permission and Editor role on the project given directly by
 /// ProjectPublicId, which the IProjectScoped interface exposes.
 /// </summary>
 [RequirePermission("catalog:write")]
-[RequireProjectAccess(TeamProjectRole.Maintainer)]
+[RequireProjectAccess(TeamProjectRole.Editor)]
 public sealed record TriggerDependencyDiscoveryCommand(
     long OrganizationId,
     Guid ProjectPublicId,

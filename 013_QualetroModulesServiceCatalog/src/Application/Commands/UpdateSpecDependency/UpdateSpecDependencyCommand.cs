@@ -7,11 +7,11 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ServiceCatalog.Application.Commands.UpdateSpecDependency;
 
 /// <summary>
-/// Needs catalog write permission and Maintainer role on the project that owns the spec, which is
-/// located by resolving the SpecPublicId value through the spec dependency resource.
+/// Needs catalog write permission and Editor role on the project that owns the spec, which is
+/// located by resolving the SpecPublicId value through the API specification resource.
 /// </summary>
 [RequirePermission("catalog:write")]
-[RequireProjectAccessVia(ProjectScopedResource.SpecDependency, "SpecPublicId", TeamProjectRole.Maintainer)]
+[RequireProjectAccessVia(ProjectScopedResource.ApiSpecification, "SpecPublicId", TeamProjectRole.Editor)]
 public record UpdateSpecDependencyCommand(
     long OrganizationId,
     Guid SpecPublicId,

@@ -16,7 +16,7 @@ public record SpecEndpointChangeInput(
 /// Analyzes the impact of planned endpoint changes across one spec, and requires access to its
 /// project.
 /// </summary>
-[RequirePermission(TeamProjectPermissions.CatalogRead)]
+[RequirePermission(Permissions.CatalogRead)]
 [RequireProjectAccess]
 public record AnalyzeSpecImpactQuery(
     long OrganizationId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetDependencyDisco
 /// <summary>
 /// Project-scoped, so project access is checked as well as catalog read permission.
 /// </summary>
-[RequirePermission(TeamProjectPermissions.CatalogRead)]
+[RequirePermission(Permissions.CatalogRead)]
 [RequireProjectAccess]
 public sealed record GetDependencyDiscoveryRunsQuery(
     long OrganizationId,

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetExternalService
 /// <summary>
 /// Carries both the internal and the public organization id, so a handler can use either one.
 /// </summary>
-[RequirePermission(TeamProjectPermissions.CatalogRead)]
+[RequirePermission(Permissions.CatalogRead)]
 public record GetExternalServicesQuery(
     long OrganizationId,
     Guid OrganizationPublicId

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetHealthAnalysis;
 /// <summary>
 /// Health analysis covers a whole organization, identified by its internal id.
 /// </summary>
-[RequirePermission(TeamProjectPermissions.CatalogRead)]
+[RequirePermission(Permissions.CatalogRead)]
 public record GetHealthAnalysisQuery(
     long OrganizationId
 ) : IQuery<HealthAnalysisDto>;

@@ -7,5 +7,5 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetKnownExternalSe
 /// <summary>
 /// Takes no parameters, so every caller with catalog read gets the same curated list.
 /// </summary>
-[RequirePermission(TeamProjectPermissions.CatalogRead)]
+[RequirePermission(Permissions.CatalogRead)]
 public record GetKnownExternalServiceCatalogQuery : IQuery<IReadOnlyList<KnownExternalServiceEntryDto>>;

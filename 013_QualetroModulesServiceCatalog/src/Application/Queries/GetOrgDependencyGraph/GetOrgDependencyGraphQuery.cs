@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetOrgDependencyGr
 /// Asks for the organization's dependency graph, optionally filtered by team, criticality and
 /// external services, or rooted at a project or spec.
 /// </summary>
-[RequirePermission(TeamProjectPermissions.CatalogRead)]
+[RequirePermission(Permissions.CatalogRead)]
 public record GetOrgDependencyGraphQuery(
     long OrganizationId,
     Guid? TeamPublicId,

@@ -8,6 +8,6 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetProjectHealthSc
 /// Needs catalog read permission and access to ProjectPublicId, which IProjectScoped provides to
 /// the access check.
 /// </summary>
-[RequirePermission(SharedPermissions.Catalog.Read)]
+[RequirePermission(Permissions.CatalogRead)]
 [RequireProjectAccess]
 public record GetProjectHealthScoreQuery(long OrganizationId, Guid ProjectPublicId) : IQuery<ProjectHealthScoreDto>, IProjectScoped;

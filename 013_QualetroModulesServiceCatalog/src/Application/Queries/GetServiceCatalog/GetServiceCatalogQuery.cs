@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetServiceCatalog;
 /// Only catalog read permission is required here, with no project access check, since the list
 /// spans projects. Null filters are not applied; SortBy and SortOrder are free strings.
 /// </summary>
-[RequirePermission(SharedPermissions.Catalog.Read)]
+[RequirePermission(Permissions.CatalogRead)]
 public record GetServiceCatalogQuery(
     long OrganizationId,
     Guid? TeamPublicId,

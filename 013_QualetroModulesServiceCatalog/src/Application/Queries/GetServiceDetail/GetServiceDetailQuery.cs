@@ -8,6 +8,6 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetServiceDetail;
 /// Access is checked against ProjectPublicId directly, which IProjectScoped exposes, rather than
 /// through another resource.
 /// </summary>
-[RequirePermission(SharedPermissions.Catalog.Read)]
+[RequirePermission(Permissions.CatalogRead)]
 [RequireProjectAccess]
 public record GetServiceDetailQuery(long OrganizationId, Guid ProjectPublicId) : IQuery<ServiceDetailDto>, IProjectScoped;

@@ -9,6 +9,6 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetSpecDependencie
 /// Project access is checked via the spec in SpecPublicId, whose name must match this string. A
 /// null Status applies no status filter.
 /// </summary>
-[RequirePermission(SharedPermissions.Catalog.Read)]
-[RequireProjectAccessVia(ProjectScopedResource.Spec, "SpecPublicId")]
+[RequirePermission(Permissions.CatalogRead)]
+[RequireProjectAccessVia(ProjectScopedResource.ApiSpecification, "SpecPublicId")]
 public record GetSpecDependenciesQuery(long OrganizationId, Guid SpecPublicId, DependencyStatus? Status = null) : IQuery<IReadOnlyList<SpecDependencyDto>>;

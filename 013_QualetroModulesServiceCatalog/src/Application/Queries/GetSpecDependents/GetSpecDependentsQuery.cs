@@ -8,6 +8,6 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetSpecDependents;
 /// Project access is resolved through the spec named by SpecPublicId, so renaming that property
 /// breaks the check; returns the specs that depend on this one.
 /// </summary>
-[RequirePermission(SharedPermissions.Catalog.Read)]
-[RequireProjectAccessVia(ProjectScopedResource.Spec, "SpecPublicId")]
+[RequirePermission(Permissions.CatalogRead)]
+[RequireProjectAccessVia(ProjectScopedResource.ApiSpecification, "SpecPublicId")]
 public record GetSpecDependentsQuery(long OrganizationId, Guid SpecPublicId) : IQuery<IReadOnlyList<SpecDependencyDto>>;

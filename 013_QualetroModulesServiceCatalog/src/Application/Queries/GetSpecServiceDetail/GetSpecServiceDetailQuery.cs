@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ServiceCatalog.Application.Queries.GetSpecServiceDeta
 /// SpecPublicId, not through OrganizationId.
 /// </summary>
 [RequirePermission("catalog:read")]
-[RequireProjectAccessVia(ProjectScopedResource.Spec, nameof(SpecPublicId))]
+[RequireProjectAccessVia(ProjectScopedResource.ApiSpecification, nameof(SpecPublicId))]
 public record GetSpecServiceDetailQuery(
     long OrganizationId,
     Guid SpecPublicId)
