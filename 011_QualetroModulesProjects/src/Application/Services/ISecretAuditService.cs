@@ -15,5 +15,5 @@ public interface ISecretAuditService
         SecretAuditAction action,
         string variableKey,
         VariableScope scope,
-        CancellationToken ct = default);
+        CancellationToken cancellationToken = default);
 }

@@ -17,5 +17,5 @@ public interface IVariableResolutionService
         long environmentId,
         long? userId,
         bool includeSecrets = false,
-        CancellationToken ct = default);
+        CancellationToken cancellationToken = default);
 }
