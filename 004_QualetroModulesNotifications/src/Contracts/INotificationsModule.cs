@@ -19,9 +19,9 @@ public interface INotificationsModule
 
     /// <summary>
     /// Takes the same verification token as SendEmailVerificationAsync, so the welcome mail can
-    /// carry the link too.
+    /// carry the link too; a null token means the address is already verified (welcome only).
     /// </summary>
-    Task SendWelcomeAsync(string recipientEmail, string recipientName, string verificationToken, CancellationToken cancellationToken = default);
+    Task SendWelcomeAsync(string recipientEmail, string? recipientName, string? verificationToken, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Unlike the other sends, no recipient name is taken; the invite is addressed by email alone.

@@ -5,8 +5,8 @@ namespace Qualetro.Shared.Enums;
 /// </summary>
 public enum DocVisibility
 {
-    /// <summary>Members of the organization only.</summary>
-    Internal = 0,
+    /// <summary>Members of the organization only ("internal" in the MCP portal tools).</summary>
+    Private = 0,
 
     /// <summary>Anyone, through the public docs portal.</summary>
     Public = 1,

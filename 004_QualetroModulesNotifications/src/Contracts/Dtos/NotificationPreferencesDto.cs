@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace Qualetro.Modules.Notifications.Contracts.Dtos;
 
 /// <summary>
@@ -10,14 +8,7 @@ public record CategoryPreferenceDto(
     string Category,
     bool InAppEnabled,
     bool EmailEnabled,
-    bool IsCustomized)
-{
-    /// <summary>
-    /// The same flag as IsCustomized, under the name the MCP tools read.
-    /// </summary>
-    [JsonIgnore]
-    public bool IsUserOverride => IsCustomized;
-}
+    bool IsCustomized);
 
 /// <summary>
 /// A user's settings for every category, in NotificationCategory.All order.

@@ -35,6 +35,9 @@ public class WaitlistEntry : AuditableEntity
     /// <summary>When clicking the verification link succeeded. Null while still pending.</summary>
     public DateTime? ConfirmedAt { get; private set; }
 
+    /// <summary>True once the verification link has been used (ConfirmedAt is set).</summary>
+    public bool IsConfirmed => ConfirmedAt.HasValue;
+
     /// <summary>Client IP captured at signup.</summary>
     public string? SignupIp { get; private set; }
 

@@ -1,3 +1,4 @@
+using Qualetro.Modules.Projects.Domain.Enums;
 using Qualetro.Shared.Abstractions;
 using Qualetro.Shared.Text;
 
@@ -13,6 +14,7 @@ public class Project : AuditableEntity, ISoftDeletable, ITenantEntity
     public string Name { get; private set; } = null!;
     public string Slug { get; private set; } = null!;
     public string? Description { get; private set; }
+    public ProjectType Type { get; private set; } = ProjectType.Standard;
 
     public bool IsDeleted { get; private set; }
     public DateTime? DeletedAt { get; private set; }

@@ -1,5 +1,3 @@
-using Qualetro.Modules.Dashboard.Domain;
-
 namespace Qualetro.Modules.Dashboard.Contracts.Dtos;
 
 /// <summary>
