@@ -18,9 +18,10 @@ public interface IProjectsModule
     Task<string?> GetProjectNameAsync(long organizationId, long projectId, CancellationToken cancellationToken = default);
     /// <summary>
     /// injectBaseUrl adds the environment's base URL to the returned variables; secrets are
-    /// excluded unless includeSecrets is true.
+    /// excluded unless includeSecrets is true. Returns null when the project or the environment is
+    /// not found.
     /// </summary>
-    Task<IReadOnlyList<EnvironmentVariableDto>> GetEnvironmentVariablesInProjectAsync(
+    Task<IReadOnlyList<EnvironmentVariableDto>?> GetEnvironmentVariablesInProjectAsync(
         Guid projectPublicId,
         Guid environmentPublicId,
         bool includeSecrets = false,

@@ -63,6 +63,14 @@ public class ApiKey : AuditableEntity, ISoftDeletable, ITenantEntity
         }
     }
 
+    /// <summary>
+    /// Usable for authentication: not revoked, not deleted and not past its expiry.
+    /// </summary>
+    public bool IsValid() => !IsRevoked && !IsDeleted && (ExpiresAt is null || ExpiresAt > DateTime.UtcNow);
+
+    /// <summary>Stamps LastUsedAt after a successful authentication with the key.</summary>
+    public void UpdateLastUsed() => LastUsedAt = DateTime.UtcNow;
+
     public void Revoke()
     {
         if (IsRevoked)

@@ -1,9 +1,12 @@
+using Microsoft.EntityFrameworkCore;
+
 namespace Qualetro.Modules.Identity.Domain.Entities;
 
 /// <summary>
 /// Link between a <see cref="ScimGroup"/> and an <see cref="Entities.OrganizationMember"/>; the
 /// pair is the key.
 /// </summary>
+[PrimaryKey(nameof(ScimGroupId), nameof(OrganizationMemberId))]
 public class ScimGroupMember
 {
     public long ScimGroupId { get; private set; }

@@ -51,6 +51,9 @@ public class User : AuditableEntity
     public static User Create(string auth0Sub, string email, string? name, string? picture, RegionCode region)
         => Create(auth0Sub, email, name, picture, region, isEmailVerified: false, preferredTimeZone: null);
 
+    /// <summary>Records the first successful email verification; later calls keep that time.</summary>
+    public void MarkEmailVerified() => EmailVerifiedAt ??= DateTime.UtcNow;
+
     public void CompleteOnboarding() => HasCompletedOnboarding = true;
 
     public void UpdateProfile(string? name, string? avatarUrl)

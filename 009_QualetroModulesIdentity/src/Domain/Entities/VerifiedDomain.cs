@@ -20,6 +20,9 @@ public class VerifiedDomain : AuditableEntity, ISoftDeletable, ITenantEntity
     public DateTime? VerifiedAt { get; private set; }
     public bool SsoRequired { get; private set; }
 
+    /// <summary>The SSO connection that sign-in under this domain must use while SSO is required.</summary>
+    public long? SsoConnectionId { get; private set; }
+
     public bool IsDeleted { get; private set; }
     public DateTime? DeletedAt { get; private set; }
     public long? DeletedBy { get; private set; }
@@ -42,7 +45,12 @@ public class VerifiedDomain : AuditableEntity, ISoftDeletable, ITenantEntity
 
     public void MarkVerified() => VerifiedAt ??= DateTime.UtcNow;
 
-    public void SetSsoRequired(bool ssoRequired) => SsoRequired = ssoRequired;
+    /// <summary>Turning SSO off also drops the connection link.</summary>
+    public void SetSsoRequired(bool ssoRequired, long? ssoConnectionId = null)
+    {
+        SsoRequired = ssoRequired;
+        SsoConnectionId = ssoRequired ? ssoConnectionId : null;
+    }
 
     public void Delete(long? userId = null)
     {
