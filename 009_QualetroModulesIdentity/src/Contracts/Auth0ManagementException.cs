@@ -12,8 +12,8 @@ public class Auth0ManagementException : Exception
     /// </summary>
     public int? StatusCode { get; }
 
-    public Auth0ManagementException(string message, int? statusCode = null, Exception? inner = null)
-        : base(message, inner)
+    public Auth0ManagementException(string message, int? statusCode = null, Exception? innerException = null)
+        : base(message, innerException)
     {
         // Status is optional and defaults to null.
         StatusCode = statusCode;
