@@ -10,6 +10,7 @@ using Qualetro.Modules.Identity.Infrastructure.Handlers.Scim;
 using Qualetro.Modules.Identity.Infrastructure.Services;
 using Qualetro.Modules.Identity.Infrastructure.Services.Scim;
 using Qualetro.Shared.Authorization;
+using Qualetro.Shared.Configuration;
 using Qualetro.Shared.Data;
 using Qualetro.Shared.Tenancy;
 
@@ -72,6 +73,11 @@ public static class IdentityInfrastructureExtensions
         // Typed client: the factory supplies a managed HttpClient, and the service is transient
         // rather than scoped.
         services.AddHttpClient<IAuth0ManagementService, Auth0ManagementService>();
+
+        // SSO rollout gates read by CreateSsoConnectionCommandHandler; a missing section leaves
+        // the defaults.
+        services.AddOptions<SsoFeatureFlagOptions>()
+            .BindConfiguration(SsoFeatureFlagOptions.SectionName);
 
         // SCIM 2.0 provisioning
         services.AddSingleton<IScimTokenGenerator, ScimTokenGenerator>();

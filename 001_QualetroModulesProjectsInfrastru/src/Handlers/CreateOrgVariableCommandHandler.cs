@@ -55,7 +55,7 @@ public class CreateOrgVariableCommandHandler : ICommandHandler<CreateOrgVariable
 
         if (request.IsSecret)
         {
-            await _auditService.LogAsync(request.UserId, request.OrganizationId, null, SecretAuditAction.Created, request.Key, VariableScope.Org, cancellationToken);
+            await _auditService.LogAsync(request.UserId, request.OrganizationId, null, SecretAuditAction.Created, request.Key, VariableScope.Organization, cancellationToken);
         }
 
         return new OrgVariableDto(

@@ -356,18 +356,17 @@ public class CreateProjectCommandHandler : ICommandHandler<CreateProjectCommand,
         // "200" is the only status accepted for the health step.
         var healthStep = new SeedStepDto(
             Order: 1,
-            Type: SeedStepType.Http,
-            HttpMethod: "GET",
-            Endpoint: "/health",
-            Headers: null,
-            Payload: null,
-            FixtureReference: null,
-            FixtureField: null,
-            ExpectedStatusCode: "200",
-            CreateVariable: null,
+            Type: SeedStepType.HttpRequest,
+            Method: "GET",
+            Url: "/health",
+            HeadersJson: null,
+            BodyJson: null,
+            LoopFixturePath: null,
+            LoopVariableName: null,
+            ExpectedStatusCodes: "200",
+            CaptureToVariables: null,
             DelayMs: null,
-            SqlConnectionId: null,
-            LuaScript: null);
+            TestCasePublicId: null);
 
         await _sender.Send(new CreateSeedCommand(
             request.OrganizationId, projectPublicId,
@@ -585,18 +584,17 @@ public class CreateProjectCommandHandler : ICommandHandler<CreateProjectCommand,
         // Seed 1: Catalogue Setup — POSTs every pet to /pets.
         var petPostStep = new SeedStepDto(
             Order: 1,
-            Type: SeedStepType.Fixture,
-            HttpMethod: "POST",
-            Endpoint: "/pets",
-            Headers: "{\"Content-Type\":\"application/json\"}",
-            Payload: "{\"name\":\"{{pet.name}}\",\"species\":\"{{pet.species}}\",\"breed\":\"{{pet.breed}}\",\"ageYears\":{{pet.ageYears}},\"ownerId\":{{pet.ownerId}}}",
-            FixtureReference: "pets",
-            FixtureField: "pet",
-            ExpectedStatusCode: "200,201",
-            CreateVariable: null,
+            Type: SeedStepType.FixtureLoop,
+            Method: "POST",
+            Url: "/pets",
+            HeadersJson: "{\"Content-Type\":\"application/json\"}",
+            BodyJson: "{\"name\":\"{{pet.name}}\",\"species\":\"{{pet.species}}\",\"breed\":\"{{pet.breed}}\",\"ageYears\":{{pet.ageYears}},\"ownerId\":{{pet.ownerId}}}",
+            LoopFixturePath: "pets",
+            LoopVariableName: "pet",
+            ExpectedStatusCodes: "200,201",
+            CaptureToVariables: null,
             DelayMs: null,
-            SqlConnectionId: null,
-            LuaScript: null);
+            TestCasePublicId: null);
 
         // The fixture step runs once per item in "pets"; each item is bound to the name "pet",
         // which the {{pet.*}} placeholders in the payload read.
@@ -636,16 +634,15 @@ public class CreateProjectCommandHandler : ICommandHandler<CreateProjectCommand,
     private static SeedStepDto CreateOrderSeedStep(int order, int publicId, int ownerId) =>
         new(
             Order: order,
-            Type: SeedStepType.Http,
-            HttpMethod: "POST",
-            Endpoint: "/orders",
-            Headers: "{\"Content-Type\":\"application/json\"}",
-            Payload: $"{{\"externalId\":{publicId},\"ownerId\":{ownerId}}}",
-            FixtureReference: null,
-            FixtureField: null,
-            ExpectedStatusCode: "200,201",
-            CreateVariable: $"order_{publicId}_id:$.id",
+            Type: SeedStepType.HttpRequest,
+            Method: "POST",
+            Url: "/orders",
+            HeadersJson: "{\"Content-Type\":\"application/json\"}",
+            BodyJson: $"{{\"externalId\":{publicId},\"ownerId\":{ownerId}}}",
+            LoopFixturePath: null,
+            LoopVariableName: null,
+            ExpectedStatusCodes: "200,201",
+            CaptureToVariables: $"order_{publicId}_id:$.id",
             DelayMs: null,
-            SqlConnectionId: null,
-            LuaScript: null);
+            TestCasePublicId: null);
 }

@@ -40,7 +40,7 @@ public class DeleteOrgVariableCommandHandler : ICommandHandler<DeleteOrgVariable
         if (wasSecret)
         {
             var requiredUserId = _currentUser.GetRequiredUserId();
-            await _auditService.LogAsync(requiredUserId, request.OrganizationId, null, SecretAuditAction.Deleted, variableKey, VariableScope.Org, cancellationToken);
+            await _auditService.LogAsync(requiredUserId, request.OrganizationId, null, SecretAuditAction.Deleted, variableKey, VariableScope.Organization, cancellationToken);
         }
     }
 }

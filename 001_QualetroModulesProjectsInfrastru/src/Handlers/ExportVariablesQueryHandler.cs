@@ -118,7 +118,7 @@ public class ExportVariablesQueryHandler : IQueryHandler<ExportVariablesQuery, E
         {
             // This runs only after the content was built. An unsupported format throws before this
             // point, so nothing is logged for a failed export.
-            await _auditService.LogAsync(request.UserId, project.OrganizationId, project.Id, SecretAuditAction.Export, key, VariableScope.Project, cancellationToken);
+            await _auditService.LogAsync(request.UserId, project.OrganizationId, project.Id, SecretAuditAction.Exported, key, VariableScope.Project, cancellationToken);
         }
 
         // File name

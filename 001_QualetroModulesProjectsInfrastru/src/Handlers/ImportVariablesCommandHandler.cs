@@ -130,7 +130,7 @@ public class ImportVariablesCommandHandler : ICommandHandler<ImportVariablesComm
         // the changes have been stored.
         await _dbContext.SaveChangesAsync(cancellationToken);
 
-        // Only secret variables are audited, as Created or Updated, with environment scope.
+        // Only secret variables are audited, as Created or Updated, with project scope (environment variables are audited under Project).
         foreach (var (auditAction, auditKey) in secretAuditEntries)
         {
             await _auditService.LogAsync(
@@ -139,7 +139,7 @@ public class ImportVariablesCommandHandler : ICommandHandler<ImportVariablesComm
                 projectId: project.Id,
                 action: auditAction,
                 variableKey: auditKey,
-                scope: VariableScope.Environment,
+                scope: VariableScope.Project,
                 cancellationToken: cancellationToken);
         }
 

@@ -83,7 +83,7 @@ public class RevealPersonalVariableQueryHandler : IQueryHandler<RevealPersonalVa
                 userId: request.UserId,
                 organizationId: project.OrganizationId,
                 projectId: project.Id,
-                action: SecretAuditAction.RevealedPersonal,
+                action: SecretAuditAction.Revealed,
                 variableKey: variable.Key,
                 scope: VariableScope.Personal,
                 cancellationToken: cancellationToken);

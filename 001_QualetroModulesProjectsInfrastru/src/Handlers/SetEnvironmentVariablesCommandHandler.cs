@@ -111,13 +111,13 @@ public class SetEnvironmentVariablesCommandHandler
                 {
                     // A secret with a newly supplied value is logged as an update. A secret sent
                     // back as the mask is not logged, because its ciphertext is kept unchanged.
-                    auditEntries.Add((SecretAuditAction.SecretUpdated, item.Key));
+                    auditEntries.Add((SecretAuditAction.Updated, item.Key));
                 }
                 else if (wasSecret && !item.IsSecret)
                 {
                     // A secret turned into a plain variable has its value decrypted and stored
-                    // readable, so this is logged as an access.
-                    auditEntries.Add((SecretAuditAction.SecretAccessed, item.Key));
+                    // readable, so this is logged as unsecured.
+                    auditEntries.Add((SecretAuditAction.Unsecured, item.Key));
                 }
             }
             else
@@ -136,7 +136,7 @@ public class SetEnvironmentVariablesCommandHandler
 
                 if (item.IsSecret)
                 {
-                    auditEntries.Add((SecretAuditAction.SecretCreated, item.Key));
+                    auditEntries.Add((SecretAuditAction.Created, item.Key));
                 }
             }
         }
@@ -149,7 +149,7 @@ public class SetEnvironmentVariablesCommandHandler
             _dbContext.EnvironmentVariables.Remove(existing);
             if (existing.IsSecret)
             {
-                auditEntries.Add((SecretAuditAction.SecretDeleted, existing.Key));
+                auditEntries.Add((SecretAuditAction.Deleted, existing.Key));
             }
         }
 

@@ -69,7 +69,7 @@ public class UpdateOrgVariableCommandHandler : ICommandHandler<UpdateOrgVariable
         {
             await _auditService.LogAsync(
                 request.UserId, request.OrganizationId, null,
-                SecretAuditAction.Converted, variable.Key, VariableScope.Organization, cancellationToken);
+                SecretAuditAction.Unsecured, variable.Key, VariableScope.Organization, cancellationToken);
         }
 
         return new OrgVariableDto(

@@ -79,7 +79,7 @@ public class UpdatePersonalVariableCommandHandler : ICommandHandler<UpdatePerson
                     request.UserId,
                     project.OrganizationId,
                     project.Id,
-                    SecretAuditAction.Modified,
+                    SecretAuditAction.Updated,
                     variable.Key,
                     VariableScope.Personal,
                     cancellationToken);
@@ -91,7 +91,7 @@ public class UpdatePersonalVariableCommandHandler : ICommandHandler<UpdatePerson
                 request.UserId,
                 project.OrganizationId,
                 project.Id,
-                SecretAuditAction.Converted,
+                SecretAuditAction.Unsecured,
                 variable.Key,
                 VariableScope.Personal,
                 cancellationToken);

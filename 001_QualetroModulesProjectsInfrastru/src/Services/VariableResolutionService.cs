@@ -90,7 +90,7 @@ public class VariableResolutionService : IVariableResolutionService
 
         foreach (var v in envVars)
         {
-            resolved[v.Key] = new ResolvedVariableDto(v.Key, GetValue(v.IsSecret, v.Value), v.IsSecret, VariableScope.Environment.ToString().ToLowerInvariant(), v.PublicId);
+            resolved[v.Key] = new ResolvedVariableDto(v.Key, GetValue(v.IsSecret, v.Value), v.IsSecret, VariableScope.Project.ToString().ToLowerInvariant(), v.PublicId);
         }
 
         foreach (var v in personalVars)

@@ -35,8 +35,8 @@ public class MonitoringPrompts
 
         // One query per status, since each query takes a single status. Each is capped at 100, so
         // at most 200 incidents reach the prompt.
-        var open = await mediator.Send(new GetIncidentsQuery(orgId, MonitorPublicId: monitorGuid, Status: "Open", PageSize: 100), cancellationToken);
-        var acknowledged = await mediator.Send(new GetIncidentsQuery(orgId, MonitorPublicId: monitorGuid, Status: "Acknowledged", PageSize: 100), cancellationToken);
+        var open = await mediator.Send(new GetIncidentsQuery(orgId, MonitorPublicId: monitorGuid, Status: "Open", Take: 100), cancellationToken);
+        var acknowledged = await mediator.Send(new GetIncidentsQuery(orgId, MonitorPublicId: monitorGuid, Status: "Acknowledged", Take: 100), cancellationToken);
 
         // Open and acknowledged incidents are merged into one list, newest StartedAt first
         // regardless of status.

@@ -37,11 +37,11 @@ public class OnboardingPrompts
         var project = await mediator.Send(new GetProjectByIdQuery(resolvedProjectId, userId), cancellationToken);
         // At most 10 specs are listed, but the header uses TotalCount. With 25 specs the prompt
         // says "25 total" and shows 10.
-        var specs = await mediator.Send(new GetApiSpecsQuery(orgId, resolvedProjectId, userId, PageSize: 10), cancellationToken);
+        var specs = await mediator.Send(new GetApiSpecsQuery(orgId, resolvedProjectId, userId, Take: 10), cancellationToken);
         // Suite count and case sum cover only the up to 100 suites loaded here.
-        var testSuites = await mediator.Send(new GetTestSuitesQuery(orgId, resolvedProjectId, PageSize: 100), cancellationToken);
+        var testSuites = await mediator.Send(new GetTestSuitesQuery(orgId, resolvedProjectId, Take: 100), cancellationToken);
         // A null result is reported as "Not configured".
-        var mockServer = await mediator.Send(new GetMockServerByProjectQuery(orgId, resolvedProjectId), cancellationToken);
+        var mockServer = await mediator.Send(new GetMockServerByProjectQuery(orgId, resolvedProjectId, null), cancellationToken);
 
         // Suites with 4, 0 and 6 cases give 10.
         var totalTestCases = testSuites.Items.Sum(s => s.TestCaseCount);

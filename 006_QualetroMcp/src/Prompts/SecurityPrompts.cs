@@ -36,16 +36,21 @@ public class SecurityPrompts
         var severityFilter = ParseSeverity(severity);
 
         // Only Open findings, sorted by severity. The prompt tells the assistant the list is
-        // already ordered, so changing SortBy makes that text wrong. With PageSize 100, 140 open
+        // already ordered, so changing SortBy makes that text wrong. With Take 100, 140 open
         // findings show as "100 of 140".
         var result = await mediator.Send(new GetFindingsQuery(
             orgId,
             session.ProjectPublicId!.Value,
             Status: FindingStatus.Open,
             Severity: severityFilter,
-            ViewerUserId: userId,
+            ScannerId: null,
+            AssignedToUserId: null,
+            AssignedToMe: false,
+            CurrentUserId: userId,
+            Search: null,
             SortBy: GetFindingsSortBy.Severity,
-            PageSize: 100), cancellationToken);
+            Skip: 0,
+            Take: 100), cancellationToken);
 
         // Only summary fields are sent. The prompt sends the assistant to get_security_findings
         // for description, evidence and reproduction before deciding.

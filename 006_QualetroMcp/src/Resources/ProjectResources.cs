@@ -100,7 +100,7 @@ public class ProjectResources
         // Only the first page of up to 100 suites is read. totalSuites is the page's item count,
         // not a total: with 150 suites it reports 100, and totalTestCases sums only those 100.
         var suites = await mediator.Send(
-            new GetTestSuitesQuery(orgId, projectGuid, Page: 0, PageSize: 100),
+            new GetTestSuitesQuery(orgId, projectGuid, Skip: 0, Take: 100),
             cancellationToken);
 
         var totalCases = suites.Items.Sum(s => s.TestCaseCount);
@@ -150,7 +150,7 @@ public class ProjectResources
         var orgId = session.OrganizationId ?? currentUser.GetRequiredOrganizationId();
 
         var mockServer = await mediator.Send(
-            new GetMockServerByProjectQuery(orgId, projectGuid),
+            new GetMockServerByProjectQuery(orgId, projectGuid, null),
             cancellationToken);
 
         // A project without a mock server still yields a normal resource, with an error object as
@@ -191,7 +191,7 @@ public class ProjectResources
         var orgId = session.OrganizationId ?? currentUser.GetRequiredOrganizationId();
 
         var monitors = await mediator.Send(
-            new GetMonitorsQuery(OrganizationId: orgId, ProjectId: projectGuid, Page: 0, PageSize: 100),
+            new GetMonitorsQuery(OrganizationId: orgId, ProjectPublicId: projectGuid, IsEnabled: null, Skip: 0, Take: 100),
             cancellationToken);
         // The stats query takes no page arguments. ToDictionary throws if two stats share a
         // MonitorId.
@@ -201,9 +201,9 @@ public class ProjectResources
         // monitorIds below. Each status is capped at 100 per request, so a project's incident can
         // be cut off before the filter sees it when the organization has more.
         var openIncidents = await mediator.Send(
-            new GetIncidentsQuery(orgId, Status: "Open", Page: 0, PageSize: 100), cancellationToken);
+            new GetIncidentsQuery(orgId, Status: "Open", Skip: 0, Take: 100), cancellationToken);
         var ackedIncidents = await mediator.Send(
-            new GetIncidentsQuery(orgId, Status: "Acknowledged", Page: 0, PageSize: 100), cancellationToken);
+            new GetIncidentsQuery(orgId, Status: "Acknowledged", Skip: 0, Take: 100), cancellationToken);
 
         // GetMonitors is paged and MonitorDto carries no status timestamp or rollups, so the monitor
         // health view joins against the per-monitor stats; incidents are only in scope when their

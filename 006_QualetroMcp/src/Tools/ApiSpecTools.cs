@@ -120,20 +120,20 @@ public class ApiSpecTools
 
         var spec = await mediator.Send(new GetApiSpecByIdQuery(
             ProjectPublicId: session.ProjectPublicId!.Value,
-            SpecId: specGuid,
+            SpecPublicId: specGuid,
             UserId: userId), cancellationToken);
         // The documentation access level and public slug come from a separate query. The spec
         // query does not carry them.
         var docSettings = await mediator.Send(new GetDocSettingsQuery(
             OrganizationId: orgId,
             ProjectPublicId: session.ProjectPublicId!.Value,
-            SpecId: specGuid), cancellationToken);
+            SpecPublicId: specGuid), cancellationToken);
         // At most 10 versions are returned. TotalCount tells the caller whether more exist beyond
         // them.
         var versions = await mediator.Send(new GetSpecVersionsQuery(
             OrganizationId: orgId,
             ProjectPublicId: session.ProjectPublicId!.Value,
-            SpecId: specGuid,
+            SpecPublicId: specGuid,
             UserId: userId,
             Skip: 0,
             Take: 10), cancellationToken);
@@ -192,7 +192,7 @@ public class ApiSpecTools
         // override only what the caller supplied.
         var current = await mediator.Send(new GetApiSpecByIdQuery(
             ProjectPublicId: session.ProjectPublicId!.Value,
-            SpecId: specGuid,
+            SpecPublicId: specGuid,
             UserId: userId), cancellationToken);
 
         // RowVersion is the caller's token from get_spec, not current.RowVersion. This keeps the
@@ -200,14 +200,14 @@ public class ApiSpecTools
         // just re-read.
         var result = await mediator.Send(new UpdateApiSpecCommand(
             ProjectPublicId: session.ProjectPublicId!.Value,
-            SpecId: specGuid,
+            SpecPublicId: specGuid,
             Name: name ?? current.Name,
             Version: version ?? current.Version,
             Description: Blankable(description, current.Description),
             BasePath: Blankable(basePath, current.BasePath),
             ServerUrl: Blankable(serverUrl, current.ServerUrl),
-            UserId: userId,
-            RowVersion: rowVersionBytes), cancellationToken);
+            ModifierUserId: userId,
+            ExpectedRowVersion: rowVersionBytes), cancellationToken);
 
         return JsonSerializer.Serialize(new
         {
@@ -244,8 +244,8 @@ public class ApiSpecTools
 
         await mediator.Send(new DeleteApiSpecCommand(
             ProjectPublicId: session.ProjectPublicId!.Value,
-            SpecId: specGuid,
-            UserId: userId), cancellationToken);
+            SpecPublicId: specGuid,
+            DeleterUserId: userId), cancellationToken);
 
         return JsonSerializer.Serialize(new { message = "deleted", specId = specGuid }, McpToolHelper.JsonOptions);
     }
@@ -282,14 +282,14 @@ public class ApiSpecTools
             OpenApiVersion: parsedVersion,
             Description: description,
             BasePath: null,
-            UserId: userId), cancellationToken);
+            CreatorUserId: userId), cancellationToken);
 
         // Skip 0 with Take 1 takes the first version of a spec that was just created, which is its
         // initial draft. If the query returns no items, initialVersionId is serialised as null.
         var versions = await mediator.Send(new GetSpecVersionsQuery(
             OrganizationId: orgId,
             ProjectPublicId: session.ProjectPublicId!.Value,
-            SpecId: spec.Id,
+            SpecPublicId: spec.Id,
             UserId: userId,
             Skip: 0,
             Take: 1), cancellationToken);
@@ -340,7 +340,7 @@ public class ApiSpecTools
             Content: content,
             Format: parsedFormat,
             ValidateOnly: validateOnly,
-            UserId: userId,
+            CreatorUserId: userId,
             ConvertToOpenApi31: convertToOpenApi31,
             CreateFoldersFromTags: createFoldersFromTags,
             ShortenSchemaNames: shortenSchemaNames,
@@ -395,8 +395,8 @@ public class ApiSpecTools
 
         var result = await mediator.Send(new ExportApiSpecQuery(
             ProjectPublicId: session.ProjectPublicId!.Value,
-            SpecId: specGuid,
-            Format: parsedFormat,
+            SpecPublicId: specGuid,
+            OutputFormat: parsedFormat,
             UserId: userId), cancellationToken);
 
         return JsonSerializer.Serialize(new
@@ -445,8 +445,8 @@ public class ApiSpecTools
 
             var exported = await mediator.Send(new ExportApiSpecQuery(
                 ProjectPublicId: session.ProjectPublicId!.Value,
-                SpecId: specGuid,
-                Format: SpecificationFormat.YAML,
+                SpecPublicId: specGuid,
+                OutputFormat: SpecificationFormat.Yaml,
                 UserId: userId), cancellationToken);
 
             content = exported.Content;
@@ -496,8 +496,8 @@ public class ApiSpecTools
     /// </summary>
     private static OpenApiVersion ParseOpenApiVersion(string value) => value.ToLowerInvariant() switch
     {
-        "v3_0" or "v30" or "3.0" => OpenApiVersion.v3_0,
-        "v3_1" or "v31" or "3.1" => OpenApiVersion.v3_1,
+        "v3_0" or "v30" or "3.0" => OpenApiVersion.V3_0,
+        "v3_1" or "v31" or "3.1" => OpenApiVersion.V3_1,
         _ => throw new McpContextException($"Invalid openApiVersion '{value}'. Use 'v3_0' or 'v3_1'.")
     };
 
@@ -507,8 +507,8 @@ public class ApiSpecTools
     /// </summary>
     private static SpecificationFormat ParseSpecFormat(string value) => value.ToLowerInvariant() switch
     {
-        "yaml" or "yml" => SpecificationFormat.YAML,
-        "json" => SpecificationFormat.JSON,
+        "yaml" or "yml" => SpecificationFormat.Yaml,
+        "json" => SpecificationFormat.Json,
         "postman" => SpecificationFormat.Postman,
         "insomnia" => SpecificationFormat.Insomnia,
         _ => throw new McpContextException($"Invalid format '{value}'. Use 'yaml', 'json', 'postman', or 'insomnia'.")

@@ -250,7 +250,7 @@ public class AuthTools
         {
             case "inherit":
                 // In 'inherit' mode all config parameters are ignored, even if they were supplied.
-                return new SetAuthOverrideRequest(AuthMode: "inherit");
+                return new SetAuthOverrideRequest(AuthMode: "inherit", Config: null!);
             case "override":
                 // An 'override' with neither 'type' nor advancedConfigJson fails inside
                 // BuildAuthConfig.
@@ -311,10 +311,10 @@ public class AuthTools
         // through to the error.
         return type switch
         {
-            "none"   => new SetAuthConfigRequest(Type: "none"),
-            "basic"  => new SetAuthConfigRequest(Type: "basic", Username: username, Password: password),
-            "bearer" => new SetAuthConfigRequest(Type: "bearer", Token: token),
-            "apiKey" => new SetAuthConfigRequest(Type: "apiKey", Key: keyName, Value: keyValue, In: @in ?? "header"),
+            "none"   => new SetAuthConfigRequest(Type: "none", Username: null!, Password: null!, Token: null!, KeyName: null!, KeyValue: null!, In: null!),
+            "basic"  => new SetAuthConfigRequest(Type: "basic", Username: username!, Password: password!, Token: null!, KeyName: null!, KeyValue: null!, In: null!),
+            "bearer" => new SetAuthConfigRequest(Type: "bearer", Username: null!, Password: null!, Token: token!, KeyName: null!, KeyValue: null!, In: null!),
+            "apiKey" => new SetAuthConfigRequest(Type: "apiKey", Username: null!, Password: null!, Token: null!, KeyName: keyName!, KeyValue: keyValue!, In: @in ?? "header"),
             _        => throw new McpContextException(
                             $"Auth type '{type}' is not supported via simple parameters — only 'none', 'basic', 'bearer' and 'apiKey' are. "
                             + "For 'oauth2', 'jwt', 'awsSigv4', 'oauth1', 'digest', 'hawk' or 'ntlm', pass the full config as 'advancedConfigJson'.")

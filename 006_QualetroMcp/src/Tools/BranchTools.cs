@@ -267,11 +267,11 @@ public class BranchTools
             }
 
             // Case-insensitive: `keepMain`, `KEEPMAIN` and `keepmain` all map to
-            // `KeepMainVersion`.
+            // `KeepMain`.
             var type = parts[1].ToLowerInvariant() switch
             {
-                "keepmain" => RebaseResolutionType.KeepMainVersion,
-                "keepbranch" => RebaseResolutionType.KeepBranchVersion,
+                "keepmain" => RebaseResolutionType.KeepMain,
+                "keepbranch" => RebaseResolutionType.KeepBranch,
                 _ => throw new McpContextException($"Invalid resolution '{parts[1]}'. Use 'keepMain' or 'keepBranch'.")
             };
 
@@ -313,9 +313,9 @@ public class BranchTools
             r.Field ?? throw new McpContextException("Each resolution needs a field."),
             r.ResolutionType?.ToLowerInvariant() switch
             {
-                "keepmain" => MergeResolutionType.KeepMainVersion,
-                "keepbranch" => MergeResolutionType.KeepBranchVersion,
-                "custom" => MergeResolutionType.CustomValue,
+                "keepmain" => MergeResolutionType.KeepMain,
+                "keepbranch" => MergeResolutionType.KeepBranch,
+                "custom" => MergeResolutionType.Custom,
                 _ => throw new McpContextException($"Invalid resolutionType '{r.ResolutionType}'. Use 'keepMain', 'keepBranch' or 'custom'.")
             },
             r.CustomValue)).ToList();

@@ -572,12 +572,12 @@ public class EndpointTools
         var parsedSchemaType = ParseSchemaType(schemaType);
         var rowVersionBytes = Convert.FromBase64String(rowVersion);
 
-        // SchemaId is passed by name so the optional link goes to the right parameter of the
+        // SchemaPublicId is passed by name so the optional link goes to the right parameter of the
         // command.
         var result = await mediator.Send<ConcurrencyResult>(new UpdateParameterCommand(
             session.ProjectPublicId!.Value, specGuid, endpointGuid, parameterGuid, name,
             parsedLocation, parsedSchemaType, required, description, schemaFormat,
-            example, defaultValue, isDeprecated, userId, rowVersionBytes, SchemaId: schemaGuid), cancellationToken);
+            example, defaultValue, isDeprecated, userId, rowVersionBytes, SchemaPublicId: schemaGuid), cancellationToken);
 
         // The returned rowVersion is the new one. A follow-up update of this parameter must send
         // it, not the value that came in.

@@ -95,7 +95,7 @@ public class FolderTools
             McpToolHelper.ParseGuid(versionId, nameof(versionId)),
             name, icon,
             parentFolderId is not null ? McpToolHelper.ParseGuid(parentFolderId, nameof(parentFolderId)) : null,
-            UserId: userId), cancellationToken);
+            CreatorUserId: userId), cancellationToken);
 
         return JsonSerializer.Serialize(new
         {
@@ -135,7 +135,7 @@ public class FolderTools
             specGuid,
             versionGuid,
             folderGuid, name, icon,
-            UserId: userId, RowVersion: bytes), cancellationToken);
+            ModifierUserId: userId, ExpectedRowVersion: bytes), cancellationToken);
 
         // The response carries the folder's new row version. A caller doing another update_folder
         // must send this value, not the one it sent before.
@@ -173,7 +173,7 @@ public class FolderTools
             orgId, session.ProjectPublicId!.Value,
             specGuid,
             versionGuid,
-            folderGuid, NewParentFolderId: newParentGuid, UserId: userId), cancellationToken);
+            folderGuid, NewParentFolderPublicId: newParentGuid, ModifierUserId: userId), cancellationToken);
 
         // The move returns no data, so the response only echoes the IDs from the request.
         return JsonSerializer.Serialize(new
@@ -253,7 +253,7 @@ public class FolderTools
             orgId, session.ProjectPublicId!.Value,
             specGuid,
             versionGuid,
-            ParentFolderId: parentGuid, FolderIds: ordered, UserId: userId), cancellationToken);
+            ParentFolderPublicId: parentGuid, FolderPublicIds: ordered, ModifierUserId: userId), cancellationToken);
 
         // count is the number of IDs submitted, including any duplicates, not a count confirmed by
         // the command.

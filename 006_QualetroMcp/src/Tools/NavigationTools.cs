@@ -44,7 +44,7 @@ public class NavigationTools
         // Only TotalCount is read, so a page size of 1 keeps the query from loading specs that are
         // never returned.
         var specs = await mediator.Send(
-            new GetApiSpecsQuery(orgId, session.ProjectPublicId!.Value, userId, Page: 0, PageSize: 1),
+            new GetApiSpecsQuery(orgId, session.ProjectPublicId!.Value, userId, Skip: 0, Take: 1),
             cancellationToken);
 
         return JsonSerializer.Serialize(new

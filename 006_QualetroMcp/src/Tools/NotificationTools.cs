@@ -157,7 +157,7 @@ public class NotificationTools
                 category = c.Category,
                 inAppEnabled = c.InAppEnabled,
                 emailEnabled = c.EmailEnabled,
-                isUserOverride = c.IsUserOverride
+                isUserOverride = c.IsCustomized
             }),
             count = categories.Count
         };
@@ -589,7 +589,7 @@ public class NotificationTools
                 category = c.Category,
                 inAppEnabled = c.InAppEnabled,
                 emailEnabled = c.EmailEnabled,
-                isUserOverride = c.IsUserOverride
+                isUserOverride = c.IsCustomized
             })
         };
 

@@ -703,7 +703,7 @@ public class PortalAdminTools
             EnableFeedback: GetBool(patch, "enableFeedback", current.EnableFeedback),
             EnableTableOfContents: GetBool(patch, "enableTableOfContents", current.EnableTableOfContents),
             HideQualetroBranding: GetBool(patch, "hideQualetroBranding", current.HideQualetroBranding),
-            UpdatedBy: userId,
+            ModifiedByUserId: userId,
             ShowVersionSwitcher: GetBool(patch, "showVersionSwitcher", current.ShowVersionSwitcher),
             VersionHistoryLimit: GetInt(patch, "versionHistoryLimit", current.VersionHistoryLimit),
             CustomCss: GetString(patch, "customCss", current.CustomCss),
@@ -738,7 +738,7 @@ public class PortalAdminTools
             EnableDarkMode: GetBool(patch, "enableDarkMode", current.EnableDarkMode),
             ApiReferenceLayout: GetString(patch, "apiReferenceLayout", current.ApiReferenceLayout),
             ContentWidthMode: GetString(patch, "contentWidthMode", current.ContentWidthMode),
-            UpdatedBy: userId,
+            ModifiedByUserId: userId,
             HeadingFontFamily: GetString(patch, "headingFontFamily", current.HeadingFontFamily),
             BodyFontWeight: GetInt(patch, "bodyFontWeight", current.BodyFontWeight),
             HeadingFontWeight: GetInt(patch, "headingFontWeight", current.HeadingFontWeight),
@@ -781,7 +781,7 @@ public class PortalAdminTools
             PrimaryColor: GetString(patch, "primaryColor", current.PrimaryColor),
             AccentColor: GetString(patch, "accentColor", current.AccentColor),
             FooterText: GetString(patch, "footerText", current.FooterText),
-            UpdatedBy: userId), cancellationToken);
+            ModifiedByUserId: userId), cancellationToken);
 
         return Json(new { status = "updated", updated = "branding" });
     }
@@ -923,7 +923,7 @@ public class PortalAdminTools
     /// <summary>Strict mapping of the <c>visibility</c> tool argument: only 'internal' or 'public' are accepted.</summary>
     private static DocVisibility ParseVisibility(string visibility) => visibility.Trim().ToLowerInvariant() switch
     {
-        "internal" => DocVisibility.Internal,
+        "internal" => DocVisibility.Private,
         "public" => DocVisibility.Public,
         _ => throw new McpContextException($"Invalid visibility '{visibility}'. Use 'internal' or 'public'.")
     };

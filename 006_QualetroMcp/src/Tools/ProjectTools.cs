@@ -214,7 +214,7 @@ public class ProjectTools
         var envGuid = McpToolHelper.ParseGuid(environmentId, "environmentId");
 
         var variables = await mediator.Send(new GetEnvironmentVariablesQuery(projectGuid, envGuid, userId,
-            MaskSecrets: false, IncludeSecrets: false), cancellationToken);
+            IncludeSecrets: false), cancellationToken);
 
         return JsonSerializer.Serialize(new
         {

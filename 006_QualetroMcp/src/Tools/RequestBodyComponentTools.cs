@@ -177,7 +177,7 @@ public class RequestBodyComponentTools
         var created = await mediator.Send(new CreateRequestBodyComponentCommand(
             orgId, session.ProjectPublicId!.Value, specGuid, versionGuid,
             name, required, description, contentType, schemaJson, schemaGuid, example,
-            userId, StartNewTracking: false), cancellationToken);
+            userId), cancellationToken);
 
         return JsonSerializer.Serialize(new { Action = "created", Component = created }, McpToolHelper.JsonOptions);
     }

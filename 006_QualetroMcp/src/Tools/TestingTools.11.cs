@@ -70,7 +70,7 @@ public partial class TestingTools
                     Description: description,
                     Columns: ParseColumns(columnsJson, "create"),
                     Rows: ParseRows(rowsJson, "create"),
-                    InitiatedBy: userId), cancellationToken);
+                    CreatorUserId: userId), cancellationToken);
                 return SerializeDataSet("created", created);
             }
 
@@ -88,12 +88,12 @@ public partial class TestingTools
                 // unchanged, so nothing here checks that they still line up with the new columns.
                 var updated = await mediator.Send(new UpdateTestDataSetCommand(
                     OrganizationId: orgId,
-                    PublicId: publicId,
+                    TestDataSetPublicId: publicId,
                     Name: name ?? current.Name,
                     Description: description ?? current.Description,
                     Columns: columnsJson is null ? current.Columns : ParseColumns(columnsJson, "update"),
                     Rows: rowsJson is null ? current.Rows : ParseRows(rowsJson, "update"),
-                    InitiatedBy: userId), cancellationToken);
+                    ModifierUserId: userId), cancellationToken);
                 return SerializeDataSet("updated", updated);
             }
 
@@ -112,13 +112,13 @@ public partial class TestingTools
                 var importedInto = await mediator.Send(new ImportTestDataCommand(
                     OrganizationId: orgId,
                     TestSuitePublicId: McpToolHelper.RequiredGuid(testSuiteId, nameof(testSuiteId), "import"),
-                    DataSetPublicId: dataSetId is null ? null : McpToolHelper.ParseGuid(dataSetId, nameof(dataSetId)),
+                    TargetDataSetPublicId: dataSetId is null ? null : McpToolHelper.ParseGuid(dataSetId, nameof(dataSetId)),
                     Name: McpToolHelper.RequiredText(name, nameof(name), "import"),
                     Description: description,
                     Columns: ParseColumns(columnsJson, "import"),
                     Rows: ParseRows(rowsJson, "import"),
                     Mode: ParseImportMode(mode),
-                    InitiatedBy: userId), cancellationToken);
+                    CreatorUserId: userId), cancellationToken);
                 return SerializeDataSet("imported", importedInto);
             }
 
@@ -211,7 +211,7 @@ public partial class TestingTools
                     Description: description,
                     Code: McpToolHelper.RequiredText(code, nameof(code), "create"),
                     Tags: parsedTags,
-                    InitiatedBy: userId), cancellationToken);
+                    CreatorUserId: userId), cancellationToken);
                 return SerializeSnippet("created", created);
             }
 
@@ -224,12 +224,12 @@ public partial class TestingTools
 
                 var updated = await mediator.Send(new UpdateScriptSnippetCommand(
                     OrganizationId: orgId,
-                    PublicId: publicId,
+                    SnippetPublicId: publicId,
                     Name: name ?? current.Name,
                     Description: description ?? current.Description,
                     Code: code ?? current.Code,
                     Tags: parsedTags ?? current.Tags,
-                    InitiatedBy: userId), cancellationToken);
+                    UserId: userId), cancellationToken);
                 return SerializeSnippet("updated", updated);
             }
 

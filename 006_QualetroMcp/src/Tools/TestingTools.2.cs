@@ -81,7 +81,7 @@ public partial class TestingTools
             : McpToolHelper.ParseGuid(environmentId, "environmentId");
 
         // Out-of-range inputs are raised to the minimum rather than rejected. iterations 0 becomes
-        // 1, delayMs -50 becomes 0 and threads 0 becomes 1. Error behaviour is always Continue
+        // 1, delayMs -50 becomes 0 and threads 0 becomes 1. Error behaviour is always Ignore
         // from this tool, so a failing case does not stop the suite.
         var command = new ExecuteTestSuiteCommand(
             organizationId,
@@ -92,7 +92,7 @@ public partial class TestingTools
             persistResults,
             Math.Max(1, iterations),
             Math.Max(0, delayMs),
-            OnErrorBehavior.Continue,
+            OnErrorBehavior.Ignore,
             null,
             Math.Max(1, threads));
 

@@ -373,10 +373,10 @@ public partial class TestingTools
 
     private static OnErrorBehavior ParseOnErrorBehavior(string value)
     {
-        // Matching ignores case, so "Stop" and "STOP" both map to StopOnFailure.
+        // Matching ignores case, so "Stop" and "STOP" both map to Stop.
         return value.ToLowerInvariant() switch
         {
-            "stop" => OnErrorBehavior.StopOnFailure,
+            "stop" => OnErrorBehavior.Stop,
             "ignore" => OnErrorBehavior.Ignore,
             "abort" => OnErrorBehavior.Abort,
             _ => throw new McpContextException($"Invalid onError value '{value}'. Use 'stop', 'ignore', or 'abort'.")
@@ -391,7 +391,7 @@ public partial class TestingTools
         {
             "status" => AssertionType.Status,
             "body" => AssertionType.Body,
-            "header" => AssertionType.Headers,
+            "header" => AssertionType.Header,
             "latency" => AssertionType.Latency,
             "jsonpath" or "json_path" => AssertionType.JsonPath,
             "schema" or "schemavalidation" or "schema_validation" => AssertionType.SchemaValidation,
@@ -409,7 +409,7 @@ public partial class TestingTools
             "notequals" or "not_equals" or "neq" => AssertionOperator.NotEquals,
             "contains" => AssertionOperator.Contains,
             "notcontains" or "not_contains" => AssertionOperator.NotContains,
-            "regex" => AssertionOperator.RegexMatch,
+            "regex" => AssertionOperator.Regex,
             "exists" => AssertionOperator.Exists,
             "lt" or "less_than" or "lessthan" => AssertionOperator.LessThan,
             "gt" or "greaterthan" or "greater_than" => AssertionOperator.GreaterThan,

@@ -266,8 +266,8 @@ public partial class TestingTools
     /// </summary>
     private static SeedRunPhase ParseSeedPhase(string phase) => phase.ToLowerInvariant() switch
     {
-        "pre" => SeedRunPhase.PreRun,
-        "post" => SeedRunPhase.PostRun,
+        "pre" => SeedRunPhase.Pre,
+        "post" => SeedRunPhase.Post,
         _ => throw new McpContextException($"Invalid phase '{phase}'. Use 'pre' or 'post'.")
     };
 
@@ -289,9 +289,9 @@ public partial class TestingTools
         var organizationId = session.OrganizationId ?? currentUser.GetRequiredOrganizationId();
         var projectPublicId = session.ProjectPublicId!.Value;
 
-        // Only TestSuite selects the suite query. Every other folder type returned by
+        // Only Suite selects the suite query. Every other folder type returned by
         // ParseFolderType takes the scenario path.
-        if (ParseFolderType(folderType) == TestFolderType.TestSuite)
+        if (ParseFolderType(folderType) == TestFolderType.Suite)
         {
             var suites = await mediator.Send(new GetTestSuiteFoldersQuery(organizationId, projectPublicId), cancellationToken);
             return JsonSerializer.Serialize(new
@@ -360,7 +360,7 @@ public partial class TestingTools
                     var createName = McpToolHelper.RequiredText(name, nameof(name), "create");
                     // Both branches must produce the same tuple shape from Describe, because the
                     // conditional expression needs a single type for the destructuring.
-                    var (created, createdName) = type == TestFolderType.TestSuite
+                    var (created, createdName) = type == TestFolderType.Suite
                         ? Describe(await mediator.Send(new CreateTestSuiteFolderCommand(organizationId, projectPublicId, createName, icon, parent, userId), cancellationToken))
                         : Describe(await mediator.Send(new CreateScenarioFolderCommand(organizationId, projectPublicId, createName, icon, parent, userId), cancellationToken));
                     return SerializeFolder("created", type, created, createdName);
@@ -372,7 +372,7 @@ public partial class TestingTools
                     // name and icon go through even when null. Per the tool description, an
                     // omitted value keeps the folder's current one. The id from Describe is
                     // discarded and the requested id is echoed instead.
-                    var (_, updatedName) = type == TestFolderType.TestSuite
+                    var (_, updatedName) = type == TestFolderType.Suite
                         ? Describe(await mediator.Send(new UpdateTestSuiteFolderCommand(organizationId, projectPublicId, id, name, icon, userId), cancellationToken))
                         : Describe(await mediator.Send(new UpdateScenarioFolderCommand(organizationId, projectPublicId, id, name, icon, userId), cancellationToken));
                     return SerializeFolder("updated", type, id, updatedName);
@@ -381,7 +381,7 @@ public partial class TestingTools
             case "delete":
                 {
                     var id = McpToolHelper.RequiredGuid(folderId, nameof(folderId), "delete");
-                    if (type == TestFolderType.TestSuite)
+                    if (type == TestFolderType.Suite)
                         await mediator.Send(new DeleteTestSuiteFolderCommand(organizationId, projectPublicId, id, userId), cancellationToken);
                     else
                         await mediator.Send(new DeleteScenarioFolderCommand(organizationId, projectPublicId, id, userId), cancellationToken);
@@ -394,7 +394,7 @@ public partial class TestingTools
                     var id = McpToolHelper.RequiredGuid(folderId, nameof(folderId), "move");
                     // A null parent here moves the folder to the root level, not "leave the parent
                     // unchanged".
-                    if (type == TestFolderType.TestSuite)
+                    if (type == TestFolderType.Suite)
                         await mediator.Send(new MoveTestSuiteFolderCommand(organizationId, projectPublicId, id, parent, userId), cancellationToken);
                     else
                         await mediator.Send(new MoveScenarioFolderCommand(organizationId, projectPublicId, id, parent, userId), cancellationToken);
@@ -407,7 +407,7 @@ public partial class TestingTools
                     // the "reorder" error rather than a parse error. For example, "a,b,c" holding
                     // three valid Guids gives Count = 3.
                     var ids = McpToolHelper.ParseGuidList(McpToolHelper.RequiredText(folderIds, nameof(folderIds), "reorder"), nameof(folderIds));
-                    if (type == TestFolderType.TestSuite)
+                    if (type == TestFolderType.Suite)
                         await mediator.Send(new ReorderTestSuiteFoldersCommand(organizationId, projectPublicId, parent, ids, userId), cancellationToken);
                     else
                         await mediator.Send(new ReorderScenarioFoldersCommand(organizationId, projectPublicId, parent, ids, userId), cancellationToken);

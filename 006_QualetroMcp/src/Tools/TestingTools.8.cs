@@ -269,7 +269,7 @@ public partial class TestingTools
             config.UrlEncoding,
             config.PreRequestScript,
             config.PostResponseScript,
-            headers = config.Headers.Select(h => new { h.Id, h.Name, h.Value, h.IsEnabled, h.Order })
+            headers = config.Headers.Select(h => new { h.Id, Name = h.Key, h.Value, h.IsEnabled, h.Order })
         }, McpToolHelper.JsonOptions);
     }
 
@@ -327,7 +327,7 @@ public partial class TestingTools
                     isEnabled, userId), cancellationToken);
                 // The order assigned by the command is returned, so the caller learns where the
                 // new header sits.
-                return JsonSerializer.Serialize(new { status = "added", headerId = added.Id, name = added.Name, order = added.Order }, McpToolHelper.JsonOptions);
+                return JsonSerializer.Serialize(new { status = "added", headerId = added.Id, name = added.Key, order = added.Order }, McpToolHelper.JsonOptions);
 
             case "update":
                 var updateId = McpToolHelper.RequiredGuid(headerId, "headerId", "update");

@@ -433,7 +433,7 @@ public partial class TestingTools
             headers = result.Headers.Select(h => new
             {
                 id = h.Id,
-                name = h.Name,
+                name = h.Key,
                 value = h.Value,
                 isEnabled = h.IsEnabled,
                 order = h.Order

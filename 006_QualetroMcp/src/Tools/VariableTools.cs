@@ -282,9 +282,9 @@ public class VariableTools
         // Secrets stay masked: the export handler only decrypts for true and MCP has
         // no way to ask for that.
         var exported = await mediator.Send(new ExportVariablesQuery(
-            projectGuid, environmentGuid, ParseExportFormat(format), DecryptSecrets: false, userId), cancellationToken);
+            projectGuid, environmentGuid, ParseExportFormat(format), IncludeSecrets: false, userId), cancellationToken);
 
-        // secretsMasked is a constant true because DecryptSecrets is always false in the query
+        // secretsMasked is a constant true because IncludeSecrets is always false in the query
         // above.
         var result = new
         {
@@ -390,7 +390,7 @@ public class VariableTools
         var projectGuid = projectId is not null ? McpToolHelper.ParseGuid(projectId, nameof(projectId)) : (Guid?)null;
 
         var result = await mediator.Send(new GetSecretAuditLogQuery(
-            orgId, projectGuid, action, UserId: null,
+            orgId, projectGuid, action, UserPublicIdFilter: null,
             ParseTimestamp(from, nameof(from)), ParseTimestamp(to, nameof(to)),
             page, pageSize), cancellationToken);
 

@@ -474,12 +474,12 @@ public class VersionTools
         var versionGuid = McpToolHelper.ParseGuid(versionId, nameof(versionId));
         var environmentGuid = McpToolHelper.ParseGuid(environmentId, nameof(environmentId));
 
-        // PinSource.Promoted records the pin as a promotion. acknowledgeImpact is passed through
+        // PinSource.Manual records the pin as a user's own promotion. acknowledgeImpact is passed through
         // unchanged; this method does not run the impact analysis itself. ParsePublishTarget runs
         // while the command is built, so a bad target throws before anything is sent.
         var result = await mediator.Send(new PromoteSpecVersionCommand(
             session.ProjectPublicId!.Value, specGuid, versionGuid, environmentGuid, orgId, userId,
-            PinSource.Promoted, ParsePublishTarget(publishTarget), acknowledgeImpact), cancellationToken);
+            PinSource.Manual, ParsePublishTarget(publishTarget), acknowledgeImpact), cancellationToken);
 
         return JsonSerializer.Serialize(Project(result, "promoted"), McpToolHelper.JsonOptions);
     }

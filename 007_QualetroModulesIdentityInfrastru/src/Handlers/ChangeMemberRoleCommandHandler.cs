@@ -7,7 +7,6 @@ using Qualetro.Modules.Identity.Domain.Events;
 using Qualetro.Modules.Identity.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
-using Qualetro.Shared.Tenant;
 
 namespace Qualetro.Modules.Identity.Infrastructure.Handlers;
 
@@ -141,12 +140,13 @@ public class ChangeMemberRoleCommandHandler : ICommandHandler<ChangeMemberRoleCo
 
         // Log security audit for role change
         await _auditService.LogUserRoleChangedAsync(
-            userId: request.UserId,
-            email: _currentUser.Email,
+            actorUserId: request.UserId,
+            actorEmail: _currentUser.Email,
             organizationId: organization.Id,
-            affectedUserId: memberToUpdate.UserId,
+            targetUserId: memberToUpdate.UserId,
             oldRole: oldRole.ToString().ToLowerInvariant(),
             newRole: request.NewRole.ToString().ToLowerInvariant(),
+            ipAddress: null,
             cancellationToken: cancellationToken);
 
         // Publish lifecycle event — role changed

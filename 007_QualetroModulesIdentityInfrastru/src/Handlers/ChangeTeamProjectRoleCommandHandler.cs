@@ -6,7 +6,6 @@ using Qualetro.Modules.Identity.Infrastructure.Data;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
-using Qualetro.Shared.Tenant;
 
 namespace Qualetro.Modules.Identity.Infrastructure.Handlers;
 

@@ -105,7 +105,7 @@ public class CompleteSignupCommandHandler : ICommandHandler<CompleteSignupComman
         var organization = await _mediator.Send(new CreateOrganizationCommand(
             Name:         request.OrgName,
             Description:  request.OrgDescription,
-            UserId:       user.Id,
+            CreatorUserId: user.Id,
             UsageType:    request.UsageType,
             Slug:         request.OrgSlug,
             Utm:          request.Utm), cancellationToken);
@@ -135,8 +135,8 @@ public class CompleteSignupCommandHandler : ICommandHandler<CompleteSignupComman
                 }
 
                 await _notifications.SendWelcomeAsync(
-                    userEmail:         user.Email,
-                    fullName:          user.Name,
+                    recipientEmail:    user.Email,
+                    recipientName:     user.Name,
                     verificationToken: welcomeVerificationToken,
                     cancellationToken: cancellationToken);
             }

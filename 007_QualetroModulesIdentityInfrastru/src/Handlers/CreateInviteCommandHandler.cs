@@ -157,7 +157,7 @@ public class CreateInviteCommandHandler : ICommandHandler<CreateInviteCommand, I
         var roleLabel = customRoleName ?? request.Role.ToString().ToLowerInvariant();
         await _auditService.LogUserInvitedAsync(
             request.InvitedByUserId, null,
-            organization.Id, email, roleLabel,
+            organization.Id, email, roleLabel, null,
             cancellationToken: cancellationToken);
 
         // 10. Raise lifecycle event for webhook notifications (wrapped in try-catch)

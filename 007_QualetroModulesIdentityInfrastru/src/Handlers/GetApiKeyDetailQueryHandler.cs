@@ -81,14 +81,14 @@ public class GetApiKeyDetailQueryHandler
         }
 
         return new ApiKeyDetailDto(
-            PublicId: apiKey.PublicId,
+            Id: apiKey.PublicId,
             Name: apiKey.Name,
             KeyPrefix: apiKey.KeyPrefix,
             CreatedAt: apiKey.CreatedAt,
             ExpiresAt: apiKey.ExpiresAt,
             LastUsedAt: apiKey.LastUsedAt,
             IsRevoked: apiKey.IsRevoked,
-            CreatedByUserName: apiKey.CreatedByUser.Name ?? apiKey.CreatedByUser.Email,
+            CreatedByName: apiKey.CreatedByUser.Name ?? apiKey.CreatedByUser.Email,
             Scopes: scopeResponses);
     }
 }

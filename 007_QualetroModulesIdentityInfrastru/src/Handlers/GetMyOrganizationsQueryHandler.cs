@@ -63,7 +63,7 @@ public class GetMyOrganizationsQueryHandler : IQueryHandler<GetMyOrganizationsQu
                 .IgnoreQueryFilters()
                 .Where(r => customRoleIds.Contains(r.Id) && !r.IsDeleted)
                 .Select(r => new { r.Id, r.Permissions })
-                .ToDictionaryAsync(r => r.Id, r => r.Permissions, cancellationToken);
+                .ToDictionaryAsync(r => r.Id, r => (IReadOnlyList<string>)r.Permissions, cancellationToken);
 
         return rows.Select(x => new OrganizationWithRoleDto(
             x.PublicId,

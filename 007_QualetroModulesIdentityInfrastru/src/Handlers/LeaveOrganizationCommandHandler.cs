@@ -80,14 +80,13 @@ public class LeaveOrganizationCommandHandler
             "user.left",
             "success",
             request.UserId.ToString(),
-            ipAddress: null,
+            actorIpAddress: null,
             userAgent: null,
-            details: null,
             organizationId: orgId,
             targetUserId: request.UserId,
-            resourceType: nameof(OrganizationMember),
-            resourceId: memberPublicId.ToString(),
-            description: totalMembers == 1
+            targetEntityType: nameof(OrganizationMember),
+            targetEntityId: memberPublicId.ToString(),
+            details: totalMembers == 1
                 ? $"Last member '{userName}' left, organization '{organization.Name}' soft-deleted"
                 : $"Member '{userName}' left organization '{organization.Name}'",
             cancellationToken: cancellationToken);

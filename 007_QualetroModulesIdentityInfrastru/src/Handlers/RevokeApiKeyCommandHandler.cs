@@ -61,7 +61,7 @@ public class RevokeApiKeyCommandHandler : ICommandHandler<RevokeApiKeyCommand>
             userId: request.UserId,
             email: null,
             organizationId: organization.Id,
-            keyPublicId: apiKey.PublicId,
+            apiKeyPublicId: apiKey.PublicId,
             ipAddress: null,
             cancellationToken);
     }

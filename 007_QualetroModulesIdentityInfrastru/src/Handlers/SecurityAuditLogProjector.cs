@@ -3,7 +3,6 @@ using Qualetro.Modules.Identity.Application.Queries.GetSecurityAuditLogs;
 using Qualetro.Modules.Identity.Contracts.Dtos;
 using Qualetro.Modules.Identity.Domain.Entities;
 using Qualetro.Modules.Identity.Infrastructure.Data;
-using Qualetro.Shared.Contracts;
 
 namespace Qualetro.Modules.Identity.Infrastructure.Handlers;
 

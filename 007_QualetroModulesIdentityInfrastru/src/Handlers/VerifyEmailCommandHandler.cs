@@ -64,12 +64,24 @@ public class VerifyEmailCommandHandler
             t.MarkAsUsed();
         }
 
+        var alreadyVerified = user.EmailVerifiedAt is not null;
+        user.MarkEmailVerified();
+
         // Mark the email as verified at the identity provider
-        await _auth0.MarkEmailVerifiedAsync(user.ExternalId) ;
+        await _auth0.UpdateUserEmailVerifiedAsync(user.Auth0Id, true, cancellationToken);
 
         await _dbContext.SaveChangesAsync(cancellationToken);
 
-        return new VerifyEmailResponse(); // Return response indicating success
+        // The user's first organization (if any) lets the caller continue into it.
+        var organization = await _dbContext.OrganizationMembers
+            .AsNoTracking()
+            .Where(m => m.UserId == user.Id)
+            .OrderBy(m => m.Id)
+            .Join(_dbContext.Organizations.AsNoTracking(), m => m.OrganizationId, o => o.Id,
+                (m, o) => new { o.PublicId, o.Slug })
+            .FirstOrDefaultAsync(cancellationToken);
+
+        return new VerifyEmailResponse(alreadyVerified, user.Email, organization?.PublicId, organization?.Slug);
     }
 
     /// <summary>

@@ -136,7 +136,7 @@ public class IdentityModule(IdentityDbContext dbContext) : IIdentityModule
         // the name returned may vary between calls; it does not depend on the project.
         var ownerName = await dbContext.OrganizationMembers
             .AsNoTracking()
-            .Where(m => m.OrganizationId == organizationId && m.Role == OrganizationRole.OrgAdmin)
+            .Where(m => m.OrganizationId == organizationId && m.Role == MemberRole.Admin)
             .Join(dbContext.Users.AsNoTracking(), m => m.UserId, u => u.Id, (m, u) => u.Name)
             .FirstOrDefaultAsync(cancellationToken);
 
@@ -144,7 +144,9 @@ public class IdentityModule(IdentityDbContext dbContext) : IIdentityModule
             HasOwner: ownerName != null,
             OwnerName: ownerName,
             HasTeam: teamNames.Count > 0,
-            TeamNames: teamNames);
+            TeamNames: teamNames,
+            // Identity holds no modification time of the project itself.
+            LastModifiedAt: null);
     }
 
     public async Task<UsageType> GetUsageTypeAsync(

@@ -17,7 +17,7 @@ public sealed class LazyTenantContext : ITenantContext
     /// first read rather than at construction.
     /// </summary>
     private readonly IServiceProvider _serviceProvider;
-    private ITenantContext? _inner;
+    private ICurrentUserService? _inner;
 
     public LazyTenantContext(IServiceProvider serviceProvider)
     {
@@ -28,7 +28,7 @@ public sealed class LazyTenantContext : ITenantContext
     /// Resolves once per instance and reuses the result, so both properties read the same user
     /// service.
     /// </summary>
-    private ITenantContext Inner => _inner ??=
+    private ICurrentUserService Inner => _inner ??=
         _serviceProvider.GetRequiredService<ICurrentUserService>();
 
     public long? CurrentOrganizationId => Inner.CurrentOrganizationId;

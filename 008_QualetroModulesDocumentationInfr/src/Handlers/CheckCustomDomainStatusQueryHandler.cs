@@ -57,10 +57,10 @@ public class CheckCustomDomainStatusQueryHandler : IQueryHandler<CheckCustomDoma
         }
 
         // If domain is in provisioning status, check SSL status
-        if (documentation.CustomDomainStatus == CustomDomainStatus.Provisioning &&
+        if (documentation.CustomDomainStatus == CustomDomainStatus.ProvisioningSsl &&
             !string.IsNullOrEmpty(documentation.CustomDomain))
         {
-            // Only runs while the status is Provisioning with a domain set; Active or Failed
+            // Only runs while the status is ProvisioningSsl with a domain set; Active or Failed
             // domains are returned as stored without calling the provisioning service.
             var status = await _domainProvisioningService.CheckProvisioningStatusAsync(
                 documentation.CustomDomain,
@@ -87,7 +87,7 @@ public class CheckCustomDomainStatusQueryHandler : IQueryHandler<CheckCustomDoma
         bool? dcvRecordPresent = null;
         // Reads the status after the switch above, so a domain that just turned Active or Failed
         // gets no DCV lookup and DcvRecordPresent stays null.
-        if (documentation.CustomDomainStatus == CustomDomainStatus.Provisioning &&
+        if (documentation.CustomDomainStatus == CustomDomainStatus.ProvisioningSsl &&
             !string.IsNullOrEmpty(documentation.DcvValidationToken) &&
             !string.IsNullOrEmpty(documentation.CustomDomain))
         {
@@ -108,8 +108,8 @@ public class CheckCustomDomainStatusQueryHandler : IQueryHandler<CheckCustomDoma
             documentation.DnsVerificationError,
             documentation.SslProvisioningStartedAt,
             documentation.CustomDomainActivatedAt,
-            DcvRecordName: string.IsNullOrEmpty(documentation.DcvValidationToken) ? null : $"_dnsauth.{documentation.CustomDomain}",
-            DcvValidationToken: documentation.DcvValidationToken,
-            DcvRecordPresent: dcvRecordPresent);
+            DcvRecordHost: string.IsNullOrEmpty(documentation.DcvValidationToken) ? null : $"_dnsauth.{documentation.CustomDomain}",
+            DcvRecordValue: documentation.DcvValidationToken,
+            DcvRecordDetected: dcvRecordPresent);
     }
 }

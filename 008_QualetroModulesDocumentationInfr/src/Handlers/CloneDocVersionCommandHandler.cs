@@ -148,7 +148,7 @@ public class CloneDocVersionCommandHandler
 
         var newFolders = sourceFolders.Select(f =>
         {
-            var folder = DocFolder.Create(newVersionId, f.Name, f.Icon, f.Description, f.IsSection, sourceSpecSlug: null);
+            var folder = DocFolder.Create(newVersionId, f.Name, f.Icon, f.Description, f.IsSection, slug: null);
             folder.SetCreated(userId);
             return folder;
         }).ToList();
@@ -186,7 +186,7 @@ public class CloneDocVersionCommandHandler
         {
             // The slug source is passed as null here, because the real slug is pinned from the
             // source page below.
-            var page = DocPage.Create(newVersionId, p.Title, p.Content, p.PageType, sourceSpecSlug: null);
+            var page = DocPage.Create(newVersionId, p.Title, p.Content, p.PageType, slug: null);
             // Structured content is copied only when present, so a null value leaves the new page
             // with whatever Create produced.
             if (p.StructuredContent is not null)

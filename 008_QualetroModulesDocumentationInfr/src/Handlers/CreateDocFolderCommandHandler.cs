@@ -5,8 +5,6 @@ using Qualetro.Modules.Documentation.Infrastructure.Data;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
-using Qualetro.Shared.Time;
-using Qualetro.Shared.Types;
 using Microsoft.EntityFrameworkCore;
 
 namespace Qualetro.Modules.Documentation.Infrastructure.Handlers;

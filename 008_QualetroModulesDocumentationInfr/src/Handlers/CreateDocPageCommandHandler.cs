@@ -36,7 +36,7 @@ public class CreateDocPageCommandHandler : ICommandHandler<CreateDocPageCommand,
             cancellationToken);
 
         // Enforce single special page per version
-        if (request.PageType != DocPageType.Standard)
+        if (request.PageType != DocPageType.Custom)
         {
             // Soft-deleted pages are ignored, so a deleted special page does not block creating a
             // new one.

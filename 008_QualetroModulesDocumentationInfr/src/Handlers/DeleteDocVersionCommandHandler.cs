@@ -26,7 +26,7 @@ public class DeleteDocVersionCommandHandler(DocumentationDbContext dbContext, Pr
         var documentation = await dbContext.Documentations
             .AsNoTracking()
             .Where(d => d.PublicId == request.DocumentationPublicId && d.ProjectId == projectId && !d.IsDeleted)
-            .Select(d => new Reference<long>(d.Id))
+            .Select(d => new { d.Id })
             .FirstOrDefaultAsync(cancellationToken)
             ?? throw new NotFoundException("Documentation not found.", "DOCUMENTATION_NOT_FOUND");
 

@@ -42,8 +42,8 @@ public class GetBrandingAssetQueryHandler(
             BrandingAssetKind.Favicon => documentation.FaviconUrl,
             BrandingAssetKind.OgImage => documentation.OgImageUrl,
             BrandingAssetKind.LogoDark => documentation.LogoDarkUrl,
-            BrandingAssetKind.Background => documentation.BackgroundImageUrl,
-            BrandingAssetKind.BackgroundDark => documentation.BackgroundImageDarkUrl,
+            BrandingAssetKind.BackgroundImage => documentation.BackgroundImageUrl,
+            BrandingAssetKind.BackgroundImageDark => documentation.BackgroundImageDarkUrl,
             _ => documentation.LogoUrl
         };
 

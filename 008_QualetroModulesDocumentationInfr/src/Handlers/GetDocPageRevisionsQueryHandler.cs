@@ -70,7 +70,7 @@ public class GetDocPageRevisionsQueryHandler : IQueryHandler<GetDocPageRevisions
                 // than an error.
                 var user = r.CreatedBy.HasValue ? usersById.GetValueOrDefault(r.CreatedBy.Value) : null;
                 return new DocPageRevisionDto(
-                    PublicId: r.PublicId,
+                    Id: r.PublicId,
                     CreatedAt: r.CreatedAt,
                     CreatedByName: user?.Name,
                     CreatedByAvatarUrl: user?.AvatarUrl);

@@ -78,7 +78,7 @@ public class GetDocTreeQueryHandler : IQueryHandler<GetDocTreeQuery, DocTreeResp
         // Batch-fetch referenced entities
         var pageIds = items.Where(t => t.Type == DocTreeItemType.Page).Select(t => t.ReferenceId).ToHashSet();
         var folderIds = items.Where(t => t.Type == DocTreeItemType.Folder).Select(t => t.ReferenceId).ToHashSet();
-        var specIds = items.Where(t => t.Type == DocTreeItemType.ApiSpec).Select(t => t.ReferenceId).ToHashSet();
+        var specIds = items.Where(t => t.Type == DocTreeItemType.SpecSnapshot).Select(t => t.ReferenceId).ToHashSet();
 
         // Each batch query is skipped when its id set is empty, saving a round trip with an empty
         // IN list.
@@ -178,7 +178,7 @@ public class GetDocTreeQueryHandler : IQueryHandler<GetDocTreeQuery, DocTreeResp
                         Convert.ToBase64String(folder.RowVersion)),
                     SpecSnapshot: null),
 
-                DocTreeItemType.ApiSpec when specSnapshots.TryGetValue(item.ReferenceId, out var spec) =>
+                DocTreeItemType.SpecSnapshot when specSnapshots.TryGetValue(item.ReferenceId, out var spec) =>
                     BuildSpecSnapshotNode(item, spec, latestVersions),
 
                 _ => null

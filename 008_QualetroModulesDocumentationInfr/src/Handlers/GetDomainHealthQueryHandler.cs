@@ -53,6 +53,6 @@ public class GetDomainHealthQueryHandler : IQueryHandler<GetDomainHealthQuery, D
             DnsValid: documentation.LastHealthCheckDnsValid ?? false,
             SslValid: documentation.LastHealthCheckSslValid ?? false,
             Error: documentation.LastHealthCheckError,
-            CheckedAt: documentation.LastHealthCheckAt);
+            LastCheckedAt: documentation.LastHealthCheckAt);
     }
 }

@@ -126,7 +126,7 @@ public class GetFeedbackSummaryQueryHandler(
                     : snapshot.SpecName;
                 var kind = r.EndpointPath is not null
                     ? FeedbackTargetKind.ApiEndpoint
-                    : FeedbackTargetKind.ApiSpec;
+                    : FeedbackTargetKind.ApiIndex;
 
                 return new PageFeedbackRanking(
                     snapshot.PublicId,

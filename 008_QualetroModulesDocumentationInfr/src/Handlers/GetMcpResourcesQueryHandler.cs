@@ -31,7 +31,7 @@ public class GetMcpResourcesQueryHandler(
             .IgnoreQueryFilters()
             .AsNoTracking()
             .Include(v => v.Pages.Where(p => !p.IsDeleted))
-            .Where(v => v.DocumentationId == documentation.Id && v.Status == Domain.Enums.DocVersionStatus.Published && v.Visibility == Domain.Enums.DocVersionVisibility.Public && !v.IsDeleted)
+            .Where(v => v.DocumentationId == documentation.Id && v.Status == Domain.Enums.DocVersionStatus.Published && v.Visibility == Qualetro.Shared.Enums.DocVisibility.Public && !v.IsDeleted)
             .OrderByDescending(v => v.CreatedAt)
             .FirstOrDefaultAsync(cancellationToken);
 

@@ -70,7 +70,7 @@ public class GetPortalByDomainQueryHandler : IQueryHandler<GetPortalByDomainQuer
             .AsNoTracking()
             .IgnoreQueryFilters()
             .Where(d => d.CustomDomain == domain.ToLowerInvariant()
-                     && d.CustomDomainStatus == Qualetro.Modules.Documentation.Domain.CustomDomainStatus.Active
+                     && d.CustomDomainStatus == Qualetro.Modules.Documentation.Domain.Enums.CustomDomainStatus.Active
                      && !d.IsDeleted)
             .Select(d => new { d.PublicId, d.ProjectId, d.OrganizationId })
             .FirstOrDefaultAsync(ct);

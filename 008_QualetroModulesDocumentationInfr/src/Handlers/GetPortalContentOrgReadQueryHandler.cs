@@ -63,11 +63,11 @@ public class GetPortalContentOrgReadQueryHandler(
             .Where(pd => pd.DocumentationId == documentation.Id && pd.IsDefault)
             .Select(pd => new { pd.DocVersionId })
             .FirstOrDefaultAsync(cancellationToken);
-        // A default deployment pointing at another version makes even a Live version non-default;
-        // Live decides only when no default deployment exists.
+        // A default deployment pointing at another version makes even a Published version non-default;
+        // Published decides only when no default deployment exists.
         var isDefaultVersion = defaultDeployment != null
             ? defaultDeployment.DocVersionId == version.Id
-            : version.Status == DocVersionStatus.Live;
+            : version.Status == DocVersionStatus.Published;
 
         // The entities are untracked, so the projector reads them without any changes being saved.
         return await projector.ProjectAsync(documentation, version, isDefaultVersion, cancellationToken);

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.Documentation.Application.Queries.GetPortalContentRead;
 using Qualetro.Modules.Documentation.Domain.Entities;
 using Qualetro.Modules.Documentation.Domain.Enums;
+using Qualetro.Shared.Enums;
 using Qualetro.Modules.Documentation.Infrastructure.Data;
 using Qualetro.Modules.Documentation.Infrastructure.Portal;
 using Qualetro.Shared.CQRS;
@@ -60,12 +61,11 @@ public class GetPortalContentReadQueryHandler : IQueryHandler<GetPortalContentRe
             .Where(v => v.DocumentationId == documentation.Id && !v.IsDeleted);
         if (!previewBypass)
         {
-            // Outside preview only public versions that are Published or AwaitingInvalidate are
-            // visible; the requested or default version also passes through this gate.
+            // Outside preview only public versions that are Published are visible; the requested
+            // or default version also passes through this gate.
             gatedVersions = gatedVersions.Where(
                 v => v.Visibility == DocVisibility.Public
-                     && (v.Status == DocVersionStatus.Published
-                         || v.Status == DocVersionStatus.AwaitingInvalidate));
+                     && v.Status == DocVersionStatus.Published);
         }
 
         var defaultDeployment = await _dbContext.PortalDeployments

@@ -60,14 +60,14 @@ public class GetSpecUsageInDocsQueryHandler : IQueryHandler<GetSpecUsageInDocsQu
             .Where(x => request.IncludePublished
                 ? x.version.Status == DocVersionStatus.Draft
                     || x.version.Status == DocVersionStatus.Published
-                    || x.version.Status == DocVersionStatus.Deprecated
+                    || x.version.Status == DocVersionStatus.Archived
                 : x.version.Status == DocVersionStatus.Draft || x.version.Status == DocVersionStatus.Published)
             .Select(x => new SpecUsageDto(
-                DocumentationId: x.doc.PublicId,
-                VersionId: x.version.PublicId,
+                DocumentationPublicId: x.doc.PublicId,
+                VersionPublicId: x.version.PublicId,
                 VersionNumber: x.version.VersionNumber,
-                SourceVersionNumber: x.snapshot.SourceVersionNumber,
-                VersionStatus: x.version.Status))
+                SnapshotVersionNumber: x.snapshot.SourceVersionNumber,
+                DocVersionStatus: x.version.Status))
             .ToListAsync(cancellationToken);
 
         // Used is true exactly when at least one qualifying version was found.

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Qualetro.Modules.Documentation.Application.Commands.PreviewPortal;
 using Qualetro.Modules.Documentation.Domain.Entities;
+using Qualetro.Modules.Documentation.Domain.Enums;
 using Qualetro.Modules.Documentation.Infrastructure.Data;
 using Qualetro.Modules.Documentation.Infrastructure.Jobs;
 using Qualetro.Modules.Projects.Infrastructure.Data;
@@ -70,7 +71,7 @@ public class PreviewPortalCommandHandler : ICommandHandler<PreviewPortalCommand,
         // can both see no active preview and both enqueue a job.
         var hasActivePreview = await _dbContext.PortalPreviews
             .AnyAsync(p => p.DocumentationId == documentation.Id
-                && (p.Status == PreviewStatus.Pending || p.Status == PreviewStatus.Building)
+                && (p.Status == PortalPreviewStatus.Queued || p.Status == PortalPreviewStatus.Rendering)
                 && p.CreatedAt > activeCutoff, cancellationToken);
 
         if (hasActivePreview)

@@ -43,7 +43,7 @@ public class RemoveApiSpecSnapshotCommandHandler : ICommandHandler<RemoveApiSpec
         // Soft-delete the smart tree item
         var treeItem = await _dbContext.DocTreeItems
             .FirstOrDefaultAsync(t => t.DocVersionId == version.Id
-                && t.Type == Domain.Enums.DocTreeItemType.SmartSnapshot
+                && t.Type == Domain.Enums.DocTreeItemType.SpecSnapshot
                 && t.ReferenceId == snapshot.Id
                 && !t.IsDeleted, cancellationToken);
 

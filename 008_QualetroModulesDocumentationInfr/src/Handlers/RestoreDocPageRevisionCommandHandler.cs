@@ -61,7 +61,7 @@ public class RestoreDocPageRevisionCommandHandler : ICommandHandler<RestoreDocPa
 
 		// Snapshot current state before restoring
 		await DocPageRevisionService.SnapshotAsync(
-			_dbContext, page, request.ModifiedByUserId, isManualSave: false, cancellationToken);
+			_dbContext, page, request.ModifiedByUserId, coalesce: false, cancellationToken);
 
 		page.Update(revision.Title, revision.Content);
 		page.UpdateStructuredContent(revision.StructuredContent);
@@ -78,7 +78,7 @@ public class RestoreDocPageRevisionCommandHandler : ICommandHandler<RestoreDocPa
 		                         cancellationToken);
 
 		return new DocPageDetailDto(
-			PublicId: page.PublicId,
+			Id: page.PublicId,
 			Title: page.Title,
 			Slug: page.Slug,
 			Content: page.Content,

@@ -121,10 +121,10 @@ public partial class SetCustomDomainCommandHandler : ICommandHandler<SetCustomDo
     private SetCustomDomainResult BuildResult(Domain.Entities.Documentation documentation)
         => new(
             CustomDomain: documentation.CustomDomain!,
-            Status: documentation.CustomDomainStatus.ToString(),
+            CustomDomainStatus: documentation.CustomDomainStatus.ToString(),
             DnsVerificationToken: documentation.DnsVerificationToken!,
             CnameTarget: _cnameTarget,
-            TxtRecordName: $"_qualetro-verify.{documentation.CustomDomain}",
+            TxtRecordHost: $"_qualetro-verify.{documentation.CustomDomain}",
             TxtRecordValue: $"qualetro-verify={documentation.DnsVerificationToken}");
 
     /// <summary>

@@ -82,7 +82,7 @@ public class TriggerPortalBuildCommandHandler : ICommandHandler<TriggerPortalBui
 
         var activeBuild = await _dbContext.PortalBuilds
             .Where(b => b.DocumentationId == documentation.Id &&
-                       (b.Status == PortalBuildStatus.Pending || b.Status == PortalBuildStatus.Building))
+                       (b.Status == PortalBuildStatus.Queued || b.Status == PortalBuildStatus.Building))
             .ToListAsync(cancellationToken);
 
         var staleCutoff = DateTime.UtcNow - StaleBuildWindow;

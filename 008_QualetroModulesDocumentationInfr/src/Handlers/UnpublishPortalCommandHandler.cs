@@ -57,7 +57,7 @@ public class UnpublishPortalCommandHandler : ICommandHandler<UnpublishPortalComm
         // Every other setting is passed back unchanged so that only the enabled flag flips to
         // false.
         documentation.UpdatePortalSettings(
-            enabled: false,
+            portalEnabled: false,
             theme: documentation.Theme,
             backgroundColor: documentation.BackgroundColor,
             fontFamily: documentation.FontFamily,

@@ -69,7 +69,7 @@ public class UpdateDocPageCommandHandler : ICommandHandler<UpdateDocPageCommand,
         // Capture revision BEFORE overwriting — skipped if content is unchanged
         if (hasChanges)
             await DocPageRevisionService.SnapshotAsync(
-                _dbContext, page, request.ModifiedByUserId, fromUserSave: true, cancellationToken);
+                _dbContext, page, request.ModifiedByUserId, coalesce: true, cancellationToken);
 
         // The title and icon are passed untrimmed, while hasChanges compares trimmed values, so
         // trimming is left to these methods. A null Content is stored as an empty string, which

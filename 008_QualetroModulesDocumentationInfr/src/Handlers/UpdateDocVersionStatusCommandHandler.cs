@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Qualetro.Modules.Documentation.Application.Abstractions;
 using Qualetro.Modules.Documentation.Application.Commands.UpdateDocVersionStatus;
 using Qualetro.Modules.Documentation.Application.Queries.GetDocumentations;
 using Qualetro.Modules.Documentation.Domain.Entities;

@@ -40,12 +40,12 @@ public class VerifyCustomDomainCommandHandler(
         if (string.IsNullOrEmpty(documentation.CustomDomain))
             throw new ValidationException("No custom domain is configured. Set a domain first.", "NO_CUSTOM_DOMAIN");
 
-        // Active and Provisioning are past verification, so re-running DNS checks here would
+        // Active and ProvisioningSsl are past verification, so re-running DNS checks here would
         // overwrite a further-along status.
         if (documentation.CustomDomainStatus == CustomDomainStatus.Active)
             throw new ValidationException("Custom domain is already active.", "DOMAIN_ALREADY_ACTIVE");
 
-        if (documentation.CustomDomainStatus == CustomDomainStatus.Provisioning)
+        if (documentation.CustomDomainStatus == CustomDomainStatus.ProvisioningSsl)
             throw new ValidationException("SSL provisioning is in progress. Wait for completion.", "SSL_PROVISIONING_IN_PROGRESS");
 
         if (string.IsNullOrEmpty(documentation.DnsVerificationToken))

@@ -40,7 +40,7 @@ public sealed class CustomDomainReaperJob(
     private static readonly TimeSpan UnverifiedClaimTtl = TimeSpan.FromDays(7);
 
     /// <summary>
-    /// Upper bound on how long a domain may stay in SslProvisioning
+    /// Upper bound on how long a domain may stay in ProvisioningSsl
     /// before it is marked as failed.
     /// </summary>
     private static readonly TimeSpan SslProvisioningTimeout = TimeSpan.FromHours(24);
@@ -79,7 +79,7 @@ public sealed class CustomDomainReaperJob(
         // A domain may appear in both lists if it is unverified, stale and provisioning; the
         // second query loads it again after it was modified above.
         var stuckProvisioning = await dbContext.Documentations
-            .Where(d => d.CustomDomainStatus == CustomDomainStatus.SslProvisioning
+            .Where(d => d.CustomDomainStatus == CustomDomainStatus.ProvisioningSsl
                         && d.SslProvisioningStartedAt != null
                         && d.SslProvisioningStartedAt < provisioningCutoff
                         && !d.IsDeleted)

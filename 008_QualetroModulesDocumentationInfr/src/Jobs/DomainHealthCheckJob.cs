@@ -38,7 +38,7 @@ public sealed class DomainHealthCheckJob
         // Only documentations that are Active, have a domain and are not soft-deleted are loaded;
         // all are tracked so one SaveChanges at the end persists every recorded result.
         var activeDomainsDocumentations = await _dbContext.Documentations
-            .Where(d => d.CustomDomainStatus == Domain.Entities.DocumentationCustomDomainStatus.Active
+            .Where(d => d.CustomDomainStatus == Qualetro.Modules.Documentation.Domain.Enums.CustomDomainStatus.Active
                      && d.CustomDomain != null
                      && !d.IsDeleted)
             .ToListAsync(cancellationToken);

@@ -52,9 +52,9 @@ public sealed class AzureFrontDoorDomainProvisioningService : IDomainProvisionin
             }
 
             return new DomainProvisioningResult(
-                Success: true,
-                ProvisioningError: null,
-                ValidationToken: validationToken);
+                Initiated: true,
+                ErrorMessage: null,
+                DcvValidationToken: validationToken);
         }
         catch (Exception ex)
         {
@@ -62,9 +62,9 @@ public sealed class AzureFrontDoorDomainProvisioningService : IDomainProvisionin
             // returned as a failed result and not thrown.
             _logger.LogError(ex, "Failed to provision custom domain {Domain} on Front Door", customDomain);
             return new DomainProvisioningResult(
-                Success: false,
-                ProvisioningError: ex.Message,
-                ValidationToken: null);
+                Initiated: false,
+                ErrorMessage: ex.Message,
+                DcvValidationToken: null);
         }
     }
 

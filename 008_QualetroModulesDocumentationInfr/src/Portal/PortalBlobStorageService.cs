@@ -197,8 +197,8 @@ public class PortalBlobStorageService : IPortalBlobStorageService
             documentationPublicId, uploadedPages, portal.TotalPageCount, portal.SkippedPageCount, totalSizeBytes);
 
         return new PortalUploadResult(
-            BlobPath: $"portals/{basePath}",
-            SizeBytes: totalSizeBytes);
+            BasePath: $"portals/{basePath}",
+            TotalSizeBytes: totalSizeBytes);
     }
 
     // ── Version-prefixed portal upload ───────────────
@@ -327,8 +327,8 @@ public class PortalBlobStorageService : IPortalBlobStorageService
             documentationPublicId, versionPrefix, uploadedPages, portal.TotalPageCount, portal.SkippedPageCount, totalSizeBytes);
 
         return new PortalUploadResult(
-            BlobPath: $"portals/{basePath}",
-            SizeBytes: totalSizeBytes);
+            BasePath: $"portals/{basePath}",
+            TotalSizeBytes: totalSizeBytes);
     }
 
     // ── versions.json upload (per-documentation version switcher registry) ──
@@ -526,7 +526,7 @@ public class PortalBlobStorageService : IPortalBlobStorageService
         using var throttle = new SemaphoreSlim(MaxParallelDeletes, MaxParallelDeletes);
         var deletions = new List<Task>();
 
-        await foreach (var blob in containerClient.GetBlobsAsync(prefix: prefix, cancellationToken: ct))
+        await foreach (var blob in containerClient.GetBlobsAsync(BlobTraits.None, BlobStates.None, prefix, ct))
         {
             // A slot is taken before each delete starts, so at most MaxParallelDeletes deletes are
             // in flight. Enumeration of further blobs pauses while all slots are busy.
@@ -777,7 +777,7 @@ public class PortalBlobStorageService : IPortalBlobStorageService
         var prefix = $"{documentationPublicId}/assets/images/";
         var results = new List<DocImageBlob>();
 
-        await foreach (var blobItem in containerClient.GetBlobsAsync(prefix: prefix, cancellationToken: ct))
+        await foreach (var blobItem in containerClient.GetBlobsAsync(BlobTraits.None, BlobStates.None, prefix, ct))
         {
             // Only direct children of the images folder are returned. The name equal to the prefix
             // itself, and anything in a subfolder, are skipped.
@@ -951,7 +951,7 @@ public class PortalBlobStorageService : IPortalBlobStorageService
                 : details.ContentType;
 
             return new PortalBlobDownload(
-                Stream: download.Value.Content,
+                Content: download.Value.Content,
                 ContentType: contentType);
         }
         catch (RequestFailedException ex) when (ex.Status == 404)
@@ -999,7 +999,7 @@ public class PortalBlobStorageService : IPortalBlobStorageService
                 : details.ContentType;
 
             return new PortalBlobResult.Content(
-                DownloadStream: download.Value.Content,
+                Body: download.Value.Content,
                 ContentType: contentType,
                 ETag: details.ETag.ToString());
         }

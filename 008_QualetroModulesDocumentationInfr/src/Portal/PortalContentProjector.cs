@@ -131,7 +131,7 @@ public class PortalContentProjector : IPortalContentProjector
 
         return new PortalContentReadDto(
             DocumentationPublicId: documentation.PublicId,
-            VersionLabel: version.VersionNumber,
+            VersionNumber: version.VersionNumber,
             VersionStatus: version.Status.ToString().ToLowerInvariant(),
             IsDefaultVersion: isDefaultVersion,
             Site: MapSite(documentation, portalUrl, _apiBaseUrlOptions.ApiBaseUrl, publicEnvironments),
@@ -172,8 +172,8 @@ public class PortalContentProjector : IPortalContentProjector
         IReadOnlyList<PortalEnvironmentDto> publicEnvironments) => new(
         BaseUrl: portalUrl.BaseUrl,
         ApiBaseUrl: apiBaseUrl,
-        Title: d.SiteTitle,
-        Description: d.MetaDescription,
+        SiteTitle: d.SiteTitle,
+        MetaDescription: d.MetaDescription,
         OgImageUrl: portalUrl.ToAbsolute(d.OgImageUrl ?? d.LogoUrl),
         Theme: d.Theme,
         PrimaryColor: d.PrimaryColor,
@@ -201,7 +201,7 @@ public class PortalContentProjector : IPortalContentProjector
         FooterText: d.FooterText,
         HeadScripts: d.HeadScripts,
         BodyScripts: d.BodyScripts,
-        AiChatPublicId: d.EnableAiChat ? d.PublicId.ToString() : null,
+        AiChatProjectId: d.EnableAiChat ? d.PublicId.ToString() : null,
         HeadingFontFamily: d.HeadingFontFamily,
         BodyFontWeight: d.BodyFontWeight,
         HeadingFontWeight: d.HeadingFontWeight,
@@ -214,7 +214,7 @@ public class PortalContentProjector : IPortalContentProjector
         EyebrowStyle: d.EyebrowStyle,
         ShowThemeToggle: d.ShowThemeToggle,
         LogoPosition: d.LogoPosition,
-        SchemaDisplayNames: d.PortalShowFullSchemaNames ? "full" : d.SchemaDisplayNames == "full" ? "short" : d.SchemaDisplayNames,
+        SchemaDisplayMode: d.PortalShowFullSchemaNames ? "full" : d.SchemaDisplayNames == "full" ? "short" : d.SchemaDisplayNames,
         SchemaDisplayNamePrefix: d.SchemaDisplayNamePrefix,
         EnableOpenInChatGpt: d.EnableOpenInChatGpt,
         EnableOpenInClaude: d.EnableOpenInClaude,
@@ -225,7 +225,7 @@ public class PortalContentProjector : IPortalContentProjector
         DocPage p,
         string resolvedContent,
         IReadOnlyList<PortalPageLinkDto> breadcrumbs) => new(
-        PublicId: p.PublicId,
+        Id: p.PublicId,
         Slug: p.Slug,
         Title: p.Title,
         PageType: p.PageType.ToString().ToLowerInvariant(),
@@ -233,7 +233,7 @@ public class PortalContentProjector : IPortalContentProjector
         Content: resolvedContent,
         StructuredContent: p.StructuredContent,
         Breadcrumbs: breadcrumbs,
-        UpdatedAt: p.ModifiedAt ?? p.CreatedAt,
+        ModifiedAt: p.ModifiedAt ?? p.CreatedAt,
         LegacySlug: p.LegacySlug
     );
 
@@ -254,15 +254,15 @@ public class PortalContentProjector : IPortalContentProjector
         var slug = "api/" + NavigationBuilder.GenerateSlug(s.SpecName);
         var legacySlug = "api/" + NavigationBuilder.GenerateLegacySlug(s.SpecName);
         return new PortalApiReferenceDto(
-            PublicId: s.PublicId,
+            Id: s.PublicId,
             SpecName: s.SpecName,
             Slug: slug,
             EndpointCount: s.EndpointCount,
             PlaygroundEnabled: s.PlaygroundEnabled,
-            OpenApiSnapshot: s.OpenApiSnapshot,
+            OpenApiJson: s.OpenApiSnapshot,
             Deprecations: deprecations,
-            EndpointSortOrderList: ParseSortOrders(s.EndpointSortOrders),
-            TagSortOrderList: ParseSortOrders(s.TagSortOrders),
+            EndpointSortOrders: ParseSortOrders(s.EndpointSortOrders),
+            TagSortOrders: ParseSortOrders(s.TagSortOrders),
             FolderDescriptions: ParseFolderDescriptions(s.FolderDescriptions),
             LegacySlugs: legacySlug != slug ? [legacySlug] : null);
     }

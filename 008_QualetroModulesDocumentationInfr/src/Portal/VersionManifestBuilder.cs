@@ -59,8 +59,8 @@ public static class VersionManifestBuilder
             .OrderByDescending(d => d.VersionNumber)
             .Select(d => new VersionManifestEntry(
                 d.VersionNumber,
-                VersionLabel: $"v{d.VersionNumber}",
-                BasePath: d.IsDefault ? "/" : $"/v{d.VersionNumber}/",
+                Label: $"v{d.VersionNumber}",
+                Path: d.IsDefault ? "/" : $"/v{d.VersionNumber}/",
                 IsDefault: d.IsDefault,
                 DeployedAt: d.CreatedAt))
             .ToList();

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Qualetro.Modules.Billing.Contracts;
 using Qualetro.Modules.Billing.Domain.Enums;
 using Qualetro.Modules.Documentation.Application.Commands.TriggerPortalBuild;
-using Qualetro.Modules.Documentation.Application.Contracts.Services;
 using Qualetro.Modules.Documentation.Infrastructure.Data;
 using Qualetro.Modules.Documentation.Domain.Entities;
 using Qualetro.Modules.Projects.Infrastructure.Data;
@@ -105,7 +104,7 @@ public sealed class BrandingReconciler : IBrandingReconciler
                     v.DocumentationId == doc.Id &&
                     !v.IsDeleted &&
                     v.Status == Domain.Enums.DocVersionStatus.Published &&
-                    v.Visibility == Domain.Enums.DocVersionVisibility.Live)
+                    v.Visibility == Qualetro.Shared.Enums.DocVisibility.Public)
                 .OrderByDescending(v => v.VersionNumber)
                 .Select(v => (System.Guid?)v.PublicId)
                 .FirstOrDefaultAsync(ct);
@@ -133,7 +132,9 @@ public sealed class BrandingReconciler : IBrandingReconciler
                         new TriggerPortalBuildCommand(
                             projectPublicId.Value,
                             doc.PublicId,
-                            liveVersionPublicId.Value),
+                            liveVersionPublicId.Value,
+                            // No user triggers a reconciliation build; 0 stands for the system.
+                            TriggeredByUserId: 0),
                         ct);
                 }
             }

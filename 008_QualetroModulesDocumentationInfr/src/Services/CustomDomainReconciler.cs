@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Qualetro.Modules.Billing.Contracts;
 using Qualetro.Modules.Billing.Domain.Enums;
 using Qualetro.Modules.Documentation.Application.Events.PortalDomain;
-using Qualetro.Modules.Documentation.Application.Contracts.Services;
 using Qualetro.Modules.Documentation.Domain.Entities;
 using Qualetro.Modules.Documentation.Domain.Enums;
 using Qualetro.Modules.Documentation.Infrastructure.Data;
@@ -27,8 +26,8 @@ public sealed class CustomDomainReconciler : ICustomDomainReconciler
     /// </summary>
     private static readonly CustomDomainStatus[] SlotHoldingStatuses =
     {
-        CustomDomainStatus.Pending,
-        CustomDomainStatus.Verifying,
+        CustomDomainStatus.PendingVerification,
+        CustomDomainStatus.ProvisioningSsl,
         CustomDomainStatus.Verified,
         CustomDomainStatus.Active,
         CustomDomainStatus.Suspended
@@ -73,14 +72,13 @@ public sealed class CustomDomainReconciler : ICustomDomainReconciler
             .Where(d =>
                 d.OrganizationId == organizationId &&
                 !d.IsDeleted &&
-                d.HostPortalEnabled &&
-                d.CustomDomainStatus != null &&
-                SlotHoldingStatuses.Contains(d.CustomDomainStatus.Value))
+                d.PortalEnabled &&
+                SlotHoldingStatuses.Contains(d.CustomDomainStatus))
             .ToListAsync(ct);
 
         foreach (var doc in hostPortalDocs)
         {
-            var hostname = doc.CustomDomainHostname;
+            var hostname = doc.CustomDomain;
             // A slot-holding row without a hostname has nothing to unregister or report, so it is
             // skipped and keeps its state.
             if (string.IsNullOrWhiteSpace(hostname)) continue;
@@ -89,7 +87,7 @@ public sealed class CustomDomainReconciler : ICustomDomainReconciler
             // and the plan limit is enforced.
             try
             {
-                await _provisioning.UnregisterAsync(hostname, ct);
+                await _provisioning.RemoveCustomDomainAsync(hostname, doc.PublicId, ct);
             }
             catch (Exception ex)
             {
@@ -101,14 +99,14 @@ public sealed class CustomDomainReconciler : ICustomDomainReconciler
 
             // The hostname was copied above because clearing the domain discards it, and the event
             // and log still need it.
-            doc.ClearCustomDomain();
+            doc.RemoveCustomDomain();
 
             await _publisher.Publish(
                 new PortalCustomDomainRemovedEvent(
                     DocumentationId: doc.PublicId,
                     OrganizationId: organizationId,
                     Hostname: hostname,
-                    Reason: $"Plan downgraded — custom domains removed under {newPlan.Display} ({reason})."),
+                    Reason: $"Plan downgraded — custom domains removed under {newPlan.Tier} ({reason})."),
                 ct);
 
             _logger.LogInformation(

@@ -1,9 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Qualetro.Modules.Documentation.Domain.Aggregates;
 using Qualetro.Modules.Documentation.Domain.Entities;
-using Qualetro.Modules.Documentation.Domain.ValueObjects;
-using Qualetro.Modules.Documentation.Infrastructure.Persistence;
 using Qualetro.Shared.Enums;
 
 namespace Qualetro.Modules.Documentation.Infrastructure.Services;

@@ -1,8 +1,3 @@
-using Qualetro.Modules.Billing.Infrastructure.Services;
-using Qualetro.Modules.ApiDesign.Application.Queries.GetApiSpec;
-using Qualetro.Modules.Documentation.Application.Abstractions;
-using Qualetro.Modules.Documentation.Application.Commands.RequestPortalBuild;
-using Qualetro.Modules.Documentation.Application.Queries.GetDocReleaseStatus;
 using Qualetro.Modules.Documentation.Domain.Entities;
 using Qualetro.Modules.Documentation.Domain.Enums;
 using Qualetro.Shared;

@@ -11,7 +11,6 @@ using Qualetro.Modules.Documentation.Application.Commands.UpdateDocVersionStatus
 using Qualetro.Modules.Documentation.Application.Commands.UpdateDocVersionVisibility;
 using Qualetro.Modules.Documentation.Application.Queries.GetDocumentations;
 using Qualetro.Modules.Documentation.Domain.Enums;
-using Qualetro.Modules.Documentation.Domain.Services;
 using Qualetro.Modules.Documentation.Infrastructure.Data;
 using Qualetro.Shared.Enums;
 using Qualetro.Shared.Exceptions;
@@ -126,7 +125,7 @@ public sealed class DocReleaseService : IDocReleaseService
         // 3. Find the current unreleased version, or clone one from the newest version.
         var curV = await _dbContext.DocVersions
             .Where(v => v.DocumentationId == docId && !v.IsDeleted
-                        && (v.Status == DocVersionStatus.Unapproved || v.Status == DocVersionStatus.InReview))
+                        && (v.Status == DocVersionStatus.Draft || v.Status == DocVersionStatus.Review))
             .OrderByDescending(v => v.VersionNumber)
             .Select(v => new
             {
@@ -217,25 +216,25 @@ public sealed class DocReleaseService : IDocReleaseService
         // 5. Carry over the visibility of the newest released version.
         var currentMaxVersion = await _dbContext.DocVersions
             .Where(v => v.DocumentationId == docId && !v.IsDeleted
-                        && (v.Status == DocVersionStatus.Published || v.Status == DocVersionStatus.Deprecated))
+                        && (v.Status == DocVersionStatus.Published || v.Status == DocVersionStatus.Archived))
             .OrderByDescending(v => v.VersionNumber)
             .Select(v => (DocVisibility?)v.Visibility)
             .FirstOrDefaultAsync(cancellationToken);
-        // When no version has been Published or Deprecated yet, this falls back to the default
+        // When no version has been Published or Archived yet, this falls back to the default
         // value of DocVisibility. That value is both applied to the new version and used to decide
         // whether a portal build runs.
         DocVisibility visibility = currentMaxVersion.GetValueOrDefault();
 
-        // This branch returns Changed: false even though it may have moved the version to
-        // InReview. A version already InReview is left untouched, so repeated calls are idempotent
+        // This branch returns Published: false even though it may have moved the version to
+        // Review. A version already in Review is left untouched, so repeated calls are idempotent
         // while approval is pending.
         if (requireApproval && curApprovedAt == null)
         {
             // Pending-approval stop: not a failure. Caller surfaces approval_required.
-            if (curStatus == DocVersionStatus.Unapproved)
+            if (curStatus == DocVersionStatus.Draft)
             {
                 await _updateStatus.Handle(
-                    new UpdateDocVersionStatusCommand(projectPublicId, docPublicId, curVPublicId, DocVersionStatus.InReview, userId, null),
+                    new UpdateDocVersionStatusCommand(projectPublicId, docPublicId, curVPublicId, DocVersionStatus.Review, userId, null),
                     cancellationToken);
             }
             // The version number is read back here because the status handler's result is not kept
@@ -245,20 +244,20 @@ public sealed class DocReleaseService : IDocReleaseService
                 .Select(v => (int?)v.VersionNumber)
                 .FirstOrDefaultAsync(cancellationToken);
             return new DocReleaseResult(
-                Changed:       false,
-                DocId:         docPublicId,
-                VersionId:     curVPublicId,
-                VersionNumber: versionNumber,
-                Action:        action,
+                Published:       false,
+                DocPublicId:         docPublicId,
+                DocVersionPublicId:     curVPublicId,
+                DocVersionNumber: versionNumber,
+                SyncAction:        action,
                 Visibility:    visibility,
                 BuildOutcome:  DocReleaseBuildOutcome.Skipped,
-                StoppedReason: "approval_required");
+                SkippedReason: "approval_required");
         }
 
         // 6. Move to review if needed, publish, then apply the visibility.
-        if (curStatus == DocVersionStatus.Unapproved)
+        if (curStatus == DocVersionStatus.Draft)
             await _updateStatus.Handle(
-                new UpdateDocVersionStatusCommand(projectPublicId, docPublicId, curVPublicId, DocVersionStatus.InReview, userId, null),
+                new UpdateDocVersionStatusCommand(projectPublicId, docPublicId, curVPublicId, DocVersionStatus.Review, userId, null),
                 cancellationToken);
         var publishedVersion = await _updateStatus.Handle(
             new UpdateDocVersionStatusCommand(projectPublicId, docPublicId, curVPublicId, DocVersionStatus.Published, userId, null),
@@ -295,14 +294,14 @@ public sealed class DocReleaseService : IDocReleaseService
         }
 
         return new DocReleaseResult(
-            Changed:       true,
-            DocId:         docPublicId,
-            VersionId:     curVPublicId,
-            VersionNumber: publishedVersion.VersionNumber,
-            Action:        action,
+            Published:       true,
+            DocPublicId:         docPublicId,
+            DocVersionPublicId:     curVPublicId,
+            DocVersionNumber: publishedVersion.VersionNumber,
+            SyncAction:        action,
             Visibility:    visibility,
             BuildOutcome:  build,
-            StoppedReason: null);
+            SkippedReason: null);
     }
 
     /// <summary>
@@ -310,7 +309,7 @@ public sealed class DocReleaseService : IDocReleaseService
     /// is reported as Private.
     /// </summary>
     private static DocReleaseResult Stopped(DocReleaseSyncAction action, string reason) =>
-        new(Changed: false, DocId: null, VersionId: null, VersionNumber: null,
-            Action: action, Visibility: DocVisibility.Private,
-            BuildOutcome: DocReleaseBuildOutcome.Skipped, StoppedReason: reason);
+        new(Published: false, DocPublicId: null, DocVersionPublicId: null, DocVersionNumber: null,
+            SyncAction: action, Visibility: DocVisibility.Private,
+            BuildOutcome: DocReleaseBuildOutcome.Skipped, SkippedReason: reason);
 }

@@ -28,15 +28,24 @@ public sealed class DocumentationModule : IDocumentationModule
 
     public async Task<int> GetCustomPageCountAsync(long organizationId, CancellationToken cancellationToken = default)
     {
-        var projectIds = await _projectsModule.GetProjectIdsByOrganizationAsync(organizationId, cancellationToken);
+        var projectIds = await _projectsModule.GetProjectIdsForOrgAsync(organizationId, cancellationToken);
 
-        // Counts only draft and published documentation in the organisation's projects; other
-        // statuses and deleted rows are excluded from the plan limit.
-        return await _dbContext.Documentations
+        // Counts custom pages of draft and published versions of the documentation in the
+        // organisation's projects; other version statuses and deleted rows are excluded from the
+        // plan limit.
+        var documentationIds = _dbContext.Documentations
+            .Where(d => projectIds.Contains(d.ProjectId) && !d.IsDeleted)
+            .Select(d => d.Id);
+        var versionIds = _dbContext.DocVersions
+            .Where(v => documentationIds.Contains(v.DocumentationId)
+                && (v.Status == DocVersionStatus.Draft || v.Status == DocVersionStatus.Published)
+                && !v.IsDeleted)
+            .Select(v => v.Id);
+        return await _dbContext.DocPages
             .AsNoTracking()
-            .Where(d => projectIds.Contains(d.ProjectId)
-                && (d.Status == DocumentationStatus.Draft || d.Status == DocumentationStatus.Published)
-                && !d.IsDeleted)
+            .Where(p => versionIds.Contains(p.DocVersionId)
+                && p.PageType == DocPageType.Custom
+                && !p.IsDeleted)
             .CountAsync(cancellationToken);
     }
 
@@ -59,35 +68,24 @@ public sealed class DocumentationModule : IDocumentationModule
     {
         // Bail when the spec has no published version at all. There's nothing
         // to drift toward, so the snapshot stays "current" by definition.
-        var latest = await _apiDesignModule.GetLatestPublishedVersionForSpecsAsync(
+        var latest = await _apiDesignModule.GetLatestPublishedVersionsAsync(
             new[] { specId }, cancellationToken);
         // A missing or null entry means the spec has nothing published, so no snapshot can be
         // stale.
         if (!latest.TryGetValue(specId, out var info) || info is null)
             return Array.Empty<DocSnapshotDriftRowDto>();
 
-        // All non-deleted versions of the spec created in this org. Joined
-        // against our tree items via ReferenceId; spec versions are org-scoped
-        // by IApiDesignSpecMetadata so the join target is naturally narrowed.
-        var specVersions = await _apiDesignModule.GetVersionsForSpecAsync(
-            organizationId, specId, cancellationToken);
-        var specVersionIds = specVersions.Select(v => v.VersionId).ToList();
-        // With no spec versions in this organisation there is nothing to match tree items against.
-        if (specVersionIds.Count == 0) return Array.Empty<DocSnapshotDriftRowDto>();
-
-        // Docs that have ANY API Reference leaf pointing at one of these spec
-        // versions. We restrict to non-deleted docs under this org; the spec
-        // metadata guarantees the spec versions are org-owned for the caller.
-        var docsWithSnapshot = await _dbContext.DocTreeItems
+        // Doc versions that hold ANY API spec snapshot of this spec, in this org. Each snapshot
+        // records the spec version it was taken from (ReferenceId below) and its version number.
+        var docsWithSnapshot = await _dbContext.ApiSpecSnapshots
             .AsNoTracking()
-            .Where(t => t.Type == DocTreeItemType.ApiReferenceLeaf
-                && t.ReferenceType == "ApiSpecVersion"
-                && specVersionIds.Contains(t.ReferenceId)
-                && !t.IsDeleted)
-            .Select(t => new { t.DocVersionId, t.ReferenceId })
+            .Where(s => s.OrganizationId == organizationId
+                && s.SourceSpecId == specId
+                && !s.IsDeleted)
+            .Select(s => new { s.DocVersionId, ReferenceId = s.SourceVersionId, s.SourceVersionNumber })
             .ToListAsync(cancellationToken);
 
-        // No API reference leaf points at these spec versions, so there are no rows to report.
+        // No snapshot points at this spec, so there are no rows to report.
         if (docsWithSnapshot.Count == 0) return Array.Empty<DocSnapshotDriftRowDto>();
 
         var docVersionIds = docsWithSnapshot.Select(a => a.DocVersionId).Distinct().ToList();
@@ -95,12 +93,12 @@ public sealed class DocumentationModule : IDocumentationModule
         var docVersionInfo = await _dbContext.DocVersions
             .AsNoTracking()
             .Where(v => docVersionIds.Contains(v.Id) && !v.IsDeleted)
-            .Select(v => new
+            .Join(_dbContext.Documentations, v => v.DocumentationId, d => d.Id, (v, d) => new
             {
                 v.Id,
                 v.PublicId,
                 v.DocumentationId,
-                DocPublicId = v.Documentation.PublicId,
+                DocPublicId = d.PublicId,
                 v.VersionNumber,
                 v.Status,
             })
@@ -110,9 +108,10 @@ public sealed class DocumentationModule : IDocumentationModule
         // key.
         var docInfoById = docVersionInfo.ToDictionary(v => v.Id);
 
-        // Source version rows — need VersionNumber for the "from" badge AND to
-        // map back to the owning docId for the per-doc published-version compare.
-        var specVersionInfo = specVersions.ToDictionary(v => v.VersionId);
+        // Source version numbers for the "from" badge, as recorded on the snapshots.
+        var specVersionInfo = docsWithSnapshot
+            .GroupBy(a => a.ReferenceId)
+            .ToDictionary(g => g.Key, g => g.First().SourceVersionNumber);
 
         // Per (docId, sourceSpecVersionId): the highest non-deleted doc VERSION
         // that snapshots this spec version. Anything older is superseded.
@@ -137,11 +136,10 @@ public sealed class DocumentationModule : IDocumentationModule
             .Select(g => new { DocumentationId = g.Key, VersionNumber = g.Max(v => v.VersionNumber) })
             .ToDictionaryAsync(x => x.DocumentationId, x => x.VersionNumber, cancellationToken);
 
-        // Falls back to an empty Guid when the spec's public id is not returned.
-        var specPublicId = (await _apiDesignModule.GetSpecsPublicIdsAsync(new[] { specId }, cancellationToken))
-            .TryGetValue(specId, out var pid) ? pid : System.Guid.Empty;
+        // The latest published version carries the spec's public id.
+        var specPublicId = info.SpecPublicId;
         // Falls back to "API" as the display name when the spec's metadata is not returned.
-        var specName = (await _apiDesignModule.GetSpecsByIdsAsync(organizationId, new[] { specId }, cancellationToken))
+        var specName = (await _apiDesignModule.GetSpecInfoByIdsAsync(new[] { specId }, cancellationToken))
             .TryGetValue(specId, out var meta) ? meta.Name : "API";
 
         // Keeps only the highest doc version per (documentation, spec version) pair; older doc
@@ -178,7 +176,7 @@ public sealed class DocumentationModule : IDocumentationModule
                 s.DocVersionPublicId,
                 s.DocVersionNumber,
                 char.ToLowerInvariant(s.DocVersionStatus.ToString()[0]) + s.DocVersionStatus.ToString()[1..],
-                specVersionInfo.TryGetValue(s.SourceVersionId, out var srcVer) ? srcVer.VersionNumber : string.Empty,
+                specVersionInfo.TryGetValue(s.SourceVersionId, out var srcVer) ? srcVer : string.Empty,
                 info.VersionNumber,
                 s.DocVersionStatus < DocVersionStatus.Published))
             .ToList();

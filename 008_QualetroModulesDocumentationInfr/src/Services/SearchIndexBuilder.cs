@@ -89,7 +89,7 @@ namespace Qualetro.Modules.Documentation.Infrastructure.Services
                 .ToDictionary(t => t.ReferenceId, t => t.ParentFolderId);
 
             var specTreeLookup = treeItems
-                .Where(t => t.Type == DocTreeItemType.ApiSpecSnapshot)
+                .Where(t => t.Type == DocTreeItemType.SpecSnapshot)
                 .ToDictionary(t => t.ReferenceId, t => t.ParentFolderId);
 
             // 5. Map pages to SearchIndexItems

@@ -9,11 +9,11 @@ public class StructuredContentValidator
         [DocPageType.GettingStarted] = ["prerequisites", "installSteps", "firstApiCall", "nextSteps"],
         [DocPageType.Authentication] = ["methods", "securityNotes"],
         [DocPageType.Environments] = ["environments"],
-        [DocPageType.Errors] = ["categories", "errors"],
+        [DocPageType.ErrorCodes] = ["categories", "errors"],
         [DocPageType.RateLimits] = ["tiers", "headers"],
         [DocPageType.Webhooks] = ["events", "verification", "retryPolicy"],
-        [DocPageType.SDKs] = ["sdks"],
-        [DocPageType.ChangeLog] = ["entries"],
+        [DocPageType.Sdks] = ["sdks"],
+        [DocPageType.Changelog] = ["entries"],
     };
 
     public void Validate(DocPageType pageType, string structuredContent)

@@ -479,8 +479,8 @@ public sealed partial class TestingModule : ITestingModule
             ConsumerType: "TestCase",
             ConsumerPublicId: tc.PublicId,
             ConsumerName: tc.Name,
-            FeatureContext: "Test Case",
-            RouteContext: BuildTestCaseContext(tc.SuiteName, tc.Method, tc.Url)))
+            ModuleLabel: "Test Case",
+            ContextPath: BuildTestCaseContext(tc.SuiteName, tc.Method, tc.Url)))
             .ToList();
     }
 

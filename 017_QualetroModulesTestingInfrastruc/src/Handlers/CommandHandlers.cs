@@ -135,7 +135,7 @@ public class ExecuteTestCaseCommandHandler : ICommandHandler<Application.Command
             variables = await _mediator.Send(
                 new Qualetro.Modules.Projects.Application.Queries.GetEnvironmentVariables.GetEnvironmentVariablesQuery(
                     request.ProjectPublicId, request.EnvironmentPublicId.Value, request.UserId,
-                    IncludeVault: true, IncludeHidden: true), cancellationToken);
+                    IncludeSecrets: true, InjectBaseUrl: true), cancellationToken);
         }
 
         // Resolve spec base path for {{$base_path}}
@@ -178,7 +178,7 @@ public class ExecuteTestCaseCommandHandler : ICommandHandler<Application.Command
         }
 
         // Prepare URL, body, headers, pre-request scripts + bindings
-        var prepared = _requestPreparationService.PrepareRequest(testCase, variables, runtimeVariables, fixtureCache, applyRuntimeCaptures: true, dataVariables, specBasePath);
+        var prepared = _requestPreparationService.PrepareRequest(testCase, variables, runtimeVariables, fixtureCache, resolveRelativeUrlAgainstBaseUrl: true, dataVariables, specBasePath);
         if (prepared.FailureResult != null)
             return prepared.FailureResult;
 
@@ -225,16 +225,16 @@ public class ExecuteTestCaseCommandHandler : ICommandHandler<Application.Command
                 Error: $"Authentication failed: {authEx.Message}",
                 ResolvedUrl: resolvedUrl,
                 ResolvedMethod: requestConfig.Method.ToUpperInvariant(),
-                HttpVersion: null,
+                UnresolvedVariables: null,
                 Passed: false,
                 AssertionResults: null,
                 TestCaseId: testCase.PublicId,
                 TestCaseName: testCase.Name,
-                Variables: null,
-                Console: prepared.PreRequestScriptOutput,
-                ScriptError: prepared.PreRequestScriptError,
-                RequestHeaders: new Dictionary<string, string>(resolvedHeaders),
-                RequestBody: resolvedBody);
+                ExtractedVariables: null,
+                PreRequestScriptOutput: prepared.PreRequestScriptOutput,
+                PreRequestScriptError: prepared.PreRequestScriptError,
+                ResolvedHeaders: new Dictionary<string, string>(resolvedHeaders),
+                ResolvedBody: resolvedBody);
         }
 
         // Send via proxy with NTLM credentials if applicable
@@ -252,8 +252,8 @@ public class ExecuteTestCaseCommandHandler : ICommandHandler<Application.Command
             proxyResponse.Headers,
             proxyResponse.Body,
             proxyResponse.ElapsedMilliseconds,
-            hasProxyError: proxyResponse.Error != null,
-            environmentVariables: variables,
+            requestErrored: proxyResponse.Error != null,
+            variables: variables,
             runtimeVariables: runtimeVariables);
 
         // Evaluate response assertions
@@ -264,11 +264,11 @@ public class ExecuteTestCaseCommandHandler : ICommandHandler<Application.Command
             proxyResponse.Headers,
             proxyResponse.Body,
             proxyResponse.ElapsedMilliseconds,
-            hasProxyError: proxyResponse.Error != null,
+            requestErrored: proxyResponse.Error != null,
             variables,
             runtimeVariables,
             fixtureCache,
-            ct: cancellationToken,
+            cancellationToken: cancellationToken,
             dataVariables: dataVariables,
             schemaNullMode: schemaMode);
 

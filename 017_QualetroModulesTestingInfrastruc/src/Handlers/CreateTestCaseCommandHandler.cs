@@ -49,7 +49,7 @@ public class CreateTestCaseCommandHandler : ICommandHandler<CreateTestCaseComman
         // A case created here has nothing attached yet, so config, assertions, extractions, link
         // and creator fields are returned as empty or null rather than queried.
         return new TestCaseDetailDto(
-            PublicId: testCase.PublicId,
+            Id: testCase.PublicId,
             Name: testCase.Name,
             Order: testCase.Order,
             AuthMode: testCase.AuthMode.ToString().ToLowerInvariant(),

@@ -59,7 +59,7 @@ public class CreateTestDataSetCommandHandler : ICommandHandler<CreateTestDataSet
         // Columns and rows are echoed from the request rather than parsed back from the stored
         // JSON.
         return new TestDataSetDetailDto(
-            PublicId: dataSet.PublicId,
+            Id: dataSet.PublicId,
             Name: dataSet.Name,
             Description: dataSet.Description,
             Columns: request.Columns,

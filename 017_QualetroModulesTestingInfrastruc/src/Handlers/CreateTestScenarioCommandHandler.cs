@@ -61,7 +61,7 @@ public class CreateTestScenarioCommandHandler : ICommandHandler<CreateTestScenar
         // Tags are echoed from the request. An empty array therefore comes back as sent, even
         // though null was stored.
         return new TestScenarioDetailDto(
-            PublicId: scenario.PublicId,
+            Id: scenario.PublicId,
             Name: scenario.Name,
             Description: scenario.Description,
             Tags: request.Tags,

@@ -38,8 +38,7 @@ public class CreateTestSuiteCommandHandler : ICommandHandler<CreateTestSuiteComm
             projectId,
             request.Name,
             request.Description,
-            tagsJson,
-            createdByUserId: null);
+            tagsJson);
 
         testSuite.SetCreated(request.CreatorUserId);
 

@@ -70,7 +70,7 @@ public class DebugTestCaseCommandHandler : ICommandHandler<DebugTestCaseCommand,
 					request.EnvironmentPublicId.Value,
 					request.UserId,
 					IncludeSecrets: true,
-					DecryptSecrets: true), cancellationToken);
+					InjectBaseUrl: true), cancellationToken);
 		}
 
 		// Starts empty for each debug run. Scripts write into it, and its final contents are
@@ -92,7 +92,7 @@ public class DebugTestCaseCommandHandler : ICommandHandler<DebugTestCaseCommand,
 			testCase.LinkedEndpointId, cancellationToken);
 
 		var prepared = _requestPreparationService.PrepareRequest(
-			testCase, variables, runtimeVariables, fixtureCache, skipResponseValidation: false, endpointSchemas: null, specBasePath: resolvedSpecBasePath);
+			testCase, variables, runtimeVariables, fixtureCache, resolveRelativeUrlAgainstBaseUrl: true, basePath: resolvedSpecBasePath);
 		// The pre-request script or request preparation can end the run early with a ready-made
 		// result. In that case no auth or HTTP call happens.
 		if (prepared.FailureResult is not null)
@@ -116,13 +116,13 @@ public class DebugTestCaseCommandHandler : ICommandHandler<DebugTestCaseCommand,
 			// values rather than the prepared ones.
 			var applied = await _testAuthApplicationService.ResolveAndApplyAsync(
 				new TestAuthApplicationContext(
-					StoredTestCaseId: testCase.Id,
+					TestCaseId: testCase.Id,
 					Method: requestConfig.Method,
-					Url: resolvedUrl,
-					Body: resolvedBody,
+					ResolvedUrl: resolvedUrl,
+					ResolvedBody: resolvedBody,
 					ContentType: requestConfig.ContentType,
-					Headers: resolvedHeaders,
-					QueryParams: null,
+					ResolvedHeaders: resolvedHeaders,
+					CliAuthConfigOverrideJson: null,
 					EnvironmentPublicId: request.EnvironmentPublicId,
 					ProjectPublicId: request.ProjectPublicId,
 					UserId: request.UserId,
@@ -156,13 +156,13 @@ public class DebugTestCaseCommandHandler : ICommandHandler<DebugTestCaseCommand,
 				ElapsedMilliseconds: 0,
 				Error: authError,
 				ResolvedUrl: resolvedUrl,
-				MethodUsed: requestConfig.Method.ToUpperInvariant(),
+				ResolvedMethod: requestConfig.Method.ToUpperInvariant(),
 				null,
 				false,
 				null,
-				TestCasePublicId: testCase.PublicId,
+				TestCaseId: testCase.PublicId,
 				TestCaseName: testCase.Name,
-				VariablesSet: null,
+				ExtractedVariables: null,
 				PreRequestScriptOutput: prepared.PreRequestScriptOutput,
 				PreRequestScriptError: prepared.PreRequestScriptError,
 				null,
@@ -205,8 +205,8 @@ public class DebugTestCaseCommandHandler : ICommandHandler<DebugTestCaseCommand,
 			testCase, proxyResponse.StatusCode,
 			proxyResponse.Headers, proxyResponse.Body, proxyResponse.ElapsedMilliseconds,
 			proxyResponse.Error is not null, variables, runtimeVariables,
-			fixtureCache, cancellationToken, endpointSchemas: null,
-			schemaNullMode, shareScope: null);
+			fixtureCache, cancellationToken, null,
+			schemaNullMode);
 
 		return _requestPreparationService.BuildResult(
 			testCase, proxyResponse.StatusCode, proxyResponse.StatusText,

@@ -12,7 +12,6 @@ using Qualetro.Modules.Testing.Application.Commands.ExecuteTestScenario;
 using Qualetro.Modules.Testing.Contracts.Dtos;
 using Qualetro.Modules.Testing.Domain.Entities;
 using Qualetro.Modules.Testing.Domain.Enums;
-using Qualetro.Modules.Testing.Domain.Services;
 using Qualetro.Modules.Testing.Infrastructure.Data;
 using Qualetro.Modules.Testing.Infrastructure.Services;
 using Qualetro.Modules.Testing.Infrastructure.Services.Fixtures;
@@ -99,7 +98,7 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
         if (request.EnvironmentPublicId.HasValue)
         {
             envVariables = await _mediator.Send(
-                new GetEnvironmentVariablesQuery(request.ProjectPublicId, request.EnvironmentPublicId.Value, request.UserId, IncludeSecretValues: true, IncludeLocalOverrides: true),
+                new GetEnvironmentVariablesQuery(request.ProjectPublicId, request.EnvironmentPublicId.Value, request.UserId, IncludeSecrets: true, InjectBaseUrl: true),
                 cancellationToken);
         }
 
@@ -314,7 +313,7 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
             }
 
             // Check stop conditions
-            if (!stepPassed && (request.OnError == OnErrorBehavior.StopAll || request.OnError == OnErrorBehavior.StopOnWarning))
+            if (!stepPassed && (request.OnError == OnErrorBehavior.Abort || request.OnError == OnErrorBehavior.Stop))
             {
                 break;
             }
@@ -483,7 +482,7 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
                 Error: "Test case has no request configuration.",
                 ResolvedUrl: "",
                 ResolvedMethod: "",
-                Passed: false, TestCasePublicId: testCase.PublicId, TestCaseName: testCase.Name);
+                Passed: false, TestCaseId: testCase.PublicId, TestCaseName: testCase.Name);
         }
 
         // Base path comes from the pre-loaded dictionary.
@@ -521,7 +520,7 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
                 ResolvedUrl: resolvedUrl,
                 ResolvedMethod: testCase.RequestConfig.Method.ToUpperInvariant(),
                 UnresolvedVariables: allUnresolved.Count > 0 ? allUnresolved : null,
-                Passed: false, TestCasePublicId: testCase.PublicId, TestCaseName: testCase.Name,
+                Passed: false, TestCaseId: testCase.PublicId, TestCaseName: testCase.Name,
                 PreRequestScriptOutput: prepared.PreRequestScriptOutput,
                 PreRequestScriptError: prepared.PreRequestScriptError,
                 ResolvedHeaders: new Dictionary<string, string>(resolvedHeaders),
@@ -537,11 +536,11 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
                 new TestAuthApplicationContext(
                     TestCaseId: testCase.Id,
                     Method: testCase.RequestConfig.Method,
-                    Url: resolvedUrl,
-                    Body: resolvedBody,
+                    ResolvedUrl: resolvedUrl,
+                    ResolvedBody: resolvedBody,
                     ContentType: testCase.RequestConfig.ContentType,
-                    Headers: resolvedHeaders,
-                    EnvironmentSlug: null,
+                    ResolvedHeaders: resolvedHeaders,
+                    CliAuthConfigOverrideJson: null,
                     EnvironmentPublicId: request.EnvironmentPublicId,
                     ProjectPublicId: request.ProjectPublicId,
                     UserId: request.UserId,
@@ -560,7 +559,7 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
                 ResolvedUrl: resolvedUrl,
                 ResolvedMethod: testCase.RequestConfig.Method.ToUpperInvariant(),
                 UnresolvedVariables: allUnresolved.Count > 0 ? allUnresolved : null,
-                Passed: false, TestCasePublicId: testCase.PublicId, TestCaseName: testCase.Name,
+                Passed: false, TestCaseId: testCase.PublicId, TestCaseName: testCase.Name,
                 PreRequestScriptOutput: prepared.PreRequestScriptOutput,
                 PreRequestScriptError: prepared.PreRequestScriptError,
                 ResolvedHeaders: new Dictionary<string, string>(resolvedHeaders),
@@ -589,7 +588,7 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
             proxyResponse.Headers,
             proxyResponse.Body,
             proxyResponse.ElapsedMilliseconds,
-            hasTransportError: proxyResponse.Error != null,
+            requestErrored: proxyResponse.Error != null,
             envVariables,
             runtimeVariables);
 
@@ -599,14 +598,13 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
             proxyResponse.Headers,
             proxyResponse.Body,
             proxyResponse.ElapsedMilliseconds,
-            hasTransportError: proxyResponse.Error != null,
+            requestErrored: proxyResponse.Error != null,
             envVariables,
             runtimeVariables,
             fixtureCache,
             cancellationToken,
-            responseHeadersTypes: null,
             schemaNullMode: schemaNullMode,
-            endpointContracts: endpointContracts);
+            preloadedContracts: endpointContracts);
 
         var assertionResults = evaluation.AssertionResults;
         var passed = evaluation.Passed;
@@ -638,7 +636,7 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
         // Responses that look like a not-implemented stub are flagged IsPending=true.
         // Suppressed when the post-response script failed — a broken script is a real failure.
         var isNotImplemented = !postScript.ScriptFailure && NotImplementedDetector.IsNotImplemented(
-            testCase, proxyResponse.StatusCode, hasTransportError: proxyResponse.Error != null);
+            testCase, proxyResponse.StatusCode, requestErrored: proxyResponse.Error != null);
 
         // Error holds the script failure message when the post-response script failed, otherwise
         // the transport error, if any.
@@ -655,7 +653,7 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
             UnresolvedVariables: allUnresolved.Count > 0 ? allUnresolved : null,
             Passed: passed,
             AssertionResults: assertionResults,
-            TestCasePublicId: testCase.PublicId,
+            TestCaseId: testCase.PublicId,
             TestCaseName: testCase.Name,
             ExtractedVariables: extractedValues,
             PreRequestScriptOutput: prepared.PreRequestScriptOutput,
@@ -668,6 +666,6 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
             IsPending: isNotImplemented,
             ConsumedVariables: prepared.ConsumedVariables,
             // Set when the read-only target guard blocks this request's method.
-            IsDestructivePending: readOnlyTarget.Blocks(testCase.RequestConfig.Method));
+            IsBlocked: readOnlyTarget.Blocks(testCase.RequestConfig.Method));
     }
 }

@@ -187,10 +187,10 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
         long? environmentId = null;
         if (request.EnvironmentPublicId.HasValue)
         {
-            // Secrets are resolved and inherited variables are included, so both the seeds and the
+            // Secrets are resolved and the base URL is injected, so both the seeds and the
             // requests see the effective values for this environment.
             envVariables = await _projectsModule.GetEnvironmentVariablesInProjectAsync(
-                request.ProjectPublicId, request.EnvironmentPublicId.Value, includeInherited: true, resolveSecrets: true, cancellationToken)
+                request.ProjectPublicId, request.EnvironmentPublicId.Value, includeSecrets: true, injectBaseUrl: true, cancellationToken)
                 ?? throw new NotFoundException("Environment not found.", "ENVIRONMENT_NOT_FOUND");
 
             // This lookup uses the numeric project id and yields the numeric environment id that
@@ -262,7 +262,7 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
                         ExtractedVariables: new Dictionary<string, string>(),
                         AllPassed: false,
                         TotalElapsedMs: stopwatch.ElapsedMilliseconds,
-                        SnapshotRestore: snapshotRestore);
+                        ResetSnapshotResult: snapshotRestore);
                 }
             }
         }
@@ -303,7 +303,7 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
                         AllPassed: false,
                         TotalElapsedMs: stopwatch.ElapsedMilliseconds,
                         PreRunSeedResult: preRunSeedResult,
-                        SnapshotRestore: snapshotRestore);
+                        ResetSnapshotResult: snapshotRestore);
                 }
             }
         }
@@ -344,12 +344,12 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
                 ExtractedVariables: new Dictionary<string, string>(),
                 AllPassed: perfResult.AllPassed,
                 TotalElapsedMs: perfResult.TotalElapsedMs,
-                TestRunId: perfTestRunPublicId,
+                TestRunPublicId: perfTestRunPublicId,
                 Iterations: request.Iterations,
                 IterationResults: perfResult.IterationResults,
                 Threads: request.Threads,
-                Performance: perfResult.Metrics,
-                SnapshotRestore: snapshotRestore);
+                PerformanceMetrics: perfResult.Metrics,
+                ResetSnapshotResult: snapshotRestore);
         }
 
         // Determine effective iterations: data-driven uses dataset row count as iteration count.
@@ -482,18 +482,18 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
 
                     switch (request.OnError)
                     {
-                        case Domain.Enums.OnErrorBehavior.StopCurrent:
+                        case Domain.Enums.OnErrorBehavior.Stop:
                             // Skip remaining cases in this iteration, continue to next iteration.
                             skippedByErrorBehavior = true;
                             break;
-                        case Domain.Enums.OnErrorBehavior.StopAll:
+                        case Domain.Enums.OnErrorBehavior.Abort:
                             // Stop remaining cases in this iteration AND the whole multi-run loop.
                             skippedByErrorBehavior = true;
                             suiteLevelAbort = true;
                             break;
                     }
 
-                    // With any OnError value other than StopCurrent or StopAll, a failure is
+                    // With any OnError value other than Stop or Abort, a failure is
                     // recorded and the loop keeps running the remaining cases.
                     if (skippedByErrorBehavior) break; // Exit foreach
                 }
@@ -514,10 +514,10 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
                 IterationNumber: iteration + 1,
                 Results: iterationCaseResults,
                 AllPassed: iterationPassed,
-                TotalElapsedMs: iterStopwatch.ElapsedMilliseconds,
-                Skipped: skippedByErrorBehavior,
+                ElapsedMs: iterStopwatch.ElapsedMilliseconds,
+                WasAborted: skippedByErrorBehavior,
                 DataRowIndex: isDataDriven ? iteration : null,
-                RowVariables: rowDataVariables is not null ? new Dictionary<string, string>(rowDataVariables) : null));
+                DataRowValues: rowDataVariables is not null ? new Dictionary<string, string>(rowDataVariables) : null));
         }
 
         // Phase 4: Run post-run seed AFTER all main test cases, even on failures.
@@ -576,14 +576,14 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
             ExtractedVariables: sharedRuntimeVariables,
             AllPassed: allIterationsPassed,
             TotalElapsedMs: stopwatch.ElapsedMilliseconds,
-            TestRunId: testRunPublicId,
+            TestRunPublicId: testRunPublicId,
             Iterations: totalIterations,
             IterationResults: isMultiIteration ? iterationResults : null,
-            TestDataSetName: dataSet?.Name,
+            DataSetName: dataSet?.Name,
             DataRowCount: isDataDriven ? dataRows!.Length : null,
             PreRunSeedResult: preRunSeedResult,
             PostRunSeedResult: postRunSeedResult,
-            SnapshotRestore: snapshotRestore);
+            ResetSnapshotResult: snapshotRestore);
     }
 
     private async Task<Guid> PersistPerformanceTestRunAsync(
@@ -679,9 +679,9 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
                     ? TestResult.CreateError(testRun.Id, testCaseEntity.Id, globalIndex,
                         result.Error, result.ElapsedMilliseconds,
                         dataRowIndex: iteration.DataRowIndex,
-                        resolvedUrl: string.IsNullOrEmpty(result.ResolvedUrl) ? null : result.ResolvedUrl,
-                        resolvedHeaders: result.ResolvedHeaders is not null ? JsonSerializer.Serialize(result.ResolvedHeaders) : null,
-                        resolvedBody: result.ResolvedBody,
+                        resolvedRequestUrl: string.IsNullOrEmpty(result.ResolvedUrl) ? null : result.ResolvedUrl,
+                        resolvedRequestHeaders: result.ResolvedHeaders is not null ? JsonSerializer.Serialize(result.ResolvedHeaders) : null,
+                        resolvedRequestBody: result.ResolvedBody,
                         organizationId: testRun.OrganizationId,
                         isPending: result.IsPending,
                         isBlocked: result.IsBlocked)
@@ -700,9 +700,9 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
                         postResponseScriptOutput: result.PostResponseScriptOutput is not null ? JsonSerializer.Serialize(result.PostResponseScriptOutput) : null,
                         postResponseScriptError: result.PostResponseScriptError,
                         dataRowIndex: iteration.DataRowIndex,
-                        resolvedUrl: result.ResolvedUrl,
-                        resolvedHeaders: result.ResolvedHeaders is not null ? JsonSerializer.Serialize(result.ResolvedHeaders) : null,
-                        resolvedBody: result.ResolvedBody,
+                        resolvedRequestUrl: result.ResolvedUrl,
+                        resolvedRequestHeaders: result.ResolvedHeaders is not null ? JsonSerializer.Serialize(result.ResolvedHeaders) : null,
+                        resolvedRequestBody: result.ResolvedBody,
                         responseSizeBytes: result.ResponseSizeBytes,
                         organizationId: testRun.OrganizationId,
                         isPending: result.IsPending,
@@ -803,9 +803,9 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
             envVariables,
             runtimeVariables,
             fixtureCache,
-            useLayerFixtures: true,
+            resolveRelativeUrlAgainstBaseUrl: true,
             dataVariables: dataVariables,
-            endpointBase: endpointBase);
+            basePath: endpointBase);
 
         // A preparation failure, such as a pre-request script error, returns the service's own
         // result and skips auth and the HTTP call.
@@ -972,9 +972,9 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
             ResolvedHeaders: new Dictionary<string, string>(resolvedHeaders),
             ResolvedBody: resolvedBody,
             ResponseSizeBytes: responseSizeBytes,
-            IsNotImplemented: isNotImplemented,
+            IsPending: isNotImplemented,
             ConsumedVariables: prepared.ConsumedVariables,
-            ReadOnlyBlocked: readOnlyTarget.Blocks(testCase.RequestConfig.Method));
+            IsBlocked: readOnlyTarget.Blocks(testCase.RequestConfig.Method));
 
         // This local function captures the URL and headers as they stood when it is called. An
         // auth failure reports the pre-auth values.

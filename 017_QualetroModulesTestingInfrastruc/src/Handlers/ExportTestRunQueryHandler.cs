@@ -69,7 +69,7 @@ public class ExportTestRunQueryHandler : IQueryHandler<ExportTestRunQuery, TestR
                 contentType = "text/html";
                 extension = "html";
                 break;
-            case ReportFormat.Junit:
+            case ReportFormat.JUnit:
                 content = GenerateJUnitContent(exportData);
                 contentType = "application/xml";
                 extension = "xml";

@@ -44,7 +44,7 @@ public class GetSharedReportByTokenQueryHandler
 
         // Team-only links need the caller's organization: anonymous callers are asked to sign in,
         // callers from another organization are refused.
-        if (sharedReport.AccessLevel == SharedReportAccessLevel.MembersOnly)
+        if (sharedReport.AccessLevel == SharedReportAccessLevel.Team)
         {
             if (!request.CallerOrganizationId.HasValue)
             {

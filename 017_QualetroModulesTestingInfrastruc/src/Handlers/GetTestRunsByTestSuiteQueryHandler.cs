@@ -92,7 +92,7 @@ public class GetTestRunsByTestSuiteQueryHandler : IQueryHandler<GetTestRunsByTes
         // Apply run filter
         query = request.Filter switch
         {
-            TestRunFilter.My when request.CurrentUserId.HasValue =>
+            TestRunFilter.MyRuns when request.CurrentUserId.HasValue =>
                 query.Where(r => r.CreatedBy == request.CurrentUserId.Value),
 
             TestRunFilter.Shared =>

@@ -48,7 +48,7 @@ public class GetTestSuiteStatsQueryHandler : IQueryHandler<GetTestSuiteStatsQuer
         {
             targetEnvId = await _projectsDbContext.Environments
                 .AsNoTracking()
-                .Where(e => e.PublicId == request.EnvironmentPublicId.Value && e.ProjectId == testSuite.ProjectId && !e.IsDeleted)
+                .Where(e => e.PublicId == request.EnvironmentPublicId.Value && e.ProjectId == testSuite.ProjectId)
                 .Select(e => e.Id)
                 .FirstOrDefaultAsync(cancellationToken);
         }
@@ -106,10 +106,10 @@ public class GetTestSuiteStatsQueryHandler : IQueryHandler<GetTestSuiteStatsQuer
             ? (long)runsWithDuration.Average(r => r.DurationMs!.Value)
             : (long?)null;
 
-        // The casts truncate, e.g. case counts 10 and 11 average 10.5 and report 10.
-        var avgTotalCases = (int)allRuns.Average(r => r.TotalCases);
-        var avgPassedCases = (int)allRuns.Average(r => r.PassedCases);
-        var avgFailedCases = (int)allRuns.Average(r => r.FailedCases);
+        // Case counts are summed over all completed runs.
+        var totalCases = allRuns.Sum(r => r.TotalCases);
+        var totalPassedCases = allRuns.Sum(r => r.PassedCases);
+        var totalFailedCases = allRuns.Sum(r => r.FailedCases);
 
         var lastRun = allRuns.Max(r => r.CreatedAt);
         // "failed" only when the newest failed-or-errored run shares the latest timestamp; a tie
@@ -140,35 +140,36 @@ public class GetTestSuiteStatsQueryHandler : IQueryHandler<GetTestSuiteStatsQuer
                     ? "declining"
                     : "stable";
 
+            // The recent rate is the latest run's share of passed cases; the historical rate is
+            // the pass rate over all completed runs.
             trendIndicator = new TrendIndicatorDto(
-                Direction: direction,
-                Description: direction == "improving"
-                    ? "Tests changed from failing to passing."
-                    : direction == "declining"
-                        ? "Tests changed from passing to failing."
-                        : "Test results are unchanged from the previous run.");
+                RecentPassRate: latestRun.TotalCases > 0
+                    ? Math.Round((double)latestRun.PassedCases / latestRun.TotalCases * 100, 1)
+                    : 0,
+                HistoricalPassRate: passRate,
+                Direction: direction);
         }
 
         return new TestSuiteStatsDto(
-            TestSuitePublicId: testSuite.PublicId,
+            TestSuiteId: testSuite.PublicId,
             TestSuiteName: testSuite.Name,
             TotalRuns: totalRuns,
             PassedRuns: passedRuns,
             FailedRuns: failedRuns,
             ErrorRuns: errorRuns,
-            PassRate: passRate,
-            AvgDurationMs: avgDurationMs,
-            AvgTotalCases: avgTotalCases,
-            AvgPassedCases: avgPassedCases,
-            AvgFailedCases: avgFailedCases,
-            LastRun: lastRun,
+            PassRatePercent: passRate,
+            AverageDurationMs: avgDurationMs,
+            TotalTestCasesExecuted: totalCases,
+            TotalAssertionsPassed: totalPassedCases,
+            TotalAssertionsFailed: totalFailedCases,
+            LastRunAt: lastRun,
             LastRunStatus: lastRunStatus,
-            TrendIndicator: trendIndicator);
+            Trend: trendIndicator!);
     }
 
     private static TestSuiteStatsDto CreateEmptyStats(Guid testSuitePublicId, string testSuiteName) =>
         new(testSuitePublicId, testSuiteName,
             TotalRuns: 0, PassedRuns: 0, FailedRuns: 0, ErrorRuns: 0,
-            PassRate: 0, AvgDurationMs: null, AvgTotalCases: 0, AvgPassedCases: 0, AvgFailedCases: 0,
-            LastRun: null, LastRunStatus: null, TrendIndicator: null);
+            PassRatePercent: 0, AverageDurationMs: null, TotalTestCasesExecuted: 0, TotalAssertionsPassed: 0, TotalAssertionsFailed: 0,
+            LastRunAt: null, LastRunStatus: null, Trend: null!);
 }

@@ -36,12 +36,12 @@ public class ImportTestDataCommandHandler : ICommandHandler<ImportTestDataComman
             throw new NotFoundException("Test suite not found.", "TEST_SUITE_NOT_FOUND");
 
         // A replace or append mode without a target id falls through to creating a new data set.
-        if (request.Mode == ImportMode.ReplaceExisting && request.TargetDataSetPublicId.HasValue)
+        if (request.Mode == ImportMode.Replace && request.TargetDataSetPublicId.HasValue)
         {
             return await ReplaceExistingAsync(request, testSuite.Id, cancellationToken);
         }
 
-        if (request.Mode == ImportMode.AppendToExisting && request.TargetDataSetPublicId.HasValue)
+        if (request.Mode == ImportMode.Append && request.TargetDataSetPublicId.HasValue)
         {
             return await AppendToExistingAsync(request, testSuite.Id, cancellationToken);
         }

@@ -89,8 +89,8 @@ public class LinkEndpointCommandHandler : ICommandHandler<LinkEndpointCommand>
                 type: AssertionType.ResponseMatchesContract,
                 @operator: AssertionOperator.Equals,
                 expectedValue: null,
-                responseStatusCode: null,
-                responseStatusRangeOrFail: true,
+                target: null,
+                isEnabled: true,
                 order: nextOrder + 1);
             contractAssertion.SetCreated(request.UserId);
             _dbContext.Assertions.Add(contractAssertion);

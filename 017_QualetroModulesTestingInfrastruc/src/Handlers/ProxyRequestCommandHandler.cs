@@ -56,13 +56,13 @@ public class ProxyRequestCommandHandler : ICommandHandler<ProxyRequestCommand, P
                 var authContext = new TestAuthApplicationContext(
                     TestCaseId: null,
                     Method: request.Method,
-                    Url: url,
-                    Body: request.Body,
+                    ResolvedUrl: url,
+                    ResolvedBody: request.Body,
                     ContentType: GetContentType(headers),
-                    Headers: headers == null
+                    ResolvedHeaders: headers == null
                         ? new Dictionary<string, string>()
                         : new Dictionary<string, string>(headers),
-                    QueryString: null,
+                    CliAuthConfigOverrideJson: null,
                     EnvironmentPublicId: request.EnvironmentPublicId,
                     ProjectPublicId: request.ProjectPublicId,
                     UserId: request.UserId,
@@ -82,9 +82,8 @@ public class ProxyRequestCommandHandler : ICommandHandler<ProxyRequestCommand, P
         }
 
         return await _httpProxyService.ExecuteRequestAsync(url, request.Method, headers, request.Body,
-            request.TimeoutSeconds, readOnlyTarget, cancellationToken, followRedirects: false,
-            useChallengeAwareNegotiation: true, ntlmCredentials: ntlmCredentials,
-            maxResponseBodyCaptureBytes: TryItMaxResponseBodySize);
+            request.TimeoutSeconds, readOnlyTarget, cancellationToken, followRedirects: false, ntlmCredentials: ntlmCredentials,
+            maxResponseBodySize: TryItMaxResponseBodySize);
     }
 
     private static string? GetContentType(Dictionary<string, string>? headers)

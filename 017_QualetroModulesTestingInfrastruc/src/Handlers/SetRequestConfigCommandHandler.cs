@@ -125,7 +125,7 @@ public class SetRequestConfigCommandHandler : ICommandHandler<SetRequestConfigCo
             .ToList();
 
         return new RequestConfigDetailDto(
-            PublicId: requestConfig.PublicId,
+            Id: requestConfig.PublicId,
             Method: requestConfig.Method,
             Url: requestConfig.Url,
             Body: requestConfig.Body,

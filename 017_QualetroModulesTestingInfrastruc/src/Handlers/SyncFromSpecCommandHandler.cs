@@ -83,8 +83,8 @@ public class SyncFromSpecCommandHandler : ICommandHandler<SyncFromSpecCommand>
                 preRequestScript: testCase.RequestConfig.PreRequestScript,
                 postResponseScript: testCase.RequestConfig.PostResponseScript,
                 followRedirects: true,
-                strictSsl: true,
-                rawResponsePreview: null);
+                verifySsl: true,
+                urlEncoding: testCase.RequestConfig.UrlEncoding);
         }
 
         // Update the linked contract snapshot with the pinned (resolved) contract
@@ -100,6 +100,6 @@ public class SyncFromSpecCommandHandler : ICommandHandler<SyncFromSpecCommand>
         // A successful sync clears any "baseline deleted" pending-review item - the
         // test case is tracking a current baseline again (Feature #645).
         await _reviewQueue.ResolveForArtifactAsync(
-            ArtifactSurface.Testing, testCase.PublicId, request.UserId, cancellationToken);
+            ArtifactSurface.TestCase, testCase.PublicId, request.UserId, cancellationToken);
     }
 }

@@ -181,7 +181,7 @@ public class TestAuthConfigCommandHandler : ICommandHandler<TestAuthConfigComman
                     oauth1Config,
                     method,
                     url,
-                    headersJson: null);
+                    requestBody: null);
             }
 
             // The Digest challenge round-trip is sent to the target, so it gets the read-only
@@ -235,8 +235,6 @@ public class TestAuthConfigCommandHandler : ICommandHandler<TestAuthConfigComman
                 ProbeTimeoutSeconds,
                 readOnlyTarget,
                 cancellationToken,
-                suppressAutoContentType: true,
-                sendExplicitContentLength: true,
                 ntlmCredentials: ntlmCredentials);
 
             if (response.Error != null)

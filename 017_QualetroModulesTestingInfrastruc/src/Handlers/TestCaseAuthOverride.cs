@@ -11,13 +11,13 @@ internal static class TestCaseAuthOverride
 {
     /// <summary>
     /// Reads the auth type from a test case's per-request auth override payload, or <c>null</c>
-    /// when the mode is not <see cref="AuthMode.CustomOverride"/> or the type cannot be determined.
+    /// when the mode is not <see cref="AuthMode.Custom"/> or the type cannot be determined.
     /// Expected JSON shape: <c>{"type":"Bearer", ...}</c>. Other shapes return <c>null</c>.
     /// </summary>
     public static string? ExtractAuthType(AuthMode mode, string? authOverrideJson)
     {
-        // Only CustomOverride carries a per-request payload; null or empty JSON also yields null.
-        if (mode != AuthMode.CustomOverride || string.IsNullOrEmpty(authOverrideJson))
+        // Only Custom carries a per-request payload; null or empty JSON also yields null.
+        if (mode != AuthMode.Custom || string.IsNullOrEmpty(authOverrideJson))
         {
             return null;
         }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.Testing.Application.Commands.UpdateResponseExtraction;
 using Qualetro.Modules.Testing.Contracts.Dtos;
@@ -16,40 +17,33 @@ public class UpdateResponseExtractionCommandHandler(
         var extraction = await dbContext.ResponseExtractions
             .FirstOrDefaultAsync(e =>
                 e.PublicId == request.ExtractionPublicId &&
-                e.TestCasePublicId == request.TestCasePublicId, cancellationToken)
+                e.OrganizationId == request.OrganizationId, cancellationToken)
             ?? throw new NotFoundException("Response extraction not found.", "RESPONSE_EXTRACTION_NOT_FOUND");
 
-        // Check name uniqueness in the target environment (excluding the current target variable)
-        var nameExists = await dbContext.SuiteEnvironmentVariables
-            .AnyAsync(v => v.EnvironmentId == extraction.TargetEnvironmentId && v.Id != extraction.TargetVariableId &&
-                           v.Name == request.ExtractionName && !v.IsDeleted, cancellationToken);
+        // Check name uniqueness among the test case's other extractions
+        var nameExists = await dbContext.ResponseExtractions
+            .AnyAsync(e => e.TestCaseId == extraction.TestCaseId && e.Id != extraction.Id &&
+                           e.VariableName == request.VariableName && !e.IsDeleted, cancellationToken);
         
         if (nameExists)
         {
             throw new ConflictException(
-                $"Variable name '{request.ExtractionName}' already exists in this environment.",
-                "EXTRACTION_VARIABLE_NAME_CONFLICT");
+                $"A variable named '{request.VariableName}' already exists in this test case.",
+                "DUPLICATE_VARIABLE_NAME");
         }
 
         // Update the response extraction
-        extraction.Update(request.Name, request.Source, request.FieldPath, request.StatusConditionType, request.StatusConditionValue, request.Format, request.DefaultValue, request.IsActive);
+        extraction.Update(request.VariableName, request.Source, request.JsonPath, request.HeaderName);
         extraction.SetModified(request.UserId);
 
         await dbContext.SaveChangesAsync(cancellationToken);
 
         return new ResponseExtractionDto(
             extraction.PublicId,
-            extraction.Name,
-            extraction.Source,
-            extraction.FieldPath,
-            extraction.StatusConditionType,
-            extraction.StatusConditionValue,
-            extraction.Format,
-            extraction.DefaultValue,
-            extraction.IsActive,
-            extraction.CreatedAt,
-            extraction.ModifiedAt,
-            request.ExtractionName
-        );
+            extraction.VariableName,
+            JsonNamingPolicy.CamelCase.ConvertName(extraction.Source.ToString()),
+            extraction.JsonPath,
+            extraction.HeaderName,
+            extraction.Order);
     }
 }

@@ -123,7 +123,7 @@ public class UpdateTestScheduleCommandHandler(
         // NextRunAt is the reloaded value only when the schedule is enabled; otherwise it is the
         // value loaded at the start.
         return new TestScheduleDto(
-            PublicId: schedule.PublicId,
+            Id: schedule.PublicId,
             TestSuitePublicId: schedule.TestSuite.PublicId,
             TestSuiteName: schedule.TestSuite.Name,
             Name: schedule.Name,

@@ -143,7 +143,7 @@ public static class AuthConfigMapper
         clientAuth?.ToLowerInvariant() switch
         {
             "basicheader" or "basic_header" => OAuth2ClientAuth.BasicHeader,
-            "body" => OAuth2ClientAuth.InBody,
+            "body" => OAuth2ClientAuth.Body,
             null => OAuth2ClientAuth.BasicHeader,
             _ => throw new ValidationException($"Unknown OAuth2 client auth: {clientAuth}", "INVALID_CLIENT_AUTH"),
         };
@@ -176,7 +176,7 @@ public static class AuthConfigMapper
             "hmac-sha1" or "hmacsha1" => OAuth1SignatureMethod.HmacSha1,
             "hmac-sha256" or "hmacsha256" => OAuth1SignatureMethod.HmacSha256,
             "rsa-sha1" or "rsasha1" => OAuth1SignatureMethod.RsaSha1,
-            "plaintext" => OAuth1SignatureMethod.PlainText,
+            "plaintext" => OAuth1SignatureMethod.Plaintext,
             null => OAuth1SignatureMethod.HmacSha1,
             _ => throw new ValidationException($"Unknown OAuth 1.0 signature method: {method}", "INVALID_SIGNATURE_METHOD"),
         };
@@ -189,11 +189,11 @@ public static class AuthConfigMapper
     public static DigestAlgorithm ParseDigestAlgorithm(string? algorithm) =>
         algorithm?.ToLowerInvariant() switch
         {
-            "md5" => DigestAlgorithm.Md5,
-            "md5-sess" or "md5sess" => DigestAlgorithm.Md5Sess,
-            "sha-256" or "sha256" => DigestAlgorithm.Sha256,
-            "sha-256-sess" or "sha256sess" => DigestAlgorithm.Sha256Sess,
-            null => DigestAlgorithm.Md5,
+            "md5" => DigestAlgorithm.MD5,
+            "md5-sess" or "md5sess" => DigestAlgorithm.MD5Sess,
+            "sha-256" or "sha256" => DigestAlgorithm.SHA256,
+            "sha-256-sess" or "sha256sess" => DigestAlgorithm.SHA256Sess,
+            null => DigestAlgorithm.MD5,
             _ => throw new ValidationException($"Unknown digest algorithm: {algorithm}", "INVALID_DIGEST_ALGORITHM"),
         };
 

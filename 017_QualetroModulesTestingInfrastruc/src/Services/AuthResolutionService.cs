@@ -55,7 +55,7 @@ public class AuthResolutionService : IAuthResolutionService
 
         // Override with null JSON does not stop here; it falls through to the suite, as any
         // non-None mode without an override does.
-        if (testCase.AuthMode == AuthMode.Override && testCase.AuthOverrideJson is not null)
+        if (testCase.AuthMode == AuthMode.Custom && testCase.AuthOverrideJson is not null)
         {
             var config = _serializer.DeserializeAndDecrypt(testCase.AuthOverrideJson);
             // Overrides are substituted against the run's environment too, so an override may
@@ -69,7 +69,7 @@ public class AuthResolutionService : IAuthResolutionService
         if (suite.AuthMode == AuthMode.None)
             return null;
 
-        if (suite.AuthMode == AuthMode.Override && suite.AuthOverrideJson is not null)
+        if (suite.AuthMode == AuthMode.Custom && suite.AuthOverrideJson is not null)
         {
             var config = _serializer.DeserializeAndDecrypt(suite.AuthOverrideJson);
             var substituted = await SubstituteVariablesAsync(config, environmentPublicId, projectPublicId, userId, ct);
@@ -135,7 +135,7 @@ public class AuthResolutionService : IAuthResolutionService
         // Secret variables are requested as well, since credentials commonly live in them; a null
         // result means the environment was not found in the project, and that throws.
         var variables = await _projectsModule.GetEnvironmentVariablesInProjectAsync(
-            projectPublicId, environmentPublicId.Value, isSecret: true, isConfig: false, ct)
+            projectPublicId, environmentPublicId.Value, includeSecrets: true, injectBaseUrl: false, ct)
             ?? throw new NotFoundException("Environment not found.", "ENVIRONMENT_NOT_FOUND");
 
         return SubstituteFields(config, variables);
@@ -242,7 +242,7 @@ public class AuthResolutionService : IAuthResolutionService
         if (string.IsNullOrEmpty(template))
             return template ?? "";
         var result = _variableSubstitution.Substitute(template, variables);
-        return result.ResolvedText;
+        return result.Result;
     }
 
     private Dictionary<string, string>? SubDictionary(

@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Qualetro.Modules.Testing.Domain.Enums;
 using Qualetro.Modules.Testing.Domain.ValueObjects;
-using Qualetro.Modules.Testing.Application.Services;
 
 namespace Qualetro.Modules.Testing.Infrastructure.Services;
 

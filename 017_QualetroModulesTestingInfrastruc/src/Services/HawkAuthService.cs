@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using Qualetro.Modules.Testing.Application.Interfaces;
 using Qualetro.Modules.Testing.Domain.Enums;
 using Qualetro.Modules.Testing.Domain.ValueObjects;
 

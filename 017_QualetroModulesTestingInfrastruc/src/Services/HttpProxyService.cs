@@ -4,7 +4,6 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using Qualetro.Modules.Testing.Contracts.Dtos;
 using Qualetro.Shared.Security;
-using Qualetro.Modules.Testing.Domain.Interfaces;
 
 namespace Qualetro.Modules.Testing.Infrastructure.Services;
 
@@ -229,7 +228,8 @@ public class HttpProxyService : IHttpProxyService
                 response.ReasonPhrase ?? response.StatusCode.ToString(),
                 responseHeaders,
                 responseBody,
-                stopwatch.ElapsedMilliseconds);
+                stopwatch.ElapsedMilliseconds,
+                null);
         }
         catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
@@ -461,7 +461,8 @@ public class HttpProxyService : IHttpProxyService
                 responseHeaders,
                 responseBody,
                 totalStopwatch.ElapsedMilliseconds,
-                Timing: timing);
+                Error: null,
+                TimingBreakdown: timing);
         }
         catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {

@@ -16,7 +16,7 @@ public interface IAssertionEvaluationService
 {
     /// <summary>
     /// Every context argument is optional; a null linked endpoint, variable set or fixture cache
-    /// leaves the assertions that need it without that source. Schema checks default to NonStrict
+    /// leaves the assertions that need it without that source. Schema checks default to AllowNulls
     /// null tolerance.
     /// </summary>
     Task<IReadOnlyList<AssertionResultDto>> Evaluate(
@@ -30,5 +30,5 @@ public interface IAssertionEvaluationService
         IReadOnlyDictionary<string, string>? runtimeVariables = null,
         IReadOnlyDictionary<string, string>? dataVariables = null,
         FixtureCache? fixtures = null,
-        SchemaNullMode schemaNullMode = SchemaNullMode.NonStrict);
+        SchemaNullMode schemaNullMode = SchemaNullMode.AllowNulls);
 }

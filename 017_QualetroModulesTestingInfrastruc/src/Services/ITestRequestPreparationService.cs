@@ -22,7 +22,7 @@ public interface ITestRequestPreparationService
     /// Returns the per-project schema-validation tolerance (SchemaNullMode).
     /// Project-scoped because toolchain compatibility (swagger2openapi/ApiDog) is a per-project property.
     /// Config-type-agnostic — every flow (single, suite, scenario, performance, monitor) honors it.
-    /// Defaults to NonStrict (0) when the project is not found.
+    /// Defaults to AllowNulls when the project is not found.
     /// </summary>
     Task<SchemaNullMode> GetSchemaNullModeAsync(long projectId, CancellationToken cancellationToken = default);
 
@@ -90,7 +90,7 @@ public interface ITestRequestPreparationService
         FixtureCache fixtureCache,
         CancellationToken cancellationToken,
         IReadOnlyDictionary<string, string>? dataVariables = null,
-        SchemaNullMode schemaNullMode = SchemaNullMode.NonStrict,
+        SchemaNullMode schemaNullMode = SchemaNullMode.AllowNulls,
         IReadOnlyDictionary<long, EndpointContractDto?>? preloadedContracts = null);
 
     /// <summary>

@@ -54,9 +54,9 @@ public class JwtGenerationService : IJwtGenerationService
     {
         return config.Algorithm switch
         {
-            JwtAlgorithm.Hs256 or JwtAlgorithm.Hs384 or JwtAlgorithm.Hs512 =>
+            JwtAlgorithm.HS256 or JwtAlgorithm.HS384 or JwtAlgorithm.HS512 =>
                 CreateHmacCredentials(config),
-            JwtAlgorithm.Rs256 or JwtAlgorithm.Rs384 or JwtAlgorithm.Rs512 =>
+            JwtAlgorithm.RS256 or JwtAlgorithm.RS384 or JwtAlgorithm.RS512 =>
                 CreateRsaCredentials(config),
             _ => throw new ValidationException($"Unsupported JWT algorithm: {config.Algorithm}", "INVALID_JWT_ALGORITHM")
         };
@@ -89,9 +89,9 @@ public class JwtGenerationService : IJwtGenerationService
         var securityKey = new SymmetricSecurityKey(keyBytes);
         var algorithm = config.Algorithm switch
         {
-            JwtAlgorithm.Hs256 => SecurityAlgorithms.HmacSha256,
-            JwtAlgorithm.Hs384 => SecurityAlgorithms.HmacSha384,
-            JwtAlgorithm.Hs512 => SecurityAlgorithms.HmacSha512,
+            JwtAlgorithm.HS256 => SecurityAlgorithms.HmacSha256,
+            JwtAlgorithm.HS384 => SecurityAlgorithms.HmacSha384,
+            JwtAlgorithm.HS512 => SecurityAlgorithms.HmacSha512,
             _ => throw new InvalidOperationException()
         };
 
@@ -118,9 +118,9 @@ public class JwtGenerationService : IJwtGenerationService
         var securityKey = new RsaSecurityKey(rsa);
         var algorithm = config.Algorithm switch
         {
-            JwtAlgorithm.Rs256 => SecurityAlgorithms.RsaSha256,
-            JwtAlgorithm.Rs384 => SecurityAlgorithms.RsaSha384,
-            JwtAlgorithm.Rs512 => SecurityAlgorithms.RsaSha512,
+            JwtAlgorithm.RS256 => SecurityAlgorithms.RsaSha256,
+            JwtAlgorithm.RS384 => SecurityAlgorithms.RsaSha384,
+            JwtAlgorithm.RS512 => SecurityAlgorithms.RsaSha512,
             _ => throw new InvalidOperationException()
         };
 

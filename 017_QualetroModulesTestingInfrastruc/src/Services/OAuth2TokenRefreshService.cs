@@ -71,11 +71,11 @@ public class OAuth2TokenRefreshService(
 
         // The token is requested before the organization lookup, so it is still returned when
         // persistence is skipped.
-        var tokenResult = await tokenService.RequestTokenAsync(config, ct: ct);
+        var tokenResult = await tokenService.RequestTokenAsync(config, null, ct);
 
         var organizationId = await projectsDbContext.Environments
             .Where(e => e.Id == environmentId)
-            .Select(e => e.OrganizationId)
+            .Select(e => (long?)e.OrganizationId)
             .FirstOrDefaultAsync(ct);
 
         // No org means we can't stamp the row; just hand back the token for this

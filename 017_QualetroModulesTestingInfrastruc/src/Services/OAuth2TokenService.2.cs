@@ -153,7 +153,7 @@ public class OAuth2TokenService : IOAuth2TokenService
     var request = new HttpRequestMessage(HttpMethod.Post, config.TokenUrl);
 
     // Client authentication
-    if (config.ClientAuth == Domain.Enums.OAuth2ClientAuth.Basic)
+    if (config.ClientAuth == Domain.Enums.OAuth2ClientAuth.BasicHeader)
     {
       // Basic client auth sends "ClientId:ClientSecret" as UTF-8, Base64-encoded; the id and
       // secret are not form-encoded first, so a colon in the id would shift the split point.

@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
-using Qualetro.Modules.Testing.Domain.Interfaces;
 using Qualetro.Modules.Testing.Domain.ValueObjects;
 
 namespace Qualetro.Modules.Testing.Infrastructure.Services;

@@ -62,15 +62,15 @@ public class PerformanceMetricsService : IPerformanceMetricsService
         AverageResponseTimeMs: Math.Round(avg, 2),
         MinResponseTimeMs: min,
         MaxResponseTimeMs: max,
-        P50ResponseTimeMs: p50,
+        MedianResponseTimeMs: p50,
         P95ResponseTimeMs: p95,
         P99ResponseTimeMs: p99,
-        RequestsPerSecond: Math.Round(requestsPerSecond, 2),
-        SuccessRate: Math.Round(successRate, 2),
+        ThroughputPerSecond: Math.Round(requestsPerSecond, 2),
+        ErrorRatePercent: Math.Round(totalRequests > 0 ? 100 - successRate : 0, 2),
         TotalRequests: totalRequests,
         FailedRequests: failedRequests,
         SuccessfulRequests: successfulRequests,
-        PerTestCaseMetrics: perTestCaseMetrics);
+        PerTestCase: perTestCaseMetrics);
   }
 
   /// <summary>Calculates a percentile value from a sorted list of numbers.</summary>
@@ -126,8 +126,8 @@ public class PerformanceMetricsService : IPerformanceMetricsService
               MinResponseTimeMs: min,
               MaxResponseTimeMs: max,
               P95ResponseTimeMs: p95,
-              SuccessRate: Math.Round(total > 0 ? (double)passed / total * 100 : 0, 2),
-              TotalExecutions: total);
+              ErrorRatePercent: Math.Round(total > 0 ? (double)(total - passed) / total * 100 : 0, 2),
+              RequestCount: total);
         })
         .ToList();
   }
@@ -139,14 +139,14 @@ public class PerformanceMetricsService : IPerformanceMetricsService
         AverageResponseTimeMs: 0,
         MinResponseTimeMs: 0,
         MaxResponseTimeMs: 0,
-        P50ResponseTimeMs: 0,
+        MedianResponseTimeMs: 0,
         P95ResponseTimeMs: 0,
         P99ResponseTimeMs: 0,
-        RequestsPerSecond: 0,
-        SuccessRate: 0,
+        ThroughputPerSecond: 0,
+        ErrorRatePercent: 0,
         TotalRequests: 0,
         FailedRequests: 0,
         SuccessfulRequests: 0,
-        PerTestCaseMetrics: Array.Empty<TestCasePerformanceDto>());
+        PerTestCase: Array.Empty<TestCasePerformanceDto>());
   }
 }

@@ -163,10 +163,10 @@ public class PerformanceTestExecutionService : IPerformanceTestExecutionService
                         completed, iterations, Math.Round(throughput, 2), errorCount);
                 }
 
-                // Handle onError = AbortThread for this iteration
-                if (!iterResult.AllPassed && onError == OnErrorBehavior.AbortThread)
+                // Handle onError = Abort for this iteration
+                if (!iterResult.AllPassed && onError == OnErrorBehavior.Abort)
                 {
-                    // With AbortThread, one failed iteration cancels the linked token for the
+                    // With Abort, one failed iteration cancels the linked token for the
                     // whole run. Iterations still waiting on the semaphore or the delay then throw
                     // OperationCanceledException, which the catch around WhenAll absorbs. The
                     // caller's own token is left untouched.
@@ -185,7 +185,7 @@ public class PerformanceTestExecutionService : IPerformanceTestExecutionService
             // the results can therefore hold fewer than the requested number of iterations.
             await Task.WhenAll(tasks);
         }
-        catch (OperationCanceledException) when (onError == OnErrorBehavior.AbortThread)
+        catch (OperationCanceledException) when (onError == OnErrorBehavior.Abort)
         {
             // Expected when aborting on error
         }
@@ -243,9 +243,9 @@ public class PerformanceTestExecutionService : IPerformanceTestExecutionService
             {
                 allPassed = false;
 
-                // StopOnFirstError ends only the current iteration. AbortThread also ends this
+                // Stop ends only the current iteration. Abort also ends this
                 // iteration here, and the caller then cancels all the other iterations.
-                if (onError == OnErrorBehavior.StopOnFirstError || onError == OnErrorBehavior.AbortThread)
+                if (onError == OnErrorBehavior.Stop || onError == OnErrorBehavior.Abort)
                 {
                     wasAborted = true;
                     break;
@@ -297,7 +297,7 @@ public class PerformanceTestExecutionService : IPerformanceTestExecutionService
             : null;
 
         var prepared = _requestPreparationService.PrepareRequest(
-            testCase, envVariables, runtimeVariables, fixtureCache, encodeUrl: true, specBasePath: specBasePath);
+            testCase, envVariables, runtimeVariables, fixtureCache, resolveRelativeUrlAgainstBaseUrl: true, basePath: specBasePath);
         var failure = prepared.FailureResult;
         if (failure is not null) return failure;
         var resolvedUrl = prepared.ResolvedUrl;
@@ -344,11 +344,11 @@ public class PerformanceTestExecutionService : IPerformanceTestExecutionService
                 new TestAuthApplicationContext(
                     TestCaseId: testCase.Id,
                     Method: testCase.RequestConfig.Method,
-                    Url: resolvedUrl,
-                    Body: resolvedBody,
+                    ResolvedUrl: resolvedUrl,
+                    ResolvedBody: resolvedBody,
                     ContentType: testCase.RequestConfig.ContentType,
-                    Headers: resolvedHeaders,
-                    AuthConfigOverrideJson: authContext.AuthConfigOverrideJson,
+                    ResolvedHeaders: resolvedHeaders,
+                    CliAuthConfigOverrideJson: authContext.AuthConfigOverrideJson,
                     EnvironmentPublicId: authContext.EnvironmentPublicId,
                     ProjectPublicId: authContext.ProjectPublicId,
                     UserId: authContext.UserId,
@@ -421,8 +421,8 @@ public class PerformanceTestExecutionService : IPerformanceTestExecutionService
                 contractForErrorShape,
                 envVariables,
                 runtimeVariables,
-                responseErrorBody: null,
-                fixtureCache: fixtureCache,
+                dataVariables: null,
+                fixtures: fixtureCache,
                 schemaNullMode: schemaNullMode);
 
             allPassed = assertionResults.All(r => r.Passed);

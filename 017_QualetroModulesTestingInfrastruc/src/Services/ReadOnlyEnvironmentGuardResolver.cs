@@ -1,5 +1,4 @@
 using Qualetro.Modules.Projects.Contracts;
-using Qualetro.Modules.Testing.Services;
 using Qualetro.Shared.Security;
 
 namespace Qualetro.Modules.Testing.Infrastructure.Services;

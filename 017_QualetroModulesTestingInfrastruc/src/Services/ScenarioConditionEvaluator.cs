@@ -23,8 +23,8 @@ public partial class ScenarioConditionEvaluator : IScenarioConditionEvaluator
     /// <summary>
     /// Evaluates a condition JSON object. Returns (shouldExecute, reason).
     /// </summary>
-    public (bool ShouldExecute, string? Reason) Evaluate(
-        string conditionJson,
+    public (bool RunStep, string? SkipReason) Evaluate(
+        string? conditionJson,
         Dictionary<string, string> runtimeVariables,
         int? previousStatusCode)
     {

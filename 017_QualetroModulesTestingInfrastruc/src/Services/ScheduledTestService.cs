@@ -6,7 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Modules.Testing.Application.Commands.ExecuteTestSuite;
-using Qualetro.Modules.Testing.Application.Interfaces;
 using Qualetro.Modules.Testing.Infrastructure.Data;
 
 namespace Qualetro.Modules.Testing.Infrastructure.Services;
@@ -199,11 +198,11 @@ public class ScheduledTestService : IScheduledTestService
                 ProjectPublicId: project.PublicId,
                 TestSuitePublicId: schedule.TestSuite.PublicId,
                 EnvironmentPublicId: environmentPublicId,
-                ExecutedBy: schedule.CreatedBy ?? 0,
-                IsScheduled: true,
-                MaxParallelTests: 1,
-                MaxIterations: 0,
-                OnErrorBehavior: Domain.Enums.OnErrorBehavior.Continue);
+                UserId: schedule.CreatedBy ?? 0,
+                PersistResults: true,
+                Threads: 1,
+                Iterations: 1,
+                OnError: Domain.Enums.OnErrorBehavior.Ignore);
 
             var mediator = scope.ServiceProvider.GetRequiredService<IRequestHandler<ExecuteTestSuiteCommand, Contracts.Dtos.TestSuiteExecutionResultDto>>();
             // The token is not passed through; once started, the suite run is not cancelled part

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using Jint;
 
 namespace Qualetro.Modules.Testing.Infrastructure.Services;
 
@@ -202,7 +203,7 @@ public class ScriptExecutionService : IScriptExecutionService
             options.MaxStatements(MaxStatements);
             options.TimeoutInterval(TimeSpan.FromSeconds(TimeoutSeconds));
             options.LimitMemory(MaxMemoryBytes);
-            options.Strict();
+            options.Strict = true;
         });
     }
 

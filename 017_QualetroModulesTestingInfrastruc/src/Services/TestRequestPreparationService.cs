@@ -204,7 +204,7 @@ public class TestRequestPreparationService : ITestRequestPreparationService
                 return new PreparedRequest(
                     resolvedUrl, resolvedBody, resolvedHeaders, new List<string>(),
                     preScriptDiagnostics, preScriptError,
-                    EarlyResult: new TestCaseExecutionResultDto(
+                    FailureResult: new TestCaseExecutionResultDto(
                         0,
                         null,
                         new Dictionary<string, string>(),
@@ -260,7 +260,7 @@ public class TestRequestPreparationService : ITestRequestPreparationService
             allUnresolvedList,
             preScriptDiagnostics,
             preScriptError,
-            EarlyResult: null,
+            FailureResult: null,
             ConsumedVariables: consumedVariables.Count > 0 ? consumedVariables : null);
     }
 

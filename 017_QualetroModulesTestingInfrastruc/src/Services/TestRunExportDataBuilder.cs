@@ -30,7 +30,7 @@ public static class TestRunExportDataBuilder
 
         var resultExportDtos = orderedResults.Select(r =>
             new TestResultExportDto(
-                PublicId: r.PublicId,
+                Id: r.PublicId,
                 TestCaseName: r.TestCase.Name,
                 Order: r.Order,
                 Passed: r.Passed,
@@ -51,7 +51,7 @@ public static class TestRunExportDataBuilder
         // Status is exported as the lowercased enum name, for example "Completed" becomes
         // "completed".
         return new TestRunExportDataDto(
-            PublicId: testRun.PublicId,
+            Id: testRun.PublicId,
             SuiteName: testRun.TestSuite.Name,
             SuiteDescription: testRun.TestSuite.Description,
             StartedAt: testRun.StartedAt,

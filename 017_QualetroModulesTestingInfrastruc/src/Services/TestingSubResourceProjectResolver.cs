@@ -271,12 +271,12 @@ public sealed class TestingSubResourceProjectResolver : ISubResourceProjectResol
                       && !r.TestRun.TestSuite.IsDeleted)
             .Select(r => (long?)r.TestRun.TestSuite.ProjectId);
 
-    // Direct: ScriptSnippet carries a nullable denormalised ProjectId.
+    // Direct: ScriptSnippet carries a denormalised ProjectId.
     public static IQueryable<long?> BuildScriptSnippetQuery(TestingDbContext db, Guid publicId, long organizationId)
         => db.ScriptSnippets
             .AsNoTracking()
             .Where(s => s.PublicId == publicId
                       && s.OrganizationId == organizationId
                       && !s.IsDeleted)
-            .Select(s => s.ProjectId);
+            .Select(s => (long?)s.ProjectId);
 }

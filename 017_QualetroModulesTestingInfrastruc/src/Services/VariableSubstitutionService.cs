@@ -71,41 +71,41 @@ public partial class VariableSubstitutionService : IVariableSubstitutionService
     /// These shorter overloads pass null for every source they omit, and that skips the fixture
     /// pass and the data lookup.
     /// </summary>
-    public (string Result, List<string> Unresolved) Substitute(string template, IReadOnlyList<EnvironmentVariableDto> variables)
+    public (string Result, List<string> UnresolvedVariables) Substitute(string template, IReadOnlyList<EnvironmentVariableDto> variables)
         => Substitute(template, variables, null, null, null);
 
-    public (Dictionary<string, string> Headers, List<string> Unresolved) SubstituteHeaders(
+    public (Dictionary<string, string> Headers, List<string> UnresolvedVariables) SubstituteHeaders(
         IEnumerable<(string Key, string Value, bool IsSecret)> headers,
         IReadOnlyList<EnvironmentVariableDto> variables)
         => SubstituteHeaders(headers, variables, null, null, null);
 
-    public (string Result, List<string> Unresolved) Substitute(
+    public (string Result, List<string> UnresolvedVariables) Substitute(
         string template,
         IReadOnlyList<EnvironmentVariableDto> envVariables,
         IReadOnlyDictionary<string, string>? runtimeVariables)
         => Substitute(template, envVariables, runtimeVariables, null, null);
 
-    public (Dictionary<string, string> Headers, List<string> Unresolved) SubstituteHeaders(
+    public (Dictionary<string, string> Headers, List<string> UnresolvedVariables) SubstituteHeaders(
         IEnumerable<(string Key, string Value, bool IsSecret)> headers,
         IReadOnlyList<EnvironmentVariableDto> envVariables,
         IReadOnlyDictionary<string, string>? runtimeVariables)
         => SubstituteHeaders(headers, envVariables, runtimeVariables, null, null);
 
-    public (string Result, List<string> Unresolved) Substitute(
+    public (string Result, List<string> UnresolvedVariables) Substitute(
         string template,
         IReadOnlyList<EnvironmentVariableDto> envVariables,
         IReadOnlyDictionary<string, string>? runtimeVariables,
         IReadOnlyDictionary<string, string>? dataVariables)
         => Substitute(template, envVariables, runtimeVariables, dataVariables, null);
 
-    public (Dictionary<string, string> Headers, List<string> Unresolved) SubstituteHeaders(
+    public (Dictionary<string, string> Headers, List<string> UnresolvedVariables) SubstituteHeaders(
         IEnumerable<(string Key, string Value, bool IsSecret)> headers,
         IReadOnlyList<EnvironmentVariableDto> envVariables,
         IReadOnlyDictionary<string, string>? runtimeVariables,
         IReadOnlyDictionary<string, string>? dataVariables)
         => SubstituteHeaders(headers, envVariables, runtimeVariables, dataVariables, null);
 
-    public (string Result, List<string> Unresolved) Substitute(
+    public (string Result, List<string> UnresolvedVariables) Substitute(
         string template,
         IReadOnlyList<EnvironmentVariableDto> envVariables,
         IReadOnlyDictionary<string, string>? runtimeVariables,
@@ -138,7 +138,7 @@ public partial class VariableSubstitutionService : IVariableSubstitutionService
     /// Only headers whose third tuple element is true are substituted and returned. Both key and
     /// value are substituted.
     /// </summary>
-    public (Dictionary<string, string> Headers, List<string> Unresolved) SubstituteHeaders(
+    public (Dictionary<string, string> Headers, List<string> UnresolvedVariables) SubstituteHeaders(
         IEnumerable<(string Key, string Value, bool IsSecret)> headers,
         IReadOnlyList<EnvironmentVariableDto> envVariables,
         IReadOnlyDictionary<string, string>? runtimeVariables,

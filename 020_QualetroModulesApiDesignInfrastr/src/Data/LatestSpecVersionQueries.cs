@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Data;
 
@@ -14,7 +15,7 @@ public static class LatestSpecVersionQueries
         // pick an arbitrary row.
         var publishedLatest = dbContext.SpecVersions
             .Where(v => specIdsQuery.Contains(v.ApiSpecificationId)
-                        && v.Status == SpecVersionStatus.Published
+                        && v.Status == VersionStatus.Published
                         && !v.IsDeleted)
             .GroupBy(v => v.ApiSpecificationId)
             .Select(g => g.OrderByDescending(v => v.PublishedAt).First().Id);
@@ -22,7 +23,7 @@ public static class LatestSpecVersionQueries
         // Specs that have at least one live published version; these must not also yield a draft.
         var specsWithPublished = dbContext.SpecVersions
             .Where(v => specIdsQuery.Contains(v.ApiSpecificationId)
-                        && v.Status == SpecVersionStatus.Published
+                        && v.Status == VersionStatus.Published
                         && !v.IsDeleted)
             .Select(v => v.ApiSpecificationId)
             .Distinct();
@@ -32,7 +33,7 @@ public static class LatestSpecVersionQueries
         var workingLatest = dbContext.SpecVersions
             .Where(v => specIdsQuery.Contains(v.ApiSpecificationId)
                         && !specsWithPublished.Contains(v.ApiSpecificationId)
-                        && (v.Status == SpecVersionStatus.Draft || v.Status == SpecVersionStatus.InReview)
+                        && (v.Status == VersionStatus.Draft || v.Status == VersionStatus.Review)
                         && !v.IsDeleted)
             .GroupBy(v => v.ApiSpecificationId)
             .Select(g => g.OrderByDescending(v => v.CreatedAt).First().Id);
@@ -53,7 +54,7 @@ public static class LatestSpecVersionQueries
         // published version exists, e.g. on a spec's first release.
         return await dbContext.SpecVersions.AsNoTracking()
             .Where(v => v.ApiSpecificationId == specId
-                        && v.Status == SpecVersionStatus.Published
+                        && v.Status == VersionStatus.Published
                         && !v.IsDeleted
                         && v.Id != excludeVersionId)
             .OrderByDescending(v => v.PublishedAt ?? v.CreatedAt)

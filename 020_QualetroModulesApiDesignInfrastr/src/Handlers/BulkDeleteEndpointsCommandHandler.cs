@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using MediatR;
 using Qualetro.Modules.ApiDesign.Application.Commands.BulkDeleteEndpoints;
-using Qualetro.Modules.ApiDesign.Application.Notifications.EndpointDeleted;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.Governance;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;

@@ -4,7 +4,6 @@ using Qualetro.Modules.ApiDesign.Application.Commands.BulkSetEndpointTags;
 using Qualetro.Modules.ApiDesign.Domain;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.Governance;
-using Qualetro.Modules.ApiDesign.Domain.Services;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Identity.Contracts;
 using Qualetro.Modules.Projects.Infrastructure.Data;

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Application.Queries.CompareBranch;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
-using Qualetro.Modules.ApiDesign.Contracts.Mapping;
 using Qualetro.Modules.ApiDesign.Domain.BreakingChanges;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.Enums;

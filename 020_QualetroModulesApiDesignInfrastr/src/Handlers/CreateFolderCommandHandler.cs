@@ -9,7 +9,6 @@ using Qualetro.Modules.Identity.Contracts;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
-using Qualetro.Shared.Requests;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 

@@ -77,7 +77,7 @@ public class GetApiSpecsQueryHandler
             .AsNoTracking()
             .Where(v =>
                 specIds.Contains(v.ApiSpecificationId) &&
-                v.Status == SpecVersionStatus.Published)
+                v.Status == VersionStatus.Published)
             .GroupBy(v => v.ApiSpecificationId)
             .Select(g => new
             {

@@ -53,7 +53,7 @@ public class GetAuthenticatedVersionsQueryHandler : IQueryHandler<GetAuthenticat
         var versions = await _dbContext.SpecVersions
             .AsNoTracking()
             .Where(v => v.ApiSpecificationId == spec.Id &&
-                        (v.Status == SpecVersionStatus.Published || v.Status == SpecVersionStatus.Deprecated) &&
+                        (v.Status == VersionStatus.Published || v.Status == VersionStatus.Deprecated) &&
                         v.PublishTarget != null &&
                         v.PublishTarget != PublishTarget.Internal)
             .OrderByDescending(v => v.PublishedAt)

@@ -1,7 +1,6 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetBranchDetail;
-using Qualetro.Modules.ApiDesign.Application.Queries.ListBranches;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.ApiDesign.Infrastructure.Services;

@@ -85,7 +85,7 @@ public class GetDeprecationTrackerQueryHandler
         var specVersions = await _dbContext.SpecVersions
             .AsNoTracking()
             .Where(v => specIds.Contains(v.ApiSpecificationId) && !v.IsDeleted &&
-                        (v.Status == SpecVersionStatus.Deprecated || v.SunsetAt != null))
+                        (v.Status == VersionStatus.Deprecated || v.SunsetAt != null))
             .Select(v => new
             {
                 v.Id,

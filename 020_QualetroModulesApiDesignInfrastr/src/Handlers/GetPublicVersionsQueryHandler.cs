@@ -4,6 +4,7 @@ using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 
@@ -38,8 +39,8 @@ public class GetPublicVersionsQueryHandler(ApiDesignDbContext dbContext)
             .IgnoreQueryFilters()
             .AsNoTracking()
             .Where(v => v.ApiSpecificationId == spec.Id
-                     && (v.Status == Domain.Enums.SpecVersionStatus.Published
-                       || v.Status == Domain.Enums.SpecVersionStatus.Deprecated)
+                     && (v.Status == Domain.Enums.VersionStatus.Published
+                       || v.Status == Domain.Enums.VersionStatus.Deprecated)
                      && v.PublishTarget == Domain.Enums.PublishTarget.Main
                      && !v.IsDeleted)
             .OrderByDescending(v => v.PublishedAt)

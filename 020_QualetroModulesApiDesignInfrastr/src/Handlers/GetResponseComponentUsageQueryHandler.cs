@@ -5,7 +5,6 @@ using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
-using Qualetro.Shared.CQRS.Pipeline;
 using Qualetro.Shared.Exceptions;
 using System.Linq;
 using System.Threading;

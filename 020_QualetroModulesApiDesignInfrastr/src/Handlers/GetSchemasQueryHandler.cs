@@ -8,7 +8,6 @@ using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
-using Qualetro.Shared.MultiTenancy;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using Qualetro.Modules.ApiDesign.Application.Commands.MergeBranch;
 using Qualetro.Modules.ApiDesign.Application.Commands.MergeMergeRequest;
 using Qualetro.Modules.ApiDesign.Domain.Events;
-using Qualetro.Modules.ApiDesign.Contracts.Services;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Domain.MergeEngine;

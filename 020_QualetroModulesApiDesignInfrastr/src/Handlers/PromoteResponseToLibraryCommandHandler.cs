@@ -6,6 +6,7 @@ using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 
@@ -96,11 +97,11 @@ public class PromoteResponseToLibraryCommandHandler : ICommandHandler<PromoteRes
             // Saved first so sharedResponse.Id exists before the usage row refers to it.
             await _dbContext.SaveChangesAsync(cancellationToken);
 
-            // Takes the first Draft or Frozen version; when none exists the usage is still
+            // Takes the first Draft or Published version; when none exists the usage is still
             // recorded, with a null version id.
             var activeVersion = await _dbContext.SpecVersions
                 .Where(v => v.ApiSpecificationId == spec.Id
-                    && (v.Status == SpecVersionStatus.Draft || v.Status == SpecVersionStatus.Frozen)
+                    && (v.Status == VersionStatus.Draft || v.Status == VersionStatus.Published)
                     && !v.IsDeleted)
                 .Select(v => new { v.Id })
                 .FirstOrDefaultAsync(cancellationToken);

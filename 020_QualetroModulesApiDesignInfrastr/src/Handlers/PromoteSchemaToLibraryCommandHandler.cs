@@ -7,6 +7,7 @@ using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 
@@ -110,7 +111,7 @@ public class PromoteSchemaToLibraryCommandHandler(
             var specVersion = await dbContext.SpecVersions
                 .Where(v =>
                     v.ApiSpecificationId == spec.Id &&
-                    (v.Status == SpecVersionStatus.Draft || v.Status == SpecVersionStatus.Published) &&
+                    (v.Status == VersionStatus.Draft || v.Status == VersionStatus.Published) &&
                     !v.IsDeleted)
                 .Select(v => new { v.Id })
                 .FirstOrDefaultAsync(cancellationToken);

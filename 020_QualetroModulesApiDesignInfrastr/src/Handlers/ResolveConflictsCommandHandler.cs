@@ -4,6 +4,10 @@ using Domain.Entities;
 using Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using Projects.Infrastructure.Data;
+using Qualetro.Modules.ApiDesign.Application.Commands.ResolveConflicts;
+using Qualetro.Modules.ApiDesign.Infrastructure.Data;
+using Qualetro.Shared.CQRS;
+using Qualetro.Shared.Exceptions;
 
 /// <summary>
 /// Replaces every merge resolution on an active branch with the submitted set, scoped through

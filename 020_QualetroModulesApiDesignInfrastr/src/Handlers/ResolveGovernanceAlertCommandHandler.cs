@@ -1,5 +1,9 @@
 using Microsoft.AspNetCore.OutputCaching;
 using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.ApiDesign.Application.Commands.ResolveGovernanceAlert;
+using Qualetro.Modules.ApiDesign.Infrastructure.Data;
+using Qualetro.Shared.CQRS;
+using Qualetro.Shared.Exceptions;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 

@@ -1,7 +1,6 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Application.Commands.SetVersionAlias;
-using Qualetro.Modules.ApiDesign.Contracts.Responses;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Shared.CQRS;

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Application.Commands.SetVersioningStrategy;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
-using Qualetro.Modules.ApiDesign.Contracts.Responses;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Domain.ValueObjects;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;

@@ -1,12 +1,10 @@
 using System.Linq;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using Qualetro.Modules.ApiDesign.Application.StyleGuide;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.StyleGuide;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.ApiDesign.Infrastructure.Services;
-using Qualetro.Modules.Identity.Application.Workspaces;
 using Qualetro.Shared.Exceptions;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;

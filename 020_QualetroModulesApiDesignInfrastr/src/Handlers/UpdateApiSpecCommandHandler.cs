@@ -2,7 +2,6 @@ using Qualetro.Modules.ApiDesign.Application.Commands.UpdateApiSpec;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
-using Qualetro.Modules.Projects.Domain.Errors;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Authorization;

@@ -269,7 +269,7 @@ public class UpdateEndpointCommandHandler : ICommandHandler<UpdateEndpointComman
             var versionIsOpen = await _dbContext.SpecVersions
                 .AsNoTracking()
                 .AnyAsync(v => v.Id == specVersionId && !v.IsDeleted &&
-                    (v.Status == SpecVersionStatus.Draft || v.Status == SpecVersionStatus.InReview), cancellationToken);
+                    (v.Status == VersionStatus.Draft || v.Status == VersionStatus.Review), cancellationToken);
 
             if (!versionIsOpen)
             {

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Application.Commands.UpdateResponse;
 using Qualetro.Modules.ApiDesign.Domain.Governance;
 using Qualetro.Modules.ApiDesign.Domain.Events;
-using Qualetro.Modules.ApiDesign.Domain.Rules;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Modules.Identity.Contracts;

@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 
@@ -38,7 +39,7 @@ public partial class ApiDesignModule :
             endpoints.Count(e => e.HasExamples));
     }
 
-    public async Task<DraftResponseProjectionDto?> GetDraftResponseProjectionAsync(long endpointId, CancellationToken cancellationToken = default)
+    public async Task<DraftResponseProjectionDto?> GetDraftResponseProjectionForEndpointAsync(long endpointId, CancellationToken cancellationToken = default)
     {
         var endpoint = await LoadEndpointForProjectionAsync(endpointId, cancellationToken);
 
@@ -48,7 +49,7 @@ public partial class ApiDesignModule :
         // Despite its name, this check also passes for the current approved version; deleted
         // versions and any other status yield null.
         var draftIsActive = await _dbContext.SpecVersions.AsNoTracking()
-            .AnyAsync(v => v.Id == endpoint.SpecVersionId.Value && !v.IsDeleted && (v.Status == SpecVersionStatus.Draft || v.Status == SpecVersionStatus.ApprovedCurrent), cancellationToken);
+            .AnyAsync(v => v.Id == endpoint.SpecVersionId.Value && !v.IsDeleted && (v.Status == VersionStatus.Draft || v.Status == VersionStatus.Review), cancellationToken);
 
         return draftIsActive ? await BuildResponseProjectionAsync(endpoint, endpoint.SpecVersionId.Value, cancellationToken) : null;
     }

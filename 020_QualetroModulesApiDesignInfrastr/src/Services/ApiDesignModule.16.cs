@@ -6,29 +6,6 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 
 public partial class ApiDesignModule : IApiDesignModule
 {
-    public async Task<IReadOnlyDictionary<Guid, long>> ResolveEndpointPublicIdsAsync(
-        IReadOnlyCollection<Guid> endpointPublicIds, long projectId, CancellationToken cancellationToken = default)
-    {
-        // An empty input returns an empty map without querying the database. Ids that are not
-        // found, deleted, or in another project are simply missing from the result.
-        if (endpointPublicIds.Count == 0)
-            return new Dictionary<Guid, long>();
-
-        // The join to specifications lets the project filter and the specification's deleted flag
-        // apply.
-        var rows = await _dbContext.Endpoints.AsNoTracking()
-            .Join(_dbContext.ApiSpecifications.AsNoTracking(),
-                  e => e.ApiSpecificationId,
-                  s => s.Id,
-                  (e, s) => new { e, s })
-            .Where(x => endpointPublicIds.Contains(x.e.PublicId) && !x.e.IsDeleted && x.s.ProjectId == projectId && !x.s.IsDeleted)
-            .Select(x => new { x.e.PublicId, x.e.Id })
-            .ToListAsync(cancellationToken);
-
-        // ToDictionary throws if two rows share a PublicId.
-        return rows.ToDictionary(r => r.PublicId, r => r.Id);
-    }
-
     public async Task<IReadOnlyList<EndpointPathDto>> ListAllEndpointsForProjectAsync(
         long projectId, CancellationToken cancellationToken = default)
     {

@@ -18,7 +18,7 @@ public partial class ApiDesignModule :
     /// Resolves the baseline for an endpoint by its specification's earliest active, non-deleted
     /// version, not by the version the endpoint was read from.
     /// </summary>
-    public async Task<LinkedEndpointBaselineDto> ResolveLinkedEndpointBaselineAsync(
+    public async Task<LinkedEndpointBaselineDto> GetLatestPublishedContractForEndpointAsync(
         long linkedEndpointId,
         CancellationToken cancellationToken = default)
     {
@@ -41,7 +41,7 @@ public partial class ApiDesignModule :
         var earliestPublishedVersion = await _dbContext.SpecVersions
             .AsNoTracking()
             .Where(v => v.ApiSpecificationId == linked.ApiSpecificationId
-                        && v.Status == ApiSpecVersionStatus.Active
+                        && v.Status == VersionStatus.Published
                         && !v.IsDeleted)
             .OrderBy(v => v.PublishedAt)
             .Select(v => new { v.Id, v.VersionNumber, v.PublishedAt })
@@ -63,36 +63,4 @@ public partial class ApiDesignModule :
         return baseline;
     }
 
-    public async Task<IReadOnlyDictionary<long, LatestPublishedVersionInfo>> GetLatestPublishedVersionsAsync(
-        IReadOnlyCollection<long> specIds,
-        CancellationToken cancellationToken = default)
-    {
-        // Empty input returns an empty map without querying.
-        if (specIds.Count == 0)
-            return new Dictionary<long, LatestPublishedVersionInfo>();
-
-        // Yields at most one row per specification; specifications with no active published
-        // version are absent from the map.
-        var latestPerSpec = await _dbContext.SpecVersions
-            .AsNoTracking()
-            .Where(v => specIds.Contains(v.ApiSpecificationId)
-                        && v.Status == ApiSpecVersionStatus.Active
-                        && !v.IsDeleted
-                        && v.PublishedAt != null)
-            .GroupBy(v => v.ApiSpecificationId)
-            .Select(g => g.OrderByDescending(v => v.PublishedAt).First())
-            .Select(v => new
-            {
-                v.Id,
-                v.ApiSpecificationId,
-                v.VersionNumber,
-                v.PublishedAt
-            })
-            .ToListAsync(cancellationToken);
-
-        // Keys are unique because rows were grouped by specification id.
-        return latestPerSpec.ToDictionary(
-            v => v.ApiSpecificationId,
-            v => new LatestPublishedVersionInfo(v.Id, v.VersionNumber, v.PublishedAt));
-    }
 }

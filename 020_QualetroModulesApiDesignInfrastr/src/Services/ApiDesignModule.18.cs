@@ -29,7 +29,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
             .FirstOrDefaultAsync(cancellationToken);
     }
 
-    public async Task<LinkedEndpointBaselineDto> GetLinkedEndpointBaselineAsync(
+    public async Task<LinkedEndpointBaselineDto> GetPinnedContractForEndpointAsync(
         long linkedEndpointId,
         long? environmentId,
         CancellationToken cancellationToken)

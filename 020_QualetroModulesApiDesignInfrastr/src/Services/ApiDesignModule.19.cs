@@ -20,9 +20,9 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
                 s.Id,
                 s.PublicId,
                 s.Name,
-                _dbContext.SpecVersions.Any(v => v.ApiSpecificationId == s.Id && v.Status == SpecVersionStatus.Published && !v.IsDeleted),
+                _dbContext.SpecVersions.Any(v => v.ApiSpecificationId == s.Id && v.Status == VersionStatus.Published && !v.IsDeleted),
                 _dbContext.SpecVersions
-                    .Where(v => v.ApiSpecificationId == s.Id && v.Status == SpecVersionStatus.Published && !v.IsDeleted)
+                    .Where(v => v.ApiSpecificationId == s.Id && v.Status == VersionStatus.Published && !v.IsDeleted)
                     .OrderByDescending(v => v.PublishedAt)
                     .Select(v => v.VersionNumber)
                     .FirstOrDefault()))
@@ -45,7 +45,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
 
         var ids = await _dbContext.SpecVersions.AsNoTracking()
             .Where(v => specIds.Contains(v.ApiSpecificationId) &&
-                        v.Status == SpecVersionStatus.Published &&
+                        v.Status == VersionStatus.Published &&
                         v.PublishTarget == PublishTarget.Public &&
                         !v.IsDeleted)
             .Select(v => v.ApiSpecificationId)

@@ -6,7 +6,6 @@ using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Domain.ValueObjects;
 using Qualetro.Modules.Projects.Contracts;
-using Qualetro.Shared.ValueObjects;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 
@@ -22,7 +21,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         // published versions exist.
         var snapshot = await _dbContext.SpecVersions
             .AsNoTracking()
-            .Where(v => v.ApiSpecificationId == specId && v.Status == SpecVersionStatus.Published && !v.IsDeleted)
+            .Where(v => v.ApiSpecificationId == specId && v.Status == VersionStatus.Published && !v.IsDeleted)
             .OrderByDescending(v => v.PublishedAt)
             .Join(
                 _dbContext.ApiSpecifications.AsNoTracking().Where(s => !s.IsDeleted),
@@ -34,7 +33,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         return snapshot;
     }
 
-    public async Task<DraftResponseProjectionDto?> GetDraftResponseProjectionAsync(long endpointId, CancellationToken cancellationToken = default)
+    public async Task<DraftResponseProjectionDto?> GetResponseProjectionForEndpointAsync(long endpointId, CancellationToken cancellationToken = default)
     {
         var endpoint = await LoadEndpointForProjectionAsync(endpointId, cancellationToken);
         // Returns null both when the endpoint is missing and when it is not attached to a spec

@@ -2,18 +2,12 @@ using System.Text.Json;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Qualetro.Modules.ApiDesign.Application.Behaviors;
-using Qualetro.Modules.ApiDesign.Application.Commands.ApiSpecifications;
-using Qualetro.Modules.ApiDesign.Application.Queries.ApiSpecifications;
-using Qualetro.Modules.ApiDesign.Application.Queries.AiContext;
-using Qualetro.Modules.ApiDesign.Application.Queries.Contracts;
 using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.ApiDesign.Infrastructure.EventHandlers;
 using Qualetro.Modules.Identity.Contracts;
-using Qualetro.Modules.Projects.Contracts.Enums;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;

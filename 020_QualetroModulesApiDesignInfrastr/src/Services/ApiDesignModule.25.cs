@@ -7,14 +7,11 @@ using Qualetro.Modules.ServiceCatalog.Contracts;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Domain.ValueObjects;
-using Qualetro.Modules.ApiDesign.Infrastructure.Persistence;
 using Qualetro.Modules.Billing.Contracts;
 using Qualetro.Modules.Identity.Contracts;
-using Qualetro.Modules.Identity.Contracts.Requests;
 using Qualetro.Modules.Notifications.Contracts;
 using Qualetro.Modules.Projects.Contracts;
 using Qualetro.Modules.Projects.Infrastructure;
-using Qualetro.Modules.Projects.Infrastructure.Persistence;
 using Qualetro.Shared.Abstractions;
 using Qualetro.Shared.Exceptions;
 
@@ -66,7 +63,7 @@ public partial class ApiDesignModule : IApiDesignModule
         var specIdsWithVersions = await _dbContext.SpecVersions
             .AsNoTracking()
             .Where(v => specIds.Contains(v.ApiSpecificationId)
-                && v.Status == SpecVersionStatus.Published
+                && v.Status == VersionStatus.Published
                 && !v.IsDeleted)
             .Select(v => v.ApiSpecificationId)
             .Distinct()

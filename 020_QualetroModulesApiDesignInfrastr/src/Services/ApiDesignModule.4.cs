@@ -8,7 +8,6 @@ using Qualetro.Modules.ApiDesign.Application.Commands.RestoreEndpoint;
 using Qualetro.Modules.ApiDesign.Application.Commands.RestoreSchema;
 using Qualetro.Modules.ApiDesign.Application.Commands.UpdateEndpoint;
 using Qualetro.Modules.ApiDesign.Application.Commands.UpdateSchema;
-using Qualetro.Modules.ApiDesign.Application.Common.Queries;
 using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
@@ -47,19 +46,6 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
                                       && s.OwnerProjectId == projectId
                                       && !s.IsDeleted,
                 cancellationToken);
-
-        return schema is null
-            ? null
-            : new SchemaSnapshotDto(schema.Id, schema.PublicId, schema.Name, schema.SpecVersionId,
-                schema.JsonSchema, TryParseType(schema.JsonSchema));
-    }
-
-    public async Task<SchemaSnapshotDto?> GetSchemaSnapshotAsync(
-        long schemaId,
-        CancellationToken cancellationToken = default)
-    {
-        var schema = await _dbContext.Schemas.AsNoTracking()
-            .FirstOrDefaultAsync(s => s.Id == schemaId && !s.IsDeleted, cancellationToken);
 
         return schema is null
             ? null
@@ -294,200 +280,6 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         return basePath.TrimEnd('/') + "/" + path.TrimStart('/');
     }
 
-    public async Task<DocumentationCoverageDto> GetDocumentationCoverageAsync(
-        long projectId,
-        CancellationToken cancellationToken = default)
-    {
-        // Pull the minimum needed columns into memory; coverage is a quick
-        // aggregate over a small slice (latest-version endpoints + schemas
-        // per project) so it doesn't justify a dedicated SQL query.
-        var endpoints = await _dbContext.Endpoints.AsNoTracking()
-            .Where(e => e.OwnerProjectId == projectId && !e.IsDeleted)
-            .Select(e => new
-            {
-                e.Description,
-                hasExampleRequest = e.ExampleRequest != null && e.ExampleRequest != "" && e.ExampleRequest != "null",
-                hasExampleResponse = e.ExampleResponse != null && e.ExampleResponse != "" && e.ExampleResponse != "null",
-            })
-            .ToListAsync(cancellationToken);
-
-        var schemas = await _dbContext.Schemas.AsNoTracking()
-            .Where(s => s.OwnerProjectId == projectId && !s.IsDeleted)
-            .Select(s => s.JsonSchema)
-            .ToListAsync(cancellationToken);
-
-        var totalEndpoints = endpoints.Count;
-        var endpointsWithDescription = endpoints.Count(e => !string.IsNullOrWhiteSpace(e.Description));
-        var endpointsWithExampleRequest = endpoints.Count(e => e.hasExampleRequest);
-        var endpointsWithExampleResponse = endpoints.Count(e => e.hasExampleResponse);
-        var endpointsWithFullDocumentation = endpoints.Count(e =>
-            !string.IsNullOrWhiteSpace(e.Description)
-            && e.hasExampleRequest
-            && e.hasExampleResponse);
-
-        var totalSchemas = schemas.Count;
-        var schemasWithPropertyDescriptions = 0;
-        var schemasWithPropertyExamples = 0;
-
-        foreach (var json in schemas)
-        {
-            if (string.IsNullOrWhiteSpace(json)) continue;
-            JsonElement root;
-            try
-            {
-                root = JsonDocument.Parse(json).RootElement;
-            }
-            catch (JsonException)
-            {
-                continue;
-            }
-
-            if (root.ValueKind != JsonValueKind.Object) continue;
-            if (!root.TryGetProperty("properties", out var properties) ||
-                properties.ValueKind != JsonValueKind.Object)
-            {
-                continue;
-            }
-
-            var anyDescription = false;
-            var anyExample = false;
-            foreach (var prop in properties.EnumerateObject())
-            {
-                if (prop.Value.ValueKind != JsonValueKind.Object) continue;
-                if (prop.Value.TryGetProperty("description", out var d) &&
-                    d.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(d.GetString()))
-                {
-                    anyDescription = true;
-                }
-                if (prop.Value.TryGetProperty("example", out var e))
-                {
-                    // Treat null examples as missing — they're the "saved the
-                    // schema before filling values" state.
-                    if (e.ValueKind != JsonValueKind.Null && e.ValueKind != JsonValueKind.Undefined)
-                        anyExample = true;
-                }
-                if (anyDescription && anyExample) break;
-            }
-
-            if (anyDescription) schemasWithPropertyDescriptions++;
-            if (anyExample) schemasWithPropertyExamples++;
-        }
-
-        return new DocumentationCoverageDto(
-            ProjectId: projectId,
-            TotalEndpoints: totalEndpoints,
-            EndpointsWithDescription: endpointsWithDescription,
-            EndpointsWithExampleRequest: endpointsWithExampleRequest,
-            EndpointsWithExampleResponse: endpointsWithExampleResponse,
-            EndpointsWithFullDocumentation: endpointsWithFullDocumentation,
-            TotalSchemas: totalSchemas,
-            SchemasWithPropertyDescriptions: schemasWithPropertyDescriptions,
-            SchemasWithPropertyExamples: schemasWithPropertyExamples);
-    }
-
-    public async Task<VersioningDisciplineDto> GetVersioningDisciplineAsync(
-        long projectId,
-        CancellationToken cancellationToken = default)
-    {
-        // Find the project's API specifications — current version + breaking
-        // status are stored on the spec context. We compute one canonical
-        // "current version" + BreakingChange pair for the project from the
-        // most recently created spec. Realistically a project owns one API
-        // spec, so the simpler approach lands most of the value.
-        var spec = await _dbContext.ApiSpecifications.AsNoTracking()
-            .Where(s => s.OwnerProjectId == projectId && !s.IsDeleted)
-            .OrderByDescending(s => s.CreatedDate)
-            .Select(s => new { s.Id, s.CurrentVersion, s.BreakingChange })
-            .FirstOrDefaultAsync(cancellationToken);
-
-        if (spec is null)
-        {
-            return new VersioningDisciplineDto(
-                ProjectId: projectId,
-                ApiSpecPublicId: null,
-                CurrentVersion: "1.0.0",
-                BreakingChange: false,
-                IsProductionLocked: false,
-                ProductionVersionLabel: null,
-                ProductionReleasedDate: null);
-        }
-
-        var isProductionLocked = false;
-        string? productionVersionLabel = null;
-        DateTime? productionReleasedDate = null;
-
-        if (!string.IsNullOrWhiteSpace(spec.CurrentVersion))
-        {
-            var prodRow = await _dbContext.SpecVersions.AsNoTracking()
-                .Where(v => v.ApiSpecificationId == spec.Id
-                            && !v.IsDeleted
-                            && v.VersionLabel == spec.CurrentVersion
-                            && EF.Property<string?>(v, "Stability") == "Production")
-                .OrderByDescending(v => v.CreatedDate)
-                .Select(v => new { v.VersionLabel, ReleasedDate = (DateTime?)v.CreatedDate })
-                .FirstOrDefaultAsync(cancellationToken);
-
-            if (prodRow is not null)
-            {
-                isProductionLocked = true;
-                productionVersionLabel = prodRow.VersionLabel;
-                productionReleasedDate = prodRow.ReleasedDate;
-            }
-        }
-
-        // Resolve the spec PublicId for the response — the frontend uses this
-        // when stamping a new version via the create flow.
-        var specPublicId = await _dbContext.ApiSpecifications.AsNoTracking()
-            .Where(s => s.Id == spec.Id)
-            .Select(s => (Guid?)s.PublicId)
-            .FirstOrDefaultAsync(cancellationToken);
-
-        return new VersioningDisciplineDto(
-            ProjectId: projectId,
-            ApiSpecPublicId: specPublicId,
-            CurrentVersion: spec.CurrentVersion,
-            BreakingChange: spec.BreakingChange,
-            IsProductionLocked: isProductionLocked,
-            ProductionVersionLabel: productionVersionLabel,
-            ProductionReleasedDate: productionReleasedDate);
-    }
-
-    public async Task<EndpointAiContextDto?> GetEndpointAiContextAsync(
-        long endpointId,
-        CancellationToken cancellationToken = default)
-    {
-        var endpoint = await QueryHelpers.FindActiveEndpointAsync(_dbContext, endpointId, cancellationToken);
-        if (endpoint is null)
-        {
-            return null;
-        }
-
-        var pathParameterSchemaJson = await _dbContext.Schemas
-            .Where(s => s.Id == endpoint.PathParameterSchemaId)
-            .Select(s => s.JsonSchema)
-            .FirstOrDefaultAsync(cancellationToken);
-        var requestBodyJson = await _dbContext.Schemas
-            .Where(s => s.Id == endpoint.RequestBodySchemaId)
-            .Select(s => s.JsonSchema)
-            .FirstOrDefaultAsync(cancellationToken);
-        var responseBodyJson = await _dbContext.Schemas
-            .Where(s => s.Id == endpoint.ResponseBodySchemaId)
-            .Select(s => s.JsonSchema)
-            .FirstOrDefaultAsync(cancellationToken);
-
-        return new EndpointAiContextDto(
-            endpoint.PublicId,
-            endpoint.Method.ToString(),
-            endpoint.Path,
-            endpoint.Summary,
-            endpoint.Description,
-            pathParameterSchemaJson,
-            requestBodyJson,
-            responseBodyJson,
-            endpoint.ExampleRequest,
-            endpoint.ExampleResponse);
-    }
-
     /// <summary>
     /// Updates a consumer-authored endpoint's Description, bumps Modified/By,
     /// persists, and publishes <see cref="EntityChangedIntegrationEvent"/> so
@@ -671,62 +463,6 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
     }
 
     /// <summary>
-    /// Restores an endpoint by dispatching <see cref="RestoreEndpointCommand"/>
-    /// through MediatR. Returns false when the endpoint id is unknown or
-    /// cross-tenant.
-    /// </summary>
-    public async Task<bool> RestoreEndpointAsync(
-        long endpointId,
-        long organizationId,
-        long userId,
-        CancellationToken cancellationToken = default)
-    {
-        var endpoint = await _dbContext.Endpoints
-            .FirstOrDefaultAsync(e => e.Id == endpointId, cancellationToken);
-        if (endpoint is null || endpoint.OwnerOrganizationId != organizationId)
-        {
-            return false;
-        }
-
-        await _mediator.Send(new RestoreEndpointCommand(
-            organizationId,
-            endpoint.SpecVersionPublicId,
-            endpoint.PublicId,
-            userId),
-            cancellationToken);
-
-        return true;
-    }
-
-    /// <summary>
-    /// Restores a schema by dispatching <see cref="RestoreSchemaCommand"/>
-    /// through MediatR. Returns false when the schema id is unknown or
-    /// cross-tenant.
-    /// </summary>
-    public async Task<bool> RestoreSchemaAsync(
-        long schemaId,
-        long organizationId,
-        long userId,
-        CancellationToken cancellationToken = default)
-    {
-        var schema = await _dbContext.Schemas
-            .FirstOrDefaultAsync(s => s.Id == schemaId, cancellationToken);
-        if (schema is null || schema.OwnerOrganizationId != organizationId)
-        {
-            return false;
-        }
-
-        await _mediator.Send(new RestoreSchemaCommand(
-            organizationId,
-            schema.SpecVersionPublicId,
-            schema.PublicId,
-            userId),
-            cancellationToken);
-
-        return true;
-    }
-
-    /// <summary>
     /// Updates a schema's Name / Description / SchemaType (the last by
     /// replacing the <c>type</c> key on the entity's JSON payload). Returns
     /// false for unknown id or invalid SchemaType values.
@@ -772,23 +508,6 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         return true;
     }
 
-    public async Task<bool> DeleteEndpointAsync(
-        long endpointId,
-        long organizationId,
-        long userId,
-        CancellationToken cancellationToken = default)
-    {
-        var ep = await _dbContext.Endpoints
-            .FirstOrDefaultAsync(e => e.Id == endpointId, cancellationToken);
-        if (ep is null) return false;
-
-        var result = await _mediator.Send(
-            new DeleteEndpointCommand(organizationId, ep.PublicId, userId),
-            cancellationToken);
-
-        return result.IsSuccess;
-    }
-
     public async Task<bool> DeleteSchemaAsync(
         long schemaId,
         long organizationId,
@@ -832,30 +551,6 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
 
         var fallback = new JsonObject { ["type"] = schemaType };
         return fallback.ToJsonString();
-    }
-
-    public async Task<SchemaAiContextDto?> GetSchemaAiContextAsync(
-        long schemaId,
-        CancellationToken cancellationToken = default)
-    {
-        var schema = await _dbContext.Schemas.AsNoTracking()
-            .FirstOrDefaultAsync(s => s.Id == schemaId && !s.IsDeleted, cancellationToken);
-
-        if (schema is null)
-        {
-            return null;
-        }
-
-        var properties = ExtractPropertySummaries(schema.JsonSchema);
-        var schemaType = TryParseType(schema.JsonSchema) ?? string.Empty;
-
-        return new SchemaAiContextDto(
-            schema.PublicId,
-            schema.Name,
-            schemaType,
-            schema.Description,
-            schema.JsonSchema ?? "{}",
-            properties);
     }
 
     public async Task<bool> UpdateSchemaDescriptionAsync(

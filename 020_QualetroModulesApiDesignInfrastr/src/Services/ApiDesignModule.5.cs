@@ -6,7 +6,6 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
-using Qualetro.Modules.ApiDesign.Contracts.Extensions;
 using Qualetro.Modules.ApiDesign.Domain.Events;
 using Qualetro.Modules.ApiDesign.Domain.Schemas;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
@@ -57,99 +56,6 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
             "updated",
             _currentUser.SignalRConnectionId), cancellationToken);
         return true;
-    }
-
-    // Phase 5.26 Batch 5.26.2 (U1 + U10) — core analysis context loader with
-    // organization-scoped enrichment via cross-module repositories.
-    public async Task<SpecAnalysisContextDto?> GetSpecAnalysisContextAsync(long specId, CancellationToken cancellationToken = default)
-    {
-        var spec = await _dbContext.ApiSpecifications
-            .FirstOrDefaultAsync(s => s.Id == specId && !s.IsDeleted, cancellationToken);
-        if (spec == null) return null;
-
-        // Latest version drives endpoints + schemas
-        var latestVersion = await _dbContext.SpecVersions
-            .Where(v => v.ApiSpecificationId == specId)
-            .OrderByDescending(v => v.VersionNumber)
-            .FirstOrDefaultAsync(cancellationToken);
-        long? versionId = latestVersion?.Id;
-
-        List<EndpointContextDto> endpointDtos = new();
-        if (versionId.HasValue)
-        {
-            var endpoints = await _dbContext.Endpoints
-                .Where(e => e.SpecVersionId == versionId.Value)
-                .ToListAsync(cancellationToken);
-            var endpointIds = endpoints.Select(e => e.Id).ToList();
-
-            // N+1 fix E1 — batch-load relationship counts
-            var paramCounts = await _dbContext.Parameters
-                .Where(p => endpointIds.Contains(p.EndpointId))
-                .GroupBy(p => p.EndpointId)
-                .Select(g => new { EndpointId = g.Key, Count = g.Count() })
-                .ToDictionaryAsync(x => x.EndpointId, x => x.Count, cancellationToken);
-
-            var responseCounts = await _dbContext.ApiResponses
-                .Where(r => endpointIds.Contains(r.EndpointId))
-                .GroupBy(r => r.EndpointId)
-                .Select(g => new { EndpointId = g.Key, Count = g.Count() })
-                .ToDictionaryAsync(x => x.EndpointId, x => x.Count, cancellationToken);
-
-            endpointDtos = endpoints.ConvertAll(e => new EndpointContextDto(
-                e.Path,
-                e.HttpMethod.ToString().ToUpperInvariant(),
-                e.OperationId,
-                e.Summary,
-                paramCounts.TryGetValue(e.Id, out var pct) ? pct : 0,
-                responseCounts.TryGetValue(e.Id, out var rct) ? rct : 0));
-        }
-
-        // When the spec has no versions, versionId is null and this compares against null, so only
-        // schemas without a version are matched.
-        var schemaRows = await _dbContext.Schemas
-            .Where(s => s.SpecVersionId == versionId && !s.IsDeleted)
-            .Select(s => new { s.PublicId, s.Name, s.JsonSchema })
-            .ToListAsync(cancellationToken);
-
-        var schemaDtos = schemaRows.ConvertAll(s => new SchemaContextDto(
-            s.PublicId,
-            s.Name,
-            ExtractCrossProjectRefs(s.JsonSchema).Distinct().ToList()));
-
-        var securityRows = await _dbContext.SecuritySchemes
-            .Where(s => s.ApiSpecificationId == specId && !s.IsDeleted)
-            .Select(s => new { s.Name, s.Type, s.In })
-            .ToListAsync(cancellationToken);
-
-        var securitySchemeDtos = securityRows.ConvertAll(s => new SecuritySchemeContextDto(
-            s.Name,
-            s.Type.ToString(),
-            s.In.HasValue ? s.In.Value.ToString() : null));
-
-        // Phase 5.26 Batch 5.26.2 (U10) — organization-scoped enrichment goes through
-        // cross-module lookup interfaces. Projects module is the owner of ProjectSpec;
-        // Solution module is the owner of SolutionApi.
-        IReadOnlyList<long> usedByProjectIds =
-            await _projectSpecLookup.GetProjectIdsBySpecIdAsync(specId, cancellationToken);
-
-        IReadOnlyList<long> usedBySolutionIds =
-            await _solutionApiLookup.GetSolutionIdsBySpecIdAsync(spec.OrganizationId, specId, cancellationToken);
-
-        // Deprecations are resolved against the same latest version used for endpoints and
-        // schemas. A null versionId lets the callee pick the latest itself.
-        IReadOnlyList<SpecDeprecationInfoDto> deprecations = await GetActiveDeprecationsForSpecAsync(specId, versionId, cancellationToken);
-
-        return new SpecAnalysisContextDto(
-            spec.PublicId,
-            spec.Name,
-            latestVersion?.VersionLabel,
-            spec.Description,
-            endpointDtos,
-            schemaDtos,
-            securitySchemeDtos,
-            usedByProjectIds,
-            usedBySolutionIds,
-            deprecations);
     }
 
     public async Task<long?> GetSchemaIdByPublicIdAsync(Guid schemaPublicId, CancellationToken cancellationToken = default)
@@ -382,27 +288,6 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         await _dbContext.SaveChangesAsync(cancellationToken);
     }
 
-    public async Task<IReadOnlyList<SpecTranslationDto>> GetSpecTranslationsAsync(
-        long specId, CancellationToken cancellationToken = default)
-    {
-        return await _dbContext.SpecificationTranslations
-            .Where(t => t.ApiSpecificationId == specId)
-            .OrderBy(t => t.Locale)
-            .Select(t => new SpecTranslationDto(
-                t.Locale, t.SourceLocale, t.TranslatedContentJson, t.ItemCount, t.TranslatedAt))
-            .ToListAsync(cancellationToken);
-    }
-
-    public async Task<SpecTranslationDto?> GetSpecTranslationAsync(
-        long specId, string locale, CancellationToken cancellationToken = default)
-    {
-        return await _dbContext.SpecificationTranslations
-            .Where(t => t.ApiSpecificationId == specId && t.Locale == locale)
-            .Select(t => new SpecTranslationDto(
-                t.Locale, t.SourceLocale, t.TranslatedContentJson, t.ItemCount, t.TranslatedAt))
-            .FirstOrDefaultAsync(cancellationToken);
-    }
-
     // Phase 5.17 Domain B Batch B.2 — Inverse of ParseGeneratedSpec.
     // Builds a fully-populated API specification from a GeneratedSpecPayload returned by
     // the LLM through GenerateApiSpecCommand. Mirrors CreateSpecificationFromParsedFileAsync's
@@ -584,109 +469,6 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
             if (refValue.StartsWith('#')) continue;
             yield return refValue;
         }
-    }
-
-    // Phase 5.19 Batch A.3 — Spec-level documentation coverage analysis.
-    // Walks endpoints + schemas of the latest spec version, calculates coverage %, and
-    // returns per-endpoint/schema gap lists sorted worst-first for the quick-fix panel.
-    public async Task<DocumentationCoverageDto> GetSpecDocumentationCoverageAsync(long specId, CancellationToken cancellationToken = default)
-    {
-        var latestVersionId = await _dbContext.SpecVersions
-            .Where(v => v.ApiSpecificationId == specId)
-            .OrderByDescending(v => v.VersionNumber)
-            .Select(v => v.Id)
-            .FirstOrDefaultAsync(cancellationToken);
-
-        // No version means the id defaults to 0. An empty spec is reported as fully documented
-        // (score 100), not as 0.
-        if (latestVersionId == 0)
-        {
-            return new DocumentationCoverageDto(
-                Score: 100,
-                TotalEndpoints: 0,
-                DocumentedEndpoints: 0,
-                TotalSchemas: 0,
-                DocumentedSchemas: 0,
-                EndpointsMissingSummary: Array.Empty<EndpointCoverageGapDto>(),
-                EndpointsMissingDescription: Array.Empty<EndpointCoverageGapDto>(),
-                EndpointsMissingExamples: Array.Empty<EndpointCoverageGapDto>(),
-                SchemasMissingDescription: Array.Empty<SchemaCoverageGapDto>(),
-                SchemasMissingExamples: Array.Empty<SchemaCoverageGapDto>());
-        }
-
-        var endpoints = await _dbContext.Endpoints
-            .Where(e => e.SpecVersionId == latestVersionId)
-            .Select(e => new { e.Id, e.PublicId, e.Path, e.HttpMethod, e.Summary, e.Description, e.Examples })
-            .AsNoTracking()
-            .ToListAsync(cancellationToken);
-
-        var schemas = await _dbContext.Schemas
-            .Where(s => s.SpecVersionId == latestVersionId && !s.IsDeleted)
-            .Select(s => new { s.PublicId, s.Name, s.Description, s.Examples })
-            .AsNoTracking()
-            .ToListAsync(cancellationToken);
-
-        int totalEndpoints = endpoints.Count;
-        int documentedEndpoints = 0;
-        var endpointsMissingSummary = new List<EndpointCoverageGapDto>();
-        var endpointsMissingDescription = new List<EndpointCoverageGapDto>();
-        var endpointsMissingExamples = new List<EndpointCoverageGapDto>();
-
-        foreach (var e in endpoints)
-        {
-            bool hasSummary = !string.IsNullOrWhiteSpace(e.Summary);
-            bool hasDescription = !string.IsNullOrWhiteSpace(e.Description);
-            bool hasExamples = e.Examples is { Count: > 0 };
-
-            // An endpoint only counts as documented when it has all three: summary, description
-            // and at least one example. Each missing part still lands in its own gap list, so one
-            // endpoint can appear in up to three lists.
-            if (hasSummary && hasDescription && hasExamples)
-                documentedEndpoints++;
-            if (!hasSummary)
-                endpointsMissingSummary.Add(new EndpointCoverageGapDto(e.PublicId, e.Path, e.HttpMethod.ToString(), "summary"));
-            if (!hasDescription)
-                endpointsMissingDescription.Add(new EndpointCoverageGapDto(e.PublicId, e.Path, e.HttpMethod.ToString(), "description"));
-            if (!hasExamples)
-                endpointsMissingExamples.Add(new EndpointCoverageGapDto(e.PublicId, e.Path, e.HttpMethod.ToString(), "examples"));
-        }
-
-        int totalSchemas = schemas.Count;
-        int documentedSchemas = 0;
-        var schemasMissingDescription = new List<SchemaCoverageGapDto>();
-        var schemasMissingExamples = new List<SchemaCoverageGapDto>();
-
-        foreach (var s in schemas)
-        {
-            bool hasDescription = !string.IsNullOrWhiteSpace(s.Description);
-            bool hasExamples = s.Examples is { Count: > 0 };
-
-            if (hasDescription && hasExamples)
-                documentedSchemas++;
-            if (!hasDescription)
-                schemasMissingDescription.Add(new SchemaCoverageGapDto(s.PublicId, s.Name, "description"));
-            if (!hasExamples)
-                schemasMissingExamples.Add(new SchemaCoverageGapDto(s.PublicId, s.Name, "examples"));
-        }
-
-        int total = totalEndpoints + totalSchemas;
-        int documented = documentedEndpoints + documentedSchemas;
-        // Endpoints and schemas are weighted equally per item. For example, 3 documented out of 8
-        // gives 37.5, which rounds to 38, because Math.Round uses banker's rounding on .5 (4.5
-        // would round to 4).
-        int score = total == 0 ? 100 : (int)Math.Round(documented * 100.0 / total);
-
-        return new DocumentationCoverageDto(
-            Score: score,
-            TotalEndpoints: totalEndpoints,
-            DocumentedEndpoints: documentedEndpoints,
-            TotalSchemas: totalSchemas,
-            DocumentedSchemas: documentedSchemas,
-            EndpointsMissingSummary: endpointsMissingSummary,
-            EndpointsMissingDescription: endpointsMissingDescription,
-            EndpointsMissingExamples: endpointsMissingExamples,
-            SchemasMissingDescription: schemasMissingDescription,
-            SchemasMissingExamples: schemasMissingExamples);
     }
 
     // Phase 5.19 Batch B.2 — Batch endpoint-count surface for solution canvas hydrator.

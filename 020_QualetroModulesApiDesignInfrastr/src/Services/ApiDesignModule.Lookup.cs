@@ -60,39 +60,4 @@ public partial class ApiDesignModule
             .FirstOrDefaultAsync(cancellationToken);
     }
 
-    /// <summary>
-    /// A missing specification is not checked, so an unknown id returns all-zero counts rather than
-    /// null.
-    /// </summary>
-    public async Task<DocumentationCoverageDto?> GetDocumentationCoverageAsync(long specId, CancellationToken cancellationToken)
-    {
-        // Only two booleans per endpoint are fetched, so summary and description text never leaves
-        // the database; an empty string counts the same as null.
-        var endpointResults = await _dbContext.Endpoints.AsNoTracking()
-            .Where(e => e.ApiSpecificationId == specId && !e.IsDeleted)
-            .Select(e => new
-            {
-                HasSummary = e.Summary != null && e.Summary != "",
-                HasDescription = e.Description != null && e.Description != ""
-            })
-            .ToListAsync(cancellationToken);
-
-        var endpointsWithSummary = endpointResults.Count(r => r.HasSummary);
-        var endpointsWithDescription = endpointResults.Count(r => r.HasDescription);
-
-        var schemaResults = await _dbContext.Schemas.AsNoTracking()
-            .Where(s => s.ApiSpecificationId == specId && !s.IsDeleted)
-            .Select(s => s.Description != null && s.Description != "")
-            .ToListAsync(cancellationToken);
-
-        var schemasWithDescription = schemaResults.Count(has => has);
-
-        return new DocumentationCoverageDto(
-            endpointResults.Count,
-            endpointsWithSummary,
-            endpointsWithDescription,
-            schemaResults.Count,
-            schemasWithDescription,
-            0, 0);
-    }
 }

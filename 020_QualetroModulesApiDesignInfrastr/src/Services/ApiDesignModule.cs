@@ -2,10 +2,8 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
-using Qualetro.Modules.ApiDesign.Contracts.Requests;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
-using Qualetro.Modules.ApiDesign.Domain.Parsing;
 using Qualetro.Modules.ApiDesign.Domain.Events;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Identity.Contracts;
@@ -79,7 +77,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         // reached only when the spec has no SpecVersion rows at all.
         if (latestVersion != null)
         {
-            return new PublishedSpecSnapshotDto(latestVersion.Id, Qualetro.Shared.Constants.SpecVersionStatus.Published, latestVersion.PublishedAt);
+            return new PublishedSpecSnapshotDto(latestVersion.Id, VersionStatus.Published, latestVersion.PublishedAt);
         }
 
         // The join keeps only snapshots whose version belongs to this spec. No ordering is
@@ -98,32 +96,10 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         if (publishedSnapshot != null)
         {
             // The publish time is not available on this path, so it is returned as null.
-            return new PublishedSpecSnapshotDto(publishedSnapshot.Value, Qualetro.Shared.Constants.SpecVersionStatus.Published, null);
+            return new PublishedSpecSnapshotDto(publishedSnapshot.Value, VersionStatus.Published, null);
         }
 
         return null;
-    }
-
-    public async Task<PublishedSpecSnapshotDto?> GetPublishedSpecSnapshotAsync(long specId, CancellationToken cancellationToken = default)
-    {
-        // SDK govern uses "last manually-published snapshot" semantics: only
-        // versions with Status=Published qualify. This intentionally differs
-        // from GetDocsSpecSnapshotAsync which also accepts SpecPublishedSnapshots
-        // (e.g. rows seeded by tests without a matching SpecVersion transition).
-        var latestManualPublish = await _dbContext.SpecVersions
-            .AsNoTracking()
-            .Where(sv => sv.ApiSpecificationId == specId && sv.Status == Qualetro.Shared.Constants.SpecVersionStatus.Published)
-            .OrderByDescending(sv => sv.VersionNumber)
-            .FirstOrDefaultAsync(cancellationToken);
-
-        // Returns null when the spec has never had a version reach Published status, even if
-        // snapshot rows exist.
-        if (latestManualPublish == null)
-        {
-            return null;
-        }
-
-        return new PublishedSpecSnapshotDto(latestManualPublish.Id, Qualetro.Shared.Constants.SpecVersionStatus.Published, latestManualPublish.PublishedAt);
     }
 
     public async Task<IReadOnlyList<EndpointOrderDto>> GetEndpointDisplayOrderAsync(long specVersionId, CancellationToken cancellationToken = default)
@@ -190,7 +166,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         var publishedVersions = await _dbContext.SpecVersions
             .AsNoTracking()
             .Where(v => specIds.Contains(v.ApiSpecificationId)
-                && v.Status == Qualetro.Shared.Constants.SpecVersionStatus.Published
+                && v.Status == VersionStatus.Published
                 && !v.IsDeleted)
             .OrderByDescending(v => v.VersionNumber)
             .Select(v => new { v.ApiSpecificationId, v.PublicId, v.VersionNumber, v.PublishedAt })

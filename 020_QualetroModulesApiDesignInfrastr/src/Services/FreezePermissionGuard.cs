@@ -1,4 +1,3 @@
-using Qualetro.Modules.ApiDesign.Application.Abstractions;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.Exceptions;
 

@@ -1,3 +1,13 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.OpenApi;
+using Qualetro.Modules.ApiDesign.Contracts.Dtos;
+using Qualetro.Modules.ApiDesign.Domain.Entities;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
+using Qualetro.Modules.ApiDesign.Domain.ValueObjects;
+using Qualetro.Modules.ApiDesign.Infrastructure.Data;
+using Qualetro.Modules.ApiDesign.Application.Services;
+using ParameterLocation = Microsoft.OpenApi.ParameterLocation;
+
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 
 /// <summary>

@@ -1,7 +1,4 @@
 using Microsoft.OpenApi;
-using Qualetro.Modules.ApiDesign.Entities;
-using Qualetro.Modules.ApiDesign.Enums;
-using Qualetro.Shared.Utilities;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 

@@ -13,6 +13,6 @@ public sealed record SpecPromotionRequest(
     Guid EnvironmentPublicId,
     PinSource Source,
     long? ActorUserId,
-    PublishTarget PublishTarget = PublishTarget.Both,
+    PublishTarget PublishTarget = PublishTarget.Internal,
     bool ImpactAcknowledged = false,
     bool EnforceFreezePermission = true);

@@ -36,8 +36,8 @@ public sealed class CustomDomainSuspendedNotificationHandler
         var recipients = await _identityDbContext.OrganizationMembers
             .AsNoTracking()
             .Where(m => m.OrganizationId == notification.OrganizationId
-                     && (m.Role == Qualetro.Modules.Identity.Domain.Entities.OrganizationMemberRole.Owner
-                      || m.Role == Qualetro.Modules.Identity.Domain.Entities.OrganizationMemberRole.Admin))
+                     && (m.Role == Qualetro.Shared.Authorization.MemberRole.Owner
+                      || m.Role == Qualetro.Shared.Authorization.MemberRole.Admin))
             .Select(m => m.UserId)
             .ToListAsync(cancellationToken);
 
@@ -57,12 +57,10 @@ public sealed class CustomDomainSuspendedNotificationHandler
                 await _sender.Send(new CreateNotificationCommand(
                     UserId: userId,
                     OrganizationId: notification.OrganizationId,
-                    TypeCode: "portal.custom_domain_suspended",
+                    Type: "portal.custom_domain_suspended",
                     Title: "Your custom domain was deactivated",
                     Message: $"Your documentation portal's custom domain {notification.CustomDomain} was deactivated because your plan no longer includes custom domains. Upgrade to Pro to restore it.",
                     ActionUrl: "/settings/billing",
-                    SolutionReleaseId: null,
-                    EntityType: null,
                     DedupKey: dedupKey), cancellationToken);
             }
             catch (Exception ex)

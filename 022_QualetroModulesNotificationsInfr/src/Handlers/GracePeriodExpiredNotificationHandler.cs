@@ -60,35 +60,32 @@ public class GracePeriodExpiredNotificationHandler : INotificationHandler<GraceP
                 // that admin gets no e-mail either, and the dedup key applies only to this notice,
                 // never to the e-mail.
                 await _sender.Send(new CreateNotificationCommand(
-                    TargetUserId: admin.UserId,
+                    UserId: admin.UserId,
                     OrganizationId: notification.OrganizationId,
-                    NotificationType: "billing.grace_period_expired",
+                    Type: "billing.grace_period_expired",
                     Title: "Grace period ended",
-                    Body: "Your grace period has ended. Your organization will be downgraded to the Free plan.",
+                    Message: "Your grace period has ended. Your organization will be downgraded to the Free plan.",
                     ActionUrl: "/settings/billing",
-                    DeduplicationKey: dedupKey
+                    DedupKey: dedupKey
                 ), cancellationToken);
 
                 var templateModel = new EmailTemplateModel(
                     UserName: admin.Name,
                     Title: "Grace period ended",
-                    Description: "Your 7-day grace period has ended and your organization has been downgraded to the Free plan.",
+                    Message: "Your 7-day grace period has ended and your organization has been downgraded to the Free plan.",
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "Resubscribe Now",
-                    ContactSupportUrl: null,
-                    Timestamp: DateTime.UtcNow,
+                    CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
-                    ImageUrl: null,
-                    CompanyWebsiteUrl: null,
-                    PreferredTimeZone: admin.PreferredTimeZone
+                    RecipientTimeZone: admin.PreferredTimeZone
                 );
 
                 // The template key matches the notification type string, so renaming one without
                 // the other breaks the link between them.
                 var htmlBody = await _emailTemplateService.RenderTemplateAsync("billing.grace_period_expired", templateModel, cancellationToken);
                 await _emailService.SendEmailAsync(new EmailRequest(
-                    To: admin.Email,
-                    ToName: admin.Name,
+                    RecipientEmail: admin.Email,
+                    RecipientName: admin.Name,
                     Subject: "Grace period ended — account downgraded",
                     HtmlBody: htmlBody
                 ), cancellationToken);
@@ -105,7 +102,7 @@ public class GracePeriodExpiredNotificationHandler : INotificationHandler<GraceP
         return await _identityDbContext.OrganizationMembers
             .AsNoTracking()
             .Include(m => m.User)
-            .Where(m => m.OrganizationId == orgId && (m.Role == OrganizationRole.Owner || m.Role == OrganizationRole.Admin))
+            .Where(m => m.OrganizationId == orgId && (m.Role == Qualetro.Shared.Authorization.MemberRole.Owner || m.Role == Qualetro.Shared.Authorization.MemberRole.Admin))
             .Select(m => new OrgAdminInfo(m.UserId, m.User.Email, m.User.Name ?? m.User.Email.Split('@')[0], m.User.PreferredTimeZone))
             .ToListAsync(ct);
     }

@@ -67,32 +67,31 @@ public class GracePeriodReminderNotificationHandler : INotificationHandler<Grace
                 await _sender.Send(new CreateNotificationCommand(
                     UserId: admin.UserId,
                     OrganizationId: notification.OrganizationId,
-                    EventType: "billing.grace_period_reminder",
+                    Type: "billing.grace_period_reminder",
                     Title: title,
-                    Body: $"Update your payment method before {dateStr} to avoid being downgraded to the Free plan.",
+                    Message: $"Update your payment method before {dateStr} to avoid being downgraded to the Free plan.",
                     ActionUrl: "/settings/billing",
-                    IdempotencyKey: dedupKey), cancellationToken);
+                    DedupKey: dedupKey), cancellationToken);
 
                 // This email reuses the title as its subject, unlike the payment-failed email. It
                 // is also sent again if the event is handled twice, because the idempotency key
                 // applies only to the in-app notice.
                 var model = new EmailTemplateModel(
                     UserName: admin.Name,
-                    Subject: title,
-                    Body: $"Your payment is still overdue. You have {notification.DaysRemaining} {dayWord} remaining (until {dateStr}) to update your payment method.",
+                    Title: title,
+                    Message: $"Your payment is still overdue. You have {notification.DaysRemaining} {dayWord} remaining (until {dateStr}) to update your payment method.",
                     ActionUrl: baseUrl + "/settings/billing",
                     ActionText: "Update Payment Method",
                     UnsubscribeUrl: null,
-                    CurrentDate: DateTime.UtcNow,
+                    CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
-                    EventType: null,
-                    PreferredTimeZone: admin.PreferredTimeZone);
+                    RecipientTimeZone: admin.PreferredTimeZone);
 
                 var html = await _emailTemplateService.RenderTemplateAsync("billing.grace_period_reminder", model, cancellationToken);
 
                 await _emailService.SendEmailAsync(new EmailRequest(
-                    To: admin.Email,
-                    ToName: admin.Name,
+                    RecipientEmail: admin.Email,
+                    RecipientName: admin.Name,
                     Subject: title,
                     HtmlBody: html), cancellationToken);
             }
@@ -113,7 +112,7 @@ public class GracePeriodReminderNotificationHandler : INotificationHandler<Grace
             .AsNoTracking()
             .Include(m => m.User)
             .Where(m => m.OrganizationId == orgId &&
-                        (m.Role == OrganizationRole.Owner || m.Role == OrganizationRole.Admin))
+                        (m.Role == Qualetro.Shared.Authorization.MemberRole.Owner || m.Role == Qualetro.Shared.Authorization.MemberRole.Admin))
             .Select(m => new OrgAdminInfo(
                 m.UserId,
                 m.User!.Email,

@@ -58,8 +58,8 @@ public class InvoicePaidNotificationHandler : INotificationHandler<InvoicePaidNo
         var emailModel = new InvoicePaidEmailModel(
             CustomerName: notification.CustomerName ?? "your organization",
             InvoiceNumber: invoiceDisplayLabel,
-            AmountPaid: formattedAmount,
-            InvoiceDate: DateTime.UtcNow.ToString("MMMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture),
+            FormattedAmount: formattedAmount,
+            IssueDate: DateTime.UtcNow.ToString("MMMM d, yyyy", System.Globalization.CultureInfo.InvariantCulture),
             HostedInvoiceUrl: notification.HostedInvoiceUrl,
             InvoicePdfUrl: notification.InvoicePdfUrl,
             BaseUrl: _emailSettings.Templates.BaseUrl);
@@ -93,13 +93,12 @@ public class InvoicePaidNotificationHandler : INotificationHandler<InvoicePaidNo
                     Title: "Invoice paid",
                     Message: $"Invoice {notification.InvoiceNumber ?? notification.InvoiceId} for {formattedAmount} has been processed.",
                     ActionUrl: "/settings/billing",
-                    DataJson: null,
                     DedupKey: dedupKey), cancellationToken);
 
                 // Send email
                 await _emailService.SendEmailAsync(new EmailRequest(
-                    ToAddress: admin.Email,
-                    ToDisplayName: admin.Name,
+                    RecipientEmail: admin.Email,
+                    RecipientName: admin.Name,
                     Subject: subject,
                     PlainTextBody: emailBody), cancellationToken);
 
@@ -124,8 +123,8 @@ public class InvoicePaidNotificationHandler : INotificationHandler<InvoicePaidNo
             try
             {
                 await _emailService.SendEmailAsync(new EmailRequest(
-                    ToAddress: ccEmail,
-                    ToDisplayName: ccEmail,
+                    RecipientEmail: ccEmail,
+                    RecipientName: ccEmail,
                     Subject: subject,
                     PlainTextBody: emailBody), cancellationToken);
 
@@ -152,7 +151,7 @@ public class InvoicePaidNotificationHandler : INotificationHandler<InvoicePaidNo
             .AsNoTracking()
             .Include(m => m.User)
             .Where(m => m.OrganizationId == orgId &&
-                       (m.Role == OrganizationRole.Owner || m.Role == OrganizationRole.Admin))
+                       (m.Role == Qualetro.Shared.Authorization.MemberRole.Owner || m.Role == Qualetro.Shared.Authorization.MemberRole.Admin))
             .Select(m => new OrgAdminInfo(
                 m.UserId,
                 m.User.Email,

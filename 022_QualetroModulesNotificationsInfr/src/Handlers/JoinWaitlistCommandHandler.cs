@@ -46,7 +46,7 @@ public class JoinWaitlistCommandHandler
         if (!string.IsNullOrWhiteSpace(request.Company))
         {
             _logger.LogInformation("Waitlist honeypot triggered — dropping signup.");
-            return new JoinWaitlistResponse(ConfirmationSent: true);
+            return new JoinWaitlistResponse(Accepted: true);
         }
 
         // Entries are looked up by the normalized form, so casing or spacing variants of one
@@ -66,7 +66,7 @@ public class JoinWaitlistCommandHandler
         else if (existing.IsConfirmed)
         {
             // Already confirmed — idempotent 200, no email.
-            return new JoinWaitlistResponse(ConfirmationSent: true);
+            return new JoinWaitlistResponse(Accepted: true);
         }
         else
         {
@@ -80,7 +80,7 @@ public class JoinWaitlistCommandHandler
         await _dbContext.SaveChangesAsync(cancellationToken);
         await SendConfirmationEmailAsync(email, request.ConfirmUrlBase, plaintextToken, cancellationToken);
 
-        return new JoinWaitlistResponse(ConfirmationSent: true);
+        return new JoinWaitlistResponse(Accepted: true);
     }
 
     private async Task SendConfirmationEmailAsync(
@@ -93,12 +93,11 @@ public class JoinWaitlistCommandHandler
 
         var model = new EmailTemplateModel(
             UserName: string.Empty,
-            Subject: "Confirm your spot on the Qualetro waitlist",
+            Title: "Confirm your spot on the Qualetro waitlist",
             Message: null,
             ActionUrl: confirmUrl,
             ActionText: "Confirm my spot",
-            AdditionalData: null,
-            GeneratedAt: System.DateTime.UtcNow,
+            CreatedAt: System.DateTime.UtcNow,
             BaseUrl: "https://app.example");
 
         // The HTML comes from the template service, while the plain-text body is built inline and
@@ -109,12 +108,12 @@ public class JoinWaitlistCommandHandler
             "If you didn't request this, ignore this email.";
 
         await _emailService.SendEmailAsync(new EmailRequest(
-            To: email,
-            ToName: email.Split('@')[0],
+            RecipientEmail: email,
+            RecipientName: email.Split('@')[0],
             Subject: "Confirm your spot on the Qualetro waitlist",
             HtmlBody: htmlBody,
-            TextBody: textBody,
-            Tags: new Dictionary<string, string>
+            PlainTextBody: textBody,
+            Metadata: new Dictionary<string, string>
             {
                 ["template"] = "waitlist-confirmation",
                 ["delivery_mode"] = "transactional"

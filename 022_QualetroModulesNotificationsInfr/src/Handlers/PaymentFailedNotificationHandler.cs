@@ -62,32 +62,31 @@ public class PaymentFailedNotificationHandler : INotificationHandler<Subscriptio
                 await _sender.Send(new CreateNotificationCommand(
                     UserId: admin.UserId,
                     OrganizationId: notification.OrganizationId,
-                    EventType: "billing.payment_failed",
+                    Type: "billing.payment_failed",
                     Title: "Payment failed",
-                    Body: "Your subscription payment has failed. You have 7 days to update your payment method before your account is downgraded.",
+                    Message: "Your subscription payment has failed. You have 7 days to update your payment method before your account is downgraded.",
                     ActionUrl: "/settings/billing",
-                    IdempotencyKey: dedupKey), cancellationToken);
+                    DedupKey: dedupKey), cancellationToken);
 
                 // The email is not covered by the idempotency key. Handling the same event twice
                 // creates no second in-app notice for a duplicate key, but it still sends a second
                 // email.
                 var model = new EmailTemplateModel(
                     UserName: admin.Name,
-                    Subject: "Payment failed",
-                    Body: "You have 7 days to update your payment method before your organization is downgraded to the Free plan.",
+                    Title: "Payment failed",
+                    Message: "You have 7 days to update your payment method before your organization is downgraded to the Free plan.",
                     ActionUrl: baseUrl + "/settings/billing",
                     ActionText: "Update Payment Method",
                     UnsubscribeUrl: null,
-                    CurrentDate: DateTime.UtcNow,
+                    CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
-                    EventType: null,
-                    PreferredTimeZone: admin.PreferredTimeZone);
+                    RecipientTimeZone: admin.PreferredTimeZone);
 
                 var html = await _emailTemplateService.RenderTemplateAsync("billing.payment_failed", model, cancellationToken);
 
                 await _emailService.SendEmailAsync(new EmailRequest(
-                    To: admin.Email,
-                    ToName: admin.Name,
+                    RecipientEmail: admin.Email,
+                    RecipientName: admin.Name,
                     Subject: "Action required: payment failed",
                     HtmlBody: html), cancellationToken);
             }
@@ -104,7 +103,7 @@ public class PaymentFailedNotificationHandler : INotificationHandler<Subscriptio
             .AsNoTracking()
             .Include(m => m.User)
             .Where(m => m.OrganizationId == orgId &&
-                        (m.Role == OrganizationRole.Owner || m.Role == OrganizationRole.Admin))
+                        (m.Role == Qualetro.Shared.Authorization.MemberRole.Owner || m.Role == Qualetro.Shared.Authorization.MemberRole.Admin))
             .Select(m => new OrgAdminInfo(
                 m.UserId,
                 m.User!.Email,

@@ -58,34 +58,31 @@ public class SubscriptionDowngradedNotificationHandler : INotificationHandler<Su
                 // The in-app notice comes first; if this send throws, the e-mail for the same
                 // admin is skipped.
                 await _sender.Send(new CreateNotificationCommand(
-                    TargetUserId: admin.UserId,
+                    UserId: admin.UserId,
                     OrganizationId: notification.OrganizationId,
-                    NotificationType: "billing.downgraded",
+                    Type: "billing.downgraded",
                     Title: "Subscription canceled",
-                    Body: $"Your organization has been downgraded from {notification.PreviousPlanTier} to the Free plan. Existing data is preserved in read-only mode.",
+                    Message: $"Your organization has been downgraded from {notification.PreviousPlanTier} to the Free plan. Existing data is preserved in read-only mode.",
                     ActionUrl: "/settings/billing",
-                    DeduplicationKey: dedupKey
+                    DedupKey: dedupKey
                 ), cancellationToken);
 
                 var templateModel = new EmailTemplateModel(
                     UserName: admin.Name,
                     Title: "Your organization has been downgraded",
-                    Description: $"Your {notification.PreviousPlanTier} subscription has been canceled and your account has been downgraded to the Free plan.",
+                    Message: $"Your {notification.PreviousPlanTier} subscription has been canceled and your account has been downgraded to the Free plan.",
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "View Plans",
-                    ContactSupportUrl: null,
-                    Timestamp: DateTime.UtcNow,
+                    CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
-                    ImageUrl: null,
-                    CompanyWebsiteUrl: null,
-                    PreferredTimeZone: admin.PreferredTimeZone
+                    RecipientTimeZone: admin.PreferredTimeZone
                 );
 
                 // The template name must stay the same as the notification type used above.
                 var htmlBody = await _emailTemplateService.RenderTemplateAsync("billing.downgraded", templateModel, cancellationToken);
                 await _emailService.SendEmailAsync(new EmailRequest(
-                    To: admin.Email,
-                    ToName: admin.Name,
+                    RecipientEmail: admin.Email,
+                    RecipientName: admin.Name,
                     Subject: "Your organization has been downgraded",
                     HtmlBody: htmlBody
                 ), cancellationToken);
@@ -106,7 +103,7 @@ public class SubscriptionDowngradedNotificationHandler : INotificationHandler<Su
         return await _identityDbContext.OrganizationMembers
             .AsNoTracking()
             .Include(m => m.User)
-            .Where(m => m.OrganizationId == orgId && (m.Role == OrganizationRole.Owner || m.Role == OrganizationRole.Admin))
+            .Where(m => m.OrganizationId == orgId && (m.Role == Qualetro.Shared.Authorization.MemberRole.Owner || m.Role == Qualetro.Shared.Authorization.MemberRole.Admin))
             .Select(m => new OrgAdminInfo(m.UserId, m.User.Email, m.User.Name ?? m.User.Email.Split('@')[0], m.User.PreferredTimeZone))
             .ToListAsync(ct);
     }

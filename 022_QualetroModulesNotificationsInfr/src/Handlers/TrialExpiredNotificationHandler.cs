@@ -61,40 +61,34 @@ public class TrialExpiredNotificationHandler : INotificationHandler<TrialExpired
                 await _sender.Send(new Application.Commands.CreateNotification.CreateNotificationCommand(
                     UserId: admin.UserId,
                     OrganizationId: notification.OrganizationId,
-                    EventType: "billing.trial_expired",
-                    Subject: subject,
-                    Body: "Your account has been moved to the Free plan. Subscribe to regain premium features.",
+                    Type: "billing.trial_expired",
+                    Title: subject,
+                    Message: "Your account has been moved to the Free plan. Subscribe to regain premium features.",
                     ActionUrl: "/settings/billing",
-                    BroadcastId: null,
-                    Channel: null,
                     DedupKey: dedupKey
                 ), cancellationToken);
 
                 var templateModel = new EmailTemplateModel(
-                    RecipientName: admin.Name,
-                    Subject: subject,
-                    Body: $"Your {tierName} trial has ended and your organization has been moved to the Free plan.",
+                    UserName: admin.Name,
+                    Title: subject,
+                    Message: $"Your {tierName} trial has ended and your organization has been moved to the Free plan.",
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "View Plans",
                     UnsubscribeUrl: null,
-                    SentAt: DateTime.UtcNow,
+                    CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
-                    PreferencesUrl: null,
-                    Attachments: null,
                     RecipientTimeZone: admin.PreferredTimeZone);
 
                 var htmlContent = await _emailTemplateService.RenderTemplateAsync(
                     "billing.trial_expired", templateModel, cancellationToken);
 
                 await _emailService.SendEmailAsync(new EmailRequest(
-                    To: admin.Email,
-                    ToName: admin.Name,
+                    RecipientEmail: admin.Email,
+                    RecipientName: admin.Name,
                     Subject: subject,
-                    HtmlContent: htmlContent,
-                    TextContent: null,
-                    Headers: null,
-                    Tags: null,
-                    TrackOpens: true
+                    HtmlBody: htmlContent,
+                    PlainTextBody: null,
+                    Headers: null
                 ), cancellationToken);
             }
             catch (Exception ex)
@@ -113,7 +107,7 @@ public class TrialExpiredNotificationHandler : INotificationHandler<TrialExpired
         return await _identityDbContext.OrganizationMembers
             .AsNoTracking()
             .Include(m => m.User)
-            .Where(m => m.OrganizationId == orgId && (m.Role == Identity.Domain.Entities.OrganizationRole.Owner || m.Role == Identity.Domain.Entities.OrganizationRole.Admin))
+            .Where(m => m.OrganizationId == orgId && (m.Role == Qualetro.Shared.Authorization.MemberRole.Owner || m.Role == Qualetro.Shared.Authorization.MemberRole.Admin))
             .Select(m => new OrgAdminInfo(m.UserId, m.User.Email, m.User.Name ?? m.User.Email.Split('@')[0], m.User.PreferredTimeZone))
             .ToListAsync(ct);
     }

@@ -57,21 +57,18 @@ public class TrialExpiringNotificationHandler(
                     Type: "billing.trial_expiring",
                     Title: title,
                     Message: $"Subscribe before {expiresStr} to keep your features.",
-                    Link: "/settings/billing",
-                    DeduplicationKey: dedupKey), cancellationToken);
+                    ActionUrl: "/settings/billing",
+                    DedupKey: dedupKey), cancellationToken);
 
                 var model = new EmailTemplateModel(
-                    HeaderText: admin.Name,
-                    MessageText: title,
+                    UserName: admin.Name,
+                    Title: title,
                     Message: message,
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "Subscribe Now",
-                    FooterText: null,
-                    SentAtUtc: DateTime.UtcNow,
+                    CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
-                    IconUrl: null,
-                    UserAvatarUrl: null,
-                    PreferredTimeZone: admin.PreferredTimeZone);
+                    RecipientTimeZone: admin.PreferredTimeZone);
 
                 var html = await emailTemplateService.RenderTemplateAsync(
                     "billing.trial_expiring", model, cancellationToken);
@@ -79,11 +76,10 @@ public class TrialExpiringNotificationHandler(
                 // The subject reuses the title, so it changes with the day count like the in-app
                 // notice.
                 await emailService.SendEmailAsync(new EmailRequest(
-                    ToEmail: admin.Email,
-                    ToName: admin.Name,
+                    RecipientEmail: admin.Email,
+                    RecipientName: admin.Name,
                     Subject: title,
-                    HtmlContent: html,
-                    HighPriority: true), cancellationToken);
+                    HtmlBody: html), cancellationToken);
             }
             catch (Exception ex)
             {
@@ -98,8 +94,8 @@ public class TrialExpiringNotificationHandler(
             .AsNoTracking()
             .Include(m => m.User)
             .Where(m => m.OrganizationId == orgId
-                        && (m.Role == Modules.Identity.Domain.Enums.OrganizationRole.Owner
-                            || m.Role == Modules.Identity.Domain.Enums.OrganizationRole.Admin))
+                        && (m.Role == Qualetro.Shared.Authorization.MemberRole.Owner
+                            || m.Role == Qualetro.Shared.Authorization.MemberRole.Admin))
             .Select(m => new OrgAdminInfo(
                 m.UserId,
                 m.User.Email,

@@ -60,42 +60,36 @@ public class TrialRecoveryNotificationHandler : INotificationHandler<TrialRecove
                 await _sender.Send(new Application.Commands.CreateNotification.CreateNotificationCommand(
                     UserId: admin.UserId,
                     OrganizationId: notification.OrganizationId,
-                    EventType: "billing.trial_recovery",
-                    Subject: subject,
-                    Body: bodyText,
+                    Type: "billing.trial_recovery",
+                    Title: subject,
+                    Message: bodyText,
                     ActionUrl: "/settings/billing",
-                    BroadcastId: null,
-                    Channel: null,
                     DedupKey: dedupKey
                 ), cancellationToken);
 
                 // The same body text goes to both the in-app notice and the email, so changing
                 // BuildCopy changes both channels.
                 var templateModel = new EmailTemplateModel(
-                    RecipientName: admin.Name,
-                    Subject: subject,
-                    Body: bodyText,
+                    UserName: admin.Name,
+                    Title: subject,
+                    Message: bodyText,
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "View Plans",
                     UnsubscribeUrl: null,
-                    SentAt: DateTime.UtcNow,
+                    CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
-                    PreferencesUrl: null,
-                    Attachments: null,
                     RecipientTimeZone: admin.PreferredTimeZone);
 
                 var htmlContent = await _emailTemplateService.RenderTemplateAsync(
                     "billing.trial_recovery", templateModel, cancellationToken);
 
                 await _emailService.SendEmailAsync(new EmailRequest(
-                    To: admin.Email,
-                    ToName: admin.Name,
+                    RecipientEmail: admin.Email,
+                    RecipientName: admin.Name,
                     Subject: subject,
-                    HtmlContent: htmlContent,
-                    TextContent: null,
-                    Headers: null,
-                    Tags: null,
-                    TrackOpens: true
+                    HtmlBody: htmlContent,
+                    PlainTextBody: null,
+                    Headers: null
                 ), cancellationToken);
             }
             catch (Exception ex)
@@ -115,7 +109,7 @@ public class TrialRecoveryNotificationHandler : INotificationHandler<TrialRecove
         return await _identityDbContext.OrganizationMembers
             .AsNoTracking()
             .Include(m => m.User)
-            .Where(m => m.OrganizationId == orgId && (m.Role == Identity.Domain.Entities.OrganizationRole.Owner || m.Role == Identity.Domain.Entities.OrganizationRole.Admin))
+            .Where(m => m.OrganizationId == orgId && (m.Role == Qualetro.Shared.Authorization.MemberRole.Owner || m.Role == Qualetro.Shared.Authorization.MemberRole.Admin))
             .Select(m => new OrgAdminInfo(m.UserId, m.User.Email, m.User.Name ?? m.User.Email.Split('@')[0], m.User.PreferredTimeZone))
             .ToListAsync(ct);
     }

@@ -50,29 +50,26 @@ public class TrialStartedNotificationHandler(
                     Type: "billing.trial_started",
                     Title: $"Your {tierName} trial has started",
                     Message: $"You have 14 days to explore all {tierName} features. Your trial ends on {expiresStr}.",
-                    Link: "/settings/billing"), cancellationToken);
+                    ActionUrl: "/settings/billing"), cancellationToken);
 
                 var model = new EmailTemplateModel(
-                    HeaderText: admin.Name,
-                    MessageText: subject,
+                    UserName: admin.Name,
+                    Title: subject,
                     Message: $"Your 14-day {tierName} trial is now active. You have full access until {expiresStr}.",
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "View Your Plan",
-                    FooterText: null,
-                    SentAtUtc: DateTime.UtcNow,
+                    CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
-                    IconUrl: null,
-                    UserAvatarUrl: null,
-                    PreferredTimeZone: admin.PreferredTimeZone);
+                    RecipientTimeZone: admin.PreferredTimeZone);
 
                 var html = await emailTemplateService.RenderTemplateAsync(
                     "billing.trial_started", model, cancellationToken);
 
                 await emailService.SendEmailAsync(new EmailRequest(
-                    ToEmail: admin.Email,
-                    ToName: admin.Name,
+                    RecipientEmail: admin.Email,
+                    RecipientName: admin.Name,
                     Subject: subject,
-                    HtmlContent: html), cancellationToken);
+                    HtmlBody: html), cancellationToken);
             }
             catch (Exception ex)
             {
@@ -87,8 +84,8 @@ public class TrialStartedNotificationHandler(
             .AsNoTracking()
             .Include(m => m.User)
             .Where(m => m.OrganizationId == orgId
-                        && (m.Role == Modules.Identity.Domain.Enums.OrganizationRole.Owner
-                            || m.Role == Modules.Identity.Domain.Enums.OrganizationRole.Admin))
+                        && (m.Role == Qualetro.Shared.Authorization.MemberRole.Owner
+                            || m.Role == Qualetro.Shared.Authorization.MemberRole.Admin))
             .Select(m => new OrgAdminInfo(
                 m.UserId,
                 m.User.Email,

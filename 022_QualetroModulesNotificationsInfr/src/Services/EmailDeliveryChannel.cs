@@ -143,11 +143,11 @@ public class EmailDeliveryChannel : IEmailDeliveryChannel
             ActionUrl: actionUrl,
             ActionText: NotificationDeepLinks.ResolveActionText(evt),
             ProjectName: GetProjectName(evt),
-            OccurredAt: evt.OccurredAt,
+            CreatedAt: evt.OccurredAt,
             BaseUrl: _linkResolver.GetBaseUrl(),
             UnsubscribeUrl: unsubscribeUrl,
-            NotificationCategory: category,
-            PreferredTimeZone: preferredTimeZone);
+            EventCategory: category,
+            RecipientTimeZone: preferredTimeZone);
 
         var htmlBody = await _templateService.RenderTemplateAsync(
             evt.LifecycleEventType,
@@ -168,11 +168,11 @@ public class EmailDeliveryChannel : IEmailDeliveryChannel
         }
 
         var emailRequest = new EmailRequest(
-            ToEmail: email,
-            ToName: userName,
+            RecipientEmail: email,
+            RecipientName: userName,
             Subject: subject,
             HtmlBody: htmlBody,
-            CustomValues: new Dictionary<string, string>
+            Metadata: new Dictionary<string, string>
             {
                 ["event_type"] = evt.LifecycleEventType,
                 ["delivery_mode"] = "immediate"
@@ -297,7 +297,7 @@ public class EmailDeliveryChannel : IEmailDeliveryChannel
             title: title,
             message: message,
             actionUrl: deepLinkUrl,
-            actorName: evt.ActorUserName);
+            actorUserName: evt.ActorUserName);
     }
 
     /// <summary>

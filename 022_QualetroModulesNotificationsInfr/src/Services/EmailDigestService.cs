@@ -115,8 +115,8 @@ public class EmailDigestService : IEmailDigestService
                 // base URL so the digest links render as absolute hrefs.
                 var templateModel = new DigestTemplateModel(
                     UserName: userName,
-                    Category: categoryName,
-                    CategoryKey: group.Key.Category,
+                    CategoryDisplayName: categoryName,
+                    Category: group.Key.Category,
                     Entries: entries.Select(e => new DigestEntry(
                         e.Title,
                         e.Message,
@@ -126,9 +126,9 @@ public class EmailDigestService : IEmailDigestService
                         e.ActionUrl is { Length: > 0 }
                             ? _linkResolver.GetAppShellBaseUrl().TrimEnd('/') + e.ActionUrl
                             : null)).ToList(),
-                    PortalBaseUrl: _linkResolver.GetBaseUrl(),
+                    BaseUrl: _linkResolver.GetBaseUrl(),
                     UnsubscribeUrl: unsubscribeUrl,
-                    UserTimeZone: user.PreferredTimeZone);
+                    RecipientTimeZone: user.PreferredTimeZone);
 
                 var htmlBody = await _templateService.RenderDigestTemplateAsync(templateModel, ct);
 
@@ -136,8 +136,8 @@ public class EmailDigestService : IEmailDigestService
 
                 // Send email
                 var emailRequest = new EmailRequest(
-                    To: user.Email,
-                    ToName: userName,
+                    RecipientEmail: user.Email,
+                    RecipientName: userName,
                     Subject: subject,
                     HtmlBody: htmlBody,
                     PlainTextBody: null,

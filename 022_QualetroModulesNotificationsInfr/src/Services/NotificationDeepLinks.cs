@@ -59,7 +59,7 @@ public static class NotificationDeepLinks
             or LifecycleEventTypes.SchemaCreated
             or LifecycleEventTypes.SchemaUpdated
             or LifecycleEventTypes.SchemaDeleted
-            or LifecycleEventTypes.SpecBreakingChangeDetected
+            or LifecycleEventTypes.BreakingChangeDetected
             or LifecycleEventTypes.VersionStatusChanged
             or LifecycleEventTypes.EndpointCreated
             or LifecycleEventTypes.EndpointUpdated

@@ -2,7 +2,6 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Qualetro.Modules.Notifications.Contracts;
-using Qualetro.Modules.Notifications.Contracts.Responses;
 using Qualetro.Modules.Notifications.Domain.Entities;
 using Qualetro.Modules.Notifications.Infrastructure.Data;
 
@@ -77,12 +76,11 @@ public sealed class NotificationsModule : INotificationsModule
 
         var model = new EmailTemplateModel(
             ProjectName: displayName,
-            Subject: "Verify your email",
+            Title: "Verify your email",
             Message: null,
             ActionUrl: verifyUrl,
             ActionText: "Verify email address",
-            OrganizationName: null,
-            SentAt: DateTime.UtcNow,
+            CreatedAt: DateTime.UtcNow,
             BaseUrl: baseUrl);
 
         // Rendering and sending share one catch, so a template error is also logged and swallowed.
@@ -145,12 +143,11 @@ public sealed class NotificationsModule : INotificationsModule
 
         var model = new EmailTemplateModel(
             ProjectName: displayName,
-            Subject: "Welcome to Qualetro",
+            Title: "Welcome to Qualetro",
             Message: null,
             ActionUrl: verifyUrl,
             ActionText: verificationToken is null ? "Open Qualetro" : "Verify email address",
-            OrganizationName: null,
-            SentAt: DateTime.UtcNow,
+            CreatedAt: DateTime.UtcNow,
             BaseUrl: baseUrl);
 
         try
@@ -203,12 +200,11 @@ public sealed class NotificationsModule : INotificationsModule
 
         var model = new EmailTemplateModel(
             ProjectName: displayName,
-            Subject: $"You're invited to join {organizationName}",
+            Title: $"You're invited to join {organizationName}",
             Message: $"{inviterName} invited you to join {organizationName} on Qualetro as {roleLabel}.",
             ActionUrl: acceptUrl,
             ActionText: "Accept invitation",
-            OrganizationName: organizationName,
-            SentAt: DateTime.UtcNow,
+            CreatedAt: DateTime.UtcNow,
             BaseUrl: baseUrl);
 
         try

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Options;
 using Qualetro.Modules.Identity.Contracts;
 using Qualetro.Modules.Notifications;
 using Qualetro.Modules.Notifications.Contracts;
-using Qualetro.Modules.Notifications.Contracts.Requests;
 using Qualetro.Modules.Notifications.Infrastructure.Configuration;
 
 namespace Qualetro.Modules.Notifications.Infrastructure.Services;

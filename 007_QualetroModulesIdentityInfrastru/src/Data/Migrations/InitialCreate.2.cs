@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Qualetro.Modules.Identity.Infrastructure.Data.Migrations;
 
 /// <inheritdoc />
-[DbContext(typeof(IdentityDbContext))]
-[Migration("20260630202608_InitialCreate")]
 public partial class InitialCreate : Migration
 {
 }

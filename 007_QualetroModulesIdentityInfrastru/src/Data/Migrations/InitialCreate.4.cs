@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Qualetro.Modules.Identity.Infrastructure.Data.Migrations
 {
-    [Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(IdentityDbContext))]
-    [Microsoft.EntityFrameworkCore.Migrations.Migration("20260630202608_InitialCreate")]
     public partial class InitialCreate : Microsoft.EntityFrameworkCore.Migrations.Migration
     {
         /// <inheritdoc />

@@ -80,13 +80,13 @@ namespace Qualetro.Modules.Identity.Infrastructure.Handlers.Domains
             await _dbContext.SaveChangesAsync(cancellationToken);
 
             await _auditService.LogAsync(
-                actionType: "domain.added",
-                outcome: "success",
-                actorId: request.UserId.ToString(),
+                eventType: "domain.added",
+                action: "success",
+                actor: request.UserId.ToString(),
                 organizationId: organization.Id,
-                resourceType: "VerifiedDomain",
-                resourceId: domain.PublicId.ToString(),
-                resourceName: domain.Domain,
+                targetEntityType: "VerifiedDomain",
+                targetEntityId: domain.PublicId.ToString(),
+                details: domain.Domain,
                 cancellationToken: cancellationToken);
 
             return DomainMapper.ToDto(domain);

@@ -63,13 +63,13 @@ namespace Qualetro.Modules.Identity.Infrastructure.Handlers.Domains
             await _dbContext.SaveChangesAsync(cancellationToken);
 
             await _auditService.LogAsync(
-                actionType: "domain.removed",
-                outcome: "success",
-                actorId: request.UserId.ToString(),
+                eventType: "domain.removed",
+                action: "success",
+                actor: request.UserId.ToString(),
                 organizationId: organization.Id,
-                resourceType: "VerifiedDomain",
-                resourceId: domain.PublicId.ToString(),
-                resourceName: domainName,
+                targetEntityType: "VerifiedDomain",
+                targetEntityId: domain.PublicId.ToString(),
+                details: domainName,
                 cancellationToken: cancellationToken);
         }
     }

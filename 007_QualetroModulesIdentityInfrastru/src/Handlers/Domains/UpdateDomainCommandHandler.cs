@@ -82,9 +82,9 @@ public class UpdateDomainCommandHandler : ICommandHandler<UpdateDomainCommand, V
             "success",
             request.UserId.ToString(),
             organizationId: organization.Id,
-            resourceType: "VerifiedDomain",
-            resourceId: domain.PublicId.ToString(),
-            resourceName: domain.Domain,
+            targetEntityType: "VerifiedDomain",
+            targetEntityId: domain.PublicId.ToString(),
+            details: domain.Domain,
             cancellationToken: cancellationToken);
 
         // The migration entry appears only when at least one new state was created. The count goes
@@ -96,9 +96,9 @@ public class UpdateDomainCommandHandler : ICommandHandler<UpdateDomainCommand, V
                 "success",
                 request.UserId.ToString(),
                 organizationId: organization.Id,
-                resourceType: "VerifiedDomain",
-                resourceId: domain.PublicId.ToString(),
-                resourceName: $"{domain.Domain}:{gracePeriodsCreated}",
+                targetEntityType: "VerifiedDomain",
+                targetEntityId: domain.PublicId.ToString(),
+                details: $"{domain.Domain}:{gracePeriodsCreated}",
                 cancellationToken: cancellationToken);
         }
 

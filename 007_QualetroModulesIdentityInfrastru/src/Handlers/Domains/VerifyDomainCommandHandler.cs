@@ -68,10 +68,10 @@ public class VerifyDomainCommandHandler : ICommandHandler<VerifyDomainCommand, V
                 "failure",
                 request.UserId.ToString(),
                 organizationId: organization.Id,
-                resourceType: "VerifiedDomain",
-                resourceId: domain.PublicId.ToString(),
-                resourceName: domain.Domain,
-                reason: "DNS TXT record not found",
+                targetEntityType: "VerifiedDomain",
+                targetEntityId: domain.PublicId.ToString(),
+                details: domain.Domain,
+                failureReason: "DNS TXT record not found",
                 cancellationToken: cancellationToken);
 
             throw new ValidationException(
@@ -91,9 +91,9 @@ public class VerifyDomainCommandHandler : ICommandHandler<VerifyDomainCommand, V
             "success",
             request.UserId.ToString(),
             organizationId: organization.Id,
-            resourceType: "VerifiedDomain",
-            resourceId: domain.PublicId.ToString(),
-            resourceName: domain.Domain,
+            targetEntityType: "VerifiedDomain",
+            targetEntityId: domain.PublicId.ToString(),
+            details: domain.Domain,
             cancellationToken: cancellationToken);
 
         return DomainMapper.ToDto(domain);

@@ -80,13 +80,13 @@ public class CreateGroupRoleMappingCommandHandler : ICommandHandler<CreateGroupR
         // The audit entry is written only after the save succeeds; if logging throws, the mapping
         // is already stored.
         await _auditService.LogAsync(
-            action: "sso.group_mapping_created",
-            outcome: "success",
-            userId: request.UserId.ToString(),
+            eventType: "sso.group_mapping_created",
+            action: "success",
+            actor: request.UserId.ToString(),
             organizationId: organization.Id,
-            targetType: "ScimGroupRoleMapping",
-            targetId: mapping.PublicId.ToString(),
-            reason: $"{trimmedName}->{role.Name} priority={request.Priority}",
+            targetEntityType: "ScimGroupRoleMapping",
+            targetEntityId: mapping.PublicId.ToString(),
+            details: $"{trimmedName}->{role.Name} priority={request.Priority}",
             cancellationToken: cancellationToken);
 
         return GroupRoleMappingMapper.ToDto(reloaded);

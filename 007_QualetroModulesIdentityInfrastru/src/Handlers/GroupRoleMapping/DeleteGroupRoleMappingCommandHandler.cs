@@ -42,13 +42,13 @@ public class DeleteGroupRoleMappingCommandHandler : ICommandHandler<DeleteGroupR
         // The group name is read from the tracked entity after the save, so the audit reason still
         // names the deleted group.
         await _auditService.LogAsync(
-            action: "sso.group_mapping_deleted",
-            outcome: "success",
-            userId: request.UserId.ToString(),
+            eventType: "sso.group_mapping_deleted",
+            action: "success",
+            actor: request.UserId.ToString(),
             organizationId: organization.Id,
-            targetType: "ScimGroupRoleMapping",
-            targetId: mapping.PublicId.ToString(),
-            reason: mapping.ExternalGroupName,
+            targetEntityType: "ScimGroupRoleMapping",
+            targetEntityId: mapping.PublicId.ToString(),
+            details: mapping.ExternalGroupName,
             cancellationToken: cancellationToken);
     }
 }

@@ -98,13 +98,13 @@ public class UpdateGroupRoleMappingCommandHandler : ICommandHandler<UpdateGroupR
         // The reason is built from the reloaded row, so it shows the values as saved, including
         // ones the request left unchanged.
         await _auditService.LogAsync(
-            action: "sso.group_mapping_updated",
-            outcome: "success",
-            userId: request.UserId.ToString(),
+            eventType: "sso.group_mapping_updated",
+            action: "success",
+            actor: request.UserId.ToString(),
             organizationId: organization.Id,
-            targetType: "ScimGroupRoleMapping",
-            targetId: mapping.PublicId.ToString(),
-            reason: $"{reloaded.ExternalGroupName}->{reloaded.CustomRole.Name} priority={reloaded.Priority}",
+            targetEntityType: "ScimGroupRoleMapping",
+            targetEntityId: mapping.PublicId.ToString(),
+            details: $"{reloaded.ExternalGroupName}->{reloaded.CustomRole.Name} priority={reloaded.Priority}",
             cancellationToken: cancellationToken);
 
         return GroupRoleMappingMapper.ToDto(reloaded);

@@ -103,11 +103,11 @@ public class CreateScimBearerTokenCommandHandler : ICommandHandler<CreateScimBea
         await _auditService.LogAsync(
             "scim.token_created",
             "success",
-            actorId: request.UserId.ToString(),
+            actor: request.UserId.ToString(),
             organizationId: organization.Id,
-            resourceType: "ScimBearerToken",
-            resourceId: token.PublicId.ToString(),
-            resourceName: request.Name,
+            targetEntityType: "ScimBearerToken",
+            targetEntityId: token.PublicId.ToString(),
+            details: request.Name,
             cancellationToken: cancellationToken);
 
         // This is the only point where the plaintext leaves the handler, so callers must show it

@@ -53,11 +53,11 @@ public class DeleteScimGroupCommandHandler : ICommandHandler<DeleteScimGroupComm
         await _auditService.LogAsync(
             "scim.group_deleted",
             "success",
-            actorId: "scim",
+            actor: "scim",
             organizationId: organization.Id,
-            resourceType: "ScimGroup",
-            resourceId: group.PublicId.ToString(),
-            resourceName: group.DisplayName,
+            targetEntityType: "ScimGroup",
+            targetEntityId: group.PublicId.ToString(),
+            details: group.DisplayName,
             cancellationToken: cancellationToken);
 
         return Unit.Value;

@@ -106,8 +106,8 @@ public class PatchScimGroupCommandHandler(
         await dbContext.SaveChangesAsync(cancellationToken);
 
         await auditService.LogAsync("scim.group_updated", "success", "scim",
-            organizationId: organization.Id, targetType: "ScimGroup",
-            targetPublicId: group.PublicId.ToString(), cancellationToken: cancellationToken);
+            organizationId: organization.Id, targetEntityType: "ScimGroup",
+            targetEntityId: group.PublicId.ToString(), cancellationToken: cancellationToken);
 
         // Re-fetch members for the response.
         var refreshed = await dbContext.ScimGroups.Include(g => g.Members)
@@ -243,9 +243,9 @@ public class PatchScimGroupCommandHandler(
         CancellationToken cancellationToken)
     {
         await auditService.LogAsync(eventType, "success", "scim",
-            organizationId: organizationId, targetType: "ScimGroup",
-            targetPublicId: groupPublicId.ToString(),
-            metadataJson: $"count={count}",
+            organizationId: organizationId, targetEntityType: "ScimGroup",
+            targetEntityId: groupPublicId.ToString(),
+            details: $"count={count}",
             cancellationToken: cancellationToken);
     }
 }

@@ -59,12 +59,12 @@ public class RevokeScimBearerTokenCommandHandler
         await _dbContext.SaveChangesAsync(cancellationToken);
 
         await _auditService.LogAsync(
-            action: "scim.token_revoked",
-            result: "success",
-            identifier: request.UserId.ToString(),
+            eventType: "scim.token_revoked",
+            action: "success",
+            actor: request.UserId.ToString(),
             organizationId: organization.Id,
-            resourceType: nameof(Domain.Entities.ScimBearerToken),
-            resourceId: token.PublicId.ToString(),
+            targetEntityType: nameof(Domain.Entities.ScimBearerToken),
+            targetEntityId: token.PublicId.ToString(),
             details: token.Name,
             cancellationToken: cancellationToken);
 

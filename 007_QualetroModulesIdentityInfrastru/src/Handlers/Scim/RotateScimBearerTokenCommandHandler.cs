@@ -82,12 +82,12 @@ public class RotateScimBearerTokenCommandHandler
         // The resource id is the new token's id, while details carry the shared name that links it
         // to the old token.
         await _auditService.LogAsync(
-            action: "scim.token_rotated",
-            result: "success",
-            identifier: request.UserId.ToString(),
+            eventType: "scim.token_rotated",
+            action: "success",
+            actor: request.UserId.ToString(),
             organizationId: organization.Id,
-            resourceType: nameof(ScimBearerToken),
-            resourceId: newToken.PublicId.ToString(),
+            targetEntityType: nameof(ScimBearerToken),
+            targetEntityId: newToken.PublicId.ToString(),
             details: existing.Name,
             cancellationToken: cancellationToken);
 

@@ -46,7 +46,7 @@ public class ScimDeleteUserCommandHandler
         // source string tells the two callers apart.
         await _deprovisioningService.DeprovisionAsync(
             member.Id,
-            performedByUserId: null,
+            actorUserId: null,
             source: "scim.delete",
             cancellationToken: cancellationToken);
 

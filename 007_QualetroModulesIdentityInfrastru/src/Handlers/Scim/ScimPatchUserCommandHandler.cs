@@ -70,7 +70,7 @@ public class ScimPatchUserCommandHandler
         {
             await _deprovisioningService.DeprovisionAsync(
                 member.Id,
-                performedByUserId: null,
+                actorUserId: null,
                 source: "scim.patch",
                 cancellationToken: cancellationToken);
         }
@@ -78,19 +78,19 @@ public class ScimPatchUserCommandHandler
         {
             await _deprovisioningService.ReactivateAsync(
                 member.Id,
-                performedByUserId: null,
+                actorUserId: null,
                 cancellationToken: cancellationToken);
         }
         else
         {
             // The identifier is the literal "scim" because no user performs the change.
             await _auditService.LogAsync(
-                action: "scim.user_updated",
-                result: "success",
-                identifier: "scim",
+                eventType: "scim.user_updated",
+                action: "success",
+                actor: "scim",
                 organizationId: organization.Id,
-                resourceType: nameof(OrganizationMember),
-                resourceId: member.PublicId.ToString(),
+                targetEntityType: nameof(OrganizationMember),
+                targetEntityId: member.PublicId.ToString(),
                 cancellationToken: cancellationToken);
         }
 
@@ -99,6 +99,6 @@ public class ScimPatchUserCommandHandler
 
         return new ScimProvisionUserResult(
             ScimUserMapper.ToResource(member.User, member, _baseUrlProvider.GetBaseUrl(organization.Slug)),
-            Created: false);
+            WasCreated: false);
     }
 }

@@ -110,7 +110,7 @@ public class ScimProvisionUserCommandHandler
 
             return new ScimProvisionUserResult(
                 ScimUserMapper.ToResource(existingUser!, existingMember, _baseUrlProvider.GetBaseUrl(organization.Slug)),
-                IsCreated: false);
+                WasCreated: false);
         }
 
         // No member in this org — refuse if the user belongs to another org.
@@ -182,16 +182,16 @@ public class ScimProvisionUserCommandHandler
         // Logged after commit, so a failed transaction leaves no success audit entry.
         await _auditService.LogAsync(
             eventType: "scim.user_provisioned",
-            outcome: "success",
-            authMethod: "scim",
+            action: "success",
+            actor: "scim",
             organizationId: organization.Id,
-            resourceType: "OrganizationMember",
-            resourceId: member!.PublicId.ToString(),
-            metadata: email,
+            targetEntityType: "OrganizationMember",
+            targetEntityId: member!.PublicId.ToString(),
+            details: email,
             cancellationToken: cancellationToken);
 
         return new ScimProvisionUserResult(
             ScimUserMapper.ToResource(user!, member, _baseUrlProvider.GetBaseUrl(organization.Slug)),
-            IsCreated: true);
+            WasCreated: true);
     }
 }

@@ -86,11 +86,11 @@ public class ScimReplaceUserCommandHandler
         {
             await _auditService.LogAsync(
                 eventType: "scim.user_updated",
-                outcome: "success",
-                authMethod: "scim",
+                action: "success",
+                actor: "scim",
                 organizationId: organization.Id,
-                resourceType: "OrganizationMember",
-                resourceId: member.PublicId.ToString(),
+                targetEntityType: "OrganizationMember",
+                targetEntityId: member.PublicId.ToString(),
                 cancellationToken: cancellationToken);
         }
 
@@ -100,6 +100,6 @@ public class ScimReplaceUserCommandHandler
 
         return new ScimProvisionUserResult(
             ScimUserMapper.ToResource(member.User, member, _baseUrlProvider.GetBaseUrl(organization.Slug)),
-            IsCreated: false);
+            WasCreated: false);
     }
 }

@@ -59,7 +59,7 @@ public class CreateSsoConnectionCommandHandler
                 "SSO_CREATE_DISABLED");
         }
 
-        if (request.Protocol != SsoProtocol.Saml2)
+        if (request.Protocol != SsoProtocol.Saml)
         {
             throw new ValidationException(
                 "Only SAML 2.0 is supported in this release. OIDC will be added in a future sprint.",
@@ -193,13 +193,13 @@ public class CreateSsoConnectionCommandHandler
             await _dbContext.SaveChangesAsync(cancellationToken);
             await _auditService.LogAsync(
                 eventType        : "sso.connection_create_failed",
-                result           : "failure",
-                actedBy          : request.UserId.ToString(),
+                action           : "failure",
+                actor            : request.UserId.ToString(),
                 organizationId   : organization.Id,
-                resourceType     : "SsoConnection",
-                resourcePublicId : connection.PublicId.ToString(),
-                resourceName     : request.Name,
-                errorMessage     : ex.Message,
+                targetEntityType : "SsoConnection",
+                targetEntityId   : connection.PublicId.ToString(),
+                details          : request.Name,
+                failureReason    : ex.Message,
                 cancellationToken: cancellationToken);
             // Provider failures surface as validation errors with the provider message included.
             throw new ValidationException(
@@ -215,12 +215,12 @@ public class CreateSsoConnectionCommandHandler
 
         await _auditService.LogAsync(
             eventType        : "sso.connection_created",
-            result           : "success",
-            actedBy          : request.UserId.ToString(),
+            action           : "success",
+            actor            : request.UserId.ToString(),
             organizationId   : organization.Id,
-            resourceType     : "SsoConnection",
-            resourcePublicId : connection.PublicId.ToString(),
-            resourceName     : request.Name,
+            targetEntityType : "SsoConnection",
+            targetEntityId   : connection.PublicId.ToString(),
+            details          : request.Name,
             cancellationToken: cancellationToken);
 
         // The caller's role public id is echoed back rather than reloaded, since it was already

@@ -85,13 +85,13 @@ public class DeleteSsoConnectionCommandHandler
                 // succeeds.
                 await _auditService.LogAsync(
                     eventType        : "sso.connection_deleted",
-                    result           : "failure",
-                    actedBy          : request.UserId.ToString(),
+                    action           : "failure",
+                    actor            : request.UserId.ToString(),
                     organizationId   : organization.Id,
-                    resourceType     : "SsoConnection",
-                    resourcePublicId : connection.PublicId.ToString(),
-                    resourceName     : connectionName,
-                    errorMessage     : "Auth0 delete failed: " + ex.Message,
+                    targetEntityType : "SsoConnection",
+                    targetEntityId   : connection.PublicId.ToString(),
+                    details          : connectionName,
+                    failureReason    : "Auth0 delete failed: " + ex.Message,
                     cancellationToken: cancellationToken);
                 // Row is already soft-deleted; surfaced for audit but not for user action.
                 return;
@@ -100,12 +100,12 @@ public class DeleteSsoConnectionCommandHandler
 
         await _auditService.LogAsync(
             eventType        : "sso.connection_deleted",
-            result           : "success",
-            actedBy          : request.UserId.ToString(),
+            action           : "success",
+            actor            : request.UserId.ToString(),
             organizationId   : organization.Id,
-            resourceType     : "SsoConnection",
-            resourcePublicId : connection.PublicId.ToString(),
-            resourceName     : connectionName,
+            targetEntityType : "SsoConnection",
+            targetEntityId   : connection.PublicId.ToString(),
+            details          : connectionName,
             cancellationToken: cancellationToken);
     }
 }

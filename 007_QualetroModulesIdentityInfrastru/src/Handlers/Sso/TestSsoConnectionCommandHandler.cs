@@ -103,9 +103,9 @@ public class TestSsoConnectionCommandHandler : ICommandHandler<TestSsoConnection
         // The audit entry is written only after the state is cached and the address is built, so a
         // failed start is never recorded as started.
         await _auditService.LogAsync(
-            "sso.connection_test_started", "success", userPublicId: request.UserId.ToString(),
-            organizationId: organization.Id, entityType: nameof(SsoConnection),
-            entityPublicId: connection.PublicId.ToString(), entityName: connection.Name, cancellationToken: cancellationToken);
+            "sso.connection_test_started", "success", actor: request.UserId.ToString(),
+            organizationId: organization.Id, targetEntityType: nameof(SsoConnection),
+            targetEntityId: connection.PublicId.ToString(), details: connection.Name, cancellationToken: cancellationToken);
 
         // Expiry is returned in seconds, e.g. 15 minutes gives 900.
         return new TestSsoConnectionResult(testState, loginUrl, (int)StateLifetime.TotalSeconds);

@@ -101,7 +101,7 @@ public class UpdateSsoConnectionCommandHandler
                             metadataUrl,
                             request.MetadataXml,
                             request.SigningCertificate,
-                            EmailDomains: domains,
+                            DomainAliases: domains,
                             Region: organization.Region.ToString().ToLowerInvariant()),
                         cancellationToken);
                 }
@@ -154,7 +154,7 @@ public class UpdateSsoConnectionCommandHandler
             // At most one connection per organization may be active. This check and the save are
             // separate steps, so the rule relies on nothing else changing in between.
             var otherActive = await _dbContext.SsoConnections
-                .AnyAsync(c => c.OrganizationId == organization.Id && c.Id != connection.Id && c.Status == Domain.Entities.SsoConnectionStatus.Active, cancellationToken);
+                .AnyAsync(c => c.OrganizationId == organization.Id && c.Id != connection.Id && c.Status == Domain.Enums.SsoConnectionStatus.Active, cancellationToken);
             if (otherActive)
             {
                 throw new ConflictException("Another active SSO connection already exists. Disable it first.", "SSO_ACTIVE_CONNECTION_EXISTS");
@@ -189,10 +189,10 @@ public class UpdateSsoConnectionCommandHandler
             action,
             "success",
             request.UserId.ToString(),
-            OrganizationId: organization.Id,
-            ResourceType: "SsoConnection",
-            ResourceId: connection.PublicId.ToString(),
-            ResourceName: connection.Name,
+            organizationId: organization.Id,
+            targetEntityType: "SsoConnection",
+            targetEntityId: connection.PublicId.ToString(),
+            details: connection.Name,
             cancellationToken: cancellationToken);
 
         return SsoConnectionMapper.ToDto(connection, resolvedDefaultRolePublicId);

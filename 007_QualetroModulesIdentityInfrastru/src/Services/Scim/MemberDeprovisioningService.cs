@@ -104,17 +104,17 @@ public class MemberDeprovisioningService : IMemberDeprovisioningService
         // key(s)" alongside userId "scim".
         await _auditService.LogAsync(
             eventType: "scim.user_deprovisioned",
-            status: "success",
-            userId: actorUserId?.ToString() ?? source,
-            userEmail: null,
-            ipAddress: null,
+            action: "success",
+            actor: actorUserId?.ToString() ?? source,
+            actorEmail: null,
+            actorIpAddress: null,
             userAgent: null,
             organizationId: member.OrganizationId,
             targetUserId: null,
-            entityType: "OrganizationMember",
-            entityId: member.PublicId.ToString(),
+            targetEntityType: "OrganizationMember",
+            targetEntityId: member.PublicId.ToString(),
             details: $"via {source}; disabled {apiKeys.Count} api key(s)",
-            errorMessage: null,
+            failureReason: null,
             cancellationToken: cancellationToken);
 
         // Publish failures are logged and not rethrown, so the caller sees success once local
@@ -154,17 +154,17 @@ public class MemberDeprovisioningService : IMemberDeprovisioningService
         // With no actor, the fixed text "scim" is recorded as the user.
         await _auditService.LogAsync(
             eventType: "scim.user_reactivated",
-            status: "success",
-            userId: actorUserId?.ToString() ?? "scim",
-            userEmail: null,
-            ipAddress: null,
+            action: "success",
+            actor: actorUserId?.ToString() ?? "scim",
+            actorEmail: null,
+            actorIpAddress: null,
             userAgent: null,
             organizationId: member.OrganizationId,
             targetUserId: null,
-            entityType: "OrganizationMember",
-            entityId: member.PublicId.ToString(),
+            targetEntityType: "OrganizationMember",
+            targetEntityId: member.PublicId.ToString(),
             details: null,
-            errorMessage: null,
+            failureReason: null,
             cancellationToken: cancellationToken);
 
         // The activated event is published only when the member has an ActivatedAt value after

@@ -7,7 +7,6 @@ using Qualetro.Modules.Documentation.Application.Queries.GetPortalContentRead;
 using Qualetro.Shared.Security;
 using Qualetro.Modules.Documentation.Domain.Entities;
 using Qualetro.Modules.Documentation.Infrastructure.Data;
-using Qualetro.Modules.Documentation.Infrastructure.Portal.Lifecycle.Models;
 using Qualetro.Modules.Documentation.Infrastructure.Portal.Models;
 using Qualetro.Modules.Documentation.Infrastructure.Portal.Search;
 
@@ -127,9 +126,9 @@ public partial class AstroPortalRenderer : IPortalRenderer
         // download passes an empty basePath with a version number, so it is not archived.
         var isArchivedRender = versionNumber > 0 && basePath == null;
 
-        // Archived snapshots are projected without the hosted base URL, because they are served
-        // under their own /v{N} path.
-        var content = await _contentProjector.ProjectAsync(documentation, version, hostedBaseUrl: !isArchivedRender, ct);
+        // Archived snapshots are served under their own /v{N} path, so only a root render is
+        // projected as the default version.
+        var content = await _contentProjector.ProjectAsync(documentation, version, isDefaultVersion: !isArchivedRender, ct);
 
         // A fresh GUID folder per render keeps concurrent builds from sharing content.json or dist
         // output.
@@ -333,18 +332,18 @@ public partial class AstroPortalRenderer : IPortalRenderer
             pages.Count, skippedCount, assets.Count);
 
         return new RenderedPortal(
-            pages: pages,
-            navigationJson: navigationJson,
-            pageCount: pages.Count,
-            themeCss: content.ThemeCss,
-            searchIndexJson: searchIndexJson,
-            sitemapXml: sitemapXml,
-            robotsTxt: robotsTxt,
-            llmsTxt: llmsTxt,
-            llmsFullTxt: llmsFullTxt,
-            buildManifest: manifest,
-            skippedCount: skippedCount,
-            assetFiles: assets);
+            Pages: pages,
+            NavigationJson: navigationJson,
+            TotalPageCount: pages.Count,
+            ThemeCss: content.ThemeCss,
+            SearchIndexJson: searchIndexJson,
+            SitemapXml: sitemapXml,
+            RobotsTxt: robotsTxt,
+            LlmsTxt: llmsTxt,
+            LlmsFullTxt: llmsFullTxt,
+            NewManifest: manifest,
+            SkippedPageCount: skippedCount,
+            AssetFiles: assets);
     }
 
     internal static NavigationModel ToNavigationModel(PortalNavigationDto navigation) => new()

@@ -6,9 +6,8 @@ namespace Qualetro.Modules.Documentation.Infrastructure.Portal.Models;
 /// Output of a render: pages, API references and navigation plus every theme setting the CSS
 /// generator takes.
 /// </summary>
-public class RenderedPortal
+public partial record RenderedPortal
 {
-    public List<RenderedPage> Pages { get; set; } = new();
     public List<ApiReferenceData> ApiReferences { get; set; } = new();
     /// <summary>
     /// Left null by construction; the renderer must assign Navigation, SiteTitle and ThemeName

@@ -25,7 +25,7 @@ namespace Qualetro.Modules.Documentation.Infrastructure.Portal.Models;
 /// Binary assets (images, PDFs, favicons, stylesheets) extracted from the VFS for blob upload.
 /// Empty or null on a build where no asset files are present in the source folder.
 /// </param>
-public record RenderedPortal(
+public partial record RenderedPortal(
     List<RenderedPage> Pages,
     string NavigationJson,
     int TotalPageCount,

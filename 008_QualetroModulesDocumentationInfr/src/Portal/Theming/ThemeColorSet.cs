@@ -4,7 +4,7 @@ namespace Qualetro.Modules.Documentation.Infrastructure.Portal.Theming;
 /// A complete set of CSS color values for a theme.
 /// Maps to CSS custom properties consumed by the UI layer.
 /// </summary>
-public record ThemeColorSet(
+public partial record ThemeColorSet(
     string Primary,
     string PrimaryForeground,
     string Accent,

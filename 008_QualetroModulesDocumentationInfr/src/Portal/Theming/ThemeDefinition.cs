@@ -1,4 +1,3 @@
-using Qualetro.Shared.Services;
 
 namespace Qualetro.Modules.Documentation.Infrastructure.Portal.Theming;
 

@@ -17,6 +17,8 @@ public class ScenarioFolder : AuditableEntity, ISoftDeletable, ITenantEntity
     // Navigation properties
     private readonly List<ScenarioFolder> _childFolders = new();
     public IReadOnlyCollection<ScenarioFolder> ChildFolders => _childFolders.AsReadOnly();
+    private readonly List<TestScenario> _scenarios = new();
+    public IReadOnlyCollection<TestScenario> Scenarios => _scenarios.AsReadOnly();
 
     public bool IsDeleted { get; private set; }
     public DateTime? DeletedAt { get; private set; }

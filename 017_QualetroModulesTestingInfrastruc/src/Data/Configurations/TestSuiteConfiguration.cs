@@ -47,7 +47,7 @@ public class TestSuiteConfiguration : IEntityTypeConfiguration<TestSuite>
 
         // AuthMode — stored as string with default
         builder.Property(s => s.AuthMode)
-            .HasDefaultValue(AuthMode.Full)
+            .HasDefaultValue(AuthMode.Inherit)
             .IsRequired()
             .HasConversion<string>()
             .HasMaxLength(20);

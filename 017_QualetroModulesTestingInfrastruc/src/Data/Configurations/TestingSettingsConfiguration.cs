@@ -16,7 +16,7 @@ public class TestingSettingsConfiguration : IEntityTypeConfiguration<TestingSett
         builder.HasIndex(s => s.ProjectId).IsUnique();
         builder.HasIndex(s => s.OrganizationId);
         // Saved as the enum name in up to 20 characters, so longer member names won't fit; missing
-        // values default to NullableAccepts.
-        builder.Property(s => s.SchemaNullMode).IsRequired().HasDefaultValue(SchemaNullMode.NullableAccepts).HasConversion<string>().HasMaxLength(20);
+        // values default to AllowNulls.
+        builder.Property(s => s.SchemaNullMode).IsRequired().HasDefaultValue(SchemaNullMode.AllowNulls).HasConversion<string>().HasMaxLength(20);
     }
 }

@@ -34,6 +34,6 @@ public class GetOrgFixtureByIdQueryHandler : IQueryHandler<GetOrgFixtureByIdQuer
             .FirstOrDefaultAsync(cancellationToken)
             ?? throw new NotFoundException("Fixture not found.", "FIXTURE_NOT_FOUND");
 
-        return FixtureHandlerHelpers.ToDetailDto(fixture, _contentService);
+        return FixtureHandlerHelpers.ToDetailDto(fixture, _contentService, null, null, Array.Empty<FixtureValidationError>());
     }
 }

@@ -5,6 +5,7 @@ using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Modules.Testing.Application.Commands.UpdateFixtureContent;
 using Qualetro.Modules.Testing.Contracts.Dtos;
 using Qualetro.Modules.Testing.Domain.Entities;
+using Qualetro.Modules.Testing.Domain.Enums;
 using Qualetro.Modules.Testing.Infrastructure.Data;
 using Qualetro.Modules.Testing.Infrastructure.Services;
 using Qualetro.Shared.CQRS;

@@ -4,6 +4,7 @@ using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.Testing.Application.Commands.UpdateOrgFixtureContent;
 using Qualetro.Modules.Testing.Contracts.Dtos;
 using Qualetro.Modules.Testing.Domain.Entities;
+using Qualetro.Modules.Testing.Domain.Enums;
 using Qualetro.Modules.Testing.Infrastructure.Data;
 using Qualetro.Modules.Testing.Infrastructure.Services;
 using Qualetro.Shared.CQRS;

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.Testing.Application.Commands.UpdateOrgFixtureMetadata;
 using Qualetro.Modules.Testing.Contracts.Dtos;
 using Qualetro.Modules.Testing.Domain.Entities;
+using Qualetro.Modules.Testing.Domain.Enums;
 using Qualetro.Modules.Testing.Infrastructure.Data;
 using Qualetro.Modules.Testing.Infrastructure.Services;
 using Qualetro.Shared.CQRS;

@@ -67,8 +67,8 @@ public class DryRunSeedCommandHandler : ICommandHandler<DryRunSeedCommand, SeedD
                     request.ProjectPublicId,
                     request.EnvironmentPublicId.Value,
                     request.UserId,
-                    IncludeGlobal: true,
-                    IncludeSensitive: true),
+                    IncludeSecrets: true,
+                    InjectBaseUrl: true),
                 cancellationToken);
         }
 
@@ -76,7 +76,7 @@ public class DryRunSeedCommandHandler : ICommandHandler<DryRunSeedCommand, SeedD
         var fixtures = await _fixtureResolverService.LoadFixturesAsync(projectId, FixtureScope.All, cancellationToken);
 
         // Any phase other than PreRun selects the post-run sequence.
-        var stepsJson = request.Phase == SeedRunPhase.PreRun
+        var stepsJson = request.Phase == SeedRunPhase.Pre
             ? seed.PreRunSequenceJson
             : seed.PostRunSequenceJson;
 

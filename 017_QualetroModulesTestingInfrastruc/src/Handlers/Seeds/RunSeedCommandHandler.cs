@@ -68,8 +68,8 @@ public class RunSeedCommandHandler : ICommandHandler<RunSeedCommand, SeedExecuti
                     request.ProjectPublicId,
                     request.EnvironmentPublicId.Value,
                     request.UserId,
-                    IncludeGlobal: true,
-                    IncludeSensitive: true),
+                    IncludeSecrets: true,
+                    InjectBaseUrl: true),
                 cancellationToken);
         }
 
@@ -77,7 +77,7 @@ public class RunSeedCommandHandler : ICommandHandler<RunSeedCommand, SeedExecuti
         var fixtures = await _fixtureResolverService.LoadFixturesAsync(projectId, FixtureScope.All, cancellationToken);
 
         // Any phase other than PreRun runs the post-run sequence.
-        var stepsJson = request.Phase == SeedRunPhase.PreRun
+        var stepsJson = request.Phase == SeedRunPhase.Pre
             ? seed.PreRunSequenceJson
             : seed.PostRunSequenceJson;
 

@@ -98,8 +98,8 @@ public class RecordSnapshotCommandHandler
                 request.ProjectPublicId,
                 request.EnvironmentPublicId,
                 request.UserId,
-                ConsiderFolders: true,
-                ConsiderEnvironment: true),
+                IncludeSecrets: true,
+                InjectBaseUrl: true),
             cancellationToken);
 
         // Fixtures are loaded once for the whole execution so each step reuses the same cache.

@@ -72,8 +72,8 @@ public class RestoreSnapshotCommandHandler
                 request.ProjectPublicId,
                 environmentPublicId,
                 request.UserId,
-                ConsiderFolders: true,
-                ConsiderEnvironment: true),
+                IncludeSecrets: true,
+                InjectBaseUrl: true),
             cancellationToken);
 
         var fixtureCache = await _fixtureResolverService.LoadFixturesAsync(

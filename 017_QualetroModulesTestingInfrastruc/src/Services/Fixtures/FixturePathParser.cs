@@ -14,7 +14,7 @@ namespace Qualetro.Modules.Testing.Infrastructure.Services.Fixtures;
 /// The result is an immutable list of typed segments so traversal is a
 /// switch, not a string re-parse on each call.
 /// </summary>
-public sealed class FixturePathParser : IFixturePathParser
+public sealed partial class FixturePathParser : IFixturePathParser
 {
     public ParsedFixturePath Parse(string expression)
     {

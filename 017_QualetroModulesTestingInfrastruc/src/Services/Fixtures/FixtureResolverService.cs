@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.Testing.Domain.Entities;
+using Qualetro.Modules.Testing.Domain.Enums;
 using Qualetro.Modules.Testing.Infrastructure.Data;
 
 namespace Qualetro.Modules.Testing.Infrastructure.Services.Fixtures;

@@ -44,7 +44,7 @@ public class SeedDryRunService(IVariableSubstitutionService variableSubstitution
         {
             switch (step.Type)
             {
-                case SeedStepType.Delay:
+                case SeedStepType.DelayMs:
                     // No traffic — only the wait is listed.
                     planned.Add(new SeedPlannedCallDto(
                         step.Order,
@@ -55,7 +55,7 @@ public class SeedDryRunService(IVariableSubstitutionService variableSubstitution
                         $"Wait {step.DelayMs}ms"));
                     break;
 
-                case SeedStepType.Request:
+                case SeedStepType.HttpRequest:
                     AddResolvedCall(step, envVariables, fixtureCache, planned, errors, warnings, iterationIndex: null);
                     break;
 
@@ -145,6 +145,7 @@ public class SeedDryRunService(IVariableSubstitutionService variableSubstitution
             step.Type,
             (step.Method ?? "GET").ToUpperInvariant(),
             substitutedUrl,
-            iterationIndex));
+            iterationIndex,
+            null));
     }
 }

@@ -68,9 +68,9 @@ public class SnapshotRestoreService(
                 new SnapshotRestoreResultDto(
                     Success: false,
                     Phase: "cleanup",
-                    DurationMs: totalStopwatch.ElapsedMilliseconds,
+                    ElapsedMilliseconds: totalStopwatch.ElapsedMilliseconds,
                     CleanupResults: cleanupResults,
-                    Reseed: null,
+                    ReSeedResult: null,
                     Warnings: warnings,
                     Error: $"Failed to parse recorded state: {ex.Message}"),
                 null,
@@ -154,9 +154,9 @@ public class SnapshotRestoreService(
                     new SnapshotRestoreResultDto(
                         Success: false,
                         Phase: "reseed",
-                        DurationMs: totalStopwatch.ElapsedMilliseconds,
+                        ElapsedMilliseconds: totalStopwatch.ElapsedMilliseconds,
                         CleanupResults: cleanupResults,
-                        Reseed: reseed,
+                        ReSeedResult: reseed,
                         Warnings: warnings,
                         Error: reseed.Error ?? "Re-seed failed."),
                     null,
@@ -186,10 +186,11 @@ public class SnapshotRestoreService(
             new SnapshotRestoreResultDto(
                 Success: true,
                 Phase: "complete",
-                DurationMs: totalStopwatch.ElapsedMilliseconds,
+                ElapsedMilliseconds: totalStopwatch.ElapsedMilliseconds,
                 CleanupResults: cleanupResults,
-                Reseed: reseed,
-                Warnings: warnings),
+                ReSeedResult: reseed,
+                Warnings: warnings,
+                Error: null),
             rerecordedJson,
             rerecordedWarnings);
     }

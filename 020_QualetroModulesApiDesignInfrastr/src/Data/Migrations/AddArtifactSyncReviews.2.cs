@@ -11,5 +11,10 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
     [Migration("20260714183152_AddArtifactSyncReviews")]
     public partial class AddArtifactSyncReviews : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            ModelMigrationOperations.CreateTables(migrationBuilder, "ArtifactSyncReviews");
+        }
     }
 }

@@ -15,5 +15,19 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
     [Migration("20260711125726_AddAuditEntryActorType")]
     public partial class AddAuditEntryActorType : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            ModelMigrationOperations.AddColumns(migrationBuilder, "ApiDesignAuditEntries", "ActorType");
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "ActorType",
+                schema: "apidesign",
+                table: "ApiDesignAuditEntries");
+        }
     }
 }

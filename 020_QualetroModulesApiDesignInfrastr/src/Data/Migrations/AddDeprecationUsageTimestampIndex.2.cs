@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(ApiDesignDbContext))]
-    [Migration("20260707124707_AddDeprecationUsageTimestampIndex")]
     public partial class AddDeprecationUsageTimestampIndex : Migration
     {
     }

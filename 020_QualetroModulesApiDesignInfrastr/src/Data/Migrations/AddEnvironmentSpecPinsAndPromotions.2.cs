@@ -9,5 +9,11 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
     [Migration("20260714171915_AddEnvironmentSpecPinsAndPromotions")]
     public partial class AddEnvironmentSpecPinsAndPromotions : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Down drops both tables, so Up creates both.
+            ModelMigrationOperations.CreateTables(migrationBuilder, "EnvironmentSpecPins", "SpecPromotions");
+        }
     }
 }

@@ -9,5 +9,25 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
     [Migration("20260729122615_AddStyleGuideRuleOverrideNamingConvention")]
     public partial class AddStyleGuideRuleOverrideNamingConvention : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            ModelMigrationOperations.AddColumns(migrationBuilder, "OrgStyleGuideRuleOverrides", "NamingConvention");
+            ModelMigrationOperations.AddColumns(migrationBuilder, "ProjectStyleGuideRuleOverrides", "NamingConvention");
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "NamingConvention",
+                schema: "apidesign",
+                table: "OrgStyleGuideRuleOverrides");
+
+            migrationBuilder.DropColumn(
+                name: "NamingConvention",
+                schema: "apidesign",
+                table: "ProjectStyleGuideRuleOverrides");
+        }
     }
 }

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Qualetro.Modules.ApiDesign.Application.Interfaces;
-using Qualetro.Modules.ApiDesign.Domain.Services;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Services.Insomnia;
 
@@ -514,7 +512,7 @@ public partial class InsomniaImportService : IInsomniaImportService
                 Scheme: "bearer",
                 BearerFormat: "JWT",
                 Description: $"Bearer token authentication (from {context})",
-                In: null, ParameterName: null, OpenIdConnectUrl: null, FlowsJson: null
+                ApiKeyName: null, ApiKeyLocation: null, OpenIdConnectUrl: null, FlowsJson: null
             ),
             "basic" => new ParsedSecuritySchemeComponent(
                 Name: "basicAuth",
@@ -522,7 +520,7 @@ public partial class InsomniaImportService : IInsomniaImportService
                 Scheme: "basic",
                 BearerFormat: null,
                 Description: $"Basic authentication (from {context})",
-                In: null, ParameterName: null, OpenIdConnectUrl: null, FlowsJson: null
+                ApiKeyName: null, ApiKeyLocation: null, OpenIdConnectUrl: null, FlowsJson: null
             ),
             _ => null
         };

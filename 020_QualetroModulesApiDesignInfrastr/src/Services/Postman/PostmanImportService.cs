@@ -487,19 +487,19 @@ public partial class PostmanImportService : IPostmanImportService
             "bearer" => new ParsedSecuritySchemeComponent(
                 Name: "bearerAuth", Type: "http", Scheme: "bearer", BearerFormat: "JWT",
                 Description: $"Bearer token authentication (from {context})",
-                In: null, ParameterName: null, OpenIdConnectUrl: null, AuthorizationCode: null),
+                ApiKeyName: null, ApiKeyLocation: null, OpenIdConnectUrl: null, FlowsJson: null),
 
             "basic" => new ParsedSecuritySchemeComponent(
                 Name: "basicAuth", Type: "http", Scheme: "basic", BearerFormat: null,
                 Description: $"Basic authentication (from {context})",
-                In: null, ParameterName: null, OpenIdConnectUrl: null, AuthorizationCode: null),
+                ApiKeyName: null, ApiKeyLocation: null, OpenIdConnectUrl: null, FlowsJson: null),
 
             "apikey" => new ParsedSecuritySchemeComponent(
                 Name: "apiKeyAuth", Type: "apiKey", Scheme: null, BearerFormat: null,
                 Description: $"API Key authentication (from {context})",
-                In: GetAuthAttributeValue(auth.ApiKey, "key") ?? "X-API-Key",
-                ParameterName: GetAuthAttributeValue(auth.ApiKey, "in") ?? "header",
-                OpenIdConnectUrl: null, AuthorizationCode: null),
+                ApiKeyName: GetAuthAttributeValue(auth.ApiKey, "key") ?? "X-API-Key",
+                ApiKeyLocation: GetAuthAttributeValue(auth.ApiKey, "in") ?? "header",
+                OpenIdConnectUrl: null, FlowsJson: null),
 
             _ => null
         };

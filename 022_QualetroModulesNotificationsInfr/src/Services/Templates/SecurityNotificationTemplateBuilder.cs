@@ -166,7 +166,7 @@ public static class SecurityNotificationTemplateBuilder
 
     private static string BuildScanHeaderText(SecurityLifecycleEvent evt) => evt.ScanRunStatus switch
     {
-        ScanStatus.Succeeded => $":shield: Security scan finished: {evt.ScanProfileName}",
+        ScanStatus.Completed => $":shield: Security scan finished: {evt.ScanProfileName}",
         ScanStatus.Failed => $":x: Security scan failed: {evt.ScanProfileName}",
         ScanStatus.Cancelled => $":pause_button: Security scan cancelled: {evt.ScanProfileName}",
         _ => $":shield: Security scan update: {evt.ScanProfileName}",
@@ -174,7 +174,7 @@ public static class SecurityNotificationTemplateBuilder
 
     private static string BuildScanTitleText(SecurityLifecycleEvent evt) => evt.ScanRunStatus switch
     {
-        ScanStatus.Succeeded => $"Security scan finished: {evt.ScanProfileName}",
+        ScanStatus.Completed => $"Security scan finished: {evt.ScanProfileName}",
         ScanStatus.Failed => $"Security scan failed: {evt.ScanProfileName}",
         ScanStatus.Cancelled => $"Security scan cancelled: {evt.ScanProfileName}",
         _ => $"Security scan update: {evt.ScanProfileName}",

@@ -13,7 +13,7 @@ namespace Qualetro.Modules.Identity.Application.Commands.CreateOrganization;
 [RequireAuthenticatedUser]
 public record CreateOrganizationCommand(
     string Name,
-    string Description,
+    string? Description,
     long CreatorUserId,
     UsageType UsageType = UsageType.Personal,
     string? Slug = null,

@@ -1,0 +1,54 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Migrations.Operations;
+
+namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations;
+
+/// <summary>
+/// Builds the SQL Server operations of the migrations whose Up steps have no hand-written body
+/// from the context's current model: the create-table and index operations of the named tables,
+/// or the add-column operations of the named columns.
+/// </summary>
+internal static class ModelMigrationOperations
+{
+    public static void CreateTables(MigrationBuilder migrationBuilder, params string[] tables)
+    {
+        var names = new HashSet<string>(tables, StringComparer.Ordinal);
+        foreach (var operation in Differences())
+        {
+            var include = operation switch
+            {
+                EnsureSchemaOperation => !migrationBuilder.Operations.OfType<EnsureSchemaOperation>().Any(),
+                CreateTableOperation table => names.Contains(table.Name),
+                CreateIndexOperation index => names.Contains(index.Table),
+                _ => false
+            };
+            if (include) migrationBuilder.Operations.Add(operation);
+        }
+    }
+
+    public static void AddColumns(MigrationBuilder migrationBuilder, string table, params string[] columns)
+    {
+        var create = Differences().OfType<CreateTableOperation>().Single(t => t.Name == table);
+        foreach (var column in create.Columns.Where(c => columns.Contains(c.Name)))
+        {
+            column.Table = create.Name;
+            column.Schema = create.Schema;
+            migrationBuilder.Operations.Add(column);
+        }
+    }
+
+    private static IReadOnlyList<MigrationOperation> Differences()
+    {
+        var options = new DbContextOptionsBuilder<ApiDesignDbContext>()
+            .UseSqlServer("Server=.;Database=apidesign-migrations")
+            .Options;
+        using var context = new ApiDesignDbContext(options);
+        var model = context.GetService<IDesignTimeModel>().Model;
+#pragma warning disable EF1001 // The model differ is EF's own tool for turning a model into operations.
+        return context.GetService<IMigrationsModelDiffer>().GetDifferences(null, model.GetRelationalModel());
+#pragma warning restore EF1001
+    }
+}
