@@ -306,6 +306,7 @@ public class ExecuteTestCaseCommandHandler : ICommandHandler<Application.Command
             resolvedUrl,
             resolvedHeaders,
             resolvedBody,
-            runtimeVariables);
+            runtimeVariables,
+            proxyResponse.TimingBreakdown);
     }
 }

@@ -46,22 +46,19 @@ public class CreateTestCaseCommandHandler : ICommandHandler<CreateTestCaseComman
 
         await _dbContext.SaveChangesAsync(cancellationToken);
 
-        // A case created here has nothing attached yet, so config, assertions, extractions, link
-        // and creator fields are returned as empty or null rather than queried.
+        // A case created here has nothing attached yet, so config, assertions, extractions and
+        // link are returned as empty or null rather than queried.
         return new TestCaseDetailDto(
             Id: testCase.PublicId,
             Name: testCase.Name,
             Order: testCase.Order,
             AuthMode: testCase.AuthMode.ToString().ToLowerInvariant(),
-            Documentation: null,
+            AuthType: null,
             RequestConfig: null,
             Assertions: Array.Empty<AssertionDto>(),
             ResponseExtractions: Array.Empty<ResponseExtractionDto>(),
             LinkedEndpoint: null,
             CreatedAt: testCase.CreatedAt,
-            ModifiedAt: testCase.ModifiedAt,
-            CreatedByUserName: null,
-            CreatedByUserDisplayName: null,
-            CreatedByUserEmail: null);
+            ModifiedAt: testCase.ModifiedAt);
     }
 }

@@ -67,8 +67,6 @@ public class CreateTestScenarioCommandHandler : ICommandHandler<CreateTestScenar
             Tags: request.Tags,
             Steps: Array.Empty<ScenarioStepDto>(),
             CreatedAt: scenario.CreatedAt,
-            ModifiedAt: scenario.ModifiedAt,
-            CreatedByUserName: null,
-            CreatedByUserId: null);
+            ModifiedAt: scenario.ModifiedAt);
     }
 }

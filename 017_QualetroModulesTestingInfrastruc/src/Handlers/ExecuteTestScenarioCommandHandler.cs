@@ -482,7 +482,8 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
                 Error: "Test case has no request configuration.",
                 ResolvedUrl: "",
                 ResolvedMethod: "",
-                Passed: false, TestCaseId: testCase.PublicId, TestCaseName: testCase.Name);
+                UnresolvedVariables: null,
+                Passed: false, AssertionResults: null, TestCaseId: testCase.PublicId, TestCaseName: testCase.Name);
         }
 
         // Base path comes from the pre-loaded dictionary.
@@ -520,7 +521,7 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
                 ResolvedUrl: resolvedUrl,
                 ResolvedMethod: testCase.RequestConfig.Method.ToUpperInvariant(),
                 UnresolvedVariables: allUnresolved.Count > 0 ? allUnresolved : null,
-                Passed: false, TestCaseId: testCase.PublicId, TestCaseName: testCase.Name,
+                Passed: false, AssertionResults: null, TestCaseId: testCase.PublicId, TestCaseName: testCase.Name,
                 PreRequestScriptOutput: prepared.PreRequestScriptOutput,
                 PreRequestScriptError: prepared.PreRequestScriptError,
                 ResolvedHeaders: new Dictionary<string, string>(resolvedHeaders),
@@ -559,7 +560,7 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
                 ResolvedUrl: resolvedUrl,
                 ResolvedMethod: testCase.RequestConfig.Method.ToUpperInvariant(),
                 UnresolvedVariables: allUnresolved.Count > 0 ? allUnresolved : null,
-                Passed: false, TestCaseId: testCase.PublicId, TestCaseName: testCase.Name,
+                Passed: false, AssertionResults: null, TestCaseId: testCase.PublicId, TestCaseName: testCase.Name,
                 PreRequestScriptOutput: prepared.PreRequestScriptOutput,
                 PreRequestScriptError: prepared.PreRequestScriptError,
                 ResolvedHeaders: new Dictionary<string, string>(resolvedHeaders),

@@ -124,13 +124,13 @@ public class UpdateTestScheduleCommandHandler(
         // value loaded at the start.
         return new TestScheduleDto(
             Id: schedule.PublicId,
-            TestSuitePublicId: schedule.TestSuite.PublicId,
+            TestSuiteId: schedule.TestSuite.PublicId,
             TestSuiteName: schedule.TestSuite.Name,
             Name: schedule.Name,
             Description: schedule.Description,
             CronExpression: schedule.CronExpression,
             Timezone: schedule.Timezone,
-            EnvironmentPublicId: environmentPublicId,
+            EnvironmentId: environmentPublicId,
             IsEnabled: schedule.IsEnabled,
             LastRunAt: schedule.LastRunAt,
             NextRunAt: schedule.NextRunAt,

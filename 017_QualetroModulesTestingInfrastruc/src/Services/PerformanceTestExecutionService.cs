@@ -283,12 +283,12 @@ public class PerformanceTestExecutionService : IPerformanceTestExecutionService
         if (testCase.RequestConfig is null)
         {
             return new TestCaseExecutionResultDto(
-                Status: 0, StatusText: "", Headers: new(), Body: null,
+                StatusCode: 0, StatusText: "", Headers: new(), Body: null,
                 ElapsedMilliseconds: 0,
                 Error: "Test case has no request configuration.",
-                ResolvedUrl: "", Method: "",
+                ResolvedUrl: "", ResolvedMethod: "",
                 UnresolvedVariables: null, Passed: false, AssertionResults: null,
-                TestCasePublicId: testCase.PublicId, TestCaseName: testCase.Name);
+                TestCaseId: testCase.PublicId, TestCaseName: testCase.Name);
         }
 
         // M-5: Look up spec base path for this test case
@@ -319,20 +319,20 @@ public class PerformanceTestExecutionService : IPerformanceTestExecutionService
             // A pre-resolution error is turned into a failed result with no request sent. Every
             // iteration reports the same error without asking for the token again.
             return new TestCaseExecutionResultDto(
-                Status: 0, StatusText: "",
+                StatusCode: 0, StatusText: "",
                 Headers: new(),
                 Body: null,
                 ElapsedMilliseconds: 0,
                 Error: $"Authentication failed: {preResolved.Error}",
                 ResolvedUrl: resolvedUrl, // M-4: body omitted - bearer tokens in body
-                Method: testCase.RequestConfig.Method.ToUpperInvariant(),
+                ResolvedMethod: testCase.RequestConfig.Method.ToUpperInvariant(),
                 UnresolvedVariables: allUnresolved.Count > 0 ? allUnresolved : null,
                 Passed: false,
                 AssertionResults: null,
-                TestCasePublicId: testCase.PublicId,
+                TestCaseId: testCase.PublicId,
                 TestCaseName: testCase.Name,
-                ScriptOutput: prepared.PreRequestScriptOutput,
-                ScriptError: prepared.PreRequestScriptError);
+                PreRequestScriptOutput: prepared.PreRequestScriptOutput,
+                PreRequestScriptError: prepared.PreRequestScriptError);
         }
 
         // C-1: Apply the pre-resolved auth config for this iteration
@@ -364,20 +364,20 @@ public class PerformanceTestExecutionService : IPerformanceTestExecutionService
         catch (Exception ex)
         {
             return new TestCaseExecutionResultDto(
-                Status: 0, StatusText: "",
+                StatusCode: 0, StatusText: "",
                 Headers: new(),
                 Body: null,
                 ElapsedMilliseconds: 0,
                 Error: $"Authentication failed: {ex.Message}",
                 ResolvedUrl: resolvedUrl,
-                Method: testCase.RequestConfig.Method.ToUpperInvariant(),
+                ResolvedMethod: testCase.RequestConfig.Method.ToUpperInvariant(),
                 UnresolvedVariables: allUnresolved.Count > 0 ? allUnresolved : null,
                 Passed: false,
                 AssertionResults: null,
-                TestCasePublicId: testCase.PublicId,
+                TestCaseId: testCase.PublicId,
                 TestCaseName: testCase.Name,
-                ScriptOutput: prepared.PreRequestScriptOutput,
-                ScriptError: prepared.PreRequestScriptError);
+                PreRequestScriptOutput: prepared.PreRequestScriptOutput,
+                PreRequestScriptError: prepared.PreRequestScriptError);
         }
 
         var proxyResponse = await _httpProxyService.ExecuteRequestAsync(
@@ -444,23 +444,23 @@ public class PerformanceTestExecutionService : IPerformanceTestExecutionService
         }
 
         return new TestCaseExecutionResultDto(
-            Status: proxyResponse.StatusCode,
+            StatusCode: proxyResponse.StatusCode,
             StatusText: proxyResponse.StatusText,
             Headers: proxyResponse.Headers,
             Body: null,
             ElapsedMilliseconds: proxyResponse.ElapsedMilliseconds,
             Error: postScript.ScriptFailure ? postScript.ScriptFailureMessage : proxyResponse.Error,
             ResolvedUrl: resolvedUrl,
-            Method: testCase.RequestConfig.Method.ToUpperInvariant(),
+            ResolvedMethod: testCase.RequestConfig.Method.ToUpperInvariant(),
             UnresolvedVariables: allUnresolved.Count > 0 ? allUnresolved : null,
             Passed: allPassed,
             AssertionResults: assertionResults,
-            TestCasePublicId: testCase.PublicId,
+            TestCaseId: testCase.PublicId,
             TestCaseName: testCase.Name,
             ExtractedVariables: extractedVariables,
-            ScriptOutput: prepared.PreRequestScriptOutput,
-            ScriptError: prepared.PreRequestScriptError,
-            PostScriptOutput: postScript.Output,
-            PostScriptError: postScript.Error);
+            PreRequestScriptOutput: prepared.PreRequestScriptOutput,
+            PreRequestScriptError: prepared.PreRequestScriptError,
+            PostResponseScriptOutput: postScript.Output,
+            PostResponseScriptError: postScript.Error);
     }
 }

@@ -52,8 +52,8 @@ public static class TestRunExportDataBuilder
         // "completed".
         return new TestRunExportDataDto(
             Id: testRun.PublicId,
-            SuiteName: testRun.TestSuite.Name,
-            SuiteDescription: testRun.TestSuite.Description,
+            TestSuiteName: testRun.TestSuite.Name,
+            TestSuiteDescription: testRun.TestSuite.Description,
             StartedAt: testRun.StartedAt,
             CompletedAt: testRun.CompletedAt,
             DurationMs: testRun.DurationMs,
@@ -62,7 +62,7 @@ public static class TestRunExportDataBuilder
             PassedCases: testRun.PassedCases,
             FailedCases: testRun.FailedCases,
             Results: resultExportDtos,
-            GeneratedAt: DateTime.UtcNow
+            ExportedAt: DateTime.UtcNow
         );
     }
 

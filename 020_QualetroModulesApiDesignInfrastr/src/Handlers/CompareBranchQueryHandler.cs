@@ -104,12 +104,12 @@ public class CompareBranchQueryHandler : IQueryHandler<CompareBranchQuery, Branc
 
         // 10. Build summary
         var summary = new DiffSummary(
-            EndpointsCreated: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Created),
-            EndpointsUpdated: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Updated),
-            EndpointsDeleted: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Deleted),
-            SchemasCreated: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Created),
-            SchemasUpdated: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Updated),
-            SchemasDeleted: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Deleted));
+            EndpointsCreated: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Added),
+            EndpointsUpdated: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Modified),
+            EndpointsDeleted: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Removed),
+            SchemasCreated: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Added),
+            SchemasUpdated: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Modified),
+            SchemasDeleted: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Removed));
 
         // Breaking Change Analyzer — reuse the same pipeline as version diff (d429 §2.3, §3.3)
         var classifiedChanges = new List<ClassifiedChangeDto>();

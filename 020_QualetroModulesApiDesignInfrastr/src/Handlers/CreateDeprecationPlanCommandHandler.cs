@@ -136,7 +136,7 @@ public class CreateDeprecationPlanCommandHandler : ICommandHandler<CreateDepreca
         var existingPlan = await _dbContext.DeprecationPlans
             .AnyAsync(d => d.EntityType == request.EntityType &&
                           d.EntityId == entityId &&
-                          d.Phase != DeprecationPhase.Shutdown &&
+                          d.Phase != DeprecationPhase.Retired &&
                           d.Phase != DeprecationPhase.Rejected &&
                           d.Phase != DeprecationPhase.PendingApproval,
                 cancellationToken);

@@ -82,7 +82,7 @@ public class DeprecateSpecVersionCommandHandler : ICommandHandler<DeprecateSpecV
 
         // Check for existing active deprecation plan for this version
         var existingPlanPhase = await _dbContext.DeprecationPlans
-            .Where(d => d.EntityType == "specVersion" && d.EntityId == version.Id && d.Phase != DeprecationPhase.Sunset && d.Phase != DeprecationPhase.Rejected && d.Phase != DeprecationPhase.Cancelled)
+            .Where(d => d.EntityType == "specVersion" && d.EntityId == version.Id && d.Phase != DeprecationPhase.SunsetPhase && d.Phase != DeprecationPhase.Rejected && d.Phase != DeprecationPhase.Cancelled)
             .Select(d => (DeprecationPhase?)d.Phase)
             .FirstOrDefaultAsync(cancellationToken);
 

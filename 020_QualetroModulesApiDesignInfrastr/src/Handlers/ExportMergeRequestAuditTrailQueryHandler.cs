@@ -98,7 +98,7 @@ public class ExportMergeRequestAuditTrailQueryHandler(
             // Only these three statuses produce a closing row, with ModifiedBy as the actor. If
             // ModifiedAt is null it falls back to CreatedAt, so the closing row then carries the
             // same timestamp as the creation row.
-            if (mr.Status is MergeRequestStatus.Merged or MergeRequestStatus.Closed or MergeRequestStatus.Discarded)
+            if (mr.Status is MergeRequestStatus.Merged or MergeRequestStatus.Closed or MergeRequestStatus.Closed)
             {
                 rows.Add(new AuditRow(
                     MergeRequestId: mr.PublicId,

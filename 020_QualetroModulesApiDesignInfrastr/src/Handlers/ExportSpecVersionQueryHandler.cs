@@ -84,13 +84,13 @@ public class ExportSpecVersionQueryHandler : IQueryHandler<ExportSpecVersionQuer
 
         // Postman and Insomnia get the specification name and version number for their collection,
         // while the OpenAPI path below takes neither.
-        if (request.OutputFormat == Domain.Enums.SpecificationFormat.PostmanCollection)
+        if (request.OutputFormat == Domain.Enums.SpecificationFormat.Postman)
         {
             content = await _postmanService.ConvertFromOpenApiAsync(sanitized, spec.Name, version.VersionNumber);
             contentType = "application/json";
             extension = "postman_collection.json";
         }
-        else if (request.OutputFormat == Domain.Enums.SpecificationFormat.InsomniaCollection)
+        else if (request.OutputFormat == Domain.Enums.SpecificationFormat.Insomnia)
         {
             content = await _insomniaExportService.ConvertFromOpenApiAsync(sanitized, spec.Name, version.VersionNumber);
             contentType = "application/json";

@@ -71,7 +71,7 @@ public class GetDeprecationTrackerQueryHandler
         var deprecatedVersions = await _dbContext.DeprecationPlans
             .AsNoTracking()
             .Where(d => projectIds.Contains(d.ProjectId) &&
-                        d.Phase != DeprecationPhase.Revoked &&
+                        d.Phase != DeprecationPhase.Cancelled &&
                         d.Phase != DeprecationPhase.Retired &&
                         d.Phase != DeprecationPhase.Rejected)
             .Select(d => new { d.EntityType, d.EntityId, d.Phase, d.PublicId, d.SunsetAt, d.CreatedAt })

@@ -50,7 +50,7 @@ public class GetDeprecationUsageQueryHandler : IQueryHandler<GetDeprecationUsage
         // Find active plan for this entity
         var plan = await _dbContext.DeprecationPlans
             .Where(d => d.EntityType == request.EntityType && d.EntityId == entityId
-                && d.Phase != DeprecationPhase.Sunset && d.Phase != DeprecationPhase.Retired)
+                && d.Phase != DeprecationPhase.SunsetPhase && d.Phase != DeprecationPhase.Retired)
             .FirstOrDefaultAsync(cancellationToken);
 
         // With no plan in Deprecation or the phases before Sunset, the result is empty and zero

@@ -272,8 +272,8 @@ public class GetHeaderPolicyImpactQueryHandler(
             var label = scope.ScopeType switch
             {
                 Domain.Enums.HeaderPolicyScopeType.All => "all",
-                Domain.Enums.HeaderPolicyScopeType.StatusCodeRange => scope.StatusCodeRange ?? "unknown",
-                Domain.Enums.HeaderPolicyScopeType.ExactStatusCode => scope.ExactStatusCode?.ToString() ?? "unknown",
+                Domain.Enums.HeaderPolicyScopeType.Range => scope.StatusCodeRange ?? "unknown",
+                Domain.Enums.HeaderPolicyScopeType.Exact => scope.ExactStatusCode?.ToString() ?? "unknown",
                 _ => "unknown"
             };
             labels.Add(label);

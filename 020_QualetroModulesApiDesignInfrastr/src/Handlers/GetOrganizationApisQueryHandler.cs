@@ -40,7 +40,7 @@ public class GetOrganizationApisQueryHandler(
             v.ApiSpecificationId == s.Id &&
             v.Status == Qualetro.Modules.ApiDesign.Domain.Enums.VersionStatus.Published &&
             v.PublishTarget != null &&
-            v.PublishTarget != Qualetro.Modules.ApiDesign.Domain.Enums.PublishTarget.Private &&
+            v.PublishTarget != Qualetro.Modules.ApiDesign.Domain.Enums.PublishTarget.Internal &&
             (publishTargetFilter == null ||
              v.PublishTarget == publishTargetFilter)));
 
@@ -69,7 +69,7 @@ public class GetOrganizationApisQueryHandler(
                     .Where(v => v.ApiSpecificationId == s.Id &&
                                 v.Status == Qualetro.Modules.ApiDesign.Domain.Enums.VersionStatus.Published &&
                                 v.PublishTarget != null &&
-                                v.PublishTarget != Qualetro.Modules.ApiDesign.Domain.Enums.PublishTarget.Private &&
+                                v.PublishTarget != Qualetro.Modules.ApiDesign.Domain.Enums.PublishTarget.Internal &&
                                 (publishTargetFilter == null ||
                                  v.PublishTarget == publishTargetFilter))
                     .OrderByDescending(v => v.PublishedAt)

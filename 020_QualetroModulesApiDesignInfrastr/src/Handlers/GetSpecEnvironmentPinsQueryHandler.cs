@@ -86,7 +86,7 @@ public class GetSpecEnvironmentPinsQueryHandler(
                 // status reports false.
                 return new EnvironmentPinDto(
                     env.PublicId, env.Name,
-                    specPublicId, p.VersionPublicId, p.VersionNumber, p.Status is VersionStatus.Approved or VersionStatus.Published,
+                    specPublicId, p.VersionPublicId, p.VersionNumber, p.Status is VersionStatus.Review or VersionStatus.Published,
                     p.Source, p.PinnedAt);
             })
             .OrderBy(p => p.EnvironmentName)

@@ -23,9 +23,9 @@ public class UpdateCustomStyleGuideRuleCommandHandler : ICommandHandler<UpdateCu
     /// </summary>
     private static readonly Dictionary<RuleTarget, HashSet<string>> ValidFieldsByTarget = new()
     {
-        [RuleTarget.Operation] = new() { "path", "summary", "description", "operationid", "method" },
+        [RuleTarget.Endpoint] = new() { "path", "summary", "description", "operationid", "method" },
         [RuleTarget.Schema] = new() { "name", "description", "properties" },
-        [RuleTarget.Info] = new() { "name", "version", "description", "serverurl", "contactemail", "licenseidentifier" },
+        [RuleTarget.Specification] = new() { "name", "version", "description", "serverurl", "contactemail", "licenseidentifier" },
     };
 
     public UpdateCustomStyleGuideRuleCommandHandler(ApiDesignDbContext dbContext)
@@ -64,7 +64,7 @@ public class UpdateCustomStyleGuideRuleCommandHandler : ICommandHandler<UpdateCu
         {
             // Enum.TryParse also accepts numeric strings and other enum members, so only these
             // three targets are allowed, since they are the only ones with a field list.
-            if (!Enum.TryParse<RuleTarget>(request.Target, ignoreCase: true, out var parsed) || (parsed != RuleTarget.Operation && parsed != RuleTarget.Schema && parsed != RuleTarget.Info))
+            if (!Enum.TryParse<RuleTarget>(request.Target, ignoreCase: true, out var parsed) || (parsed != RuleTarget.Endpoint && parsed != RuleTarget.Schema && parsed != RuleTarget.Specification))
                 throw new ValidationException($"Invalid target '{request.Target}'.", "INVALID_TARGET");
             target = parsed;
         }

@@ -92,7 +92,7 @@ public sealed class ScheduledPublishJob
             }
 
             // Check that the version is still in Draft or Approved state
-            if (version.Status != VersionStatus.Draft && version.Status != VersionStatus.Approved)
+            if (version.Status != VersionStatus.Draft && version.Status != VersionStatus.Review)
             {
                 _logger.LogWarning(
                     "Version {VersionId} is no longer in a publishable state (Status: {Status}). Cancelling scheduled publish.",

@@ -106,7 +106,7 @@ public class GovernanceAlertService : IGovernanceAlertService
         if (snapshot.DocumentationScore < config.MinDocCoverage)
         {
             TryCreateAlert(
-                GovernanceAlertType.DocCoverageBelowMinimum,
+                GovernanceAlertType.LowDocCoverage,
                 AlertSeverity.Warning,
                 snapshot.ApiSpecificationId, organizationId,
                 $"Documentation coverage {snapshot.DocumentationScore}% is below minimum of {config.MinDocCoverage}%",
@@ -122,7 +122,7 @@ public class GovernanceAlertService : IGovernanceAlertService
         if (snapshot.SecurityScore < 50)
         {
             TryCreateAlert(
-                GovernanceAlertType.SecurityScoreLow,
+                GovernanceAlertType.SecurityViolation,
                 AlertSeverity.Warning,
                 snapshot.ApiSpecificationId, organizationId,
                 $"Security score {snapshot.SecurityScore}/100 is critically low",
@@ -136,7 +136,7 @@ public class GovernanceAlertService : IGovernanceAlertService
         if (snapshot.StyleGuideScore < 50)
         {
             TryCreateAlert(
-                GovernanceAlertType.StyleGuideViolations,
+                GovernanceAlertType.StyleGuideNonCompliant,
                 AlertSeverity.Warning,
                 snapshot.ApiSpecificationId, organizationId,
                 $"Style guide compliance {snapshot.StyleGuideScore}% is below 50%",
@@ -179,11 +179,11 @@ public class GovernanceAlertService : IGovernanceAlertService
             {
                 GovernanceAlertType.ScoreBelowThreshold =>
                     snapshot.OverallScore >= config.MinQualityScore,
-                GovernanceAlertType.DocCoverageBelowMinimum =>
+                GovernanceAlertType.LowDocCoverage =>
                     snapshot.DocumentationScore >= config.MinDocCoverage,
-                GovernanceAlertType.SecurityScoreLow =>
+                GovernanceAlertType.SecurityViolation =>
                     snapshot.SecurityScore >= 50,
-                GovernanceAlertType.StyleGuideViolations =>
+                GovernanceAlertType.StyleGuideNonCompliant =>
                     snapshot.StyleGuideScore >= 50,
                 _ => false
             };

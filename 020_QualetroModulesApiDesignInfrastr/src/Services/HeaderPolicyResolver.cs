@@ -423,14 +423,14 @@ public class HeaderPolicyResolver : IHeaderPolicyResolver
             // usedNames includes excluded policy headers too, so a local header can be tagged
             // PolicyOverridden even when the matching policy header was excluded.
             var origin = usedNames.Contains(local.Name)
-                ? HeaderOrigin.PolicyOverridden
+                ? HeaderOrigin.LocalOverride
                 : HeaderOrigin.Local;
 
             string? policyName = null;
             Guid? policyPublicId = null;
             string? policyLevel = null;
 
-            if (origin == HeaderOrigin.PolicyOverridden)
+            if (origin == HeaderOrigin.LocalOverride)
             {
                 // Matches the same name, ignoring case, that put the name into usedNames, so a
                 // match always exists here. The PolicyName null check guards the default tuple all

@@ -81,7 +81,7 @@ public class ImportFormatDetector : IImportFormatDetector
                     {
                         var version = ExtractPostmanVersion(schemaUrl);
                         return new ImportFormatDetectionResult(
-                            DetectedImportFormat.PostmanCollection, version, SpecificationFormat.PostmanCollection);
+                            DetectedImportFormat.PostmanCollection, version, SpecificationFormat.Postman);
                     }
                 }
 
@@ -89,7 +89,7 @@ public class ImportFormatDetector : IImportFormatDetector
                 if (info.TryGetProperty("_postman_id", out _))
                 {
                     return new ImportFormatDetectionResult(
-                        DetectedImportFormat.PostmanCollection, null, SpecificationFormat.PostmanCollection);
+                        DetectedImportFormat.PostmanCollection, null, SpecificationFormat.Postman);
                 }
             }
 
@@ -110,7 +110,7 @@ public class ImportFormatDetector : IImportFormatDetector
                     if (formatStr == "4")
                     {
                         return new ImportFormatDetectionResult(
-                            DetectedImportFormat.InsomniaExport, "4", SpecificationFormat.InsomniaExport);
+                            DetectedImportFormat.InsomniaExport, "4", SpecificationFormat.Insomnia);
                     }
                 }
             }

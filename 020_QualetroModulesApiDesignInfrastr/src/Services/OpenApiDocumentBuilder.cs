@@ -6,7 +6,9 @@ using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Domain.ValueObjects;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.ApiDesign.Application.Services;
+using Qualetro.Shared.Exceptions;
 using ParameterLocation = Microsoft.OpenApi.ParameterLocation;
+using SecuritySchemeType = Qualetro.Modules.ApiDesign.Domain.Enums.SecuritySchemeType;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 
@@ -135,7 +137,7 @@ public class OpenApiDocumentBuilder : IOpenApiDocumentBuilder
 
         var schemas = await _dbContext.Schemas
             .AsNoTracking()
-            .Where(s => s.ApiSpecificationId == apiSpecificationId && s.SpecVersionId is null && !s.IsDeleted)
+            .Where(s => s.ApiSpecificationId == apiSpecificationId && s.SpecVersionId == null && !s.IsDeleted)
             .ToListAsync(cancellationToken);
 
         var endpoints = await _dbContext.Endpoints
@@ -675,7 +677,7 @@ public class OpenApiDocumentBuilder : IOpenApiDocumentBuilder
             }
 
             // 2. For URL strategy: prefix API path with version pattern
-            if (strategy?.StrategyType == VersioningStrategyType.Url)
+            if (strategy?.StrategyType == VersioningStrategyType.UrlPath)
             {
                 var servers = root["servers"] as System.Text.Json.Nodes.JsonArray;
                 if (servers is not null)
@@ -703,7 +705,7 @@ public class OpenApiDocumentBuilder : IOpenApiDocumentBuilder
 
             // 3. For Header/Query strategy: inject version parameter in components
             if (strategy is not null && (strategy.StrategyType == VersioningStrategyType.Header
-                                       || strategy.StrategyType == VersioningStrategyType.Query))
+                                       || strategy.StrategyType == VersioningStrategyType.QueryParam))
             {
                 var components = root["components"] as System.Text.Json.Nodes.JsonObject;
                 if (components is null)
@@ -2036,7 +2038,7 @@ public class OpenApiDocumentBuilder : IOpenApiDocumentBuilder
     private static string SerializeDocument(OpenApiDocument document, OpenApiVersion version, SpecificationFormat format)
     {
         // Any version other than V31 is written as OpenAPI 3.0.
-        var specVersion = version == OpenApiVersion.V31
+        var specVersion = version == OpenApiVersion.V3_1
             ? Microsoft.OpenApi.OpenApiSpecVersion.OpenApi3_1
             : Microsoft.OpenApi.OpenApiSpecVersion.OpenApi3_0;
 

@@ -75,6 +75,7 @@ public class GracePeriodExpiredNotificationHandler : INotificationHandler<GraceP
                     Message: "Your 7-day grace period has ended and your organization has been downgraded to the Free plan.",
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "Resubscribe Now",
+                    ProjectName: null,
                     CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
                     RecipientTimeZone: admin.PreferredTimeZone

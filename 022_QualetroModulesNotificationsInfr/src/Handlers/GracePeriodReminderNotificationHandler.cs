@@ -82,6 +82,7 @@ public class GracePeriodReminderNotificationHandler : INotificationHandler<Grace
                     Message: $"Your payment is still overdue. You have {notification.DaysRemaining} {dayWord} remaining (until {dateStr}) to update your payment method.",
                     ActionUrl: baseUrl + "/settings/billing",
                     ActionText: "Update Payment Method",
+                    ProjectName: null,
                     UnsubscribeUrl: null,
                     CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,

@@ -100,7 +100,7 @@ public class InvoicePaidNotificationHandler : INotificationHandler<InvoicePaidNo
                     RecipientEmail: admin.Email,
                     RecipientName: admin.Name,
                     Subject: subject,
-                    PlainTextBody: emailBody), cancellationToken);
+                    HtmlBody: emailBody), cancellationToken);
 
                 // Recorded only after both sends succeed; an admin whose send failed can still be
                 // emailed again as a billing contact.
@@ -126,7 +126,7 @@ public class InvoicePaidNotificationHandler : INotificationHandler<InvoicePaidNo
                     RecipientEmail: ccEmail,
                     RecipientName: ccEmail,
                     Subject: subject,
-                    PlainTextBody: emailBody), cancellationToken);
+                    HtmlBody: emailBody), cancellationToken);
 
                 recipientCount++;
             }

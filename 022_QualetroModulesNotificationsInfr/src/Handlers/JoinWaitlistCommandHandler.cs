@@ -97,6 +97,7 @@ public class JoinWaitlistCommandHandler
             Message: null,
             ActionUrl: confirmUrl,
             ActionText: "Confirm my spot",
+            ProjectName: null,
             CreatedAt: System.DateTime.UtcNow,
             BaseUrl: "https://app.example");
 

@@ -77,6 +77,7 @@ public class PaymentFailedNotificationHandler : INotificationHandler<Subscriptio
                     Message: "You have 7 days to update your payment method before your organization is downgraded to the Free plan.",
                     ActionUrl: baseUrl + "/settings/billing",
                     ActionText: "Update Payment Method",
+                    ProjectName: null,
                     UnsubscribeUrl: null,
                     CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,

@@ -73,6 +73,7 @@ public class SubscriptionDowngradedNotificationHandler : INotificationHandler<Su
                     Message: $"Your {notification.PreviousPlanTier} subscription has been canceled and your account has been downgraded to the Free plan.",
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "View Plans",
+                    ProjectName: null,
                     CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
                     RecipientTimeZone: admin.PreferredTimeZone

@@ -74,6 +74,7 @@ public class TrialExpiredNotificationHandler : INotificationHandler<TrialExpired
                     Message: $"Your {tierName} trial has ended and your organization has been moved to the Free plan.",
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "View Plans",
+                    ProjectName: null,
                     UnsubscribeUrl: null,
                     CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,

@@ -66,6 +66,7 @@ public class TrialExpiringNotificationHandler(
                     Message: message,
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "Subscribe Now",
+                    ProjectName: null,
                     CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
                     RecipientTimeZone: admin.PreferredTimeZone);

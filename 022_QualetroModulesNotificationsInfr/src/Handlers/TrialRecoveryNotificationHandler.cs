@@ -75,6 +75,7 @@ public class TrialRecoveryNotificationHandler : INotificationHandler<TrialRecove
                     Message: bodyText,
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "View Plans",
+                    ProjectName: null,
                     UnsubscribeUrl: null,
                     CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,

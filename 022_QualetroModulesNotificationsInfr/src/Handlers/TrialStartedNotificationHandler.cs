@@ -58,6 +58,7 @@ public class TrialStartedNotificationHandler(
                     Message: $"Your 14-day {tierName} trial is now active. You have full access until {expiresStr}.",
                     ActionUrl: $"{baseUrl}/settings/billing",
                     ActionText: "View Your Plan",
+                    ProjectName: null,
                     CreatedAt: DateTime.UtcNow,
                     BaseUrl: baseUrl,
                     RecipientTimeZone: admin.PreferredTimeZone);

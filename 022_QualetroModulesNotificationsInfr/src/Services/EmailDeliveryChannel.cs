@@ -304,7 +304,7 @@ public class EmailDeliveryChannel : IEmailDeliveryChannel
     /// Only these event kinds carry a project name. Any other kind, including team and
     /// documentation events, gives null to the template.
     /// </summary>
-    private static string? GetProjectName(LifecycleEvent evt) => evt switch
+    internal static string? GetProjectName(LifecycleEvent evt) => evt switch
     {
         TestingEvents.TestRunLifecycleEvent t => t.ProjectName,
         MonitoringEvents.MonitoringLifecycleEvent m => m.ProjectName,

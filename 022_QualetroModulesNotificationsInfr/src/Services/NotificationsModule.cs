@@ -75,11 +75,12 @@ public sealed class NotificationsModule : INotificationsModule
         var displayName = !string.IsNullOrWhiteSpace(recipientName) ? recipientName! : recipientEmail.Split('@')[0];
 
         var model = new EmailTemplateModel(
-            ProjectName: displayName,
+            UserName: displayName,
             Title: "Verify your email",
             Message: null,
             ActionUrl: verifyUrl,
             ActionText: "Verify email address",
+            ProjectName: null,
             CreatedAt: DateTime.UtcNow,
             BaseUrl: baseUrl);
 
@@ -142,11 +143,12 @@ public sealed class NotificationsModule : INotificationsModule
             : BuildVerifyEmailUrl(baseUrl, verificationToken);
 
         var model = new EmailTemplateModel(
-            ProjectName: displayName,
+            UserName: displayName,
             Title: "Welcome to Qualetro",
             Message: null,
             ActionUrl: verifyUrl,
             ActionText: verificationToken is null ? "Open Qualetro" : "Verify email address",
+            ProjectName: null,
             CreatedAt: DateTime.UtcNow,
             BaseUrl: baseUrl);
 
@@ -199,11 +201,12 @@ public sealed class NotificationsModule : INotificationsModule
         var displayName = recipientEmail.Split('@')[0];
 
         var model = new EmailTemplateModel(
-            ProjectName: displayName,
+            UserName: displayName,
             Title: $"You're invited to join {organizationName}",
             Message: $"{inviterName} invited you to join {organizationName} on Qualetro as {roleLabel}.",
             ActionUrl: acceptUrl,
             ActionText: "Accept invitation",
+            ProjectName: null,
             CreatedAt: DateTime.UtcNow,
             BaseUrl: baseUrl);
 

@@ -38,7 +38,7 @@ public class ImportOrgFixtureCommandHandler(
         // a public id from another organization reads as not found.
         var orgFixture = await _dbContext.Fixtures.FirstOrDefaultAsync(
             f => f.PublicId == request.OrgFixturePublicId
-                 && f.OwnerType == (int)FixtureOwnerType.Organization
+                 && f.OwnerType == FixtureOwnerType.Organization
                  && f.OwnerId == request.OrganizationId
                  && !f.IsDeleted,
             cancellationToken);

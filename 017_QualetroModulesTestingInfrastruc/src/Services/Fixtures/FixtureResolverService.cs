@@ -63,7 +63,7 @@ public sealed class FixtureResolverService : IFixtureResolverService
                   import => import.FixtureId,
                   fixture => fixture.Id,
                   (import, fixture) => new { import, fixture })
-            .Where(x => x.import.ProjectId == projectId && !x.fixture.IsDeleted && x.fixture.OwnerType == FixtureOwnerType.Collection)
+            .Where(x => x.import.ProjectId == projectId && !x.fixture.IsDeleted && x.fixture.OwnerType == FixtureOwnerType.Organization)
             .Select(x => new ImportedFixtureRow(x.import.Alias, x.fixture.Name, x.fixture.ContentJson))
             .ToListAsync(cancellationToken);
 

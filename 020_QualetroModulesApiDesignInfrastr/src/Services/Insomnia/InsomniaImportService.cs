@@ -87,24 +87,24 @@ public partial class InsomniaImportService : IInsomniaImportService
         ProcessChildren(rootId, folderName: null, childrenMap, export.Resources, endpoints, securitySchemes, warnings);
 
         return new OpenApiParseResult(
-            IsSuccess: true,
-            DetectedVersion: Domain.Enums.OpenApiVersion.Custom,
-            Format: Domain.Enums.SpecificationFormat.InsomniaExport,
+            Success: true,
+            Version: null,
+            DetectedFormat: Domain.Enums.SpecificationFormat.Insomnia,
             Title: title,
-            Version: "1.0.0",
+            SpecVersion: "1.0.0",
             Description: description,
-            Contact: null,
-            License: null,
-            TermsOfService: null,
+            ServerUrl: null,
+            ContactEmail: null,
+            LicenseIdentifier: null,
             Errors: Array.Empty<OpenApiError>(),
             Warnings: warnings,
             Endpoints: endpoints,
             Schemas: Array.Empty<ParsedSchema>(),
             ResponseComponents: Array.Empty<ParsedResponseComponent>(),
             ParameterComponents: Array.Empty<ParsedParameterComponent>(),
-            SecuritySchemes: securitySchemes,
-            RequestBodies: Array.Empty<ParsedRequestBodyComponent>(),
-            Tags: Array.Empty<ParsedTagDefinition>()
+            SecuritySchemeComponents: securitySchemes,
+            RequestBodyComponents: Array.Empty<ParsedRequestBodyComponent>(),
+            TagDefinitions: Array.Empty<ParsedTagDefinition>()
         );
     }
 
@@ -198,7 +198,7 @@ public partial class InsomniaImportService : IInsomniaImportService
                 Required: true,
                 Description: null,
                 SchemaType: "string", SchemaFormat: null, SchemaRef: null,
-                Example: null, DefaultValue: null, EnumValues: null, ComponentRef: null));
+                Example: null, DefaultValue: null, SchemaJson: null, ParameterComponentRef: null));
         }
 
         // Build query parameters from URL
@@ -210,7 +210,7 @@ public partial class InsomniaImportService : IInsomniaImportService
                 Required: false,
                 Description: value,
                 SchemaType: "string", SchemaFormat: null, SchemaRef: null,
-                Example: null, DefaultValue: null, EnumValues: null, ComponentRef: null));
+                Example: null, DefaultValue: null, SchemaJson: null, ParameterComponentRef: null));
         }
 
         // Add structured query params from resource
@@ -228,7 +228,7 @@ public partial class InsomniaImportService : IInsomniaImportService
                     Required: false,
                     Description: param.Description,
                     SchemaType: "string", SchemaFormat: null, SchemaRef: null,
-                    Example: null, DefaultValue: null, EnumValues: null, ComponentRef: null));
+                    Example: null, DefaultValue: null, SchemaJson: null, ParameterComponentRef: null));
             }
         }
 
@@ -245,7 +245,7 @@ public partial class InsomniaImportService : IInsomniaImportService
                     Required: false,
                     Description: header.Description,
                     SchemaType: "string", SchemaFormat: null, SchemaRef: null,
-                    Example: null, DefaultValue: null, EnumValues: null, ComponentRef: null));
+                    Example: null, DefaultValue: null, SchemaJson: null, ParameterComponentRef: null));
             }
         }
 
@@ -255,11 +255,11 @@ public partial class InsomniaImportService : IInsomniaImportService
         return new ParsedEndpoint(
             Path: path,
             Method: method,
-            Name: endpointName,
+            Summary: endpointName,
             Description: description,
             OperationId: null,
             Tags: tags,
-            Deprecated: false,
+            IsDeprecated: false,
             Parameters: parameters,
             RequestBody: requestBody,
             Responses: Array.Empty<ParsedResponse>()
@@ -413,8 +413,7 @@ public partial class InsomniaImportService : IInsomniaImportService
                 Required: true,
                 Description: null,
                 SchemaJson: schema,
-                SchemaRef: null,
-                Example: null
+                SchemaRef: null
             );
         }
 
@@ -427,8 +426,7 @@ public partial class InsomniaImportService : IInsomniaImportService
                 Required: true,
                 Description: null,
                 SchemaJson: null,
-                SchemaRef: null,
-                Example: null
+                SchemaRef: null
             );
         }
 
@@ -447,8 +445,7 @@ public partial class InsomniaImportService : IInsomniaImportService
                 Required: true,
                 Description: null,
                 SchemaJson: schema,
-                SchemaRef: null,
-                Example: null
+                SchemaRef: null
             );
         }
 
@@ -467,8 +464,7 @@ public partial class InsomniaImportService : IInsomniaImportService
                 Required: true,
                 Description: null,
                 SchemaJson: schema,
-                SchemaRef: null,
-                Example: null
+                SchemaRef: null
             );
         }
 
@@ -478,8 +474,7 @@ public partial class InsomniaImportService : IInsomniaImportService
             Required: true,
             Description: null,
             SchemaJson: null,
-            SchemaRef: null,
-            Example: null
+            SchemaRef: null
         );
     }
 
@@ -533,8 +528,8 @@ public partial class InsomniaImportService : IInsomniaImportService
     /// The error has an empty path because the failure applies to the whole document.
     /// </summary>
     private static OpenApiParseResult CreateFailure(string message) => new(
-        IsSuccess: false, DetectedVersion: null, Format: Domain.Enums.SpecificationFormat.InsomniaExport,
-        Title: null, Version: null, Description: null, Contact: null, License: null, TermsOfService: null,
+        Success: false, Version: null, DetectedFormat: Domain.Enums.SpecificationFormat.Insomnia,
+        Title: null, SpecVersion: null, Description: null, ServerUrl: null, ContactEmail: null, LicenseIdentifier: null,
         Errors: new[] { new OpenApiError("", message) },
         Warnings: Array.Empty<OpenApiWarning>()
     );
