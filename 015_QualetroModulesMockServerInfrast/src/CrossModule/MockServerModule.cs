@@ -47,7 +47,7 @@ public sealed class MockServerModule : IMockServerModule
                 (rule, server) => new { rule, server })
             .Where(x => !x.rule.IsDeleted && x.server.ProjectId == projectId
                         && (x.rule.FixtureName == fixtureName
-                            || (x.rule.ResponseBodyMode == ResponseBodyMode.Template
+                            || (x.rule.ResponseBodyMode == ResponseBodyMode.Dynamic
                                 && x.rule.ResponseBody != null
                                 && EF.Functions.Like(x.rule.ResponseBody, "%" + needle + "%"))))
             .Select(x => new { x.rule.PublicId, x.rule.Name, x.rule.PathPattern, x.rule.Method })

@@ -112,7 +112,7 @@ public class GetMockRulesQueryHandler : IQueryHandler<GetMockRulesQuery, MockRul
             // hand-edited, it uses Static or Template mode, and its spec version is live.
             var isSynced = r.SourceEndpointId is not null
                 && r.ResponseBodyUserModified == false
-                && r.ResponseBodyMode is Domain.Enums.ResponseBodyMode.Static or Domain.Enums.ResponseBodyMode.Template
+                && r.ResponseBodyMode is Domain.Enums.ResponseBodyMode.Static or Domain.Enums.ResponseBodyMode.Dynamic
                 && specVersionIsActive;
 
             // The row version goes out as Base64 for use as an optimistic concurrency token.

@@ -30,22 +30,22 @@ public class ErrorSimulator : IErrorSimulator
 
         switch (errorType)
         {
-            case ErrorSimulationType.Http500:
+            case ErrorSimulationType.ServerError500:
                 await WriteErrorResponseAsync(context, 500, "Internal Server Error", "Simulated server error");
                 return true;
 
-            case ErrorSimulationType.Http502:
+            case ErrorSimulationType.BadGateway502:
                 await WriteErrorResponseAsync(context, 502, "Bad Gateway", "Simulated bad gateway error");
                 return true;
 
-            case ErrorSimulationType.Http503:
+            case ErrorSimulationType.ServiceUnavailable503:
                 // The header is set before the body is written, because headers cannot change once
                 // the response has started.
                 context.Response.Headers.RetryAfter = "30";
                 await WriteErrorResponseAsync(context, 503, "Service Unavailable", "Simulated service unavailable");
                 return true;
 
-            case ErrorSimulationType.Http504:
+            case ErrorSimulationType.GatewayTimeout504:
                 await WriteErrorResponseAsync(context, 504, "Gateway Timeout", "Simulated gateway timeout");
                 return true;
 

@@ -1,3 +1,5 @@
+using Qualetro.Modules.MockServer.Domain.Models;
+
 namespace Qualetro.Modules.MockServer.Infrastructure.Services;
 
 /// <summary>

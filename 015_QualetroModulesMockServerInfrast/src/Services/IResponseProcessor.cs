@@ -1,5 +1,4 @@
 using Qualetro.Shared;
-using Qualetro.Modules.ApiDesign.Contracts.Facade;
 using Qualetro.Modules.MockServer.Contracts;
 using Qualetro.Modules.MockServer.Domain.Entities;
 using Qualetro.Modules.MockServer.Domain.Enums;
@@ -8,7 +7,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.Testing.Contracts;
 using Qualetro.Shared.Exceptions;
-using Qualetro.Shared.Services;
 
 namespace Qualetro.Modules.MockServer.Infrastructure.Services;
 

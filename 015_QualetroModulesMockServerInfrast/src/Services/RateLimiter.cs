@@ -56,9 +56,9 @@ public class RateLimiter : IRateLimiter
 
     private static TimeSpan GetWindowDuration(RateLimitWindow window) => window switch
     {
-        RateLimitWindow.Second => TimeSpan.FromSeconds(1),
-        RateLimitWindow.Minute => TimeSpan.FromMinutes(1),
-        RateLimitWindow.Hour => TimeSpan.FromHours(1),
+        RateLimitWindow.PerSecond => TimeSpan.FromSeconds(1),
+        RateLimitWindow.PerMinute => TimeSpan.FromMinutes(1),
+        RateLimitWindow.PerHour => TimeSpan.FromHours(1),
         _ => TimeSpan.FromMinutes(1)
     };
 

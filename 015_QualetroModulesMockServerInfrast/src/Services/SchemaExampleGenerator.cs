@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Qualetro.Modules.MockServer.Domain.Interfaces;
 using Qualetro.Modules.MockServer.Domain.Models;
 
 namespace Qualetro.Modules.MockServer.Infrastructure.Services;

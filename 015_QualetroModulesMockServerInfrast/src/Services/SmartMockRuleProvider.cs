@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.MockServer.Domain.Entities;
-using Qualetro.Modules.MockServer.Domain.Interfaces;
 using Qualetro.Modules.MockServer.Domain.Models;
 using Qualetro.Modules.MockServer.Infrastructure.Data;
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Qualetro.Modules.MockServer.Domain.Interfaces;
 
 namespace Qualetro.Modules.MockServer.Infrastructure.Services;
 

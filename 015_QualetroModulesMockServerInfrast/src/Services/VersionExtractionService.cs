@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Domain.ValueObjects;
-using Qualetro.Modules.MockServer.Application.Services;
 using Qualetro.Modules.MockServer.Contracts.Dtos;
 
 namespace Qualetro.Modules.MockServer.Infrastructure.Services;

@@ -8,6 +8,7 @@ using Qualetro.Modules.Identity.Contracts;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 

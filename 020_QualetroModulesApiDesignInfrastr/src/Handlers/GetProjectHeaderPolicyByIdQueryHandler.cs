@@ -6,6 +6,7 @@ using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 

@@ -6,6 +6,7 @@ using Qualetro.Modules.ApiDesign.Application.Services;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 /// <summary>
 /// Reorders an organization's own header policies; project and specification policies in the same

@@ -7,6 +7,7 @@ using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 /// <summary>
 /// Reorders header policies defined at project level for one project.

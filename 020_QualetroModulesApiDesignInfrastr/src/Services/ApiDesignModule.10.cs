@@ -12,7 +12,7 @@ public partial class ApiDesignModule
     /// its specification does not resolve for this organization; true means only that the delete
     /// command was sent.
     /// </summary>
-    public async Task<bool> ProcessPendingDeletionAsync(long schemaId, long organizationId, long userId, CancellationToken cancellationToken = default)
+    public async Task<bool> DeleteSchemaAsync(long schemaId, long organizationId, long userId, CancellationToken cancellationToken = default)
     {
         var resolved = await (from s in _dbContext.Schemas.AsNoTracking()
                               where s.Id == schemaId && !s.IsDeleted

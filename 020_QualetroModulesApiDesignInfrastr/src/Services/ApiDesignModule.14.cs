@@ -13,7 +13,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
     IApiDesignGovernance, IApiDesignAiContext, IApiDesignAuthoring
 {
     /// <summary>Counts non-deleted endpoints of non-deleted specifications, grouped by project id.</summary>
-    public async Task<IReadOnlyDictionary<long, int>> GetEndpointCountsByProjectIdsAsync(
+    public async Task<IReadOnlyDictionary<long, int>> GetEndpointCountsByProjectAsync(
         IEnumerable<long> projectIds,
         CancellationToken cancellationToken = default)
     {
@@ -92,7 +92,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
     {
         var row = await _dbContext.Endpoints.AsNoTracking()
             .Where(e => e.PublicId == endpointPublicId
-                && e.ApiSpecification.ProjectId == projectId
+                && _dbContext.ApiSpecifications.Any(s => s.Id == e.ApiSpecificationId && s.ProjectId == projectId)
                 && !e.IsDeleted)
             .Select(e => new { e.Id })
             .FirstOrDefaultAsync(cancellationToken);

@@ -6,7 +6,7 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 
 public partial class ApiDesignModule : IApiDesignModule
 {
-    public async Task<IReadOnlyList<EndpointPathDto>> ListAllEndpointsForProjectAsync(
+    public async Task<IReadOnlyList<EndpointPathDto>> GetEndpointPathsForProjectAsync(
         long projectId, CancellationToken cancellationToken = default)
     {
         var rows = await _dbContext.Endpoints.AsNoTracking()

@@ -34,7 +34,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
     /// Public; a spec whose only published versions have another target is left out. Ids with no
     /// matching version are simply absent, and duplicates in specIds do not matter.
     /// </summary>
-    public async Task<IReadOnlySet<long>> GetSpecIdsWithPublishedVersionAsync(
+    public async Task<IReadOnlySet<long>> GetPubliclyPublishedSpecIdsAsync(
         IReadOnlyCollection<long> specIds,
         CancellationToken cancellationToken = default)
     {

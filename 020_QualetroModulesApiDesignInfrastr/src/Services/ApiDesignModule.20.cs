@@ -94,7 +94,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
     /// Returns null when the public id is unknown, the schema or its specification is deleted, or
     /// the specification belongs to another project.
     /// </summary>
-    public async Task<long?> GetSchemaIdByPublicIdAsync(Guid schemaPublicId, long projectId, CancellationToken cancellationToken = default)
+    public async Task<long?> GetSchemaIdInProjectAsync(Guid schemaPublicId, long projectId, CancellationToken cancellationToken = default)
     {
         // Schema doesn't carry ProjectId directly — join through ApiSpecification.
         return await _dbContext.Schemas

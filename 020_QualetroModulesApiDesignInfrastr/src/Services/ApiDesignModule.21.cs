@@ -18,13 +18,13 @@ public partial class ApiDesignModule : IApiDesignModule
             .Where(s => s.Id == schemaId && !s.IsDeleted)
             .Select(s => new SchemaSnapshotDto(s.Id, s.PublicId, s.Name, s.JsonSchema))
             .FirstOrDefaultAsync(cancellationToken);
-    private async Task<SchemaSnapshotDto?> GetSchemaByPublicIdInternal(Guid schemaPublicId, CancellationToken cancellationToken)
+    public async Task<SchemaSnapshotDto?> GetSchemaSnapshotByPublicIdAsync(Guid schemaPublicId, CancellationToken cancellationToken)
         => await _dbContext.Schemas
             .AsNoTracking()
             .Where(s => s.PublicId == schemaPublicId && !s.IsDeleted)
             .Select(s => new SchemaSnapshotDto(s.Id, s.PublicId, s.Name, s.JsonSchema))
             .FirstOrDefaultAsync(cancellationToken);
-    private async Task<SchemaSnapshotDto?> GetSchemaInSpecSafeByPublicIdInternal(
+    public async Task<SchemaSnapshotDto?> GetSchemaSnapshotInProjectAsync(
         Guid schemaPublicId,
         long projectId,
         CancellationToken cancellationToken)

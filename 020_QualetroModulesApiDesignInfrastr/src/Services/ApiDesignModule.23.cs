@@ -26,7 +26,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         })
       .ToDictionaryAsync(x => x.EndpointId, x => x.Info, cancellationToken);
   }
-  public async Task<IReadOnlyDictionary<long, SpecProjectMappingDto>> GetSpecsProjectMappingsAsync(
+  public async Task<IReadOnlyDictionary<long, SpecProjectMappingDto>> GetSpecProjectMappingAsync(
     long organizationId,
     CancellationToken cancellationToken = default)
   {

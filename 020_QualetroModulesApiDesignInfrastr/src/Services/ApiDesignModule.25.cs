@@ -21,7 +21,7 @@ public partial class ApiDesignModule : IApiDesignModule
 {
     // ── IApiDesignLookup ──────────────────────────────────────────
 
-    public async Task<IReadOnlyList<SpecBasePathDto>> GetBasePathsAsync(long organizationId, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<SpecBasePathDto>> GetSpecsWithBasePathAsync(long organizationId, CancellationToken cancellationToken = default)
     {
         // Specs are scoped to the organization through its non-deleted projects; specs in a
         // deleted project are left out even if the spec itself is not deleted.

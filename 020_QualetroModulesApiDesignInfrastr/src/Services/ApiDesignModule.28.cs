@@ -12,9 +12,9 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
     /// Updates a schema via UpdateSchemaCommand; returns false when the schema is missing or
     /// soft-deleted, or its parent spec does not resolve for this organization.
     /// </summary>
-    public async Task<bool> TryUpdateSchemaAsync(
-        long schemaId, long organizationId,
-        string? name, string? schemaType, string? description, long userId,
+    public async Task<bool> UpdateSchemaAsync(
+        long schemaId,
+        string? name, string? schemaType, string? description, long organizationId, long userId,
         CancellationToken cancellationToken = default)
     {
         // Reads the current values untracked so that omitted fields can be carried over unchanged

@@ -23,64 +23,34 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiDesignSpecMetadata, IApiDesignContracts,
     IApiDesignGovernance, IApiDesignAiContext, IApiDesignAuthoring
 {
-    public async Task<SchemaSnapshotDto?> GetSchemaSnapshotByPublicIdAsync(
-        Guid schemaPublicId,
-        CancellationToken cancellationToken = default)
-    {
-        var schema = await _dbContext.Schemas.AsNoTracking()
-            .FirstOrDefaultAsync(s => s.PublicId == schemaPublicId && !s.IsDeleted, cancellationToken);
-
-        return schema is null
-            ? null
-            : new SchemaSnapshotDto(schema.Id, schema.PublicId, schema.Name, schema.SpecVersionId,
-                schema.JsonSchema, TryParseType(schema.JsonSchema));
-    }
-
-    public async Task<SchemaSnapshotDto?> GetSchemaSnapshotInProjectAsync(
-        Guid schemaPublicId,
-        long projectId,
-        CancellationToken cancellationToken = default)
-    {
-        var schema = await _dbContext.Schemas.AsNoTracking()
-            .FirstOrDefaultAsync(s => s.PublicId == schemaPublicId
-                                      && s.OwnerProjectId == projectId
-                                      && !s.IsDeleted,
-                cancellationToken);
-
-        return schema is null
-            ? null
-            : new SchemaSnapshotDto(schema.Id, schema.PublicId, schema.Name, schema.SpecVersionId,
-                schema.JsonSchema, TryParseType(schema.JsonSchema));
-    }
-
     public async Task<IReadOnlyList<Qualetro.Shared.Modules.FixtureConsumerDto>>
         FindFixtureExampleConsumersAsync(
             long projectId,
             string fixtureName,
             CancellationToken cancellationToken = default)
     {
-        // Endpoints store their per-status example payloads as JSON strings on
-        // the row (see Endpoint.ExampleResponse). The fixture editor's "Used
-        // by N examples" purpose returns the set of distinct endpoints whose
-        // ExampleResponse string carries a "body:fixture.<name>.<field>" ref
-        // (or the generic markdown `fixture.<name>.<field>` form). We walk the
-        // endpoints in the project once and substring-match — the working set
-        // is bounded by the project's endpoint count, which is small.
+        // Endpoints store their per-status example payloads on their responses
+        // (EndpointResponse.Example, or the fixture binding ExampleFixtureName).
+        // The fixture editor's "Used by N examples" purpose returns the set of
+        // distinct endpoints whose response example is bound to the fixture or
+        // carries a "fixture.<name>.<field>" ref. We walk the endpoints in the
+        // project once and substring-match — the working set is bounded by the
+        // project's endpoint count, which is small.
         var refNeedle = $"fixture.{fixtureName}.";
 
         var endpoints = await _dbContext.Endpoints.AsNoTracking()
-            .Where(e => e.OwnerProjectId == projectId
+            .Where(e => _dbContext.ApiSpecifications.Any(s => s.Id == e.ApiSpecificationId && s.ProjectId == projectId)
                         && !e.IsDeleted
-                        && e.ExampleResponse != null
-                        && e.ExampleResponse.Contains(refNeedle))
+                        && e.Responses.Any(r => !r.IsDeleted
+                            && (r.ExampleFixtureName == fixtureName
+                                || (r.Example != null && r.Example.Contains(refNeedle)))))
             .Select(e => new
             {
                 e.Id,
                 e.PublicId,
                 e.Method,
                 e.Path,
-                e.Summary,
-                e.ExampleResponse
+                e.Summary
             })
             .ToListAsync(cancellationToken);
 
@@ -89,12 +59,11 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
 
         return endpoints
             .Select(e => new Qualetro.Shared.Modules.FixtureConsumerDto(
-                Kind: Qualetro.Shared.Enums.FixtureConsumerKind.Example,
                 ConsumerType: "Endpoint",
                 ConsumerPublicId: e.PublicId,
-                ConsumerId: e.Id,
                 ConsumerName: string.IsNullOrWhiteSpace(e.Summary) ? e.Path : e.Summary!,
-                ConsumerHref: $"/api-designs/endpoints/{e.Id}"))
+                ModuleLabel: "Endpoint Example",
+                ContextPath: $"{e.Method.ToString().ToUpperInvariant()} {e.Path}"))
             .ToList();
     }
 
@@ -102,173 +71,39 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         long projectId,
         CancellationToken cancellationToken = default)
     {
-        // Walk every non-deleted, non-null `SchemaRefs` blob on the project's
-        // endpoints, deserialize once, and project the rows whose link points
-        // outside the project. Tiny surface — endpoint counts are bounded.
+        // Walk every non-deleted, non-null schema blob on the project's endpoints
+        // (request body and responses) and project the "$ref"s that point outside
+        // the spec (see ExtractCrossProjectRefs). Tiny surface — endpoint counts
+        // are bounded.
         var rows = await _dbContext.Endpoints.AsNoTracking()
-            .Where(e => e.OwnerProjectId == projectId
-                        && !e.IsDeleted
-                        && e.SchemaRefs != null)
+            .Where(e => _dbContext.ApiSpecifications.Any(s => s.Id == e.ApiSpecificationId && s.ProjectId == projectId) && !e.IsDeleted)
             .Select(e => new
             {
                 e.Id,
-                ProjectPublicId = _dbContext.Projects
-                    .Where(p => p.Id == e.OwnerProjectId)
-                    .Select(p => (Guid?)p.PublicId)
-                    .FirstOrDefault(),
-                OwnerOrgPublicId = _dbContext.Projects
-                    .Where(p => p.Id == e.OwnerProjectId)
-                    .Select(p => (string?)p.OrganizationPublicId)
-                    .FirstOrDefault(),
-                OwnerOrgName = _dbContext.Projects
-                    .Where(p => p.Id == e.OwnerProjectId)
-                    .SelectMany(p => _dbContext.Organizations
-                        .Where(o => o.PublicId == p.OrganizationPublicId)
-                        .Select(o => (string?)o.Name))
-                    .FirstOrDefault(),
-                ProjectName = _dbContext.Projects
-                    .Where(p => p.Id == e.OwnerProjectId)
-                    .Select(p => (string?)p.Name)
-                    .FirstOrDefault(),
-                e.SchemaRefs
+                e.ApiSpecificationId,
+                RequestBodySchema = e.RequestBody != null && !e.RequestBody.IsDeleted ? e.RequestBody.SchemaJson : null,
+                Responses = e.Responses
+                    .Where(r => !r.IsDeleted && r.SchemaJson != null)
+                    .Select(r => new { r.StatusCode, r.SchemaJson })
+                    .ToList()
             })
             .ToListAsync(cancellationToken);
 
         if (rows.Count == 0) return [];
 
-        // Resolve target schema names for every link in one shot — small N.
-        var targetIds = new HashSet<Guid>();
-        foreach (var row in rows)
-        {
-            var links = Qualetro.Modules.ApiDesign.Application.Common.EndpointSchemaRefCodec.Decode(row.SchemaRefs);
-            foreach (var r in links)
-            {
-                if (row.ProjectPublicId is { } owned &&
-                    string.Equals(r.ProjectPublicId, owned.ToString(), StringComparison.OrdinalIgnoreCase))
-                    continue;
-                targetIds.Add(r.SchemaPublicId);
-            }
-        }
-
-        var schemaNames = await _dbContext.Schemas.AsNoTracking()
-            .Where(s => targetIds.Contains(s.PublicId) && !s.IsDeleted)
-            .Select(s => new { s.PublicId, s.Name })
-            .ToDictionaryAsync(s => s.PublicId, s => s.Name, cancellationToken);
-
         var results = new List<CrossProjectSchemaRefDto>();
         foreach (var row in rows)
         {
-            var links = Qualetro.Modules.ApiDesign.Application.Common.EndpointSchemaRefCodec.Decode(row.SchemaRefs);
-            foreach (var r in links)
+            foreach (var refUri in ExtractCrossProjectRefs(row.RequestBodySchema))
+                results.Add(new CrossProjectSchemaRefDto(row.Id, row.ApiSpecificationId, projectId, refUri, "requestBody"));
+
+            foreach (var response in row.Responses)
             {
-                if (row.ProjectPublicId is { } owned &&
-                    string.Equals(r.ProjectPublicId, owned.ToString(), StringComparison.OrdinalIgnoreCase))
-                    continue;
-
-                schemaNames.TryGetValue(r.SchemaPublicId, out var targetName);
-
-                results.Add(new CrossProjectSchemaRefDto(
-                    SourceEndpointId: row.Id,
-                    TargetSchemaPublicId: r.SchemaPublicId,
-                    TargetSchemaName: targetName ?? r.SchemaPublicId.ToString(),
-                    TargetProjectPublicId: Guid.TryParse(r.ProjectPublicId, out var pid) ? pid : default,
-                    TargetProjectName: r.ProjectName ?? string.Empty,
-                    TargetOrganizationPublicId: Guid.TryParse(r.OrganizationPublicId, out var oid) ? oid : default,
-                    TargetOrganizationName: r.OrganizationName ?? string.Empty));
+                foreach (var refUri in ExtractCrossProjectRefs(response.SchemaJson))
+                    results.Add(new CrossProjectSchemaRefDto(row.Id, row.ApiSpecificationId, projectId, refUri, $"responses.{response.StatusCode}"));
             }
         }
         return results;
-    }
-
-    public async Task<IReadOnlyDictionary<long, int>> GetEndpointCountsByProjectAsync(
-        IEnumerable<long> projectIds,
-        CancellationToken cancellationToken = default)
-    {
-        var ids = projectIds as ICollection<long> ?? projectIds.ToList();
-        if (ids.Count == 0) return new Dictionary<long, int>();
-
-        var counts = await _dbContext.Endpoints.AsNoTracking()
-            .Where(e => ids.Contains(e.OwnerProjectId) && !e.IsDeleted)
-            .GroupBy(e => e.OwnerProjectId)
-            .Select(g => new { ProjectId = g.Key, Count = g.Count() })
-            .ToListAsync(cancellationToken);
-
-        var dict = counts.ToDictionary(c => c.ProjectId, c => c.Count);
-        foreach (var id in ids)
-            dict.TryAdd(id, 0);
-        return dict;
-    }
-
-    public async Task<IReadOnlyList<EndpointPathDto>> GetEndpointPathsForProjectAsync(
-        long projectId,
-        CancellationToken cancellationToken = default)
-    {
-        var projects = _dbContext.Projects;
-        var versions = _dbContext.SpecVersions;
-        var specs = _dbContext.ApiSpecifications;
-
-        // Project the joined view once; cross-context FKs are by value.
-        // We materialise only the columns the API Center catalogue needs.
-        var flat = await
-            (from e in _dbContext.Endpoints.AsNoTracking()
-             where e.OwnerProjectId == projectId && !e.IsDeleted
-             join p in projects.AsNoTracking() on e.OwnerProjectId equals p.Id
-             join v in versions.AsNoTracking() on e.SpecVersionId equals v.Id
-             join s in specs.AsNoTracking() on v.ApiSpecificationId equals s.Id
-             select new
-             {
-                 e.PublicId,
-                 ProjectPublicId = p.PublicId,
-                 ProjectName = p.Name,
-                 ProjectOrgUuid = p.OrganizationPublicId,
-                 OrgName = _dbContext.Organizations
-                     .Where(o => o.PublicId == p.OrganizationPublicId)
-                     .Select(o => o.Name)
-                     .FirstOrDefault(),
-                 e.Method,
-                 e.Path,
-                 e.Summary,
-                 SpecPublicId = s.PublicId,
-                 SpecName = s.Name,
-                 VersionLabel = v.VersionLabel,
-                 v.IsCurrent,
-                 v.Id,
-                 SpecBasePath = s.BasePath,
-             })
-            .ToListAsync(cancellationToken);
-
-        // Server URLs are stored on the spec version (see ApiSpecificationPublicDtos
-        // mapping). Batch fetch all spec version ids so the per-row composition is
-        // an O(1) dictionary lookup.
-        var versionIds = flat.Select(f => f.Id).Distinct().ToList();
-        var servers = await _dbContext.SpecVersions.AsNoTracking()
-            .Where(v => versionIds.Contains(v.Id))
-            .Select(v => new { v.Id, v.ServerUrls })
-            .ToDictionaryAsync(v => v.Id, v => v.ServerUrls, cancellationToken);
-
-        return flat.ConvertAll(f =>
-        {
-            var firstServer = servers.GetValueOrDefault(f.Id)?.FirstOrDefault();
-            var combinedPath = CombineBasePath(firstServer ?? f.SpecBasePath, f.Path);
-
-            return new EndpointPathDto(
-                EndpointPublicId: f.PublicId,
-                ProjectPublicId: f.ProjectPublicId,
-                ProjectName: f.ProjectName,
-                OrganizationPublicId: Guid.TryParse(f.ProjectOrgUuid, out var parsedOrg)
-                    ? parsedOrg
-                    : default,
-                OrganizationName: f.OrgName,
-                Method: f.Method,
-                Path: f.Path,
-                Summary: f.Summary,
-                SpecPublicId: f.SpecPublicId,
-                SpecName: f.SpecName,
-                VersionLabel: f.VersionLabel,
-                IsCurrent: f.IsCurrent,
-                DeepLinkUrl: $"/api-designs/specs/{f.SpecPublicId}/version/{f.VersionLabel}/playground?path={Uri.EscapeDataString(f.Path)}",
-                CombinedPath: combinedPath);
-        });
     }
 
     private static string CombineBasePath(string? basePath, string path)
@@ -325,8 +160,8 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
     /// </summary>
     public async Task<bool> UpdateEndpointAsync(
         long endpointId,
-        string method,
-        string path,
+        string? method,
+        string? path,
         string? summary,
         string? description,
         long organizationId,
@@ -341,24 +176,41 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
             return false;
         }
 
-        if (!Enum.TryParse<HttpMethodType>(method, ignoreCase: true, out var parsedMethod))
+        var parsedMethod = endpoint.Method;
+        if (method is not null && !Enum.TryParse(method, ignoreCase: true, out parsedMethod))
         {
             return false;
         }
 
+        var parents = await ResolveSpecParentsAsync(
+            endpoint.ApiSpecificationId, endpoint.SpecVersionId, organizationId, cancellationToken);
+        if (parents is null)
+        {
+            return false;
+        }
+
+        // Fields the caller leaves out keep their stored values; the stored RowVersion travels
+        // with the command.
+        string[] tags = string.IsNullOrWhiteSpace(endpoint.Tags)
+            ? []
+            : JsonSerializer.Deserialize<string[]>(endpoint.Tags) ?? [];
+
         await _mediator.Send(new UpdateEndpointCommand(
             OrganizationId: organizationId,
-            EndpointId: endpoint.PublicId,
-            PerformedByUserId: userId,
+            ProjectPublicId: parents.Value.ProjectPublicId,
+            SpecPublicId: parents.Value.SpecPublicId,
+            VersionPublicId: parents.Value.SpecVersionPublicId,
+            EndpointPublicId: endpoint.PublicId,
+            Path: path ?? endpoint.Path,
             Method: parsedMethod,
-            Path: path,
-            Summary: summary,
-            Description: description));
-
-        var specVersionPublicId = await _dbContext.SpecVersions
-            .Where(v => v.Id == endpoint.SpecVersionId)
-            .Select(v => v.PublicId)
-            .FirstOrDefaultAsync(cancellationToken);
+            Summary: summary ?? endpoint.Summary ?? string.Empty,
+            Description: description ?? endpoint.Description ?? string.Empty,
+            OperationId: endpoint.OperationId ?? string.Empty,
+            Tags: tags,
+            IsDeprecated: endpoint.IsDeprecated,
+            ModifierUserId: userId,
+            ExpectedRowVersion: endpoint.RowVersion,
+            InternalNotes: endpoint.InternalNotes), cancellationToken);
 
         return true;
     }
@@ -384,7 +236,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
             return null;
         }
 
-        var resolved = await ResolveSpecCreateTargetAsync(specPublicId, organizationId, cancellationToken);
+        var resolved = await ResolveSpecificationProjectAsync(specPublicId, organizationId, cancellationToken);
         if (resolved is null)
             return null;
 
@@ -396,10 +248,10 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
             VersionPublicId: specVersionPublicId,
             Path: path,
             Method: parsedMethod,
-            Summary: summary,
-            Description: description,
-            Tags: null,
-            PerformedByUserId: userId);
+            Summary: summary ?? string.Empty,
+            Description: description ?? string.Empty,
+            OperationId: string.Empty,
+            CreatorUserId: userId);
 
         var detail = await _mediator.Send(command, cancellationToken);
         return detail.Id;
@@ -419,7 +271,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         long userId,
         CancellationToken cancellationToken = default)
     {
-        var resolved = await ResolveSpecCreateTargetAsync(specPublicId, organizationId, cancellationToken);
+        var resolved = await ResolveSpecificationProjectAsync(specPublicId, organizationId, cancellationToken);
         if (resolved is null)
             return null;
 
@@ -428,101 +280,14 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
             OrganizationId: organizationId,
             ProjectPublicId: projectPublicId,
             SpecPublicId: specPublicId,
-            SpecVersionPublicId: specVersionPublicId,
+            VersionPublicId: specVersionPublicId,
             Name: name,
-            JsonSchema: jsonSchema,
+            JsonSchema: jsonSchema ?? "{}",
             Description: description,
-            PerformedByUserId: userId);
+            CreatorUserId: userId);
 
         var detail = await _mediator.Send(command, cancellationToken);
         return detail.Id;
-    }
-
-    private async Task<(Guid ProjectPublicId, Guid SpecVersionPublicId)?> ResolveSpecCreateTargetAsync(
-        Guid specPublicId,
-        long organizationId,
-        CancellationToken cancellationToken)
-    {
-        var specId = await _dbContext.ApiSpecifications.AsNoTracking()
-            .Where(s => s.PublicId == specPublicId && !s.IsDeleted)
-            .Select(s => (long?)s.Id)
-            .FirstOrDefaultAsync(cancellationToken);
-        if (specId is null) return null;
-
-        var currentVersionId = await _dbContext.SpecVersions.AsNoTracking()
-            .Where(v => v.ApiSpecificationId == specId.Value && !v.IsDeleted)
-            .OrderByDescending(v => v.CreatedDate)
-            .Select(v => v.Id)
-            .FirstOrDefaultAsync(cancellationToken);
-        if (currentVersionId == 0) return null;
-
-        var parents = await ResolveSpecParentsAsync(specId.Value, currentVersionId, organizationId, cancellationToken);
-        if (parents is null) return null;
-
-        return (parents.Value.Item1, parents.Value.Item3);
-    }
-
-    /// <summary>
-    /// Updates a schema's Name / Description / SchemaType (the last by
-    /// replacing the <c>type</c> key on the entity's JSON payload). Returns
-    /// false for unknown id or invalid SchemaType values.
-    /// </summary>
-    public async Task<bool> UpdateSchemaAsync(
-        long schemaId,
-        string? name,
-        string? schemaType,
-        string? description,
-        long organizationId,
-        long userId,
-        CancellationToken cancellationToken = default)
-    {
-        var schema = await _dbContext.Schemas
-            .FirstOrDefaultAsync(s => s.Id == schemaId && !s.IsDeleted, cancellationToken);
-
-        if (schema is null)
-        {
-            return false;
-        }
-
-        if (!string.IsNullOrWhiteSpace(schemaType) &&
-            !Enum.TryParse<SchemaType>(schemaType, ignoreCase: true, out _))
-        {
-            return false;
-        }
-
-        var newJsonSchema = ApplySchemaType(schema.JsonSchema, schemaType);
-
-        await _mediator.Send(new UpdateSchemaCommand(
-            OrganizationId: organizationId,
-            SchemaId: schema.PublicId,
-            PerformedByUserId: userId,
-            Name: name,
-            Description: description,
-            JsonSchema: newJsonSchema));
-
-        var specVersionPublicId = await _dbContext.SpecVersions
-            .Where(v => v.Id == schema.SpecVersionId)
-            .Select(v => v.PublicId)
-            .FirstOrDefaultAsync(cancellationToken);
-
-        return true;
-    }
-
-    public async Task<bool> DeleteSchemaAsync(
-        long schemaId,
-        long organizationId,
-        long userId,
-        CancellationToken cancellationToken = default)
-    {
-        var sch = await _dbContext.Schemas
-            .FirstOrDefaultAsync(s => s.Id == schemaId, cancellationToken);
-        if (sch is null) return false;
-
-        var result = await _mediator.Send(
-            new DeleteSchemaCommand(organizationId, sch.PublicId, userId),
-            cancellationToken);
-
-        return result.IsSuccess;
     }
 
     private static string ApplySchemaType(string currentJsonSchema, string? schemaType)

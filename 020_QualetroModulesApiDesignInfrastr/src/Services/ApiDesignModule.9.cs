@@ -11,9 +11,9 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 
 public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiDesignSpecMetadata, IApiDesignContracts, IApiDesignGovernance, IApiDesignAiContext, IApiDesignAuthoring
 {
-    public async Task<CreatedSpecFromAiDto> CreateSpecFromAiAsync(
-        Guid projectPublicId,
+    public async Task<CreatedSpecFromAiDto> CreateSpecFromGeneratedContentAsync(
         long organizationId,
+        Guid projectPublicId,
         long userId,
         string generatedSpecJson,
         CancellationToken cancellationToken = default)

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.Projects.Domain.Entities;
 using Qualetro.Shared.Abstractions;
 
@@ -59,7 +60,7 @@ public partial class ApiDesignModule : IApiDesignModule
         var versionPublicId = await _dbContext.SpecVersions
             .AsNoTracking()
             .Where(v => v.ApiSpecificationId == spec.Id && !v.IsDeleted
-                && (v.Status == SpecLifecycleStatus.Draft || v.Status == SpecLifecycleStatus.Published))
+                && (v.Status == VersionStatus.Draft || v.Status == VersionStatus.Published))
             .OrderByDescending(v => v.CreatedAt)
             .Select(v => v.PublicId)
             .FirstOrDefaultAsync(cancellationToken);
@@ -83,10 +84,10 @@ public partial class ApiDesignModule : IApiDesignModule
     /// id is given, the spec doesn't exist or is soft-deleted, the project no
     /// longer resolves for this organization, or the version doesn't exist.
     /// </summary>
-    public async Task<(Guid SpecPublicId, Guid ProjectPublicId, Guid SpecVersionPublicId)?> ResolveSpecVersionAsync(
+    public async Task<(Guid SpecPublicId, Guid ProjectPublicId, Guid SpecVersionPublicId)?> ResolveSpecParentsAsync(
         long apiSpecificationId,
+        long? specVersionId,
         long organizationId,
-        long? specVersionId = null,
         CancellationToken cancellationToken = default)
     {
         // A missing version id ends the lookup before any query runs, so callers without a version

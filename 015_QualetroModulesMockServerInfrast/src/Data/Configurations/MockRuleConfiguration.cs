@@ -61,7 +61,7 @@ public class MockRuleConfiguration : IEntityTypeConfiguration<MockRule>
             .HasDefaultValue(false);
 
         builder.Property(r => r.ResponseBodyMode)
-            .HasDefaultValue(ResponseBodyMode.Manual);
+            .HasDefaultValue(ResponseBodyMode.Static);
 
         builder.Property(r => r.FixtureName)
             .HasMaxLength(200);

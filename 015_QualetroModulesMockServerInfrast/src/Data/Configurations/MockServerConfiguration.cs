@@ -40,7 +40,7 @@ public class MockServerConfiguration : IEntityTypeConfiguration<MockServer.Domai
         builder.Property(m => m.DefaultTimeFormat)
             .IsRequired()
             .HasConversion<string>()
-            .HasDefaultValue(TimeFormat.Utc);
+            .HasDefaultValue(TimeFormat.Iso8601);
 
         builder.Property(m => m.DefaultTimeZone)
             .IsRequired()
@@ -50,7 +50,7 @@ public class MockServerConfiguration : IEntityTypeConfiguration<MockServer.Domai
         builder.Property(m => m.DefaultMockType)
             .IsRequired()
             .HasConversion<string>()
-            .HasDefaultValue(DefaultMockType.ExampleBased);
+            .HasDefaultValue(DefaultMockType.SmartMockFirst);
 
         builder.Property(m => m.BuiltInMatchingEnabled)
             .IsRequired()

@@ -32,7 +32,7 @@ public class OrgMockServerDefaultsConfiguration : IEntityTypeConfiguration<OrgMo
         builder.Property(o => o.DefaultTimeFormat)
             .IsRequired()
             .HasConversion<string>()
-            .HasDefaultValue(TimeFormat.Iso);
+            .HasDefaultValue(TimeFormat.Iso8601);
 
         builder.Property(o => o.DefaultTimeZone)
             .IsRequired()
@@ -42,7 +42,7 @@ public class OrgMockServerDefaultsConfiguration : IEntityTypeConfiguration<OrgMo
         builder.Property(o => o.DefaultMockType)
             .IsRequired()
             .HasConversion<string>()
-            .HasDefaultValue(DefaultMockType.Raw);
+            .HasDefaultValue(DefaultMockType.SmartMockFirst);
 
         // Built-in matching is on unless an organization turns it off.
         builder.Property(o => o.BuiltInMatchingEnabled)

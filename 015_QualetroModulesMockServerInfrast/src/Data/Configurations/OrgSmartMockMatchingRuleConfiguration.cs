@@ -32,7 +32,7 @@ public class OrgSmartMockMatchingRuleConfiguration : IEntityTypeConfiguration<Or
             .HasDefaultValue(MatchingDataType.String);
 
         builder.Property(r => r.ConditionType)
-            .HasDefaultValue(MatchingConditionType.Like);
+            .HasDefaultValue(MatchingConditionType.Wildcard);
 
         builder.Property(r => r.IsEnabled)
             .HasDefaultValue(true);

@@ -29,7 +29,7 @@ public class SmartMockMatchingRuleConfiguration : IEntityTypeConfiguration<Smart
             .HasDefaultValue(MatchingDataType.String);
 
         builder.Property(r => r.ConditionType)
-            .HasDefaultValue(MatchingConditionType.Like);
+            .HasDefaultValue(MatchingConditionType.Wildcard);
 
         // Rows count as custom unless IsBuiltIn is set explicitly.
         builder.Property(r => r.IsBuiltIn)
