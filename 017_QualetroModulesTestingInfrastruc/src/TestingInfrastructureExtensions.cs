@@ -50,6 +50,7 @@ public static class TestingInfrastructureExtensions
         services.AddScoped<ITestRequestPreparationService, TestRequestPreparationService>();
         services.AddScoped<IVariableSubstitutionService, VariableSubstitutionService>();
         services.AddScoped<IScriptExecutionService, ScriptExecutionService>();
+        services.AddScoped<IAssertionEvaluationService, AssertionEvaluationService>();
         services.AddScoped<IResponseExtractionService, ResponseExtractionService>();
         services.AddScoped<IScenarioConditionEvaluator, ScenarioConditionEvaluator>();
         services.AddScoped<ITestRequestBodyGenerator, TestRequestBodyGenerator>();

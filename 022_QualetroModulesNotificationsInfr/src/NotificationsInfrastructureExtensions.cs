@@ -87,6 +87,8 @@ public static class NotificationsInfrastructureExtensions
         // inside a scope per run.
         services.AddScoped<NotificationsRetentionJob>();
         services.AddHostedService<NotificationsRetentionScheduler>();
+        // The dispatcher throttles security scan summaries through the in-process memory cache.
+        services.AddMemoryCache();
         services.AddScoped<EventDispatcherService>();
         services.AddScoped<EventFanOutJob>();
         services.AddScoped<IUnsubscribeTokenService, UnsubscribeTokenService>();
@@ -106,6 +108,8 @@ public static class NotificationsInfrastructureExtensions
         // This validator, together with ValidateOnStart, makes invalid SlackOAuth settings fail at
         // host start rather than at the first OAuth call.
         services.AddSingleton<IValidateOptions<SlackOAuthOptions>, SlackOAuthOptionsValidator>();
+        // SlackOAuthService protects the OAuth state with the data-protection key ring.
+        services.AddDataProtection();
         services.AddScoped<ISlackOAuthService, SlackOAuthService>();
         services.AddHttpClient("SlackOAuth", client =>
         {

@@ -54,13 +54,13 @@ public class PreviewSmartMockQueryHandler : IQueryHandler<PreviewSmartMockQuery,
         var context = new RequestContext(
             Method: "GET",
             Path: "/preview",
-            QueryParams: new Dictionary<string, string>(),
+            QueryParameters: new Dictionary<string, string>(),
             Headers: new Dictionary<string, string>(),
-            PathParams: new Dictionary<string, string>(),
-            Body: null,
+            PathParameters: new Dictionary<string, string>(),
+            Body: string.Empty,
             FakerLocale: mockServer.GetEffectiveFakerLocale(orgDefaults),
-            DefaultTimeFormat: mockServer.GetEffectiveDefaultTimeFormat(orgDefaults),
-            DefaultTimeZone: mockServer.GetEffectiveDefaultTimeZone(orgDefaults));
+            TimeFormat: mockServer.GetEffectiveDefaultTimeFormat(orgDefaults),
+            TimeZone: mockServer.GetEffectiveDefaultTimeZone(orgDefaults));
 
         // No data is written; both reads are no-tracking.
         var processed = _responseProcessor.ProcessTemplate(request.ResponseBody, context);

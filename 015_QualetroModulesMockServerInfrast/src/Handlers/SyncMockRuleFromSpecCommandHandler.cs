@@ -94,7 +94,7 @@ public class SyncMockRuleFromSpecCommandHandler : ICommandHandler<SyncMockRuleFr
         if (generatedBody is not null)
         {
             rule.UpdateDynamicSettings(
-                enabled: true,
+                isDynamic: true,
                 conditionalResponsesJson: rule.ConditionalResponsesJson,
                 errorSimulation: rule.ErrorSimulation,
                 errorSimulationProbability: rule.ErrorSimulationProbability);

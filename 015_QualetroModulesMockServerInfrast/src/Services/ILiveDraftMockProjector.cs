@@ -21,7 +21,7 @@ public interface ILiveDraftMockProjector
     /// served. Unlike the frozen overload, this path also uses the mock server and org defaults
     /// passed in.
     /// </summary>
-    Task<LiveDraftProjection> ProjectAsync(
+    Task<LiveDraftProjection?> ProjectAsync(
         MockRule rule,
         Qualetro.Modules.MockServer.Domain.Entities.MockServer mockServer,
         OrgMockServerDefaults? orgDefaults,
@@ -41,7 +41,7 @@ public interface ILiveDraftMockProjector
     /// endpoint's projection in one round-trip via
     /// <c>IApiDesignModule.GetProjectionsForEndpointsAsync</c>.</para>
     /// </summary>
-    Task<LiveDraftProjection> MaterializeFrozenAsync(
+    Task<LiveDraftProjection?> MaterializeFrozenAsync(
         MockRule rule,
         Qualetro.Modules.MockServer.Domain.Entities.MockServer mockServer,
         OrgMockServerDefaults? orgDefaults,

@@ -22,7 +22,7 @@ public class SmartMockRuleSeeder : ISmartMockRuleSeeder
     /// </summary>
     public void SeedBuiltInRules(long mockServerId, long creatorUserId)
     {
-        var builtInRules = Domain.Models.BuiltInMatchingRules.GetAll();
+        var builtInRules = BuiltInMatchingRules.GetAll();
 
         foreach (var ruleModel in builtInRules)
         {
@@ -74,7 +74,7 @@ public class SmartMockRuleSeeder : ISmartMockRuleSeeder
             }
         }
 
-        var builtInRules = Domain.Models.BuiltInMatchingRules.GetAll();
+        var builtInRules = BuiltInMatchingRules.GetAll();
 
         foreach (var ruleModel in builtInRules)
         {

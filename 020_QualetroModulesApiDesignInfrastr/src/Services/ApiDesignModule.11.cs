@@ -16,7 +16,7 @@ public partial class ApiDesignModule : IApiDesignModule
     /// Returns the docs-source pinned snapshot for a spec, otherwise the general published
     /// snapshot; null only when the spec is missing or soft-deleted.
     /// </summary>
-    public async Task<PublishedSpecSnapshotDto?> GetDocsSourceSpecSnapshotAsync(long specId, CancellationToken cancellationToken = default)
+    public async Task<PublishedSpecSnapshotDto?> GetDocsSpecSnapshotAsync(long specId, CancellationToken cancellationToken = default)
     {
         var spec = await _dbContext.ApiSpecifications
             .AsNoTracking()

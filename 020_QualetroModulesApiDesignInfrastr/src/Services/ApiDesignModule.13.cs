@@ -107,9 +107,9 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
                     r.Schema?.Name
                 ))
                 .ToList(),
-            SecuritySchemeNames: securitySchemeNames,
+            SecuritySchemes: securitySchemeNames,
             SpecName: spec?.Name ?? "Unknown",
-            BasePath: spec?.BasePath
+            SpecBasePath: spec?.BasePath
         );
     }
 

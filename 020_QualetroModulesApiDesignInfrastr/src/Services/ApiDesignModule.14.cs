@@ -60,7 +60,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         return rows.ToDictionary(r => r.SpecId, r => r.Count);
     }
 
-    public async Task<IReadOnlyList<Contracts.Dtos.EndpointOrderDto>> GetEndpointOrderForSpecVersionAsync(
+    public async Task<IReadOnlyList<Contracts.Dtos.EndpointOrderDto>> GetEndpointDisplayOrderAsync(
         long specVersionId,
         CancellationToken cancellationToken = default)
     {

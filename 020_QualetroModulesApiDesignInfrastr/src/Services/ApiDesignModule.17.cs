@@ -30,11 +30,10 @@ public partial class ApiDesignModule :
             .Select(e => new { e.ApiSpecificationId, e.Path, e.Method })
             .FirstOrDefaultAsync(cancellationToken);
 
-        // A missing endpoint is reported as not found and stale, with every other field left null
-        // or false.
+        // A missing endpoint is reported as having no baseline, with every other field left null
+        // or at its default.
         if (linked is null)
-            return new LinkedEndpointBaselineDto(Found: false, Baseline: null, DriftStatus: null,
-                IsStale: true, IsResolvedViaFallback: false, ResolvedAtVersionPublishedAt: null);
+            return new LinkedEndpointBaselineDto(false, null!, null, true, false, null);
 
         // "Earliest published version that contains this endpoint" — ordered by PublishedAt ascending
         // so stacked versions (v1, v2, v3) resolve to the original introduction version.
@@ -47,20 +46,19 @@ public partial class ApiDesignModule :
             .Select(v => new { v.Id, v.VersionNumber, v.PublishedAt })
             .FirstOrDefaultAsync(cancellationToken);
 
-        // A specification with no active, non-deleted version gets the same not-found, stale
+        // A specification with no published, non-deleted version gets the same no-baseline
         // result as a missing endpoint.
         if (earliestPublishedVersion is null)
-            return new LinkedEndpointBaselineDto(Found: false, Baseline: null, DriftStatus: null,
-                IsStale: true, IsResolvedViaFallback: false, ResolvedAtVersionPublishedAt: null);
+            return new LinkedEndpointBaselineDto(false, null!, null, true, false, null);
 
-        // Every result built here is flagged as resolved via fallback.
+        // A published version is frozen, and this baseline does not come from an environment pin.
         var baseline = await BuildBaselineAsync(
             linked.ApiSpecificationId, linked.Path, linked.Method,
             earliestPublishedVersion.Id, earliestPublishedVersion.VersionNumber,
-            isResolvedViaFallback: true, isDeleted: false,
+            isFrozen: true, fromEnvironmentPin: false,
             earliestPublishedVersion.PublishedAt, cancellationToken);
 
-        return baseline;
+        return baseline!;
     }
 
 }

@@ -9,7 +9,7 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 /// </summary>
 public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiDesignSpecMetadata, IApiDesignContracts, IApiDesignGovernance, IApiDesignAiContext, IApiDesignAuthoring
 {
-    public async Task<IReadOnlyList<Contracts.Dtos.ApiSpecSummaryDto>> ListSpecsAsync(long projectId, CancellationToken cancellationToken = default)
+    public async Task<IReadOnlyList<Contracts.Dtos.ApiSpecSummaryDto>> GetProjectSpecsAsync(long projectId, CancellationToken cancellationToken = default)
     {
         // Soft-deleted specs and versions are excluded. The latest version is the published one
         // with the newest PublishedAt, and it comes back as the default value when none is

@@ -56,7 +56,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         // Soft-deleted schemas are treated as absent.
         if (schema is null) return null;
 
-        return new SchemaSnapshotDto(schema.Id, schema.PublicId, schema.Name, schema.Description, schema.JsonSchema);
+        return new SchemaSnapshotDto(schema.Id, schema.PublicId, schema.Name, schema.JsonSchema);
     }
 
     public async Task<SchemaAiContextDto?> GetSchemaAiContextAsync(long schemaId, CancellationToken cancellationToken = default)

@@ -7,7 +7,7 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 
 public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiDesignSpecMetadata, IApiDesignContracts, IApiDesignGovernance, IApiDesignAiContext, IApiDesignAuthoring
 {
-  public async Task<IReadOnlyDictionary<long, EndpointSpecInfoDto>> GetEndpointSpecInfoAsync(
+  public async Task<IReadOnlyDictionary<long, EndpointSpecInfoDto>> GetSpecInfoByEndpointIdsAsync(
     IReadOnlyCollection<long> endpointIds,
     CancellationToken cancellationToken = default)
   {

@@ -37,7 +37,7 @@ public partial class ApiDesignModule : IApiDesignModule
         return await _dbContext.ApiSpecifications
             .AsNoTracking()
             .Where(s => projectIds.Contains(s.ProjectId) && !s.IsDeleted)
-            .Select(s => new SpecBasePathDto(s.Id, s.ProjectId, s.BasePath))
+            .Select(s => new SpecBasePathDto(s.Id, s.ProjectId, s.BasePath ?? string.Empty))
             .ToListAsync(cancellationToken);
     }
 
@@ -71,8 +71,8 @@ public partial class ApiDesignModule : IApiDesignModule
 
         return new VersioningDisciplineDto(
             TotalSpecs: specs.Count,
-            SpecsWithVersions: specIdsWithVersions,
-            SpecsWithStrategies: specs.Count(s => s.HasVersioningStrategy));
+            SpecsWithPublishedVersion: specIdsWithVersions,
+            SpecsUsingVersioningStrategy: specs.Count(s => s.HasVersioningStrategy));
     }
 
     // ── IApiDesignSpecMetadata ────────────────────────────────────
@@ -105,4 +105,14 @@ public partial class ApiDesignModule : IApiDesignModule
             ? null
             : (publicId.Value, await GetOrganizationPublicIdAsync(organizationId, cancellationToken));
     }
+
+    /// <summary>
+    /// The organization's public id. Organizations live in the Identity module, which this module
+    /// reaches only through the caller's context; an organization other than the caller's current
+    /// one resolves to <see cref="Guid.Empty"/>.
+    /// </summary>
+    private Task<Guid> GetOrganizationPublicIdAsync(long organizationId, CancellationToken cancellationToken)
+        => Task.FromResult(_currentUser.CurrentOrganizationId == organizationId
+            ? _currentUser.CurrentOrganizationPublicId ?? Guid.Empty
+            : Guid.Empty);
 }

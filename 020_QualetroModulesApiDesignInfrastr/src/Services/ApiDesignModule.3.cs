@@ -43,10 +43,10 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         // captured schema and schema id are then null, while version id and lookup are still set.
         return new DraftResponseProjectionDto(
             SpecVersionId: specVersionId,
-            LastCapturedExample: primary?.Example,
-            LastCapturedSchemaJson: schemaJson,
-            SchemaId: primary?.SchemaId,
-            SchemaLookup: schemaLookup);
+            ResponseExample: primary?.Example,
+            ResponseSchemaJson: schemaJson,
+            ResponseSchemaId: primary?.SchemaId,
+            SchemaLookup: schemaLookup!);
     }
 
     private async Task<EndpointContractDto> BuildEndpointContractDtoAsync(Endpoint endpoint, CancellationToken cancellationToken)
@@ -244,50 +244,6 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
                 pathParamNames,
                 hasSchema);
         }).ToList();
-    }
-
-    /// <summary>
-    /// Endpoints that are deleted, unknown, or whose spec is deleted are absent from the result
-    /// rather than mapped to null, so callers must use TryGetValue.
-    /// </summary>
-    public async Task<IReadOnlyDictionary<long, EndpointSpecInfoDto>> GetSpecInfoByEndpointIdsAsync(
-        IReadOnlyCollection<long> endpointIds,
-        CancellationToken cancellationToken = default)
-    {
-        // An empty input returns without querying, which also avoids translating an empty Contains
-        // list.
-        if (endpointIds.Count == 0)
-            return new Dictionary<long, EndpointSpecInfoDto>();
-
-        // Single round-trip: join Endpoint → Spec on tenant + specId so the consumer gets
-        // the spec KEY (not just the id). Without the JOIN, callers that need both the
-        // spec id and the spec public id pay N queries.
-        var rows = await _dbContext.Endpoints
-            .AsNoTracking()
-            .Where(e => endpointIds.Contains(e.Id) && !e.IsDeleted)
-            .Join(
-                _dbContext.ApiSpecifications.AsNoTracking().Where(s => !s.IsDeleted),
-                e => e.ApiSpecificationId,
-                s => s.Id,
-                (e, s) => new
-                {
-                    EndpointId = e.Id,
-                    SpecId = s.Id,
-                    SpecKey = s.PublicId,
-                    SpecName = s.Name,
-                    SourceFormat = s.SourceFormat
-                })
-            .ToListAsync(cancellationToken);
-
-        // The indexer assignment tolerates a repeated endpoint id from the join instead of
-        // throwing as Add would.
-        var result = new Dictionary<long, EndpointSpecInfoDto>(rows.Count);
-        foreach (var row in rows)
-        {
-            result[row.EndpointId] = new EndpointSpecInfoDto(row.SpecId, row.SpecKey, row.SpecName, row.SourceFormat);
-        }
-
-        return result;
     }
 
     /// <summary>

@@ -6,6 +6,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Domain.Events;
 using Qualetro.Modules.ApiDesign.Domain.Schemas;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
@@ -402,113 +403,102 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         long? specVersionId = null,
         CancellationToken cancellationToken = default)
     {
-        // Resolve target version: explicit > latest > none.
-        long targetVersionId;
-        // An explicit version id is trusted as given, and it is not checked to belong to specId.
-        if (specVersionId.HasValue)
-        {
-            targetVersionId = specVersionId.Value;
-        }
-        else
-        {
-            var latest = await _dbContext.SpecVersions
-                .Where(v => v.ApiSpecificationId == specId)
-                .OrderByDescending(v => v.VersionNumber)
-                .FirstOrDefaultAsync(cancellationToken);
-            if (latest is null) return Array.Empty<SpecDeprecationInfoDto>();
-            targetVersionId = latest.Id;
-        }
+        // The spec's operations and schemas, narrowed to the given version when one is passed.
+        var endpoints = await _dbContext.Endpoints.AsNoTracking()
+            .Where(e => e.ApiSpecificationId == specId && !e.IsDeleted
+                && (specVersionId == null || e.SpecVersionId == specVersionId))
+            .Select(e => new { e.Id, e.PublicId, e.Method, e.Path })
+            .ToDictionaryAsync(e => e.Id, cancellationToken);
 
-        // For a missing or deleted spec, orgKey defaults to 0, so the organization branch only
-        // matches rows whose OrganizationId is 0.
-        var orgKey = await _dbContext.ApiSpecifications
-            .Where(s => s.Id == specId && !s.IsDeleted)
-            .Select(s => s.OrganizationId)
-            .FirstOrDefaultAsync(cancellationToken);
+        var schemas = await _dbContext.Schemas.AsNoTracking()
+            .Where(s => s.ApiSpecificationId == specId && !s.IsDeleted
+                && (specVersionId == null || s.SpecVersionId == specVersionId))
+            .Select(s => new { s.Id, s.PublicId })
+            .ToDictionaryAsync(s => s.Id, cancellationToken);
 
-        // Only deprecations that are already in effect count: either they have no scheduled date,
-        // or that date has passed in UTC.
-        var now = DateTime.UtcNow;
+        if (endpoints.Count == 0 && schemas.Count == 0)
+            return Array.Empty<SpecDeprecationInfoDto>();
 
-        var rows = await _dbContext.ApiDeprecations
-            .Where(d => d.ResolutionStatus == Domain.Enums.DeprecationResolutionStatus.Active)
-            .Where(d => d.ScheduledDate == null || d.ScheduledDate <= now)
-            .Where(d => d.ApiSpecificationId == specId || (d.OrganizationId == orgKey));
+        var endpointIds = endpoints.Keys.ToList();
+        var schemaIds = schemas.Keys.ToList();
 
-        // Targeted by version id, by version label, OR globally targeted (no specVersionId, no version label).
-        var versionLabel = await _dbContext.SpecVersions
-            .Where(v => v.Id == targetVersionId)
-            .Select(v => v.VersionLabel)
-            .FirstAsync(cancellationToken);
-
-        // A row matches when it targets this version by id, or by label without an id, or when it
-        // targets neither and so applies to every version.
-        var matching = await rows
-            .Where(d => d.SpecVersionId == targetVersionId
-                || (d.SpecVersionId == null && d.SpecVersion == versionLabel)
-                || (d.SpecVersionId == null && d.SpecVersion == null))
-            .Select(d => new
-            {
-                d.PublicId,
-                d.DeprecationType,
-                d.ScheduledDate,
-                d.MigrationGuideUrl,
-                d.AlternativeEndpoint,
-            })
+        // Only plans still in force count (DeprecationPlan.IsActive: not retired, cancelled or
+        // rejected).
+        var plans = await _dbContext.DeprecationPlans.AsNoTracking()
+            .Where(d => !d.IsDeleted
+                && d.Phase != DeprecationPhase.Retired
+                && d.Phase != DeprecationPhase.Cancelled
+                && d.Phase != DeprecationPhase.Rejected
+                && ((d.EntityType == "endpoint" && endpointIds.Contains(d.EntityId))
+                    || (d.EntityType == "schema" && schemaIds.Contains(d.EntityId))))
             .ToListAsync(cancellationToken);
 
-        return matching.Select(d => new SpecDeprecationInfoDto(
-            DeprecationPublicId: d.PublicId,
-            DeprecationType: d.DeprecationType.ToString(),
-            ScheduledDate: d.ScheduledDate,
-            MigrationGuideUrl: d.MigrationGuideUrl,
-            AlternativeEndpoint: d.AlternativeEndpoint)).ToList();
+        if (plans.Count == 0)
+            return Array.Empty<SpecDeprecationInfoDto>();
+
+        var successorIds = plans.Where(d => d.SuccessorEndpointId.HasValue)
+            .Select(d => d.SuccessorEndpointId!.Value)
+            .Distinct()
+            .ToList();
+        var successors = await _dbContext.Endpoints.AsNoTracking()
+            .Where(e => successorIds.Contains(e.Id))
+            .Select(e => new { e.Id, e.Method, e.Path, e.ApiSpecificationId })
+            .ToDictionaryAsync(e => e.Id, cancellationToken);
+
+        var otherSpecIds = successors.Values.Select(e => e.ApiSpecificationId).Where(id => id != specId).Distinct().ToList();
+        var otherSpecNames = await _dbContext.ApiSpecifications.AsNoTracking()
+            .Where(sp => otherSpecIds.Contains(sp.Id))
+            .Select(sp => new { sp.Id, Name = sp.PublicSlug ?? sp.Name })
+            .ToDictionaryAsync(sp => sp.Id, sp => sp.Name, cancellationToken);
+
+        var result = new List<SpecDeprecationInfoDto>(plans.Count);
+        foreach (var plan in plans)
+        {
+            var isOp = plan.EntityType == "endpoint";
+            var entityPublicId = isOp ? endpoints[plan.EntityId].PublicId : schemas[plan.EntityId].PublicId;
+            var method = isOp ? endpoints[plan.EntityId].Method.ToString().ToUpperInvariant() : string.Empty;
+            var path = isOp ? endpoints[plan.EntityId].Path : string.Empty;
+
+            var successor = plan.SuccessorEndpointId is { } sid && successors.TryGetValue(sid, out var found) ? found : null;
+            var sameSpec = successor is null || successor.ApiSpecificationId == specId;
+
+            result.Add(new SpecDeprecationInfoDto(
+                EntityType: isOp ? "op" : "schema",
+                EntityPublicId: entityPublicId,
+                Method: method,
+                Path: path,
+                Phase: plan.Phase.ToString(),
+                SunsetAt: plan.SunsetAt,
+                MigrationGuide: plan.MigrationGuide ?? string.Empty,
+                SuccessorMethod: successor?.Method.ToString().ToUpperInvariant() ?? string.Empty,
+                SuccessorPath: successor?.Path ?? string.Empty,
+                SuccessorSpecName: sameSpec ? string.Empty : otherSpecNames.GetValueOrDefault(successor!.ApiSpecificationId, string.Empty),
+                SuccessorInSameSpec: sameSpec));
+        }
+
+        return result;
     }
 
     public async Task<VersioningDisciplineDto> GetSpecVersioningDisciplineAsync(
         long specId, CancellationToken cancellationToken = default)
     {
-        var latest = await _dbContext.SpecVersions
-            .Where(v => v.ApiSpecificationId == specId)
-            .OrderByDescending(v => v.VersionNumber)
+        // The same measure as the per-project GetVersioningDisciplineAsync, over one spec.
+        var spec = await _dbContext.ApiSpecifications.AsNoTracking()
+            .Where(s => s.Id == specId && !s.IsDeleted)
+            .Select(s => new { s.Id, HasVersioningStrategy = s.VersioningStrategy != null })
             .FirstOrDefaultAsync(cancellationToken);
 
-        if (latest is null)
-        {
-            return new VersioningDisciplineDto(
-                HasSemverMismatch: false,
-                UsesFloatingVersion: false,
-                VersioningBurstCount30d: 0,
-                LastVersionSuccessorId: null,
-                LastVersionSuccessorLabel: null,
-                OccurredAtUtc: DateTime.UtcNow);
-        }
+        if (spec is null)
+            return new VersioningDisciplineDto(0, 0, 0);
 
-        // Sum count-deltas across recent VersionSuccessionEvent rows.
-        var cutoff30d = DateTime.UtcNow.AddDays(-30);
-        var events30d = await _dbContext.VersionSuccessionEvents
-            .Where(e => e.ApiSpecificationId == specId && e.OccurredAtUtc >= cutoff30d)
-            .Select(e => new { e.AddedCount, e.RemovedCount, e.UpdatedCount })
-            .ToListAsync(cancellationToken);
+        var hasPublished = await _dbContext.SpecVersions.AsNoTracking()
+            .AnyAsync(v => v.ApiSpecificationId == specId
+                && v.Status == VersionStatus.Published
+                && !v.IsDeleted, cancellationToken);
 
-        // The burst count is the total number of items changed (added, removed and updated) over
-        // 30 days, not the number of events. For example, events (2,1,0) and (0,0,3) give 6. Null
-        // counts count as zero.
-        var burstCount = events30d.Sum(e => (e.AddedCount ?? 0) + (e.RemovedCount ?? 0) + (e.UpdatedCount ?? 0));
-
-        // Find the most recent successor (this spec's version was superseded BY a newer event).
-        var lastSuccession = await _dbContext.VersionSuccessionEvents
-            .Where(e => e.ApiSpecificationId == specId)
-            .OrderByDescending(e => e.OccurredAtUtc)
-            .FirstOrDefaultAsync(cancellationToken);
-
-        // No first-class semver/floating flags live on SpecVersion — both default to false.
         return new VersioningDisciplineDto(
-            HasSemverMismatch: false,
-            UsesFloatingVersion: false,
-            VersioningBurstCount30d: burstCount,
-            LastVersionSuccessorId: lastSuccession?.CurrentVersionId,
-            LastVersionSuccessorLabel: lastSuccession?.CurrentVersionLabel,
-            OccurredAtUtc: DateTime.UtcNow);
+            TotalSpecs: 1,
+            SpecsWithPublishedVersion: hasPublished ? 1 : 0,
+            SpecsUsingVersioningStrategy: spec.HasVersioningStrategy ? 1 : 0);
     }
 }

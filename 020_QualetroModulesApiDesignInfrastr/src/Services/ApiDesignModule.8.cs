@@ -53,7 +53,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
     /// Returns <c>key -&gt; jsonSchema</c> for a specification's schemas: keyed by
     /// <see cref="Schema.RefPath"/> where one is set, and always by <c>__id__{id}</c>.
     /// </summary>
-    public async Task<Dictionary<string, string>> ResolveSchemaIdIndexAsync(long apiSpecificationId, CancellationToken cancellationToken = default)
+    public async Task<Dictionary<string, string>> BuildSchemaLookupAsync(long apiSpecificationId, CancellationToken cancellationToken = default)
     {
         var schemas = await _dbContext.Schemas
             .AsNoTracking()
@@ -78,5 +78,16 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         }
 
         return map;
+    }
+
+    /// <summary>
+    /// The specification's component schemas as the raw <c>components.schemas</c> object
+    /// (name -&gt; schema), built from <see cref="BuildResolvedSchemaBundleAsync"/>; null when the
+    /// specification has none.
+    /// </summary>
+    private async Task<string?> BuildComponentSchemasJsonAsync(long apiSpecificationId, CancellationToken cancellationToken)
+    {
+        var bundle = await BuildResolvedSchemaBundleAsync(apiSpecificationId, cancellationToken);
+        return bundle is null ? null : JsonNode.Parse(bundle)?["schemas"]?.ToJsonString();
     }
 }

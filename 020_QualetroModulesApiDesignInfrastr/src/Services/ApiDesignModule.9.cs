@@ -38,7 +38,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
             .FirstOrDefaultAsync(cancellationToken)
             ?? throw new NotFoundException($"Project {projectPublicId} not found");
 
-        var spec = ApiSpecification.Create(project.Id, payload.Title ?? "Generated API", "1.0.0", OpenApiVersion.OpenApi31, payload.Description, null);
+        var spec = ApiSpecification.Create(project.Id, payload.Title ?? "Generated API", "1.0.0", OpenApiVersion.V3_1, payload.Description, null);
         spec.SetCreated(userId);
         _dbContext.ApiSpecifications.Add(spec);
         // Saved before the version is created because SpecVersion.Create needs spec.Id. Each

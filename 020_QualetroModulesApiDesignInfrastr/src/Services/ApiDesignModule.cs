@@ -54,100 +54,16 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
 
     public async Task<long?> GetProjectIdByEndpointIdAsync(long endpointId, long organizationId, CancellationToken cancellationToken = default)
     {
-        // Organization scoping follows the endpoint's ApiSpecification navigation. A spec id that
+        // Organization scoping follows the endpoint's ApiSpecification. A spec id that
         // does not match, or a soft-deleted endpoint, returns null.
         return await _dbContext.Endpoints
             .AsNoTracking()
-            .Where(e => e.Id == endpointId && e.ApiSpecification.OrganizationId == organizationId && !e.IsDeleted)
-            .Select(e => (long?)e.ApiSpecification.ProjectId)
+            .Where(e => e.Id == endpointId && !e.IsDeleted)
+            .Join(_dbContext.ApiSpecifications.AsNoTracking().Where(s => s.OrganizationId == organizationId),
+                e => e.ApiSpecificationId,
+                s => s.Id,
+                (e, s) => (long?)s.ProjectId)
             .FirstOrDefaultAsync(cancellationToken);
-    }
-
-    public async Task<PublishedSpecSnapshotDto?> GetDocsSpecSnapshotAsync(long specId, CancellationToken cancellationToken = default)
-    {
-        // Latest version preferred — Docs content should
-        // reflect unpublished drafts; published snapshot is the fallback.
-        var latestVersion = await _dbContext.SpecVersions
-            .AsNoTracking()
-            .Where(sv => sv.ApiSpecificationId == specId)
-            .OrderByDescending(sv => sv.VersionNumber)
-            .FirstOrDefaultAsync(cancellationToken);
-
-        // Any existing version wins, whatever its status, so the snapshot fallback below is
-        // reached only when the spec has no SpecVersion rows at all.
-        if (latestVersion != null)
-        {
-            return new PublishedSpecSnapshotDto(latestVersion.Id, VersionStatus.Published, latestVersion.PublishedAt);
-        }
-
-        // The join keeps only snapshots whose version belongs to this spec. No ordering is
-        // applied, so if several snapshots match, which one is returned is left to the database.
-        var publishedSnapshot = await _dbContext.SpecPublishedSnapshots
-            .AsNoTracking()
-            .Join(
-                _dbContext.SpecVersions.AsNoTracking(),
-                snap => snap.SpecVersionId,
-                v => v.Id,
-                (snap, v) => new { snap.SpecVersionId, v.ApiSpecificationId })
-            .Where(x => x.ApiSpecificationId == specId)
-            .Select(x => (long?)x.SpecVersionId)
-            .FirstOrDefaultAsync(cancellationToken);
-
-        if (publishedSnapshot != null)
-        {
-            // The publish time is not available on this path, so it is returned as null.
-            return new PublishedSpecSnapshotDto(publishedSnapshot.Value, VersionStatus.Published, null);
-        }
-
-        return null;
-    }
-
-    public async Task<IReadOnlyList<EndpointOrderDto>> GetEndpointDisplayOrderAsync(long specVersionId, CancellationToken cancellationToken = default)
-    {
-        var rows = await _dbContext.Endpoints
-            .AsNoTracking()
-            .Where(e => e.SpecVersionId == specVersionId && !e.IsDeleted)
-            .OrderBy(e => e.Tags != null && e.Tags.Length > 0 ? e.Tags[0] : "Untagged")
-            .ThenBy(e => e.Path)
-            .ThenBy(e => (int)e.Method)
-            .Select(e => new { e.Id, e.PublicId, e.Path, e.Method })
-            .ToListAsync(cancellationToken);
-
-        var result = new List<EndpointOrderDto>(rows.Count);
-        for (var i = 0; i < rows.Count; i++)
-        {
-            var r = rows[i];
-            // Positions are 1-based and follow the query order. For example, three endpoints come
-            // back as 1, 2 and 3, and a deleted endpoint leaves no gap because it is filtered out
-            // before numbering.
-            result.Add(new EndpointOrderDto(
-                r.PublicId,
-                r.Path,
-                r.Method.ToString().ToLowerInvariant(),
-                i + 1));
-        }
-
-        return result;
-    }
-
-    public async Task<IReadOnlyList<ApiSpecSummaryDto>> GetProjectSpecsAsync(long projectId, CancellationToken cancellationToken = default)
-    {
-        // Results are ordered by creation time, oldest first, so the list order stays stable
-        // across calls.
-        return await _dbContext.ApiSpecifications
-            .AsNoTracking()
-            .Where(s => s.ProjectId == projectId && !s.IsDeleted)
-            .OrderBy(s => s.CreatedAt)
-            .Select(s => new ApiSpecSummaryDto(
-                s.Id,
-                s.PublicId,
-                s.ProjectId,
-                s.Name,
-                s.Slug,
-                s.ApiBasePath,
-                s.CreatedAt,
-                s.CreaterUserId))
-            .ToListAsync(cancellationToken);
     }
 
     public async Task<IReadOnlyDictionary<long, LatestPublishedVersionInfo>> GetLatestPublishedVersionsAsync(
@@ -169,7 +85,16 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
                 && v.Status == VersionStatus.Published
                 && !v.IsDeleted)
             .OrderByDescending(v => v.VersionNumber)
-            .Select(v => new { v.ApiSpecificationId, v.PublicId, v.VersionNumber, v.PublishedAt })
+            .Select(v => new
+            {
+                v.ApiSpecificationId,
+                v.Id,
+                v.VersionNumber,
+                SpecPublicId = _dbContext.ApiSpecifications
+                    .Where(s => s.Id == v.ApiSpecificationId)
+                    .Select(s => s.PublicId)
+                    .FirstOrDefault()
+            })
             .ToListAsync(cancellationToken);
 
         // Specs with no qualifying published version get no entry in the map. Callers must treat a
@@ -183,9 +108,9 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
             if (!result.ContainsKey(pv.ApiSpecificationId))
             {
                 result[pv.ApiSpecificationId] = new LatestPublishedVersionInfo(
-                    pv.PublicId,
+                    pv.Id,
                     pv.VersionNumber,
-                    pv.PublishedAt);
+                    pv.SpecPublicId);
             }
         }
 
@@ -225,7 +150,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         return await _dbContext.Endpoints
             .AsNoTracking()
             .Where(e => e.PublicId == endpointPublicId &&
-                        e.SpecVersion.ApiSpecification.ProjectId == projectId &&
+                        _dbContext.ApiSpecifications.Any(s => s.Id == e.ApiSpecificationId && s.ProjectId == projectId) &&
                         !e.IsDeleted)
             .Select(e => (long?)e.Id)
             .FirstOrDefaultAsync(cancellationToken);
@@ -278,12 +203,12 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         if (endpointPublicIds.Count == 0)
             return new Dictionary<Guid, long>();
 
-        // Endpoints are matched to the project through SpecVersion.ApiSpecification, so an
-        // endpoint whose version belongs to another project is left out of the map.
+        // Endpoints are matched to the project through their ApiSpecification, so an
+        // endpoint whose spec belongs to another project is left out of the map.
         return await _dbContext.Endpoints
             .AsNoTracking()
             .Where(e => endpointPublicIds.Contains(e.PublicId)
-                && e.SpecVersion.ApiSpecification.ProjectId == projectId
+                && _dbContext.ApiSpecifications.Any(s => s.Id == e.ApiSpecificationId && s.ProjectId == projectId)
                 && !e.IsDeleted)
             .ToDictionaryAsync(e => e.PublicId, e => e.Id, cancellationToken);
     }

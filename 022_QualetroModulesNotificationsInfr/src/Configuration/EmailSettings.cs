@@ -65,7 +65,7 @@ public class EmailTemplateSettings
     /// The web application's base URL used to build links in mails; the shipped default counts
     /// as "no override" for <c>RegionAwareEmailLinkResolver</c>.
     /// </summary>
-    public string? BaseUrl { get; set; } = "https://app.qualetro.dev";
+    public string BaseUrl { get; set; } = "https://app.qualetro.dev";
 }
 
 /// <summary>
