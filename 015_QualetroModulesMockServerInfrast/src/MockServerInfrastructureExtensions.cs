@@ -44,10 +44,8 @@ public static class MockServerInfrastructureExtensions
 
         // Register services
         services.AddSingleton<IVersionExtractionService, VersionExtractionService>();
-        services.AddSingleton<IRuleMatcher, RuleMatcher>();
         services.AddSingleton<IFakerService, FakerService>();
         services.AddSingleton<IResponseProcessor, ResponseProcessor>();
-        services.AddSingleton<IConditionalEvaluator, ConditionalEvaluator>();
         services.AddSingleton<IErrorSimulator, ErrorSimulator>();
         services.AddSingleton<IRateLimiter, RateLimiter>();
         // StackExchange.Redis backs the stateful-mock state store across App Service
@@ -70,45 +68,17 @@ public static class MockServerInfrastructureExtensions
             // warning is logged once and all requests share this one store.
             return new StateManager();
         });
-        services.AddSingleton<IMockUsageTracker, MockUsageTracker>();
-        // Hosted services start in registration order, after the singletons they depend on are
-        // resolvable from the container.
-        services.AddHostedService<MockUsageFlushService>();
+        // The mock gateway's request path (rule matcher, conditional evaluator, usage tracker,
+        // request-log buffer and their flushers, usage guard, org rate limiter) is not in this
+        // part, so only the schedulers that work on stored data are registered.
         services.AddHostedService<MockUsageAggregationScheduler>();
         services.AddHostedService<MockRequestLogRetentionScheduler>();
-
-        // Mock traffic write-through buffer + background flusher.
-        services.AddSingleton<IMockRequestLogBuffer, MockRequestLogBuffer>();
-        services.AddHostedService<MockRequestLogFlushService>();
 
         // Scoped, so each run must resolve the job from its own scope rather than from the root
         // provider.
         services.AddScoped<SpecPublishedMockRuleSyncJob>();
         services.AddScoped<SpecPromotedMockRuleSyncJob>();
 
-        services.AddSingleton<IMockUsageLimitGuard, MockUsageLimitGuard>();
-        services.AddSingleton<IMockOrgRateLimiter>(sp =>
-        {
-            var mux = sp.GetService<IConnectionMultiplexer>();
-            var scopeFactory = sp.GetRequiredService<IServiceScopeFactory>();
-            if (mux is not null)
-            {
-                // The Redis limiter gets an in-memory limiter of its own, so both are built
-                // whenever a multiplexer is registered.
-                var inMemoryFallback = new MockOrgRateLimiter(scopeFactory, sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<MockOrgRateLimiter>>());
-                return new RedisMockOrgRateLimiter(mux, scopeFactory, sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<RedisMockOrgRateLimiter>>(), inMemoryFallback);
-            }
-            // Per-org rate limits must be shared across App Service instances; the
-            // per-instance in-memory limiter multiplies the configured limit by the
-            // instance count, so log loudly.
-            sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<MockOrgRateLimiter>>()
-              .LogWarning(
-                  "[MockOrgRateLimiter] Redis unavailable — per-org rate limits fall back to per-instance in-memory state. " +
-                  "Limits will be effectively N-fold in multi-instance deployments.");
-            // With N instances each counting alone, a limit of 100 per window admits up to 100 × N
-            // requests.
-            return new MockOrgRateLimiter(scopeFactory, sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<MockOrgRateLimiter>>());
-        });
         services.AddSingleton<ISmartMockEngine, SmartMockEngine>();
 
         services.AddScoped<ISmartMockRuleSeeder, SmartMockRuleSeeder>();

@@ -121,7 +121,7 @@ public sealed class MockServerModule : IMockServerModule
         // then keep their ids client-side for the rule filter below.
         var endpoints = await _apiDesignModule.GetEndpointsBySpecAsync(
             specId: specId,
-            projectId: null,
+            specVersionId: null,
             cancellationToken: cancellationToken);
         // The ids are collected into a set so that duplicate endpoints collapse before they are
         // sent as query parameters.

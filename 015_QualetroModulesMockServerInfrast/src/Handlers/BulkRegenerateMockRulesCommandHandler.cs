@@ -59,7 +59,7 @@ public class BulkRegenerateMockRulesCommandHandler
         // regenerate.
         if (rules.Count == 0)
         {
-            return new BulkRegenerateMockRulesResultDto(ProcessedRules: 0, UpdatedRules: 0, MissingSourceEndpointRules: 0);
+            return new BulkRegenerateMockRulesResultDto(TotalRegenerable: 0, RulesRegenerated: 0, RulesSkipped: 0);
         }
 
         var endpointIds = rules
@@ -158,8 +158,8 @@ public class BulkRegenerateMockRulesCommandHandler
         }
 
         return new BulkRegenerateMockRulesResultDto(
-            ProcessedRules: rules.Count,
-            UpdatedRules: updated,
-            MissingSourceEndpointRules: missingSource);
+            TotalRegenerable: rules.Count,
+            RulesRegenerated: updated,
+            RulesSkipped: missingSource);
     }
 }

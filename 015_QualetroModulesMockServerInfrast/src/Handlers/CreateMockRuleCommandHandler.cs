@@ -157,10 +157,10 @@ public class CreateMockRuleCommandHandler : ICommandHandler<CreateMockRuleComman
             _logger.LogError(ex, "Failed to publish lifecycle event for mock rule creation");
         }
 
-        // A rule created here is never built-in and has no source endpoint, so those fields are
-        // fixed. RowVersion is sent as Base64 so clients can return it for concurrency checks.
+        // A rule created here has no source endpoint or spec version, so it never follows a live
+        // draft and those fields are fixed. RowVersion is sent as Base64 so clients can return it for concurrency checks.
         return new MockRuleDetailDto(
-            PublicId: mockRule.PublicId,
+            Id: mockRule.PublicId,
             Name: mockRule.Name,
             Description: mockRule.Description,
             PathPattern: mockRule.PathPattern,
@@ -184,9 +184,9 @@ public class CreateMockRuleCommandHandler : ICommandHandler<CreateMockRuleComman
             IsStateful: mockRule.IsStateful,
             InitialStateJson: mockRule.InitialStateJson,
             SourceEndpointId: null,
-            SourceEndpointPublicId: null,
+            SourceSpecVersionId: null,
             IsStale: mockRule.IsStale,
-            IsBuiltIn: false,
+            IsFollowingDraftLive: false,
             CreatedAt: mockRule.CreatedAt,
             ModifiedAt: mockRule.ModifiedAt,
             ResponseBodyMode: mockRule.ResponseBodyMode,

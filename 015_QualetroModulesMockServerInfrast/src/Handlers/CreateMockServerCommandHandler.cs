@@ -146,11 +146,11 @@ public class CreateMockServerCommandHandler : ICommandHandler<CreateMockServerCo
             ?? OrgMockServerDefaults.CreateDefault(request.OrganizationId);
 
         // The rule count is given as 0 even though built-in rules were just seeded, and the
-        // project public ID is left empty.
+        // command carries no public host, so the mock URL is left empty.
         return MockServerDtoMapper.ToDetailDto(
             mockServer,
             defaults,
-            projectPublicId: "",
-            mockRuleCount: 0);
+            baseUrl: "",
+            ruleCount: 0);
     }
 }

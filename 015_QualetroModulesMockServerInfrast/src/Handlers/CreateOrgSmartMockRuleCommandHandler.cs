@@ -129,7 +129,7 @@ public class CreateOrgSmartMockRuleCommandHandler
         await _dbContext.SaveChangesAsync(cancellationToken);
 
         return new OrgSmartMockMatchingRuleDto(
-            PublicId: entity.PublicId,
+            Id: entity.PublicId,
             DataType: entity.DataType,
             ConditionType: entity.ConditionType,
             ConditionDetails: entity.ConditionDetails,

@@ -110,7 +110,7 @@ public class CreateSmartMockMatchingRuleCommandHandler
         await _dbContext.SaveChangesAsync(cancellationToken);
 
         return new SmartMockMatchingRuleDto(
-            PublicId: entity.PublicId,
+            Id: entity.PublicId,
             DataType: entity.DataType,
             ConditionType: entity.ConditionType,
             ConditionDetails: entity.ConditionDetails,

@@ -180,7 +180,7 @@ public class GenerateMockRulesFromSpecCommandHandler(
             TotalEndpoints: endpoints.Count,
             RulesCreated: generatedRules.Count,
             RulesSkipped: skippedCount,
-            GeneratedRules: generatedRules);
+            CreatedRules: generatedRules);
     }
 
     private MockRule CreateRuleFromEndpoint(

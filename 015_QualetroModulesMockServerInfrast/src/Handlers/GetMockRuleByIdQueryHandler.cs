@@ -60,10 +60,10 @@ public class GetMockRuleByIdQueryHandler : IQueryHandler<GetMockRuleByIdQuery, M
         }
 
         // Live draft-following needs both the rule's opt-in and a source version still in Draft or
-        // Modified status; with no source version, or one not returned by the lookup, the status
+        // Review status; with no source version, or one not returned by the lookup, the status
         // stays null and this is false.
         var isFollowingDraftLive = mockRule.CanFollowDraftLive &&
-                                   sourceVersionStatus is VersionStatus.Draft or VersionStatus.Modified;
+                                   sourceVersionStatus is VersionStatus.Draft or VersionStatus.Review;
 
         Guid? sourceEndpointPublicId = null;
         if (mockRule.SourceEndpointId is not null)

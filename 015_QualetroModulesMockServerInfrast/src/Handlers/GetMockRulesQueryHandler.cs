@@ -103,9 +103,8 @@ public class GetMockRulesQueryHandler : IQueryHandler<GetMockRulesQuery, MockRul
             {
                 sourceSpecVersionPublicId = versionDto.Id;
                 sourceSpecVersionNumber = versionDto.VersionNumber;
-                // Only Active or Published versions count as live for sync purposes.
-                specVersionIsActive = versionDto.Status is Qualetro.Modules.ApiDesign.Domain.Enums.VersionStatus.Active
-                    or Qualetro.Modules.ApiDesign.Domain.Enums.VersionStatus.Published;
+                // Only Published versions count as live for sync purposes.
+                specVersionIsActive = versionDto.Status is Qualetro.Modules.ApiDesign.Domain.Enums.VersionStatus.Published;
             }
 
             // A rule counts as synced only if it came from an endpoint, its body was never

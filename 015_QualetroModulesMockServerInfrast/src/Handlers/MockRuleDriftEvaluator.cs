@@ -34,9 +34,9 @@ public sealed class MockRuleDriftEvaluator
 
         // For a pinned version in one of these states, drift is not reported.
         var pinnedVersion = await ResolveVersionAsync(sourceSpecVersionId.Value, cancellationToken);
-        // An unresolved pinned version (null) is not treated as superseded or retired; evaluation
+        // An unresolved pinned version (null) is not treated as deprecated; evaluation
         // continues with a null version number.
-        if (pinnedVersion is not null && pinnedVersion.Status is VersionStatus.Superseded or VersionStatus.Retired)
+        if (pinnedVersion is not null && pinnedVersion.Status is VersionStatus.Deprecated)
         {
             return NoDrift;
         }

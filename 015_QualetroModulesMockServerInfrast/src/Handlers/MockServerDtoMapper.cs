@@ -12,7 +12,7 @@ public static class MockServerDtoMapper
 {
     /// <summary>
     /// Each tunable appears three ways: the effective value (override, else the org default), the
-    /// raw override, and a Uses*Default flag that is true when no override is set.
+    /// raw override, and an Is*Inherited flag that is true when no override is set.
     /// </summary>
     public static Contracts.Dtos.MockServerDetailDto ToDetailDto(
         Domain.Entities.MockServer mockServer,
@@ -23,7 +23,7 @@ public static class MockServerDtoMapper
         // Enum values become camelCase names, so a member named DefaultValue would appear as
         // "defaultValue".
         return new Contracts.Dtos.MockServerDetailDto(
-            PublicId: mockServer.PublicId,
+            Id: mockServer.PublicId,
             MockCode: mockServer.MockCode,
             Name: mockServer.Name,
             IsActive: mockServer.IsActive,
@@ -32,7 +32,7 @@ public static class MockServerDtoMapper
             CorsEnabled: mockServer.CorsEnabled,
             AllowedOrigins: mockServer.AllowedOrigins,
             MockUrl: mockServer.GetMockUrl(baseUrl),
-            MockRuleCount: ruleCount,
+            RuleCount: ruleCount,
             CreatedAt: mockServer.CreatedAt,
             ModifiedAt: mockServer.ModifiedAt,
             FakerLocale: mockServer.GetEffectiveFakerLocale(orgDefaults),
@@ -41,7 +41,7 @@ public static class MockServerDtoMapper
             DefaultMockType: JsonNamingPolicy.CamelCase.ConvertName(mockServer.GetEffectiveDefaultMockType(orgDefaults).ToString()),
             BuiltInMatchingEnabled: mockServer.GetEffectiveBuiltInMatchingEnabled(orgDefaults),
             RequireToken: mockServer.RequireToken,
-            Token: mockServer.AccessToken,
+            AccessToken: mockServer.AccessToken,
             FakerLocaleOverride: mockServer.FakerLocaleOverride,
             DefaultTimeFormatOverride: mockServer.DefaultTimeFormatOverride?.ToString() is { } tf
                 ? JsonNamingPolicy.CamelCase.ConvertName(tf)
@@ -51,11 +51,11 @@ public static class MockServerDtoMapper
                 ? JsonNamingPolicy.CamelCase.ConvertName(mt)
                 : null,
             BuiltInMatchingEnabledOverride: mockServer.BuiltInMatchingEnabledOverride,
-            UsesFakerLocaleDefault: mockServer.FakerLocaleOverride == null,
-            UsesDefaultTimeFormatDefault: !mockServer.DefaultTimeFormatOverride.HasValue,
-            UsesDefaultTimeZoneDefault: mockServer.DefaultTimeZoneOverride == null,
-            UsesDefaultMockTypeDefault: !mockServer.DefaultMockTypeOverride.HasValue,
-            UsesBuiltInMatchingEnabledDefault: !mockServer.BuiltInMatchingEnabledOverride.HasValue,
+            IsFakerLocaleInherited: mockServer.FakerLocaleOverride == null,
+            IsDefaultTimeFormatInherited: !mockServer.DefaultTimeFormatOverride.HasValue,
+            IsDefaultTimeZoneInherited: mockServer.DefaultTimeZoneOverride == null,
+            IsDefaultMockTypeInherited: !mockServer.DefaultMockTypeOverride.HasValue,
+            IsBuiltInMatchingEnabledInherited: !mockServer.BuiltInMatchingEnabledOverride.HasValue,
             RowVersion: Convert.ToBase64String(mockServer.RowVersion));
     }
 }

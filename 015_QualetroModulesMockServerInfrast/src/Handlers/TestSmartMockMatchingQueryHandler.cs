@@ -66,9 +66,9 @@ public class TestSmartMockMatchingQueryHandler : IQueryHandler<TestSmartMockMatc
             return new TestSmartMockMatchingResultDto(
                 FieldName: request.FieldName,
                 MatchSource: matchResult.MatchSource.ToString(),
-                MatchedRuleCondition: matchResult.MatchedRule?.ConditionDetails,
+                ConditionDetails: matchResult.MatchedRule?.ConditionDetails,
                 FakerType: matchResult.FakerType,
-                RuleCategory: matchResult.MatchedRule?.Category.ToString(),
+                Category: matchResult.MatchedRule?.Category.ToString(),
                 GeneratedValue: matchResult.GeneratedValue);
         }
 
@@ -77,9 +77,9 @@ public class TestSmartMockMatchingQueryHandler : IQueryHandler<TestSmartMockMatc
         return new TestSmartMockMatchingResultDto(
             FieldName: request.FieldName,
             MatchSource: "Fallback",
-            MatchedRuleCondition: null,
+            ConditionDetails: null,
             FakerType: null,
-            RuleCategory: null,
+            Category: null,
             GeneratedValue: fallbackValue);
     }
 

@@ -98,7 +98,7 @@ public class UpdateMockRuleCommandHandler : ICommandHandler<UpdateMockRuleComman
                 new[] { mockRule.SourceSpecVersionId.Value }, cancellationToken);
             if (versions.TryGetValue(mockRule.SourceSpecVersionId.Value, out var sv) &&
                 (sv.Status == ApiDesign.Domain.Enums.VersionStatus.Draft ||
-                 sv.Status == ApiDesign.Domain.Enums.VersionStatus.PublishedReview))
+                 sv.Status == ApiDesign.Domain.Enums.VersionStatus.Review))
             {
                 isFollowingDraftLive = true;
             }

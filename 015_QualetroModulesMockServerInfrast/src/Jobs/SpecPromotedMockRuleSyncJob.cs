@@ -110,7 +110,7 @@ public sealed class SpecPromotedMockRuleSyncJob(
             if (outcome.IsFrozen && rule.CanFollowDraftLive)
             {
                 var projection = await projector.MaterializeFrozenAsync(
-                    rule, rule.MockServer, globalDefaults, ct: cancellationToken);
+                    rule, rule.MockServer, globalDefaults, cancellationToken: cancellationToken);
                 // A null projection leaves the response as it was and the rule out of the
                 // materialised count.
                 if (projection is not null)

@@ -47,7 +47,7 @@ public sealed class MockServerSubResourceProjectResolver : ISubResourceProjectRe
         return db.MockServers
             .AsNoTracking()
             .Where(s => s.PublicId == publicId && s.OrganizationId == organizationId && !s.IsDeleted)
-            .Select(s => s.ProjectId);
+            .Select(s => (long?)s.ProjectId);
     }
 
     public static IQueryable<long?> BuildMockRuleQuery(MockServerDbContext db, Guid publicId, long organizationId)
@@ -59,7 +59,7 @@ public sealed class MockServerSubResourceProjectResolver : ISubResourceProjectRe
             .Where(r => r.PublicId == publicId && !r.IsDeleted
                 && r.MockServer.OrganizationId == organizationId
                 && !r.MockServer.IsDeleted)
-            .Select(r => r.MockServer.ProjectId);
+            .Select(r => (long?)r.MockServer.ProjectId);
     }
 
     public static IQueryable<long?> BuildSmartMockRuleQuery(MockServerDbContext db, Guid publicId, long organizationId)
@@ -69,7 +69,7 @@ public sealed class MockServerSubResourceProjectResolver : ISubResourceProjectRe
             .Where(r => r.PublicId == publicId && !r.IsDeleted
                 && r.MockServer.OrganizationId == organizationId
                 && !r.MockServer.IsDeleted)
-            .Select(r => r.MockServer.ProjectId);
+            .Select(r => (long?)r.MockServer.ProjectId);
     }
 
     public static IQueryable<long?> BuildMockRequestLogQuery(MockServerDbContext db, Guid publicId, long organizationId)
@@ -79,6 +79,6 @@ public sealed class MockServerSubResourceProjectResolver : ISubResourceProjectRe
             .Where(l => l.PublicId == publicId
                 && l.MockServer.OrganizationId == organizationId
                 && !l.MockServer.IsDeleted)
-            .Select(l => l.MockServer.ProjectId);
+            .Select(l => (long?)l.MockServer.ProjectId);
     }
 }

@@ -7,7 +7,6 @@ using Qualetro.Modules.Monitoring.Domain.Entities;
 using Qualetro.Modules.Monitoring.Domain.Enums;
 using Qualetro.Modules.Monitoring.Infrastructure.Data;
 using Qualetro.Modules.Monitoring.Infrastructure.Services;
-using Qualetro.Modules.Monitoring.Infrastructure.Workflows;
 using Qualetro.Modules.Projects.Domain.Enums;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Shared.CQRS;

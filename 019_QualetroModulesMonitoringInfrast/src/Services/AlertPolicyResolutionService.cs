@@ -4,7 +4,6 @@ using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Logging;
 using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.Monitoring.Contracts.Dtos;
-using Qualetro.Modules.Monitoring.Contracts.Services;
 using Qualetro.Modules.Monitoring.Domain.Entities;
 using Qualetro.Modules.Monitoring.Domain.Enums;
 using Qualetro.Modules.Monitoring.Infrastructure.Data;

@@ -54,10 +54,10 @@ public class BulkSetEndpointTagsCommandHandler : ICommandHandler<BulkSetEndpoint
         var version = await SpecVersionMustBeMutableHelper.GetMutableSpecVersionAsync(
             _dbContext, _projectsDbContext, spec.Id, request.OrganizationId, cancellationToken);
 
-        var requestedIds = request.Sets.Select(i => i.EndpointPublicId).ToArray();
+        var requestedIds = request.Items.Select(i => i.EndpointPublicId).ToArray();
         // ToDictionary throws on a duplicate endpoint id, so a request naming the same endpoint
         // twice fails before anything is loaded.
-        var tagsByEndpoint = request.Sets.ToDictionary(i => i.EndpointPublicId, i => i.Tags);
+        var tagsByEndpoint = request.Items.ToDictionary(i => i.EndpointPublicId, i => i.Tags);
 
         // Ids that match no live endpoint in the mutable version are skipped without error, so the
         // lookup below only ever sees requested ids.
@@ -73,10 +73,12 @@ public class BulkSetEndpointTagsCommandHandler : ICommandHandler<BulkSetEndpoint
 
             var oldTags = endpoint.Tags;
 
-            // An empty array stores null, but tags that are all blank after trimming store an
-            // empty string. For example, [" a ", "", "b"] is stored as "a,b".
-            var tagsToStore = tags.Length == 0 ? null : string.Join(',', tags.Select(t => t.Trim()).Where(t => t.Length > 0));
-            endpoint.Tags = tagsToStore;
+            // Tags are stored as a JSON array of trimmed, non-blank names; an empty array stores
+            // null. For example, [" a ", "", "b"] is stored as ["a","b"].
+            var trimmed = tags.Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
+            var tagsToStore = tags.Length == 0 ? null : JsonSerializer.Serialize(trimmed);
+            endpoint.Update(endpoint.Path, endpoint.Method, endpoint.Summary, endpoint.Description,
+                endpoint.OperationId, tagsToStore, endpoint.IsDeprecated, endpoint.InternalNotes);
 
             // Plain string comparison, so "a,b" and "b,a" count as a change and get audited.
             if (oldTags != tagsToStore)
@@ -84,9 +86,7 @@ public class BulkSetEndpointTagsCommandHandler : ICommandHandler<BulkSetEndpoint
         }
 
         // The version timestamp is bumped even when no endpoint matched or nothing changed.
-        version.LastModifiedAt = DateTime.UtcNow;
-        if (request.ModifierUserId is not null)
-            version.LastModifiedBy = request.ModifierUserId;
+        version.SetModified(request.ModifierUserId);
 
         await _dbContext.SaveChangesAsync(cancellationToken);
 
@@ -95,21 +95,22 @@ public class BulkSetEndpointTagsCommandHandler : ICommandHandler<BulkSetEndpoint
         var actorName = _currentUser.Name ?? _currentUser.Email;
         foreach (var d in divergences)
         {
-            await _auditTrail.RecordAsync(new AuditTrailEntryRequest(
-                OrganizationId: request.OrganizationId,
-                SpecificationId: spec.Id,
-                EntityType: "Endpoint",
-                EntityId: d.EndpointPublicId,
-                ChangeType: "updated",
-                ChangedBy: request.ModifierUserId,
-                ActorName: actorName,
-                AffectedAreasJson: JsonSerializer.Serialize(new[] { "tags" }),
-                ChangeDetailsJson: JsonSerializer.Serialize(new
+            await _auditTrail.LogAsync(
+                organizationId: request.OrganizationId,
+                apiSpecificationId: spec.Id,
+                entityType: "Endpoint",
+                entityPublicId: d.EndpointPublicId,
+                action: "updated",
+                actorUserId: request.ModifierUserId,
+                actorUserName: actorName,
+                changedFields: JsonSerializer.Serialize(new[] { "tags" }),
+                details: JsonSerializer.Serialize(new
                 {
                     Reason = "tag-divergence",
                     Before = new { Tags = d.OldTags },
                     After = new { Tags = d.NewTags },
-                })));
+                }),
+                cancellationToken: cancellationToken);
         }
     }
 }

@@ -65,22 +65,18 @@ public class BulkUpdateTagsCommandHandler : ICommandHandler<BulkUpdateTagsComman
         foreach (var endpoint in endpoints)
         {
             var oldTags = endpoint.Tags;
-            switch (request.Action)
+            // Tags are stored as a JSON array. Added tags are appended when not already present,
+            // then removed tags are taken out; an empty result stores null.
+            var tags = (EndpointDtoMapper.ParseTags(oldTags) ?? []).ToList();
+            foreach (var tag in request.TagsToAdd.Select(t => t.Trim()).Where(t => t.Length > 0))
             {
-                case BulkUpdateTagsAction.Add:
-                    endpoint.AddTags(request.Tags);
-                    break;
-                case BulkUpdateTagsAction.Remove:
-                    endpoint.RemoveTags(request.Tags);
-                    break;
-                case BulkUpdateTagsAction.Set:
-                    endpoint.SetTags(request.Tags);
-                    break;
-                default:
-                    throw new ArgumentOutOfRangeException(nameof(request.Action), request.Action, null);
+                if (!tags.Contains(tag)) tags.Add(tag);
             }
-            // The comparison works on the stored strings, so a reordering done by the entity
-            // methods counts as a change.
+            tags.RemoveAll(t => request.TagsToRemove.Contains(t));
+            var newTags = tags.Count == 0 ? null : JsonSerializer.Serialize(tags);
+            endpoint.Update(endpoint.Path, endpoint.Method, endpoint.Summary, endpoint.Description,
+                endpoint.OperationId, newTags, endpoint.IsDeprecated, endpoint.InternalNotes);
+            // The comparison works on the stored strings, so a reordering counts as a change.
             if (oldTags != endpoint.Tags)
                 divergences.Add((endpoint.PublicId, oldTags, endpoint.Tags));
         }
@@ -93,8 +89,8 @@ public class BulkUpdateTagsCommandHandler : ICommandHandler<BulkUpdateTagsComman
             await _dbContext.SpecVersions
                 .Where(v => versionIds.Contains(v.Id))
                 .ExecuteUpdateAsync(updates => updates
-                    .SetProperty(v => v.LastModifiedAt, _ => DateTime.UtcNow)
-                    .SetProperty(v => v.LastModifiedBy, _ => (long?)request.ModifierUserId), cancellationToken);
+                    .SetProperty(v => v.ModifiedAt, _ => DateTime.UtcNow)
+                    .SetProperty(v => v.ModifiedBy, _ => (long?)request.ModifierUserId), cancellationToken);
         }
 
         await _dbContext.SaveChangesAsync(cancellationToken);
@@ -104,21 +100,22 @@ public class BulkUpdateTagsCommandHandler : ICommandHandler<BulkUpdateTagsComman
         var actorName = _currentUser.Name ?? _currentUser.Email;
         foreach (var d in divergences)
         {
-            await _auditTrail.RecordAsync(new AuditTrailEntryRequest(
-                OrganizationId: request.OrganizationId,
-                SpecificationId: spec.Id,
-                EntityType: "Endpoint",
-                EntityId: d.EndpointPublicId,
-                ChangeType: "updated",
-                ChangedBy: request.ModifierUserId,
-                ActorName: actorName,
-                AffectedAreasJson: JsonSerializer.Serialize(new[] { "tags" }),
-                ChangeDetailsJson: JsonSerializer.Serialize(new
+            await _auditTrail.LogAsync(
+                organizationId: request.OrganizationId,
+                apiSpecificationId: spec.Id,
+                entityType: "Endpoint",
+                entityPublicId: d.EndpointPublicId,
+                action: "updated",
+                actorUserId: request.ModifierUserId,
+                actorUserName: actorName,
+                changedFields: JsonSerializer.Serialize(new[] { "tags" }),
+                details: JsonSerializer.Serialize(new
                 {
                     Reason = "bulk",
                     Before = new { Tags = d.OldTags },
                     After = new { Tags = d.NewTags },
-                })));
+                }),
+                cancellationToken: cancellationToken);
         }
     }
 }

@@ -91,7 +91,7 @@ public class GetRebasePreviewQueryHandler
                     case RebaseActionKind.MainAdded:
                         mainAdded.Add(new RebasePlanItemDto(entityType, item.Name));
                         break;
-                    case RebaseActionKind.BranchRefresh:
+                    case RebaseActionKind.Refresh:
                         refresh.Add(new RebasePlanItemDto(entityType, item.Name));
                         break;
                     case RebaseActionKind.MainDeleted:

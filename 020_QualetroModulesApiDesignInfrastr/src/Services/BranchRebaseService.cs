@@ -122,7 +122,7 @@ public class BranchRebaseService
             // it has no clone; a row already cloned is handled by the snapshot loop or was added
             // by an earlier rebase.
             if (!snapshotIds.Contains(id(m)) && !cloneBySource.ContainsKey(id(m)))
-                target.Add(new RebaseItem<T>(RebaseActionKind.New, null, name(m), m, null));
+                target.Add(new RebaseItem<T>(RebaseActionKind.MainAdded, null, name(m), m, null));
         }
 
         // Existing branch clones — a tombstone is as real an edit as a modify.
@@ -142,8 +142,8 @@ public class BranchRebaseService
                 // Main row gone or soft-deleted. A live clone the branch touched is a user decision to preserve,
                 // not a no-op.
                 if (!isDel) target.Add(touched(c)
-                    ? new RebaseItem<T>(RebaseActionKind.Conflict, RebaseConflictKind.OrphanedInMain, name(c), m, c)
-                    : new RebaseItem<T>(RebaseActionKind.KeepBranch, null, name(c), m, c));
+                    ? new RebaseItem<T>(RebaseActionKind.Conflict, RebaseConflictKind.DeleteVsEdit, name(c), m, c)
+                    : new RebaseItem<T>(RebaseActionKind.MainDeleted, null, name(c), m, c));
                 // An orphaned clone that is already deleted agrees with main, so it produces no
                 // item.
                 continue;
@@ -155,20 +155,20 @@ public class BranchRebaseService
             {
                 // The branch deleted a row that main went on to edit; adopting main would undo the
                 // branch's deletion, so the user must decide.
-                target.Add(new RebaseItem<T>(RebaseActionKind.Conflict, RebaseConflictKind.DeletedInMain, name(m!), m, c));
+                target.Add(new RebaseItem<T>(RebaseActionKind.Conflict, RebaseConflictKind.EditVsDelete, name(m!), m, c));
             }
             else if (touched(c) || refreshGuard(m!, c))
             {
                 // refreshGuard catches clones whose sub-row set differs from main even when no
                 // timestamp marks the clone as touched, e.g. main has 3 live parameters and the
                 // clone 2; overwriting would silently change the clone.
-                target.Add(new RebaseItem<T>(RebaseActionKind.Conflict, RebaseConflictKind.ModifiedInMain, name(m!), m!, c));
+                target.Add(new RebaseItem<T>(RebaseActionKind.Conflict, RebaseConflictKind.EditVsEdit, name(m!), m!, c));
             }
             else
             {
                 // Untouched clone of a changed main row: safe to replace with a fresh copy of
                 // main.
-                target.Add(new RebaseItem<T>(RebaseActionKind.Update, null, name(m!), m!, c));
+                target.Add(new RebaseItem<T>(RebaseActionKind.Refresh, null, name(m!), m!, c));
             }
         }
     }
@@ -238,8 +238,8 @@ public class BranchRebaseService
             if (effective == null) continue;
             switch (effective.Value)
             {
-                case RebaseActionKind.New:
-                case RebaseActionKind.Update:
+                case RebaseActionKind.MainAdded:
+                case RebaseActionKind.Refresh:
                     // The old clone is retired and replaced by a fresh clone, rather than updated
                     // in place, so branch and main start equal again.
                     if (item.BranchClone != null) await SoftDeleteFolderCloneAsync(item.BranchClone.Id, userId, ct);
@@ -250,7 +250,7 @@ public class BranchRebaseService
                     // retired one.
                     folderCloneBySourceId[item.Main!.Id] = added;
                     break;
-                case RebaseActionKind.KeepBranch:
+                case RebaseActionKind.MainDeleted:
                     await SoftDeleteFolderCloneAsync(item.BranchClone!.Id, userId, ct);
                     // Main may be null for a hard-deleted main row, so the key falls back to the
                     // clone's SourceEntityId.
@@ -276,14 +276,14 @@ public class BranchRebaseService
             if (effective == null) continue;
             switch (effective.Value)
             {
-                case RebaseActionKind.New:
-                case RebaseActionKind.Update:
+                case RebaseActionKind.MainAdded:
+                case RebaseActionKind.Refresh:
                     // The whole aggregate is retired, including children, so no orphaned sub-rows
                     // stay live under a deleted clone.
                     if (item.BranchClone != null) await SoftDeleteEndpointAggregateAsync(item.BranchClone.Id, userId, ct);
                     await CloneEndpointAggregateAsync(item.Main!, branchId, folderCloneBySourceId, ct);
                     break;
-                case RebaseActionKind.KeepBranch:
+                case RebaseActionKind.MainDeleted:
                     await SoftDeleteEndpointAggregateAsync(item.BranchClone!.Id, userId, ct);
                     break;
             }
@@ -295,12 +295,12 @@ public class BranchRebaseService
             if (effective == null) continue;
             switch (effective.Value)
             {
-                case RebaseActionKind.New:
-                case RebaseActionKind.Update:
+                case RebaseActionKind.MainAdded:
+                case RebaseActionKind.Refresh:
                     if (item.BranchClone != null) await SoftDeleteSchemaCloneAsync(item.BranchClone.Id, userId, ct);
                     _dbContext.Schemas.Add(item.Main!.CloneForBranch(branchId));
                     break;
-                case RebaseActionKind.KeepBranch:
+                case RebaseActionKind.MainDeleted:
                     await SoftDeleteSchemaCloneAsync(item.BranchClone!.Id, userId, ct);
                     break;
             }
@@ -347,9 +347,9 @@ public class BranchRebaseService
         // KeepBranch for a conflict means the clone stays exactly as the branch has it.
         if (resolution == RebaseResolutionType.KeepBranch) return null;
         // For an orphan, choosing main means following main's deletion, so the clone is retired.
-        return item.ConflictKind == RebaseConflictKind.OrphanedInMain
-            ? RebaseActionKind.KeepBranch // main row is gone: retire the branch clone
-            : RebaseActionKind.Update; // DeletedInMain, ModifiedInMain: adopt latest main
+        return item.ConflictKind == RebaseConflictKind.DeleteVsEdit
+            ? RebaseActionKind.MainDeleted // main row is gone: retire the branch clone
+            : RebaseActionKind.Refresh; // EditVsDelete, EditVsEdit: adopt latest main
     }
 
     /// <summary>PublicId of the branch clone a merge-conflict item refers to (never null for Conflict items).</summary>
