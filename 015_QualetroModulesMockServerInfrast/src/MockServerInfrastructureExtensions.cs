@@ -78,6 +78,8 @@ public static class MockServerInfrastructureExtensions
         // provider.
         services.AddScoped<SpecPublishedMockRuleSyncJob>();
         services.AddScoped<SpecPromotedMockRuleSyncJob>();
+        services.AddScoped<MockUsageAggregationJob>();
+        services.AddScoped<MockRequestLogRetentionJob>();
 
         services.AddSingleton<ISmartMockEngine, SmartMockEngine>();
 

@@ -81,6 +81,7 @@ public static class TestingInfrastructureExtensions
         // Seeds and snapshots.
         services.AddScoped<ISeedDryRunService, SeedDryRunService>();
         services.AddScoped<ISeedTestCaseExecutor, SeedTestCaseExecutor>();
+        services.AddScoped<ISeedExecutionService, SeedExecutionService>();
         services.AddScoped<ISnapshotRestoreService, SnapshotRestoreService>();
 
         // Performance runs, schedules and live progress.

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore.Design;
 using Qualetro.Modules.Monitoring.Domain.Entities;
 using Qualetro.Shared.Data;
 using Qualetro.Shared.Tenancy;
+using Monitor = Qualetro.Modules.Monitoring.Domain.Entities.Monitor;
 
 namespace Qualetro.Modules.Monitoring.Infrastructure.Data;
 

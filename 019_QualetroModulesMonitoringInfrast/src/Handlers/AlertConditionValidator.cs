@@ -27,7 +27,7 @@ internal static class AlertConditionValidator
                             "ConsecutiveFailures must be >= 1.", "INVALID_CONDITION");
                     break;
                 }
-                case MonitorAlertType.Latency:
+                case MonitorAlertType.LatencyThreshold:
                 {
                     var cond = JsonSerializer.Deserialize<LatencyCondition>(conditionJson, jsonOptions);
                     if (cond == null || cond.ThresholdMs < 1 || cond.WindowChecks < 1)

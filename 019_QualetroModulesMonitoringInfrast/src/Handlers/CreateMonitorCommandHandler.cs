@@ -68,7 +68,7 @@ public class CreateMonitorCommandHandler(
             environmentPublicId = environment.PublicId;
         }
 
-        // An unparseable or unknown SchemaValidationMode string falls back to PerMonitor instead
+        // An unparseable or unknown SchemaValidationMode string falls back to Warn instead
         // of failing; parsing ignores case.
         var monitor = Domain.Entities.Monitor.Create(
             projectId,
@@ -82,13 +82,11 @@ public class CreateMonitorCommandHandler(
             request.TimeoutSeconds,
             request.IsEnabled,
             environmentId: environmentId,
-            baselineExpectedSchemaResponseId: null,
-            expectedSchemaId: null,
             expectedStatusCode: request.ExpectedStatusCode,
             region: request.Region,
             schemaValidationMode: Enum.TryParse<SchemaValidationMode>(request.SchemaValidationMode, true, out var mode)
                 ? mode
-                : SchemaValidationMode.PerMonitor);
+                : SchemaValidationMode.Warn);
         monitor.SetCreated(request.CreatorUserId);
 
         // Monitor row + default alert rows (consecutive-failures + new_finding) commit as one unit.
@@ -108,8 +106,8 @@ public class CreateMonitorCommandHandler(
             var defaultFailureAlert = Domain.Entities.MonitorAlert.Create(
                 request.OrganizationId,
                 monitor.Id,
-                alertType: MonitorAlertType.ConsecutiveFailures,
-                parametersJson: "{\"consecutiveFailures\":3}",
+                alertType: MonitorAlertType.Downtime,
+                conditionJson: "{\"consecutiveFailures\":3}",
                 cooldownMinutes: 30);
             defaultFailureAlert.SetCreated(request.CreatorUserId);
             dbContext.MonitorAlerts.Add(defaultFailureAlert);
@@ -118,8 +116,8 @@ public class CreateMonitorCommandHandler(
             var defaultDriftAlert = Domain.Entities.MonitorAlert.Create(
                 request.OrganizationId,
                 monitor.Id,
-                alertType: MonitorAlertType.NewFinding,
-                parametersJson: "{\"minSeverity\":\"error\"}",
+                alertType: MonitorAlertType.SchemaDrift,
+                conditionJson: "{\"minSeverity\":\"error\"}",
                 cooldownMinutes: 30);
             defaultDriftAlert.SetCreated(request.CreatorUserId);
             dbContext.MonitorAlerts.Add(defaultDriftAlert);

@@ -100,14 +100,14 @@ public class EnableDriftWatchCommandHandler
                 ProjectId: projectId,
                 OrganizationId: request.OrganizationId,
                 EnvironmentId: environment.Id,
-                EnvironmentBaseUrl: environment.BaseUrl ?? "",
+                BaseUrl: environment.BaseUrl ?? "",
                 SpecBasePath: specBasePath,
-                MonitorSourceFileId: null,
-                CheckIntervalSeconds: 300,
-                ExpectedStatusCode: 30,
-                SchemaValidationMode: schemaMode,
-                CreatorUserId: request.CreatorUserId,
-                EnvironmentUrlAuthorized: true),
+                SpecVersionId: latest.VersionId,
+                DefaultIntervalSeconds: 300,
+                DefaultTimeoutSeconds: 30,
+                SchemaMode: schemaMode,
+                ActorUserId: request.CreatorUserId,
+                UpdateExistingSchemaMode: true),
             items,
             cancellationToken);
 
@@ -163,12 +163,12 @@ public class EnableDriftWatchCommandHandler
         {
             // An existing policy that has no Drift rule is returned unchanged. No rule is added to
             // it.
-            var drift = policy.Rules.FirstOrDefault(r => r.AlertType == MonitorAlertType.Drift);
+            var drift = policy.Rules.FirstOrDefault(r => r.AlertType == MonitorAlertType.SchemaDrift);
             if (drift is not null && drift.ConditionJson != driftCondition)
             {
                 // Only the condition changes. The cooldown and notification channels keep their
                 // current values.
-                drift.Update(driftCondition, drift.CooldownMinutes, drift.NotificationChannelsJson);
+                drift.Update(driftCondition, drift.CooldownMinutes, drift.NotificationChannelsJson, drift.IsEnabled);
                 await _dbContext.SaveChangesAsync(ct);
             }
             // An existing policy is never deleted or replaced, whichever sharpness was chosen.
@@ -191,7 +191,7 @@ public class EnableDriftWatchCommandHandler
         downtime.SetCreated(userId);
         created.AddRule(downtime);
 
-        var driftRule = AlertPolicyRule.Create(0, MonitorAlertType.Drift, driftCondition, 60);
+        var driftRule = AlertPolicyRule.Create(0, MonitorAlertType.SchemaDrift, driftCondition, 60);
         driftRule.SetCreated(userId);
         created.AddRule(driftRule);
 

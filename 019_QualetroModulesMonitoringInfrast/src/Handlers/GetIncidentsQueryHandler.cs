@@ -74,13 +74,13 @@ public class GetIncidentsQueryHandler : IQueryHandler<GetIncidentsQuery, Inciden
 
         if (request.ApiSpecPublicId.HasValue)
         {
-            var endpointIds = await _apiDesignModule.GetEndpointIdsBySpecPublicIdAsync(
+            var specEndpointIds = await _apiDesignModule.GetEndpointIdsBySpecPublicIdAsync(
                 request.ApiSpecPublicId.Value, cancellationToken);
             // A spec with no endpoints cannot match any monitor, so the result is empty. Passing
             // an empty list to Contains would give the same rows at the cost of a query.
-            if (endpointIds.Count > 0)
+            if (specEndpointIds.Count > 0)
             {
-                query = query.Where(i => i.Monitor.EndpointId.HasValue && endpointIds.Contains(i.Monitor.EndpointId.Value));
+                query = query.Where(i => i.Monitor.EndpointId.HasValue && specEndpointIds.Contains(i.Monitor.EndpointId.Value));
             }
             else
             {

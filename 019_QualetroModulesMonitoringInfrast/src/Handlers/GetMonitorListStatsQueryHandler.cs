@@ -99,10 +99,10 @@ public class GetMonitorListStatsQueryHandler(
             .Select(g => new { g.Key, DownSince = g.Min(i => i.StartedAt) })
             .ToDictionaryAsync(x => x.Key, x => x.DownSince, cancellationToken);
 
-        // Only Unhealthy and Critical monitors are looked up, one query each, so the number of
+        // Only Down monitors are looked up, one query each, so the number of
         // round trips grows with the number of down monitors.
         var downMonitorIds = monitors
-            .Where(m => m.CurrentStatus is MonitorStatus.Unhealthy or MonitorStatus.Critical)
+            .Where(m => m.CurrentStatus == MonitorStatus.Down)
             .Select(m => m.Id)
             .ToList();
 
@@ -138,14 +138,14 @@ public class GetMonitorListStatsQueryHandler(
             var failure = lastFailureByMonitor.GetValueOrDefault(m.Id);
 
             return new MonitorStatsItemDto(
-                PublicId: m.PublicId,
-                UptimePercentage: uptime,
+                MonitorId: m.PublicId,
+                Uptime24h: uptime,
                 P95ResponseTimeMs: p95ByMonitor.TryGetValue(m.Id, out var p95)
                     ? Math.Round(p95, 2)
                     : null,
-                Sparkline: buckets,
-                LastStatusCode: failure.StatusCode,
-                LastErrorMessage: failure.ErrorMessage,
+                Buckets: buckets,
+                LastFailureStatusCode: failure.StatusCode,
+                LastFailureMessage: failure.ErrorMessage,
                 DownSince: incidents.TryGetValue(m.Id, out var downSince) ? downSince : null
             );
         }).ToList();

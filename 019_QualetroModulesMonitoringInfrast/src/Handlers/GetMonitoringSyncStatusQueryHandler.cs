@@ -46,11 +46,11 @@ public class GetMonitoringSyncStatusQueryHandler(
             return new MonitoringSyncStatusDto(
                 TotalEndpoints: 0,
                 MonitoredEndpoints: 0,
-                SyncPercentage: 100,
-                UnmonitoredEndpoints: [],
+                CoveragePercent: 100,
+                MissingEndpoints: [],
                 OrphanedMonitors: [],
-                DriftWatchEndpointCount: 0,
-                DriftWatchCoverageStatus: "error");
+                DriftWatchActiveCount: 0,
+                DriftAlertSharpness: "error");
         }
 
         var endpoints = await apiDesignModule.GetEndpointsForMonitoringAsync(specId, versionInfo.VersionId, cancellationToken);
@@ -62,11 +62,11 @@ public class GetMonitoringSyncStatusQueryHandler(
             return new MonitoringSyncStatusDto(
                 TotalEndpoints: 0,
                 MonitoredEndpoints: 0,
-                SyncPercentage: 100,
-                UnmonitoredEndpoints: [],
+                CoveragePercent: 100,
+                MissingEndpoints: [],
                 OrphanedMonitors: [],
-                DriftWatchEndpointCount: 0,
-                DriftWatchCoverageStatus: "error");
+                DriftWatchActiveCount: 0,
+                DriftAlertSharpness: "error");
         }
 
         var allEndpoints = await apiDesignModule.GetEndpointsForMonitoringAsync(specId, null, cancellationToken);
@@ -118,11 +118,11 @@ public class GetMonitoringSyncStatusQueryHandler(
             .Select(m => new OrphanedMonitorDto(m.PublicId, m.Name, "Linked endpoint was deleted or removed from specification"))
             .ToList();
 
-        // Only monitors whose schema validation is not Disabled count toward drift watch, matched
+        // Only monitors whose schema validation is not Off count toward drift watch, matched
         // by route the same way as coverage.
         var driftWatchKeys = monitorTargets
             .Where(m => m.EndpointId.HasValue
-                && m.SchemaValidationMode != SchemaValidationMode.Disabled
+                && m.SchemaValidationMode != SchemaValidationMode.Off
                 && idToKey.ContainsKey(m.EndpointId!.Value))
             .Select(m => idToKey[m.EndpointId!.Value])
             .ToHashSet();
@@ -130,18 +130,18 @@ public class GetMonitoringSyncStatusQueryHandler(
         var driftWatchEndpointCount = endpoints.Count(ep =>
             driftWatchKeys.Contains((ep.Path, ep.Method.ToLowerInvariant())));
 
-        // Finds the first ContractDrift rule of a non-deleted policy named "Contract Drift Watch"
+        // Finds the first SchemaDrift rule of a non-deleted policy named "Contract Drift Watch"
         // that is assigned to this spec at Spec scope. The rule's ConditionJson is searched as raw
         // text, not parsed.
         var hasWorkspaceContractWarning = await dbContext.AlertPolicies.AsNoTracking()
             .Where(p => p.ProjectId == projectId && p.Name == "Contract Drift Watch" && !p.IsDeleted
                 && dbContext.AlertPolicyAssignments.Any(a =>
                     a.AlertPolicyId == p.Id
-                    && a.Scope == AlertPolicyScope.Spec
+                    && a.Scope == AlertPolicyScope.ApiSpec
                     && a.ApiSpecId == specId
                     && !a.IsDeleted))
             .SelectMany(p => p.Rules)
-            .Where(r => r.AlertType == MonitoringAlertType.ContractDrift)
+            .Where(r => r.AlertType == MonitorAlertType.SchemaDrift)
             .Select(r => r.ConditionJson)
             .FirstOrDefaultAsync(cancellationToken);
 

@@ -82,9 +82,9 @@ public class GetMonitorsGroupedQueryHandler : IQueryHandler<GetMonitorsGroupedQu
         var monitorIdsInMaintenance = new HashSet<long>(
             activeMaintenanceWindows.Where(w => w.Scope == MaintenanceWindowScope.Monitor && w.MonitorId.HasValue).Select(w => w.MonitorId!.Value));
         var envIdsInMaintenance = new HashSet<long>(
-            activeMaintenanceWindows.Where(w => w.Scope == MaintenanceWindowScope.ProjectEnvironment && w.EnvironmentId.HasValue).Select(w => w.EnvironmentId!.Value));
+            activeMaintenanceWindows.Where(w => w.Scope == MaintenanceWindowScope.Environment && w.EnvironmentId.HasValue).Select(w => w.EnvironmentId!.Value));
         var specIdsInMaintenance = new HashSet<long>(
-            activeMaintenanceWindows.Where(w => w.Scope == MaintenanceWindowScope.ApiSpecification && w.ApiSpecId.HasValue).Select(w => w.ApiSpecId!.Value));
+            activeMaintenanceWindows.Where(w => w.Scope == MaintenanceWindowScope.ApiSpec && w.ApiSpecId.HasValue).Select(w => w.ApiSpecId!.Value));
 
         var environmentGroups = monitors
             .GroupBy(m => m.EnvironmentId)

@@ -16,7 +16,7 @@ namespace Qualetro.Modules.Monitoring.Infrastructure.Handlers;
 internal static class MaintenanceWindowEnrichment
 {
     public static async Task<List<MaintenanceWindowDto>> EnrichWindowDtosAsync(
-        List<MaintenanceWindow> windows,
+        this List<MaintenanceWindow> windows,
         DateTime utcNow,
         MonitoringDbContext dbContext,
         ProjectsDbContext projectsDbContext,

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Qualetro.Modules.Monitoring.Contracts.Dtos;
 using Qualetro.Modules.Monitoring.Domain.Entities;
+using Monitor = Qualetro.Modules.Monitoring.Domain.Entities.Monitor;
 
 namespace Qualetro.Modules.Monitoring.Infrastructure.Handlers;
 
@@ -75,4 +76,15 @@ internal static class MonitorMappingExtensions
     /// </summary>
     public static MonitorCheckDto ToCheckDto(this MonitorCheck check) =>
         new(check.PublicId, check.ExecutedAt, check.StatusCode, check.IsSuccess, check.ErrorMessage, check.ResponseTimeMs, check.DnsMs, check.ConnectMs, check.TlsMs, check.FirstByteMs, check.DownloadMs, check.ResponseBodyHash, check.SchemaValidationPassed, check.SchemaDriftCount);
+
+    /// <summary>
+    /// The alert entity holds only the monitor's internal id, so its public id comes from the
+    /// caller. AlertType and State are sent as camelCase names.
+    /// </summary>
+    public static MonitorAlertDto ToDto(this MonitorAlert alert, Guid monitorPublicId) =>
+        new(alert.PublicId, monitorPublicId,
+            JsonNamingPolicy.CamelCase.ConvertName(alert.AlertType.ToString()),
+            alert.ConditionJson, alert.IsEnabled, alert.CooldownMinutes,
+            JsonNamingPolicy.CamelCase.ConvertName(alert.State.ToString()),
+            alert.LastTriggeredAt, alert.LastResolvedAt);
 }

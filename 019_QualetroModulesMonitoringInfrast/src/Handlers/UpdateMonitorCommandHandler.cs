@@ -92,11 +92,11 @@ public class UpdateMonitorCommandHandler : ICommandHandler<UpdateMonitorCommand,
         // The old interval is read before Update overwrites it, so the reschedule check can
         // compare the two.
         var priorInterval = monitor.IntervalSeconds;
-        // The parse ignores case, and an unrecognized or missing mode falls back to None instead
+        // The parse ignores case, and an unrecognized or missing mode falls back to Off instead
         // of failing.
         var schemaMode = Enum.TryParse<SchemaValidationMode>(request.SchemaValidationMode, true, out var parsed)
             ? parsed
-            : SchemaValidationMode.None;
+            : SchemaValidationMode.Off;
 
         // The endpoint, spec version and incident threshold are passed back unchanged, so this
         // command never alters them.

@@ -186,13 +186,13 @@ public sealed class SpecPublishedMonitorSyncJob
             OrganizationId: organizationId,
             EnvironmentId: environment.Id,
             BaseUrl: environment.BaseUrl ?? "",
-            BasePath: basePath,
+            SpecBasePath: basePath,
             SpecVersionId: publishedVersionId,
-            DefaultCheckIntervalSeconds: settings.DefaultCheckIntervalSeconds,
+            DefaultIntervalSeconds: settings.DefaultCheckIntervalSeconds,
             DefaultTimeoutSeconds: settings.DefaultTimeoutSeconds,
-            DefaultSchemaValidationMode: settings.DefaultSchemaValidationMode,
+            SchemaMode: settings.DefaultSchemaValidationMode,
             ActorUserId: actorUserId,
-            Replace: false);
+            UpdateExistingSchemaMode: false);
 
         // Each unmonitored endpoint becomes one provisioning item; the result splits them into
         // created and skipped.

@@ -171,7 +171,7 @@ public class AlertPolicyResolutionService : IAlertPolicyResolutionService
     private static EffectivePolicyDto MapToEffectiveDto(AlertPolicy policy, string source)
     {
          // Only enabled rules are exposed, so a policy can resolve with an empty rule list.
-         // AlertType is rendered in camelCase, for example HighLatency becomes "highLatency".
+         // AlertType is rendered in camelCase, for example LatencyThreshold becomes "latencyThreshold".
          var rules = policy.Rules
             .Where(r => r.IsEnabled)
             .Select(r => new AlertPolicyRuleDto(

@@ -52,17 +52,17 @@ public class AlertPolicySeederService : IAlertPolicySeederService
 
         // Critical policy rules
         var downtimeRule = AlertPolicyRule.Create(
-            policyId: 0, // Will be set after policy is saved
+            alertPolicyId: 0, // Will be set after policy is saved
             alertType: MonitorAlertType.Downtime,
-            conditions: """{"consecutiveFailures": 3}""",
+            conditionJson: """{"consecutiveFailures": 3}""",
             cooldownMinutes: 5);
         downtimeRule.SetCreated(userId);
         criticalPolicy.AddRule(downtimeRule);
 
         var schemaDriftRule = AlertPolicyRule.Create(
-            policyId: 0,
+            alertPolicyId: 0,
             alertType: MonitorAlertType.SchemaDrift,
-            conditions: """{"minSeverity": "error"}""",
+            conditionJson: """{"minSeverity": "error"}""",
             cooldownMinutes: 60);
         schemaDriftRule.SetCreated(userId);
         criticalPolicy.AddRule(schemaDriftRule);
@@ -77,17 +77,17 @@ public class AlertPolicySeederService : IAlertPolicySeederService
 
         // Warning policy rules
         var latencyRule = AlertPolicyRule.Create(
-            policyId: 0,
-            alertType: MonitorAlertType.HighLatency,
-            conditions: """{"thresholdMs": 2000, "windowChecks": 5}""",
+            alertPolicyId: 0,
+            alertType: MonitorAlertType.LatencyThreshold,
+            conditionJson: """{"thresholdMs": 2000, "windowChecks": 5}""",
             cooldownMinutes: 30);
         latencyRule.SetCreated(userId);
         warningPolicy.AddRule(latencyRule);
 
         var errorRateRule = AlertPolicyRule.Create(
-            policyId: 0,
+            alertPolicyId: 0,
             alertType: MonitorAlertType.ErrorRate,
-            conditions: """{"thresholdPercent": 50, "windowChecks": 10}""",
+            conditionJson: """{"thresholdPercent": 50, "windowChecks": 10}""",
             cooldownMinutes: 15);
         errorRateRule.SetCreated(userId);
         warningPolicy.AddRule(errorRateRule);

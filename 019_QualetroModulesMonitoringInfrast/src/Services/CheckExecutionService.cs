@@ -191,9 +191,7 @@ public class CheckExecutionService : ICheckExecutionService
                 resolvedBody,
                 monitor.TimeoutSeconds,
                 await ResolveReadOnlyGuardAsync(monitor, ct),
-                ct,
-                recordAudit: true,
-                acknowledgeApproval: true);
+                ct);
 
             responseBody = response.Body;
             statusCode = response.StatusCode;
@@ -214,9 +212,9 @@ public class CheckExecutionService : ICheckExecutionService
                     tlsMs: response.TimingBreakdown?.TlsMs,
                     firstByteMs: response.TimingBreakdown?.FirstByteMs,
                     downloadMs: response.TimingBreakdown?.DownloadMs,
-                    bodyHash: ComputeBodyHash(response.Body),
-                    responseHeadersJson: SerializeHeaders(response.Headers),
-                    responseBodySample: TruncateBody(response.Body)
+                    responseBodyHash: ComputeBodyHash(response.Body),
+                    headersJson: SerializeHeaders(response.Headers),
+                    bodySample: TruncateBody(response.Body)
                 );
             }
             else
@@ -279,11 +277,11 @@ public class CheckExecutionService : ICheckExecutionService
                 check.SetSchemaValidationResult(schemaResult.Passed, driftCount);
                 _dbContext.SchemaValidationResults.Add(schemaResult);
 
-                // Only Block mode turns a schema mismatch into a failed check; Warn-style modes
+                // Only Strict mode turns a schema mismatch into a failed check; Warn-style modes
                 // keep the success and record the drift count alone. RecordCheckResult is called a
                 // second time here, this time without the not-deployed flag, since the check was a
                 // success when first recorded.
-                if (monitor.SchemaValidationMode == SchemaValidationMode.Block && !schemaResult.Passed)
+                if (monitor.SchemaValidationMode == SchemaValidationMode.Strict && !schemaResult.Passed)
                 {
                     check.MarkAsSchemaValidationFailure(schemaResult.ErrorCount);
                     monitor.RecordCheckResult(false, check.ExecutedAt);
@@ -346,35 +344,35 @@ public class CheckExecutionService : ICheckExecutionService
 
         var projectContext = await _contextResolver.ResolveAsync(monitor, ct);
 
-        // An open alert publishes the event for its type; MonitorRecovery uses the CheckFailed
+        // A firing alert publishes the event for its type; ErrorRate uses the CheckFailed
         // event, and any other type publishes nothing.
-        if (alert.State == AlertState.Open)
+        if (alert.State == AlertState.Firing)
         {
             // Create new alert event
             monitoringEvent = alert.AlertType switch
             {
-                MonitorAlertType.MonitorDown => MonitoringLifecycleEvent.CheckFailed(
+                MonitorAlertType.Downtime => MonitoringLifecycleEvent.CheckFailed(
                     monitor.OrganizationId, monitor.ProjectId, 0, "System",
                     monitor.PublicId, monitor.Name, monitor.CurrentStatus,
                     check.StatusCode, check.ResponseTimeMs),
-                MonitorAlertType.LatencyBreach => MonitoringLifecycleEvent.LatencyThreshold(
+                MonitorAlertType.LatencyThreshold => MonitoringLifecycleEvent.LatencyThreshold(
                     monitor.OrganizationId, monitor.ProjectId, 0, "System",
                     monitor.PublicId, monitor.Name, check.ResponseTimeMs),
-                MonitorAlertType.SchemaDriftChange => MonitoringLifecycleEvent.SchemaDriftDetected(
+                MonitorAlertType.SchemaDrift => MonitoringLifecycleEvent.SchemaDriftDetected(
                     monitor.OrganizationId, monitor.ProjectId, 0, "System",
                     monitor.PublicId, monitor.Name, check.SchemaDriftCount ?? 0,
                     monitor.TargetUrl, monitor.HttpMethod,
                     schemaResult?.ErrorCount ?? 0, schemaResult?.WarningCount ?? 0,
                     MapDriftItemSummaries(schemaResult),
                     projectContext.ProjectName, projectContext.EnvironmentName),
-                MonitorAlertType.MonitorRecovery => MonitoringLifecycleEvent.CheckFailed(
+                MonitorAlertType.ErrorRate => MonitoringLifecycleEvent.CheckFailed(
                     monitor.OrganizationId, monitor.ProjectId, 0, "System",
                     monitor.PublicId, monitor.Name, monitor.CurrentStatus,
                     check.StatusCode, check.ResponseTimeMs),
                 _ => null
             };
         }
-        else if (alert.State == AlertState.Closed)
+        else if (alert.State == AlertState.Idle)
         {
             // Alert resolved
             if (alert.LastResolvedAt.HasValue)

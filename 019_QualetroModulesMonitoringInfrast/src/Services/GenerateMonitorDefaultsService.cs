@@ -57,8 +57,8 @@ public class GenerateMonitorDefaultsService : IGenerateMonitorDefaultsService
             TargetUrl: targetUrl,
             HttpMethod: method,
             ExpectedStatusCode: expectedStatusCode,
-            SchemaValidationOnFailure: schemaValidationOnFailure,
-            CheckIntervalSeconds: defaultIntervalSeconds,
+            SchemaValidationMode: schemaValidationOnFailure,
+            IntervalSeconds: defaultIntervalSeconds,
             TimeoutSeconds: defaultTimeoutSeconds,
             Warnings: warnings);
     }

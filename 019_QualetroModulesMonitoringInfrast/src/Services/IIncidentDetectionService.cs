@@ -1,4 +1,5 @@
 using Qualetro.Modules.Monitoring.Domain.Entities;
+using Monitor = Qualetro.Modules.Monitoring.Domain.Entities.Monitor;
 
 namespace Qualetro.Modules.Monitoring.Infrastructure.Services;
 

@@ -1,9 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Qualetro.Modules.Monitoring.Domain.Entities;
+using Qualetro.Modules.Monitoring.Domain.Enums;
 using Qualetro.Modules.Monitoring.Domain.Events;
 using Qualetro.Modules.Monitoring.Infrastructure.Data;
 using MediatR;
+using Monitor = Qualetro.Modules.Monitoring.Domain.Entities.Monitor;
 
 namespace Qualetro.Modules.Monitoring.Infrastructure.Services;
 
@@ -95,10 +97,10 @@ public class IncidentDetectionService : IIncidentDetectionService
                     organizationId: monitor.OrganizationId,
                     projectId: monitor.ProjectId,
                     actorUserId: 0,
-                    actorName: "System",
+                    actorUserName: "System",
                     monitorPublicId: monitor.PublicId,
                     monitorName: monitor.Name,
-                    errorMessage: errorMessage,
+                    cause: errorMessage,
                     statusCode: check.StatusCode,
                     targetUrl: monitor.TargetUrl,
                     httpMethod: monitor.HttpMethod,
@@ -124,7 +126,7 @@ public class IncidentDetectionService : IIncidentDetectionService
 
         if (openIncident != null)
         {
-            openIncident.Resolve(resolvedBy: null, notes: "Auto-resolved: check passed");
+            openIncident.Resolve(userId: null, note: "Auto-resolved: check passed");
             await _dbContext.SaveChangesAsync(ct);
 
             // Downtime is computed after Resolve sets ResolvedAt and clamped at zero, e.g. 12:00
@@ -146,10 +148,10 @@ public class IncidentDetectionService : IIncidentDetectionService
                     organizationId: monitor.OrganizationId,
                     projectId: monitor.ProjectId,
                     actorUserId: 0,
-                    actorName: "System",
+                    actorUserName: "System",
                     monitorPublicId: monitor.PublicId,
                     monitorName: monitor.Name,
-                    downtimeSeconds: downtimeSeconds,
+                    durationSeconds: downtimeSeconds,
                     targetUrl: monitor.TargetUrl,
                     httpMethod: monitor.HttpMethod,
                     projectName: alertContext.ProjectName,

@@ -55,7 +55,7 @@ public class MaintenanceWindowService : IMaintenanceWindowService
             },
             new DistributedCacheEntryOptions { SlidingExpiration = CacheDuration },
             _logger,
-            cacheHitRateTracker: _cacheHitRateTracker,
+            tracker: _cacheHitRateTracker,
             ct: ct);
 
         // The factory always returns a new entry, so a cache miss still yields a value to read.
@@ -183,9 +183,9 @@ public class MaintenanceWindowService : IMaintenanceWindowService
         // endpoint or no environment matches only windows scoped to that monitor. A window counts
         // only when its Scope agrees with the id it carries.
         return query.Where(w =>
-            (w.Scope == Domain.Enums.MaintenanceScope.Monitor && w.MonitorId == monitorId) ||
-            (apiSpecId != null && w.Scope == Domain.Enums.MaintenanceScope.Spec && w.ApiSpecId == apiSpecId) ||
-            (environmentId != null && w.Scope == Domain.Enums.MaintenanceScope.Environment && w.EnvironmentId == environmentId));
+            (w.Scope == Domain.Enums.MaintenanceWindowScope.Monitor && w.MonitorId == monitorId) ||
+            (apiSpecId != null && w.Scope == Domain.Enums.MaintenanceWindowScope.ApiSpec && w.ApiSpecId == apiSpecId) ||
+            (environmentId != null && w.Scope == Domain.Enums.MaintenanceWindowScope.Environment && w.EnvironmentId == environmentId));
     }
 
     /// <summary>

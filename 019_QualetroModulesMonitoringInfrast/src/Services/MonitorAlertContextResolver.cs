@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using Qualetro.Modules.Monitoring.Domain.Entities;
 using Qualetro.Modules.Projects.Contracts;
+using Monitor = Qualetro.Modules.Monitoring.Domain.Entities.Monitor;
 
 namespace Qualetro.Modules.Monitoring.Infrastructure.Services;
 

@@ -3,6 +3,7 @@ using Qualetro.Modules.Monitoring.Application.Services;
 using Qualetro.Modules.Monitoring.Domain.Entities;
 using Qualetro.Modules.Monitoring.Domain.Enums;
 using Qualetro.Modules.Monitoring.Infrastructure.Data;
+using Monitor = Qualetro.Modules.Monitoring.Domain.Entities.Monitor;
 
 namespace Qualetro.Modules.Monitoring.Infrastructure.Services;
 
@@ -133,16 +134,14 @@ public sealed class MonitorProvisioningService : IMonitorProvisioningService
                 uniqueName,
                 defaults.TargetUrl,
                 defaults.HttpMethod,
-                collectionId: null,
-                folderId: null,
                 intervalSeconds: defaults.IntervalSeconds,
                 timeoutSeconds: defaults.TimeoutSeconds,
                 isEnabled: true,
                 environmentId: context.EnvironmentId,
                 endpointId: endpoint.Id,
-                apiVersionId: context.SpecVersionId,
+                specVersionId: context.SpecVersionId,
                 expectedStatusCode: expectedStatusCode,
-                subsystem: "default",
+                region: "default",
                 schemaValidationMode: schemaMode);
 
             monitor.SetCreated(context.ActorUserId);
@@ -173,16 +172,16 @@ public sealed class MonitorProvisioningService : IMonitorProvisioningService
             var failureAlert = MonitorAlert.Create(
                 context.OrganizationId,
                 monitor.Id,
-                MonitorAlertType.ConsecutiveFailures,
-                configurationJson: """{"consecutiveFailures":3}""");
+                MonitorAlertType.Downtime,
+                conditionJson: """{"consecutiveFailures":3}""");
             failureAlert.SetCreated(context.ActorUserId);
             _dbContext.MonitorAlerts.Add(failureAlert);
 
             var contractAlert = MonitorAlert.Create(
                 context.OrganizationId,
                 monitor.Id,
-                MonitorAlertType.ContractDrift,
-                configurationJson: """{"minSeverity":"error"}""");
+                MonitorAlertType.SchemaDrift,
+                conditionJson: """{"minSeverity":"error"}""");
             contractAlert.SetCreated(context.ActorUserId);
             _dbContext.MonitorAlerts.Add(contractAlert);
         }

@@ -90,7 +90,7 @@ public sealed class MonitoringSubResourceProjectResolver : ISubResourceProjectRe
             .Where(m => m.PublicId == publicId
                         && m.OrganizationId == organizationId
                         && !m.IsDeleted)
-            .Select(m => m.ProjectId);
+            .Select(m => (long?)m.ProjectId);
 
     /// <summary>
     /// A policy with a null ProjectId is org-wide. FirstOrDefaultAsync returns null both for that
@@ -102,7 +102,7 @@ public sealed class MonitoringSubResourceProjectResolver : ISubResourceProjectRe
             .Where(p => p.PublicId == publicId
                         && p.OrganizationId == organizationId
                         && !p.IsDeleted)
-            .Select(p => p.ProjectId);
+            .Select(p => (long?)p.ProjectId);
 
     /// <summary>
     /// A monitor alert is project-scoped through its monitor; org-scope is
@@ -116,7 +116,7 @@ public sealed class MonitoringSubResourceProjectResolver : ISubResourceProjectRe
               && a.OrganizationId == organizationId
               && m.OrganizationId == organizationId
               && !m.IsDeleted
-        select m.ProjectId;
+        select (long?)m.ProjectId;
 
     /// <summary>
     /// Same shape as the monitor-alert lookup: the incident carries no project of its own, so the
@@ -131,7 +131,7 @@ public sealed class MonitoringSubResourceProjectResolver : ISubResourceProjectRe
               && i.OrganizationId == organizationId
               && m.OrganizationId == organizationId
               && !m.IsDeleted
-        select m.ProjectId;
+        select (long?)m.ProjectId;
 
     /// <summary>
     /// An alert-policy assignment link is project-scoped through its alert
@@ -146,7 +146,7 @@ public sealed class MonitoringSubResourceProjectResolver : ISubResourceProjectRe
               && !a.IsDeleted
               && p.OrganizationId == organizationId
               && !p.IsDeleted
-        select p.ProjectId;
+        select (long?)p.ProjectId;
 
     /// <summary>
     /// Maintenance windows are project-scoped for environment and apispec
@@ -186,12 +186,12 @@ public sealed class MonitoringSubResourceProjectResolver : ISubResourceProjectRe
         // null.
         return window.Scope switch
         {
-            MaintenanceWindowScope.PerMonitor => window.MonitorId is long monitorId
+            MaintenanceWindowScope.Monitor => window.MonitorId is long monitorId
                 ? await BuildMaintenanceWindowMonitorScopeQuery(
                         _db, monitorId, organizationId)
                     .FirstOrDefaultAsync(ct)
                 : null,
-            MaintenanceWindowScope.PerEnvironment => window.EnvironmentId is long environmentId
+            MaintenanceWindowScope.Environment => window.EnvironmentId is long environmentId
                 ? await _projectsDb.Environments.AsNoTracking()
                     .Where(e => e.Id == environmentId)
                     .Join(
@@ -223,5 +223,5 @@ public sealed class MonitoringSubResourceProjectResolver : ISubResourceProjectRe
             .Where(m => m.Id == monitorId
                         && m.OrganizationId == organizationId
                         && !m.IsDeleted)
-            .Select(m => m.ProjectId);
+            .Select(m => (long?)m.ProjectId);
 }

@@ -1,5 +1,6 @@
 using Qualetro.Modules.Monitoring.Domain.Entities;
 using Qualetro.Modules.Monitoring.Domain.Enums;
+using Monitor = Qualetro.Modules.Monitoring.Domain.Entities.Monitor;
 
 namespace Qualetro.Modules.Monitoring.Infrastructure.Services;
 
@@ -22,7 +23,7 @@ public static class NotDeployedDetector
     /// </summary>
     public static bool IsNotDeployed(Monitor monitor, int? statusCode, string? transportError)
     {
-        // Only spec-sourced monitors participate in the WaitingForImplementation
+        // Only spec-sourced monitors participate in the WaitingForDeployment
         // lifecycle — hand-typed checks keep standard failure semantics.
         if (monitor.EndpointId is null)
             return false;
@@ -37,7 +38,7 @@ public static class NotDeployedDetector
         return statusCode == 404 && monitor.ExpectedStatusCode != 404;
     }
 
-    /// <summary>Whether this monitor is in the WaitingForImplementation state.</summary>
+    /// <summary>Whether this monitor is in the WaitingForDeployment state.</summary>
     public static bool IsWaiting(Monitor monitor) =>
-        monitor.CurrentStatus == MonitorStatus.WaitingForImplementation;
+        monitor.CurrentStatus == MonitorStatus.WaitingForDeployment;
 }

@@ -39,7 +39,7 @@ public class SchemaValidationService : ISchemaValidationService
         if (monitor.EndpointId == null)
             return null;
 
-        if (monitor.SchemaValidationMode == SchemaValidationMode.Disabled)
+        if (monitor.SchemaValidationMode == SchemaValidationMode.Off)
             return null;
 
         // An empty body cannot be parsed as JSON, so it is skipped instead of being reported as
@@ -152,7 +152,7 @@ public class SchemaValidationService : ISchemaValidationService
         return kind switch
         {
             ValidationErrorKind.PropertyRequired
-                => (DriftSeverity.Critical, "missing_field"),
+                => (DriftSeverity.Error, "missing_field"),
 
             ValidationErrorKind.StringExpected
                 or ValidationErrorKind.IntegerExpected
@@ -161,7 +161,7 @@ public class SchemaValidationService : ISchemaValidationService
                 or ValidationErrorKind.ArrayExpected
                 or ValidationErrorKind.ObjectExpected
                 or ValidationErrorKind.NullExpected
-                => (DriftSeverity.Critical, "type_mismatch"),
+                => (DriftSeverity.Error, "type_mismatch"),
 
             ValidationErrorKind.NoAdditionalPropertiesAllowed
                 or ValidationErrorKind.AdditionalPropertiesNotValid

@@ -75,7 +75,7 @@ public sealed class SecurityCriticalFindingHandler : INotificationHandler<Securi
             var alert = GovernanceAlert.Create(
                 alertType: GovernanceAlertType.SecurityCriticalFinding,
                 severity: AlertSeverity.Critical,
-                specificationId: spec.Id,
+                apiSpecificationId: spec.Id,
                 organizationId: notification.OrganizationId,
                 message: message);
 

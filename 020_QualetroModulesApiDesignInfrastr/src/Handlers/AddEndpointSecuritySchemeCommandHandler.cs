@@ -70,7 +70,7 @@ public class AddEndpointSecuritySchemeCommandHandler : ICommandHandler<AddEndpoi
         // Counts rows hidden by the "Branch" filter too, so a scheme attached in any branch is a
         // duplicate; soft-deleted rows are not, so a removed scheme can be attached again.
         var existing = await _dbContext.EndpointSecuritySchemes
-            .IgnoreQueryFilters("Branch")
+            .IgnoreQueryFilters(["Branch"])
             .AnyAsync(ess => ess.EndpointId == endpoint.Id && ess.SecuritySchemeComponentId == securityScheme.Id && !ess.IsDeleted, cancellationToken);
 
         if (existing)
@@ -80,7 +80,7 @@ public class AddEndpointSecuritySchemeCommandHandler : ICommandHandler<AddEndpoi
         // max becomes -1). Deleted rows are skipped, so gaps left by removals are kept, not
         // refilled.
         var maxSortOrder = await _dbContext.EndpointSecuritySchemes
-            .IgnoreQueryFilters("Branch")
+            .IgnoreQueryFilters(["Branch"])
             .Where(ess => ess.EndpointId == endpoint.Id && !ess.IsDeleted)
             .MaxAsync(ess => (int?)ess.SortOrder, cancellationToken) ?? -1;
 
@@ -144,7 +144,7 @@ public class AddEndpointSecuritySchemeCommandHandler : ICommandHandler<AddEndpoi
 
         // Endpoint is looked up across all branches, matching the duplicate and sort-order queries
         // that ignore the same filter.
-        return await _dbContext.Endpoints.IgnoreQueryFilters("Branch")
+        return await _dbContext.Endpoints.IgnoreQueryFilters(["Branch"])
             .Where(e => e.PublicId == endpointPublicId && e.ApiSpecificationId == spec.Id)
             .FirstOrDefaultAsync(ct)
             ?? throw new NotFoundException("Endpoint not found.", "ENDPOINT_NOT_FOUND");

@@ -54,7 +54,7 @@ public class AddParameterCommandHandler : ICommandHandler<AddParameterCommand, P
         var exists = await _dbContext.EndpointParameters.IgnoreQueryFilters(["Branch"])
             .AnyAsync(p => p.EndpointId == endpoint.Id
                 && p.Name == request.Name
-                && p.In == (int)request.In, cancellationToken);
+                && p.In == request.In, cancellationToken);
 
         // Uniqueness is per endpoint on the pair of name and location, so the same name may appear
         // once in the query and once in a header. The check ignores the "Branch" filter, so
@@ -77,7 +77,7 @@ public class AddParameterCommandHandler : ICommandHandler<AddParameterCommand, P
         var parameter = EndpointParameter.Create(
             endpointId: endpoint.Id,
             name: request.Name,
-            @in: request.In,
+            location: request.In,
             schemaType: request.SchemaType,
             required: request.Required,
             description: request.Description);

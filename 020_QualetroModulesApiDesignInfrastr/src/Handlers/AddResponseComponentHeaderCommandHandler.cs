@@ -72,7 +72,7 @@ public class AddResponseComponentHeaderCommandHandler : ICommandHandler<AddRespo
         }
 
         var responseHeader = ResponseHeader.Create(
-            responseId: null,
+            endpointResponseId: null,
             responseComponentId: componentId,
             name: request.Name,
             schemaType: schemaType,

@@ -81,7 +81,7 @@ public class AddResponseHeaderCommandHandler : ICommandHandler<AddResponseHeader
 
         var header = ResponseHeader.Create(
             endpointResponseId: responseId,
-            endpointSchemaId: null,
+            responseComponentId: null,
             name: request.Name,
             schemaType: schemaTypeVal,
             required: request.Required,
@@ -103,10 +103,10 @@ public class AddResponseHeaderCommandHandler : ICommandHandler<AddResponseHeader
             entityType: "Endpoint",
             entityPublicId: ctx.EndpointPublicId,
             action: "response-header.added",
-            userId: _currentUser.GetRequiredUserId(),
-            userName: _currentUser.Name ?? _currentUser.Email,
-            summary: null,
-            afterState: JsonSerializer.Serialize(new
+            actorUserId: _currentUser.GetRequiredUserId(),
+            actorUserName: _currentUser.Name ?? _currentUser.Email,
+            changedFields: null,
+            details: JsonSerializer.Serialize(new
             {
                 header = new
                 {
@@ -117,7 +117,7 @@ public class AddResponseHeaderCommandHandler : ICommandHandler<AddResponseHeader
                     linkedComponentName
                 }
             }),
-            ct: cancellationToken);
+            cancellationToken: cancellationToken);
 
         // Only endpoints tied to a spec version are announced; without one there is no
         // specification id to publish under.
@@ -136,11 +136,11 @@ public class AddResponseHeaderCommandHandler : ICommandHandler<AddResponseHeader
                 // connection made the change.
                 await _publisher.Publish(
                     new Qualetro.Modules.ApiDesign.Domain.Events.EntityChangedIntegrationEvent(
-                        SpecificationPublicId: specPublicId,
+                        SpecVersionPublicId: specPublicId,
                         EntityType: "endpoint",
                         EntityPublicId: ctx.EndpointPublicId,
                         ChangeType: "updated",
-                        InitiatorConnectionId: _currentUser.SignalRConnectionId),
+                        InitiatingConnectionId: _currentUser.SignalRConnectionId),
                     cancellationToken);
             }
         }

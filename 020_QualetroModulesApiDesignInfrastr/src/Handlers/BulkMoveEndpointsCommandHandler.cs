@@ -58,7 +58,7 @@ public class BulkMoveEndpointsCommandHandler : ICommandHandler<BulkMoveEndpoints
             // resolved; the endpoint filter below then restricts moves to the folder's branch and
             // version.
             var folderRow = await _dbContext.Folders
-                .IgnoreQueryFilters("Branch")
+                .IgnoreQueryFilters(["Branch"])
                 .Where(f => f.PublicId == request.FolderPublicId.Value && f.ApiSpecificationId == spec.Id)
                 .Select(f => new { f.Id, f.Name, f.BranchId, f.SpecVersionId })
                 .FirstOrDefaultAsync(cancellationToken);
@@ -72,7 +72,7 @@ public class BulkMoveEndpointsCommandHandler : ICommandHandler<BulkMoveEndpoints
         }
 
         var endpointQuery = _dbContext.Endpoints
-            .IgnoreQueryFilters("Branch")
+            .IgnoreQueryFilters(["Branch"])
             .Where(e => e.ApiSpecificationId == spec.Id && request.EndpointPublicIds.Contains(e.PublicId));
         // When a target folder is given, endpoints on another branch or spec version are silently
         // left out rather than rejected, so the returned count can be lower than the number of ids
@@ -112,7 +112,7 @@ public class BulkMoveEndpointsCommandHandler : ICommandHandler<BulkMoveEndpoints
             // Names are looked up without the branch filter because source folders may sit on a
             // different branch than the current one.
             sourceFolderNames = await _dbContext.Folders
-                .IgnoreQueryFilters("Branch")
+                .IgnoreQueryFilters(["Branch"])
                 .Where(f => sourceFolderIds.Contains(f.Id))
                 .ToDictionaryAsync(f => f.Id, f => f.Name, cancellationToken);
         }

@@ -104,12 +104,12 @@ public class CompareBranchQueryHandler : IQueryHandler<CompareBranchQuery, Branc
 
         // 10. Build summary
         var summary = new DiffSummary(
-            EndpointsCreated: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Added),
-            EndpointsUpdated: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Modified),
-            EndpointsDeleted: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Removed),
-            SchemasCreated: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Added),
-            SchemasUpdated: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Modified),
-            SchemasDeleted: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Removed));
+            EndpointsAdded: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Added),
+            EndpointsModified: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Modified),
+            EndpointsRemoved: endpointDiff.Changes.Count(e => e.ChangeType == DiffChangeType.Removed),
+            SchemasAdded: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Added),
+            SchemasModified: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Modified),
+            SchemasRemoved: schemaDiff.Changes.Count(s => s.ChangeType == DiffChangeType.Removed));
 
         // Breaking Change Analyzer — reuse the same pipeline as version diff (d429 §2.3, §3.3)
         var classifiedChanges = new List<ClassifiedChangeDto>();
@@ -125,7 +125,7 @@ public class CompareBranchQueryHandler : IQueryHandler<CompareBranchQuery, Branc
             // Guid fills both the source and target slots. Only the summary and the two change
             // lists carry real data.
             var dummySourceVersion = new SpecVersionDto(
-                Guid.Empty, "branch", VersionStatus.Draft, now);
+                Guid.Empty, "branch", VersionStatus.Draft, now, null, null);
             var resultForAnalyzer = new VersionDiffResultDto(
                 dummySourceVersion,
                 dummySourceVersion,
@@ -221,7 +221,7 @@ public class CompareBranchQueryHandler : IQueryHandler<CompareBranchQuery, Branc
             .OrderBy(s => s.Name)
             .Select(s => new SchemaDto(
                 s.PublicId, s.Name, s.Description, "object", 0,
-                s.CreatedAt, s.ModifiedAt, null, s.JsonSchema, null, SchemaKind.Body))
+                s.CreatedAt, s.ModifiedAt, null, s.JsonSchema, null, s.Kind))
             .ToListAsync(ct);
         return (items, items.Count);
     }
@@ -235,7 +235,7 @@ public class CompareBranchQueryHandler : IQueryHandler<CompareBranchQuery, Branc
             .OrderBy(s => s.Name)
             .Select(s => new SchemaDto(
                 s.PublicId, s.Name, s.Description, "object", 0,
-                s.CreatedAt, s.ModifiedAt, null, s.JsonSchema, null, SchemaKind.Body))
+                s.CreatedAt, s.ModifiedAt, null, s.JsonSchema, null, s.Kind))
             .ToListAsync(ct);
         return (items, items.Count);
     }

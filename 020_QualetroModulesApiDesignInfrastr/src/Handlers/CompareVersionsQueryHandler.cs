@@ -56,7 +56,7 @@ public class CompareVersionsQueryHandler : IQueryHandler<CompareVersionsQuery, V
         // SourceVersionId always wins, even when a baseline exists.
         var baselineVersionId = request.SourceVersionId.HasValue
             ? (long?)null
-            : await _dbContext.ResolveBaselineVersionIdAsync(spec.Id, targetVersion.Id, cancellationToken);
+            : await LatestSpecVersionQueries.ResolveBaselineVersionIdAsync(_dbContext, spec.Id, targetVersion.Id, cancellationToken);
 
         // When SourceVersionId is not supplied and no baseline exists, return empty diff
         if (!request.SourceVersionId.HasValue && !baselineVersionId.HasValue)
@@ -148,7 +148,7 @@ public class CompareVersionsQueryHandler : IQueryHandler<CompareVersionsQuery, V
 
         // Rows are read in SortOrder, then Path, then Method. This order decides which duplicate
         // wins in the keyed lookups.
-        return [.. rows.Select(e => EndpointDtoMapper.ToDto(e))];
+        return [.. rows.Select(e => EndpointDtoMapper.ToDto(e, null))];
     }
 
     private async Task<List<SchemaDto>> LoadSchemasAsync(
@@ -678,7 +678,7 @@ public class CompareVersionsQueryHandler : IQueryHandler<CompareVersionsQuery, V
         // An added body is diffed against an empty schema "{}", so every target property shows as
         // added. When the target has no schema JSON, the result is null.
         if (source is null) return new RequestBodyDiffEntry(DiffChangeType.Added, null, target, null, ComparePropertiesOrNull("{}", target!.SchemaJson));
-        if (target is null) return new RequestBodyDiffEntry(DiffChangeType.Removed, source, null);
+        if (target is null) return new RequestBodyDiffEntry(DiffChangeType.Removed, source, null, null!);
 
         var changedFields = new List<string>();
         if (source.Required != target.Required) changedFields.Add("required");

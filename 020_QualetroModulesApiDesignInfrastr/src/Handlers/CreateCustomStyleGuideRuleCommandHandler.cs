@@ -21,7 +21,7 @@ public class CreateCustomStyleGuideRuleCommandHandler : ICommandHandler<CreateCu
     /// </summary>
     private static readonly Dictionary<RuleTarget, HashSet<string>> ValidFieldsByTarget = new()
     {
-        [RuleTarget.EndpointCollection] = ["path", "summary", "description", "operationid", "method"],
+        [RuleTarget.Endpoint] = ["path", "summary", "description", "operationid", "method"],
         [RuleTarget.Schema] = ["name", "description", "properties"],
         [RuleTarget.Specification] = ["name", "version", "description", "serverurl", "contactemail", "licenseidentifier"]
     };
@@ -53,9 +53,9 @@ public class CreateCustomStyleGuideRuleCommandHandler : ICommandHandler<CreateCu
             throw new ValidationException($"Invalid severity '{request.Severity}'. Valid values: off, info, warning, error.", "INVALID_SEVERITY");
         }
 
-        // EndpointRef and SchemaRef parse as enum names but are refused as targets for custom
+        // Parameter and Response parse as enum names but are refused as targets for custom
         // rules.
-        if (!Enum.TryParse<RuleTarget>(request.Target, ignoreCase: true, out var target) || target is RuleTarget.EndpointRef or RuleTarget.SchemaRef)
+        if (!Enum.TryParse<RuleTarget>(request.Target, ignoreCase: true, out var target) || target is RuleTarget.Parameter or RuleTarget.Response)
         {
             throw new ValidationException($"Invalid target '{request.Target}'. Valid values: specification, endpoint, schema.", "INVALID_TARGET");
         }

@@ -111,7 +111,7 @@ public class CreateFolderCommandHandler(
         var folder = Folder.Create(
             spec.Id, request.Name, request.Icon,
             parentFolderId, sortOrder: maxSortOrder + 1,
-            versionId: versionId, branchId: branchId);
+            specVersionId: versionId, branchId: branchId);
         folder.SetCreated(request.CreatorUserId);
 
         dbContext.Folders.Add(folder);

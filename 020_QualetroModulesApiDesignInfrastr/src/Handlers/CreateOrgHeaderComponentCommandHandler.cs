@@ -50,7 +50,7 @@ public class CreateOrgHeaderComponentCommandHandler : ICommandHandler<CreateOrgH
         // passing it.
         var existingComponent = await _dbContext.HeaderComponents
             .AnyAsync(h => h.OrganizationId == request.OrganizationId
-                        && h.OwnerLevel == HeaderPolicyLevel.Organization
+                        && h.OwnerLevel == HeaderComponentOwnerLevel.Organization
                         && h.Name == trimmedName
                         && !h.IsDeleted,
                       cancellationToken);

@@ -183,7 +183,7 @@ public class CreateOrgHeaderPolicyCommandHandler : ICommandHandler<CreateOrgHead
 
         // Resolve by PublicId using IN query
         var components = await _dbContext.HeaderComponents
-            .Where(h => headerComponentIds.Contains(h.PublicId) && h.OrganizationId == organizationId && h.OwnerLevel == HeaderPolicyLevel.Organization && !h.IsDeleted)
+            .Where(h => headerComponentIds.Contains(h.PublicId) && h.OrganizationId == organizationId && h.OwnerLevel == HeaderComponentOwnerLevel.Organization && !h.IsDeleted)
             .Select(h => new { h.Id, h.PublicId, h.Name })
             .ToListAsync(cancellationToken);
 

@@ -136,7 +136,7 @@ public class CreateParameterComponentCommandHandler : ICommandHandler<CreatePara
             schemaId: resolvedSchemaId,
             example: request.Example,
             defaultValue: request.DefaultValue,
-            deprecated: request.IsDeprecated,
+            isDeprecated: request.IsDeprecated,
             specVersionId: versionId);
 
         parameterComponent.SetCreated(request.CreatorUserId);

@@ -42,7 +42,7 @@ public class CreateProjectHeaderComponentCommandHandler(
         var nameExists = await dbContext.HeaderComponents
             .AnyAsync(h =>
                 h.ProjectId == projectId &&
-                h.OwnerLevel == ComponentLevel.Project &&
+                h.OwnerLevel == HeaderComponentOwnerLevel.Project &&
                 h.Name == trimmedName &&
                 !h.IsDeleted,
                 cancellationToken);
@@ -82,8 +82,8 @@ public class CreateProjectHeaderComponentCommandHandler(
             headerComponent.Description,
             headerComponent.SchemaType.ToString().ToLowerInvariant(),
             headerComponent.SchemaFormat,
-            SchemaComponentId: null,
-            SchemaComponentName: null,
+            SchemaId: null,
+            SchemaName: null,
             headerComponent.Example,
             headerComponent.DefaultValue,
             headerComponent.IsDeprecated,

@@ -34,7 +34,7 @@ public class CreateProjectHeaderPolicyCommandHandler(
         var nameExists = await dbContext.HeaderPolicies
             .AnyAsync(h =>
                 h.ProjectId == projectId &&
-                h.Level == PolicyLevel.Project &&
+                h.Level == HeaderPolicyLevel.Project &&
                 h.Name == trimmedName &&
                 !h.IsDeleted,
                 cancellationToken);
@@ -56,7 +56,7 @@ public class CreateProjectHeaderPolicyCommandHandler(
         // The count of live project-level policies becomes the new priority, so the policy is
         // placed last. For example, 3 existing policies give priority 3, which follows 0 to 2.
         var priority = await dbContext.HeaderPolicies.CountAsync(
-            h => h.ProjectId == projectId && h.Level == PolicyLevel.Project && !h.IsDeleted,
+            h => h.ProjectId == projectId && h.Level == HeaderPolicyLevel.Project && !h.IsDeleted,
             cancellationToken);
 
         var policy = HeaderPolicy.CreateForProject(
@@ -167,7 +167,7 @@ public class CreateProjectHeaderPolicyCommandHandler(
         var components = await dbContext.HeaderComponents
             .Where(h => headerComponentIds.Contains(h.PublicId)
                        && h.ProjectId == projectId
-                       && h.OwnerLevel == ComponentLevel.Project
+                       && h.OwnerLevel == HeaderComponentOwnerLevel.Project
                        && !h.IsDeleted)
             .Select(h => new { h.Id, h.PublicId, h.Name })
             .ToListAsync(cancellationToken);

@@ -76,7 +76,7 @@ public class CreateSchemaCommandHandler : ICommandHandler<CreateSchemaCommand, S
         var versionId = version.Id;
 
         // Resolve active branch (version-scoped)
-        var branchId = await _dbContext.ResolveBranchIdAsync(request.BranchPublicId, versionId, spec.Id, cancellationToken);
+        var branchId = await SpecBranchResolver.ResolveBranchIdAsync(_dbContext, request.BranchPublicId, versionId, spec.Id, cancellationToken);
 
         // Validate JSON Schema is valid JSON
         try

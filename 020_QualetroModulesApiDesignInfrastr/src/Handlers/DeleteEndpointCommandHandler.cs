@@ -109,7 +109,7 @@ public class DeleteEndpointCommandHandler : ICommandHandler<DeleteEndpointComman
                 ApiDesignLifecycleEvent.SpecDraftChanged(
                     request.OrganizationId, projectId, request.DeleterUserId, actorName,
                     request.SpecPublicId, spec.Name, spec.Id, version.Id, endpoint.Id,
-                    "endpoint-removed", isBreaking: false, $"{method} {endpoint.Path} was removed.",
+                    "endpoint-removed", isSafeChange: true, $"{method} {endpoint.Path} was removed.",
                     endpoint.Path, method),
                 cancellationToken);
         }

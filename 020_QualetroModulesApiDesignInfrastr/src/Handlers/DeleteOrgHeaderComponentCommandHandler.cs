@@ -6,6 +6,7 @@ using Qualetro.Shared.Exceptions;
 using Qualetro.Shared.CQRS;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 
@@ -31,7 +32,7 @@ public class DeleteOrgHeaderComponentCommandHandler : ICommandHandler<DeleteOrgH
         // Only organization-owned, non-deleted components match; a repeat delete or a component at
         // another owner level throws not found.
         var component = await _dbContext.HeaderComponents
-            .FirstOrDefaultAsync(h => h.PublicId == request.HeaderComponentPublicId && h.OrganizationId == request.OrganizationId && h.OwnerLevel == Domain.Entities.HeaderComponentOwnerLevel.Organization && !h.IsDeleted, cancellationToken);
+            .FirstOrDefaultAsync(h => h.PublicId == request.HeaderComponentPublicId && h.OrganizationId == request.OrganizationId && h.OwnerLevel == HeaderComponentOwnerLevel.Organization && !h.IsDeleted, cancellationToken);
         if (component == null)
             throw new NotFoundException("Header component not found.", "HEADER_COMPONENT_NOT_FOUND");
 

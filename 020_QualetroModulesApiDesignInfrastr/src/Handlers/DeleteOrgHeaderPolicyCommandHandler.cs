@@ -5,6 +5,7 @@ using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Shared.CQRS;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 
@@ -28,7 +29,7 @@ public class DeleteOrgHeaderPolicyCommandHandler : ICommandHandler<DeleteOrgHead
         // Deleted policies and those at other levels are filtered out, so a repeat delete throws
         // not found.
         var policy = await _dbContext.HeaderPolicies
-            .FirstOrDefaultAsync(h => h.PublicId == request.HeaderPolicyPublicId && h.OrganizationId == request.OrganizationId && h.Level == Domain.Entities.HeaderPolicyLevel.Organization && !h.IsDeleted, cancellationToken);
+            .FirstOrDefaultAsync(h => h.PublicId == request.HeaderPolicyPublicId && h.OrganizationId == request.OrganizationId && h.Level == HeaderPolicyLevel.Organization && !h.IsDeleted, cancellationToken);
         if (policy == null)
             throw new NotFoundException("Header policy not found.", "HEADER_POLICY_NOT_FOUND");
 

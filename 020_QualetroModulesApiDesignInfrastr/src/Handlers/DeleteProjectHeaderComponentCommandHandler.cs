@@ -33,7 +33,7 @@ public class DeleteProjectHeaderComponentCommandHandler(
         var component = await dbContext.HeaderComponents
             .FirstOrDefaultAsync(h => h.PublicId == request.HeaderComponentPublicId
                 && h.ProjectId == projectId
-                && h.OwnerLevel == HeaderPolicyLevel.Project
+                && h.OwnerLevel == HeaderComponentOwnerLevel.Project
                 && !h.IsDeleted, cancellationToken)
             ?? throw new NotFoundException("Header component not found.", "HEADER_COMPONENT_NOT_FOUND");
 

@@ -62,7 +62,7 @@ public class DeleteRequestBodyCommandHandler(
         await _auditTrail.LogAsync(
             _currentUser.GetRequiredOrganizationId(), specificationId, "Endpoint", endpointPublicId,
             "request-body.deleted", request.DeleterUserId, _currentUser.Name ?? _currentUser.Email,
-            oldValues: JsonSerializer.Serialize(new { requestBody = deletedSnapshot }), ct: cancellationToken);
+            details: JsonSerializer.Serialize(new { requestBody = deletedSnapshot }), cancellationToken: cancellationToken);
         if (specVersionId.HasValue)
         {
             var version = await _dbContext.SpecVersions.Where(v => v.Id == specVersionId.Value).Select(v => v.PublicId).FirstOrDefaultAsync(cancellationToken);

@@ -111,9 +111,6 @@ public class DeprecateSpecVersionCommandHandler : ICommandHandler<DeprecateSpecV
                 DateTimeOffset.UtcNow.AddDays(90),
                 project.OrganizationId,
                 project.Id,
-                ownerUserId: null,
-                ownerPublicId: null,
-                notes: null,
                 requiresApproval: true);
             // The version is left Published here; it is deprecated only once the plan is approved,
             // so this path returns before the immediate deprecation below.
@@ -184,9 +181,9 @@ public class DeprecateSpecVersionCommandHandler : ICommandHandler<DeprecateSpecV
             new EntityChangedIntegrationEvent(
                 EntityPublicId: request.VersionPublicId,
                 EntityType: "specVersion",
-                ParentEntityPublicId: version.PublicId,
-                Action: "deprecated",
-                SignalRConnectionId: _currentUser.SignalRConnectionId),
+                SpecVersionPublicId: version.PublicId,
+                ChangeType: "deprecated",
+                InitiatingConnectionId: _currentUser.SignalRConnectionId),
             cancellationToken);
 
         // Emit lifecycle event (best-effort)

@@ -110,9 +110,9 @@ public sealed class ForceAdvanceDeprecationCommandHandler : ICommandHandler<Forc
         await _auditTrail.LogAsync(
             plan.OrganizationId, plan.EntityId, "DeprecationPlan", plan.PublicId,
             "force_advance_deprecation", request.ActorUserId, actorName,
-            oldValues: null,
-            newValues: JsonSerializer.Serialize(new { FromPhase = fromPhase.ToString(), ToPhase = plan.Phase.ToString(), Justification = request.Justification }),
-            ct: cancellationToken);
+            changedFields: null,
+            details: JsonSerializer.Serialize(new { FromPhase = fromPhase.ToString(), ToPhase = plan.Phase.ToString(), Justification = request.Justification }),
+            cancellationToken: cancellationToken);
 
         // Publish lifecycle event
         try

@@ -80,9 +80,9 @@ public class GenerateChangelogQueryHandler
                 spec.Id, targetVersion.Id, targetVersion.VersionNumber, cancellationToken);
 
             return new GenerateChangelogResultDto(
-                Markdown: initialChangelog,
-                FromVersionId: null,
-                FromVersionNumber: null,
+                Changelog: initialChangelog,
+                ComparedWithVersionId: null,
+                ComparedWithVersionNumber: null,
                 IsInitialVersion: true);
         }
 
@@ -92,17 +92,17 @@ public class GenerateChangelogQueryHandler
             OrganizationId: request.OrganizationId,
             ProjectPublicId: request.ProjectPublicId,
             SpecPublicId: request.SpecPublicId,
-            FromVersionId: previousVersion.PublicId,
-            ToVersionId: targetVersion.PublicId,
+            SourceVersionId: previousVersion.PublicId,
+            TargetVersionId: targetVersion.PublicId,
             UserId: request.UserId), cancellationToken);
 
         var changelog = ChangelogGenerator.GenerateMarkdown(
             diff, previousVersion.VersionNumber, targetVersion.VersionNumber);
 
         return new GenerateChangelogResultDto(
-            Markdown: changelog,
-            FromVersionId: previousVersion.PublicId,
-            FromVersionNumber: previousVersion.VersionNumber,
+            Changelog: changelog,
+            ComparedWithVersionId: previousVersion.PublicId,
+            ComparedWithVersionNumber: previousVersion.VersionNumber,
             IsInitialVersion: false);
     }
 
@@ -122,7 +122,7 @@ public class GenerateChangelogQueryHandler
             .ThenBy(e => e.Method)
             .Select(EndpointDtoMapper.RowProjection)
             .ToListAsync(cancellationToken))
-            .Select(e => EndpointDtoMapper.ToDto(e))
+            .Select(e => EndpointDtoMapper.ToDto(e, null))
             .ToList();
 
         // JsonSchema is parsed in memory after the query; only the listed columns are loaded.

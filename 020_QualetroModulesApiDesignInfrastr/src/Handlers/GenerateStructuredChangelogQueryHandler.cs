@@ -88,9 +88,9 @@ public class GenerateStructuredChangelogQueryHandler
                 BreakingCount: 0,
                 NonBreakingCount: entries.Count,
                 DeprecatedCount: 0,
-                PreviousVersionId: null,
-                PreviousVersionNumber: null,
-                IsInitialChangelog: true);
+                ComparedWithVersionId: null,
+                ComparedWithVersionNumber: null,
+                IsInitialVersion: true);
         }
 
         // The comparison goes through the mediator with the same organization, project and user,
@@ -112,9 +112,9 @@ public class GenerateStructuredChangelogQueryHandler
             BreakingCount: result.BreakingCount,
             NonBreakingCount: result.NonBreakingCount,
             DeprecatedCount: result.DeprecatedCount,
-            PreviousVersionId: prevVersion.PublicId,
-            PreviousVersionNumber: prevVersion.VersionNumber,
-            IsInitialChangelog: false);
+            ComparedWithVersionId: prevVersion.PublicId,
+            ComparedWithVersionNumber: prevVersion.VersionNumber,
+            IsInitialVersion: false);
     }
 
     private async Task<List<ChangelogEntryDto>> GenerateInitialChangelogAsync(
@@ -132,7 +132,7 @@ public class GenerateStructuredChangelogQueryHandler
             .ThenBy(e => e.Method)
             .Select(EndpointDtoMapper.RowProjection)
             .ToListAsync(cancellationToken))
-            .Select(e => EndpointDtoMapper.ToDto(e))
+            .Select(e => EndpointDtoMapper.ToDto(e, null))
             .ToList();
 
         // Schemas are materialized first because the type and property count are read from the

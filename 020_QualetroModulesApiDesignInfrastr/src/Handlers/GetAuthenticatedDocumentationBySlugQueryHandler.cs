@@ -73,7 +73,7 @@ public class GetAuthenticatedDocumentationBySlugQueryHandler(
             .Where(v => v.ApiSpecificationId == spec.Id
                 && (v.Status == VersionStatus.Published || v.Status == VersionStatus.Deprecated)
                 && v.PublishTarget != null
-                && v.PublishTarget != PublishTarget.GatewayOnly);
+                && v.PublishTarget != PublishTarget.ExportOnly);
 
         // A given version must match VersionNumber exactly. Without one, the newest by PublishedAt
         // wins, and that may be a deprecated version.
@@ -146,7 +146,7 @@ public class GetAuthenticatedDocumentationBySlugQueryHandler(
             .Where(v => v.ApiSpecificationId == spec.Id
                 && (v.Status == VersionStatus.Published || v.Status == VersionStatus.Deprecated)
                 && v.PublishTarget != null
-                && v.PublishTarget != PublishTarget.GatewayOnly
+                && v.PublishTarget != PublishTarget.ExportOnly
                 && !v.IsDeleted)
             .OrderByDescending(v => v.PublishedAt)
             .Select(v => new DocVersionInfoDto(

@@ -67,7 +67,7 @@ public class GetContributorAnalyticsQueryHandler
 
         return new ContributorAnalyticsDto(
             Contributors: contributors,
-            HasSingleContributorWarning: hasSingleContributorWarning,
-            WarningMessage: warningMessage);
+            HasBusFactorWarning: hasSingleContributorWarning,
+            BusFactorWarningMessage: warningMessage);
     }
 }

@@ -70,9 +70,9 @@ public class GetDeprecationPlanQueryHandler
             .Include(d => d.SuccessorEndpoint)
             .Where(d => d.EntityType == request.EntityType
                 && d.EntityId == entityId
-                && d.Phase != DeprecationPhase.Completed
+                && d.Phase != DeprecationPhase.Retired
                 && d.Phase != DeprecationPhase.Cancelled
-                && d.Phase != DeprecationPhase.RolledBack)
+                && d.Phase != DeprecationPhase.Cancelled)
             .FirstOrDefaultAsync(cancellationToken);
 
         if (plan == null) return null;

@@ -127,7 +127,7 @@ public class GetDocumentationQueryHandler :
             throw new NotFoundException("This version is export-only and does not have hosted documentation.", "VERSION_EXPORT_ONLY");
 
         // Public requests only resolve versions hosted on the platform.
-        if (isPublicRequest && version.PublishTarget != PublishTarget.QualeTro)
+        if (isPublicRequest && version.PublishTarget != PublishTarget.Public)
             throw new ForbiddenException(
                 "This documentation is not publicly accessible.",
                 "DOCUMENTATION_NOT_PUBLIC");

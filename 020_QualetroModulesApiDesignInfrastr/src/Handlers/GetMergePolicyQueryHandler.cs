@@ -70,22 +70,22 @@ public class GetMergePolicyQueryHandler(
         if (policy == null)
         {
             // Default is one reviewer, admin sign-off for breaking changes, no auto-merge and all
-            // conflicts resolved; IsDefaultPolicy = true tells the UI no custom row exists.
+            // conflicts resolved; IsDefault = true tells the UI no custom row exists.
             return new MergePolicyDto(
                 MinReviewers: 1,
                 RequireAdminForBreaking: true,
                 AutoMergeIfNoBreaking: false,
                 RequireAllConflictsResolved: true,
-                IsDefaultPolicy: true);
+                IsDefault: true);
         }
 
-        // Stored values are copied as they are, with IsDefaultPolicy always false, even when they
+        // Stored values are copied as they are, with IsDefault always false, even when they
         // match the default.
         return new MergePolicyDto(
             MinReviewers: policy.MinReviewers,
             RequireAdminForBreaking: policy.RequireAdminForBreaking,
             AutoMergeIfNoBreaking: policy.AutoMergeIfNoBreaking,
             RequireAllConflictsResolved: policy.RequireAllConflictsResolved,
-            IsDefaultPolicy: false);
+            IsDefault: false);
     }
 }

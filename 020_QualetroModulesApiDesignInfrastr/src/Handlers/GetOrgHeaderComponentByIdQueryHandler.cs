@@ -21,7 +21,7 @@ public class GetOrgHeaderComponentByIdQueryHandler(ApiDesignDbContext dbContext)
             .AsNoTracking()
             .Where(h => h.PublicId == request.HeaderComponentPublicId
                      && h.OrganizationId == request.OrganizationId
-                     && h.OwnerLevel == OwnerLevel.Organization && !h.IsDeleted)
+                     && h.OwnerLevel == HeaderComponentOwnerLevel.Organization && !h.IsDeleted)
             .Select(h => new
             {
                 h.PublicId, h.Name, h.Required, h.Description,
@@ -47,7 +47,7 @@ public class GetOrgHeaderComponentByIdQueryHandler(ApiDesignDbContext dbContext)
             row.Description,
             row.SchemaType.ToString().ToLowerInvariant(),
             row.SchemaFormat,
-            SchemaPublicId: null,
+            SchemaId: null,
             SchemaName: null,
             row.Example,
             row.DefaultValue,

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetProjectHeaderComponentById;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
@@ -39,7 +40,7 @@ public class GetProjectHeaderComponentByIdQueryHandler : IQueryHandler<GetProjec
             .Where(h =>
                 h.PublicId == request.HeaderComponentPublicId
                 && h.ProjectId == projectId
-                && h.OwnerLevel == 1
+                && h.OwnerLevel == HeaderComponentOwnerLevel.Project
                 && !h.IsDeleted)
             .Select(h => new
             {

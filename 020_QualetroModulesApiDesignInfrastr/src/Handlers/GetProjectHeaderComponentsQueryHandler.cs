@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetProjectHeaderComponents;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
@@ -32,7 +33,7 @@ public class GetProjectHeaderComponentsQueryHandler
 
         var items = await _dbContext.HeaderComponents
             .AsNoTracking()
-            .Where(h => h.ProjectId == projectId && h.OwnerLevel == 1 && !h.IsDeleted)
+            .Where(h => h.ProjectId == projectId && h.OwnerLevel == HeaderComponentOwnerLevel.Project && !h.IsDeleted)
             .OrderBy(h => h.Name)
             .Select(h => new
             {

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetProjectHeaderPolicies;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
@@ -27,7 +28,7 @@ public class GetProjectHeaderPoliciesQueryHandler : IQueryHandler<GetProjectHead
         // never match. Only project-level rows are listed; soft-deleted ones are excluded.
         var rows = await _dbContext.HeaderPolicies
             .AsNoTracking()
-            .Where(h => h.ProjectId == projectId && h.Level == ApiDesignLevels.Project && !h.IsDeleted)
+            .Where(h => h.ProjectId == projectId && h.Level == HeaderPolicyLevel.Project && !h.IsDeleted)
             .OrderBy(h => h.Priority)
             .Select(h => new
             {

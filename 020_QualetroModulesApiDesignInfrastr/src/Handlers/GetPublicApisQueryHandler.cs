@@ -26,7 +26,7 @@ public class GetPublicApisQueryHandler : IQueryHandler<GetPublicApisQuery, Publi
         var specs = _dbContext.ApiSpecifications
             .IgnoreQueryFilters()
             .AsNoTracking()
-            .Where(s => s.AccessLevel == ApiAccessLevel.Public && s.PublicSlug != null && !s.IsDeleted);
+            .Where(s => s.AccessLevel == DocAccessLevel.Public && s.PublicSlug != null && !s.IsDeleted);
 
         // The count runs over the unpaged filter, so it stays the same whatever Skip and Take are.
         var totalCount = await specs.CountAsync(cancellationToken);
@@ -62,7 +62,7 @@ public class GetPublicApisQueryHandler : IQueryHandler<GetPublicApisQuery, Publi
             .IgnoreQueryFilters()
             .AsNoTracking()
             .Where(v => specIds.Contains(v.ApiSpecificationId)
-                && (int)v.Status == (int)ApiSpecStatus.Published
+                && (int)v.Status == (int)VersionStatus.Published
                 && v.PublishTarget == PublishTarget.Public
                 && !v.IsDeleted)
             .GroupBy(v => v.ApiSpecificationId)

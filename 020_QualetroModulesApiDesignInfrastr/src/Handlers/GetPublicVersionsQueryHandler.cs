@@ -24,7 +24,7 @@ public class GetPublicVersionsQueryHandler(ApiDesignDbContext dbContext)
             .IgnoreQueryFilters()
             .AsNoTracking()
             .Where(s => s.PublicSlug == request.PublicSlug
-                     && s.AccessLevel == Domain.Enums.AccessLevel.Public
+                     && s.AccessLevel == Domain.Enums.DocAccessLevel.Public
                      && !s.IsDeleted)
             .Select(s => new { s.Id })
             .FirstOrDefaultAsync(cancellationToken);
@@ -41,7 +41,7 @@ public class GetPublicVersionsQueryHandler(ApiDesignDbContext dbContext)
             .Where(v => v.ApiSpecificationId == spec.Id
                      && (v.Status == Domain.Enums.VersionStatus.Published
                        || v.Status == Domain.Enums.VersionStatus.Deprecated)
-                     && v.PublishTarget == Domain.Enums.PublishTarget.Main
+                     && v.PublishTarget == Domain.Enums.PublishTarget.Public
                      && !v.IsDeleted)
             .OrderByDescending(v => v.PublishedAt)
             .Select(v => new
@@ -66,7 +66,7 @@ public class GetPublicVersionsQueryHandler(ApiDesignDbContext dbContext)
                 v.VersionNumber,
                 v.Status,
                 v.PublishedAt,
-                IsCurrent: latestPublishedVersion is not null
+                IsLatest: latestPublishedVersion is not null
                            && v.VersionNumber == latestPublishedVersion.VersionNumber
                            && v.Status == "Published",
                 v.Alias,

@@ -68,12 +68,11 @@ public class GetScheduledPublishesQueryHandler : IQueryHandler<GetScheduledPubli
 
         if (request.IncludeCancelled)
         {
-            statusFilter.Add(Domain.Enums.ScheduledPublishStatus.CancelledByUser);
-            statusFilter.Add(Domain.Enums.ScheduledPublishStatus.CancelledByConflict);
+            statusFilter.Add(Domain.Enums.ScheduledPublishStatus.Cancelled);
         }
 
         // Pending is always in the list, so the filter is never empty and pending entries are
-        // returned whatever the flags say. Both cancelled statuses come and go together.
+        // returned whatever the flags say.
         query = query.Where(s => statusFilter.Contains(s.Status));
 
         // The count is taken on the filtered query before paging, so total is the full number of

@@ -18,7 +18,7 @@ internal static class MergeRequestEventContextBuilder
             MergeRequestPublicId: mr.PublicId,
             Title: mr.Title,
             SourceBranchName: sourceBranchName,
-            Status: JsonNamingPolicy.CamelCase.ConvertName(mr.Status.ToString()),
+            NewStatus: JsonNamingPolicy.CamelCase.ConvertName(mr.Status.ToString()),
             EndpointsAdded: mr.EndpointsAdded,
             EndpointsModified: mr.EndpointsModified,
             EndpointsRemoved: mr.EndpointsRemoved,

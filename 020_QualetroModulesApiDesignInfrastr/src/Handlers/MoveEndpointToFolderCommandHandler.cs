@@ -108,11 +108,11 @@ public class MoveEndpointToFolderCommandHandler(
             entityType: "Endpoint",
             entityPublicId: endpoint.PublicId,
             action: "moved",
-            performedBy: request.ModifierUserId,
-            performedByName: currentUser.Name ?? currentUser.Email,
-            changeSummary: null,
-            changes: JsonSerializer.Serialize(new { FromFolder = fromFolderName, ToFolder = toFolderName }),
-            ct: cancellationToken);
+            actorUserId: request.ModifierUserId,
+            actorUserName: currentUser.Name ?? currentUser.Email,
+            changedFields: null,
+            details: JsonSerializer.Serialize(new { FromFolder = fromFolderName, ToFolder = toFolderName }),
+            cancellationToken: cancellationToken);
 
         // Notify browser UI that the endpoint was updated
         if (endpoint.SpecVersionId is not null)
@@ -129,11 +129,11 @@ public class MoveEndpointToFolderCommandHandler(
                 // The caller's own connection is excluded so only other open editors are told; the
                 // action is "updated" rather than "moved".
                 await publisher.Publish(new EntityChangedIntegrationEvent(
-                    versionPublicId: versionPublicId,
-                    entityType: "endpoint",
-                    entityPublicId: endpoint.PublicId,
-                    action: "updated",
-                    excludeConnectionId: currentUser.SignalRConnectionId),
+                    SpecVersionPublicId: versionPublicId,
+                    EntityType: "endpoint",
+                    EntityPublicId: endpoint.PublicId,
+                    ChangeType: "updated",
+                    InitiatingConnectionId: currentUser.SignalRConnectionId),
                     cancellationToken);
             }
         }

@@ -164,18 +164,18 @@ public sealed class PrePublishImpactAnalysisQueryHandler(
     }
 
     /// <summary>
-    /// Several classifier rule ids collapse onto one change type; for example, a changed method is
-    /// treated as a removed endpoint. Any unrecognised rule id becomes TypeChanged, so a new
+    /// Several classifier rule ids collapse onto one change type; for example, a removed endpoint is
+    /// treated as a changed method. Any unrecognised rule id becomes PropertyTypeChanged, so a new
     /// breaking rule still reaches impact analysis instead of being dropped.
     /// </summary>
     private static EndpointChangeType MapToChangeType(string ruleId) => ruleId switch
     {
-        "endpoint-removed" or "endpoint-method-changed" => EndpointChangeType.EndpointRemoved,
+        "endpoint-removed" or "endpoint-method-changed" => EndpointChangeType.MethodChanged,
         "endpoint-path-changed" => EndpointChangeType.PathChanged,
         "required-param-added" or "required-field-added" => EndpointChangeType.RequiredFieldAdded,
         "property-removed" or "field-removed" => EndpointChangeType.PropertyRemoved,
-        "property-type-changed" or "type-changed" => EndpointChangeType.TypeChanged,
+        "property-type-changed" or "type-changed" => EndpointChangeType.PropertyTypeChanged,
         "response-removed" or "response-schema-changed" => EndpointChangeType.ResponseSchemaChanged,
-        _ => EndpointChangeType.TypeChanged, // default fallback
+        _ => EndpointChangeType.PropertyTypeChanged, // default fallback
     };
 }

@@ -33,7 +33,7 @@ public class PromoteSpecVersionCommandHandler
             ActorUserId: request.ActorUserId,
             PublishTarget: request.PublishTarget,
             ImpactAcknowledged: request.ImpactAcknowledged,
-            EnforcePreviewReadiness: true), cancellationToken);
+            EnforceFreezePermission: true), cancellationToken);
     }
 }
 
@@ -64,6 +64,6 @@ public class PromoteSpecVersionSystemCommandHandler
             ActorUserId: request.ActorUserId,
             PublishTarget: request.PublishTarget,
             ImpactAcknowledged: request.ImpactAcknowledged,
-            EnforcePreviewReadiness: false), cancellationToken);
+            EnforceFreezePermission: false), cancellationToken);
     }
 }

@@ -49,7 +49,7 @@ public class RecordMergeResolutionCommandHandler : ICommandHandler<RecordMergeRe
         {
             ConflictResolutionAction.KeepMine => "merge_kept_mine",
             ConflictResolutionAction.UseServer => "merge_used_server",
-            ConflictResolutionAction.ManualMerge => "merge_applied",
+            ConflictResolutionAction.ApplyMerge => "merge_applied",
             _ => "merge_resolved"
         };
 

@@ -87,8 +87,8 @@ public class RemoveEndpointSecuritySchemeCommandHandler
             "security-scheme.removed",
             request.DeleterUserId,
             _currentUser.Name ?? _currentUser.Email,
-            beforeJson: null,
-            afterJson: JsonSerializer.Serialize(new { SecurityScheme = new { Name = schemeName } }),
+            changedFields: null,
+            details: JsonSerializer.Serialize(new { SecurityScheme = new { Name = schemeName } }),
             cancellationToken);
 
         if (specVersionId.HasValue)

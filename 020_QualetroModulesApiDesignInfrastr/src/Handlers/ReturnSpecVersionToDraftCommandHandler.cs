@@ -74,7 +74,7 @@ public class ReturnSpecVersionToDraftCommandHandler : ICommandHandler<ReturnSpec
 
         // Any status other than InReview is rejected as a conflict, so nothing is saved or
         // published for it.
-        if (version.Status != Domain.Enums.VersionStatus.InReview)
+        if (version.Status != Domain.Enums.VersionStatus.Review)
         {
             throw new ConflictException("Only versions in review can be returned to draft.", "VERSION_NOT_IN_REVIEW");
         }

@@ -26,8 +26,8 @@ public class RollbackEnvironmentPinCommandHandler : ICommandHandler
             request.ProjectPublicId,
             request.SpecPublicId,
             request.EnvironmentPublicId,
-            pinSource: PinSource.Web,
+            source: PinSource.Manual,
             actorUserId: request.ActorUserId,
-            allowManualRollback: true,
+            enforceFreezePermission: true,
             cancellationToken: cancellationToken);
 }

@@ -54,7 +54,7 @@ public class SchedulePublishCommandHandler : ICommandHandler<SchedulePublishComm
         if (version == null)
             throw new NotFoundException("Version not found.", "VERSION_NOT_FOUND");
 
-        if (version.Status != VersionStatus.Draft && version.Status != VersionStatus.UnderReview)
+        if (version.Status != VersionStatus.Draft && version.Status != VersionStatus.Review)
             throw new ConflictException(
                 "Only draft or review versions can be scheduled for publish.",
                 "VERSION_NOT_SCHEDULABLE");

@@ -34,7 +34,7 @@ public class ToggleOrgHeaderPolicyCommandHandler : ICommandHandler<ToggleOrgHead
             .FirstOrDefaultAsync(h =>
                 h.PublicId == request.HeaderPolicyPublicId &&
                 h.OrganizationId == request.OrganizationId &&
-                h.Level == HeaderPolicyLevel.Org &&
+                h.Level == HeaderPolicyLevel.Organization &&
                 !h.IsDeleted, cancellationToken)
             ?? throw new NotFoundException("Header policy not found.", "HEADER_POLICY_NOT_FOUND");
 

@@ -105,7 +105,7 @@ public class UpdateFolderCommandHandler : ICommandHandler<UpdateFolderCommand, C
             request.VersionPublicId,
             EntityType: "folder",
             EntityPublicId: folder.PublicId,
-            Kind: "updated",
+            ChangeType: "updated",
             _currentUser.SignalRConnectionId), cancellationToken);
 
         // This returns the RowVersion as it stands after the save, for the client's next expected

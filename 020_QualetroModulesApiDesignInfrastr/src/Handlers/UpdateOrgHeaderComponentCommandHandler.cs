@@ -34,7 +34,7 @@ public class UpdateOrgHeaderComponentCommandHandler(
         var component = await dbContext.HeaderComponents.FirstOrDefaultAsync(
             h => h.PublicId == request.HeaderComponentPublicId &&
                  h.OrganizationId == request.OrganizationId &&
-                 h.OwnerLevel == HeaderOwnerLevel.Organization &&
+                 h.OwnerLevel == HeaderComponentOwnerLevel.Organization &&
                  !h.IsDeleted, cancellationToken);
 
         if (component is null)
@@ -51,7 +51,7 @@ public class UpdateOrgHeaderComponentCommandHandler(
         // clash; the name is compared after trimming.
         var nameExists = await dbContext.HeaderComponents.AnyAsync(h =>
             h.OrganizationId == request.OrganizationId &&
-            h.OwnerLevel == HeaderOwnerLevel.Organization &&
+            h.OwnerLevel == HeaderComponentOwnerLevel.Organization &&
             h.Name == trimmedName &&
             h.Id != component.Id &&
             !h.IsDeleted, cancellationToken);
@@ -67,7 +67,7 @@ public class UpdateOrgHeaderComponentCommandHandler(
             required: request.Required,
             description: request.Description,
             schemaFormat: request.SchemaFormat,
-            schemaRef: null,
+            schemaId: null,
             example: request.Example,
             defaultValue: request.DefaultValue,
             isDeprecated: request.IsDeprecated);

@@ -119,7 +119,7 @@ public class UpdateParameterCommandHandler : ICommandHandler<UpdateParameterComm
         _dbContext.Entry(parameter).Property(e => e.RowVersion).OriginalValue = request.ExpectedRowVersion;
         parameter.Update(
             name: request.Name,
-            @in: request.In,
+            location: request.In,
             schemaType: request.SchemaType,
             required: request.Required,
             description: request.Description,
@@ -174,15 +174,15 @@ public class UpdateParameterCommandHandler : ICommandHandler<UpdateParameterComm
             // The entry is filed under the endpoint, not the parameter, with the parameter's new
             // name included so it can be told apart.
             await _auditTrail.LogAsync(
-                orgId: _currentUser.GetRequiredOrganizationId(),
+                organizationId: _currentUser.GetRequiredOrganizationId(),
                 apiSpecificationId: apiSpecificationId,
                 entityType: "Endpoint",
-                entityId: endpointPublicId,
-                eventType: "parameter.updated",
-                modifierUserId: request.ModifierUserId,
-                modifierName: _currentUser.Name ?? _currentUser.Email,
+                entityPublicId: endpointPublicId,
+                action: "parameter.updated",
+                actorUserId: request.ModifierUserId,
+                actorUserName: _currentUser.Name ?? _currentUser.Email,
                 changedFields: System.Text.Json.JsonSerializer.Serialize(changedFields),
-                changes: System.Text.Json.JsonSerializer.Serialize(new { name = newValue.name, oldValue, newValue }),
+                details: System.Text.Json.JsonSerializer.Serialize(new { name = newValue.name, oldValue, newValue }),
                 cancellationToken: cancellationToken);
         }
 

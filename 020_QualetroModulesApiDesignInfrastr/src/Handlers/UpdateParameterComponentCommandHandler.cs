@@ -149,7 +149,7 @@ public class UpdateParameterComponentCommandHandler : ICommandHandler<UpdatePara
             example: request.Example,
             defaultValue: request.DefaultValue,
             isDeprecated: request.IsDeprecated,
-            refString: $"#/components/parameters/{trimmedName}");
+            refPath: $"#/components/parameters/{trimmedName}");
 
         parameterComponent.SetModified(request.ModifierUserId);
         await _dbContext.SaveChangesAsync(cancellationToken);

@@ -52,7 +52,7 @@ public class UpdateProjectHeaderComponentCommandHandler : ICommandHandler<Update
         var component = await _dbContext.HeaderComponents
             .FirstOrDefaultAsync(h => h.PublicId == request.HeaderComponentPublicId
                                       && h.ProjectId == projectId
-                                      && h.OwnerLevel == HeaderPolicyLevel.Project
+                                      && h.OwnerLevel == HeaderComponentOwnerLevel.Project
                                       && !h.IsDeleted, cancellationToken);
         if (component is null)
         {
@@ -68,7 +68,7 @@ public class UpdateProjectHeaderComponentCommandHandler : ICommandHandler<Update
         // unchanged name never conflicts with itself.
         var duplicateExists = await _dbContext.HeaderComponents.AnyAsync(
             h => h.ProjectId == projectId
-                 && h.OwnerLevel == HeaderPolicyLevel.Project
+                 && h.OwnerLevel == HeaderComponentOwnerLevel.Project
                  && h.Name == trimmedName
                  && h.Id != component.Id
                  && !h.IsDeleted, cancellationToken);

@@ -156,7 +156,7 @@ public class UpdateProjectHeaderPolicyCommandHandler : ICommandHandler<UpdatePro
         var components = await _dbContext.HeaderComponents
             .Where(h => headerComponentIds.Contains(h.PublicId)
                         && h.ProjectId == projectId
-                        && h.OwnerLevel == HeaderPolicyLevel.Project
+                        && h.OwnerLevel == HeaderComponentOwnerLevel.Project
                         && !h.IsDeleted)
             .Select(h => new { h.Id, h.PublicId, h.Name })
             .ToListAsync(cancellationToken);

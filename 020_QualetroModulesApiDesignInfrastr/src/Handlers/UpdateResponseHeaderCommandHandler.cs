@@ -120,10 +120,10 @@ public class UpdateResponseHeaderCommandHandler : ICommandHandler<UpdateResponse
                 entityType:  "Endpoint",
                 entityPublicId: endpointPublicId,
                 action:      "response-header.updated",
-                changedBy:   _currentUser.GetRequiredUserId(),
-                changedByName: _currentUser.Name ?? _currentUser.Email,
+                actorUserId:   _currentUser.GetRequiredUserId(),
+                actorUserName: _currentUser.Name ?? _currentUser.Email,
                 changedFields: changedFieldsJson,
-                valueSnapshot: valueSnapshot,
+                details: valueSnapshot,
                 cancellationToken);
         }
 

@@ -39,9 +39,9 @@ public sealed class DeprecationSunsetReminderJob
 
         var activePlans = await _dbContext.DeprecationPlans
             .AsNoTracking()
-            .Where(d => d.Phase == Domain.Enums.DeprecationPhase.Deprecated
-                     || d.Phase == Domain.Enums.DeprecationPhase.Sunsetting
-                     || d.Phase == Domain.Enums.DeprecationPhase.ReadOnly)
+            .Where(d => d.Phase == Domain.Enums.DeprecationPhase.Announced
+                     || d.Phase == Domain.Enums.DeprecationPhase.GracePeriod
+                     || d.Phase == Domain.Enums.DeprecationPhase.SunsetPhase)
             .ToListAsync(cancellationToken);
 
         if (activePlans.Count == 0)

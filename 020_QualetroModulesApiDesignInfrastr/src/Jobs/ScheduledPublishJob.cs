@@ -48,7 +48,7 @@ public sealed class ScheduledPublishJob
         // or cancelled is never retried by a later run. All due rows are loaded up front and then
         // processed one at a time.
         var dueScheduledPublishes = await _dbContext.ScheduledPublishes
-            .Where(s => s.Status == ScheduledPublishStatus.Scheduled && s.ScheduledFor <= DateTime.UtcNow)
+            .Where(s => s.Status == ScheduledPublishStatus.Pending && s.ScheduledFor <= DateTime.UtcNow)
             .ToListAsync(cancellationToken);
 
         if (dueScheduledPublishes.Count == 0)
@@ -166,19 +166,19 @@ public sealed class ScheduledPublishJob
                     return;
                 }
 
-                // Quality gates and the clean-state requirement are both turned off for promotions
-                // triggered by a schedule.
+                // The impact gate and the freeze-permission check are both turned off for
+                // promotions triggered by a schedule.
                 var promotionResult = await _promotionService.PromoteAsync(new SpecPromotionRequest(
                     project.OrganizationId,
                     project.PublicId,
                     spec.PublicId,
                     version.PublicId,
                     targetEnvironmentPublicId.Value,
-                    PinSource.Release,
+                    PinSource.Manual,
                     scheduledPublish.CreatedBy,
                     scheduledPublish.PublishTarget,
-                    RunQualityGates: false,
-                    RequireClean: false), cancellationToken);
+                    ImpactAcknowledged: true,
+                    EnforceFreezePermission: false), cancellationToken);
 
                 // Success is decided only by PromoteAsync not throwing. Its result is discarded.
                 _ = promotionResult;
@@ -197,7 +197,7 @@ public sealed class ScheduledPublishJob
                     project.OrganizationId,
                     scheduledPublish.PublishTarget,
                     scheduledPublish.CreatedBy,
-                    recordReleaseEvent: false,
+                    impactAcknowledged: true,
                     cancellationToken);
 
                 // The executed status is saved before the post-freeze side effects run. If a side

@@ -94,8 +94,7 @@ public sealed class StaleDraftDetectionJob
 
         var existingAlerts = await _dbContext.GovernanceAlerts
             .Where(a => a.OrganizationId == orgId
-                         && ((int)a.AlertType == (int)GovernanceAlertType.StaleDraft
-                             || (int)a.AlertType == (int)GovernanceAlertType.CompliancePassed)
+                         && (int)a.AlertType == (int)GovernanceAlertType.StaleDraft
                          && a.ResolvedAt == null)
             .ToListAsync(cancellationToken);
 

@@ -62,7 +62,7 @@ public sealed class ApiDesignSubResourceProjectResolver : ISubResourceProjectRes
             .Where(x => x.e.PublicId == publicId && x.e.OrganizationId == organizationId
                         && !x.e.IsDeleted
                         && x.s.OrganizationId == organizationId && !x.s.IsDeleted)
-            .Select(x => x.s.ProjectId);
+            .Select(x => (long?)x.s.ProjectId);
 
     /// <summary>
     /// GovernanceAlert routes Project → ApiSpecification → GovernanceAlert.
@@ -74,5 +74,5 @@ public sealed class ApiDesignSubResourceProjectResolver : ISubResourceProjectRes
                 (a, s) => new { a, s })
             .Where(x => x.a.PublicId == publicId && x.a.OrganizationId == organizationId
                         && x.s.OrganizationId == organizationId && !x.s.IsDeleted)
-            .Select(x => x.s.ProjectId);
+            .Select(x => (long?)x.s.ProjectId);
 }

@@ -35,7 +35,7 @@ public class FreezePermissionGuard : IFreezePermissionGuard
 
         // A custom role reads its granted permissions from the context; any other role
         // resolves against RolePermissions.
-        var hasPermission = role == MemberRole.CustomRole
+        var hasPermission = role == MemberRole.Custom
             ? (await _authorizationContext.GetCustomPermissionsAsync(cancellationToken))?.Contains("specs:publish") == true
             : RolePermissions.HasPermission(role.Value, "specs:publish");
 

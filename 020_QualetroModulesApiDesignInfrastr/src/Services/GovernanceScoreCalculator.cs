@@ -189,11 +189,10 @@ public class GovernanceScoreCalculator : IGovernanceScoreCalculator
             documentationScore,
             securityScore,
             consistencyScore,
-            errorCount: report?.ErrorCount ?? 0,
-            warningCount: report?.WarningCount ?? 0,
-            infoCount: report?.InfoCount ?? 0,
-            architectureHealthScore: 0,
-            detailsJson: detailsJson,
+            violationErrorCount: report?.ErrorCount ?? 0,
+            violationWarningCount: report?.WarningCount ?? 0,
+            violationInfoCount: report?.InfoCount ?? 0,
+            details: detailsJson,
             organizationId: spec.OrganizationId);
         return snapshot;
     }
@@ -240,7 +239,7 @@ public class GovernanceScoreCalculator : IGovernanceScoreCalculator
             HasSummary: !string.IsNullOrWhiteSpace(ep.Summary),
             HasDescription: !string.IsNullOrWhiteSpace(ep.Description),
             HasResponseSchema: ep.Responses.Any(r => r.SchemaId.HasValue || !string.IsNullOrWhiteSpace(r.SchemaJson)),
-            HasResponseOrBodyExample: ep.Responses.Any(r => !string.IsNullOrWhiteSpace(r.Example))
+            HasExample: ep.Responses.Any(r => !string.IsNullOrWhiteSpace(r.Example))
                 || (ep.RequestBody != null && !string.IsNullOrWhiteSpace(ep.RequestBody.Example)))).ToList();
         return DocumentationCoverage.Score(facts);
     }

@@ -394,7 +394,7 @@ public class HeaderPolicyResolver : IHeaderPolicyResolver
                     comp.Description,
                     comp.Required,
                     comp.Example,
-                    ToCamelCase(HeaderOrigin.PolicyExcluded),
+                    ToCamelCase(HeaderOrigin.Excluded),
                     policyName,
                     comp.PublicId,
                     policyPublicId,
@@ -409,7 +409,7 @@ public class HeaderPolicyResolver : IHeaderPolicyResolver
                     comp.Description,
                     comp.Required,
                     comp.Example,
-                    ToCamelCase(HeaderOrigin.PolicyInherited),
+                    ToCamelCase(HeaderOrigin.Inherited),
                     policyName,
                     comp.PublicId,
                     policyPublicId,
@@ -421,10 +421,10 @@ public class HeaderPolicyResolver : IHeaderPolicyResolver
         foreach (var local in localHeaders)
         {
             // usedNames includes excluded policy headers too, so a local header can be tagged
-            // PolicyOverridden even when the matching policy header was excluded.
+            // LocalOverride even when the matching policy header was excluded.
             var origin = usedNames.Contains(local.Name)
                 ? HeaderOrigin.LocalOverride
-                : HeaderOrigin.Local;
+                : HeaderOrigin.LocalOnly;
 
             string? policyName = null;
             Guid? policyPublicId = null;
@@ -463,7 +463,7 @@ public class HeaderPolicyResolver : IHeaderPolicyResolver
         long headerComponentId, HeaderPolicyLevel policyLevel,
         HashSet<long> responseExclusions, HashSet<long> specExclusions, HashSet<long> projectExclusions)
     {
-        // Response-level exclusions apply to all policy types (Organization, Project, Custom)
+        // Response-level exclusions apply to all policy types (Organization, Project, Specification)
         if (responseExclusions.Contains(headerComponentId)) return true;
         // Spec-level exclusions apply to Organization and Project policies
         if (policyLevel is HeaderPolicyLevel.Organization or HeaderPolicyLevel.Project
@@ -483,7 +483,7 @@ public class HeaderPolicyResolver : IHeaderPolicyResolver
         {
             HeaderPolicyLevel.Organization => new HashSet<long>(responseExclusions.Concat(specExclusions).Concat(projectExclusions)),
             HeaderPolicyLevel.Project => new HashSet<long>(responseExclusions.Concat(specExclusions)),
-            HeaderPolicyLevel.Custom => new HashSet<long>(responseExclusions),
+            HeaderPolicyLevel.Specification => new HashSet<long>(responseExclusions),
             _ => responseExclusions
         };
     }
@@ -499,14 +499,14 @@ public class HeaderPolicyResolver : IHeaderPolicyResolver
         return scope.ScopeType switch
         {
             HeaderPolicyScopeType.All => true,
-            HeaderPolicyScopeType.ByRange => scope.StatusCodeRange switch
+            HeaderPolicyScopeType.Range => scope.StatusCodeRange switch
             {
                 "2xx" => statusCode is >= 200 and <= 299,
                 "4xx" => statusCode is >= 400 and <= 499,
                 "5xx" => statusCode is >= 500 and <= 599,
                 _ => false
             },
-            HeaderPolicyScopeType.ByExact => scope.ExactStatusCode == statusCode,
+            HeaderPolicyScopeType.Exact => scope.ExactStatusCode == statusCode,
             _ => false
         };
     }

@@ -72,7 +72,7 @@ public class SpecChangeClassifier : ISpecChangeClassifier
         return new VersionComparisonResultDto(
             SourceVersion: diff.SourceVersion,
             TargetVersion: diff.TargetVersion,
-            Summary: diff.Summary,
+            DiffSummary: diff.Summary,
             BreakingCount: analysis.BreakingCount,
             NonBreakingCount: analysis.NonBreakingCount,
             DeprecatedCount: analysis.DeprecatedCount,

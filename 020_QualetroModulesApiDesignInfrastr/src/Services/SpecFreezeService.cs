@@ -98,7 +98,7 @@ public class SpecFreezeService : ISpecFreezeService
         version.SetModified(actorUserId);
 
         // Only a Portal target changes the spec's access level. Other targets leave it as it was.
-        if (publishTarget == PublishTarget.Portal)
+        if (publishTarget == PublishTarget.Public)
         {
             spec.UpdateAccessLevel(DocAccessLevel.Public);
         }

@@ -102,7 +102,7 @@ public class SpecPromotionService : ISpecPromotionService
                      && p.ApiSpecificationId == context.Spec.Id
                      && p.SpecVersionId != currentPin.SpecVersionId)
             .OrderByDescending(p => p.PromotedAt)
-            .Select(p => p.SpecVersionId)
+            .Select(p => (long?)p.SpecVersionId)
             .FirstOrDefaultAsync(cancellationToken);
 
         // A null here means every recorded promotion into this environment used the running
@@ -160,7 +160,7 @@ public class SpecPromotionService : ISpecPromotionService
 
         // Only this status is checked; a version that is already frozen is never frozen again,
         // even when the environment freezes versions.
-        var alreadyFrozen = version.Status == VersionStatus.Frozen;
+        var alreadyFrozen = version.Status == VersionStatus.Published;
 
         // Promoting into a freezes_version environment *is* the freeze: lock the spec, compute the impact, and
         // (for code-gen targets) publish — all gated on impactAcknowledged. Promoting into an ordinary

@@ -59,6 +59,7 @@ public class StructuredChangelogGenerator
                         Description: $"Endpoint {key} was added.{(string.IsNullOrEmpty(ep.Summary) ? "" : " " + ep.Summary)}",
                         Category: "added",
                         Classification: "nonBreaking",
+                        MigrationHint: null,
                         AffectedEntity: key,
                         RuleId: "endpoint-added"));
                 }
@@ -83,6 +84,7 @@ public class StructuredChangelogGenerator
                         Description: $"Schema '{schema.Name}' ({schema.SchemaType}, {schema.PropertyCount} properties) was added.",
                         Category: "added",
                         Classification: "nonBreaking",
+                        MigrationHint: null,
                         AffectedEntity: schema.Name,
                         RuleId: "schema-added"));
                 }
@@ -117,6 +119,7 @@ public class StructuredChangelogGenerator
                 Description: $"Endpoint {key} was added.{summary}",
                 Category: "added",
                 Classification: "nonBreaking",
+                MigrationHint: null,
                 AffectedEntity: key,
                 RuleId: "endpoint-added"));
         }
@@ -129,6 +132,7 @@ public class StructuredChangelogGenerator
                 Description: $"Schema '{schema.Name}' ({schema.SchemaType}, {schema.PropertyCount} properties) was added.",
                 Category: "added",
                 Classification: "nonBreaking",
+                MigrationHint: null,
                 AffectedEntity: schema.Name,
                 RuleId: "schema-added"));
         }

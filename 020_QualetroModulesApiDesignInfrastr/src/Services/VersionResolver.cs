@@ -92,9 +92,9 @@ public class VersionResolver : IVersionResolver
             // published version, or null when none is published.
             return spec.VersioningStrategy.DefaultBehavior switch
             {
-                DefaultVersionBehavior.RedirectToLatest => await GetLatestPublishedVersionAsync(specId, ct),
-                DefaultVersionBehavior.RedirectToDefault => await GetLatestPublishedVersionAsync(specId, ct),
-                DefaultVersionBehavior.ReturnError => null,
+                DefaultVersionBehavior.Latest => await GetLatestPublishedVersionAsync(specId, ct),
+                DefaultVersionBehavior.Specific => await GetLatestPublishedVersionAsync(specId, ct),
+                DefaultVersionBehavior.RequireExplicit => null,
                 _ => null
             };
         }

@@ -17,6 +17,7 @@ using Qualetro.Shared.Caching;
 using Qualetro.Shared.Data;
 using Qualetro.Shared.Extensions;
 using Qualetro.Shared.Security;
+using Qualetro.Stubs.Auth0;
 using Qualetro.Stubs.Billing;
 
 namespace Qualetro.Mcp.Cli.Hosting;
@@ -103,8 +104,14 @@ public static class QualetroComposition
         services.AddHangfire(cfg => cfg.UseInMemoryStorage());
         services.AddHangfireServer();
 
-        // Stand-ins (stubs/): billing has no part; it answers unpaid (Free plan).
+        // Stand-ins (stubs/): billing has no part; it answers unpaid (Free plan). Auth0 is not
+        // here: Identity's management client (named after IAuth0ManagementService) talks to a
+        // local handler that knows the configured Auth0 client.
         services.AddSingleton<IBillingModule, UnpaidBillingModule>();
+        services.AddSingleton(new LocalAuth0ManagementHandler(
+            configuration["Auth0:ManagementApiClientId"] ?? "", configuration["Auth0:ManagementApiClientSecret"] ?? ""));
+        services.AddHttpClient("IAuth0ManagementService")
+            .ConfigurePrimaryHttpMessageHandler(sp => sp.GetRequiredService<LocalAuth0ManagementHandler>());
 
         // Modules, each through its own extension.
         services.AddProjectsInfrastructure(configuration);

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Qualetro.Modules.Monitoring.Domain.Entities;
+using Monitor = Qualetro.Modules.Monitoring.Domain.Entities.Monitor;
 
 namespace Qualetro.Modules.Monitoring.Infrastructure.Data.Configurations;
 
@@ -24,13 +25,13 @@ public class MonitorConfiguration : IEntityTypeConfiguration<Monitor>
         builder.Property(m => m.Region).IsRequired().HasMaxLength(50).HasDefaultValue("default");
         // Up to 200 characters; nullable.
         builder.Property(m => m.HangfireJobId).HasMaxLength(200);
-        // Stored as the enum name and defaults to Lenient; renaming the enum member breaks
+        // Stored as the enum name and defaults to Warn; renaming the enum member breaks
         // existing rows.
         builder.Property(m => m.SchemaValidationMode)
             .IsRequired()
             .HasConversion<string>()
             .HasMaxLength(20)
-            .HasDefaultValue(Domain.Enums.SchemaValidationMode.Lenient);
+            .HasDefaultValue(Domain.Enums.SchemaValidationMode.Warn);
         // Default of 3 matches DefaultIncidentThreshold in MonitoringSettings; keep them in sync.
         builder.Property(m => m.IncidentThreshold).IsRequired().HasDefaultValue(3);
         builder.Property(m => m.UseCustomAlerts).IsRequired().HasDefaultValue(false);

@@ -25,7 +25,7 @@ public class MonitoringSettingsConfiguration : IEntityTypeConfiguration<Monitori
             .IsRequired()
             .HasConversion<string>()
             .HasMaxLength(20)
-            .HasDefaultValue(Domain.Enums.SchemaValidationMode.Lenient);
+            .HasDefaultValue(Domain.Enums.SchemaValidationMode.Warn);
         // Off by default, so publishing a spec creates no monitors unless enabled.
         builder.Property(s => s.AutoCreateMonitorsOnSpecPublish)
             .IsRequired()

@@ -1,0 +1,83 @@
+// Stand-in for the Auth0 Management API (not reachable here), at the HTTP boundary: the primary
+// handler of Identity's Auth0ManagementService client. It answers the calls that service makes for
+// a local installation: client-credentials tokens (POST /oauth/token, checked against the
+// configured client id and secret), user app_metadata updates (PATCH /api/v2/users/{id}, merged
+// into an in-memory user record that is returned) and session revocation
+// (DELETE /api/v2/users/{id}/sessions). API calls without an issued bearer token get 401. Enterprise
+// connections (SAML/OIDC) and password-change mails have no local counterpart: 501.
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Qualetro.Stubs.Auth0;
+
+/// <summary>Local Auth0 Management API for the identity module's HTTP client.</summary>
+public class LocalAuth0ManagementHandler : HttpMessageHandler
+{
+    private readonly string _clientId;
+    private readonly string _clientSecret;
+    private readonly ConcurrentDictionary<string, byte> _tokens = new();
+    private readonly ConcurrentDictionary<string, JsonObject> _users = new();
+
+    public LocalAuth0ManagementHandler(string clientId, string clientSecret)
+    {
+        _clientId = clientId;
+        _clientSecret = clientSecret;
+    }
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        var path = request.RequestUri!.AbsolutePath;
+        if (request.Method == HttpMethod.Post && path == "/oauth/token")
+        {
+            var body = await ReadJsonAsync(request, cancellationToken);
+            if ((string?)body?["grant_type"] != "client_credentials"
+                || (string?)body?["client_id"] != _clientId
+                || (string?)body?["client_secret"] != _clientSecret)
+                return Json(HttpStatusCode.Unauthorized, new JsonObject { ["error"] = "access_denied" });
+            var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+            _tokens[token] = 0;
+            return Json(HttpStatusCode.OK, new JsonObject { ["access_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 86400 });
+        }
+
+        if (path.StartsWith("/api/v2/", StringComparison.Ordinal)
+            && (request.Headers.Authorization is not { Scheme: "Bearer" } auth || auth.Parameter is null || !_tokens.ContainsKey(auth.Parameter)))
+            return Json(HttpStatusCode.Unauthorized, new JsonObject { ["error"] = "invalid_token" });
+
+        var segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        if (segments is ["api", "v2", "users", var escapedId, ..])
+        {
+            var userId = Uri.UnescapeDataString(escapedId);
+            if (segments.Length == 5 && segments[4] == "sessions" && request.Method == HttpMethod.Delete)
+                return new HttpResponseMessage(HttpStatusCode.NoContent);
+            if (segments.Length == 4 && request.Method == HttpMethod.Patch)
+            {
+                var patch = await ReadJsonAsync(request, cancellationToken);
+                var user = _users.GetOrAdd(userId, id => new JsonObject { ["user_id"] = id, ["app_metadata"] = new JsonObject() });
+                lock (user)
+                {
+                    var metadata = (JsonObject)user["app_metadata"]!;
+                    if (patch?["app_metadata"] is JsonObject changes)
+                        foreach (var (key, value) in changes)
+                            metadata[key] = value?.DeepClone();
+                    return Json(HttpStatusCode.OK, user.DeepClone());
+                }
+            }
+        }
+
+        return Json(HttpStatusCode.NotImplemented, new JsonObject
+        {
+            ["error"] = "not_implemented",
+            ["message"] = $"{request.Method} {path} has no local counterpart in Direct Mode."
+        });
+    }
+
+    private static async Task<JsonNode?> ReadJsonAsync(HttpRequestMessage request, CancellationToken ct) =>
+        request.Content is null ? null : JsonNode.Parse(await request.Content.ReadAsStringAsync(ct));
+
+    private static HttpResponseMessage Json(HttpStatusCode status, JsonNode body) =>
+        new(status) { Content = JsonContent.Create(body, options: JsonSerializerOptions.Web) };
+}
