@@ -2,7 +2,7 @@ namespace Qualetro.Modules.Dashboard.Infrastructure.Handlers;
 
 internal static class DictionaryExtensions
 {
-    public static (System.Guid, string) GetValueOrDefault(this Dictionary<long, (System.Guid, string)> dict, long key)
+    public static (System.Guid PublicId, string Name) GetValueOrDefault(this Dictionary<long, (System.Guid, string)> dict, long key)
     {
         // A missing key returns the default tuple, an empty Guid and a null string, and does not
         // throw.

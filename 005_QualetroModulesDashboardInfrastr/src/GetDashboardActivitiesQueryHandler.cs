@@ -163,7 +163,7 @@ public class GetDashboardActivitiesQueryHandler : IQueryHandler<GetDashboardActi
         var versions = await _apiDesignDbContext.SpecVersions
             .AsNoTracking()
             .Where(v => specIdsSet.Contains(v.ApiSpecificationId)
-                && v.Status == ApiDesign.Domain.Enums.SpecVersionStatus.Published
+                && v.Status == ApiDesign.Domain.Enums.VersionStatus.Published
                 && v.PublishedAt.HasValue
                 && !v.IsDeleted)
             .OrderByDescending(v => v.PublishedAt)

@@ -2,6 +2,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Dashboard.Application.Queries.GetDashboardStats;
 using Qualetro.Modules.Dashboard.Contracts.Dtos;
@@ -176,7 +177,7 @@ public class GetDashboardStatsQueryHandler : IQueryHandler<GetDashboardStatsQuer
             // Failed runs count as completed for the pass rate, so runs in any other status are
             // excluded from both the numerator and denominator.
             var completedRuns = latestRunPerSuite
-                .Where(r => r.Status == TestRunStatus.Completed || r.Status == TestRunStatus.Failed);
+                .Where(r => r.Status == TestRunStatus.Passed || r.Status == TestRunStatus.Failed);
             var completedRunsList = completedRuns.ToList();
             if (completedRunsList.Count > 0)
             {
@@ -199,7 +200,7 @@ public class GetDashboardStatsQueryHandler : IQueryHandler<GetDashboardStatsQuer
         var publishedVersions = specIds.Count > 0
             ? await apiDesignDb.SpecVersions
                 .AsNoTracking()
-                .CountAsync(v => specIds.Contains(v.ApiSpecificationId) && v.Status == SpecVersionStatus.Published && !v.IsDeleted, cancellationToken)
+                .CountAsync(v => specIds.Contains(v.ApiSpecificationId) && v.Status == VersionStatus.Published && !v.IsDeleted, cancellationToken)
             : 0;
 
         return new CoreStats(
@@ -283,7 +284,7 @@ public class GetDashboardStatsQueryHandler : IQueryHandler<GetDashboardStatsQuer
         DateTime previousPeriodEnd,
         CancellationToken cancellationToken)
     {
-        var completedStatuses = new[] { TestRunStatus.Completed, TestRunStatus.Failed };
+        var completedStatuses = new[] { TestRunStatus.Passed, TestRunStatus.Failed };
 
         var currentPeriodRuns = testingDb.TestRuns
             .AsNoTracking()

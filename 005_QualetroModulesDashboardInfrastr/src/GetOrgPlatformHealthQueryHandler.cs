@@ -86,7 +86,7 @@ public class GetOrgPlatformHealthQueryHandler
             .AsNoTracking()
             .Where(d => d.OrganizationId == orgId && !d.IsDeleted)
             .Select(d => d.Versions.Any(v =>
-                v.Status == DocApp.DocVersionStatus.Published && !v.IsDeleted))
+                v.Status == Documentation.Domain.Enums.DocVersionStatus.Published && !v.IsDeleted))
             .ToListAsync(cancellationToken);
 
         // Each document yields one boolean, so a document with several published versions still

@@ -65,41 +65,4 @@ public partial class GetProjectDashboardQueryHandler
             endpointsWithMockRulesPercent
         );
     }
-
-    private async Task<IReadOnlyList<EnvironmentStatusDto>> GetEnvironmentStatus(
-        long              projectId,
-        CancellationToken cancellationToken)
-    {
-        // Single round-trip: fetch environments
-        var environments = await _projectsDbContext.Environments
-            .AsNoTracking()
-            .Where(e => e.ProjectId == projectId)
-            .OrderBy(e => e.Type)
-            .ThenBy(e => e.Name)
-            .ToListAsync(cancellationToken);
-
-        // This skips the variable query when the project has no environments.
-        if (environments.Count == 0)
-            return [];
-
-        // Single round-trip: fetch ALL variable counts for those environments
-        var envIds = environments.Select(e => e.Id).ToList();
-        // Environments with no variables get no entry here, so lookups fall back to 0.
-        var variableCounts = await _projectsDbContext.EnvironmentVariables
-            .AsNoTracking()
-            .Where(v => envIds.Contains(v.EnvironmentId))
-            .GroupBy(v => v.EnvironmentId)
-            .Select(g => new { EnvironmentId = g.Key, Count = g.Count() })
-            .ToDictionaryAsync(x => x.EnvironmentId, x => x.Count, cancellationToken);
-
-        return environments.Select(e => new EnvironmentStatusDto(
-            EnvironmentId:   e.Id,
-            EnvironmentName: e.Name,
-            EnvironmentType: e.Type.ToString(),
-            BaseUrl:         e.BaseUrl,
-            IsActive:        e.IsActive,
-            HasVariables:    variableCounts.GetValueOrDefault(e.Id, 0) > 0,
-            VariableCount:   variableCounts.GetValueOrDefault(e.Id, 0)
-        )).ToList();
-    }
 }

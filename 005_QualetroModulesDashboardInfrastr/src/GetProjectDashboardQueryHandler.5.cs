@@ -1,24 +1,16 @@
 using System.Text.Json;
 using MediatR;
-using Qualetro.Modules.ApiDesign.Infrastructure.Contexts;
 using Qualetro.Modules.Dashboard.Application.Queries.GetProjectDashboard;
 using Qualetro.Modules.Dashboard.Contracts.Dtos;
-using Qualetro.Modules.Monitoring.Infrastructure.Contexts;
 using Qualetro.Modules.Monitoring.Domain.Enums;
 using Qualetro.Modules.Projects.Domain.Entities;
-using Qualetro.Modules.Projects.Infrastructure.Contexts;
-using Qualetro.Modules.Testing.Infrastructure.Contexts;
 using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
-using Qualetro.Modules.Projects.Application.Interfaces;
 using Qualetro.Modules.Projects.Infrastructure.Services;
 using Qualetro.Modules.ApiDesign.Infrastructure.Services;
-using Qualetro.Modules.Documentation.Infrastructure.Contexts;
-using Qualetro.Modules.MockServer.Infrastructure.Contexts;
 using Qualetro.Modules.Security.Domain.Enums;
 using Qualetro.Modules.Security.Domain.Entities;
-using Qualetro.Modules.Security.Infrastructure.Contexts;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.Monitoring.Domain.Entities;
@@ -69,7 +61,7 @@ public partial class GetProjectDashboardQueryHandler : IQueryHandler<GetProjectD
         var (activeMocks, hasPublicMock) = mockTask.Result;
 
         // Coverage depends on mockTask result (activeMocks)
-        var (overall, api, operation) = await GetCoverageStatsAsync(
+        var (overall, api, operation) = await GetEndpointValidationCoverage(
             projectId, activeMocks, cancellationToken);
 
         // The argument order must match the record's positional constructor, because neighbouring

@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 
 namespace Qualetro.Modules.Dashboard.Infrastructure.Handlers;
 
-public class GetProjectDashboardQueryHandler
+public partial class GetProjectDashboardQueryHandler
     : IQueryHandler<GetProjectDashboardQuery, ProjectDashboardDto>
 {
     private readonly ProjectsDbContext _projectsDbContext;
@@ -31,53 +31,15 @@ public class GetProjectDashboardQueryHandler
         _mockServerDbContext = mockServerDbContext;
     }
 
-    public async Task<ProjectDashboardDto> Handle(
-        GetProjectDashboardQuery request,
-        CancellationToken cancellationToken)
-    {
-        // The project public id is passed as a long and used directly as the ProjectId filter
-        // throughout.
-        var projectId = request.ProjectPublicId;
-
-        // Run the API design and testing groups concurrently; each group uses its own DbContext.
-        var apiDesignTask = GetApiDesignGroupAsync(projectId, cancellationToken);
-        var testingTask = GetTestingGroupAsync(projectId, cancellationToken);
-
-        // The mock, coverage and environment steps run one after another after both groups finish.
-        // The coverage step uses the mock rule count, so the mock step must complete first.
-        var (endpointStats, schemaStats, recentVersions) = await apiDesignTask;
-        var (testStats, recentRuns) = await testingTask;
-        var (mockRulesCount, hasMockActivity) = await GetMockStatsAsync(projectId, request.OrganizationId, cancellationToken);
-        var coverageStats = await GetCoverageStatsAsync(projectId, mockRulesCount, cancellationToken);
-        var environments = await GetEnvironmentStatusesAsync(projectId, cancellationToken);
-
-        return new ProjectDashboardDto(
-            new DashboardStatsDto(
-                endpointStats.Total,
-                schemaStats.Total,
-                testStats.PassRate,
-                endpointStats.Drafts,
-                schemaStats.WithoutDocs,
-                coverageStats.DocCoverage,
-                coverageStats.TestCoverage,
-                coverageStats.MockCoverage,
-                testStats.Trend,
-                mockRulesCount,
-                hasMockActivity),
-            recentRuns,
-            recentVersions,
-            environments);
-    }
-
     /// <summary>
     /// The three API design queries share _apiDesignDbContext, so they are awaited in turn and
     /// never overlap on the same context.
     /// </summary>
-    private async Task<((int Total, int Drafts), (int Total, int WithoutDocs), IReadOnlyList<VersionSummaryDto>)> GetApiDesignGroupAsync(
+    private async Task<((int Total, int Drafts) apiStats, (int Total, int WithoutDocs) versionStats, IReadOnlyList<VersionSummaryDto> versions)> GetApiDesignGroupAsync(
         long projectId, CancellationToken cancellationToken)
     {
         var endpointStats = await GetEndpointStatsAsync(projectId, cancellationToken);
-        var schemaStats = await GetSchemaStatsAsync(projectId, cancellationToken);
+        var schemaStats = await CalculateOrphanedSchemasAsync(projectId, cancellationToken);
         var recentVersions = await GetRecentVersionsAsync(projectId, cancellationToken);
         return (endpointStats, schemaStats, recentVersions);
     }
@@ -86,7 +48,7 @@ public class GetProjectDashboardQueryHandler
     /// Both testing queries share _testingDbContext and are awaited one after the other for the
     /// same reason.
     /// </summary>
-    private async Task<((decimal PassRate, TrendDto? Trend), IReadOnlyList<TestRunSummaryDto>)> GetTestingGroupAsync(
+    private async Task<((decimal PassRate, TrendDto? Trend) stats, IReadOnlyList<TestRunSummaryDto> runs)> GetTestingGroupAsync(
         long projectId, CancellationToken cancellationToken)
     {
         var testStats = await GetTestStatsAsync(projectId, cancellationToken);
@@ -134,91 +96,6 @@ public class GetProjectDashboardQueryHandler
         return (total, drafts);
     }
 
-    private async Task<(int Total, int WithoutDocs)> GetSchemaStatsAsync(long projectId, CancellationToken cancellationToken)
-    {
-        var specIdsQuery = _apiDesignDbContext.ApiSpecifications
-            .Where(s => s.ProjectId == projectId && !s.IsDeleted)
-            .Select(s => s.Id);
-
-        var latestVersionIds = GetLatestVersionIdsQuery(specIdsQuery);
-
-        var schemasForStats = await _apiDesignDbContext.Schemas.AsNoTracking()
-            .Where(s => specIdsQuery.Contains(s.ApiSpecificationId) && !s.IsDeleted)
-            .Select(s => new { s.Id, s.Name, s.Description })
-            .ToListAsync(cancellationToken);
-
-        // Only endpoints with at least one non-empty body, response or parameter JSON can hold a
-        // $ref, so the rest are never loaded.
-        var endpointsWithContent = await _apiDesignDbContext.Endpoints.AsNoTracking()
-            .Where(e => specIdsQuery.Contains(e.ApiSpecificationId)
-                     && e.SpecVersionId.HasValue
-                     && latestVersionIds.Contains(e.SpecVersionId.Value)
-                     && !e.IsDeleted
-                     && ((e.RequestBody != null && e.RequestBody != "")
-                      || (e.Responses != null && e.Responses != "")
-                      || (e.Parameters != null && e.Parameters != "")))
-            .Select(e => new { e.RequestBody, e.Responses, e.Parameters })
-            .ToListAsync(cancellationToken);
-
-        // Compute all schema metrics in memory.
-        // Use $ref: in endpoint JSON to mark schemas as "used via endpoint refs".
-        var regex = new Regex(@"\$ref[""']?\s*:\s*[""']?#/components/schemas/([^""'\\,}\s]+)",
-            RegexOptions.Compiled);
-
-        // One regex pass per unique JSON string — deduplicate before scanning to avoid
-        // redundant regex work when many endpoints share identical schema JSON (common in generated specs).
-        var distinctJsons = endpointsWithContent
-            .SelectMany(e => new[] { e.RequestBody, e.Responses, e.Parameters })
-            .Where(json => !string.IsNullOrEmpty(json))
-            .Distinct();
-
-        // Names are grouped case-insensitively, so a $ref matches every schema whose name differs
-        // only in case, and all of their ids count as used.
-        var schemaNameToIds = schemasForStats
-            .GroupBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.Select(s => s.Id).ToList());
-
-        var usedSchemaIds = new HashSet<long>();
-
-        foreach (var json in distinctJsons)
-        {
-            foreach (Match match in regex.Matches(json!))
-            {
-                var refName = match.Groups[1].Value;
-                // A $ref that names no schema in this project is ignored and adds nothing to the
-                // used count.
-                if (schemaNameToIds.TryGetValue(refName, out var ids))
-                    foreach (var id in ids)
-                        usedSchemaIds.Add(id);
-            }
-        }
-
-        var schemaIds = schemasForStats.Select(s => s.Id).ToHashSet();
-
-        // Only direct references count; nested property and item references are excluded.
-        var refsToSchemas = await _apiDesignDbContext.SchemaReferences.AsNoTracking()
-            .Where(r => specIdsQuery.Contains(r.ApiSpecificationId)
-                     && r.SpecVersionId.HasValue
-                     && latestVersionIds.Contains(r.SpecVersionId!.Value)
-                     && !r.IsDeleted
-                     && schemaIds.Contains(r.SchemaId)
-                     && r.FieldPath.IndexOf(".properties.") == -1
-                     && r.FieldPath.IndexOf(".items.") == -1)
-            .Select(r => r.SchemaId)
-            .Distinct()
-            .ToListAsync(cancellationToken);
-
-        var usedBySchemaIds = refsToSchemas.ToHashSet();
-        // A schema counts as used once even if it is reached both by a $ref in endpoint JSON and
-        // by a schema reference. Intersecting with the project's schema ids keeps the used count
-        // no larger than the total, so WithoutDocs never goes below zero.
-        var used = usedSchemaIds.Union(usedBySchemaIds).Intersect(schemaIds).Count();
-
-        // Every schema not reached by either route counts as without docs; with no schemas both
-        // values are 0.
-        return (schemasForStats.Count, schemasForStats.Count - used);
-    }
-
     private async Task<(decimal PassRate, TrendDto? Trend)> GetTestStatsAsync(long projectId, CancellationToken cancellationToken)
     {
         // This list of suite ids is loaded in memory and sent to the database as the Contains
@@ -235,7 +112,7 @@ public class GetProjectDashboardQueryHandler
         var latestRuns = await _testingDbContext.TestRuns.AsNoTracking()
             .Where(r => testSuiteIds.Contains(r.TestSuiteId)
                      && !r.IsDeleted
-                     && (r.Status == TestRunStatus.Completed || r.Status == TestRunStatus.Failed))
+                     && (r.Status == TestRunStatus.Passed || r.Status == TestRunStatus.Failed))
             .GroupBy(r => r.TestSuiteId)
             .Select(g => g.OrderByDescending(r => r.StartedAt).First())
             .ToListAsync(cancellationToken);
@@ -270,14 +147,14 @@ public class GetProjectDashboardQueryHandler
         var currentWeekRuns = await _testingDbContext.TestRuns.AsNoTracking()
             .Where(r => testSuiteIds.Contains(r.TestSuiteId)
                      && !r.IsDeleted
-                     && (r.Status == TestRunStatus.Completed || r.Status == TestRunStatus.Failed)
+                     && (r.Status == TestRunStatus.Passed || r.Status == TestRunStatus.Failed)
                      && r.CompletedAt >= weekAgo)
             .ToListAsync(cancellationToken);
 
         var previousWeekRuns = await _testingDbContext.TestRuns.AsNoTracking()
             .Where(r => testSuiteIds.Contains(r.TestSuiteId)
                      && !r.IsDeleted
-                     && (r.Status == TestRunStatus.Completed || r.Status == TestRunStatus.Failed)
+                     && (r.Status == TestRunStatus.Passed || r.Status == TestRunStatus.Failed)
                      && r.CompletedAt >= twoWeeksAgo && r.CompletedAt < weekAgo)
             .ToListAsync(cancellationToken);
 
@@ -330,102 +207,11 @@ public class GetProjectDashboardQueryHandler
         return (rulesCounts.Sum(), rulesCounts.Count > 0);
     }
 
-    private async Task<(decimal DocCoverage, decimal TestCoverage, decimal MockCoverage)> GetCoverageStatsAsync(
-        long projectId, int mockRulesCount, CancellationToken cancellationToken)
-    {
-        var specIdsQuery = _apiDesignDbContext.ApiSpecifications
-            .Where(s => s.ProjectId == projectId && !s.IsDeleted)
-            .Select(s => s.Id);
-
-        var latestVersionIds = GetLatestVersionIdsQuery(specIdsQuery);
-
-        var totalEndpoints = await _apiDesignDbContext.Endpoints.AsNoTracking()
-            .CountAsync(e => specIdsQuery.Contains(e.ApiSpecificationId)
-                          && e.SpecVersionId.HasValue
-                          && latestVersionIds.Contains(e.SpecVersionId.Value)
-                          && !e.IsDeleted, cancellationToken);
-
-        if (totalEndpoints == 0)
-            return (0, 0, 0);
-
-        // Load only the content fields (not full Schemas/Paths) required for coverage calculations.
-        var documentedEndpoints = await _apiDesignDbContext.Endpoints.AsNoTracking()
-            .Where(e => specIdsQuery.Contains(e.ApiSpecificationId)
-                     && e.SpecVersionId.HasValue
-                     && latestVersionIds.Contains(e.SpecVersionId.Value)
-                     && !e.IsDeleted
-                     && ((e.RequestBody != null && e.RequestBody != "")
-                      || (e.Responses != null && e.Responses != "")
-                      || (e.Parameters != null && e.Parameters != "")
-                      || (e.PathParameters != null && e.PathParameters != "")
-                      || (e.QueryParameters != null && e.QueryParameters != "")
-                      || (e.HeaderParameters != null && e.HeaderParameters != "")))
-            .Select(e => new { e.Summary, e.Description })
-            .ToListAsync(cancellationToken);
-
-        // Only endpoints carrying some request or response content can count as documented. For
-        // those, a non-blank Summary or Description is enough.
-        var documentedCount = documentedEndpoints.Count(e =>
-            !string.IsNullOrWhiteSpace(e.Description) || !string.IsNullOrWhiteSpace(e.Summary));
-
-        var docCoverage = Math.Round((decimal)documentedCount / totalEndpoints * 100, 1);
-
-        // 1 query: load distinct actual_ids per suite for synthetic runs (scripts, mock servers).
-        // Exclude 'suite' type runs — they are a suite summary, not per-endpoint coverage evidence.
-        // If we counted all run types, a single suite-level run would mark ALL endpoints as tested.
-        var coveredIds = await _testingDbContext.TestRuns.AsNoTracking()
-            .Where(r => r.EndpointId == null
-                     && r.RunType != "suite"
-                     && !string.IsNullOrEmpty(r.ActualId)
-                     && !r.IsDeleted
-                     && (r.Status == TestRunStatus.Completed || r.Status == TestRunStatus.Failed))
-            .Select(r => r.ActualId!)
-            .Distinct()
-            .ToListAsync(cancellationToken);
-
-        var coveredIdSet = coveredIds.ToHashSet();
-
-        // 1 endpoint query with ID filter, apply canonical key normalization in memory.
-        var allEndpoints = await _apiDesignDbContext.Endpoints.AsNoTracking()
-            .Where(e => specIdsQuery.Contains(e.ApiSpecificationId)
-                     && e.SpecVersionId.HasValue
-                     && latestVersionIds.Contains(e.SpecVersionId.Value)
-                     && !e.IsDeleted)
-            .Select(e => new { e.Id, e.Method, e.Path, e.ApiSpecificationId })
-            .ToListAsync(cancellationToken);
-
-        var coveredEndpointsCount = allEndpoints.Count(e =>
-        {
-            // Normalizing the path to a single leading slash with no trailing slash lets "users/"
-            // and "/users" match the same ActualId. The Method is used as stored, so its case must
-            // match the run key.
-            var p = e.Path.TrimEnd('/');
-            if (!p.StartsWith("/"))
-                p = "/" + p;
-
-            // Two key shapes are accepted: "METHOD:/path" and "METHOD:specId:/path", the latter
-            // scoping the match to one specification.
-            return coveredIdSet.Contains($"{e.Method}:{p}")
-                || coveredIdSet.Contains($"{e.Method}:{e.ApiSpecificationId}:{p}");
-        });
-
-        var testCoverage = Math.Round((decimal)coveredEndpointsCount / totalEndpoints * 100, 1);
-
-        // Mock rules are not matched to endpoints, so coverage is the capped ratio of rules to
-        // endpoints. For example, 12 rules over 10 endpoints gives 100.0, and 3 rules over 10
-        // gives 30.0.
-        var mockCoverage = mockRulesCount > 0
-            ? Math.Round((decimal)Math.Min(mockRulesCount, totalEndpoints) / totalEndpoints * 100, 1)
-            : 0m;
-
-        return (docCoverage, testCoverage, mockCoverage);
-    }
-
     private async Task<IReadOnlyList<EnvironmentStatusDto>> GetEnvironmentStatusesAsync(
         long projectId, CancellationToken cancellationToken)
     {
-        var environments = await _projectsDbContext.ProjectEnvironments.AsNoTracking()
-            .Where(e => e.ProjectId == projectId && !e.IsDeleted)
+        var environments = await _projectsDbContext.Environments.AsNoTracking()
+            .Where(e => e.ProjectId == projectId)
             .OrderBy(e => e.Name)
             .ToListAsync(cancellationToken);
 
@@ -437,8 +223,8 @@ public class GetProjectDashboardQueryHandler
         // Environments with no variables get no row from this grouping, so GetValueOrDefault
         // treats them as 0.
         var variableCountsData = await _projectsDbContext.EnvironmentVariables.AsNoTracking()
-            .Where(v => envIds.Contains(v.ProjectEnvironmentId) && !v.IsDeleted)
-            .GroupBy(v => v.ProjectEnvironmentId)
+            .Where(v => envIds.Contains(v.EnvironmentId))
+            .GroupBy(v => v.EnvironmentId)
             .Select(g => new { EnvironmentId = g.Key, Count = g.Count() })
             .ToListAsync(cancellationToken);
 
@@ -469,10 +255,10 @@ public class GetProjectDashboardQueryHandler
         // Returns exactly N rows (one per active test suite).
         var runs = await _testingDbContext.TestRuns.AsNoTracking()
             .Where(r => testSuiteIds.Contains(r.TestSuiteId)
-                     && (r.Status == TestRunStatus.Completed || r.Status == TestRunStatus.Failed))
+                     && (r.Status == TestRunStatus.Passed || r.Status == TestRunStatus.Failed))
             .GroupBy(r => r.TestSuiteId)
             .Select(g => g.OrderByDescending(r => r.CompletedAt).First())
-            .Select(r => new { r.PublicId, r.Name, r.Status, r.CompletedAt, r.PassedCases, r.FailedCases, r.TotalCases })
+            .Select(r => new { r.PublicId, r.TestSuite.Name, r.Status, CompletedAt = r.CompletedAt ?? r.StartedAt, r.PassedCases, r.FailedCases, r.TotalCases })
             .ToListAsync(cancellationToken);
 
         return runs.Select(r => new TestRunSummaryDto(

@@ -139,8 +139,8 @@ public class GetProjectsHealthQueryHandler(
             : await testingDbContext.TestRuns
                 .AsNoTracking()
                 .Where(r => suiteIds.Contains(r.TestSuiteId) && !r.IsDeleted
-                    && (r.Status == Testing.Domain.Enums.TestRunStatus.Completed
-                        || r.Status == Testing.Domain.Enums.TestRunStatus.Failed))
+                    && (r.Status == Testing.Domain.Entities.TestRunStatus.Passed
+                        || r.Status == Testing.Domain.Entities.TestRunStatus.Failed))
                 .GroupBy(r => r.TestSuiteId)
                 .Select(g => g.OrderByDescending(x => x.StartedAt).First())
                 .ToListAsync(cancellationToken);
@@ -159,8 +159,8 @@ public class GetProjectsHealthQueryHandler(
             : await testingDbContext.TestRuns
                 .AsNoTracking()
                 .Where(r => suiteIds.Contains(r.TestSuiteId) && !r.IsDeleted
-                    && (r.Status == Testing.Domain.Enums.TestRunStatus.Completed
-                        || r.Status == Testing.Domain.Enums.TestRunStatus.Failed)
+                    && (r.Status == Testing.Domain.Entities.TestRunStatus.Passed
+                        || r.Status == Testing.Domain.Entities.TestRunStatus.Failed)
                     && r.CompletedAt >= twoWeeksAgo)
                 .Select(r => new { r.TestSuiteId, r.CompletedAt, r.TotalCases, r.PassedCases })
                 .ToListAsync(cancellationToken);
@@ -246,7 +246,7 @@ public class GetProjectsHealthQueryHandler(
         var versions = await apiDesignDbContext.SpecVersions
             .AsNoTracking()
             .Where(v => specIds.Contains(v.ApiSpecificationId)
-                && v.Status == ApiDesign.Domain.Enums.SpecVersionStatus.Published
+                && v.Status == ApiDesign.Domain.Enums.VersionStatus.Published
                 && !v.IsDeleted)
             .GroupBy(v => v.ApiSpecificationId)
             .Select(g => new
@@ -269,8 +269,8 @@ public class GetProjectsHealthQueryHandler(
             : await apiDesignDbContext.SpecVersions
                 .AsNoTracking()
                 .Where(v => missingSpecs.Contains(v.ApiSpecificationId)
-                    && (v.Status == ApiDesign.Domain.Enums.SpecVersionStatus.Draft
-                        || v.Status == ApiDesign.Domain.Enums.SpecVersionStatus.InReview)
+                    && (v.Status == ApiDesign.Domain.Enums.VersionStatus.Draft
+                        || v.Status == ApiDesign.Domain.Enums.VersionStatus.Review)
                     && !v.IsDeleted)
                 .GroupBy(v => v.ApiSpecificationId)
                 .Select(g => g.OrderByDescending(v => v.CreatedAt).First().Id)

@@ -29,18 +29,21 @@ public class GetTestTrendsQueryHandler : IQueryHandler<GetTestTrendsQuery, IRead
         GetTestTrendsQuery request,
         CancellationToken cancellationToken)
     {
-        // Get project IDs for the tenant
+        // The window ends now and reaches back over the period: "7d", "30d" or "90d" (anything
+        // else counts as 30 days).
+        var (startDate, endDate) = ResolvePeriod(request.Period);
+
+        // Get project IDs for the organization, or only the requested project
         var projectIds = await _projectsDbContext.Projects
-            .Where(p => p.TenantId == request.TenantId)
+            .Where(p => p.OrganizationId == request.OrganizationId
+                && (request.ProjectPublicId == null || p.PublicId == request.ProjectPublicId))
             .Select(p => p.Id)
             .ToListAsync(cancellationToken);
 
         // With no projects, the testing queries are skipped and every day is zero.
         if (projectIds.Count == 0)
         {
-            // The null-forgiving Value throws if either bound is missing. Handle requires both
-            // dates.
-            return GenerateEmptyTrendData(request.StartDate!.Value, request.EndDate!.Value);
+            return GenerateEmptyTrendData(startDate, endDate);
         }
 
         // Get test suite IDs for these projects
@@ -50,9 +53,7 @@ public class GetTestTrendsQueryHandler : IQueryHandler<GetTestTrendsQuery, IRead
             .ToListAsync(cancellationToken);
 
         // Query test trends from test runs joined with test suites
-        var completedStatuses = new[] { TestRunStatus.Completed, TestRunStatus.Failed };
-        var startDate = request.StartDate!.Value;
-        var endDate = request.EndDate!.Value;
+        var completedStatuses = new[] { TestRunStatus.Passed, TestRunStatus.Failed };
 
         // Only runs whose CompletedAt falls within the inclusive bounds are counted, so runs with
         // a null CompletedAt drop out. Because of the status filter, Failed counts exactly the
@@ -68,10 +69,10 @@ public class GetTestTrendsQueryHandler : IQueryHandler<GetTestTrendsQuery, IRead
             {
                 Date = g.Key,
                 TotalRuns = g.Count(),
-                Passed = g.Count(tr => tr.Status == TestRunStatus.Completed),
-                Failed = g.Count(tr => tr.Status != TestRunStatus.Completed),
+                Passed = g.Count(tr => tr.Status == TestRunStatus.Passed),
+                Failed = g.Count(tr => tr.Status != TestRunStatus.Passed),
                 TotalCases = g.Count(),
-                PassedCases = g.Count(tr => tr.Status == TestRunStatus.Completed)
+                PassedCases = g.Count(tr => tr.Status == TestRunStatus.Passed)
             })
             .ToListAsync(cancellationToken);
 
@@ -123,6 +124,18 @@ public class GetTestTrendsQueryHandler : IQueryHandler<GetTestTrendsQuery, IRead
             result.Add(new TestTrendDataDto(DateOnly.FromDateTime(date), 0m, 0, 0, 0));
         }
         return result;
+    }
+
+    private static (DateTime Start, DateTime End) ResolvePeriod(string period)
+    {
+        var now = DateTime.UtcNow;
+        var days = period switch
+        {
+            "7d" => 7,
+            "90d" => 90,
+            _ => 30
+        };
+        return (now.AddDays(-days), now);
     }
 
     private record DailyStats(int TotalRuns, int Passed, int Failed, int TotalCases, int PassedCases);

@@ -58,7 +58,7 @@ public partial class GlobalSearchQueryHandler : IQueryHandler<GlobalSearchQuery,
 		{
 			return new SearchResultDto(
 				d.PublicId,
-				SearchEntityType.Document,
+				SearchEntityType.OrganizationDoc,
 				d.Title,
 				d.Type.ToString(),
 				TruncateContent(d.Content, query, 100),

@@ -35,7 +35,7 @@ public partial class GlobalSearchQueryHandler : IQueryHandler<GlobalSearchQuery,
         // The key is built before the limit is capped, so a request above 20 and one at exactly 20
         // cache separately even though they search with the same limit.
         var cacheKey = $"global-search-{request.OrganizationId}-{request.Query.ToLowerInvariant()}-{typesKey}-{request.Limit}-{request.Skip}";
-        if (_cache.TryGetValue(cacheKey, out SearchResultsDto? cached))
+        if (cache.TryGetValue(cacheKey, out SearchResultsDto? cached))
             return cached!;
 
         var query = request.Query.ToLowerInvariant();
@@ -46,7 +46,7 @@ public partial class GlobalSearchQueryHandler : IQueryHandler<GlobalSearchQuery,
         Dictionary<long, (Guid PublicId, string Name)> projectLookup;
         // Each database context comes from its own scope because the searches below run
         // concurrently, and one context cannot serve parallel queries.
-        using (var scope = _scopeFactory.CreateScope())
+        using (var scope = scopeFactory.CreateScope())
         {
             var projectsDb = scope.ServiceProvider.GetRequiredService<ProjectsDbContext>();
             projectIds = await projectsDb.Projects
@@ -75,9 +75,9 @@ public partial class GlobalSearchQueryHandler : IQueryHandler<GlobalSearchQuery,
         Dictionary<long, SpecInfo>? specLookup;
         // Specifications are loaded only for categories found inside them; a null lookup later
         // suppresses those categories.
-        if (projectIds.Count > 0 && (types.Contains(SearchEntityType.ApiEndpoint) || types.Contains(SearchEntityType.Schema) || types.Contains(SearchEntityType.Webhook)))
+        if (projectIds.Count > 0 && (types.Contains(SearchEntityType.Endpoint) || types.Contains(SearchEntityType.Schema) || types.Contains(SearchEntityType.EndpointTag)))
         {
-            using var scope = _scopeFactory.CreateScope();
+            using var scope = scopeFactory.CreateScope();
             var apiDb = scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>();
             specLookup = await apiDb.ApiSpecifications
                 .AsNoTracking()
@@ -91,9 +91,9 @@ public partial class GlobalSearchQueryHandler : IQueryHandler<GlobalSearchQuery,
         }
 
         Dictionary<long, MockServerInfo>? mockServerLookup;
-        if (projectIds.Count > 0 && types.Contains(SearchEntityType.MockServer))
+        if (projectIds.Count > 0 && types.Contains(SearchEntityType.MockRule))
         {
-            using var scope = _scopeFactory.CreateScope();
+            using var scope = scopeFactory.CreateScope();
             var mockDb = scope.ServiceProvider.GetRequiredService<MockServerDbContext>();
             mockServerLookup = await mockDb.MockServers
                 .AsNoTracking()
@@ -106,42 +106,58 @@ public partial class GlobalSearchQueryHandler : IQueryHandler<GlobalSearchQuery,
             mockServerLookup = null;
         }
 
+        // The lookups and paging that every module search shares.
+        var globalContext = new GlobalSearchContext
+        {
+            request = request,
+            projectIds = projectIds,
+            query = query,
+            skip = skip,
+            limit = limit,
+            cancellationToken = cancellationToken,
+            projectLookup = projectLookup,
+            specLookup = specLookup!,
+            mockServerLookup = mockServerLookup!
+        };
+
         var searchTasks = new List<Task<List<SearchResultDto>>>();
 
-        // With no projects, only team members can still match, since every other category is tied
+        // With no projects, only organization documents can still match, since every other category is tied
         // to a project.
         if (projectIds.Count > 0)
         {
             if (types.Contains(SearchEntityType.Project))
-                searchTasks.Add(RunInScopeAsync<ProjectsDbContext>(SearchProjects));
+                searchTasks.Add(RunInScopeAsync<ProjectsDbContext>(globalContext.SearchProjects));
 
             var apiDesignTypes = new List<SearchEntityType>();
             if (types.Contains(SearchEntityType.ApiSpecification)) apiDesignTypes.Add(SearchEntityType.ApiSpecification);
-            // Endpoint, schema and webhook searches need the specification lookup, so they are
+            // Endpoint, schema and endpoint tag searches need the specification lookup, so they are
             // dropped when it was not loaded.
-            if (types.Contains(SearchEntityType.ApiEndpoint) && specLookup != null) apiDesignTypes.Add(SearchEntityType.ApiEndpoint);
+            if (types.Contains(SearchEntityType.Endpoint) && specLookup != null) apiDesignTypes.Add(SearchEntityType.Endpoint);
             if (types.Contains(SearchEntityType.Schema) && specLookup != null) apiDesignTypes.Add(SearchEntityType.Schema);
-            if (types.Contains(SearchEntityType.Webhook) && specLookup != null) apiDesignTypes.Add(SearchEntityType.Webhook);
+            if (types.Contains(SearchEntityType.EndpointTag) && specLookup != null) apiDesignTypes.Add(SearchEntityType.EndpointTag);
             // All API design categories share one task and one context.
             if (apiDesignTypes.Count > 0)
-                searchTasks.Add(RunInScopeAsync<ApiDesignDbContext>(SearchApiDesign));
+                searchTasks.Add(RunInScopeAsync<ApiDesignDbContext>(
+                    new ApiDesignSearchContext { apiDesignTypes = apiDesignTypes, globalContext = globalContext }.SearchApiDesign));
 
-            if (types.Contains(SearchEntityType.TestCollection))
-                searchTasks.Add(RunInScopeAsync<TestingDbContext>(SearchTestSuites));
+            if (types.Contains(SearchEntityType.TestSuite))
+                searchTasks.Add(RunInScopeAsync<TestingDbContext>(globalContext.SearchTestSuites));
 
-            if (types.Contains(SearchEntityType.MockServer) && mockServerLookup != null)
-                searchTasks.Add(RunInScopeAsync<MockServerDbContext>(SearchMockRules));
+            if (types.Contains(SearchEntityType.MockRule) && mockServerLookup != null)
+                searchTasks.Add(RunInScopeAsync<MockServerDbContext>(globalContext.SearchMockRules));
         }
 
-        if (types.Contains(SearchEntityType.TeamMember))
-            searchTasks.Add(RunInScopeAsync<IdentityDbContext>(SearchOrgDocs));
+        if (types.Contains(SearchEntityType.OrganizationDoc))
+            searchTasks.Add(RunInScopeAsync<IdentityDbContext>(globalContext.SearchOrgDocs));
 
         // If any search fails, the whole request fails and nothing is cached.
         var results = await Task.WhenAll(searchTasks);
         var allResults = results.SelectMany(r => r).ToList();
+        globalContext.results = allResults;
         // More results are reported when any category hit its own cap, not from the combined
         // count.
-        var hasMore = allResults.Any(IsTypeLimitReached);
+        var hasMore = allResults.Any(globalContext.IsTypeLimitReached);
         // The total counts only the returned page, so it is at most the sum of the per-category
         // limits.
         var totalCount = allResults.Count;
@@ -149,7 +165,7 @@ public partial class GlobalSearchQueryHandler : IQueryHandler<GlobalSearchQuery,
         var response = new SearchResultsDto(allResults, totalCount, request.Query, hasMore);
         // Every entry counts as size 1 toward the cache size limit; the sliding expiration keeps
         // frequently repeated searches alive.
-        _cache.Set(cacheKey, response, new MemoryCacheEntryOptions
+        cache.Set(cacheKey, response, new MemoryCacheEntryOptions
         {
             SlidingExpiration = CacheDuration,
             Size = 1

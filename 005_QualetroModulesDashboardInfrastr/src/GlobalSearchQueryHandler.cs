@@ -42,131 +42,6 @@ public partial class GlobalSearchQueryHandler(
     private const string LikeEscapeChar = "\\";
     private static readonly TimeSpan CacheDuration = TimeSpan.FromSeconds(30);
 
-    public async Task<SearchResultsDto> Handle(GlobalSearchQuery request, CancellationToken cancellationToken)
-    {
-        // The trimmed text is used for the LIKE pattern, for the matched-field checks and for the
-        // query echoed back, so every stage sees the same string.
-        var query = request.Query.Trim();
-        var orgId = request.OrganizationId;
-        var viewerId = request.ViewerId;
-
-        // The project, spec and mock-server lookups are resolved ONCE up-front
-        // and passed to each search query that needs them.
-        Dictionary<long, (Guid PublicId, string Name)> projectLookup;
-        Dictionary<long, SpecInfo> specLookup;
-        Dictionary<long, MockServerInfo> mockServerLookup;
-        List<long> projectIds;
-        // The lookup scope is disposed before the parallel searches start. After this block the
-        // tasks only read the materialised dictionaries and list; none of them touches a DbContext
-        // from this scope.
-        using (var scope = scopeFactory.CreateScope())
-        {
-            // The enum is compared through its int value in the query, both here and in
-            // SearchProjectsAsync, so the two filters exclude the same projects.
-            var studioProjectType = (int)ProjectType.Studio;
-            projectLookup = await scope.ServiceProvider.GetRequiredService<ProjectsDbContext>().Projects
-                .Where(p => p.OrganizationId == orgId && (int)p.Type != studioProjectType)
-                .Select(p => new { p.Id, p.PublicId, p.Name })
-                .ToDictionaryAsync(p => p.Id, p => (p.PublicId, p.Name), cancellationToken);
-            // This list becomes the IN filter for the spec and mock-server lookups below. If the
-            // organisation has no non-Studio projects, the list is empty, so those lookups are
-            // empty and every project-scoped search returns nothing.
-            projectIds = projectLookup.Keys.ToList();
-
-            // Endpoints and schemas are filtered by the keys of this lookup, so they only appear
-            // when their specification is active and belongs to one of the projects found above.
-            specLookup = await scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>().ApiSpecifications
-                .Where(s => s.IsActive && projectIds.Contains(s.ProjectId))
-                .Select(s => new SpecInfo(s.Id, s.PublicId, s.ProjectId, s.Name))
-                .ToDictionaryAsync(s => s.Id, cancellationToken);
-
-            // Only active mock servers go into this lookup, so rules on inactive servers are never
-            // searched, even when the rules themselves are active.
-            mockServerLookup = await scope.ServiceProvider.GetRequiredService<MockServerDbContext>().MockServers
-                .Where(m => m.IsActive && projectIds.Contains(m.ProjectId))
-                .Select(m => new MockServerInfo(m.Id, m.ProjectId))
-                .ToDictionaryAsync(m => m.Id, cancellationToken);
-        }
-
-        // Run all sub-queries in parallel, each with its own DI scope and DbContext.
-        // EF Core DbContext is NOT thread-safe, so each parallel task gets its own instance.
-        var projectsTask = RunInScopeAsync<ProjectsDbContext>(dbContext =>
-            SearchProjectsAsync(
-                dbContext,
-                orgId, query, 0, 50, cancellationToken));
-
-        var specsTask = RunInScopeAsync<ApiDesignDbContext>(dbContext =>
-            SearchApiSpecsAsync(
-                dbContext,
-                projectIds, projectLookup,
-                query, 0, 50, cancellationToken));
-
-        var endpointsTask = RunInScopeAsync<ApiDesignDbContext>(dbContext =>
-            SearchEndpointsAsync(
-                dbContext,
-                specLookup, projectLookup,
-                query, 0, 50, cancellationToken));
-
-        var schemasTask = RunInScopeAsync<ApiDesignDbContext>(dbContext =>
-            SearchSchemasAsync(
-                dbContext,
-                specLookup, projectLookup,
-                query, 0, 50, cancellationToken));
-
-        var testSuitesTask = RunInScopeAsync<TestingDbContext>(dbContext =>
-            SearchTestSuitesAsync(
-                dbContext,
-                projectIds, projectLookup,
-                query, 0, 50, cancellationToken));
-
-        var mockRulesTask = RunInScopeAsync<MockServerDbContext>(dbContext =>
-            SearchMockRulesAsync(
-                dbContext,
-                mockServerLookup,
-                projectLookup,
-                query, 0, 50, cancellationToken));
-
-        // Documents are searched only when a viewer is known. Otherwise an empty list stands in,
-        // and the Documents category is still returned with a count of 0.
-        var docsTask = viewerId.HasValue
-            ? RunInScopeAsync<IdentityDbContext>(dbContext =>
-                SearchOrganizationDocsAsync(
-                    dbContext,
-                    orgId,
-                    query, 0, 30, cancellationToken))
-            : Task.FromResult(new List<SearchResultDto>());
-
-        // If any search fails or is cancelled, WhenAll rethrows and no partial result is returned.
-        // Once it completes, the .Result reads below return at once and do not block.
-        await Task.WhenAll(
-            projectsTask, specsTask, endpointsTask, schemasTask, testSuitesTask, mockRulesTask, docsTask);
-
-        var projectResults = projectsTask.Result;
-        var specResults = specsTask.Result;
-        var endpointResults = endpointsTask.Result;
-        var schemaResults = schemasTask.Result;
-        var testSuiteResults = testSuitesTask.Result;
-        var mockRuleResults = mockRulesTask.Result;
-        var docResults = docsTask.Result;
-
-        // The category order here is the order the caller receives. Each count is the number of
-        // results returned, not the total number of matches, so it is capped at the take limit: 50
-        // per category and 30 for documents.
-        var categories = new List<SearchCategoryDto>
-        {
-            new(SearchEntityType.Project, "Projects", projectResults.Count, projectResults),
-            new(SearchEntityType.ApiSpecification, "API Specifications", specResults.Count, specResults),
-            new(SearchEntityType.Endpoint, "Endpoints", endpointResults.Count, endpointResults),
-            new(SearchEntityType.Schema, "Schemas", schemaResults.Count, schemaResults),
-            new(SearchEntityType.TestSuite, "Test Suites", testSuiteResults.Count, testSuiteResults),
-            new(SearchEntityType.MockRule, "Mock Rules", mockRuleResults.Count, mockRuleResults),
-            new(SearchEntityType.Document, "Documents", docResults.Count, docResults)
-        };
-
-        // The total is the sum of the capped counts, so it is at most 6 × 50 + 30 = 330.
-        return new SearchResultsDto(query, categories, categories.Sum(c => c.Count));
-    }
-
     /// <summary>
     /// Creates a DI scope, resolves the given DbContext, runs the action, and disposes the scope.
     /// Each parallel task uses this to avoid sharing a non-thread-safe DbContext.
@@ -197,13 +72,14 @@ public partial class GlobalSearchQueryHandler(
         var pattern = BuildContainsPattern(query);
         var studioProjectType = (int)ProjectType.Studio;
         return await dbContext.Projects
-            .Where(p => p.IsActive && p.OrganizationId == orgId && (int)p.Type != studioProjectType
+            .Where(p => !p.IsDeleted && p.OrganizationId == orgId && (int)p.Type != studioProjectType
                 && (EF.Functions.Like(p.Name, pattern, LikeEscapeChar)
                     || EF.Functions.Like(p.Description ?? "", pattern, LikeEscapeChar)))
             .OrderByMatchRelevance(query).Skip(skip).Take(limit)
             .Select(p => new SearchResultDto(p.PublicId, SearchEntityType.Project,
                 p.Name, p.Description, null,
-                p.Name.Contains(query, StringComparison.OrdinalIgnoreCase) ? "name" : "description", null, null))
+                p.Name.Contains(query, StringComparison.OrdinalIgnoreCase) ? "name" : "description", null, null,
+                null, null, Array.Empty<string>()))
             .ToListAsync(ct);
     }
 
@@ -220,7 +96,7 @@ public partial class GlobalSearchQueryHandler(
         // A null projectIds would drop the project filter, but Handle always passes the
         // organisation's list.
         var results = await dbContext.ApiSpecifications
-            .Where(s => s.IsActive && (projectIds == null || projectIds.Contains(s.ProjectId))
+            .Where(s => !s.IsDeleted && (projectIds == null || projectIds.Contains(s.ProjectId))
                 && (EF.Functions.Like(s.Name, pattern, LikeEscapeChar)
                     || EF.Functions.Like(s.Version ?? "", pattern, LikeEscapeChar)
                     || EF.Functions.Like(s.Description ?? "", pattern, LikeEscapeChar)))
@@ -237,7 +113,7 @@ public partial class GlobalSearchQueryHandler(
                 s.Name, $"v{s.Version}", s.Description,
                 DetermineMatchedField(s.Name, s.Version, s.Description, query),
                 project.PublicId, project.Name,
-                ParentPublicId: s.PublicId);
+                SpecId: s.PublicId, HttpMethod: null, Tags: Array.Empty<string>());
         }).ToList();
     }
 
@@ -253,8 +129,8 @@ public partial class GlobalSearchQueryHandler(
         var specIds = specLookup.Keys.ToList();
         var pattern = BuildContainsPattern(query);
 
-        var endpoints = await dbContext.ApiEndpoints
-            .Where(e => e.IsActive && specIds.Contains(e.ApiSpecificationId)
+        var endpoints = await dbContext.Endpoints
+            .Where(e => !e.IsDeleted && specIds.Contains(e.ApiSpecificationId)
                 && (EF.Functions.Like(e.Path, pattern, LikeEscapeChar)
                     || EF.Functions.Like(e.Summary ?? "", pattern, LikeEscapeChar)
                     || EF.Functions.Like(e.OperationId ?? "", pattern, LikeEscapeChar)
@@ -276,8 +152,8 @@ public partial class GlobalSearchQueryHandler(
                 e.Path, e.Summary ?? e.OperationId, null,
                 DetermineEndpointMatchedField(e.Path, e.Summary, e.OperationId, e.Tags, query),
                 project.PublicId, project.Name,
-                ParentPublicId: spec?.PublicId ?? Guid.Empty,
-                HttpMethod: e.Method.ToString().ToLowerInvariant(), Tags: tags);
+                SpecId: spec?.PublicId ?? Guid.Empty,
+                HttpMethod: e.Method.ToString().ToLowerInvariant(), Tags: tags ?? Array.Empty<string>());
         }).ToList();
     }
 
@@ -293,8 +169,8 @@ public partial class GlobalSearchQueryHandler(
         var specIds = specLookup.Keys.ToList();
         var pattern = BuildContainsPattern(query);
 
-        var schemas = await dbContext.ApiSchemas
-            .Where(s => s.IsActive && specIds.Contains(s.ApiSpecificationId)
+        var schemas = await dbContext.Schemas
+            .Where(s => !s.IsDeleted && specIds.Contains(s.ApiSpecificationId)
                 && (EF.Functions.Like(s.Name, pattern, LikeEscapeChar)
                     || EF.Functions.Like(s.Description ?? "", pattern, LikeEscapeChar)
                     || EF.Functions.Like(s.SearchablePropertyNames ?? "", pattern, LikeEscapeChar)))
@@ -327,7 +203,7 @@ public partial class GlobalSearchQueryHandler(
             return new SearchResultDto(s.PublicId, SearchEntityType.Schema,
                 s.Name, contextLabel, s.Description, matchedField,
                 project.PublicId, project.Name,
-                ParentPublicId: spec?.PublicId ?? Guid.Empty);
+                SpecId: spec?.PublicId ?? Guid.Empty, HttpMethod: null, Tags: Array.Empty<string>());
         }).ToList();
     }
 
@@ -342,7 +218,7 @@ public partial class GlobalSearchQueryHandler(
     {
         var pattern = BuildContainsPattern(query);
         var results = await dbContext.TestSuites
-            .Where(t => t.IsActive && (projectIds == null || projectIds.Contains(t.ProjectId))
+            .Where(t => !t.IsDeleted && (projectIds == null || projectIds.Contains(t.ProjectId))
                 && (EF.Functions.Like(t.Name, pattern, LikeEscapeChar)
                     || EF.Functions.Like(t.Description ?? "", pattern, LikeEscapeChar)
                     || EF.Functions.Like(t.Tags ?? "", pattern, LikeEscapeChar)))
@@ -357,7 +233,7 @@ public partial class GlobalSearchQueryHandler(
             return new SearchResultDto(t.PublicId, SearchEntityType.TestSuite,
                 t.Name, null, t.Description,
                 DetermineMatchedField(t.Name, t.Tags, t.Description, query),
-                project.PublicId, project.Name, Tags: tags);
+                project.PublicId, project.Name, SpecId: null, HttpMethod: null, Tags: tags ?? Array.Empty<string>());
         }).ToList();
     }
 
@@ -390,7 +266,7 @@ public partial class GlobalSearchQueryHandler(
             return new SearchResultDto(r.PublicId, SearchEntityType.MockRule,
                 r.Name, null, r.Description,
                 DetermineMatchedField(r.Name, r.Tags, r.Description, query),
-                project.PublicId, project.Name, Tags: tags);
+                project.PublicId, project.Name, SpecId: null, HttpMethod: null, Tags: tags ?? Array.Empty<string>());
         }).ToList();
     }
 
@@ -403,20 +279,21 @@ public partial class GlobalSearchQueryHandler(
         CancellationToken ct)
     {
         var pattern = BuildContainsPattern(query);
-        var docs = await dbContext.Set<DocumentationEntity>()
-            .Where(d => d.IsActive && d.OrganizationId == orgId
+        var docs = await dbContext.OrganizationDocs
+            .Where(d => !d.IsDeleted && d.OrganizationId == orgId
                 && (EF.Functions.Like(d.Title, pattern, LikeEscapeChar)
                     || EF.Functions.Like(d.Slug, pattern, LikeEscapeChar)
-                    || EF.Functions.Like(d.Description ?? "", pattern, LikeEscapeChar)))
+                    || EF.Functions.Like(d.Content ?? "", pattern, LikeEscapeChar)))
             .OrderByMatchRelevance(query).Skip(skip).Take(limit)
-            .Select(d => new { d.PublicId, d.Title, d.Slug, d.Description })
+            .Select(d => new { d.PublicId, d.Title, d.Slug, d.Content })
             .ToListAsync(ct);
 
         return docs.Select(d =>
         {
-            var matchedField = DetermineDocMatchedField(d.Title, d.Slug, d.Description, query);
-            return new SearchResultDto(d.PublicId, SearchEntityType.Document,
-                d.Title, d.Slug, d.Description, matchedField, null, null);
+            var matchedField = DetermineDocMatchedField(d.Title, d.Slug, d.Content, query);
+            return new SearchResultDto(d.PublicId, SearchEntityType.OrganizationDoc,
+                d.Title, d.Slug, TruncateContent(d.Content, query, 100), matchedField, null, null,
+                null, null, Array.Empty<string>());
         }).ToList();
     }
 
@@ -435,8 +312,8 @@ public partial class GlobalSearchQueryHandler(
         var specIds = specLookup.Keys.ToList();
         var pattern = BuildContainsPattern(query);
 
-        var endpoints = await dbContext.ApiEndpoints
-            .Where(e => e.IsActive && specIds.Contains(e.ApiSpecificationId)
+        var endpoints = await dbContext.Endpoints
+            .Where(e => !e.IsDeleted && specIds.Contains(e.ApiSpecificationId)
                 && EF.Functions.Like(e.Tags ?? "", pattern, LikeEscapeChar))
             .OrderByMatchRelevance(query).Skip(skip).Take(limit)
             .Select(e => new { e.Id, e.PublicId, e.ApiSpecificationId, e.Path, e.Summary, e.Tags })
@@ -450,7 +327,7 @@ public partial class GlobalSearchQueryHandler(
             return new SearchResultDto(e.PublicId, SearchEntityType.Endpoint,
                 e.Path, e.Summary, null, "tags",
                 project.PublicId, project.Name,
-                ParentPublicId: spec?.PublicId ?? Guid.Empty, Tags: tags);
+                SpecId: spec?.PublicId ?? Guid.Empty, HttpMethod: null, Tags: tags ?? Array.Empty<string>());
         }).ToList();
     }
 

@@ -54,6 +54,7 @@ public static class IdentityInfrastructureExtensions
         services.AddScoped<IIdentityModule, IdentityModule>();
         services.AddScoped<ISecurityAuditService, SecurityAuditService>();
         services.AddScoped<IAuthorizationContext, AuthorizationContext>();
+        services.AddScoped<ITeamProjectAccessChecker, TeamProjectAccessChecker>();
         services.AddScoped<OrganizationSlugValidator>();
         services.AddScoped<ISlugSuggestionService, SlugSuggestionService>();
         services.AddScoped<IOrganizationSlugLookupCache, OrganizationSlugLookupCache>();

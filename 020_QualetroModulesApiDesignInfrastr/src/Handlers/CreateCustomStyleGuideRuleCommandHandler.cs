@@ -107,7 +107,7 @@ public class CreateCustomStyleGuideRuleCommandHandler : ICommandHandler<CreateCu
     /// Enum values are returned in lowercase, so "BestPractice" is sent out as "bestpractice".
     /// </summary>
     internal static CustomStyleGuideRuleDto MapToDto(OrgCustomStyleGuideRule rule) => new(
-        PublicId: rule.PublicId,
+        Id: rule.PublicId,
         RuleId: rule.RuleId,
         Name: rule.Name,
         Description: rule.Description,

@@ -73,13 +73,13 @@ public class GetBranchDetailQueryHandler(
         var users = await UserPublicIdLookup.ResolveUsersAsync(identityModule, [branch.CreatedBy], ct);
 
         return new BranchDetailDto(
-            PublicId: branch.PublicId,
+            Id: branch.PublicId,
             Name: branch.Name,
             Description: branch.Description,
             // Wire form is lowercase.
             Status: branch.Status.ToString().ToLowerInvariant(),
             CreatedAt: branch.CreatedAt,
-            CreatedByUserId: UserPublicIdLookup.PublicIdOrNull(users, branch.CreatedBy),
+            CreatedBy: UserPublicIdLookup.PublicIdOrNull(users, branch.CreatedBy),
             EndpointsOnBranch: endpointsOnBranch,
             SchemasOnBranch: schemasOnBranch,
             FoldersOnBranch: foldersOnBranch);

@@ -128,7 +128,7 @@ public class GetEndpointByIdQueryHandler : IQueryHandler<GetEndpointByIdQuery, E
             .Select(r => (r, EndpointDtoMapper.ResolveResponseContent(r)))
             .Select(x => new ResponseDto(
                 x.r.PublicId, x.r.StatusCode, x.r.Description, x.r.ContentType,
-                x.Item2.ContentType, x.Item2.InlineSchemaJson, x.r.Headers, x.Item2.RefPublicId, x.Item2.RefName,
+                x.Item2.schemaJson, x.Item2.example, x.r.Headers, x.Item2.schemaPublicId, x.Item2.schemaName,
                 Convert.ToBase64String(x.r.RowVersion),
                 x.r.ResponseComponent?.PublicId, x.r.ResponseComponent?.Name,
                 x.r.ResponseHeaders

@@ -46,7 +46,7 @@ public class GetEndpointsByIdsQueryHandler(
                 .ThenInclude(r => r.ResponseComponent)
             .Include(e => e.SecuritySchemes)
                 .ThenInclude(ss => ss.SecuritySchemeComponent)
-            .Where(e => e.SpecVersion!.ApiSpecificationId == spec.Id
+            .Where(e => e.ApiSpecificationId == spec.Id
                 && request.EndpointPublicIds.Contains(e.PublicId))
             .AsNoTracking()
             .ToListAsync(cancellationToken);
@@ -141,19 +141,21 @@ public class GetEndpointsByIdsQueryHandler(
                 e.PublicId,
                 e.Path,
                 e.Method,
-                e.Summary,
+                e.Summary!,
                 e.Description,
                 e.OperationId,
-                e.Tags,
-                versionPublicId,
+                EndpointDtoMapper.ParseTags(e.Tags)!,
                 e.IsDeprecated,
+                e.SortOrder,
                 parameters,
                 null,
                 responses,
-                null,
-                null,
-                null,
-                securitySchemes));
+                securitySchemes,
+                e.InternalNotes,
+                e.CreatedAt,
+                e.ModifiedAt,
+                Convert.ToBase64String(e.RowVersion),
+                versionPublicId));
         }
 
         return result;

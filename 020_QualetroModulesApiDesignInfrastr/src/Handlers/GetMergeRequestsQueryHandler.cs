@@ -78,7 +78,7 @@ public class GetMergeRequestsQueryHandler
                 m.HasBreakingChanges,
                 m.RequiresExplicitApproval,
                 ReviewerCount = m.Reviewers.Count,
-                ApprovedCount = m.Reviewers.Count(r => r.ReviewStatus == Domain.Enums.ReviewRequestStatus.Approved),
+                ApprovedCount = m.Reviewers.Count(r => r.ReviewStatus == Domain.Enums.ReviewStatus.Approved),
                 m.EndpointsAdded,
                 m.EndpointsModified,
                 m.EndpointsRemoved,

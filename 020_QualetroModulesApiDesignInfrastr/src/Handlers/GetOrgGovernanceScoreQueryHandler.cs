@@ -91,15 +91,15 @@ public class GetOrgGovernanceScoreQueryHandler
                 : 0;
 
             specSummaries.Add(new SpecScoreSummaryDto(
-                PublicId: spec.PublicId,
-                Name: spec.Name,
+                SpecPublicId: spec.PublicId,
+                SpecName: spec.Name,
                 OverallScore: snapshot?.OverallScore ?? 0,
                 StyleGuideScore: snapshot?.StyleGuideScore ?? 0,
                 DocumentationScore: snapshot?.DocumentationScore ?? 0,
                 SecurityScore: snapshot?.SecurityScore ?? 0,
                 ConsistencyScore: snapshot?.ConsistencyScore ?? 0,
                 EndpointCount: endpointCounts.GetValueOrDefault(spec.Id, 0),
-                Trend: trend,
+                TrendPercentage: trend,
                 TrendDirection: GetTrendDirection(trend),
                 CalculatedAt: snapshot?.CalculatedAt));
         }

@@ -58,7 +58,7 @@ public class GetOrgSharedResponseByIdQueryHandler
         // RowVersion is sent as Base64 so clients can return it unchanged for concurrency checks
         // on later updates.
         return new SharedResponseDetailDto(
-            PublicId: response.PublicId,
+            Id: response.PublicId,
             Name: response.Name,
             Description: response.Description,
             ContentType: response.ContentType,
@@ -66,7 +66,7 @@ public class GetOrgSharedResponseByIdQueryHandler
             Headers: response.Headers,
             Example: response.Example,
             Version: response.Version,
-            UsageCount: usageCount,
+            UsedByCount: usageCount,
             CreatedAt: response.CreatedAt,
             ModifiedAt: response.ModifiedAt,
             RowVersion: Convert.ToBase64String(response.RowVersion));

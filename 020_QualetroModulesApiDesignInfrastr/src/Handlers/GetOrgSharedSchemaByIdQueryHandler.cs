@@ -65,14 +65,14 @@ public class GetOrgSharedSchemaByIdQueryHandler : IQueryHandler<GetOrgSharedSche
         // RowVersion is sent as Base64 so a client can pass it back as the concurrency token on a
         // later update; the bytes are opaque and must round-trip unchanged.
         return new SharedSchemaDetailDto(
-            PublicId: schema.PublicId,
+            Id: schema.PublicId,
             Name: schema.Name,
             Description: schema.Description,
             JsonSchema: schema.JsonSchema,
             Version: schema.Version,
-            UsageCount: usageCount,
+            UsedByCount: usageCount,
             CreatedAt: schema.CreatedAt,
             ModifiedAt: schema.ModifiedAt,
-            RowVersionBase64: Convert.ToBase64String(schema.RowVersion));
+            RowVersion: Convert.ToBase64String(schema.RowVersion));
     }
 }

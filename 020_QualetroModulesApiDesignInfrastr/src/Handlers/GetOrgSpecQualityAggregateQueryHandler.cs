@@ -56,12 +56,12 @@ public class GetOrgSpecQualityAggregateQueryHandler : IQueryHandler<GetOrgSpecQu
             .ToListAsync(cancellationToken);
 
         return new OrgSpecQualityAggregateDto(
-            AvgStyleGuideScore: snapshots.Count > 0 ? (int)Math.Round(snapshots.Average(s => s.StyleGuideScore)) : 100,
-            SpecCount: specIds.Count,
+            AvgScore: snapshots.Count > 0 ? (int)Math.Round(snapshots.Average(s => s.StyleGuideScore)) : 100,
+            TotalSpecs: specIds.Count,
             TotalErrors: snapshots.Sum(s => s.ViolationErrorCount),
             TotalWarnings: snapshots.Sum(s => s.ViolationWarningCount),
-            TotalInfo: snapshots.Sum(s => s.ViolationInfoCount),
-            SpecsWithOpenErrors: snapshots.Count(s => s.ViolationErrorCount > 0)
+            TotalInfos: snapshots.Sum(s => s.ViolationInfoCount),
+            SpecsWithErrors: snapshots.Count(s => s.ViolationErrorCount > 0)
         );
     }
 

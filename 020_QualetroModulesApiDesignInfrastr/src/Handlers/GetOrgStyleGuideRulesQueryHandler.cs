@@ -75,9 +75,9 @@ public class GetOrgStyleGuideRulesQueryHandler : IQueryHandler<GetOrgStyleGuideR
                 new[] { "v3.0", "v3.1" },
                 IsCustom: true,
                 SupportedConventions: null,
-                DefaultConvention: null,
-                CurrentConvention: null,
-                HasConventionOverride: false));
+                DefaultNamingConvention: null,
+                EffectiveNamingConvention: null,
+                IsConventionOverridden: false));
         }
 
         return builtIn;
@@ -124,8 +124,8 @@ internal static class OrgStyleGuideRuleMapping
             rule.ApplicableVersions,
             IsCustom: false,
             SupportedConventions: supported,
-            DefaultConvention: defaultConv,
-            CurrentConvention: currentConv,
-            HasConventionOverride: hasConvOverride);
+            DefaultNamingConvention: defaultConv,
+            EffectiveNamingConvention: currentConv,
+            IsConventionOverridden: hasConvOverride);
     }
 }

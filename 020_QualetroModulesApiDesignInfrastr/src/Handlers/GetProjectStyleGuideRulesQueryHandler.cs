@@ -74,17 +74,12 @@ public class GetProjectStyleGuideRulesQueryHandler
                 Category: custom.Category.ToString().ToLowerInvariant(),
                 DefaultSeverity: custom.Severity.ToString().ToLowerInvariant(),
                 EffectiveSeverity: effective.ToString().ToLowerInvariant(),
-                OrganizationSeverity: orgOverride?.ToString().ToLowerInvariant(),
-                ProjectSeverity: projectOverride?.ToString().ToLowerInvariant(),
+                ProjectOverride: projectOverride?.ToString().ToLowerInvariant(),
+                OrgOverride: orgOverride?.ToString().ToLowerInvariant(),
                 IsInherited: projectOverride is null,
-                Scope: custom.Target.ToString().ToLowerInvariant(),
-                ApplicableProtocols: new[] { "v3.0", "v3.1" },
-                IsCustom: true,
-                Configuration: null,
-                ExampleBefore: null,
-                ExampleAfter: null,
-                DynamicConfigurationKey: null,
-                AvailableSeverities: null));
+                Target: custom.Target.ToString().ToLowerInvariant(),
+                ApplicableVersions: new[] { "v3.0", "v3.1" },
+                IsCustom: true));
         }
 
         return rules;

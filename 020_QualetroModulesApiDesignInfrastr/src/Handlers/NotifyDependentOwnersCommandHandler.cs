@@ -109,14 +109,14 @@ public sealed class NotifyDependentOwnersCommandHandler : ICommandHandler<Notify
             {
                 await _sender.Send(
                     new CreateNotificationCommand(
-                        RecipientUserId: dependentProject.CreatedBy.Value,
+                        UserId: dependentProject.CreatedBy.Value,
                         OrganizationId: request.OrganizationId,
                         Type: "dependency.breaking_change",
                         Title: notificationTitle,
                         Message: notificationMessage,
-                        Link: $"/projects/{request.ProjectPublicId}/specs/{request.SpecPublicId}",
-                        ProjectId: project.Id,
-                        ProjectName: project.Name),
+                        ActionUrl: $"/projects/{request.ProjectPublicId}/specs/{request.SpecPublicId}",
+                        RelatedProjectId: project.Id,
+                        RelatedProjectName: project.Name),
                     cancellationToken);
             }
             catch (Exception ex)
@@ -145,9 +145,9 @@ public sealed class NotifyDependentOwnersCommandHandler : ICommandHandler<Notify
                     spec.Name,
                     request.VersionPublicId,
                     request.VersionNumber,
-                    breakingCount: 0,
-                    dependentCount: dependents.Count,
-                    severityOverall: "unknown"),
+                    breakingChangeCount: 0,
+                    affectedDependentCount: dependents.Count,
+                    overallImpactSeverity: "unknown"),
                 cancellationToken);
         }
         catch (Exception ex)

@@ -64,22 +64,21 @@ internal static class ProjectStyleGuideRuleMapping
             effectiveNamingConvention = effectiveConvention.ToWire();
         }
 
-        // Enum values are sent as lowercase names. IsCustomized depends only on the project-level
+        // Enum values are sent as lowercase names. IsInherited depends only on the project-level
         // severity.
         return new ProjectStyleGuideRuleDto(
-            Id: rule.Id,
+            RuleId: rule.Id,
             Name: rule.Name,
             Description: rule.Description,
             Category: rule.Category.ToString().ToLowerInvariant(),
             DefaultSeverity: rule.DefaultSeverity.ToString().ToLowerInvariant(),
             EffectiveSeverity: effectiveSeverity.ToString().ToLowerInvariant(),
-            ProjectSeverity: projectSeverity?.ToString().ToLowerInvariant(),
-            OrgSeverity: orgSeverity?.ToString().ToLowerInvariant(),
-            IsCustomized: projectSeverity is not null,
+            ProjectOverride: projectSeverity?.ToString().ToLowerInvariant(),
+            OrgOverride: orgSeverity?.ToString().ToLowerInvariant(),
+            IsInherited: projectSeverity is null,
             Target: rule.Target.ToString().ToLowerInvariant(),
             ApplicableVersions: rule.ApplicableVersions,
-            IsLlmAssisted: false,
-            SupportedNamingConventions: supportedNamingConventions,
+            SupportedConventions: supportedNamingConventions,
             DefaultNamingConvention: defaultNamingConvention,
             ProjectNamingConvention: projectNamingConvention,
             OrgNamingConvention: orgNamingConvention,

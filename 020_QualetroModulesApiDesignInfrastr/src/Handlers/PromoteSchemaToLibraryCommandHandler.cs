@@ -129,14 +129,14 @@ public class PromoteSchemaToLibraryCommandHandler(
             await transaction.CommitAsync(cancellationToken);
         });
 
-        // UsageCount is 1 because this call writes exactly one usage row for the new schema.
+        // UsedByCount is 1 because this call writes exactly one usage row for the new schema.
         return new SharedSchemaDetailDto(
             sharedSchema.PublicId,
             sharedSchema.Name,
             sharedSchema.Description,
             sharedSchema.JsonSchema,
             sharedSchema.Version,
-            UsageCount: 1,
+            UsedByCount: 1,
             sharedSchema.CreatedAt,
             sharedSchema.ModifiedAt,
             Convert.ToBase64String(sharedSchema.RowVersion));

@@ -162,14 +162,14 @@ public class UpdateParameterComponentCommandHandler : ICommandHandler<UpdatePara
         // Enum values are returned in lowercase to match the accepted input. The new RowVersion is
         // Base64 so the client can send it back as the expected value on its next edit.
         return new ParameterComponentDetailDto(
-            PublicId: parameterComponent.PublicId,
+            Id: parameterComponent.PublicId,
             Name: parameterComponent.Name,
             Location: parameterComponent.In.ToString().ToLowerInvariant(),
             Required: parameterComponent.Required,
             Description: parameterComponent.Description,
             SchemaType: parameterComponent.SchemaType.ToString().ToLowerInvariant(),
             SchemaFormat: parameterComponent.SchemaFormat,
-            SchemaPublicId: request.SchemaPublicId,
+            SchemaId: request.SchemaPublicId,
             SchemaName: schemaName,
             Example: parameterComponent.Example,
             DefaultValue: parameterComponent.DefaultValue,

@@ -10,7 +10,13 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Qualetro.Mcp;
 using Qualetro.Modules.Billing.Contracts;
+using Qualetro.Modules.ApiDesign.Infrastructure;
+using Qualetro.Modules.Documentation.Infrastructure;
+using Qualetro.Modules.Monitoring.Infrastructure;
+using Qualetro.Modules.Identity.Infrastructure;
+using Qualetro.Modules.Notifications.Infrastructure;
 using Qualetro.Modules.Projects.Infrastructure;
+using Qualetro.Modules.Testing.Infrastructure;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.Behaviors;
 using Qualetro.Shared.Caching;
@@ -47,6 +53,12 @@ public static class QualetroComposition
         typeof(Qualetro.Modules.MockServer.Contracts.IMockServerModule).Assembly,
         typeof(Qualetro.Modules.Security.Contracts.ISecurityModule).Assembly,
         ProjectsInfrastructureExtensions.HandlersAssembly,
+        IdentityInfrastructureExtensions.HandlersAssembly,
+        DocumentationInfrastructureExtensions.HandlersAssembly,
+        TestingInfrastructureExtensions.HandlersAssembly,
+        NotificationsInfrastructureExtensions.HandlersAssembly,
+        MonitoringInfrastructureExtensions.HandlersAssembly,
+        ApiDesignInfrastructureExtensions.HandlersAssembly,
     ];
 
     /// <summary>
@@ -75,6 +87,7 @@ public static class QualetroComposition
         services.AddRegionContext();
         services.AddEnvironmentContext();
         services.AddMemoryCache();
+        services.AddDistributedMemoryCache();
         services.AddHttpClient();
         services.AddHttpContextAccessor();
         services.AddSingleton<SlowQueryInterceptor>();
@@ -115,6 +128,12 @@ public static class QualetroComposition
 
         // Modules, each through its own extension.
         services.AddProjectsInfrastructure(configuration);
+        services.AddIdentityInfrastructure(configuration);
+        services.AddDocumentationInfrastructure(configuration);
+        services.AddTestingInfrastructure(configuration);
+        services.AddNotificationsInfrastructure(configuration);
+        services.AddMonitoringInfrastructure(configuration);
+        services.AddApiDesignInfrastructure(configuration);
 
         return services.AddDbContextTypes();
     }

@@ -20,7 +20,10 @@ public static class DashboardInfrastructureExtensions
         this IServiceCollection services,
         IConfiguration configuration)
     {
-        // Dashboard module has no infrastructure services to register.
+        // The dashboard has no DbContext of its own: its handlers read the other modules'
+        // DbContexts and module interfaces, which their Add…Infrastructure methods register.
+        // GlobalSearchQueryHandler caches results in IMemoryCache.
+        services.AddMemoryCache();
         return services;
     }
 }
