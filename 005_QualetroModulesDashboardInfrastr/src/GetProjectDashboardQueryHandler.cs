@@ -253,11 +253,15 @@ public partial class GetProjectDashboardQueryHandler
 
         // One DB query: GROUP BY suite + pick latest run per suite.
         // Returns exactly N rows (one per active test suite).
-        var runs = await _testingDbContext.TestRuns.AsNoTracking()
+        // The group yields only the run id (EF Core cannot project after the per-group First()).
+        var latestRunIds = _testingDbContext.TestRuns
             .Where(r => testSuiteIds.Contains(r.TestSuiteId)
                      && (r.Status == TestRunStatus.Passed || r.Status == TestRunStatus.Failed))
             .GroupBy(r => r.TestSuiteId)
-            .Select(g => g.OrderByDescending(r => r.CompletedAt).First())
+            .Select(g => g.OrderByDescending(r => r.CompletedAt).First().Id);
+
+        var runs = await _testingDbContext.TestRuns.AsNoTracking()
+            .Where(r => latestRunIds.Contains(r.Id))
             .Select(r => new { r.PublicId, r.TestSuite.Name, r.Status, CompletedAt = r.CompletedAt ?? r.StartedAt, r.PassedCases, r.FailedCases, r.TotalCases })
             .ToListAsync(cancellationToken);
 
@@ -275,12 +279,17 @@ public partial class GetProjectDashboardQueryHandler
         long projectId, CancellationToken cancellationToken)
     {
         // Latest version per specification via IQueryable group + First.
-        var latestVersions = await _apiDesignDbContext.SpecVersions.AsNoTracking()
+        // EF Core cannot translate ordering and projecting after the per-group First(), so the
+        // group yields only the id and the rows are read by id.
+        var latestVersionIds = _apiDesignDbContext.SpecVersions
             .Where(v => _apiDesignDbContext.ApiSpecifications
                 .Any(s => s.ProjectId == projectId && s.Id == v.ApiSpecificationId && !s.IsDeleted)
                         && !v.IsDeleted)
             .GroupBy(v => v.ApiSpecificationId)
-            .Select(g => g.OrderByDescending(v => v.CreatedAt).First())
+            .Select(g => g.OrderByDescending(v => v.CreatedAt).First().Id);
+
+        var latestVersions = await _apiDesignDbContext.SpecVersions.AsNoTracking()
+            .Where(v => latestVersionIds.Contains(v.Id))
             .OrderByDescending(v => v.CreatedAt)
             .Take(5)
             .Select(v => new { v.VersionNumber, v.Status, v.PublishedAt, v.Changelog })

@@ -8,6 +8,28 @@ namespace Qualetro.Modules.Monitoring.Infrastructure.Handlers;
 internal static class AlertConditionValidator
 {
     /// <summary>
+    /// Conditions are read the way the alert evaluator reads them: camelCase, case-insensitive.
+    /// </summary>
+    private static readonly JsonSerializerOptions ConditionJsonOptions = new(JsonSerializerDefaults.Web);
+
+    /// <summary>
+    /// Parses an alert type name as the tools send it ("downtime", "latencyThreshold", "errorRate",
+    /// "schemaDrift"; case-insensitive) and checks the condition against that type.
+    /// </summary>
+    public static MonitorAlertType ParseAndValidate(string alertType, string conditionJson)
+    {
+        if (string.IsNullOrWhiteSpace(alertType)
+            || !Enum.TryParse<MonitorAlertType>(alertType.Trim(), true, out var type)
+            || !Enum.IsDefined(type))
+            throw new ValidationException(
+                $"Invalid alert type '{alertType}'. Use 'downtime', 'latencyThreshold', 'errorRate' or 'schemaDrift'.",
+                "INVALID_ALERT_TYPE");
+
+        Validate(type, conditionJson, ConditionJsonOptions);
+        return type;
+    }
+
+    /// <summary>
     /// Checks a rule's condition JSON against the shape its alert type expects; alert types not
     /// listed in the switch pass without any check.
     /// </summary>

@@ -12,6 +12,7 @@ using Qualetro.Mcp;
 using Qualetro.Modules.Billing.Contracts;
 using Qualetro.Modules.ApiDesign.Infrastructure;
 using Qualetro.Modules.Documentation.Infrastructure;
+using Qualetro.Modules.MockServer.Infrastructure;
 using Qualetro.Modules.Monitoring.Infrastructure;
 using Qualetro.Modules.Identity.Infrastructure;
 using Qualetro.Modules.Notifications.Infrastructure;
@@ -59,6 +60,7 @@ public static class QualetroComposition
         NotificationsInfrastructureExtensions.HandlersAssembly,
         MonitoringInfrastructureExtensions.HandlersAssembly,
         ApiDesignInfrastructureExtensions.HandlersAssembly,
+        MockServerInfrastructureExtensions.HandlersAssembly,
     ];
 
     /// <summary>
@@ -88,6 +90,8 @@ public static class QualetroComposition
         services.AddEnvironmentContext();
         services.AddMemoryCache();
         services.AddDistributedMemoryCache();
+        // The output-cache store that write handlers and OutputCacheEvictionBehavior evict from.
+        services.AddOutputCache();
         services.AddHttpClient();
         services.AddHttpContextAccessor();
         services.AddSingleton<SlowQueryInterceptor>();
@@ -134,6 +138,7 @@ public static class QualetroComposition
         services.AddNotificationsInfrastructure(configuration);
         services.AddMonitoringInfrastructure(configuration);
         services.AddApiDesignInfrastructure(configuration);
+        services.AddMockServerInfrastructure(configuration);
 
         return services.AddDbContextTypes();
     }

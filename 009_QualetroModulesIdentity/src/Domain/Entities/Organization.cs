@@ -78,6 +78,13 @@ public class Organization : AuditableEntity, ISoftDeletable
 
     public void SetUsageType(UsageType usageType) => UsageType = usageType;
 
+    /// <summary>Renames the organization; the slug is kept.</summary>
+    public void Update(string name, string? description)
+    {
+        Name = name.Trim();
+        Description = description;
+    }
+
     /// <summary>Sets or, with null, clears the logo.</summary>
     public void UpdateLogo(string? logoUrl) => LogoUrl = logoUrl;
 

@@ -57,6 +57,14 @@ public class OrganizationDoc : AuditableEntity, ISoftDeletable, ITenantEntity
 
     public void SetOrder(int order) => Order = order;
 
+    /// <summary>Replaces title, content and visibility; the slug is kept.</summary>
+    public void Update(string title, string content, DocVisibility visibility)
+    {
+        Title = title.Trim();
+        Content = content;
+        Visibility = visibility;
+    }
+
     public void Publish()
     {
         IsPublished = true;

@@ -26,4 +26,10 @@ public class Team : AuditableEntity, ITenantEntity
             Description = description,
         };
     }
+
+    public void Update(string name, string? description)
+    {
+        Name = name.Trim();
+        Description = description;
+    }
 }

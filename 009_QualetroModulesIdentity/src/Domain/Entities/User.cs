@@ -61,4 +61,6 @@ public class User : AuditableEntity
         Name = name;
         AvatarUrl = avatarUrl;
     }
+
+    public void SetPreferredTimeZone(string? preferredTimeZone) => PreferredTimeZone = preferredTimeZone;
 }

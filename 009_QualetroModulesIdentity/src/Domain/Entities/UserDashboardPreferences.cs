@@ -42,6 +42,23 @@ public class UserDashboardPreferences : AuditableEntity, ITenantEntity
         FavoriteProjectIdsJson = "[]";
     }
 
+    /// <summary>Sets the values given; a null argument keeps the stored value.</summary>
+    public void Update(
+        string? defaultTimeRange,
+        List<string>? visibleWidgets,
+        List<string>? widgetOrder,
+        Dictionary<string, string>? widgetSizes,
+        string? currentLayout,
+        List<Guid>? favoriteProjectIds)
+    {
+        if (defaultTimeRange is not null) DefaultTimeRange = defaultTimeRange;
+        if (currentLayout is not null) CurrentLayout = currentLayout;
+        if (visibleWidgets is not null) VisibleWidgetsJson = JsonSerializer.Serialize(visibleWidgets);
+        if (widgetOrder is not null) WidgetOrderJson = JsonSerializer.Serialize(widgetOrder);
+        if (widgetSizes is not null) WidgetSizesJson = JsonSerializer.Serialize(widgetSizes);
+        if (favoriteProjectIds is not null) FavoriteProjectIdsJson = JsonSerializer.Serialize(favoriteProjectIds);
+    }
+
     public List<string> GetVisibleWidgetsList() => Read<List<string>>(VisibleWidgetsJson);
 
     public List<string> GetWidgetOrderList() => Read<List<string>>(WidgetOrderJson);
