@@ -11,6 +11,7 @@ using Microsoft.Extensions.Logging;
 using Qualetro.Mcp;
 using Qualetro.Modules.Billing.Contracts;
 using Qualetro.Modules.ApiDesign.Infrastructure;
+using Qualetro.Modules.Dashboard.Infrastructure;
 using Qualetro.Modules.Documentation.Infrastructure;
 using Qualetro.Modules.MockServer.Infrastructure;
 using Qualetro.Modules.Monitoring.Infrastructure;
@@ -61,6 +62,7 @@ public static class QualetroComposition
         MonitoringInfrastructureExtensions.HandlersAssembly,
         ApiDesignInfrastructureExtensions.HandlersAssembly,
         MockServerInfrastructureExtensions.HandlersAssembly,
+        DashboardInfrastructureExtensions.HandlersAssembly,
     ];
 
     /// <summary>
@@ -139,6 +141,7 @@ public static class QualetroComposition
         services.AddMonitoringInfrastructure(configuration);
         services.AddApiDesignInfrastructure(configuration);
         services.AddMockServerInfrastructure(configuration);
+        services.AddDashboardInfrastructure(configuration);
 
         return services.AddDbContextTypes();
     }
