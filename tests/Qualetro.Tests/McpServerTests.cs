@@ -1,8 +1,5 @@
-using System.Diagnostics;
-using System.Text.Json;
-using ModelContextProtocol.Client;
-using ModelContextProtocol.Protocol;
 using Xunit;
+using static Qualetro.Tests.McpServerFixture;
 
 namespace Qualetro.Tests;
 
@@ -12,46 +9,6 @@ namespace Qualetro.Tests;
 /// </summary>
 public class McpServerTests
 {
-    private static readonly string Dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
-
-    private static string NewDatabase() =>
-        "Data Source=" + Path.Combine(Path.GetTempPath(), "qualetro-tests", Guid.NewGuid().ToString("N"), "qualetro.db");
-
-    /// <summary>Runs the seeding step; returns the API key it prints.</summary>
-    private static string Seed(string connectionString)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(connectionString["Data Source=".Length..])!);
-        var psi = new ProcessStartInfo(Dotnet) { RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "qualetro-seed.dll"));
-        psi.Environment["ConnectionStrings__DefaultConnection"] = connectionString;
-        using var p = Process.Start(psi)!;
-        var stdout = p.StandardOutput.ReadToEndAsync();
-        var stderr = p.StandardError.ReadToEndAsync();
-        Assert.True(p.WaitForExit(120_000), "qualetro-seed did not exit");
-        Assert.True(p.ExitCode == 0, stderr.Result);
-        return stdout.Result.Trim();
-    }
-
-    private static Task<McpClient> StartServer(string connectionString, string apiKey, List<string> stderr) =>
-        McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
-        {
-            Command = Dotnet,
-            Arguments = [Path.Combine(AppContext.BaseDirectory, "qualetro-mcp.dll")],
-            EnvironmentVariables = new Dictionary<string, string?>
-            {
-                ["ConnectionStrings__DefaultConnection"] = connectionString,
-                ["QUALETRO_API_KEY"] = apiKey,
-            },
-            StandardErrorLines = line => { lock (stderr) stderr.Add(line); },
-        }));
-
-    private static async Task<(JsonElement Json, bool IsError)> Call(McpClient client, string tool, Dictionary<string, object?>? args = null)
-    {
-        var result = await client.CallToolAsync(tool, args ?? []);
-        var text = Assert.IsType<TextContentBlock>(Assert.Single(result.Content)).Text;
-        return (JsonDocument.Parse(text).RootElement, result.IsError == true);
-    }
-
     [Fact]
     public async Task Seeded_user_lists_tools_organizations_and_projects()
     {

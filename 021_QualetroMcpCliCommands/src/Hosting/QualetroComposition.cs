@@ -63,6 +63,7 @@ public static class QualetroComposition
         ApiDesignInfrastructureExtensions.HandlersAssembly,
         MockServerInfrastructureExtensions.HandlersAssembly,
         DashboardInfrastructureExtensions.HandlersAssembly,
+        typeof(UnpaidBillingModule).Assembly,
     ];
 
     /// <summary>

@@ -1,0 +1,85 @@
+// Stand-in for the billing queries' handlers (Billing.Infrastructure with Stripe has no part here),
+// answering as the unpaid installation of UnpaidBillingModule: no subscription or trial, the Free
+// plan's limits against the organization's real counts (from the modules' own facades), the Free
+// plan's monthly AI credits with nothing consumed, since no credit ledger is kept here.
+using Qualetro.Modules.Billing.Application.Queries;
+using Qualetro.Modules.Billing.Contracts;
+using Qualetro.Modules.Billing.Contracts.Dtos;
+using Qualetro.Modules.Billing.Domain.Constants;
+using Qualetro.Modules.Billing.Domain.Enums;
+using Qualetro.Modules.Billing.Domain.ValueObjects;
+using Qualetro.Modules.Documentation.Contracts;
+using Qualetro.Modules.Identity.Contracts;
+using Qualetro.Modules.Monitoring.Contracts;
+using Qualetro.Modules.Notifications.Contracts;
+using Qualetro.Modules.Projects.Contracts;
+using Qualetro.Shared.CQRS;
+
+namespace Qualetro.Stubs.Billing;
+
+/// <summary>get_subscription: the facade's subscription (none when unpaid).</summary>
+public class GetSubscriptionQueryHandler(IBillingModule billing) : IQueryHandler<GetSubscriptionQuery, SubscriptionDto>
+{
+    public async Task<SubscriptionDto> Handle(GetSubscriptionQuery request, CancellationToken cancellationToken) =>
+        (await billing.GetSubscriptionAsync(request.OrganizationId, cancellationToken))!;
+}
+
+/// <summary>get_trial: the facade's active trial (none when unpaid).</summary>
+public class GetTrialQueryHandler(IBillingModule billing) : IQueryHandler<GetTrialQuery, TrialDto>
+{
+    public async Task<TrialDto> Handle(GetTrialQuery request, CancellationToken cancellationToken) =>
+        (await billing.GetActiveTrialAsync(request.OrganizationId, cancellationToken))!;
+}
+
+/// <summary>get_usage_limits: each organization-wide count that a module reports, against the current plan.</summary>
+public class GetUsageQueryHandler(
+    IBillingModule billing,
+    IProjectsModule projects,
+    IIdentityModule identity,
+    IMonitoringModule monitoring,
+    INotificationsModule notifications,
+    IDocumentationModule documentation) : IQueryHandler<GetUsageQuery, UsageResultDto>
+{
+    public async Task<UsageResultDto> Handle(GetUsageQuery request, CancellationToken cancellationToken)
+    {
+        var org = request.OrganizationId;
+        var plan = await billing.GetEffectiveTierAsync(org, cancellationToken);
+        var counts = new (string Type, Func<Task<int>> Count)[]
+        {
+            (LimitType.Projects, () => projects.GetProjectCountAsync(org, cancellationToken)),
+            (LimitType.Users, () => identity.GetMemberCountAsync(org, cancellationToken)),
+            (LimitType.Teams, () => identity.GetTeamCountAsync(org, cancellationToken)),
+            (LimitType.Monitors, () => monitoring.GetMonitorCountAsync(org, cancellationToken)),
+            (LimitType.Webhooks, () => notifications.GetWebhookCountAsync(org, cancellationToken)),
+            (LimitType.CustomPages, () => documentation.GetCustomPageCountAsync(org, cancellationToken)),
+            (LimitType.CustomDomains, () => documentation.GetCustomDomainCountAsync(org, cancellationToken)),
+        };
+        var categories = new List<UsageCategoryDto>();
+        foreach (var (type, count) in counts)
+        {
+            var max = LimitType.GetMaxForType(plan.Limits, type);
+            categories.Add(new UsageCategoryDto(type, await count(), max, max == int.MaxValue));
+        }
+        return new UsageResultDto(plan.Tier, categories);
+    }
+}
+
+/// <summary>get_credit_balance: the plan's monthly credits, none consumed (no ledger here).</summary>
+public class GetCreditBalanceQueryHandler(IBillingModule billing) : IQueryHandler<GetCreditBalanceQuery, CreditBalanceDto>
+{
+    public async Task<CreditBalanceDto> Handle(GetCreditBalanceQuery request, CancellationToken cancellationToken)
+    {
+        var plan = await billing.GetEffectiveTierAsync(request.OrganizationId, cancellationToken);
+        var included = plan.Limits.MaxAiCreditsPerMonth;
+        var now = DateTime.UtcNow;
+        var resetAt = new DateTime(now.Year, now.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(1);
+        return new CreditBalanceDto(included, 0, 0, 0, 0, 0, 0, included, included, resetAt, plan.Tier, 0m, 0m, 0, 0, 0, 0);
+    }
+}
+
+/// <summary>get_credit_balance with history: no credit transactions are recorded here.</summary>
+public class GetCreditHistoryQueryHandler : IQueryHandler<GetCreditHistoryQuery, CreditHistoryDto>
+{
+    public Task<CreditHistoryDto> Handle(GetCreditHistoryQuery request, CancellationToken cancellationToken) =>
+        Task.FromResult(new CreditHistoryDto([], [], [], [], 0, request.Page, request.PageSize));
+}
