@@ -41,9 +41,8 @@ public class GetSuiteExtractionVariablesQueryHandler : IQueryHandler<GetSuiteExt
         var rows = await _dbContext.TestCases
             .AsNoTracking()
             .Where(tc => tc.TestSuiteId == suite.Id && !tc.IsDeleted)
-            .SelectMany(tc => tc.ResponseExtractions
-                .Where(e => !e.IsDeleted)
-                .Select(e => new
+            .SelectMany(tc => tc.ResponseExtractions.Where(e => !e.IsDeleted),
+                (tc, e) => new
                 {
                     e.VariableName,
                     e.Source,
@@ -52,7 +51,7 @@ public class GetSuiteExtractionVariablesQueryHandler : IQueryHandler<GetSuiteExt
                     e.Order,
                     CaseOrder = tc.Order,
                     CaseName = tc.Name,
-                }))
+                })
             .ToListAsync(cancellationToken);
 
         // Sorting runs in memory after ToListAsync, so ties keep query order; equal CaseOrder and
