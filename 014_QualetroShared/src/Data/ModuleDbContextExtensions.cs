@@ -25,6 +25,7 @@ public static class ModuleDbContextExtensions
                  // model adapted to SQLite.
                  options.UseSqlite(ModuleSqliteConnectionString(connectionString, schemaName));
                  options.ReplaceService<Microsoft.EntityFrameworkCore.Infrastructure.IModelCustomizer, SqliteModelCustomizer>();
+                 options.AddInterceptors(SqliteRowVersionInterceptor.Instance);
              }
              else
              {

@@ -38,7 +38,11 @@ public sealed class SqliteModelCustomizer : RelationalModelCustomizer
 
                 if (IsRowVersion(property))
                 {
+                    // SQLite does not regenerate it: SqliteRowVersionInterceptor sets a new one on
+                    // every save, which EF then writes like any other value.
                     property.SetDefaultValueSql("randomblob(8)");
+                    property.ValueGenerated = ValueGenerated.Never;
+                    property.SetAnnotation(SqliteRowVersionInterceptor.Annotation, true);
                 }
             }
         }

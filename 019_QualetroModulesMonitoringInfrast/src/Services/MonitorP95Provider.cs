@@ -26,6 +26,24 @@ public class MonitorP95Provider : IMonitorP95Provider
         // DISTINCT collapses the window rows to one per monitor, since PERCENTILE_CONT here is a
         // window function and repeats P95 on every check row; interpolated values become SQL
         // parameters.
+        // PERCENTILE_CONT is SQL Server's; on another provider (the SQLite stand-in) the same
+        // continuous percentile is taken in memory over the same checks.
+        if (_dbContext.Database.ProviderName != "Microsoft.EntityFrameworkCore.SqlServer")
+        {
+            var times = await _dbContext.MonitorChecks
+                .Where(c => c.OrganizationId == organizationId && c.ExecutedAt >= since && c.IsSuccess
+                    && _dbContext.Monitors.Any(m => m.Id == c.MonitorId && m.ProjectId == projectId && !m.IsDeleted))
+                .Select(c => new { c.MonitorId, c.ResponseTimeMs })
+                .ToListAsync(ct);
+            return times.GroupBy(c => c.MonitorId).ToDictionary(g => g.Key, g =>
+            {
+                var sorted = g.Select(c => (double)c.ResponseTimeMs).Order().ToArray();
+                var rank = 0.95 * (sorted.Length - 1);
+                var low = (int)Math.Floor(rank);
+                return sorted[low] + (rank - low) * (sorted[Math.Min(low + 1, sorted.Length - 1)] - sorted[low]);
+            });
+        }
+
         var rows = await _dbContext.Database
             .SqlQuery<MonitorP95Row>($"""
                 SELECT t.MonitorId, t.P95

@@ -66,13 +66,14 @@ public class BulkUpdateTagsCommandHandler : ICommandHandler<BulkUpdateTagsComman
         {
             var oldTags = endpoint.Tags;
             // Tags are stored as a JSON array. Added tags are appended when not already present,
-            // then removed tags are taken out; an empty result stores null.
+            // then removed tags are taken out; an empty result stores null. A list the caller left
+            // out (null) changes nothing.
             var tags = (EndpointDtoMapper.ParseTags(oldTags) ?? []).ToList();
-            foreach (var tag in request.TagsToAdd.Select(t => t.Trim()).Where(t => t.Length > 0))
+            foreach (var tag in (request.TagsToAdd ?? []).Select(t => t.Trim()).Where(t => t.Length > 0))
             {
                 if (!tags.Contains(tag)) tags.Add(tag);
             }
-            tags.RemoveAll(t => request.TagsToRemove.Contains(t));
+            tags.RemoveAll(t => request.TagsToRemove?.Contains(t) == true);
             var newTags = tags.Count == 0 ? null : JsonSerializer.Serialize(tags);
             endpoint.Update(endpoint.Path, endpoint.Method, endpoint.Summary, endpoint.Description,
                 endpoint.OperationId, newTags, endpoint.IsDeprecated, endpoint.InternalNotes);
