@@ -33,12 +33,12 @@ public class GetEndpointsByIdsQueryHandler(
         if (projectId == 0) return [];
 
         var spec = await dbContext.ApiSpecifications
-            .Where(s => s.ProjectId == projectId)
+            .Where(s => s.ProjectId == projectId && s.PublicId == request.SpecPublicId)
             .Select(s => new { s.Id })
             .FirstOrDefaultAsync(cancellationToken);
         if (spec is null) return [];
 
-        // Only endpoints whose spec version belongs to this project's specification match, so ids
+        // Only endpoints of the requested specification in this project match, so ids
         // from another project are silently dropped instead of leaking data.
         var endpoints = await dbContext.Endpoints
             .Include(e => e.Parameters)
