@@ -255,7 +255,7 @@ public class AuthTools
                 // An 'override' with neither 'type' nor advancedConfigJson fails inside
                 // BuildAuthConfig.
                 return new SetAuthOverrideRequest(
-                    AuthMode: "override",
+                    AuthMode: "custom", // the domain calls an override mode Custom
                     Config: BuildAuthConfig(type, username, password, token, keyName, keyValue, @in, advancedConfigJson));
             default:
                 throw new McpContextException($"Invalid authMode '{authMode}'. Use 'inherit' or 'override'.");
