@@ -14,4 +14,4 @@ public record UploadDocImageCommand(
     Stream FileStream,
     string FileName,
     long UserId
-) : ICommand<UploadDocImageResult>;
+) : ICommand<UploadDocImageResult>, IProjectScoped;

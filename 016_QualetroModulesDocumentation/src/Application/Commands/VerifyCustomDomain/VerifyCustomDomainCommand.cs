@@ -9,4 +9,4 @@ namespace Qualetro.Modules.Documentation.Application.Commands.VerifyCustomDomain
 /// </summary>
 [RequirePermission("docs:manage-portal")]
 [RequireProjectAccess(TeamProjectRole.Editor)]
-public record VerifyCustomDomainCommand(Guid ProjectPublicId, Guid DocumentationPublicId, long ModifiedByUserId) : ICommand<VerifyCustomDomainResult>;
+public record VerifyCustomDomainCommand(Guid ProjectPublicId, Guid DocumentationPublicId, long ModifiedByUserId) : ICommand<VerifyCustomDomainResult>, IProjectScoped;

@@ -14,4 +14,4 @@ public record GetDocPageDetailQuery(
     Guid DocumentationPublicId,
     Guid VersionPublicId,
     Guid PagePublicId,
-    long OrganizationId) : IQuery<DocPageDetailDto>;
+    long OrganizationId) : IQuery<DocPageDetailDto>, IProjectScoped;

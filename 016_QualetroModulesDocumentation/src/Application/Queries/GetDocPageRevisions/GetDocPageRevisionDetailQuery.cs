@@ -15,4 +15,4 @@ public record GetDocPageRevisionDetailQuery(
     Guid VersionPublicId,
     Guid PagePublicId,
     Guid RevisionPublicId,
-    long OrganizationId) : IQuery<DocPageRevisionDetailDto>;
+    long OrganizationId) : IQuery<DocPageRevisionDetailDto>, IProjectScoped;

@@ -10,7 +10,7 @@ public record GetDocVersionPublishStateQuery(
     Guid ProjectPublicId,
     Guid DocumentationPublicId,
     Guid DocVersionPublicId,
-    long OrganizationId) : IQuery<DocVersionPublishStateDto>;
+    long OrganizationId) : IQuery<DocVersionPublishStateDto>, IProjectScoped;
 
 /// <summary>
 /// Status and Visibility are plain strings rather than enums, so callers compare text values.

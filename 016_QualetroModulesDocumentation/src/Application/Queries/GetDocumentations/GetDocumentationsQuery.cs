@@ -10,6 +10,6 @@ namespace Qualetro.Modules.Documentation.Application.Queries.GetDocumentations;
 /// </summary>
 [RequirePermission("docs:read")]
 [RequireProjectAccess(TeamProjectRole.Viewer)]
-public record GetDocumentationsQuery(Guid ProjectPublicId, long OrganizationId) : IQuery<GetDocumentationsResult>;
+public record GetDocumentationsQuery(Guid ProjectPublicId, long OrganizationId) : IQuery<GetDocumentationsResult>, IProjectScoped;
 
 public record GetDocumentationsResult(List<DocumentationDto> Documentations);
