@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using Qualetro.Modules.Billing.Contracts.UseCases.FeatureUsage;
 using Qualetro.Shared.Extensions;
 
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;

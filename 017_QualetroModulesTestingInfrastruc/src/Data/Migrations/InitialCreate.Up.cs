@@ -1,3 +1,4 @@
+using Qualetro.Shared.Data;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -12,6 +13,7 @@ namespace Qualetro.Modules.Testing.Infrastructure.Data.Migrations
             // Creates the tables that Down drops, from the current model; the differ orders them by
             // their foreign keys.
             ModelMigrationOperations.CreateTables(
+                new TestingDbContextFactory(),
                 migrationBuilder,
                 "TestSuiteFolders",
                 "TestSuites",

@@ -1,3 +1,4 @@
+using Qualetro.Shared.Data;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
@@ -14,7 +15,7 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            ModelMigrationOperations.CreateTables(migrationBuilder, "ArtifactSyncReviews");
+            ModelMigrationOperations.CreateTables(new ApiDesignDbContextFactory(), migrationBuilder, "ArtifactSyncReviews");
         }
     }
 }

@@ -1,3 +1,4 @@
+using Qualetro.Shared.Data;
 #pragma warning disable CA1506
 
 using System.Text.Json;
@@ -18,7 +19,7 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            ModelMigrationOperations.AddColumns(migrationBuilder, "ApiDesignAuditEntries", "ActorType");
+            ModelMigrationOperations.AddColumns(new ApiDesignDbContextFactory(), migrationBuilder, "ApiDesignAuditEntries", "ActorType");
         }
 
         /// <inheritdoc />

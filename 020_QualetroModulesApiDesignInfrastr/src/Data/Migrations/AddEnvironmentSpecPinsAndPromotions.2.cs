@@ -1,3 +1,4 @@
+using Qualetro.Shared.Data;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -13,7 +14,7 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
         protected override void Up(MigrationBuilder migrationBuilder)
         {
             // Down drops both tables, so Up creates both.
-            ModelMigrationOperations.CreateTables(migrationBuilder, "EnvironmentSpecPins", "SpecPromotions");
+            ModelMigrationOperations.CreateTables(new ApiDesignDbContextFactory(), migrationBuilder, "EnvironmentSpecPins", "SpecPromotions");
         }
     }
 }

@@ -1,3 +1,4 @@
+using Qualetro.Shared.Data;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
@@ -12,8 +13,8 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            ModelMigrationOperations.AddColumns(migrationBuilder, "OrgStyleGuideRuleOverrides", "NamingConvention");
-            ModelMigrationOperations.AddColumns(migrationBuilder, "ProjectStyleGuideRuleOverrides", "NamingConvention");
+            ModelMigrationOperations.AddColumns(new ApiDesignDbContextFactory(), migrationBuilder, "OrgStyleGuideRuleOverrides", "NamingConvention");
+            ModelMigrationOperations.AddColumns(new ApiDesignDbContextFactory(), migrationBuilder, "ProjectStyleGuideRuleOverrides", "NamingConvention");
         }
 
         /// <inheritdoc />

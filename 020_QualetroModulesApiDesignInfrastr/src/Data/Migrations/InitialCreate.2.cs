@@ -1,3 +1,4 @@
+using Qualetro.Shared.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -16,6 +17,7 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations
             // Creates the tables that Down drops, from the current model; the differ orders them by
             // their foreign keys.
             ModelMigrationOperations.CreateTables(
+                new ApiDesignDbContextFactory(),
                 migrationBuilder,
                 "ApiSpecifications",
                 "SpecVersions",

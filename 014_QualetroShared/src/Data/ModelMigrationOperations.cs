@@ -1,22 +1,23 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Design;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Migrations.Operations;
 
-namespace Qualetro.Modules.ApiDesign.Infrastructure.Data.Migrations;
+namespace Qualetro.Shared.Data;
 
 /// <summary>
 /// Builds the SQL Server operations of the migrations whose Up steps have no hand-written body
-/// from the context's current model: the create-table and index operations of the named tables,
-/// or the add-column operations of the named columns.
+/// from the module context's current model (made by its design-time factory): the create-table
+/// and index operations of the named tables, or the add-column operations of the named columns.
 /// </summary>
-internal static class ModelMigrationOperations
+public static class ModelMigrationOperations
 {
-    public static void CreateTables(MigrationBuilder migrationBuilder, params string[] tables)
+    public static void CreateTables(IDesignTimeDbContextFactory<DbContext> factory, MigrationBuilder migrationBuilder, params string[] tables)
     {
         var names = new HashSet<string>(tables, StringComparer.Ordinal);
-        foreach (var operation in Differences())
+        foreach (var operation in Differences(factory))
         {
             var include = operation switch
             {
@@ -29,9 +30,9 @@ internal static class ModelMigrationOperations
         }
     }
 
-    public static void AddColumns(MigrationBuilder migrationBuilder, string table, params string[] columns)
+    public static void AddColumns(IDesignTimeDbContextFactory<DbContext> factory, MigrationBuilder migrationBuilder, string table, params string[] columns)
     {
-        var create = Differences().OfType<CreateTableOperation>().Single(t => t.Name == table);
+        var create = Differences(factory).OfType<CreateTableOperation>().Single(t => t.Name == table);
         foreach (var column in create.Columns.Where(c => columns.Contains(c.Name)))
         {
             column.Table = create.Name;
@@ -40,12 +41,9 @@ internal static class ModelMigrationOperations
         }
     }
 
-    private static IReadOnlyList<MigrationOperation> Differences()
+    private static IReadOnlyList<MigrationOperation> Differences(IDesignTimeDbContextFactory<DbContext> factory)
     {
-        var options = new DbContextOptionsBuilder<ApiDesignDbContext>()
-            .UseSqlServer("Server=.;Database=apidesign-migrations")
-            .Options;
-        using var context = new ApiDesignDbContext(options);
+        using var context = factory.CreateDbContext([]);
         var model = context.GetService<IDesignTimeModel>().Model;
 #pragma warning disable EF1001 // The model differ is EF's own tool for turning a model into operations.
         return context.GetService<IMigrationsModelDiffer>().GetDifferences(null, model.GetRelationalModel());
