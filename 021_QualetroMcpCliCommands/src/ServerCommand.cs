@@ -17,13 +17,7 @@ public static class ServerCommand
     public static async Task<int> RunAsync(CancellationToken cancellationToken)
     {
         var builder = QualetroComposition.CreateHostBuilder();
-        var mcpAssembly = typeof(McpSessionStore).Assembly;
-        builder.Services.AddMcpServer()
-            .WithStdioServerTransport()
-            .WithToolsFromAssembly(mcpAssembly)
-            .WithPromptsFromAssembly(mcpAssembly)
-            .WithResourcesFromAssembly(mcpAssembly)
-            .WithQualetroSessions();
+        AddQualetroMcpServer(builder.Services).WithStdioServerTransport();
 
         if (string.IsNullOrWhiteSpace(builder.Configuration.GetConnectionString("DefaultConnection")))
         {
@@ -45,5 +39,16 @@ public static class ServerCommand
         DirectModeCaller.SignIn(host.Services, principal);
         await host.RunAsync(cancellationToken);
         return 0;
+    }
+
+    /// <summary>The MCP server with the tools, prompts and resources of Qualetro.Mcp; the caller adds the transport.</summary>
+    public static IMcpServerBuilder AddQualetroMcpServer(IServiceCollection services)
+    {
+        var mcpAssembly = typeof(McpSessionStore).Assembly;
+        return services.AddMcpServer()
+            .WithToolsFromAssembly(mcpAssembly)
+            .WithPromptsFromAssembly(mcpAssembly)
+            .WithResourcesFromAssembly(mcpAssembly)
+            .WithQualetroSessions();
     }
 }
