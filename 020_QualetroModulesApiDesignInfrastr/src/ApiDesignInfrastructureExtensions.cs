@@ -176,6 +176,7 @@ public static class ApiDesignInfrastructureExtensions
         // Hosted services are singletons, so any of these schedulers that needs the DbContext or
         // other scoped services has to create its own scope per run.
         services.AddHostedService<GovernanceScoreScheduler>();
+        services.AddHostedService<AuditLogCleanupScheduler>();
         services.AddHostedService<ScheduledPublishScheduler>();
         services.AddHostedService<DeprecationPhaseAdvancementScheduler>();
         services.AddHostedService<DeprecationSunsetReminderScheduler>();
