@@ -3,6 +3,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Modules.Billing.Domain.Enums;
 using Qualetro.Modules.Billing.Domain.Events;
+using Qualetro.Modules.MockServer.Application.Queries.GetMockUsageCurrent;
+using Qualetro.Modules.MockServer.Application.Queries.GetRequestLogDetail;
+using Qualetro.Modules.MockServer.Application.Queries.GetRequestLogs;
 using Qualetro.Modules.MockServer.Domain.Entities;
 using Qualetro.Modules.MockServer.Infrastructure.Data;
 using Qualetro.Modules.Projects.Infrastructure.Data;
@@ -82,6 +85,13 @@ public class BillingEventsAndMockJobsTests(ProgramHost host)
             Assert.Equal(2, await db.UsageRecords.IgnoreQueryFilters().CountAsync(r => r.ProjectId == projectId));
             Assert.Equal("/recent", (await db.MockRequestLogs.SingleAsync(l => l.MockServerId == mockServerId)).RequestPath);
         }
+
+        // What the mock server's usage and log requests read of it.
+        Assert.True((await host.Send(new GetMockUsageCurrentQuery(host.OrganizationId))).Used >= 2);
+        var serverId = Guid.Parse(server.GetProperty("id").GetString()!);
+        var log = Assert.Single((await host.Send(new GetRequestLogsQuery(host.OrganizationId, serverId))).Items);
+        Assert.Equal("/recent", (await host.Send(new GetRequestLogDetailQuery(host.OrganizationId, serverId, log.Id))).RequestPath);
+        await Assert.ThrowsAnyAsync<Exception>(() => host.Send(new GetRequestLogDetailQuery(host.OrganizationId, serverId, Guid.NewGuid())));
         await host.Call("delete_mock_server", new() { ["mockServerId"] = server.GetProperty("id").GetString() });
     }
 
