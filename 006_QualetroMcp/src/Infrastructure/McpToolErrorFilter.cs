@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
@@ -11,7 +12,9 @@ namespace Qualetro.Mcp.Infrastructure;
 /// <summary>
 /// Turns the errors a tool raises for the assistant into an error result that carries their
 /// message: <see cref="McpContextException"/> (missing context, bad arguments) and the project's
-/// own <see cref="QualetroException"/>s (not found, forbidden, validation, conflict). Any other
+/// own <see cref="QualetroException"/>s (not found, forbidden, validation, conflict), the
+/// <see cref="ArgumentException"/>s of the project's own guards (e.g. "Project name is required."),
+/// and a stale row version, answered as <see cref="ConcurrencyConflictException"/>. Any other
 /// exception is left to the MCP SDK, which does not pass its message on.
 /// </summary>
 public static class McpToolErrorFilter
@@ -34,6 +37,15 @@ public static class McpToolErrorFilter
         {
             return ErrorResult(new McpToolError(ex.Message, ex.Code));
         }
+        catch (ArgumentException ex) when (IsOwn(ex))
+        {
+            return ErrorResult(new McpToolError(ex.Message));
+        }
+        catch (DbUpdateConcurrencyException)
+        {
+            var conflict = StaleRowVersion();
+            return ErrorResult(new McpToolError(conflict.Message, conflict.Code));
+        }
     };
 
     /// <summary>
@@ -46,11 +58,22 @@ public static class McpToolErrorFilter
         {
             return await next(request, cancellationToken);
         }
-        catch (Exception ex) when (ex is McpContextException or QualetroException)
+        catch (Exception ex) when (ex is McpContextException or QualetroException || ex is ArgumentException a && IsOwn(a))
         {
             throw new McpException(ex.Message, ex);
         }
+        catch (DbUpdateConcurrencyException ex)
+        {
+            throw new McpException(StaleRowVersion().Message, ex);
+        }
     };
+
+    /// <summary>An argument refused by the project's own code, not by a library or the SDK.</summary>
+    private static bool IsOwn(ArgumentException ex) =>
+        ex.TargetSite?.DeclaringType?.Assembly.GetName().Name?.StartsWith("Qualetro", StringComparison.OrdinalIgnoreCase) == true;
+
+    private static ConcurrencyConflictException StaleRowVersion() =>
+        new("It was changed since you read it: read it again and retry with its current rowVersion.");
 
     private static CallToolResult ErrorResult(McpToolError error) => new()
     {
