@@ -1,12 +1,16 @@
 // Stand-in for the billing queries' handlers (Billing.Infrastructure with Stripe has no part here),
 // answering as the unpaid installation of UnpaidBillingModule: no subscription or trial, the Free
 // plan's limits against the organization's real counts (from the modules' own facades), the Free
-// plan's monthly AI credits with nothing consumed, since no credit ledger is kept here.
+// plan's monthly AI credits with nothing consumed, since no credit ledger is kept here. An
+// organization that never paid has no billing account: no address, tax id or invoices.
 using Qualetro.Modules.Billing.Application.Queries;
+using Qualetro.Modules.Billing.Application.Queries.GetInvoiceEmailSettings;
+using Qualetro.Modules.Billing.Application.Queries.PreviewPlanChange;
 using Qualetro.Modules.Billing.Contracts;
 using Qualetro.Modules.Billing.Contracts.Dtos;
 using Qualetro.Modules.Billing.Domain.Constants;
 using Qualetro.Modules.Billing.Domain.Enums;
+using Qualetro.Modules.Billing.Domain.Services;
 using Qualetro.Modules.Billing.Domain.ValueObjects;
 using Qualetro.Modules.Documentation.Contracts;
 using Qualetro.Modules.Identity.Contracts;
@@ -14,6 +18,7 @@ using Qualetro.Modules.Monitoring.Contracts;
 using Qualetro.Modules.Notifications.Contracts;
 using Qualetro.Modules.Projects.Contracts;
 using Qualetro.Shared.CQRS;
+using Qualetro.Shared.Regions;
 
 namespace Qualetro.Stubs.Billing;
 
@@ -82,4 +87,54 @@ public class GetCreditHistoryQueryHandler : IQueryHandler<GetCreditHistoryQuery,
 {
     public Task<CreditHistoryDto> Handle(GetCreditHistoryQuery request, CancellationToken cancellationToken) =>
         Task.FromResult(new CreditHistoryDto([], [], [], [], 0, request.Page, request.PageSize));
+}
+
+/// <summary>The billing address: none was ever given, as no billing account was opened.</summary>
+public class GetBillingAddressQueryHandler : IQueryHandler<GetBillingAddressQuery, BillingAddressDto>
+{
+    public Task<BillingAddressDto> Handle(GetBillingAddressQuery request, CancellationToken cancellationToken) =>
+        Task.FromResult(new BillingAddressDto(null, null, null, null, null, null, null, StripeSyncStatus.Synced, null, null));
+}
+
+/// <summary>Invoice e-mails: a billing account's defaults (sent, no copies), with no billing e-mail yet.</summary>
+public class GetInvoiceEmailSettingsQueryHandler : IQueryHandler<GetInvoiceEmailSettingsQuery, InvoiceEmailSettingsDto>
+{
+    public Task<InvoiceEmailSettingsDto> Handle(GetInvoiceEmailSettingsQuery request, CancellationToken cancellationToken) =>
+        Task.FromResult(new InvoiceEmailSettingsDto(null, true, []));
+}
+
+/// <summary>Invoices: none, as nothing was ever billed.</summary>
+public class GetInvoicesQueryHandler : IQueryHandler<GetInvoicesQuery, InvoicesResultDto>
+{
+    public Task<InvoicesResultDto> Handle(GetInvoicesQuery request, CancellationToken cancellationToken) =>
+        Task.FromResult(new InvoicesResultDto([]));
+}
+
+/// <summary>The tax id: none (no billing account).</summary>
+public class GetTaxIdQueryHandler : IQueryHandler<GetTaxIdQuery, TaxIdDto>
+{
+    public Task<TaxIdDto> Handle(GetTaxIdQuery request, CancellationToken cancellationToken) =>
+        Task.FromResult<TaxIdDto>(null!);
+}
+
+/// <summary>
+/// A plan change previewed against the current plan (the Free plan when unpaid): Billing's own
+/// classifier, on the tiers that PlanLimits orders, says whether it is an upgrade (in force at once)
+/// or not; nothing is charged, as this billing service takes no payments. Enterprise counts at
+/// least its minimum seats.
+/// </summary>
+public class PreviewPlanChangeQueryHandler(IBillingModule billing, IIdentityModule identity, IRegionContext region)
+    : IQueryHandler<PreviewPlanChangeQuery, PreviewPlanChangeDto>
+{
+    public async Task<PreviewPlanChangeDto> Handle(PreviewPlanChangeQuery request, CancellationToken cancellationToken)
+    {
+        var current = await billing.GetEffectiveTierAsync(request.OrganizationId, cancellationToken);
+        var direction = PlanChangeClassifier.Classify(current.Tier, BillingInterval.Monthly, request.NewPlanTier, request.NewBillingInterval);
+        var seats = request.NewSeatCount ?? await identity.GetMemberCountAsync(request.OrganizationId, cancellationToken);
+        if (request.NewPlanTier == PlanTier.Enterprise)
+            seats = Math.Max(seats, BillingConstants.EnterpriseMinimumSeats);
+        var immediate = direction == PlanChangeDirection.Upgrade;
+        return new PreviewPlanChangeDto(0, 0, RegionCurrency.ForRegion(region.CurrentRegion), immediate,
+            immediate ? DateTime.UtcNow : null, seats, request.NewPlanTier, request.NewBillingInterval);
+    }
 }
