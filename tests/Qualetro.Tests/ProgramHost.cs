@@ -144,6 +144,14 @@ public sealed class ProgramHost : IAsyncLifetime, IAsyncDisposable
         return await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
     }
 
+    /// <summary>Sends a request without a result, as <see cref="Send{T}"/>.</summary>
+    public async Task Send(IRequest request)
+    {
+        DirectModeCaller.SignIn(_host.Services, Principal);
+        using var scope = _host.Services.CreateScope();
+        await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
+    }
+
     /// <summary>Publishes an event through the program's mediator, as the module that owns it would.</summary>
     public async Task Publish(INotification notification)
     {

@@ -118,14 +118,6 @@ public class UploadTests(AzuriteProgramHost storage) : IClassFixture<AzuriteProg
         return stream.ToArray();
     }
 
-    /// <summary>A request without a result through the program's mediator, as <see cref="ProgramHost.Send{T}"/> sends.</summary>
-    private async Task Send(IRequest request)
-    {
-        DirectModeCaller.SignIn(Host.Services, Host.Principal);
-        using var scope = Host.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
-    }
-
     private async Task<(HttpStatusCode Status, byte[] Body, string? ContentType)> Get(string url)
     {
         using var response = await storage.Http.GetAsync(url);
@@ -164,7 +156,7 @@ public class UploadTests(AzuriteProgramHost storage) : IClassFixture<AzuriteProg
         Assert.Equal("INVALID_FILE_TYPE", refused.Code);
         await AssertServed(jpegUrl, jpeg, "image/jpeg");
 
-        await Send(new RemoveOrganizationLogoCommand(organization, Host.UserId));
+        await Host.Send(new RemoveOrganizationLogoCommand(organization, Host.UserId));
         await AssertGone(jpegUrl);
     }
 
@@ -215,7 +207,7 @@ public class UploadTests(AzuriteProgramHost storage) : IClassFixture<AzuriteProg
             new UploadBrandingAssetCommand(project, doc, new MemoryStream(favicon), "favicon.png", BrandingAssetKind.Favicon, Host.UserId)));
         await AssertGone(storage.PortalUrl + "/assets/branding/favicon.png");
 
-        await Send(new DeleteBrandingAssetCommand(project, doc, BrandingAssetKind.Logo, Host.UserId));
+        await Host.Send(new DeleteBrandingAssetCommand(project, doc, BrandingAssetKind.Logo, Host.UserId));
         await AssertGone(storage.PortalUrl + result.AssetUrl);
         Assert.Null(await Host.Send(new GetBrandingAssetQuery(project, doc, BrandingAssetKind.Logo)));
     }
@@ -235,7 +227,7 @@ public class UploadTests(AzuriteProgramHost storage) : IClassFixture<AzuriteProg
             new UploadCustomFontCommand(project, doc, new MemoryStream(ttf), "body.ttf", IsCodeFont: false, Host.UserId)));
         await AssertGone(storage.PortalUrl + "/assets/fonts/body.ttf.woff2");
 
-        await Send(new DeleteCustomFontCommand(project, doc, IsCodeFont: true, Host.UserId));
+        await Host.Send(new DeleteCustomFontCommand(project, doc, IsCodeFont: true, Host.UserId));
         await AssertGone(storage.PortalUrl + result.FontUrl);
     }
 
