@@ -120,8 +120,11 @@ public static class QualetroComposition
         });
         services.AddValidatorsFromAssemblies(HandlerAssemblies, includeInternalTypes: true);
 
-        // Background jobs on in-memory storage.
-        services.AddHangfire(cfg => cfg.UseInMemoryStorage());
+        // Background jobs on in-memory storage, this host's own: Hangfire's global storage is
+        // process-wide, so its clients, recurring jobs and server take it from the container.
+        JobStorage jobStorage = new InMemoryStorage();
+        services.AddSingleton(jobStorage);
+        services.AddHangfire(cfg => cfg.UseStorage(jobStorage));
         services.AddHangfireServer();
 
         // Stand-ins (stubs/): billing has no part; it answers unpaid (Free plan). Auth0 is not
