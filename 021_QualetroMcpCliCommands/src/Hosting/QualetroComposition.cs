@@ -120,10 +120,12 @@ public static class QualetroComposition
         });
         services.AddValidatorsFromAssemblies(HandlerAssemblies, includeInternalTypes: true);
 
-        // Background jobs on in-memory storage, this host's own: Hangfire's global storage is
-        // process-wide, so its clients, recurring jobs and server take it from the container.
+        // Background jobs on in-memory storage, this host's own: Hangfire's global storage and
+        // activator are process-wide, so its clients, recurring jobs and server take them from the
+        // container.
         JobStorage jobStorage = new InMemoryStorage();
         services.AddSingleton(jobStorage);
+        services.AddSingleton<JobActivator>(sp => new Hangfire.AspNetCore.AspNetCoreJobActivator(sp.GetRequiredService<IServiceScopeFactory>()));
         services.AddHangfire(cfg => cfg.UseStorage(jobStorage));
         services.AddHangfireServer();
 
