@@ -18,6 +18,7 @@ using Qualetro.Modules.Monitoring.Infrastructure;
 using Qualetro.Modules.Identity.Infrastructure;
 using Qualetro.Modules.Notifications.Infrastructure;
 using Qualetro.Modules.Projects.Infrastructure;
+using Qualetro.Modules.Security.Infrastructure;
 using Qualetro.Modules.Testing.Infrastructure;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.Behaviors;
@@ -63,6 +64,7 @@ public static class QualetroComposition
         ApiDesignInfrastructureExtensions.HandlersAssembly,
         MockServerInfrastructureExtensions.HandlersAssembly,
         DashboardInfrastructureExtensions.HandlersAssembly,
+        SecurityInfrastructureExtensions.HandlersAssembly,
         typeof(UnpaidBillingModule).Assembly,
     ];
 
@@ -143,6 +145,7 @@ public static class QualetroComposition
         services.AddApiDesignInfrastructure(configuration);
         services.AddMockServerInfrastructure(configuration);
         services.AddDashboardInfrastructure(configuration);
+        services.AddSecurityInfrastructure(configuration);
 
         return services.AddDbContextTypes();
     }

@@ -10,6 +10,7 @@ namespace Qualetro.Modules.Security.Domain.Scanning;
 /// <param name="RequestBodySchemaJson">JSON schema of request body as stored in catalog; null if absent.</param>
 /// <param name="Responses">Response schemas keyed by status code.</param>
 /// <param name="Tags">OpenAPI tags on this operation.</param>
+/// <param name="RequiresAuthentication">The operation names a security scheme.</param>
 public sealed record EndpointDescriptor(
     long Id,
     string Path,
@@ -17,7 +18,8 @@ public sealed record EndpointDescriptor(
     IReadOnlyList<ParameterInfo> Parameters,
     string? RequestBodySchemaJson,
     IReadOnlyList<ResponseInfo> Responses,
-    IReadOnlyList<string> Tags);
+    IReadOnlyList<string> Tags,
+    bool RequiresAuthentication = false);
 
 /// <summary>
 /// A single parameter (path, query, header, or cookie) from an OpenAPI operation.

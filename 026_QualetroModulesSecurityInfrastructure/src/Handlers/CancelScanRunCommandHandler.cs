@@ -1,0 +1,32 @@
+using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.Projects.Infrastructure.Data;
+using Qualetro.Modules.Security.Application.Commands.CancelScanRun;
+using Qualetro.Modules.Security.Contracts.Dtos;
+using Qualetro.Modules.Security.Infrastructure.Data;
+using Qualetro.Modules.Security.Infrastructure.Services;
+using Qualetro.Shared.CQRS;
+using Qualetro.Shared.Exceptions;
+
+namespace Qualetro.Modules.Security.Infrastructure.Handlers;
+
+/// <summary>
+/// Cancels a queued run at once; a running run is marked and stops before its next scanner.
+/// A finished run cannot be cancelled.
+/// </summary>
+public sealed class CancelScanRunCommandHandler(SecurityDbContext dbContext, ProjectsDbContext projectsDbContext)
+    : ICommandHandler<CancelScanRunCommand, ScanRunDto>
+{
+    public async Task<ScanRunDto> Handle(CancelScanRunCommand request, CancellationToken cancellationToken)
+    {
+        var projectId = await projectsDbContext.RequireProjectIdAsync(request.ProjectPublicId, request.OrganizationId, cancellationToken);
+        var run = await dbContext.ScanRuns
+            .FirstOrDefaultAsync(r => r.PublicId == request.ScanRunPublicId && r.ProjectId == projectId, cancellationToken)
+            ?? throw new NotFoundException("ScanRun", request.ScanRunPublicId);
+        if (!run.IsActive)
+            throw new ConflictException($"The scan run is already {run.Status}.");
+        run.RequestCancel();
+        run.SetModified(request.CancelledByUserId);
+        await dbContext.SaveChangesAsync(cancellationToken);
+        return run.ToDto(0);
+    }
+}
