@@ -91,6 +91,8 @@ public sealed class ScanRunJob(
                 run.ScannerCompleted(checks.Total, drafts.Count);
                 await SaveRunAsync(cancellationToken);
             }
+            if (status == ScanStatus.Completed && await CancelRequestedAsync(run.Id, cancellationToken))
+                status = ScanStatus.Cancelled;
         }
         catch (OperationCanceledException) when (budget.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
         {
