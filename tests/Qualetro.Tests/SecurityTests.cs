@@ -203,6 +203,10 @@ public class SecurityTests(ProgramHost host)
         var probe = await host.Send(new TestPersonaCommand(org, Project, persona.Id, scan.Environment, "/users/7"));
         Assert.True(probe.Success, probe.ToString());
         Assert.Contains(host.Target.Requests, r => r.PathAndQuery == "/users/7" && r.Headers["Authorization"] == "Bearer new-token");
+        var loopback = await Id("create_environment", new() { ["name"] = "Loopback", ["type"] = "custom", ["baseUrl"] = $"http://127.0.0.1:{host.Target.Port}" });
+        var refused = await host.Send(new TestPersonaCommand(org, Project, persona.Id, loopback, "/users/8"));
+        Assert.False(refused.Success || refused.ErrorMessage is null, refused.ToString());
+        Assert.DoesNotContain(host.Target.Requests, r => r.PathAndQuery == "/users/8");
         await Send(new DeletePersonaCommand(org, Project, persona.Id, host.UserId));
         Assert.Empty(await host.Send(new GetPersonasQuery(org, Project)));
     }

@@ -98,8 +98,10 @@ public sealed class ScanRunJob(
         {
             (status, error) = (ScanStatus.Failed, $"The time budget of {profile.RequestTimeBudgetSeconds} s ran out.");
         }
-        catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or JsonException)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
+            // Any other failure ends the run as failed, so the profile is not left with a run
+            // that blocks the next one.
             logger.LogWarning(ex, "Scan run {ScanRunId} failed", run.Id);
             (status, error) = (ScanStatus.Failed, ex.Message);
         }
