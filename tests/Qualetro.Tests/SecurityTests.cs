@@ -1,9 +1,6 @@
-using MediatR;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
-using Qualetro.Mcp.Cli.Hosting;
 using Qualetro.Modules.Billing.Domain.Enums;
 using Qualetro.Modules.Dashboard.Application.Queries.GetOrgPlatformHealth;
 using Qualetro.Modules.Dashboard.Application.Queries.GetProjectsHealth;
@@ -70,14 +67,6 @@ public class SecurityTests(ProgramHost host)
     private static ProgramHost? _scannedHost;
 
     private Guid Project => Guid.Parse(host.ProjectId);
-
-    /// <summary>A request without a result, through the program's mediator as the host's caller.</summary>
-    private async Task Send(IRequest request)
-    {
-        DirectModeCaller.SignIn(host.Services, host.Principal);
-        using var scope = host.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
-    }
 
     private static Task Guarded(HttpContext context)
     {
@@ -188,7 +177,7 @@ public class SecurityTests(ProgramHost host)
         Assert.Equal(("Sundays", "0 3 * * 0"), (changed.Description, changed.ScheduleCron));
         Assert.Equal("Sundays", (await host.Send(new GetScanProfileByIdQuery(org, Project, profile.Id))).Description);
         Assert.Equal(2, (await host.Send(new GetScanProfilesQuery(org, Project))).Count);
-        await Send(new DeleteScanProfileCommand(org, Project, profile.Id, host.UserId));
+        await host.Send(new DeleteScanProfileCommand(org, Project, profile.Id, host.UserId));
         await Assert.ThrowsAsync<NotFoundException>(() => host.Send(new GetScanProfileByIdQuery(org, Project, profile.Id)));
 
         await Assert.ThrowsAsync<ValidationException>(() => host.Send(new CreatePersonaCommand(org, Project, "Reader", null, "not json", host.UserId)));
@@ -207,7 +196,7 @@ public class SecurityTests(ProgramHost host)
         var refused = await host.Send(new TestPersonaCommand(org, Project, persona.Id, loopback, "/users/8"));
         Assert.False(refused.Success || refused.ErrorMessage is null, refused.ToString());
         Assert.DoesNotContain(host.Target.Requests, r => r.PathAndQuery == "/users/8");
-        await Send(new DeletePersonaCommand(org, Project, persona.Id, host.UserId));
+        await host.Send(new DeletePersonaCommand(org, Project, persona.Id, host.UserId));
         Assert.Empty(await host.Send(new GetPersonasQuery(org, Project)));
     }
 

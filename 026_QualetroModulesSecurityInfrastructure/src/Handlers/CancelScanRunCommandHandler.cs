@@ -22,11 +22,23 @@ public sealed class CancelScanRunCommandHandler(SecurityDbContext dbContext, Pro
         var run = await dbContext.ScanRuns
             .FirstOrDefaultAsync(r => r.PublicId == request.ScanRunPublicId && r.ProjectId == projectId, cancellationToken)
             ?? throw new NotFoundException("ScanRun", request.ScanRunPublicId);
-        if (!run.IsActive)
-            throw new ConflictException($"The scan run is already {run.Status}.");
-        run.RequestCancel();
-        run.SetModified(request.CancelledByUserId);
-        await dbContext.SaveChangesAsync(cancellationToken);
-        return run.ToDto(0);
+        // The executor may save the run meanwhile (it starts, or moves to the next scanner): the
+        // run is read again and the request made on the fresh row.
+        for (var attempt = 1; ; attempt++)
+        {
+            if (!run.IsActive)
+                throw new ConflictException($"The scan run is already {run.Status}.");
+            run.RequestCancel();
+            run.SetModified(request.CancelledByUserId);
+            try
+            {
+                await dbContext.SaveChangesAsync(cancellationToken);
+                return run.ToDto(0);
+            }
+            catch (DbUpdateConcurrencyException) when (attempt < 5)
+            {
+                await dbContext.Entry(run).ReloadAsync(cancellationToken);
+            }
+        }
     }
 }
