@@ -43,6 +43,7 @@ public static class TestingInfrastructureExtensions
 
         // Outbound HTTP: the proxy that sends test requests and the OAuth2 token client.
         services.AddHttpClient("ProxyClient");
+        services.AddHttpClient(HttpProxyService.TimingClientName).ConfigurePrimaryHttpMessageHandler(() => HttpProxyService.CreateTimingHandler());
         services.AddHttpClient("OAuth2");
         services.AddScoped<IHttpProxyService, HttpProxyService>();
 

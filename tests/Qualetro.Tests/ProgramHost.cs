@@ -47,7 +47,7 @@ public sealed class ProgramHost : IAsyncLifetime, IAsyncDisposable
     public IServiceProvider Services => _host.Services;
     public McpClient Client { get; private set; } = null!;
     public TargetApi Target { get; } = new();
-    public string ConnectionString { get; } = McpServerFixture.NewDatabase();
+    public string ConnectionString { get; private set; } = McpServerFixture.NewDatabase();
     public long OrganizationId { get; private set; }
     public string OrganizationPublicId { get; private set; } = "";
     public long UserId { get; private set; }
@@ -61,9 +61,11 @@ public sealed class ProgramHost : IAsyncLifetime, IAsyncDisposable
     /// <summary>Warnings and errors the program logged, for failure messages.</summary>
     public string Log { get { lock (_log) return string.Join('\n', _log); } }
 
-    public static async Task<ProgramHost> StartAsync(IDictionary<string, string?>? settings = null)
+    /// <param name="connectionString">An earlier host's database, to start the program again on it.</param>
+    public static async Task<ProgramHost> StartAsync(IDictionary<string, string?>? settings = null, string? connectionString = null)
     {
         var host = new ProgramHost();
+        if (connectionString is not null) host.ConnectionString = connectionString;
         await host.StartCoreAsync(settings);
         return host;
     }
@@ -125,13 +127,14 @@ public sealed class ProgramHost : IAsyncLifetime, IAsyncDisposable
     private async Task<string> SeedAsync()
     {
         var subject = "local|" + Guid.NewGuid().ToString("N");
+        var email = $"owner.{subject[^8..]}@example.com"; // one owner each start, also on an earlier host's database
         DirectModeCaller.SignIn(_host.Services, new ClaimsPrincipal(new ClaimsIdentity(
-            [new Claim("sub", subject), new Claim("email", "owner@example.com"), new Claim("name", "Owner")], "Local")), path: "/");
+            [new Claim("sub", subject), new Claim("email", email), new Claim("name", "Owner")], "Local")), path: "/");
         using var scope = _host.Services.CreateScope();
         var mediator = scope.ServiceProvider.GetRequiredService<IMediator>();
         var organization = await mediator.Send(new CompleteSignupCommand(
-            Auth0Id: subject, Email: "owner@example.com", Name: "Owner", AvatarUrl: null, EmailVerified: true,
-            OrgName: "Test Organization", OrgDescription: null, OrgSlug: SlugGenerator.Generate("Test Organization", "organization")));
+            Auth0Id: subject, Email: email, Name: "Owner", AvatarUrl: null, EmailVerified: true,
+            OrgName: "Test Organization", OrgDescription: null, OrgSlug: SlugGenerator.Generate("Test Organization " + subject[^8..], "organization")));
         var userId = scope.ServiceProvider.GetRequiredService<Qualetro.Modules.Identity.Contracts.ICurrentUserService>().GetRequiredUserId();
         return (await mediator.Send(new CreateApiKeyCommand(organization.Id, "Direct Mode", userId))).ApiKey;
     }

@@ -248,6 +248,67 @@ public class HttpProxyService : IHttpProxyService
         }
     }
 
+    /// <summary>The factory client of timed requests (registered with <see cref="CreateTimingHandler"/>).</summary>
+    public const string TimingClientName = "ProxyTimingClient";
+
+    /// <summary>Where <see cref="TimedConnectAsync"/> leaves a request's DNS and connect milliseconds.</summary>
+    private static readonly HttpRequestOptionsKey<long[]> ConnectTimingKey = new("Qualetro.ConnectTiming");
+
+    /// <summary>
+    /// A handler whose connections are not reused, so each request opens (and times) its own.
+    /// </summary>
+    public static SocketsHttpHandler CreateTimingHandler(bool followRedirects = true) => new()
+    {
+        AllowAutoRedirect = followRedirects,
+        PooledConnectionLifetime = TimeSpan.Zero,
+        // Custom connection to measure timing
+        ConnectCallback = TimedConnectAsync
+    };
+
+    private static async ValueTask<Stream> TimedConnectAsync(SocketsHttpConnectionContext context, CancellationToken token)
+    {
+        var dnsStopwatch = Stopwatch.StartNew();
+        var hostEntry = await Dns.GetHostEntryAsync(context.DnsEndPoint.Host, token);
+        dnsStopwatch.Stop();
+        var dnsMs = dnsStopwatch.ElapsedMilliseconds;
+
+        // Blocked addresses are dropped rather than failing the whole host, so a name
+        // with mixed public and internal records connects only to the public ones.
+        var addresses = hostEntry.AddressList
+            .Where(ip => !SsrfGuard.IsBlockedIp(ip))
+            .ToArray();
+        if (addresses.Length == 0)
+        {
+            throw new SsrfBlockedException(
+                $"Blocked SSRF attempt: '{context.DnsEndPoint.Host}' resolves to no permitted address.");
+        }
+
+        var connectStopwatch = Stopwatch.StartNew();
+        var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+
+        try
+        {
+            await socket.ConnectAsync(addresses, context.DnsEndPoint.Port, token);
+        }
+        catch
+        {
+            // The socket is only handed to NetworkStream on success; on failure it
+            // must be disposed here or it leaks.
+            socket.Dispose();
+            throw;
+        }
+
+        connectStopwatch.Stop();
+        if (context.InitialRequestMessage.Options.TryGetValue(ConnectTimingKey, out var timing))
+        {
+            (timing[0], timing[1]) = (dnsMs, connectStopwatch.ElapsedMilliseconds);
+        }
+
+        // ownsSocket: true makes the stream close the socket when the handler disposes
+        // the connection.
+        return new NetworkStream(socket, ownsSocket: true);
+    }
+
     public async Task<ProxyResponseDto> ExecuteRequestWithTimingAsync(
         string url,
         string method,
@@ -292,60 +353,20 @@ public class HttpProxyService : IHttpProxyService
 
         try
         {
-            // Configure handler with timing
-            var handler = new SocketsHttpHandler
-            {
-                AllowAutoRedirect = followRedirects,
-                // Custom connection to measure timing
-                ConnectCallback = async (context, token) =>
-                {
-                    var dnsStopwatch = Stopwatch.StartNew();
-                    var hostEntry = await Dns.GetHostEntryAsync(context.DnsEndPoint.Host, token);
-                    dnsStopwatch.Stop();
-                    dnsMs = dnsStopwatch.ElapsedMilliseconds;
-
-                    // Blocked addresses are dropped rather than failing the whole host, so a name
-                    // with mixed public and internal records connects only to the public ones.
-                    var addresses = hostEntry.AddressList
-                        .Where(ip => !SsrfGuard.IsBlockedIp(ip))
-                        .ToArray();
-                    if (addresses.Length == 0)
-                    {
-                        throw new SsrfBlockedException(
-                            $"Blocked SSRF attempt: '{context.DnsEndPoint.Host}' resolves to no permitted address.");
-                    }
-
-                    var connectStopwatch = Stopwatch.StartNew();
-                    var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
-
-                    try
-                    {
-                        await socket.ConnectAsync(addresses, context.DnsEndPoint.Port, token);
-                    }
-                    catch
-                    {
-                        // The socket is only handed to NetworkStream on success; on failure it
-                        // must be disposed here or it leaks.
-                        socket.Dispose();
-                        throw;
-                    }
-
-                    connectStopwatch.Stop();
-                    connectMs = connectStopwatch.ElapsedMilliseconds;
-
-                    // ownsSocket: true makes the stream close the socket when the handler disposes
-                    // the connection.
-                    return new NetworkStream(socket, ownsSocket: true);
-                }
-            };
-
-            if (!verifySsl)
+            // With the default redirect and certificate settings the request goes through the
+            // factory's timing client; its connections are never reused, so each request's DNS and
+            // connect times are measured by TimedConnectAsync.
+            var connectTiming = new long[2];
+            var handler = followRedirects && verifySsl ? null : CreateTimingHandler(followRedirects);
+            if (handler is not null && !verifySsl)
             {
                 handler.SslOptions.RemoteCertificateValidationCallback =
                     static (_, _, _, _) => true;
             }
 
-            using var client = new HttpClient(handler, disposeHandler: true);
+            using var client = handler is null
+                ? _httpClientFactory.CreateClient(TimingClientName)
+                : new HttpClient(handler, disposeHandler: true);
             client.Timeout = TimeSpan.FromSeconds(timeout);
 
             using var request = new HttpRequestMessage(httpMethod, uri);
@@ -385,9 +406,11 @@ public class HttpProxyService : IHttpProxyService
             var responseStopwatch = Stopwatch.StartNew();
             // ResponseHeadersRead returns once headers arrive, so firstByteMs excludes body
             // transfer and the download phase can be timed separately.
+            request.Options.Set(ConnectTimingKey, connectTiming);
             using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             responseStopwatch.Stop();
             firstByteMs = responseStopwatch.ElapsedMilliseconds;
+            (dnsMs, connectMs) = (connectTiming[0], connectTiming[1]);
 
             // Estimate TLS time (for HTTPS, taken as 2/3 of connect time)
             if (uri.Scheme == "https" && connectMs > 0)

@@ -2,6 +2,7 @@ using System.Reflection;
 using FluentValidation;
 using Hangfire;
 using Hangfire.InMemory;
+using Hangfire.Storage.SQLite;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -33,8 +34,8 @@ namespace Qualetro.Mcp.Cli.Hosting;
 
 /// <summary>
 /// The program's composition: every compiled module through its own <c>Add…</c> extension, the
-/// shared kernel's services, MediatR with the shared pipeline behaviours, Hangfire on in-memory
-/// storage, and the stand-ins for what has no part.
+/// shared kernel's services, MediatR with the shared pipeline behaviours, Hangfire (SQLite storage on the
+/// SQLite stand-in, else in-memory), and the stand-ins for what has no part.
 /// </summary>
 public static class QualetroComposition
 {
@@ -122,14 +123,20 @@ public static class QualetroComposition
         });
         services.AddValidatorsFromAssemblies(HandlerAssemblies, includeInternalTypes: true);
 
-        // Background jobs on in-memory storage, this host's own: Hangfire's global storage and
-        // activator are process-wide, so its clients, recurring jobs and server take them from the
-        // container.
-        JobStorage jobStorage = new InMemoryStorage();
+        // Background jobs on this host's own storage: on the SQLite stand-in a SQLite file beside
+        // the module files, so recurring jobs outlive a restart; else in memory. Hangfire's global
+        // storage and activator are process-wide, so its clients, recurring jobs and server take
+        // them from the container.
+        var jobsConnection = configuration.GetConnectionString("DefaultConnection");
+        JobStorage jobStorage = jobsConnection is not null && ModuleDbContextExtensions.IsSqlite(jobsConnection)
+            ? new SQLiteStorage(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder(
+                ModuleDbContextExtensions.ModuleSqliteConnectionString(jobsConnection, "hangfire")).DataSource, new SQLiteStorageOptions())
+            : new InMemoryStorage();
         services.AddSingleton(jobStorage);
         services.AddSingleton<JobActivator>(sp => new Hangfire.AspNetCore.AspNetCoreJobActivator(sp.GetRequiredService<IServiceScopeFactory>()));
         services.AddHangfire(cfg => cfg.UseStorage(jobStorage));
-        services.AddHangfireServer();
+        // The server works every queue the modules enqueue to (monitor checks, scheduled tests, e-mail).
+        services.AddHangfireServer(o => o.Queues = ["default", "monitoring-checks", "scheduled-tests", "email"]);
 
         // Stand-ins (stubs/): billing has no part; it answers unpaid (Free plan). Auth0 is not
         // here: Identity's management client (named after IAuth0ManagementService) talks to a
@@ -139,6 +146,11 @@ public static class QualetroComposition
             configuration["Auth0:ManagementApiClientId"] ?? "", configuration["Auth0:ManagementApiClientSecret"] ?? ""));
         services.AddHttpClient("IAuth0ManagementService")
             .ConfigurePrimaryHttpMessageHandler(sp => sp.GetRequiredService<LocalAuth0ManagementHandler>());
+        // Slack's OAuth endpoints: a local handler that knows the configured Slack app.
+        services.AddSingleton(new Qualetro.Stubs.Slack.LocalSlackOAuthHandler(
+            configuration["SlackOAuth:ClientId"] ?? "", configuration["SlackOAuth:ClientSecret"] ?? ""));
+        services.AddHttpClient("SlackOAuth")
+            .ConfigurePrimaryHttpMessageHandler(sp => sp.GetRequiredService<Qualetro.Stubs.Slack.LocalSlackOAuthHandler>());
 
         // Modules, each through its own extension.
         services.AddProjectsInfrastructure(configuration);

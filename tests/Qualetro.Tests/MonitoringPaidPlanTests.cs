@@ -1,0 +1,152 @@
+using System.Text.Json;
+using Hangfire;
+using Hangfire.Storage;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Qualetro.Modules.Billing.Domain.Enums;
+using Xunit;
+
+namespace Qualetro.Tests;
+
+/// <summary>
+/// Monitoring on a paid plan, in the program hosted in the test, against the test's target API:
+/// checks by hand and on schedule, incidents and alerts, maintenance windows, schema validation,
+/// and the monitor's schedule kept across a restart on the same database.
+/// </summary>
+[Collection(ProgramHost.Collection)]
+public class MonitoringPaidPlanTests(ProgramHost host)
+{
+    [Fact]
+    public async Task A_failing_target_opens_an_incident_that_alerts_and_notifies_and_recovery_resolves_it()
+    {
+        host.PutOnPaidPlan(PlanTier.Pro);
+        var (missing, isError) = await host.Call("manage_monitor", new() { ["action"] = "create", ["name"] = "No target" });
+        Assert.True(isError);
+        Assert.Contains("targetUrl is required", missing.ToString());
+        var failing = true;
+        Task Answer(HttpContext context)
+        {
+            context.Response.StatusCode = failing ? 503 : 200;
+            return context.Response.WriteAsJsonAsync(new { ok = !failing });
+        }
+
+        // A maintenance window silences a failing monitor: no incident while it is active.
+        var (silenced, _) = await NewMonitor(Answer);
+        await Ok("manage_maintenance_window", new() { ["action"] = "create_for_monitor", ["monitorId"] = silenced, ["title"] = "Deploy", ["startsAt"] = DateTime.UtcNow.AddMinutes(-1).ToString("O"), ["endsAt"] = DateTime.UtcNow.AddHours(1).ToString("O") });
+        for (var i = 0; i < 3; i++)
+            Assert.Equal(503, (await Trigger(silenced)).GetProperty("statusCode").GetInt32());
+        Assert.Equal(0, (await Incidents(silenced)).GetProperty("totalCount").GetInt32());
+        await Ok("manage_monitor", new() { ["action"] = "delete", ["monitorId"] = silenced });
+
+        var (monitorId, name) = await NewMonitor(Answer);
+        await Ok("manage_monitor", new() { ["action"] = "toggle_custom_alerts", ["monitorId"] = monitorId, ["useCustomAlerts"] = true });
+        var check = await Trigger(monitorId);
+        Assert.False(check.GetProperty("isSuccess").GetBoolean());
+        Assert.Equal(503, check.GetProperty("statusCode").GetInt32());
+        Assert.Equal(0, (await Incidents(monitorId)).GetProperty("totalCount").GetInt32());
+        await Trigger(monitorId);
+        await Trigger(monitorId);
+        var incident = Assert.Single((await Incidents(monitorId)).GetProperty("items").EnumerateArray());
+        Assert.NotEqual("resolved", incident.GetProperty("status").GetString()!.ToLowerInvariant());
+        var alert = (await Ok("get_monitor", new() { ["monitorId"] = monitorId, ["includeAlertHistory"] = true })).GetProperty("alertHistory")[0];
+        Assert.Equal("firing", alert.GetProperty("state").GetString(), ignoreCase: true);
+        await Notified(name, "incident");
+        // The e-mail digest job mails the pending monitoring events (through the e-mail stand-in).
+        for (var i = 0; i < 60 && !Azure.Communication.Email.EmailClient.Outbox.Any(m => m.Html?.Contains(name) == true); i++)
+        {
+            host.Services.GetRequiredService<IRecurringJobManager>().Trigger("email-digest");
+            await Task.Delay(1000);
+        }
+        Assert.Contains(Azure.Communication.Email.EmailClient.Outbox, m => m.Html?.Contains(name) == true && m.Subject.StartsWith("[Qualetro]"));
+
+        failing = false;
+        Assert.True((await Trigger(monitorId)).GetProperty("isSuccess").GetBoolean());
+        incident = Assert.Single((await Incidents(monitorId)).GetProperty("items").EnumerateArray());
+        Assert.Equal("resolved", incident.GetProperty("status").GetString(), ignoreCase: true);
+        await Notified(name, "resolved");
+        await Ok("manage_monitor", new() { ["action"] = "delete", ["monitorId"] = monitorId });
+    }
+
+    [Fact]
+    public async Task A_monitors_schedule_runs_its_check_through_the_job_server()
+    {
+        host.PutOnPaidPlan(PlanTier.Pro);
+        var (monitorId, _) = await NewMonitor(context => context.Response.WriteAsJsonAsync(new { ok = true }));
+        host.Services.GetRequiredService<IRecurringJobManager>().Trigger("monitor-" + monitorId);
+        JsonElement checks = default;
+        for (var i = 0; i < 60 && (checks.ValueKind == JsonValueKind.Undefined || checks.GetProperty("totalCount").GetInt32() == 0); i++)
+        {
+            await Task.Delay(500);
+            checks = await Ok("list_monitor_checks", new() { ["monitorId"] = monitorId });
+        }
+        var check = Assert.Single(checks.GetProperty("items").EnumerateArray());
+        Assert.True(check.GetProperty("isSuccess").GetBoolean(), checks + host.Log);
+        Assert.True(check.GetProperty("responseTimeMs").GetInt64() >= 0);
+        await Ok("manage_monitor", new() { ["action"] = "delete", ["monitorId"] = monitorId });
+    }
+
+    [Fact]
+    public async Task A_monitors_schedule_is_still_there_after_the_program_restarts_on_its_database()
+    {
+        string jobId;
+        string connectionString;
+        await using (var first = await ProgramHost.StartAsync())
+        {
+            first.PutOnPaidPlan(PlanTier.Pro);
+            var (made, isError) = await first.Call("manage_monitor", new() { ["action"] = "create", ["name"] = "Kept", ["targetUrl"] = TargetApi.Url + "/kept" });
+            Assert.False(isError, made + first.Log);
+            jobId = "monitor-" + made.GetProperty("monitorId").GetString();
+            connectionString = first.ConnectionString;
+        }
+        try
+        {
+            await using var second = await ProgramHost.StartAsync(connectionString: connectionString);
+            using var connection = second.Services.GetRequiredService<JobStorage>().GetConnection();
+            var jobs = connection.GetRecurringJobs();
+            Assert.True(jobs.Any(job => job.Id == jobId && job.Queue == "monitoring-checks"), string.Join(", ", jobs.Select(j => j.Id + "/" + j.Queue)));
+        }
+        finally
+        {
+            // Hangfire's storage is process-wide: hand it back to the shared host.
+            JobStorage.Current = host.Services.GetRequiredService<JobStorage>();
+        }
+    }
+
+    // ── helpers ──────────────────────────────────────────────────────────────────
+
+    /// <summary>A monitor made by manage_monitor 'create' of a fresh path on the target, answered by <paramref name="answer"/>.</summary>
+    private async Task<(string Id, string Name)> NewMonitor(Func<HttpContext, Task> answer)
+    {
+        var path = "/health/" + Guid.NewGuid().ToString("N");
+        var previous = host.Target.Handle;
+        host.Target.Handle = context => context.Request.Path == path ? answer(context) : previous(context);
+        var made = await Ok("manage_monitor", new() { ["action"] = "create", ["name"] = "Health " + path, ["targetUrl"] = TargetApi.Url + path, ["intervalSeconds"] = 3600 });
+        return (made.GetProperty("monitorId").GetString()!, made.GetProperty("name").GetString()!);
+    }
+
+    private async Task<JsonElement> Trigger(string monitorId) =>
+        (await Ok("manage_monitor", new() { ["action"] = "trigger_check", ["monitorId"] = monitorId })).GetProperty("check");
+
+    private Task<JsonElement> Incidents(string monitorId) => Ok("list_incidents", new() { ["monitorId"] = monitorId });
+
+    /// <summary>Waits for the in-app notification of the monitor (fanned out by a background job) that has <paramref name="word"/>.</summary>
+    private async Task Notified(string monitorName, string word)
+    {
+        var list = default(JsonElement);
+        for (var i = 0; i < 60; i++)
+        {
+            list = await Ok("list_notifications", new() { ["take"] = 100 });
+            if (list.GetProperty("items").EnumerateArray().Any(n => n.ToString().Contains(monitorName) && n.ToString().Contains(word, StringComparison.OrdinalIgnoreCase)))
+                return;
+            await Task.Delay(500);
+        }
+        Assert.Fail($"No '{word}' notification of {monitorName}: {list}\n{host.Log}");
+    }
+
+    private async Task<JsonElement> Ok(string tool, Dictionary<string, object?>? args = null)
+    {
+        var (json, isError) = await host.Call(tool, args);
+        Assert.False(isError, $"{tool}: {json}\n{host.Log}");
+        return json;
+    }
+}
