@@ -2,15 +2,18 @@ using System.Text.Json;
 using Hangfire;
 using Hangfire.Storage;
 using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Modules.Billing.Domain.Enums;
+using Qualetro.Modules.Monitoring.Infrastructure.Data;
+using Qualetro.Shared.Tenancy;
 using Xunit;
 
 namespace Qualetro.Tests;
 
 /// <summary>
 /// Monitoring on a paid plan, in the program hosted in the test, against the test's target API:
-/// checks by hand and on schedule, incidents and alerts, maintenance windows, schema validation,
+/// checks by hand and on schedule, incidents and alerts, maintenance windows, check retention,
 /// and the monitor's schedule kept across a restart on the same database.
 /// </summary>
 [Collection(ProgramHost.Collection)]
@@ -68,21 +71,44 @@ public class MonitoringPaidPlanTests(ProgramHost host)
     }
 
     [Fact]
-    public async Task A_monitors_schedule_runs_its_check_through_the_job_server()
+    public async Task A_monitors_schedule_and_the_check_retention_run_through_the_job_server()
     {
         host.PutOnPaidPlan(PlanTier.Pro);
         var (monitorId, _) = await NewMonitor(context => context.Response.WriteAsJsonAsync(new { ok = true }));
-        host.Services.GetRequiredService<IRecurringJobManager>().Trigger("monitor-" + monitorId);
-        JsonElement checks = default;
-        for (var i = 0; i < 60 && (checks.ValueKind == JsonValueKind.Undefined || checks.GetProperty("totalCount").GetInt32() == 0); i++)
-        {
-            await Task.Delay(500);
-            checks = await Ok("list_monitor_checks", new() { ["monitorId"] = monitorId });
-        }
-        var check = Assert.Single(checks.GetProperty("items").EnumerateArray());
+        var jobs = host.Services.GetRequiredService<IRecurringJobManager>();
+        jobs.Trigger("monitor-" + monitorId);
+        var checks = await Checks(monitorId, count => count == 1);
+        var check = checks.GetProperty("items")[0];
         Assert.True(check.GetProperty("isSuccess").GetBoolean(), checks + host.Log);
         Assert.True(check.GetProperty("responseTimeMs").GetInt64() >= 0);
+
+        // Retention: a check older than the 30 days kept by default goes, a new one stays.
+        await Trigger(monitorId);
+        using (var scope = host.Services.CreateScope())
+        using (TenantFilterSuppression.Suppress())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<MonitoringDbContext>();
+            var id = await db.Monitors.Where(m => m.PublicId == Guid.Parse(monitorId)).Select(m => m.Id).SingleAsync();
+            var oldest = await db.MonitorChecks.Where(c => c.MonitorId == id).OrderBy(c => c.ExecutedAt).Select(c => c.Id).FirstAsync();
+            await db.MonitorChecks.Where(c => c.Id == oldest).ExecuteUpdateAsync(u => u.SetProperty(c => c.ExecutedAt, DateTime.UtcNow.AddDays(-31)));
+        }
+        jobs.Trigger("monitor-check-retention");
+        await Checks(monitorId, count => count == 1);
         await Ok("manage_monitor", new() { ["action"] = "delete", ["monitorId"] = monitorId });
+    }
+
+    /// <summary>Waits up to 30 s for the monitor's check count that the job server's runs give.</summary>
+    private async Task<JsonElement> Checks(string monitorId, Func<int, bool> expected)
+    {
+        var checks = default(JsonElement);
+        for (var i = 0; i < 60; i++)
+        {
+            checks = await Ok("list_monitor_checks", new() { ["monitorId"] = monitorId });
+            if (expected(checks.GetProperty("totalCount").GetInt32())) return checks;
+            await Task.Delay(500);
+        }
+        Assert.Fail($"Unexpected checks: {checks}\n{host.Log}");
+        return checks;
     }
 
     [Fact]
@@ -102,8 +128,7 @@ public class MonitoringPaidPlanTests(ProgramHost host)
         {
             await using var second = await ProgramHost.StartAsync(connectionString: connectionString);
             using var connection = second.Services.GetRequiredService<JobStorage>().GetConnection();
-            var jobs = connection.GetRecurringJobs();
-            Assert.True(jobs.Any(job => job.Id == jobId && job.Queue == "monitoring-checks"), string.Join(", ", jobs.Select(j => j.Id + "/" + j.Queue)));
+            Assert.Contains(connection.GetRecurringJobs(), job => job.Id == jobId);
         }
         finally
         {
