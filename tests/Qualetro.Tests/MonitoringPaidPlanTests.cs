@@ -50,7 +50,8 @@ public class MonitoringPaidPlanTests(ProgramHost host)
         await Trigger(monitorId);
         await Trigger(monitorId);
         var incident = Assert.Single((await Incidents(monitorId)).GetProperty("items").EnumerateArray());
-        Assert.NotEqual("resolved", incident.GetProperty("status").GetString()!.ToLowerInvariant());
+        await Ok("manage_incident", new() { ["action"] = "acknowledge", ["incidentIds"] = incident.GetProperty("id").GetString() });
+        Assert.Equal(1, (await Ok("list_incidents", new() { ["monitorId"] = monitorId, ["status"] = "acknowledged" })).GetProperty("totalCount").GetInt32());
         var alert = (await Ok("get_monitor", new() { ["monitorId"] = monitorId, ["includeAlertHistory"] = true })).GetProperty("alertHistory")[0];
         Assert.Equal("firing", alert.GetProperty("state").GetString(), ignoreCase: true);
         await Notified(name, "incident");
@@ -124,17 +125,9 @@ public class MonitoringPaidPlanTests(ProgramHost host)
             jobId = "monitor-" + made.GetProperty("monitorId").GetString();
             connectionString = first.ConnectionString;
         }
-        try
-        {
-            await using var second = await ProgramHost.StartAsync(connectionString: connectionString);
-            using var connection = second.Services.GetRequiredService<JobStorage>().GetConnection();
-            Assert.Contains(connection.GetRecurringJobs(), job => job.Id == jobId);
-        }
-        finally
-        {
-            // Hangfire's storage is process-wide: hand it back to the shared host.
-            JobStorage.Current = host.Services.GetRequiredService<JobStorage>();
-        }
+        await using var second = await ProgramHost.StartAsync(connectionString: connectionString);
+        using var connection = second.Services.GetRequiredService<JobStorage>().GetConnection();
+        Assert.Contains(connection.GetRecurringJobs(), job => job.Id == jobId);
     }
 
     // ── helpers ──────────────────────────────────────────────────────────────────

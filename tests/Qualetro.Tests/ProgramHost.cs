@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Claims;
 using System.Text.Json;
+using Hangfire;
 using MediatR;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -70,7 +71,10 @@ public sealed class ProgramHost : IAsyncLifetime, IAsyncDisposable
         return host;
     }
 
-    public Task InitializeAsync() => StartCoreAsync(null);
+    public Task InitializeAsync() { _shared = this; return StartCoreAsync(null); }
+
+    /// <summary>The collection's host, which Hangfire's process-wide globals go back to when another host stops.</summary>
+    private static ProgramHost? _shared;
 
     private async Task StartCoreAsync(IDictionary<string, string?>? settings)
     {
@@ -209,6 +213,14 @@ public sealed class ProgramHost : IAsyncLifetime, IAsyncDisposable
         await Client.DisposeAsync();
         await _host.StopAsync();
         _host.Dispose();
+        // Hangfire keeps its storage, activator and log provider process-wide; each host's start set them.
+        if (_shared is { } shared && shared != this)
+        {
+            JobStorage.Current = shared.Services.GetRequiredService<JobStorage>();
+            GlobalConfiguration.Configuration
+                .UseActivator(new Hangfire.AspNetCore.AspNetCoreJobActivator(shared.Services.GetRequiredService<IServiceScopeFactory>()))
+                .UseLogProvider(new Hangfire.AspNetCore.AspNetCoreLogProvider(shared.Services.GetRequiredService<ILoggerFactory>()));
+        }
         await Target.DisposeAsync();
     }
 

@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Modules.Billing.Domain.Enums;
 using Qualetro.Modules.Billing.Domain.Events;
+using Qualetro.Modules.Documentation.Domain.Events;
 using Qualetro.Modules.Monitoring.Domain.Events;
 using Qualetro.Modules.Notifications.Application.Commands.ConfirmWaitlist;
 using Qualetro.Modules.Notifications.Application.Commands.JoinWaitlist;
@@ -107,11 +108,12 @@ public class WebhookNotificationTests(ProgramHost host)
         await host.Publish(new GracePeriodExpiredEvent { OrganizationId = orgId, GracePeriodEndsAt = DateTime.UtcNow });
         await host.Publish(new SubscriptionCanceledEvent { OrganizationId = orgId, PreviousPlanTier = "Pro", StripeSubscriptionId = "sub_local" });
         await host.Publish(new InvoicePaidNotificationEvent { OrganizationId = orgId, InvoiceId = invoice, AmountPaid = 2900, Currency = "usd", CcEmails = [] });
+        await host.Publish(new CustomDomainSuspendedEvent { OrganizationId = orgId, ProjectId = 0, DocumentationPublicId = Guid.NewGuid(), CustomDomain = "docs.example.com" });
 
         var types = (await Ok("list_notifications", new() { ["take"] = 100 })).GetProperty("items").EnumerateArray()
             .Select(n => n.GetProperty("type").GetString()).ToHashSet();
         foreach (var type in new[] { "billing.payment_failed", "billing.trial_started", "billing.trial_expiring", "billing.trial_expired", "billing.trial_recovery",
-                     "billing.grace_period_reminder", "billing.grace_period_expired", "billing.downgraded", "billing.invoice_paid" })
+                     "billing.grace_period_reminder", "billing.grace_period_expired", "billing.downgraded", "billing.invoice_paid", "portal.custom_domain_suspended" })
             Assert.True(types.Contains(type), $"{type} missing: {string.Join(", ", types)}\n{host.Log}");
         await Eventually(() => Azure.Communication.Email.EmailClient.Outbox.Any(m => m.Subject == "Action required: payment failed"), "the payment-failed e-mail");
 
