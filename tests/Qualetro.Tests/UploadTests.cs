@@ -105,7 +105,9 @@ public sealed class AzuriteProgramHost : IAsyncLifetime
 /// The uploads of Identity (organization logo, user avatar) and of Documentation (branding assets,
 /// custom fonts, doc images) through the program's mediator, read back over HTTP at the URLs the
 /// code returns, each group with one file that the code refuses.
+/// Its own host runs in the collection of the shared one, so the two never run jobs at once.
 /// </summary>
+[Collection(ProgramHost.Collection)]
 public class UploadTests(AzuriteProgramHost storage) : IClassFixture<AzuriteProgramHost>
 {
     private ProgramHost Host => storage.Host;
