@@ -78,7 +78,6 @@ public class CreateMergeRequestCommandHandler : ICommandHandler<CreateMergeReque
             .AnyAsync(mr => mr.SourceBranchId == branch.Id
                 && mr.Status != MergeRequestStatus.Closed
                 && mr.Status != MergeRequestStatus.Merged
-                && mr.Status != MergeRequestStatus.Open
                 && !mr.IsDeleted, ct);
 
         if (existingMr)

@@ -6,9 +6,9 @@ namespace Qualetro.Modules.ApiDesign.Domain.Entities;
 /// A library of shared schemas and responses, owned either by a whole organization (ProjectId
 /// null) or by one project.
 /// </summary>
-public class ComponentLibrary : AuditableEntity, ISoftDeletable, ITenantEntity
+public class ComponentLibrary : AuditableEntity, ISoftDeletable, INullableTenantEntity
 {
-    public long OrganizationId { get; private set; }
+    public long? OrganizationId { get; private set; }
     public long? ProjectId { get; private set; }
     public string Name { get; private set; } = string.Empty;
     public string? Description { get; private set; }
@@ -18,7 +18,7 @@ public class ComponentLibrary : AuditableEntity, ISoftDeletable, ITenantEntity
 
     private ComponentLibrary() { }
 
-    /// <summary>A project's library; OrganizationId is stamped by the tenant rules on save.</summary>
+    /// <summary>A project's library; OrganizationId stays null, as the organization library is found by it.</summary>
     public static ComponentLibrary CreateForProject(long projectId, string name, string? description = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(name);

@@ -30,9 +30,10 @@ public class SpecBranchSnapshot : Entity, ITenantEntity
         };
     }
 
-    /// <summary>Replaces the three id lists, as a rebase does with main's live ids.</summary>
+    /// <summary>Replaces the three id lists, as a rebase does with main's live ids, and moves the base time to now.</summary>
     public void UpdateIdSets(string endpointIdsJson, string schemaIdsJson, string folderIdsJson)
     {
+        CreatedAt = DateTime.UtcNow;
         EndpointIdsJson = endpointIdsJson;
         SchemaIdsJson = schemaIdsJson;
         FolderIdsJson = folderIdsJson;
