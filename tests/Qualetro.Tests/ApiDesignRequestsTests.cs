@@ -1,9 +1,7 @@
 using System.Text;
 using System.Text.Json;
-using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Qualetro.Mcp.Cli.Hosting;
 using Qualetro.Modules.ApiDesign.Application.Commands.CleanupApiDesignAuditEntries;
 using Qualetro.Modules.ApiDesign.Application.Commands.CreateSchema;
 using Qualetro.Modules.ApiDesign.Application.Commands.MigrateSchemaLinks;
@@ -36,14 +34,6 @@ public class ApiDesignRequestsTests(ProgramHost host)
         var (json, isError) = await host.Call(tool, args);
         Assert.False(isError, $"{tool}: {json}\n{host.Log}");
         return json;
-    }
-
-    /// <summary>A request with no result, through the program's mediator as the seeded owner.</summary>
-    private async Task Send(IRequest request)
-    {
-        DirectModeCaller.SignIn(host.Services, host.Principal);
-        using var scope = host.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
     }
 
     private async Task WithSpec(Func<Guid, Guid, Task> body)
@@ -97,7 +87,7 @@ public class ApiDesignRequestsTests(ProgramHost host)
     public async Task A_merge_resolution_is_recorded_exported_with_the_audit_log_and_kept_by_the_cleanup() => await WithSpec(async (spec, _) =>
     {
         var entity = Guid.NewGuid();
-        await Send(new RecordMergeResolutionCommand(host.OrganizationId, Project, spec, "endpoint", entity, ConflictResolutionAction.KeepMine,
+        await host.Send(new RecordMergeResolutionCommand(host.OrganizationId, Project, spec, "endpoint", entity, ConflictResolutionAction.KeepMine,
             ["summary"], new Dictionary<string, string> { ["summary"] = "mine" }, [], host.UserId));
 
         var csv = await host.Send(new ExportApiDesignAuditLogQuery(host.OrganizationId));
