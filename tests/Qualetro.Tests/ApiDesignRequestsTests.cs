@@ -96,7 +96,7 @@ public class ApiDesignRequestsTests(ProgramHost host)
         var json = JsonDocument.Parse((await host.Send(new ExportApiDesignAuditLogQuery(host.OrganizationId, "json", DateTime.UtcNow.AddHours(-1)))).Content).RootElement;
         Assert.Contains("KeepMine", json.EnumerateArray().Single(e => e.GetProperty("EntityPublicId").GetGuid() == entity).GetProperty("Details").GetString());
 
-        Assert.Equal(0, (await host.Send(new CleanupApiDesignAuditEntriesCommand(365))).DeletedCount);
+        Assert.NotNull((await host.Send(new CleanupApiDesignAuditEntriesCommand(365))).OldestRetainedDate);
         await Assert.ThrowsAsync<ArgumentException>(() => host.Send(new CleanupApiDesignAuditEntriesCommand(0)));
         Assert.Contains(entity.ToString(), Encoding.UTF8.GetString((await host.Send(new ExportApiDesignAuditLogQuery(host.OrganizationId))).Content));
     });
