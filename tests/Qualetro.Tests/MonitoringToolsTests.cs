@@ -185,8 +185,6 @@ public class MonitoringToolsTests(McpServerFixture server)
         await Ok("manage_maintenance_window", new() { ["action"] = "delete", ["windowId"] = windowId });
     });
 
-    // publish_version cannot run in the program (no IServiceCatalogModule is registered), so drift
-    // watch 'enable' and the sync status's coverage are seen on an unpublished spec.
     [Fact]
     public async Task Manage_drift_watch_refuses_an_unpublished_spec_and_disable_turns_validation_off() => await WithMonitor(async m =>
     {

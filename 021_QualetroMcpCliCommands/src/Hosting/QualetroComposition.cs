@@ -20,6 +20,7 @@ using Qualetro.Modules.Identity.Infrastructure;
 using Qualetro.Modules.Notifications.Infrastructure;
 using Qualetro.Modules.Projects.Infrastructure;
 using Qualetro.Modules.Security.Infrastructure;
+using Qualetro.Modules.ServiceCatalog.Infrastructure;
 using Qualetro.Modules.Testing.Infrastructure;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.Behaviors;
@@ -66,6 +67,7 @@ public static class QualetroComposition
         MockServerInfrastructureExtensions.HandlersAssembly,
         DashboardInfrastructureExtensions.HandlersAssembly,
         SecurityInfrastructureExtensions.HandlersAssembly,
+        ServiceCatalogInfrastructureExtensions.HandlersAssembly,
         typeof(UnpaidBillingModule).Assembly,
     ];
 
@@ -163,6 +165,7 @@ public static class QualetroComposition
         services.AddMockServerInfrastructure(configuration);
         services.AddDashboardInfrastructure(configuration);
         services.AddSecurityInfrastructure(configuration);
+        services.AddServiceCatalogInfrastructure(configuration);
 
         return services.AddDbContextTypes();
     }
