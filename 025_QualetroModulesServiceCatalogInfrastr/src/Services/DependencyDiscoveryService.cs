@@ -118,6 +118,7 @@ public class DependencyDiscoveryService(
                 case DependencyStatus.Suggested:
                     existing.DiscoveredFrom = first.From;
                     existing.DiscoveryMetadataJson = metadata;
+                    dbContext.SpecDependencyEndpoints.RemoveRange(existing.Endpoints);
                     existing.Endpoints = endpoints;
                     existing.SetModified(userId);
                     run.Updated++;
