@@ -2,6 +2,7 @@ using System.Text.Json;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Mcp.Cli.Hosting;
+using Qualetro.Modules.Billing.Domain.Enums;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.CreateSpecDependency;
 using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
 using Qualetro.Modules.ServiceCatalog.Domain.Enums;
@@ -180,13 +181,40 @@ public class ServiceCatalogRequestTests(ProgramHost host)
         Assert.Empty(await host.Send(new GetSpecDependenciesQuery(Org, s.B)));
     });
 
+    /// <summary>
+    /// A schema $ref of A naming spec C of another project (the Pro plan allows a second project)
+    /// is suggested; rejected, a new run skips it; confirmed, it is Active.
+    /// </summary>
     [Fact]
-    public async Task Discovery_runs_are_recorded_for_their_project() => await WithSpecs(async s =>
+    public async Task Discovery_suggests_a_schema_ref_dependency_that_is_rejected_then_confirmed() => await WithSpecs(async s =>
     {
-        var run = await host.Send(new TriggerDependencyDiscoveryCommand(Org, Project, DiscoveryRunType.All, host.UserId));
-        Assert.NotNull(run.CompletedAt);
-        Assert.Equal(run.RunPublicId, (await host.Send(new GetDependencyDiscoveryRunsQuery(Org, Project)))[0].RunPublicId);
-        await Assert.ThrowsAsync<ForbiddenException>(() => host.Send(new TriggerDependencyDiscoveryCommand(Org, Guid.NewGuid(), DiscoveryRunType.All, host.UserId)));
+        host.PutOnPaidPlan(PlanTier.Pro);
+        var other = (await Ok("create_project", new() { ["name"] = "Catalog Other" })).GetProperty("id").GetString()!;
+        try
+        {
+            await host.SetContext(other);
+            var c = (await Ok("create_spec", new() { ["name"] = "C", ["version"] = "1.0.0" })).GetProperty("specId").GetString()!;
+            await host.SetContext(null);
+            await Ok("set_request_body", new() { ["specId"] = s.A.ToString(), ["endpointId"] = s.EndpointA.ToString(), ["contentType"] = "application/json",
+                ["schemaJson"] = $$"""{"$ref":"https://specs.example/{{c}}/components/schemas/User"}""" });
+
+            var run = await host.Send(new TriggerDependencyDiscoveryCommand(Org, Project, DiscoveryRunType.SchemaRefs, host.UserId));
+            Assert.Equal((1, 1), (run.SuggestionsFound, run.Added));
+            var suggestion = Assert.Single(await host.Send(new GetSpecDependenciesQuery(Org, s.A, DependencyStatus.Suggested)));
+            Assert.Equal((Guid.Parse(c), DependencyDiscoveredFrom.SchemaRef), (suggestion.TargetSpecPublicId!.Value, suggestion.DiscoveredFrom));
+
+            await host.Send(new RejectSpecDependencyCommand(Org, s.A, suggestion.Id, host.UserId));
+            Assert.Equal(1, (await host.Send(new TriggerDependencyDiscoveryCommand(Org, Project, DiscoveryRunType.All, host.UserId))).SkippedRejected);
+            Assert.Equal(2, (await host.Send(new GetDependencyDiscoveryRunsQuery(Org, Project))).Count(r => r.ProjectPublicId == Project));
+            Assert.Equal(DependencyStatus.Active, (await host.Send(new ConfirmSpecDependencyCommand(Org, s.A, suggestion.Id, host.UserId))).Status);
+            await Assert.ThrowsAsync<ForbiddenException>(() => host.Send(new TriggerDependencyDiscoveryCommand(Org, Guid.NewGuid(), DiscoveryRunType.All, host.UserId)));
+        }
+        finally
+        {
+            await host.SetContext(null);
+            await host.Call("delete_project", new() { ["projectId"] = other });
+            host.PutOnPaidPlan(PlanTier.Free);
+        }
     });
 
     [Fact]
