@@ -99,10 +99,14 @@ public class ServiceCatalogRequestTests(ProgramHost host)
 
     private record Specs(Guid A, Guid VersionA, Guid EndpointA, Guid B);
 
-    /// <summary>Runs <paramref name="body"/> on spec A (with GET /users) and spec B, then deletes both.</summary>
+    /// <summary>
+    /// Runs <paramref name="body"/> on the Pro plan (the service catalog's lowest) with spec A (with
+    /// GET /users) and spec B, then deletes both and goes back to the Free plan.
+    /// </summary>
     private async Task WithSpecs(Func<Specs, Task> body)
     {
         var ids = new List<string>();
+        host.PutOnPaidPlan(PlanTier.Pro);
         try
         {
             foreach (var name in new[] { "A", "B" })
@@ -116,6 +120,7 @@ public class ServiceCatalogRequestTests(ProgramHost host)
         {
             foreach (var id in ids)
                 await host.Call("delete_spec", new() { ["specId"] = id });
+            host.PutOnPaidPlan(PlanTier.Free);
         }
     }
 
@@ -181,6 +186,13 @@ public class ServiceCatalogRequestTests(ProgramHost host)
         Assert.Empty(await host.Send(new GetSpecDependenciesQuery(Org, s.B)));
     });
 
+    [Fact]
+    public async Task The_service_catalog_is_refused_on_the_free_plan()
+    {
+        host.PutOnPaidPlan(PlanTier.Free);
+        await Assert.ThrowsAsync<PaymentRequiredException>(() => host.Send(new GetServiceCatalogQuery(Org, null, null, null, null, "name", "asc", 1, 10)));
+    }
+
     /// <summary>
     /// A schema $ref of A naming spec C of another project (the Pro plan allows a second project)
     /// is suggested; rejected, a new run skips it; confirmed, it is Active.
@@ -188,7 +200,6 @@ public class ServiceCatalogRequestTests(ProgramHost host)
     [Fact]
     public async Task Discovery_suggests_a_schema_ref_dependency_that_is_rejected_then_confirmed() => await WithSpecs(async s =>
     {
-        host.PutOnPaidPlan(PlanTier.Pro);
         var other = (await Ok("create_project", new() { ["name"] = "Catalog Other" })).GetProperty("id").GetString()!;
         try
         {
@@ -213,7 +224,6 @@ public class ServiceCatalogRequestTests(ProgramHost host)
         {
             await host.SetContext(null);
             await host.Call("delete_project", new() { ["projectId"] = other });
-            host.PutOnPaidPlan(PlanTier.Free);
         }
     });
 

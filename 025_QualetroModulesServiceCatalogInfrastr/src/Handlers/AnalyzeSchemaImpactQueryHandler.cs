@@ -1,4 +1,6 @@
 using Qualetro.Modules.ApiDesign.Contracts;
+using Qualetro.Modules.Billing.Contracts;
+using Qualetro.Modules.Billing.Domain.Constants;
 using Qualetro.Modules.ServiceCatalog.Application.Queries.AnalyzeSchemaImpact;
 using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
 using Qualetro.Modules.ServiceCatalog.Infrastructure.Services;
@@ -11,11 +13,12 @@ namespace Qualetro.Modules.ServiceCatalog.Infrastructure.Handlers;
 /// The impact of changes to schemas of one spec of the project: a schema may be used by any of its
 /// endpoints, so every dependent of the spec is touched.
 /// </summary>
-public class AnalyzeSchemaImpactQueryHandler(ServiceCatalogModule module, IApiDesignModule apiDesign)
+public class AnalyzeSchemaImpactQueryHandler(ServiceCatalogModule module, IApiDesignModule apiDesign, IBillingModule billing)
     : IQueryHandler<AnalyzeSchemaImpactQuery, ImpactAnalysisResult>
 {
     public async Task<ImpactAnalysisResult> Handle(AnalyzeSchemaImpactQuery request, CancellationToken cancellationToken)
     {
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
         var projectId = await module.GetProjectIdAsync(request.OrganizationId, request.ProjectPublicId, cancellationToken);
         var specId = await apiDesign.GetSpecIdInProjectAsync(request.SpecPublicId, projectId, cancellationToken)
             ?? throw new NotFoundException("Specification not found.", "SPEC_NOT_FOUND");

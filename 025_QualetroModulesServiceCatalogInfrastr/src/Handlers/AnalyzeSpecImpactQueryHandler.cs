@@ -1,4 +1,6 @@
 using Qualetro.Modules.ApiDesign.Contracts;
+using Qualetro.Modules.Billing.Contracts;
+using Qualetro.Modules.Billing.Domain.Constants;
 using Qualetro.Modules.ServiceCatalog.Application.Queries.AnalyzeSpecImpact;
 using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
 using Qualetro.Modules.ServiceCatalog.Infrastructure.Services;
@@ -8,11 +10,12 @@ using Qualetro.Shared.Exceptions;
 namespace Qualetro.Modules.ServiceCatalog.Infrastructure.Handlers;
 
 /// <summary>The impact of changes to several endpoints of one spec of the project.</summary>
-public class AnalyzeSpecImpactQueryHandler(ServiceCatalogModule module, IApiDesignModule apiDesign)
+public class AnalyzeSpecImpactQueryHandler(ServiceCatalogModule module, IApiDesignModule apiDesign, IBillingModule billing)
     : IQueryHandler<AnalyzeSpecImpactQuery, ImpactAnalysisResult>
 {
     public async Task<ImpactAnalysisResult> Handle(AnalyzeSpecImpactQuery request, CancellationToken cancellationToken)
     {
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
         var projectId = await module.GetProjectIdAsync(request.OrganizationId, request.ProjectPublicId, cancellationToken);
         var specId = await apiDesign.GetSpecIdInProjectAsync(request.SpecPublicId, projectId, cancellationToken)
             ?? throw new NotFoundException("Specification not found.", "SPEC_NOT_FOUND");

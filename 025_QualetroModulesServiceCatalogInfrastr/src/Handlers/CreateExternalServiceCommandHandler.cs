@@ -1,3 +1,5 @@
+using Qualetro.Modules.Billing.Contracts;
+using Qualetro.Modules.Billing.Domain.Constants;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.CreateExternalService;
 using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
 using Qualetro.Modules.ServiceCatalog.Infrastructure.Data;
@@ -12,11 +14,12 @@ namespace Qualetro.Modules.ServiceCatalog.Infrastructure.Handlers;
 /// Adds an external service to the organization's catalog; a key of the known catalog fills the
 /// fields left empty from its entry.
 /// </summary>
-public class CreateExternalServiceCommandHandler(ServiceCatalogDbContext dbContext)
+public class CreateExternalServiceCommandHandler(ServiceCatalogDbContext dbContext, IBillingModule billing)
     : ICommandHandler<CreateExternalServiceCommand, ExternalServiceDto>
 {
     public async Task<ExternalServiceDto> Handle(CreateExternalServiceCommand request, CancellationToken cancellationToken)
     {
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
         if (string.IsNullOrWhiteSpace(request.Name))
             throw ValidationException.ForProperty(nameof(request.Name), "Name is required.");
         if (string.IsNullOrWhiteSpace(request.CatalogKey))

@@ -1,4 +1,6 @@
 using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.Billing.Contracts;
+using Qualetro.Modules.Billing.Domain.Constants;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.CreateSpecDependency;
 using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
 using Qualetro.Modules.ServiceCatalog.Domain.Enums;
@@ -14,11 +16,12 @@ namespace Qualetro.Modules.ServiceCatalog.Infrastructure.Handlers;
 /// Declares a dependency of a spec on exactly one target, another spec of the organization or an
 /// external service of its catalog. A declared dependency is Active at once.
 /// </summary>
-public class CreateSpecDependencyCommandHandler(ServiceCatalogDbContext dbContext, ServiceCatalogModule module)
+public class CreateSpecDependencyCommandHandler(ServiceCatalogDbContext dbContext, ServiceCatalogModule module, IBillingModule billing)
     : ICommandHandler<CreateSpecDependencyCommand, SpecDependencyDto>
 {
     public async Task<SpecDependencyDto> Handle(CreateSpecDependencyCommand request, CancellationToken cancellationToken)
     {
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
         if (request.TargetSpecPublicId.HasValue == request.ExternalServicePublicId.HasValue)
             throw new ValidationException("Give either a target spec or an external service.", "INVALID_DEPENDENCY_TARGET");
         var source = await module.GetSpecAsync(request.OrganizationId, request.SpecPublicId, cancellationToken);

@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.Identity.Contracts;
+using Qualetro.Modules.Billing.Contracts;
+using Qualetro.Modules.Billing.Domain.Constants;
 using Qualetro.Modules.ServiceCatalog.Application.Queries.GetOrgDependencyGraph;
 using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
 using Qualetro.Modules.ServiceCatalog.Domain.Enums;
@@ -14,11 +16,12 @@ namespace Qualetro.Modules.ServiceCatalog.Infrastructure.Handlers;
 /// A team or a root (project or spec) focuses it on those specs, their edges and their neighbours;
 /// beyond the node limit it is cut and says so.
 /// </summary>
-public class GetOrgDependencyGraphQueryHandler(ServiceCatalogDbContext dbContext, IApiDesignModule apiDesign, IIdentityModule identity)
+public class GetOrgDependencyGraphQueryHandler(ServiceCatalogDbContext dbContext, IApiDesignModule apiDesign, IIdentityModule identity, IBillingModule billing)
     : IQueryHandler<GetOrgDependencyGraphQuery, DependencyGraphDto>
 {
     public async Task<DependencyGraphDto> Handle(GetOrgDependencyGraphQuery request, CancellationToken cancellationToken)
     {
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
         var org = request.OrganizationId;
         var specs = await apiDesign.GetSpecProjectMappingAsync(org, cancellationToken);
         var teams = await identity.GetTeamsForOrgAsync(org, cancellationToken);

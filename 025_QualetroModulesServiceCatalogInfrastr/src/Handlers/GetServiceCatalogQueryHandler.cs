@@ -1,6 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.Identity.Contracts;
+using Qualetro.Modules.Billing.Contracts;
+using Qualetro.Modules.Billing.Domain.Constants;
 using Qualetro.Modules.ServiceCatalog.Application.Queries.GetServiceCatalog;
 using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
 using Qualetro.Modules.ServiceCatalog.Domain.Enums;
@@ -14,11 +16,12 @@ namespace Qualetro.Modules.ServiceCatalog.Infrastructure.Handlers;
 /// scorecard, Active dependency counts and endpoint count; filtered, sorted (name, score,
 /// maturity, dependencies, endpoints, lastModified) and paged.
 /// </summary>
-public class GetServiceCatalogQueryHandler(ServiceCatalogDbContext dbContext, IApiDesignModule apiDesign, IIdentityModule identity)
+public class GetServiceCatalogQueryHandler(ServiceCatalogDbContext dbContext, IApiDesignModule apiDesign, IIdentityModule identity, IBillingModule billing)
     : IQueryHandler<GetServiceCatalogQuery, ServiceCatalogListResponse>
 {
     public async Task<ServiceCatalogListResponse> Handle(GetServiceCatalogQuery request, CancellationToken cancellationToken)
     {
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
         var org = request.OrganizationId;
         var specs = (await apiDesign.GetSpecProjectMappingAsync(org, cancellationToken)).Values.ToList();
         var teams = (await identity.GetTeamsForOrgAsync(org, cancellationToken)).ToDictionary(t => t.Id);

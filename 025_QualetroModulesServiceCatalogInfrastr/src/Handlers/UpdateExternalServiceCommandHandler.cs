@@ -1,4 +1,6 @@
 using Microsoft.EntityFrameworkCore;
+using Qualetro.Modules.Billing.Contracts;
+using Qualetro.Modules.Billing.Domain.Constants;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.UpdateExternalService;
 using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
 using Qualetro.Modules.ServiceCatalog.Infrastructure.Data;
@@ -8,11 +10,12 @@ using Qualetro.Shared.Exceptions;
 
 namespace Qualetro.Modules.ServiceCatalog.Infrastructure.Handlers;
 
-public class UpdateExternalServiceCommandHandler(ServiceCatalogDbContext dbContext)
+public class UpdateExternalServiceCommandHandler(ServiceCatalogDbContext dbContext, IBillingModule billing)
     : ICommandHandler<UpdateExternalServiceCommand, ExternalServiceDto>
 {
     public async Task<ExternalServiceDto> Handle(UpdateExternalServiceCommand request, CancellationToken cancellationToken)
     {
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
         if (string.IsNullOrWhiteSpace(request.Name))
             throw ValidationException.ForProperty(nameof(request.Name), "Name is required.");
         var service = await dbContext.ExternalServices
