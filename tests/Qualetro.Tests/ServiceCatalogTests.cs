@@ -1,14 +1,9 @@
 using System.Text.Json;
-using MediatR;
-using Microsoft.Extensions.DependencyInjection;
-using Qualetro.Mcp.Cli.Hosting;
 using Qualetro.Modules.Billing.Domain.Enums;
-using Qualetro.Modules.ServiceCatalog.Application.Commands.CreateSpecDependency;
-using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
-using Qualetro.Modules.ServiceCatalog.Domain.Enums;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.ArchiveSpecDependency;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.ConfirmSpecDependency;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.CreateExternalService;
+using Qualetro.Modules.ServiceCatalog.Application.Commands.CreateSpecDependency;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.DeleteExternalService;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.DeleteSpecDependency;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.RecalculateScorecard;
@@ -32,6 +27,8 @@ using Qualetro.Modules.ServiceCatalog.Application.Queries.GetServiceDetail;
 using Qualetro.Modules.ServiceCatalog.Application.Queries.GetSpecDependencies;
 using Qualetro.Modules.ServiceCatalog.Application.Queries.GetSpecDependents;
 using Qualetro.Modules.ServiceCatalog.Application.Queries.GetSpecServiceDetail;
+using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
+using Qualetro.Modules.ServiceCatalog.Domain.Enums;
 using Qualetro.Shared.Exceptions;
 using Xunit;
 
@@ -87,14 +84,6 @@ public class ServiceCatalogRequestTests(ProgramHost host)
         var (json, isError) = await host.Call(tool, args);
         Assert.False(isError, $"{tool}: {json}\n{host.Log}");
         return json;
-    }
-
-    /// <summary>A request with no result through the program's mediator, as <see cref="ProgramHost.Send{T}"/> sends the others.</summary>
-    private async Task Send(IRequest request)
-    {
-        DirectModeCaller.SignIn(host.Services, host.Principal);
-        using var scope = host.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
     }
 
     private record Specs(Guid A, Guid VersionA, Guid EndpointA, Guid B);
@@ -254,12 +243,12 @@ public class ServiceCatalogRequestTests(ProgramHost host)
         Assert.Contains(project.Findings, f => f.FindingType == "CircularDependency");
         Assert.True(project.ArchitectureHealthScore <= 80);
 
-        await Send(new RecalculateScorecardCommand(Org, Project));
+        await host.Send(new RecalculateScorecardCommand(Org, Project));
         var a = await host.Send(new GetSpecServiceDetailQuery(Org, s.A));
         Assert.Equal((MaturityLevel.Bronze, 1), (a.MaturityLevel!.Value, a.EndpointCount));
-        await Send(new RecalculateSpecScorecardCommand(Org, s.B));
+        await host.Send(new RecalculateSpecScorecardCommand(Org, s.B));
         var b = await host.Send(new GetSpecServiceDetailQuery(Org, s.B));
         Assert.Equal(175, a.DependencyHealth + b.DependencyHealth); // the cycle's one finding costs its spec 25
-        await Assert.ThrowsAsync<ForbiddenException>(() => Send(new RecalculateSpecScorecardCommand(Org, Guid.NewGuid())));
+        await Assert.ThrowsAsync<ForbiddenException>(() => host.Send(new RecalculateSpecScorecardCommand(Org, Guid.NewGuid())));
     });
 }
