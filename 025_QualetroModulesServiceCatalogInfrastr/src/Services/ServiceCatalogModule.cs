@@ -159,12 +159,13 @@ public class ServiceCatalogModule(
             .Concat(dependencies.Where(d => d.TargetSpecId.HasValue).Select(d => d.TargetSpecId!.Value))
             .Distinct().ToList();
         var specs = await apiDesign.GetSpecInfoByIdsAsync(specIds, cancellationToken);
-        return dependencies.Select(d =>
+        // A deleted spec depends on nothing any more: its dependencies are left out.
+        return dependencies.Where(d => specs.ContainsKey(d.SourceSpecId)).Select(d =>
         {
-            var source = specs.GetValueOrDefault(d.SourceSpecId);
+            var source = specs[d.SourceSpecId];
             var target = d.TargetSpecId is { } t ? specs.GetValueOrDefault(t) : null;
             return new SpecDependencyDto(
-                d.PublicId, source?.PublicId ?? Guid.Empty, source?.Name ?? string.Empty,
+                d.PublicId, source.PublicId, source.Name,
                 d.TargetType, target?.PublicId, target?.Name,
                 d.ExternalService?.PublicId, d.ExternalService?.Name,
                 d.Purpose, d.Criticality, d.DependencyType, d.Source, d.Status, d.DiscoveredFrom,
