@@ -17,7 +17,7 @@ internal static class TestingHostSteps
     {
         var (json, isError) = await host.Call(tool, args);
         Assert.True(isError, tool + ": " + json);
-        return json.ToString();
+        return json.TryGetProperty("error", out var error) ? error.ToString() : json.ToString();
     }
 
     public static string Id(this JsonElement json, string name = "id") => json.GetProperty(name).GetString()!;

@@ -269,14 +269,17 @@ public class ScriptExecutionService : IScriptExecutionService
         engine.SetValue("rb", utilities);
     }
 
+    /// <summary>console.* take any number of arguments, as in a browser.</summary>
+    private delegate void ConsoleWriter(params object?[] args);
+
     private void ExposeConsole(Jint.Engine engine, ScriptExecutionResult result)
     {
         engine.SetValue("console", new
         {
-            log = new Action<object?[]>((args) => AddConsoleOutput(result, "log", args)),
-            info = new Action<object?[]>((args) => AddConsoleOutput(result, "info", args)),
-            warn = new Action<object?[]>((args) => AddConsoleOutput(result, "warn", args)),
-            error = new Action<object?[]>((args) => AddConsoleOutput(result, "error", args))
+            log = new ConsoleWriter((params object?[] args) => AddConsoleOutput(result, "log", args)),
+            info = new ConsoleWriter((params object?[] args) => AddConsoleOutput(result, "info", args)),
+            warn = new ConsoleWriter((params object?[] args) => AddConsoleOutput(result, "warn", args)),
+            error = new ConsoleWriter((params object?[] args) => AddConsoleOutput(result, "error", args))
         });
     }
 
