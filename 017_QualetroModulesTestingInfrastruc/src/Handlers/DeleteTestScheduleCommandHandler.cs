@@ -43,9 +43,10 @@ public class DeleteTestScheduleCommandHandler : ICommandHandler<DeleteTestSchedu
             throw new NotFoundException("Project not found.", "PROJECT_NOT_FOUND");
         }
 
-        await _scheduledTestService.UnregisterScheduleAsync(schedule.Id, cancellationToken);
-
         schedule.Delete(request.DeleterUserId);
         await _dbContext.SaveChangesAsync(cancellationToken);
+
+        // After the save: the scheduler saves the row in its own scope, which changes its row version.
+        await _scheduledTestService.UnregisterScheduleAsync(schedule.Id, cancellationToken);
     }
 }

@@ -50,12 +50,14 @@ public class GetEnvironmentVerificationQueryHandler
         var environmentIds = environments.Select(e => e.Id).ToList();
 
         // Per env: latest test run that has completed.
-        var latestPerEnvironment = await _dbContext.TestRuns
+        // The runs are grouped in memory: picking the first of each group needs APPLY, which SQLite lacks.
+        var latestPerEnvironment = (await _dbContext.TestRuns
             .AsNoTracking()
             .Where(r => r.EnvironmentId != null
                         && environmentIds.Contains(r.EnvironmentId.Value)
                         && r.CompletedAt != null
                         && !r.IsDeleted)
+            .ToListAsync(cancellationToken))
             .GroupBy(r => r.EnvironmentId!.Value)
             .Select(g => g
                 .OrderByDescending(r => r.CompletedAt)
@@ -70,7 +72,7 @@ public class GetEnvironmentVerificationQueryHandler
                     r.PendingCases,
                 })
                 .First())
-            .ToListAsync(cancellationToken);
+            .ToList();
 
         // Each key occurs at most once because the query groups by environment, so ToDictionary
         // cannot throw on a duplicate key here.

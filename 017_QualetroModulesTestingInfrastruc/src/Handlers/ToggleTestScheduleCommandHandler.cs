@@ -45,20 +45,19 @@ public class ToggleTestScheduleCommandHandler(
         }
 
         if (request.IsEnabled)
-        {
             schedule.Enable();
-            // The scheduler is called before SaveChangesAsync, so if saving fails the job stays
-            // registered or removed while the stored flag is unchanged.
-            await scheduledTestService.RegisterScheduleAsync(schedule.Id, cancellationToken);
-        }
         else
-        {
             schedule.Disable();
-            await scheduledTestService.UnregisterScheduleAsync(schedule.Id, cancellationToken);
-        }
 
         schedule.SetModified(request.ModifierUserId);
         await dbContext.SaveChangesAsync(cancellationToken);
+
+        // The scheduler is called after SaveChangesAsync: it reads the stored flag and saves the
+        // row in its own scope.
+        if (request.IsEnabled)
+            await scheduledTestService.RegisterScheduleAsync(schedule.Id, cancellationToken);
+        else
+            await scheduledTestService.UnregisterScheduleAsync(schedule.Id, cancellationToken);
 
         // Reload after saving so the returned values, such as NextRunAt and ModifiedAt, match what
         // the database holds rather than only the in-memory changes.
