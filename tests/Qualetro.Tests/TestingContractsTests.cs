@@ -1,0 +1,117 @@
+using System.Text.Json;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Qualetro.Mcp.Cli.Hosting;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
+using Qualetro.Modules.ApiDesign.Infrastructure.Data;
+using Xunit;
+
+namespace Qualetro.Tests;
+
+/// <summary>
+/// Test cases linked to spec endpoints: the contract, sync from the spec, schema drift and the
+/// suite's contract summary, and a linked case run against the test's target.
+/// </summary>
+[Collection(ProgramHost.Collection)]
+public class TestingContractsTests(ProgramHost host)
+{
+    private const string Orders = """
+        openapi: 3.0.3
+        info: { title: Orders, version: 1.0.0 }
+        paths:
+          /orders:
+            post:
+              requestBody:
+                required: true
+                content: { application/json: { schema: { type: object, properties: { item: { type: string } } }, example: { item: pen } } }
+              responses:
+                '201':
+                  description: created
+                  content: { application/json: { schema: { type: object, required: [id], properties: { id: { type: integer } } } } }
+        """;
+
+    /// <summary>
+    /// The Orders spec imported into the host project, its first version marked published by the
+    /// domain's own method: publish_version needs the ServiceCatalog infrastructure, not in the
+    /// program yet.
+    /// </summary>
+    private async Task<string> PublishedSpec(string title)
+    {
+        var specId = (await host.Ok("import_spec", new() { ["content"] = Orders.Replace("Orders", title + " " + Guid.NewGuid().ToString("N")) })).Id("specificationId");
+        await Publish((await host.Ok("get_spec", new() { ["specId"] = specId })).GetProperty("versions")[0].Id());
+        return specId;
+    }
+
+    private async Task Publish(string versionId)
+    {
+        DirectModeCaller.SignIn(host.Services, host.Principal);
+        using var scope = host.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>();
+        (await db.SpecVersions.SingleAsync(v => v.PublicId == Guid.Parse(versionId))).Publish("{}", PublishTarget.Internal);
+        await db.SaveChangesAsync();
+    }
+
+    [Fact]
+    public async Task A_case_linked_to_an_endpoint_reads_its_contract_syncs_from_it_runs_against_it_and_is_unlinked()
+    {
+        var specId = await PublishedSpec("Orders");
+        var endpoint = Assert.Single((await host.Ok("list_linkable_endpoints", new() { ["specId"] = specId })).GetProperty("endpoints").EnumerateArray());
+        Assert.Equal("/orders", endpoint.GetProperty("path").GetString());
+        var suiteId = await host.NewSuite();
+        var caseId = await host.NewCase(suiteId, "get", "/placeholder");
+        await host.Ok("link_endpoint", new() { ["testCaseId"] = caseId, ["endpointId"] = endpoint.Id("endpointId") });
+
+        var contract = await host.Ok("get_linked_endpoint_contract", new() { ["testCaseId"] = caseId });
+        Assert.True(contract.GetProperty("hasRequestBody").GetBoolean());
+        Assert.Contains(contract.GetProperty("responseSchemas").EnumerateArray(), r => r.GetProperty("statusCode").ToString() == "201");
+
+        var preview = await host.Ok("sync_test_from_spec", new() { ["testCaseId"] = caseId, ["preview"] = true });
+        Assert.True(preview.GetProperty("hasChanges").GetBoolean(), preview.ToString());
+        await host.Ok("sync_test_from_spec", new() { ["testCaseId"] = caseId });
+        var config = await host.Ok("get_request_config", new() { ["testCaseId"] = caseId });
+        Assert.Equal("POST", config.GetProperty("method").GetString(), ignoreCase: true);
+        Assert.EndsWith("/orders", config.GetProperty("url").GetString());
+
+        host.Target.Handle = context => { context.Response.StatusCode = 201; return context.Response.WriteAsJsonAsync(new { id = 9 }); };
+        var run = await host.Ok("run_test_case", new() { ["testCaseId"] = caseId, ["environmentId"] = await host.TargetEnvironment() });
+        Assert.Equal(201, run.GetProperty("statusCode").GetInt32());
+        Assert.True(run.GetProperty("passed").GetBoolean(), run.ToString());
+        Assert.Contains(host.Received("/orders"), r => r.Method == "POST");
+
+        var summary = await host.Ok("get_contract_summary", new() { ["testSuiteId"] = suiteId });
+        Assert.Equal(1, summary.GetProperty("totalLinked").GetInt32());
+        var drift = await host.Ok("check_schema_drift", new() { ["testCaseId"] = caseId });
+        Assert.False(drift.GetProperty("hasDrift").GetBoolean(), drift.ToString());
+        var batch = await host.Ok("check_schema_drift", new() { ["specId"] = specId });
+        Assert.Equal(1, batch.GetProperty("totalChecked").GetInt32());
+
+        await host.Ok("unlink_endpoint", new() { ["testCaseId"] = caseId });
+        Assert.Equal("not_linked", (await host.Ok("get_linked_endpoint_contract", new() { ["testCaseId"] = caseId })).GetProperty("status").GetString());
+        await host.Ok("delete_spec", new() { ["specId"] = specId });
+    }
+
+    [Fact]
+    public async Task Drift_is_reported_when_the_endpoint_changed_after_linking()
+    {
+        var specId = (await host.Ok("import_spec", new() { ["content"] = Orders.Replace("Orders", "Drift " + Guid.NewGuid().ToString("N")) })).Id("specificationId");
+        var endpointId = (await host.Ok("list_linkable_endpoints", new() { ["specId"] = specId })).GetProperty("endpoints")[0].Id("endpointId");
+        var caseId = await host.NewCase(await host.NewSuite(), "post", "/orders");
+        await host.Ok("link_endpoint", new() { ["testCaseId"] = caseId, ["endpointId"] = endpointId });
+        await host.Ok("add_response", new() { ["specId"] = specId, ["endpointId"] = endpointId, ["statusCode"] = 422, ["schemaJson"] = """{"type":"object","properties":{"error":{"type":"string"}}}""" });
+        await Publish((await host.Ok("get_spec", new() { ["specId"] = specId })).GetProperty("versions")[0].Id());
+
+        var drift = await host.Ok("check_schema_drift", new() { ["testCaseId"] = caseId });
+        Assert.True(drift.GetProperty("hasDrift").GetBoolean(), drift.ToString());
+        Assert.NotEmpty(drift.GetProperty("changes").EnumerateArray());
+        await host.Ok("delete_spec", new() { ["specId"] = specId });
+    }
+
+    [Fact]
+    public async Task Mistakes_in_contract_arguments_are_refused()
+    {
+        var caseId = await host.NewCase(await host.NewSuite(), "get", "/x");
+        Assert.Contains("not both", await host.Error("check_schema_drift", new() { ["testCaseId"] = caseId, ["specId"] = Guid.NewGuid().ToString() }));
+        await host.Error("sync_test_from_spec", new() { ["testCaseId"] = caseId });
+    }
+}
