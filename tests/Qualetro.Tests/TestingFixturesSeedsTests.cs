@@ -93,8 +93,13 @@ public class TestingFixturesSeedsTests(ProgramHost host)
         Assert.Single(host.Received("/people/bob"));
         Assert.Single(host.Received("/groups/u-7"));
 
-        var usage = await host.Ok("get_fixture_usage", new() { ["fixtureId"] = fixture.Id("fixtureId") });
-        Assert.Contains(usage.GetProperty("usedBy").EnumerateArray(), u => u.GetProperty("consumerId").GetString() == seed.Id());
+        var suiteId = await host.NewSuite();
+        var user = await host.NewCase(suiteId, "post", "/people", body: "{\"name\":\"{{fixture." + name + "[0].name}}\"}");
+        var other = await host.NewCase(suiteId, "get", "/other");
+        var usedBy = (await host.Ok("get_fixture_usage", new() { ["fixtureId"] = fixture.Id("fixtureId") })).GetProperty("usedBy").EnumerateArray().Select(u => u.GetProperty("consumerId").GetString()).ToArray();
+        Assert.Contains(seed.Id(), usedBy);
+        Assert.Contains(user, usedBy);
+        Assert.DoesNotContain(other, usedBy);
     }
 
     [Fact]

@@ -456,6 +456,7 @@ public sealed partial class TestingModule : ITestingModule
         string fixtureName,
         CancellationToken ct)
     {
+        var needle = "{{fixture." + fixtureName;
         var cases = await _dbContext.TestCases
             .AsNoTracking()
             .Where(tc => !tc.IsDeleted
@@ -463,7 +464,9 @@ public sealed partial class TestingModule : ITestingModule
                 && !tc.TestSuite.IsDeleted
                 && tc.RequestConfig != null
                 && !tc.RequestConfig.IsDeleted
-                && tc.LinkedEndpointId == null)
+                && tc.LinkedEndpointId == null
+                && (EF.Functions.Like(tc.RequestConfig.Url, "%" + needle + "%")
+                    || EF.Functions.Like(tc.RequestConfig.Body!, "%" + needle + "%")))
             .Select(tc => new
             {
                 tc.PublicId,
