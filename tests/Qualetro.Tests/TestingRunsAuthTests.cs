@@ -88,6 +88,10 @@ public class TestingRunsAuthTests(ProgramHost host)
         }
         Assert.Single(host.Received(path));
         Assert.Equal(1, (await host.Ok("get_test_results", new() { ["testSuiteId"] = suiteId })).GetProperty("totalCount").GetInt32());
+        var triggered = await host.Ok("manage_test_schedule", new() { ["action"] = "trigger", ["scheduleId"] = scheduleId });
+        var history = await host.Ok("get_test_results", new() { ["testSuiteId"] = suiteId });
+        Assert.Equal(2, history.GetProperty("totalCount").GetInt32());
+        Assert.Contains(history.GetProperty("items").EnumerateArray(), r => r.Id() == triggered.Id("runId"));
         Assert.DoesNotContain("\"lastRunAt\":null", (await host.Ok("list_test_schedules", new() { ["testSuiteId"] = suiteId })).ToString());
 
         await host.Ok("manage_test_schedule", new() { ["action"] = "toggle", ["scheduleId"] = scheduleId, ["isEnabled"] = false });

@@ -57,7 +57,8 @@ public class TriggerTestScheduleCommandHandler
             organization.PublicId,
             schedule.TestSuite.PublicId,
             environmentPublicId,
-            request.TriggerUserId);
+            request.TriggerUserId,
+            PersistResults: true);
 
         await _mediator.Send(runCommand, cancellationToken);
 
