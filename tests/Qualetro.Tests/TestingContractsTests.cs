@@ -1,10 +1,5 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using Qualetro.Mcp.Cli.Hosting;
-using Qualetro.Modules.ApiDesign.Domain.Enums;
-using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Xunit;
 
 namespace Qualetro.Tests;
@@ -31,26 +26,18 @@ public class TestingContractsTests(ProgramHost host)
                   content: { application/json: { schema: { type: object, required: [id], properties: { id: { type: integer } } } } }
         """;
 
-    /// <summary>
-    /// The Orders spec imported into the host project, its first version marked published by the
-    /// domain's own method: publish_version needs the ServiceCatalog infrastructure, not in the
-    /// program yet.
-    /// </summary>
+    /// <summary>The Orders spec imported into the host project, its first version published.</summary>
     private async Task<string> PublishedSpec(string title)
     {
         var specId = (await host.Ok("import_spec", new() { ["content"] = Orders.Replace("Orders", title + " " + Guid.NewGuid().ToString("N")) })).Id("specificationId");
-        await Publish((await host.Ok("get_spec", new() { ["specId"] = specId })).GetProperty("versions")[0].Id());
+        await Publish(specId);
         return specId;
     }
 
-    private async Task Publish(string versionId)
+    private async Task Publish(string specId) => await host.Ok("publish_version", new()
     {
-        DirectModeCaller.SignIn(host.Services, host.Principal);
-        using var scope = host.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>();
-        (await db.SpecVersions.SingleAsync(v => v.PublicId == Guid.Parse(versionId))).Publish("{}", PublishTarget.Internal);
-        await db.SaveChangesAsync();
-    }
+        ["specId"] = specId, ["versionId"] = (await host.Ok("get_spec", new() { ["specId"] = specId })).GetProperty("versions")[0].Id(),
+    });
 
     [Fact]
     public async Task A_case_linked_to_an_endpoint_reads_its_contract_syncs_from_it_runs_against_it_and_is_unlinked()
@@ -99,7 +86,7 @@ public class TestingContractsTests(ProgramHost host)
         var caseId = await host.NewCase(await host.NewSuite(), "post", "/orders");
         await host.Ok("link_endpoint", new() { ["testCaseId"] = caseId, ["endpointId"] = endpointId });
         await host.Ok("add_response", new() { ["specId"] = specId, ["endpointId"] = endpointId, ["statusCode"] = 422, ["schemaJson"] = """{"type":"object","properties":{"error":{"type":"string"}}}""" });
-        await Publish((await host.Ok("get_spec", new() { ["specId"] = specId })).GetProperty("versions")[0].Id());
+        await Publish(specId);
 
         var drift = await host.Ok("check_schema_drift", new() { ["testCaseId"] = caseId });
         Assert.True(drift.GetProperty("hasDrift").GetBoolean(), drift.ToString());
