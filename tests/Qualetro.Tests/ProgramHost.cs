@@ -23,6 +23,7 @@ using Qualetro.Modules.Identity.Application.Commands.CompleteSignup;
 using Qualetro.Modules.Identity.Application.Commands.CreateApiKey;
 using Qualetro.Shared.Text;
 using Qualetro.Stubs.Billing;
+using Qualetro.Stubs.Dns;
 using Xunit;
 
 namespace Qualetro.Tests;
@@ -48,6 +49,8 @@ public sealed class ProgramHost : IAsyncLifetime, IAsyncDisposable
     public IServiceProvider Services => _host.Services;
     public McpClient Client { get; private set; } = null!;
     public TargetApi Target { get; } = new();
+    /// <summary>The DNS stand-in the program's lookups go to (Dns:NameServer): a test sets the records a user would publish.</summary>
+    public LocalDnsServer DnsServer { get; } = new();
     public string ConnectionString { get; private set; } = McpServerFixture.NewDatabase();
     public long OrganizationId { get; private set; }
     public string OrganizationPublicId { get; private set; } = "";
@@ -84,6 +87,8 @@ public sealed class ProgramHost : IAsyncLifetime, IAsyncDisposable
         builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["ConnectionStrings:DefaultConnection"] = ConnectionString,
+            ["Dns:NameServer"] = DnsServer.EndPoint.ToString(),
+            ["Documentation:AstroRenderer:AppPath"] = Path.Combine(AppContext.BaseDirectory, "AstroRenderer"),
         });
         if (settings is not null) builder.Configuration.AddInMemoryCollection(settings);
         builder.Logging.ClearProviders();
@@ -222,6 +227,7 @@ public sealed class ProgramHost : IAsyncLifetime, IAsyncDisposable
                 .UseLogProvider(new Hangfire.AspNetCore.AspNetCoreLogProvider(shared.Services.GetRequiredService<ILoggerFactory>()));
         }
         await Target.DisposeAsync();
+        DnsServer.Dispose();
     }
 
     async ValueTask IAsyncDisposable.DisposeAsync() => await DisposeAsync();

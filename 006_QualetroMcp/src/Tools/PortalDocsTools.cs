@@ -114,9 +114,19 @@ public class PortalDocsTools
         // A missing, blank, malformed or literal "null" index yields an empty list. The search
         // then reports count 0 instead of failing.
         if (string.IsNullOrWhiteSpace(indexJson)) return new();
-        try { return JsonSerializer.Deserialize<List<PortalSearchEntry>>(indexJson, McpToolHelper.JsonOptions) ?? new(); }
+        // The version's index is the document that SearchIndexBuilder stores at publish: { items: [...] }.
+        try
+        {
+            return JsonSerializer.Deserialize<StoredIndex>(indexJson, McpToolHelper.JsonOptions)?.Items
+                .Select(i => new PortalSearchEntry { Slug = i.Slug ?? "", Title = i.Title ?? "", PageType = i.Type ?? "custom", SectionTitle = i.FolderPath, ContentChunks = [i.Content ?? i.Description ?? ""] })
+                .ToList() ?? new();
+        }
         catch (JsonException) { return new(); }
     }
+
+    private sealed record StoredIndex(List<StoredIndexItem> Items);
+
+    private sealed record StoredIndexItem(string? Type, string? Title, string? Slug, string? Content, string? Description, string? FolderPath);
 
     // Lightweight deserialization DTO for a search-index entry.
     private sealed class PortalSearchEntry

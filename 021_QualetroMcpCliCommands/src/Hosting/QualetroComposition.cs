@@ -1,4 +1,6 @@
+using System.Net;
 using System.Reflection;
+using DnsClient;
 using FluentValidation;
 using Hangfire;
 using Hangfire.InMemory;
@@ -153,6 +155,11 @@ public static class QualetroComposition
             configuration["SlackOAuth:ClientId"] ?? "", configuration["SlackOAuth:ClientSecret"] ?? ""));
         services.AddHttpClient("SlackOAuth")
             .ConfigurePrimaryHttpMessageHandler(sp => sp.GetRequiredService<Qualetro.Stubs.Slack.LocalSlackOAuthHandler>());
+
+        // DNS lookups (custom domains) go to Dns:NameServer (address:port) when it is set, such as
+        // the DNS stand-in (stubs/), else to the system's name servers.
+        if (IPEndPoint.TryParse(configuration["Dns:NameServer"] ?? "", out var nameServer))
+            services.AddSingleton<ILookupClient>(new LookupClient(new LookupClientOptions(nameServer) { UseCache = false }));
 
         // Modules, each through its own extension.
         services.AddProjectsInfrastructure(configuration);
