@@ -73,6 +73,7 @@ public class PortalTests(ProgramHost host)
     {
         var (docId, _) = await EnabledPortal();
         await _docs.Ok("manage_portal", new() { ["documentationId"] = docId, ["action"] = "update_settings", ["values"] = """{"hideQualetroBranding":true}""" });
+        Assert.True((await _docs.Ok("get_portal_settings", new() { ["documentationId"] = docId })).GetProperty("settings").GetProperty("hideQualetroBranding").GetBoolean());
         await host.Publish(new SubscriptionChangedEvent { OrganizationId = host.OrganizationId, NewPlanTier = "Free", OldPlanTier = "Pro", Status = "active" });
         var settings = (await _docs.Ok("get_portal_settings", new() { ["documentationId"] = docId })).GetProperty("settings");
         Assert.False(settings.GetProperty("hideQualetroBranding").GetBoolean());
