@@ -88,14 +88,9 @@ public class PortalTests(ProgramHost host)
         try
         {
             Assert.Contains("published", await _docs.Error("trigger_portal_build", new(portal) { ["versionId"] = draftId }));
-            // A build that another test's plan change started ends first.
-            foreach (var running in (await _docs.Ok("list_portal_builds", portal)).GetProperty("items").EnumerateArray())
-                await Until("get_portal_build", new(portal) { ["buildId"] = running.GetProperty("id").ToString() }, "success", "failed");
-            var queued = await _docs.Ok("trigger_portal_build", new(portal) { ["versionId"] = versionId });
-            var build = await Until("get_portal_build", new(portal) { ["buildId"] = queued.GetProperty("buildId").ToString() }, "success", "failed");
-            Assert.True(build.GetProperty("status").ToString() == "success", build + host.Log);
+            var build = await Build(portal, versionId);
             Assert.True(build.GetProperty("pageCount").GetInt32() >= 1, build.ToString());
-            Assert.Contains((await _docs.Ok("list_portal_builds", portal)).GetProperty("items").EnumerateArray(), b => b.GetProperty("id").ToString() == queued.GetProperty("buildId").ToString());
+            Assert.Contains((await _docs.Ok("list_portal_builds", portal)).GetProperty("items").EnumerateArray(), b => b.GetProperty("id").ToString() == build.GetProperty("id").ToString());
             var deployment = (await _docs.Ok("get_portal_deployments", portal)).GetProperty("items").EnumerateArray()
                 .Single(d => d.GetProperty("versionPublicId").GetString() == versionId);
             Assert.True(deployment.GetProperty("isDefault").GetBoolean(), deployment.ToString());
@@ -106,6 +101,41 @@ public class PortalTests(ProgramHost host)
             Assert.True(ready.GetProperty("previewUrl").GetString() is { Length: > 0 }, ready + host.Log);
         }
         finally { await host.Call("manage_doc_version", new(portal) { ["action"] = "delete", ["versionId"] = draftId }); }
+    }
+
+    /// <summary>A build of the version, after any build still running (another test's plan change may start one), run to its end.</summary>
+    private async Task<JsonElement> Build(Dictionary<string, object?> portal, string versionId)
+    {
+        foreach (var running in (await _docs.Ok("list_portal_builds", portal)).GetProperty("items").EnumerateArray())
+            await Until("get_portal_build", new(portal) { ["buildId"] = running.GetProperty("id").ToString() }, "success", "failed");
+        var queued = await _docs.Ok("trigger_portal_build", new(portal) { ["versionId"] = versionId });
+        var build = await Until("get_portal_build", new(portal) { ["buildId"] = queued.GetProperty("buildId").ToString() }, "success", "failed");
+        Assert.True(build.GetProperty("status").ToString() == "success", build + host.Log);
+        return build;
+    }
+
+    private async Task<IEnumerable<string?>> Deployed(Dictionary<string, object?> portal) =>
+        (await _docs.Ok("get_portal_deployments", portal)).GetProperty("items").EnumerateArray().Select(d => d.GetProperty("versionPublicId").GetString());
+
+    [Fact]
+    public async Task A_deployed_version_is_made_default_hidden_undeployed_and_the_portal_unpublished()
+    {
+        var (docId, versionId) = await EnabledPortal();
+        var portal = new Dictionary<string, object?> { ["documentationId"] = docId };
+        var version = new Dictionary<string, object?>(portal) { ["versionId"] = versionId };
+        await Build(portal, versionId);
+        await _docs.Ok("manage_portal", new(version) { ["action"] = "set_default_version" });
+        await _docs.Ok("manage_portal", new(version) { ["action"] = "set_version_visibility", ["visibility"] = "internal" });
+        Assert.DoesNotContain(versionId, await Deployed(portal));
+        Assert.Contains("not deployed", await _docs.Error("manage_portal", new(version) { ["action"] = "undeploy_version" }));
+        await _docs.Ok("manage_portal", new(version) { ["action"] = "set_version_visibility", ["visibility"] = "public" });
+
+        await Build(portal, versionId);
+        await _docs.Ok("manage_portal", new(version) { ["action"] = "undeploy_version" });
+        Assert.DoesNotContain(versionId, await Deployed(portal));
+        await _docs.Ok("manage_portal", new(portal) { ["action"] = "unpublish" });
+        Assert.False((await _docs.Ok("get_portal_settings", portal)).GetProperty("settings").GetProperty("portalEnabled").GetBoolean());
+        Assert.Contains("already disabled", await _docs.Error("manage_portal", new(portal) { ["action"] = "unpublish" }));
     }
 
     [Fact]
