@@ -42,6 +42,42 @@ public class DocumentationPublishTests(ProgramHost host)
         var resource = await host.Client.ReadResourceAsync($"qualetro://docs/{docId}/pages");
         Assert.Contains("Requests are limited to 100 per minute.", ((TextResourceContents)resource.Contents[0]).Text);
     }
+
+    [Fact]
+    public async Task A_published_spec_is_snapshotted_into_a_draft_arranged_refreshed_and_removed()
+    {
+        var docs = new HostDocs(host);
+        var specId = (await docs.Ok("create_spec", new() { ["name"] = "Snap " + Guid.NewGuid().ToString("N")[..8], ["version"] = "1.0.0" })).GetProperty("specId").GetString()!;
+        var version = new Dictionary<string, object?> { ["documentationId"] = await docs.DocumentationId() };
+        version["versionId"] = (await docs.Ok("manage_doc_version", new(version) { ["action"] = "create" })).GetProperty("id").GetString();
+        try
+        {
+            var specVersionId = (await docs.Ok("get_spec", new() { ["specId"] = specId })).GetProperty("versions")[0].GetProperty("id").GetString();
+            await docs.Ok("create_endpoint", new() { ["specId"] = specId, ["versionId"] = specVersionId, ["path"] = "/users", ["method"] = "get" });
+            await docs.Ok("publish_version", new() { ["specId"] = specId, ["versionId"] = specVersionId });
+
+            var snapshotId = (await docs.Ok("manage_spec_snapshot", new(version) { ["action"] = "add", ["specId"] = specId, ["playgroundEnabled"] = true })).GetProperty("id").GetString();
+            async Task<JsonElement> Snapshot() => (await docs.Ok("get_doc_tree", version)).GetProperty("items").EnumerateArray()
+                .Single(n => n.TryGetProperty("specSnapshot", out _)).GetProperty("specSnapshot");
+            var node = await Snapshot();
+            Assert.Equal((snapshotId, 1, true), (node.GetProperty("id").GetString(), node.GetProperty("endpointCount").GetInt32(), node.GetProperty("playgroundEnabled").GetBoolean()));
+            Assert.True((await docs.Ok("get_spec_usage_in_docs", new() { ["specId"] = specId })).GetProperty("isUsedInDocs").GetBoolean());
+
+            var snapshot = new Dictionary<string, object?>(version) { ["snapshotId"] = snapshotId };
+            await docs.Ok("manage_snapshot_content", new(snapshot) { ["action"] = "set_folder_description", ["folderPath"] = "Users", ["content"] = "Who signs in." });
+            await docs.Ok("manage_spec_snapshot", new(snapshot) { ["action"] = "update", ["playgroundEnabled"] = false, ["refresh"] = true });
+            await docs.Ok("manage_spec_snapshot", new(snapshot) { ["action"] = "set_auto_sync", ["autoSyncEnabled"] = true });
+            Assert.False((await Snapshot()).GetProperty("playgroundEnabled").GetBoolean());
+            Assert.Contains("autoSyncEnabled", await docs.Error("manage_spec_snapshot", new(snapshot) { ["action"] = "set_auto_sync" }));
+            await docs.Ok("manage_spec_snapshot", new(snapshot) { ["action"] = "remove" });
+            Assert.Equal(0, (await docs.Ok("get_doc_tree", version)).GetProperty("items").GetArrayLength());
+        }
+        finally
+        {
+            await host.Call("manage_doc_version", new(version) { ["action"] = "delete" });
+            await host.Call("delete_spec", new() { ["specId"] = specId });
+        }
+    }
 }
 
 /// <summary>
