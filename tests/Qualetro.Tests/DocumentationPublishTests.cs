@@ -68,6 +68,13 @@ public class DocumentationPublishTests(ProgramHost host)
             await docs.Ok("manage_spec_snapshot", new(snapshot) { ["action"] = "update", ["playgroundEnabled"] = false, ["refresh"] = true });
             await docs.Ok("manage_spec_snapshot", new(snapshot) { ["action"] = "set_auto_sync", ["autoSyncEnabled"] = true });
             Assert.False((await Snapshot()).GetProperty("playgroundEnabled").GetBoolean());
+
+            // The next spec version's publish syncs the snapshot on its own.
+            var nextId = (await docs.Ok("create_version", new() { ["specId"] = specId, ["versionNumber"] = "1.1.0" })).GetProperty("id").GetString();
+            await docs.Ok("create_endpoint", new() { ["specId"] = specId, ["versionId"] = nextId, ["path"] = "/orders", ["method"] = "post" });
+            await docs.Ok("publish_version", new() { ["specId"] = specId, ["versionId"] = nextId });
+            for (var i = 0; i < 100 && (await Snapshot()).GetProperty("endpointCount").GetInt32() < 2; i++) await Task.Delay(200);
+            Assert.Equal(2, (await Snapshot()).GetProperty("endpointCount").GetInt32());
             Assert.Contains("autoSyncEnabled", await docs.Error("manage_spec_snapshot", new(snapshot) { ["action"] = "set_auto_sync" }));
             await docs.Ok("manage_spec_snapshot", new(snapshot) { ["action"] = "remove" });
             Assert.Equal(0, (await docs.Ok("get_doc_tree", version)).GetProperty("items").GetArrayLength());
