@@ -3,8 +3,10 @@
 // a local installation: client-credentials tokens (POST /oauth/token, checked against the
 // configured client id and secret), user app_metadata updates (PATCH /api/v2/users/{id}, merged
 // into an in-memory user record that is returned) and session revocation
-// (DELETE /api/v2/users/{id}/sessions). API calls without an issued bearer token get 401. Enterprise
-// connections (SAML/OIDC) and password-change mails have no local counterpart: 501.
+// (DELETE /api/v2/users/{id}/sessions) and enterprise connections (POST /api/v2/connections, PATCH
+// /api/v2/connections/{id} and its /clients, DELETE /api/v2/connections/{id}), kept in memory; no
+// one signs in through them here. API calls without an issued bearer token get 401. Password-change
+// mails have no local counterpart: 501.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
@@ -21,6 +23,7 @@ public class LocalAuth0ManagementHandler : HttpMessageHandler
     private readonly string _clientSecret;
     private readonly ConcurrentDictionary<string, byte> _tokens = new();
     private readonly ConcurrentDictionary<string, JsonObject> _users = new();
+    private readonly ConcurrentDictionary<string, JsonObject> _connections = new();
 
     public LocalAuth0ManagementHandler(string clientId, string clientSecret)
     {
@@ -48,6 +51,40 @@ public class LocalAuth0ManagementHandler : HttpMessageHandler
             return Json(HttpStatusCode.Unauthorized, new JsonObject { ["error"] = "invalid_token" });
 
         var segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        if (segments is ["api", "v2", "connections", ..])
+        {
+            if (segments.Length == 3 && request.Method == HttpMethod.Post)
+            {
+                var connection = (await ReadJsonAsync(request, cancellationToken)) as JsonObject ?? new JsonObject();
+                if (string.IsNullOrWhiteSpace((string?)connection["name"]) || _connections.Values.Any(c => (string?)c["name"] == (string?)connection["name"]))
+                    return Json(HttpStatusCode.Conflict, new JsonObject { ["error"] = "connection_exists" });
+                connection["id"] = "con_" + Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
+                _connections[(string)connection["id"]!] = connection;
+                return Json(HttpStatusCode.Created, connection.DeepClone());
+            }
+            var id = segments.Length > 3 ? Uri.UnescapeDataString(segments[3]) : "";
+            if (!_connections.TryGetValue(id, out var existing))
+                return Json(HttpStatusCode.NotFound, new JsonObject { ["error"] = "inexistent_connection" });
+            if (request.Method == HttpMethod.Delete && segments.Length == 4)
+                return _connections.TryRemove(id, out _) ? new HttpResponseMessage(HttpStatusCode.Accepted) : new HttpResponseMessage(HttpStatusCode.NotFound);
+            if (request.Method == HttpMethod.Patch)
+            {
+                var patch = await ReadJsonAsync(request, cancellationToken);
+                lock (existing)
+                {
+                    if (segments.Length == 5 && segments[4] == "clients")
+                    {
+                        var clients = ((existing["enabled_clients"] as JsonArray) ?? []).Select(c => (string?)c).ToHashSet();
+                        foreach (var change in (patch as JsonArray) ?? [])
+                            if ((bool?)change?["status"] == true) clients.Add((string?)change["client_id"]); else clients.Remove((string?)change?["client_id"]);
+                        existing["enabled_clients"] = new JsonArray(clients.Select(c => (JsonNode?)c).ToArray());
+                    }
+                    else if (segments.Length == 4 && patch is JsonObject changes)
+                        foreach (var (key, value) in changes) existing[key] = value?.DeepClone();
+                    return Json(HttpStatusCode.OK, existing.DeepClone());
+                }
+            }
+        }
         if (segments is ["api", "v2", "users", var escapedId, ..])
         {
             var userId = Uri.UnescapeDataString(escapedId);

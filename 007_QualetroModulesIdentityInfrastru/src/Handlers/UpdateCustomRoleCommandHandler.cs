@@ -22,14 +22,14 @@ public class UpdateCustomRoleCommandHandler : ICommandHandler<UpdateCustomRoleCo
     {
         // Every permission must appear in Permissions.All; all unknown ones are reported in one
         // message.
-        var invalidPermissions = request.PermissionList
+        var invalidPermissions = (request.PermissionList ?? [])
             .Where(p => !Permissions.All.Contains(p))
             .ToList();
         if (invalidPermissions.Count > 0)
             throw new ValidationException($"Invalid permissions: {string.Join(", ", invalidPermissions)}", "INVALID_PERMISSIONS");
         // Runs after the unknown-permission check, so a list with unknown entries reports those
         // instead.
-        if (request.PermissionList.Count == 0)
+        if (request.PermissionList is { Count: 0 })
             throw new ValidationException("At least one permission must be specified.", "EMPTY_PERMISSIONS");
 
         var customRole = await _dbContext.CustomRoles
@@ -40,9 +40,9 @@ public class UpdateCustomRoleCommandHandler : ICommandHandler<UpdateCustomRoleCo
         if (customRole is null)
             throw new NotFoundException("Custom role not found.", "CUSTOM_ROLE_NOT_FOUND");
 
-        // The duplicate check runs only when the trimmed name differs ignoring case, so changing
-        // just the letter case never conflicts with the role itself.
-        if (!customRole.Name.Equals(request.Name.Trim(), StringComparison.OrdinalIgnoreCase))
+        // The duplicate check runs only when a name is given and its trimmed form differs ignoring
+        // case, so changing just the letter case never conflicts with the role itself.
+        if (request.Name is not null && !customRole.Name.Equals(request.Name.Trim(), StringComparison.OrdinalIgnoreCase))
         {
             // This comparison uses the database's collation, which may differ from the ordinal
             // ignore-case check above.
