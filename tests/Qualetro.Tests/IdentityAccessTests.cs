@@ -1,5 +1,4 @@
 using System.Security.Claims;
-using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Mcp.Cli.Hosting;
@@ -184,14 +183,6 @@ public class IdentityAccessTests(ProgramHost host)
 /// <summary>Steps of Identity's flows that several tests take.</summary>
 internal static class Identity
 {
-    /// <summary>A request with no result (ICommand), through the program's mediator as <see cref="ProgramHost.Send{T}"/>.</summary>
-    public static async Task Send(this ProgramHost host, IRequest request)
-    {
-        DirectModeCaller.SignIn(host.Services, host.Principal);
-        using var scope = host.Services.CreateScope();
-        await scope.ServiceProvider.GetRequiredService<IMediator>().Send(request);
-    }
-
     public static async Task Refused(string code, Func<Task> send) =>
         Assert.Equal(code, (await Assert.ThrowsAnyAsync<QualetroException>(send)).Code);
 

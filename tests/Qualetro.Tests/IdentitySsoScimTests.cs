@@ -11,6 +11,7 @@ using Qualetro.Modules.Identity.Application.Commands.DeleteDomain;
 using Qualetro.Modules.Identity.Application.Commands.DeleteGroupRoleMapping;
 using Qualetro.Modules.Identity.Application.Commands.DeleteSsoConnection;
 using Qualetro.Modules.Identity.Application.Commands.DeleteTeam;
+using Qualetro.Modules.Identity.Application.Commands.RemoveMember;
 using Qualetro.Modules.Identity.Application.Commands.RevokeScimBearerToken;
 using Qualetro.Modules.Identity.Application.Commands.RotateScimBearerToken;
 using Qualetro.Modules.Identity.Application.Commands.Scim.CreateScimGroup;
@@ -163,5 +164,6 @@ public class IdentitySsoScimTests(ProgramHost host)
         Assert.False(inactive.Resource.Active);
         await host.Send(new ScimDeleteUserCommand(slug, memberId));
         Assert.False((await host.Send(new GetScimUserQuery(slug, memberId))).Active);
+        await host.Send(new RemoveMemberCommand(Org, memberId, host.UserId));
     }
 }
