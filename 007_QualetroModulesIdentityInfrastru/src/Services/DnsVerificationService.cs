@@ -22,12 +22,13 @@ public class DnsVerificationService : IDnsVerificationService
     private readonly ILookupClient _lookupClient;
     private readonly ILogger<DnsVerificationService> _logger;
 
-    public DnsVerificationService(ILogger<DnsVerificationService> logger)
+    public DnsVerificationService(ILogger<DnsVerificationService> logger, ILookupClient? lookupClient = null)
     {
         _logger = logger;
-        // Caching is turned off so that each check sees newly published records. ThrowDnsErrors =
+        // The program's lookup client (a configured name server) when it registers one. Caching is
+        // turned off so that each check sees newly published records. ThrowDnsErrors =
         // false makes resolver errors show up as HasError instead of exceptions.
-        _lookupClient = new LookupClient(new LookupClientOptions
+        _lookupClient = lookupClient ?? new LookupClient(new LookupClientOptions
         {
             Timeout = LookupTimeout,
             Retries = MaxRetries,
