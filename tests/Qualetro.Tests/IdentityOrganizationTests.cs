@@ -71,7 +71,7 @@ public class IdentityOrganizationTests(ProgramHost host)
         await host.Send(new CompleteOnboardingCommand(host.UserId));
         var me = await host.Send(new GetCurrentUserQuery(host.UserId));
         Assert.Equal(("owner@example.com", "Owner Renamed", true), (me.Email, me.Name, me.HasCompletedOnboarding));
-        await host.Send(new UpdateUserProfileCommand(host.UserId, "Owner", null, null));
+        Assert.Null((await host.Send(new UpdateUserProfileCommand(host.UserId, "Owner", null, ""))).PreferredTimeZone);
 
         var subject = "local|" + Guid.NewGuid().ToString("N");
         var email = $"unverified-{subject[6..18]}@example.com";
