@@ -30,6 +30,7 @@ using Qualetro.Modules.Identity.Application.Queries.GetAllPermissions;
 using Qualetro.Modules.Identity.Application.Queries.GetApiKeyDetail;
 using Qualetro.Modules.Identity.Application.Queries.GetApiKeys;
 using Qualetro.Modules.Identity.Application.Queries.GetCustomRoleById;
+using Qualetro.Modules.Identity.Application.Queries.GetCurrentUser;
 using Qualetro.Modules.Identity.Application.Queries.GetCustomRoles;
 using Qualetro.Modules.Identity.Application.Queries.GetInviteByToken;
 using Qualetro.Modules.Identity.Application.Queries.GetOrganizationInvites;
@@ -63,7 +64,8 @@ public class IdentityAccessTests(ProgramHost host)
     public async Task Members_join_by_invite_change_role_and_are_removed()
     {
         host.PutOnPaidPlan(PlanTier.Enterprise);
-        await Identity.Refused("ALREADY_MEMBER", () => host.Send(new CreateInviteCommand(Org, "owner@example.com", MemberRole.Member, host.UserId)));
+        var ownerEmail = (await host.Send(new GetCurrentUserQuery(host.UserId))).Email;
+        await Identity.Refused("ALREADY_MEMBER", () => host.Send(new CreateInviteCommand(Org, ownerEmail, MemberRole.Member, host.UserId)));
 
         var invite = await host.Send(new CreateInviteCommand(Org, "later@example.com", MemberRole.Member, host.UserId));
         Assert.Contains(await host.Send(new GetOrganizationInvitesQuery(Org, host.UserId)), i => i.Id == invite.Id && i.Status == InviteStatus.Pending);
@@ -83,7 +85,7 @@ public class IdentityAccessTests(ProgramHost host)
         {
             host.Principal = principal;
             var seen = await host.Send(new GetOrganizationMembersQuery(Org, memberUserId));
-            Assert.Contains(seen, m => m.Email == "owner@example.com" && m.Role == MemberRole.Owner);
+            Assert.Contains(seen, m => m.Email == ownerEmail && m.Role == MemberRole.Owner);
             Assert.Contains(seen, m => m.Id == member.Id && m.Role == MemberRole.Admin);
         }
         finally { host.Principal = owner; }

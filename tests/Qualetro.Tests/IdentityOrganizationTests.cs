@@ -70,7 +70,7 @@ public class IdentityOrganizationTests(ProgramHost host)
         Assert.Equal(("Owner Renamed", "Europe/Berlin"), (updated.Name, updated.PreferredTimeZone));
         await host.Send(new CompleteOnboardingCommand(host.UserId));
         var me = await host.Send(new GetCurrentUserQuery(host.UserId));
-        Assert.Equal(("owner@example.com", "Owner Renamed", true), (me.Email, me.Name, me.HasCompletedOnboarding));
+        Assert.Equal(("Owner Renamed", true), (me.Name, me.HasCompletedOnboarding));
         Assert.Null((await host.Send(new UpdateUserProfileCommand(host.UserId, "Owner", null, ""))).PreferredTimeZone);
 
         var subject = "local|" + Guid.NewGuid().ToString("N");
