@@ -25,6 +25,7 @@ using Qualetro.Modules.Identity.Application.Commands.TestSsoConnection;
 using Qualetro.Modules.Identity.Application.Commands.UpdateDomain;
 using Qualetro.Modules.Identity.Application.Commands.UpdateGroupRoleMapping;
 using Qualetro.Modules.Identity.Application.Commands.UpdateSsoConnection;
+using Qualetro.Modules.Identity.Application.Commands.VerifyDomain;
 using Qualetro.Modules.Identity.Application.Queries.GetGroupRoleMappings;
 using Qualetro.Modules.Identity.Application.Queries.GetMyOrganizations;
 using Qualetro.Modules.Identity.Application.Queries.GetScimBearerTokens;
@@ -44,7 +45,7 @@ using Xunit;
 namespace Qualetro.Tests;
 
 /// <summary>
-/// Identity's verified domains, SSO connections (the Auth0 stand-in at its HTTP boundary),
+/// Identity's verified domains (the DNS stand-in), SSO connections (the Auth0 stand-in at its HTTP boundary),
 /// group-role mappings, SCIM bearer tokens and SCIM users and groups, through the program's mediator.
 /// </summary>
 [Collection(ProgramHost.Collection)]
@@ -55,7 +56,7 @@ public class IdentitySsoScimTests(ProgramHost host)
     private async Task<string> Slug() => (await host.Send(new GetMyOrganizationsQuery(host.UserId))).Single().Slug;
 
     [Fact]
-    public async Task Domains_are_added_listed_and_deleted_and_sso_is_enforced_only_on_a_verified_one()
+    public async Task Domains_are_added_verified_by_their_TXT_record_and_deleted_and_sso_is_enforced_only_on_a_verified_one()
     {
         var name = $"corp-{Guid.NewGuid():N}"[..20] + ".test";
         var domain = await host.Send(new AddDomainCommand(Org, name.ToUpperInvariant(), host.UserId));
@@ -64,6 +65,14 @@ public class IdentitySsoScimTests(ProgramHost host)
         await Identity.Refused("DOMAIN_ALREADY_REGISTERED", () => host.Send(new AddDomainCommand(Org, name, host.UserId)));
         Assert.Contains(await host.Send(new GetVerifiedDomainsQuery(Org, host.UserId)), d => d.Id == domain.Id);
         await Identity.Refused("DOMAIN_NOT_VERIFIED", () => host.Send(new UpdateDomainCommand(Org, domain.Id, true, host.UserId)));
+
+        host.DnsServer.Set(name, "TXT", domain.VerificationRecordValue!);
+        try
+        {
+            Assert.NotNull((await host.Send(new VerifyDomainCommand(Org, domain.Id, host.UserId))).VerifiedAt);
+            Assert.True((await host.Send(new UpdateDomainCommand(Org, domain.Id, true, host.UserId))).SsoRequired);
+        }
+        finally { host.DnsServer.Set(name, "TXT"); }
         await host.Send(new DeleteDomainCommand(Org, domain.Id, host.UserId));
         Assert.DoesNotContain(await host.Send(new GetVerifiedDomainsQuery(Org, host.UserId)), d => d.Id == domain.Id);
     }
