@@ -5,8 +5,9 @@
 // into an in-memory user record that is returned) and session revocation
 // (DELETE /api/v2/users/{id}/sessions) and enterprise connections (POST /api/v2/connections, PATCH
 // /api/v2/connections/{id} and its /clients, DELETE /api/v2/connections/{id}), kept in memory; no
-// one signs in through them here. API calls without an issued bearer token get 401. Password-change
-// mails have no local counterpart: 501.
+// one signs in through them here. API calls without an issued bearer token get 401. A password-change
+// request (POST /dbconnections/change_password) sends no mail here: the address is kept in
+// PasswordChangeRequests and answered as sent.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
@@ -24,6 +25,9 @@ public class LocalAuth0ManagementHandler : HttpMessageHandler
     private readonly ConcurrentDictionary<string, byte> _tokens = new();
     private readonly ConcurrentDictionary<string, JsonObject> _users = new();
     private readonly ConcurrentDictionary<string, JsonObject> _connections = new();
+
+    /// <summary>The addresses a password-change mail was asked for, in order.</summary>
+    public ConcurrentQueue<string> PasswordChangeRequests { get; } = new();
 
     public LocalAuth0ManagementHandler(string clientId, string clientSecret)
     {
@@ -44,6 +48,15 @@ public class LocalAuth0ManagementHandler : HttpMessageHandler
             var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
             _tokens[token] = 0;
             return Json(HttpStatusCode.OK, new JsonObject { ["access_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 86400 });
+        }
+
+        if (request.Method == HttpMethod.Post && path == "/dbconnections/change_password")
+        {
+            var body = await ReadJsonAsync(request, cancellationToken);
+            if (string.IsNullOrWhiteSpace((string?)body?["client_id"]) || string.IsNullOrWhiteSpace((string?)body?["email"]))
+                return Json(HttpStatusCode.BadRequest, new JsonObject { ["error"] = "bad.request" });
+            PasswordChangeRequests.Enqueue((string)body!["email"]!);
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("We've just sent you an email to reset your password.") };
         }
 
         if (path.StartsWith("/api/v2/", StringComparison.Ordinal)

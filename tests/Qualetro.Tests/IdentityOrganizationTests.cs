@@ -1,3 +1,5 @@
+using Qualetro.Modules.Identity.Application.Commands.RequestPasswordChange;
+using Qualetro.Stubs.Auth0;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Modules.Billing.Domain.Enums;
@@ -72,6 +74,9 @@ public class IdentityOrganizationTests(ProgramHost host)
         var me = await host.Send(new GetCurrentUserQuery(host.UserId));
         Assert.Equal(("Owner Renamed", true), (me.Name, me.HasCompletedOnboarding));
         Assert.Null((await host.Send(new UpdateUserProfileCommand(host.UserId, "Owner", null, ""))).PreferredTimeZone);
+        await host.Send(new RequestPasswordChangeCommand(host.UserId));
+        Assert.Equal(me.Email, host.Services.GetRequiredService<LocalAuth0ManagementHandler>().PasswordChangeRequests.Last());
+        await Identity.Refused("USER_NOT_FOUND", () => host.Send(new RequestPasswordChangeCommand(-1)));
 
         var subject = "local|" + Guid.NewGuid().ToString("N");
         var email = $"unverified-{subject[6..18]}@example.com";
