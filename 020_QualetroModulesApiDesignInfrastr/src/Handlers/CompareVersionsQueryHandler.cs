@@ -544,16 +544,14 @@ public class CompareVersionsQueryHandler : IQueryHandler<CompareVersionsQuery, V
                 && e.SpecVersionId == specVersionId
                 && !e.IsDeleted
                 && endpointPublicIds.Contains(e.PublicId))
-            .SelectMany(e => e.Parameters
-                .Where(p => !p.IsDeleted)
-                .Select(p => new
+            .SelectMany(e => e.Parameters.Where(p => !p.IsDeleted), (e, p) => new
                 {
                     EndpointPublicId = e.PublicId,
                     p.Name,
                     Location = p.In.ToString().ToLowerInvariant(),
                     p.Required,
                     SchemaType = p.SchemaType.ToString().ToLowerInvariant(),
-                }))
+                })
             .ToListAsync(ct);
 
         return rows

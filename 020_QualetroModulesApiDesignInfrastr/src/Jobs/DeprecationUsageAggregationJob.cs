@@ -25,6 +25,7 @@ public sealed class DeprecationUsageAggregationJob(
 
         var entries = await dbContext.DeprecationUsageEntries
             .AsNoTracking()
+            .AsAsyncEnumerable() // a DateTimeOffset comparison the SQLite stand-in can't translate
             .Where(e => e.Timestamp < cutoff)
             .Select(e => new
             {
@@ -135,6 +136,7 @@ public sealed class DeprecationUsageAggregationJob(
             catch (InvalidOperationException)
             {
                 var oldEntries = await dbContext.DeprecationUsageEntries
+                    .AsAsyncEnumerable()
                     .Where(e => e.Timestamp < cutoff)
                     .ToListAsync(cancellationToken);
                 dbContext.DeprecationUsageEntries.RemoveRange(oldEntries);
