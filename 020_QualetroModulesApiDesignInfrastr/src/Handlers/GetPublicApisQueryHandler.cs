@@ -57,30 +57,27 @@ public class GetPublicApisQueryHandler : IQueryHandler<GetPublicApisQuery, Publi
         // Only this page's spec ids are passed on, so the version lookup stays within the page.
         var specIds = specList.Select(s => s.Id).ToList();
 
-        // Fetch all latest versions for these specs in one server-side query
-        var latestVersionData = await _dbContext.SpecVersions
+        // Fetch the public versions of these specs in one server-side query; the latest of each
+        // spec is picked in memory (the SQLite stand-in can't translate it with the count).
+        var latestVersionData = (await _dbContext.SpecVersions
             .IgnoreQueryFilters()
             .AsNoTracking()
             .Where(v => specIds.Contains(v.ApiSpecificationId)
                 && (int)v.Status == (int)VersionStatus.Published
                 && v.PublishTarget == PublishTarget.Public
                 && !v.IsDeleted)
-            .GroupBy(v => v.ApiSpecificationId)
-            .Select(g => new
+            .Select(v => new
             {
-                SpecId = g.Key,
-                LatestVersion = g.OrderByDescending(v => v.PublishedAt).First()
-            })
-            .Select(x => new
-            {
-                SpecId = x.SpecId,
-                VersionId = x.LatestVersion.Id,
-                VersionNumber = x.LatestVersion.VersionNumber,
-                PublishedAt = x.LatestVersion.PublishedAt,
+                SpecId = v.ApiSpecificationId,
+                VersionId = v.Id,
+                VersionNumber = v.VersionNumber,
+                PublishedAt = v.PublishedAt,
                 EndpointCount = _dbContext.Endpoints
-                    .Count(e => e.SpecVersionId == x.LatestVersion.Id && e.BranchId == null && !e.IsDeleted)
+                    .Count(e => e.SpecVersionId == v.Id && e.BranchId == null && !e.IsDeleted)
             })
-            .ToDictionaryAsync(x => x.SpecId, cancellationToken);
+            .ToListAsync(cancellationToken))
+            .GroupBy(x => x.SpecId)
+            .ToDictionary(g => g.Key, g => g.OrderByDescending(x => x.PublishedAt).First());
 
         var items = specList
             .Select(spec =>
