@@ -138,6 +138,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
     public async Task<long?> GetEndpointIdByPublicIdAsync(Guid endpointPublicId, CancellationToken cancellationToken = default)
     {
         return await _dbContext.Endpoints
+            .IgnoreQueryFilters(["SoftDelete"]) // its caller looks up an endpoint just deleted
             .AsNoTracking()
             .Where(e => e.PublicId == endpointPublicId)
             .Select(e => (long?)e.Id)

@@ -1,0 +1,129 @@
+using Hangfire;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Qualetro.Modules.ApiDesign.Infrastructure.Data;
+using Qualetro.Modules.MockServer.Infrastructure.Data;
+using Qualetro.Modules.MockServer.Infrastructure.Services;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
+using Xunit;
+using static Qualetro.Tests.VersionSchedulersTests;
+
+namespace Qualetro.Tests;
+
+/// <summary>
+/// What a publish, a deprecation, a draft change and an endpoint's deletion set going, through the
+/// program on data made by the tools: 015's mock rule handlers and live-draft cache, 017's test
+/// review queue, 019's orphaned-monitor warning.
+/// </summary>
+[Collection(ProgramHost.Collection)]
+public class PublishEffectsTests(ProgramHost host)
+{
+    private static readonly string Spec = VersionToolsTests.Users.Replace("title: Versioned", "title: Jobs");
+
+    private async Task<string> MockServer()
+    {
+        var (existing, isError) = await host.Call("get_mock_server");
+        if (!isError && existing.TryGetProperty("id", out var id)) return id.GetString()!;
+        return (await Ok(host, "create_mock_server", new() { ["name"] = "Effects Mock" })).GetProperty("id").GetString()!;
+    }
+
+    private async Task<List<(bool Stale, long Version)>> Rules(string specId)
+    {
+        using var scope = host.Services.CreateScope();
+        var spec = await scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>().ApiSpecifications.IgnoreQueryFilters().SingleAsync(s => s.PublicId == Guid.Parse(specId));
+        var versions = await scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>().SpecVersions.IgnoreQueryFilters().Where(v => v.ApiSpecificationId == spec.Id).Select(v => v.Id).ToListAsync();
+        return (await scope.ServiceProvider.GetRequiredService<MockServerDbContext>().MockRules.IgnoreQueryFilters()
+            .Where(r => !r.IsDeleted && r.SourceSpecVersionId != null && versions.Contains(r.SourceSpecVersionId.Value))
+            .Select(r => new { r.IsStale, r.SourceSpecVersionId }).ToListAsync()).Select(r => (r.IsStale, r.SourceSpecVersionId!.Value)).ToList();
+    }
+
+    private async Task<long> VersionId(string versionId)
+    {
+        using var scope = host.Services.CreateScope();
+        return (await scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>().SpecVersions.IgnoreQueryFilters().SingleAsync(v => v.PublicId == Guid.Parse(versionId))).Id;
+    }
+
+    private async Task UntilRules(string specId, Func<List<(bool Stale, long Version)>, bool> done)
+    {
+        for (var i = 0; i < 100 && !done(await Rules(specId)); i++) await Task.Delay(200);
+        Assert.True(done(await Rules(specId)), host.Log);
+    }
+
+    [Fact]
+    public async Task Publishing_a_successor_and_deprecating_a_version_mark_their_mock_rules_stale() => await WithSpec(host, async (specId, v1) =>
+    {
+        var mock = await MockServer();
+        try
+        {
+            await Ok(host, "update_deprecation_policy", new() { ["requireApproval"] = false });
+            await Ok(host, "generate_rules_from_spec", new() { ["specId"] = specId, ["versionId"] = v1 });
+            await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v1 });
+            var v2 = (await Ok(host, "create_version", new() { ["specId"] = specId, ["versionNumber"] = "2.0.0" })).GetProperty("id").GetString()!;
+            var (first, second) = (await VersionId(v1), await VersionId(v2));
+            Assert.Contains((false, first), await Rules(specId));
+
+            await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v2 });
+            await UntilRules(specId, rules => rules.Where(r => r.Version == first).All(r => r.Stale));
+
+            await Ok(host, "generate_rules_from_spec", new() { ["specId"] = specId, ["versionId"] = v2 });
+            Assert.Contains((false, second), await Rules(specId));
+            await Ok(host, "manage_version_status", new() { ["specId"] = specId, ["versionId"] = v2, ["action"] = "deprecate" });
+            await UntilRules(specId, rules => rules.Any(r => r.Version == second) && rules.Where(r => r.Version == second).All(r => r.Stale));
+        }
+        finally { await host.Call("delete_mock_server", new() { ["mockServerId"] = mock }); }
+    }, Spec);
+
+    [Fact]
+    public async Task A_draft_change_queues_reviews_for_the_endpoints_mock_rule_and_linked_test_and_drops_the_versions_live_mock_projections() => await WithSpec(host, async (specId, v1) =>
+    {
+        var mock = await MockServer();
+        var suite = (await Ok(host, "create_test_suite", new() { ["name"] = "Effects " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
+        try
+        {
+            await Ok(host, "generate_rules_from_spec", new() { ["specId"] = specId, ["versionId"] = v1 });
+            var endpoint = (await Ok(host, "list_endpoints", new() { ["specId"] = specId, ["versionId"] = v1 })).GetProperty("endpoints")[0].GetProperty("id").GetString()!;
+            var testCase = (await Ok(host, "create_test_case", new() { ["testSuiteId"] = suite, ["name"] = "Lists users" })).GetProperty("id").GetString()!;
+            await Ok(host, "link_endpoint", new() { ["testCaseId"] = testCase, ["endpointId"] = endpoint });
+
+            var cache = host.Services.GetRequiredService<ILiveDraftProjectionCache>();
+            var version = await VersionId(v1);
+            cache.SetLive(-1, version, new LiveDraftProjection("{}", false));
+            cache.SetLive(-2, -2, new LiveDraftProjection("{}", false));
+
+            var rowVersion = (await Ok(host, "get_endpoint", new() { ["specId"] = specId, ["endpointId"] = endpoint })).GetProperty("rowVersion").GetString();
+            await Ok(host, "update_endpoint", new() { ["specId"] = specId, ["versionId"] = v1, ["endpointId"] = endpoint, ["path"] = "/members", ["method"] = "get", ["rowVersion"] = rowVersion });
+            var reviews = (await Ok(host, "list_artifact_sync_reviews")).ToString();
+            Assert.Contains(testCase, reviews);
+            Assert.Contains("mock", reviews, StringComparison.OrdinalIgnoreCase);
+            Assert.Null(cache.Get(-1));
+            Assert.NotNull(cache.Get(-2));
+        }
+        finally
+        {
+            await host.Call("delete_test_suite", new() { ["testSuiteId"] = suite });
+            await host.Call("delete_mock_server", new() { ["mockServerId"] = mock });
+        }
+    }, Spec);
+
+    [Fact]
+    public async Task Deleting_a_monitored_endpoint_warns_of_its_orphaned_monitor() => await WithSpec(host, async (specId, v1) =>
+    {
+        var env = (await Ok(host, "create_environment", new() { ["name"] = "Orphans " + Guid.NewGuid().ToString("N")[..8], ["type"] = "custom", ["baseUrl"] = TargetApi.Url })).GetProperty("id").GetString()!;
+        try
+        {
+            var endpoint = (await Ok(host, "list_endpoints", new() { ["specId"] = specId, ["versionId"] = v1 })).GetProperty("endpoints")[0].GetProperty("id").GetString()!;
+            var created = await Ok(host, "generate_monitors_from_spec", new() { ["action"] = "create", ["specId"] = specId, ["specVersionId"] = v1, ["environmentId"] = env, ["endpoints"] = $$"""[{"endpointPublicId":"{{endpoint}}"}]""" });
+            Assert.Equal(1, created.GetProperty("created").GetInt32());
+
+            await Ok(host, "delete_endpoint", new() { ["specId"] = specId, ["versionId"] = v1, ["endpointId"] = endpoint });
+            // The warning goes to the organization's other members (the actor is left out), by the
+            // notifications' fan-out job.
+            var jobs = host.Services.GetRequiredService<JobStorage>().GetMonitoringApi();
+            bool Warned() => jobs.SucceededJobs(0, 1000).Select(j => j.Value.Job).Concat(jobs.EnqueuedJobs("default", 0, 1000).Select(j => j.Value.Job))
+                .Any(j => j?.Args.Any(a => a?.ToString()?.Contains("monitor.endpoint_orphaned") == true) == true);
+            for (var i = 0; i < 50 && !Warned(); i++) await Task.Delay(200);
+            Assert.True(Warned(), host.Log);
+        }
+        finally { await host.Call("delete_environment", new() { ["environmentId"] = env }); }
+    }, Spec);
+}
