@@ -2,6 +2,7 @@ using Hangfire;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
+using Qualetro.Modules.Documentation.Infrastructure.Data;
 using Qualetro.Modules.MockServer.Infrastructure.Data;
 using Qualetro.Modules.MockServer.Infrastructure.Services;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
@@ -126,4 +127,32 @@ public class PublishEffectsTests(ProgramHost host)
         }
         finally { await host.Call("delete_environment", new() { ["environmentId"] = env }); }
     }, Spec);
+
+    [Fact]
+    public async Task Publishing_a_new_version_moves_an_auto_synced_doc_snapshot_to_it() => await WithSpec(host, async (specId, v1) =>
+    {
+        var docs = (await Ok(host, "list_documentations")).GetProperty("documentations");
+        var docId = docs.GetArrayLength() > 0 ? docs[0].GetProperty("id").GetString()! : (await Ok(host, "create_documentation")).GetProperty("id").GetString()!;
+        var docVersion = (await Ok(host, "manage_doc_version", new() { ["documentationId"] = docId, ["action"] = "create" })).GetProperty("id").GetString()!;
+        try
+        {
+            await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v1 });
+            var snapshot = (await Ok(host, "manage_spec_snapshot", new() { ["documentationId"] = docId, ["versionId"] = docVersion, ["action"] = "add", ["specId"] = specId })).GetProperty("id").GetString()!;
+            await Ok(host, "manage_spec_snapshot", new() { ["documentationId"] = docId, ["versionId"] = docVersion, ["action"] = "set_auto_sync", ["snapshotId"] = snapshot, ["autoSyncEnabled"] = true });
+            var v2 = (await Ok(host, "create_version", new() { ["specId"] = specId, ["versionNumber"] = "1.1.0" })).GetProperty("id").GetString()!;
+            await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v2 });
+
+            var second = await VersionId(v2);
+            for (var i = 0; i < 100 && await SnapshotSource(snapshot) != second; i++) await Task.Delay(200);
+            Assert.True(await SnapshotSource(snapshot) == second, host.Log);
+        }
+        finally { await host.Call("manage_doc_version", new() { ["documentationId"] = docId, ["action"] = "delete", ["versionId"] = docVersion }); }
+    }, Spec);
+
+    private async Task<long> SnapshotSource(string snapshotId)
+    {
+        using var scope = host.Services.CreateScope();
+        return (await scope.ServiceProvider.GetRequiredService<DocumentationDbContext>().ApiSpecSnapshots.IgnoreQueryFilters()
+            .SingleAsync(s => s.PublicId == Guid.Parse(snapshotId))).SourceVersionId;
+    }
 }
