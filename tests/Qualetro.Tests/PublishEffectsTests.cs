@@ -5,6 +5,7 @@ using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Documentation.Infrastructure.Data;
 using Qualetro.Modules.MockServer.Infrastructure.Data;
 using Qualetro.Modules.MockServer.Infrastructure.Services;
+using Qualetro.Modules.Projects.Application.Commands.UpdateEnvironment;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Xunit;
 using static Qualetro.Tests.VersionSchedulersTests;
@@ -148,6 +149,41 @@ public class PublishEffectsTests(ProgramHost host)
         }
         finally { await host.Call("manage_doc_version", new() { ["documentationId"] = docId, ["action"] = "delete", ["versionId"] = docVersion }); }
     }, Spec);
+
+    [Fact]
+    public async Task Promoting_into_the_docs_and_mock_source_environment_releases_the_docs_and_repoints_the_mock_rules() => await WithSpec(host, async (specId, v1) =>
+    {
+        var mock = await MockServer();
+        var env = (await Ok(host, "create_environment", new() { ["name"] = "Release " + Guid.NewGuid().ToString("N")[..8], ["type"] = "custom" })).GetProperty("id").GetString()!;
+        try
+        {
+            await host.Send(new UpdateEnvironmentCommand(Guid.Parse(host.ProjectId), Guid.Parse(env), null, null, null, host.UserId, FreezesVersion: true, IsDocsSource: true, IsMockSource: true));
+            await Ok(host, "generate_rules_from_spec", new() { ["specId"] = specId, ["versionId"] = v1 });
+            await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v1 });
+            var v2 = (await Ok(host, "create_version", new() { ["specId"] = specId, ["versionNumber"] = "1.1.0" })).GetProperty("id").GetString()!;
+            Assert.True((await Ok(host, "promote_version", new() { ["specId"] = specId, ["versionId"] = v2, ["environmentId"] = env })).GetProperty("frozeVersion").GetBoolean());
+
+            var second = await VersionId(v2);
+            await UntilRules(specId, rules => rules.Count > 0 && rules.All(r => r.Version == second));
+            long spec;
+            using (var scope = host.Services.CreateScope())
+                spec = (await scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>().ApiSpecifications.IgnoreQueryFilters().SingleAsync(x => x.PublicId == Guid.Parse(specId))).Id;
+            for (var i = 0; i < 100 && !await Released(spec, second); i++) await Task.Delay(200);
+            Assert.True(await Released(spec, second), host.Log);
+        }
+        finally
+        {
+            await host.Call("delete_environment", new() { ["environmentId"] = env });
+            await host.Call("delete_mock_server", new() { ["mockServerId"] = mock });
+        }
+    }, Spec);
+
+    private async Task<bool> Released(long specId, long versionId)
+    {
+        using var scope = host.Services.CreateScope();
+        return await scope.ServiceProvider.GetRequiredService<DocumentationDbContext>().ApiSpecSnapshots.IgnoreQueryFilters()
+            .AnyAsync(s => s.SourceSpecId == specId && s.SourceVersionId == versionId && !s.IsDeleted);
+    }
 
     private async Task<long> SnapshotSource(string snapshotId)
     {
