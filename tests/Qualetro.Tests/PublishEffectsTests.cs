@@ -118,13 +118,7 @@ public class PublishEffectsTests(ProgramHost host)
             Assert.Equal(1, created.GetProperty("created").GetInt32());
 
             await Ok(host, "delete_endpoint", new() { ["specId"] = specId, ["versionId"] = v1, ["endpointId"] = endpoint });
-            // The warning goes to the organization's other members (the actor is left out), by the
-            // notifications' fan-out job.
-            var jobs = host.Services.GetRequiredService<JobStorage>().GetMonitoringApi();
-            bool Warned() => jobs.SucceededJobs(0, 1000).Select(j => j.Value.Job).Concat(jobs.EnqueuedJobs("default", 0, 1000).Select(j => j.Value.Job))
-                .Any(j => j?.Args.Any(a => a?.ToString()?.Contains("monitor.endpoint_orphaned") == true) == true);
-            for (var i = 0; i < 50 && !Warned(); i++) await Task.Delay(200);
-            Assert.True(Warned(), host.Log);
+            await FannedOut("monitor.endpoint_orphaned");
         }
         finally { await host.Call("delete_environment", new() { ["environmentId"] = env }); }
     }, Spec);
@@ -184,6 +178,37 @@ public class PublishEffectsTests(ProgramHost host)
         return await scope.ServiceProvider.GetRequiredService<DocumentationDbContext>().ApiSpecSnapshots.IgnoreQueryFilters()
             .AnyAsync(s => s.SourceSpecId == specId && s.SourceVersionId == versionId && !s.IsDeleted);
     }
+
+    /// <summary>Waits for the notifications' fan-out job of an event of <paramref name="eventType"/>:
+    /// the warning goes to the organization's other members (the actor is left out).</summary>
+    private async Task FannedOut(string eventType)
+    {
+        var jobs = host.Services.GetRequiredService<JobStorage>().GetMonitoringApi();
+        bool Found() => jobs.SucceededJobs(0, 1000).Select(j => j.Value.Job).Concat(jobs.EnqueuedJobs("default", 0, 1000).Select(j => j.Value.Job))
+            .Any(j => j?.Args.Any(a => a?.ToString()?.Contains($"\"{eventType}\"") == true) == true);
+        for (var i = 0; i < 50 && !Found(); i++) await Task.Delay(200);
+        Assert.True(Found(), host.Log);
+    }
+
+    [Fact]
+    public async Task Publishing_a_version_that_moved_the_endpoint_a_test_was_linked_with_reports_its_drift() => await WithSpec(host, async (specId, v1) =>
+    {
+        var suite = (await Ok(host, "create_test_suite", new() { ["name"] = "Drift " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
+        try
+        {
+            var endpoint = (await Ok(host, "list_endpoints", new() { ["specId"] = specId, ["versionId"] = v1 })).GetProperty("endpoints")[0].GetProperty("id").GetString()!;
+            var testCase = (await Ok(host, "create_test_case", new() { ["testSuiteId"] = suite, ["name"] = "Pages users" })).GetProperty("id").GetString()!;
+            await Ok(host, "link_endpoint", new() { ["testCaseId"] = testCase, ["endpointId"] = endpoint });
+            await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v1 });
+            var v2 = (await Ok(host, "create_version", new() { ["specId"] = specId, ["versionNumber"] = "2.0.0" })).GetProperty("id").GetString()!;
+            var users = (await Ok(host, "list_endpoints", new() { ["specId"] = specId, ["versionId"] = v2 })).GetProperty("endpoints")[0].GetProperty("id").GetString();
+            var rowVersion = (await Ok(host, "get_endpoint", new() { ["specId"] = specId, ["endpointId"] = users })).GetProperty("rowVersion").GetString();
+            await Ok(host, "update_endpoint", new() { ["specId"] = specId, ["versionId"] = v2, ["endpointId"] = users, ["path"] = "/members", ["method"] = "get", ["rowVersion"] = rowVersion });
+            await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v2 });
+            await FannedOut("schema_drift.detected");
+        }
+        finally { await host.Call("delete_test_suite", new() { ["testSuiteId"] = suite }); }
+    }, Spec);
 
     private async Task<long> SnapshotSource(string snapshotId)
     {
