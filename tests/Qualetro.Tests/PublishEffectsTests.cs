@@ -94,9 +94,9 @@ public class PublishEffectsTests(ProgramHost host)
 
             var rowVersion = (await Ok(host, "get_endpoint", new() { ["specId"] = specId, ["endpointId"] = endpoint })).GetProperty("rowVersion").GetString();
             await Ok(host, "update_endpoint", new() { ["specId"] = specId, ["versionId"] = v1, ["endpointId"] = endpoint, ["path"] = "/members", ["method"] = "get", ["rowVersion"] = rowVersion });
-            var reviews = (await Ok(host, "list_artifact_sync_reviews")).ToString();
-            Assert.Contains(testCase, reviews);
-            Assert.Contains("mock", reviews, StringComparison.OrdinalIgnoreCase);
+            var reviews = (await Ok(host, "list_artifact_sync_reviews")).GetProperty("items").EnumerateArray().ToList();
+            Assert.Contains(reviews, r => r.GetProperty("artifactId").GetString() == testCase);
+            Assert.Contains(reviews, r => r.GetProperty("surface").ToString() is "mockRule" or "MockRule" or "0");
             Assert.Null(cache.Get(-1));
             Assert.NotNull(cache.Get(-2));
         }
