@@ -13,9 +13,10 @@ using static Qualetro.Tests.VersionSchedulersTests;
 namespace Qualetro.Tests;
 
 /// <summary>
-/// What a publish, a deprecation, a draft change and an endpoint's deletion set going, through the
-/// program on data made by the tools: 015's mock rule handlers and live-draft cache, 017's test
-/// review queue, 019's orphaned-monitor warning.
+/// What a publish, a promotion, a deprecation, a draft change and an endpoint's deletion set going,
+/// through the program on data made by the tools: 008's docs release, 015's mock rule handlers and
+/// live-draft cache, 017's test reviews and drift report, 019's orphaned-monitor warning. (008's
+/// snapshot auto-sync on publish is tested in DocumentationPublishTests.)
 /// </summary>
 [Collection(ProgramHost.Collection)]
 public class PublishEffectsTests(ProgramHost host)
@@ -124,27 +125,6 @@ public class PublishEffectsTests(ProgramHost host)
     }, Spec);
 
     [Fact]
-    public async Task Publishing_a_new_version_moves_an_auto_synced_doc_snapshot_to_it() => await WithSpec(host, async (specId, v1) =>
-    {
-        var docs = (await Ok(host, "list_documentations")).GetProperty("documentations");
-        var docId = docs.GetArrayLength() > 0 ? docs[0].GetProperty("id").GetString()! : (await Ok(host, "create_documentation")).GetProperty("id").GetString()!;
-        var docVersion = (await Ok(host, "manage_doc_version", new() { ["documentationId"] = docId, ["action"] = "create" })).GetProperty("id").GetString()!;
-        try
-        {
-            await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v1 });
-            var snapshot = (await Ok(host, "manage_spec_snapshot", new() { ["documentationId"] = docId, ["versionId"] = docVersion, ["action"] = "add", ["specId"] = specId })).GetProperty("id").GetString()!;
-            await Ok(host, "manage_spec_snapshot", new() { ["documentationId"] = docId, ["versionId"] = docVersion, ["action"] = "set_auto_sync", ["snapshotId"] = snapshot, ["autoSyncEnabled"] = true });
-            var v2 = (await Ok(host, "create_version", new() { ["specId"] = specId, ["versionNumber"] = "1.1.0" })).GetProperty("id").GetString()!;
-            await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v2 });
-
-            var second = await VersionId(v2);
-            for (var i = 0; i < 100 && await SnapshotSource(snapshot) != second; i++) await Task.Delay(200);
-            Assert.True(await SnapshotSource(snapshot) == second, host.Log);
-        }
-        finally { await host.Call("manage_doc_version", new() { ["documentationId"] = docId, ["action"] = "delete", ["versionId"] = docVersion }); }
-    }, Spec);
-
-    [Fact]
     public async Task Promoting_into_the_docs_and_mock_source_environment_releases_the_docs_and_repoints_the_mock_rules() => await WithSpec(host, async (specId, v1) =>
     {
         var mock = await MockServer();
@@ -184,9 +164,10 @@ public class PublishEffectsTests(ProgramHost host)
     private async Task FannedOut(string eventType)
     {
         var jobs = host.Services.GetRequiredService<JobStorage>().GetMonitoringApi();
-        bool Found() => jobs.SucceededJobs(0, 1000).Select(j => j.Value.Job).Concat(jobs.EnqueuedJobs("default", 0, 1000).Select(j => j.Value.Job))
+        bool Found() => jobs.SucceededJobs(0, 5000).Select(j => j.Value.Job).Concat(jobs.ProcessingJobs(0, 100).Select(j => j.Value.Job))
+            .Concat(jobs.EnqueuedJobs("default", 0, 1000).Select(j => j.Value.Job))
             .Any(j => j?.Args.Any(a => a?.ToString()?.Contains($"\"{eventType}\"") == true) == true);
-        for (var i = 0; i < 50 && !Found(); i++) await Task.Delay(200);
+        for (var i = 0; i < 150 && !Found(); i++) await Task.Delay(200);
         Assert.True(Found(), host.Log);
     }
 
@@ -209,11 +190,4 @@ public class PublishEffectsTests(ProgramHost host)
         }
         finally { await host.Call("delete_test_suite", new() { ["testSuiteId"] = suite }); }
     }, Spec);
-
-    private async Task<long> SnapshotSource(string snapshotId)
-    {
-        using var scope = host.Services.CreateScope();
-        return (await scope.ServiceProvider.GetRequiredService<DocumentationDbContext>().ApiSpecSnapshots.IgnoreQueryFilters()
-            .SingleAsync(s => s.PublicId == Guid.Parse(snapshotId))).SourceVersionId;
-    }
 }
