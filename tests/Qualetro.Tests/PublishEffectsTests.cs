@@ -124,14 +124,28 @@ public class PublishEffectsTests(ProgramHost host)
         finally { await host.Call("delete_environment", new() { ["environmentId"] = env }); }
     }, Spec);
 
+    /// <summary>In a project of its own: the docs release publishes a version of the project's documentation.</summary>
     [Fact]
-    public async Task Promoting_into_the_docs_and_mock_source_environment_releases_the_docs_and_repoints_the_mock_rules() => await WithSpec(host, async (specId, v1) =>
+    public async Task Promoting_into_the_docs_and_mock_source_environment_releases_the_docs_and_repoints_the_mock_rules()
+    {
+        host.PutOnPaidPlan(Qualetro.Modules.Billing.Domain.Enums.PlanTier.Pro);
+        var project = (await Ok(host, "create_project", new() { ["name"] = "Release " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
+        await host.SetContext(project);
+        try { await WithSpec(host, (specId, v1) => Promote(project, specId, v1), Spec); }
+        finally
+        {
+            await host.SetContext(null);
+            await host.Call("delete_project", new() { ["projectId"] = project });
+        }
+    }
+
+    private async Task Promote(string project, string specId, string v1)
     {
         var mock = await MockServer();
         var env = (await Ok(host, "create_environment", new() { ["name"] = "Release " + Guid.NewGuid().ToString("N")[..8], ["type"] = "custom" })).GetProperty("id").GetString()!;
         try
         {
-            await host.Send(new UpdateEnvironmentCommand(Guid.Parse(host.ProjectId), Guid.Parse(env), null, null, null, host.UserId, FreezesVersion: true, IsDocsSource: true, IsMockSource: true));
+            await host.Send(new UpdateEnvironmentCommand(Guid.Parse(project), Guid.Parse(env), null, null, null, host.UserId, FreezesVersion: true, IsDocsSource: true, IsMockSource: true));
             await Ok(host, "generate_rules_from_spec", new() { ["specId"] = specId, ["versionId"] = v1 });
             await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v1 });
             var v2 = (await Ok(host, "create_version", new() { ["specId"] = specId, ["versionNumber"] = "1.1.0" })).GetProperty("id").GetString()!;
@@ -150,7 +164,7 @@ public class PublishEffectsTests(ProgramHost host)
             await host.Call("delete_environment", new() { ["environmentId"] = env });
             await host.Call("delete_mock_server", new() { ["mockServerId"] = mock });
         }
-    }, Spec);
+    }
 
     private async Task<bool> Released(long specId, long versionId)
     {
