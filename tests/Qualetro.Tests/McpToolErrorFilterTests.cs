@@ -18,6 +18,18 @@ public class McpToolErrorFilterTests(McpServerFixture server)
     }
 
     [Fact]
+    public async Task A_runtime_guard_and_a_missing_required_argument_answer_their_message()
+    {
+        var (suite, isError) = await server.Call("create_test_suite", new() { ["name"] = "" });
+        Assert.True(isError, suite.ToString());
+        Assert.Contains("'name'", suite.GetProperty("error").GetString());
+
+        var (policy, refused) = await server.Call("delete_header_policy");
+        Assert.True(refused, policy.ToString());
+        Assert.Contains("'policyId'", policy.GetProperty("error").GetString());
+    }
+
+    [Fact]
     public async Task Update_spec_with_a_stale_row_version_answers_a_concurrency_conflict()
     {
         var (created, _) = await server.Call("create_spec", new() { ["name"] = "Spec " + Guid.NewGuid().ToString("N"), ["version"] = "1.0.0" });

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Text.Json;
+using Microsoft.Extensions.AI;
 using Microsoft.EntityFrameworkCore;
 using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
@@ -13,9 +15,10 @@ namespace Qualetro.Mcp.Infrastructure;
 /// Turns the errors a tool raises for the assistant into an error result that carries their
 /// message: <see cref="McpContextException"/> (missing context, bad arguments) and the project's
 /// own <see cref="QualetroException"/>s (not found, forbidden, validation, conflict), the
-/// <see cref="ArgumentException"/>s of the project's own guards (e.g. "Project name is required."),
-/// and a stale row version, answered as <see cref="ConcurrencyConflictException"/>. Any other
-/// exception is left to the MCP SDK, which does not pass its message on.
+/// <see cref="ArgumentException"/>s of the project's own guards (e.g. "Project name is required.")
+/// and of a missing required argument, and a stale row version, answered as
+/// <see cref="ConcurrencyConflictException"/>. Any other exception is left to the MCP SDK, which
+/// does not pass its message on.
 /// </summary>
 public static class McpToolErrorFilter
 {
@@ -68,9 +71,19 @@ public static class McpToolErrorFilter
         }
     };
 
-    /// <summary>An argument refused by the project's own code, not by a library or the SDK.</summary>
-    private static bool IsOwn(ArgumentException ex) =>
-        ex.TargetSite?.DeclaringType?.Assembly.GetName().Name?.StartsWith("Qualetro", StringComparison.OrdinalIgnoreCase) == true;
+    /// <summary>
+    /// An argument refused by the project's own code (the first frame of its stack outside the
+    /// runtime is in a Qualetro assembly, so a guard that calls the runtime's ThrowIf helpers
+    /// counts), or by the SDK while it binds the call's arguments (a missing required argument);
+    /// not one a library raises on its own.
+    /// </summary>
+    private static bool IsOwn(ArgumentException ex)
+    {
+        var assembly = new StackTrace(ex).GetFrames().Select(frame => frame.GetMethod()?.DeclaringType?.Assembly)
+            .FirstOrDefault(a => a is not null && a.GetName().Name?.StartsWith("System", StringComparison.Ordinal) != true);
+        return assembly?.GetName().Name?.StartsWith("Qualetro", StringComparison.OrdinalIgnoreCase) == true
+            || assembly == typeof(AIFunctionFactory).Assembly && ex.ParamName == "arguments";
+    }
 
     private static ConcurrencyConflictException StaleRowVersion() =>
         new("It was changed since you read it: read it again and retry with its current rowVersion.");
