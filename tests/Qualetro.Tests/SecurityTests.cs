@@ -249,6 +249,35 @@ public class SecurityTests(ProgramHost host)
         Assert.False(trend[0].HasScan);
     }
 
+    [Fact]
+    public async Task The_security_tools_show_the_finding_with_its_evidence_and_a_false_positive_moves_the_score()
+    {
+        await Scanned();
+        await host.SetContext(null);
+        async Task<System.Text.Json.JsonElement> Ok(string tool, Dictionary<string, object?> args)
+        {
+            var (json, isError) = await host.Call(tool, args);
+            Assert.False(isError, json.ToString());
+            return json;
+        }
+        var listed = Assert.Single((await Ok("get_security_findings", new())).GetProperty("items").EnumerateArray());
+        var id = listed.GetProperty("id").GetString()!;
+        var detail = await Ok("get_security_findings", new() { ["findingId"] = id });
+        Assert.Contains("\"credentialsSent\":false", detail.GetProperty("evidence").GetString());
+        Assert.EndsWith("/orders'", detail.GetProperty("finding").GetProperty("reproductionCurl").GetString());
+
+        var marked = await Ok("update_finding_status", new() { ["findingIds"] = id, ["status"] = "falsePositive" });
+        Assert.Equal("falsePositive", marked.GetProperty("finding").GetProperty("status").GetString());
+        Assert.True((await host.Call("update_finding_status", new() { ["findingIds"] = id, ["status"] = "fixed" })).IsError);
+        var score = await Ok("get_security_score", new() { ["trendDays"] = 30 });
+        Assert.Equal((100, 30), (score.GetProperty("current").GetProperty("score").GetInt32(), score.GetProperty("trend").GetArrayLength()));
+
+        var missing = Guid.NewGuid().ToString();
+        var reopened = await Ok("update_finding_status", new() { ["findingIds"] = $"{id},{missing}", ["status"] = "open" });
+        Assert.Equal(1, reopened.GetProperty("updatedCount").GetInt32());
+        Assert.Equal(missing, Assert.Single(reopened.GetProperty("skipped").EnumerateArray()).GetProperty("findingId").GetString());
+    }
+
     private async Task<(int, bool)> Score()
     {
         var score = await host.Send(new GetSecurityScoreQuery(host.OrganizationId, Project));
