@@ -4,7 +4,7 @@ using Xunit;
 namespace Qualetro.Tests;
 
 /// <summary>
-/// The tools of ComponentTools, RequestBodyComponentTools and HeaderComponentTools, through the one
+/// The tools of ComponentTools, RequestBodyComponentTools, HeaderComponentTools and SchemaTools, through the one
 /// shared server. Every test makes its own spec (the Free plan allows three) and deletes it.
 /// </summary>
 [Collection(McpServerFixture.Collection)]
@@ -236,6 +236,22 @@ public class ComponentToolsTests(McpServerFixture server)
         await Ok("delete_request_body_component", Args(specId, versionId, ("requestBodyComponentId", id)));
         Assert.Equal(0, (await Ok("list_request_body_components", Args(specId, versionId))).GetProperty("totalCount").GetInt32());
         await Refused("get_request_body_component", Args(specId, null, ("requestBodyComponentId", id)));
+    });
+
+    // ── Schemas ──────────────────────────────────────────────────────────────────
+
+    [Fact]
+    public async Task Schemas_are_created_read_listed_and_updated_keeping_what_is_not_given() => await WithSpec(async (specId, versionId) =>
+    {
+        var id = Id(await Ok("create_schema", Args(specId, versionId, ("name", "Order"), ("jsonSchema", """{"type":"object","properties":{"id":{"type":"string"}}}"""), ("description", "An order"))));
+        var rowVersion = (await Ok("get_schema", Args(specId, null, ("schemaId", id)))).GetProperty("rowVersion").GetString();
+        var listed = Assert.Single((await Ok("list_schemas", Args(specId, versionId))).GetProperty("items").EnumerateArray());
+        Assert.Equal((id, "Order", 1), (Id(listed), listed.GetProperty("name").GetString(), listed.GetProperty("propertyCount").GetInt32()));
+        await Ok("update_schema", Args(specId, versionId, ("schemaId", id), ("rowVersion", rowVersion), ("name", "PurchaseOrder")));
+        var after = await Ok("get_schema", Args(specId, null, ("schemaId", id)));
+        Assert.Equal(("PurchaseOrder", "An order"), (after.GetProperty("name").GetString(), after.GetProperty("description").GetString()));
+        Assert.Contains("\"id\"", after.GetProperty("jsonSchema").GetString());
+        await Refused("update_schema", Args(specId, versionId, ("schemaId", id), ("rowVersion", rowVersion), ("description", "Stale")));
     });
 
     // ── Header components ────────────────────────────────────────────────────────
