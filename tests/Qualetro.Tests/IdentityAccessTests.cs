@@ -145,6 +145,30 @@ public class IdentityAccessTests(ProgramHost host)
     }
 
     [Fact]
+    public async Task The_identity_tools_show_the_owner_a_team_a_custom_role_and_the_owner_permissions()
+    {
+        host.PutOnPaidPlan(PlanTier.Enterprise);
+        var team = await host.Send(new CreateTeamCommand(Org, "Tools " + Guid.NewGuid().ToString("N")[..8], null, host.UserId));
+        var role = await host.Send(new CreateCustomRoleCommand(host.OrganizationId, "Viewer " + Guid.NewGuid().ToString("N")[..8], null, null, [Permissions.ProjectsRead], host.UserId));
+        async Task<List<System.Text.Json.JsonElement>> Listed(string tool, string property)
+        {
+            var (json, isError) = await host.Call(tool);
+            Assert.False(isError, json.ToString());
+            return json.GetProperty(property).EnumerateArray().ToList();
+        }
+        string Text(System.Text.Json.JsonElement item, string property) => item.GetProperty(property).ToString();
+        Assert.Contains(await Listed("list_org_members", "members"), m => Text(m, "role") == "owner" && Text(m, "name") == "Owner");
+        Assert.Contains(await Listed("list_teams", "teams"), t => Text(t, "id") == team.Id.ToString());
+        Assert.Contains(await Listed("list_custom_roles", "customRoles"), r => Text(r, "id") == role.Id.ToString() && Text(r, "permissions") == """["projects:read"]""");
+        var (mine, _) = await host.Call("get_effective_permissions");
+        Assert.Equal("owner", Text(mine, "role"));
+        Assert.Equal(Permissions.All.Order(StringComparer.Ordinal), mine.GetProperty("permissions").EnumerateArray().Select(p => p.GetString()!));
+
+        await host.Send(new DeleteTeamCommand(Org, team.Id, host.UserId));
+        await host.Send(new DeleteCustomRoleCommand(role.Id, host.OrganizationId, host.UserId));
+    }
+
+    [Fact]
     public async Task Api_keys_are_made_scoped_listed_and_a_revoked_key_is_refused_at_start()
     {
         var project = Guid.Parse(host.ProjectId);
