@@ -236,6 +236,9 @@ public class ServiceCatalogRequestTests(ProgramHost host)
     {
         await Depend(s.B, s.A);
         await Depend(s.A, s.B);
+        // Health analysis is Enterprise's alone: Pro is refused.
+        await Assert.ThrowsAsync<PaymentRequiredException>(() => host.Send(new TriggerHealthAnalysisCommand(Org, host.UserId)));
+        host.PutOnPaidPlan(PlanTier.Enterprise);
         var analysis = await host.Send(new TriggerHealthAnalysisCommand(Org, host.UserId));
         Assert.Equal(1, analysis.CircularDepCount);
         Assert.Equal(analysis.ArchitectureHealthScore, (await host.Send(new GetHealthAnalysisQuery(Org))).ArchitectureHealthScore);

@@ -15,7 +15,7 @@ public class AnalyzeEndpointImpactQueryHandler(ServiceCatalogModule module, IApi
 {
     public async Task<ImpactAnalysisResult> Handle(AnalyzeEndpointImpactQuery request, CancellationToken cancellationToken)
     {
-        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ImpactAnalysis, cancellationToken);
         var projectId = await module.GetProjectIdAsync(request.OrganizationId, request.ProjectPublicId, cancellationToken);
         var endpointId = await apiDesign.GetEndpointIdInProjectAsync(request.EndpointPublicId, projectId, cancellationToken)
             ?? throw new NotFoundException("Endpoint not found.", "ENDPOINT_NOT_FOUND");

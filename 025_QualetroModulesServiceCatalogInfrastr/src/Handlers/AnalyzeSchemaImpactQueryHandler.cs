@@ -18,7 +18,7 @@ public class AnalyzeSchemaImpactQueryHandler(ServiceCatalogModule module, IApiDe
 {
     public async Task<ImpactAnalysisResult> Handle(AnalyzeSchemaImpactQuery request, CancellationToken cancellationToken)
     {
-        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ImpactAnalysis, cancellationToken);
         var projectId = await module.GetProjectIdAsync(request.OrganizationId, request.ProjectPublicId, cancellationToken);
         var specId = await apiDesign.GetSpecIdInProjectAsync(request.SpecPublicId, projectId, cancellationToken)
             ?? throw new NotFoundException("Specification not found.", "SPEC_NOT_FOUND");

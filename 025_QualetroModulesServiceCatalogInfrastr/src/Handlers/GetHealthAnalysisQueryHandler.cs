@@ -15,7 +15,7 @@ public class GetHealthAnalysisQueryHandler(ServiceCatalogDbContext dbContext, IB
 {
     public async Task<HealthAnalysisDto> Handle(GetHealthAnalysisQuery request, CancellationToken cancellationToken)
     {
-        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.HealthAnalysis, cancellationToken);
         var latest = await dbContext.HealthAnalyses.AsNoTracking()
             .Where(a => a.OrganizationId == request.OrganizationId)
             .OrderByDescending(a => a.Id)

@@ -15,7 +15,7 @@ public class GetProjectHealthScoreQueryHandler(ServiceCatalogDbContext dbContext
 {
     public async Task<ProjectHealthScoreDto> Handle(GetProjectHealthScoreQuery request, CancellationToken cancellationToken)
     {
-        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.HealthAnalysis, cancellationToken);
         var projectId = await module.GetProjectIdAsync(request.OrganizationId, request.ProjectPublicId, cancellationToken);
         var open = await dbContext.ArchitectureFindings.AsNoTracking()
             .Where(f => f.OrganizationId == request.OrganizationId && f.ProjectId == projectId && f.ResolvedAt == null)

@@ -12,7 +12,7 @@ public class TriggerHealthAnalysisCommandHandler(HealthAnalysisService health, I
 {
     public async Task<HealthAnalysisDto> Handle(TriggerHealthAnalysisCommand request, CancellationToken cancellationToken)
     {
-        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.ServiceCatalog, cancellationToken);
+        await billing.CheckFeatureAsync(request.OrganizationId, FeatureFlag.HealthAnalysis, cancellationToken);
         var analysis = await health.RunAsync(request.OrganizationId, request.UserId, cancellationToken);
         return HealthAnalysisService.ToDto(analysis, analysis.Findings);
     }
