@@ -1,5 +1,10 @@
 using System.Text.Json;
 using Qualetro.Modules.Billing.Domain.Enums;
+using Qualetro.Modules.Security.Application.Commands.CreateScanProfile;
+using Qualetro.Modules.Security.Application.Commands.DeleteScanProfile;
+using Qualetro.Modules.Security.Application.Commands.EnqueueScanRun;
+using Qualetro.Modules.Security.Application.Queries.GetScanRunById;
+using Qualetro.Modules.Security.Domain.Enums;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.ArchiveSpecDependency;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.ConfirmSpecDependency;
 using Qualetro.Modules.ServiceCatalog.Application.Commands.CreateExternalService;
@@ -253,5 +258,31 @@ public class ServiceCatalogRequestTests(ProgramHost host)
         var b = await host.Send(new GetSpecServiceDetailQuery(Org, s.B));
         Assert.Equal(175, a.DependencyHealth + b.DependencyHealth); // the cycle's one finding costs its spec 25
         await Assert.ThrowsAsync<ForbiddenException>(() => host.Send(new RecalculateSpecScorecardCommand(Org, Guid.NewGuid())));
+    });
+
+    [Fact]
+    public async Task The_scorecard_takes_its_security_posture_from_the_projects_last_scan() => await WithSpecs(async s =>
+    {
+        var environment = Guid.Parse((await Ok("create_environment", new() { ["name"] = "Catalog scan", ["type"] = "custom", ["baseUrl"] = TargetApi.Url }))
+            .GetProperty("id").GetString()!);
+        var profile = await host.Send(new CreateScanProfileCommand(Org, Project, "Catalog", null, environment, s.A, new Dictionary<string, bool>(),
+            new Dictionary<string, IReadOnlyList<string>>(), [], 2, 0, 60, false, 1024, FuzzingIntensity.Off, host.UserId));
+        try
+        {
+            var run = await host.Send(new EnqueueScanRunCommand(Org, Project, profile.Id, host.UserId));
+            for (var i = 0; i < 300 && run.Status is ScanStatus.Queued or ScanStatus.Running; i++)
+            {
+                await Task.Delay(100);
+                run = await host.Send(new GetScanRunByIdQuery(Org, Project, run.Id));
+            }
+            Assert.Equal(ScanStatus.Completed, run.Status);
+            await host.Send(new RecalculateSpecScorecardCommand(Org, s.A));
+            Assert.Equal(run.SecurityScore, (await host.Send(new GetSpecServiceDetailQuery(Org, s.A))).SecurityPosture);
+        }
+        finally
+        {
+            await host.Send(new DeleteScanProfileCommand(Org, Project, profile.Id, host.UserId));
+            await host.Call("delete_environment", new() { ["environmentId"] = environment.ToString() });
+        }
     });
 }

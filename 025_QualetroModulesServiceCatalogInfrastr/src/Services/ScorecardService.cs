@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.ApiDesign.Contracts.Dtos;
 using Qualetro.Modules.Identity.Contracts;
+using Qualetro.Modules.Security.Contracts;
 using Qualetro.Modules.ServiceCatalog.Contracts.Dtos;
 using Qualetro.Modules.ServiceCatalog.Domain.Enums;
 using Qualetro.Modules.ServiceCatalog.Infrastructure.Data;
@@ -12,12 +13,14 @@ namespace Qualetro.Modules.ServiceCatalog.Infrastructure.Services;
 
 /// <summary>
 /// Computes a spec's scorecard from what the other modules know of it, and builds the detail of a
-/// service. Security posture and governance score have no source here and stay null.
+/// service. The security posture is the project's security score; governance score has no source
+/// here and stays null.
 /// </summary>
 public class ScorecardService(
     ServiceCatalogDbContext dbContext,
     IApiDesignModule apiDesign,
     IIdentityModule identity,
+    ISecurityModule security,
     ITestingModule testing)
 {
     public async Task<ServiceScorecard> RecalculateAsync(long organizationId, SpecProjectMappingDto spec, CancellationToken ct)
@@ -40,6 +43,7 @@ public class ScorecardService(
         card.DocumentationCoverage = Percent(docs.EndpointsWithDescription + docs.EndpointsWithExamples, 2 * docs.TotalEndpoints);
         card.TestCoverage = Percent(tested, endpointIds.Count);
         card.OwnershipClarity = (owner?.HasOwner == true ? 50 : 0) + (owner?.HasTeam == true ? 50 : 0);
+        card.SecurityPosture = await security.GetSecurityScoreForProjectAsync(spec.ProjectId, ct);
         card.DependencyHealth = Math.Max(0, 100 - 25 * openFindings);
         card.VersioningDiscipline = Percent(versioning.SpecsWithPublishedVersion + versioning.SpecsUsingVersioningStrategy, 2 * versioning.TotalSpecs);
         int?[] measured = [card.DocumentationCoverage, card.TestCoverage, card.OwnershipClarity, card.SecurityPosture,
