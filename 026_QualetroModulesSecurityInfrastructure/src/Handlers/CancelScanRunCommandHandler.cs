@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.Projects.Infrastructure.Data;
 using Qualetro.Modules.Security.Application.Commands.CancelScanRun;
 using Qualetro.Modules.Security.Contracts.Dtos;
+using Qualetro.Modules.Security.Domain.Enums;
 using Qualetro.Modules.Security.Infrastructure.Data;
 using Qualetro.Modules.Security.Infrastructure.Services;
 using Qualetro.Shared.CQRS;
@@ -33,7 +34,9 @@ public sealed class CancelScanRunCommandHandler(SecurityDbContext dbContext, Pro
             try
             {
                 await dbContext.SaveChangesAsync(cancellationToken);
-                return run.ToDto(0);
+                var open = await dbContext.Findings.CountAsync(f => f.ScanRunId == run.Id
+                    && (f.Status == FindingStatus.Open || f.Status == FindingStatus.InProgress), cancellationToken);
+                return run.ToDto(open);
             }
             catch (DbUpdateConcurrencyException) when (attempt < 5)
             {
