@@ -1,9 +1,11 @@
+using System.Text.Json;
 using Qualetro.Modules.Dashboard.Application.Queries.GetDashboardActivities;
 using Qualetro.Modules.Dashboard.Application.Queries.GetDashboardStats;
 using Qualetro.Modules.Dashboard.Application.Queries.GetProjectDashboard;
 using Qualetro.Modules.Dashboard.Application.Queries.GetSpecStaleArtifacts;
 using Qualetro.Modules.Dashboard.Application.Queries.GetTestTrends;
 using Qualetro.Modules.Dashboard.Application.Queries.GlobalSearch;
+using Qualetro.Shared.Exceptions;
 using Xunit;
 
 namespace Qualetro.Tests;
@@ -12,22 +14,30 @@ namespace Qualetro.Tests;
 [Collection(ProgramHost.Collection)]
 public class DashboardRequestsTests(ProgramHost host)
 {
+    private async Task<JsonElement> Ok(string tool, Dictionary<string, object?> args)
+    {
+        var (json, isError) = await host.Call(tool, args);
+        Assert.False(isError, $"{tool}: {json}");
+        return json;
+    }
+
     [Fact]
     public async Task Dashboard_reads_the_specs_tests_and_runs_of_the_organization()
     {
         var name = "Dashboard " + Guid.NewGuid().ToString("N")[..8];
-        var (spec, _) = await host.Call("create_spec", new() { ["name"] = name, ["version"] = "1.0.0" });
-        var specId = spec.GetProperty("specId").GetString()!;
-        var (read, _) = await host.Call("get_spec", new() { ["specId"] = specId });
-        await host.Call("create_endpoint", new() { ["specId"] = specId, ["versionId"] = read.GetProperty("versions")[0].GetProperty("id").GetString(), ["path"] = "/ping", ["method"] = "GET" });
-        var (environment, _) = await host.Call("create_environment", new() { ["name"] = "Dashboard target", ["type"] = "custom", ["baseUrl"] = TargetApi.Url });
-        var (suite, _) = await host.Call("create_test_suite", new() { ["name"] = name });
-        var (testCase, _) = await host.Call("create_test_case_with_request", new()
+        var specId = (await Ok("create_spec", new() { ["name"] = name, ["version"] = "1.0.0" })).GetProperty("specId").GetString()!;
+        var versionId = (await Ok("get_spec", new() { ["specId"] = specId })).GetProperty("versions")[0].GetProperty("id").GetString();
+        await Ok("create_endpoint", new() { ["specId"] = specId, ["versionId"] = versionId, ["path"] = "/ping", ["method"] = "GET" });
+        // Published and watched by no monitor, the endpoint is the spec's one stale artifact.
+        await Ok("publish_version", new() { ["specId"] = specId, ["versionId"] = versionId });
+        var environmentId = (await Ok("create_environment", new() { ["name"] = "Dashboard target", ["type"] = "custom", ["baseUrl"] = TargetApi.Url })).GetProperty("id").GetString();
+        var suiteId = (await Ok("create_test_suite", new() { ["name"] = name })).GetProperty("id").GetString();
+        await Ok("create_test_case_with_request", new()
         {
-            ["testSuiteId"] = suite.GetProperty("id").GetString(), ["name"] = "Ping", ["method"] = "get", ["url"] = "/ping",
+            ["testSuiteId"] = suiteId, ["name"] = "Ping", ["method"] = "get", ["url"] = "/ping",
             ["assertions"] = """[{"type":"status","operator":"equals","expectedValue":"200"}]""",
         });
-        await host.Call("run_test_suite", new() { ["testSuiteId"] = suite.GetProperty("id").GetString(), ["environmentId"] = environment.GetProperty("id").GetString() });
+        await Ok("run_test_suite", new() { ["testSuiteId"] = suiteId, ["environmentId"] = environmentId });
         var org = host.OrganizationId;
         var project = Guid.Parse(host.ProjectId);
 
@@ -43,10 +53,10 @@ public class DashboardRequestsTests(ProgramHost host)
         var activities = await host.Send(new GetDashboardActivitiesQuery(org, 50, project));
         Assert.NotEmpty(activities.Items);
         var stale = await host.Send(new GetSpecStaleArtifactsQuery(org, project, Guid.Parse(specId)));
-        Assert.Equal(0, stale.TotalStaleCount);
+        Assert.Equal((1, "monitoring"), (stale.TotalStaleCount, Assert.Single(stale.Groups).Surface));
 
-        await Assert.ThrowsAnyAsync<Exception>(() => host.Send(new GetProjectDashboardQuery(org, Guid.NewGuid())));
-        await host.Call("delete_spec", new() { ["specId"] = specId });
-        await host.Call("delete_environment", new() { ["environmentId"] = environment.GetProperty("id").GetString() });
+        await Assert.ThrowsAsync<ForbiddenException>(() => host.Send(new GetProjectDashboardQuery(org, Guid.NewGuid())));
+        await Ok("delete_spec", new() { ["specId"] = specId });
+        await Ok("delete_environment", new() { ["environmentId"] = environmentId });
     }
 }

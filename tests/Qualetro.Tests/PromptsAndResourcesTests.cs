@@ -296,7 +296,9 @@ public class PromptsAndResourcesTests(McpServerFixture server)
     public async Task Spec_changelog_reads_the_latest_version_changelog() => await WithSpec(async (_, specId, _) =>
     {
         var read = await ReadJson($"qualetro://specs/{specId}/changelog");
-        Assert.False(read.TryGetProperty("message", out _), read.ToString());
+        Assert.True(read.GetProperty("isInitialVersion").GetBoolean(), read.ToString());
+        Assert.Equal(["endpoint-added", "endpoint-added", "schema-added"], read.GetProperty("entries").EnumerateArray().Select(e => e.GetProperty("ruleId").GetString()));
+        Assert.Contains("/users/{id}", read.GetProperty("entries")[1].GetProperty("affectedEntity").GetString());
     });
 
     [Fact]
