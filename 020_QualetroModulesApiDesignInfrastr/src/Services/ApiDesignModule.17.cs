@@ -15,7 +15,7 @@ public partial class ApiDesignModule :
     IApiDesignAuthoring
 {
     /// <summary>
-    /// Resolves the baseline for an endpoint by its specification's earliest active, non-deleted
+    /// Resolves the baseline for an endpoint by its specification's latest published, non-deleted
     /// version, not by the version the endpoint was read from.
     /// </summary>
     public async Task<LinkedEndpointBaselineDto> GetLatestPublishedContractForEndpointAsync(
@@ -35,28 +35,27 @@ public partial class ApiDesignModule :
         if (linked is null)
             return new LinkedEndpointBaselineDto(false, null!, null, true, false, null);
 
-        // "Earliest published version that contains this endpoint" — ordered by PublishedAt ascending
-        // so stacked versions (v1, v2, v3) resolve to the original introduction version.
-        var earliestPublishedVersion = await _dbContext.SpecVersions
+        // The latest published version: stacked versions (v1, v2, v3) resolve to v3.
+        var latestPublishedVersion = await _dbContext.SpecVersions
             .AsNoTracking()
             .Where(v => v.ApiSpecificationId == linked.ApiSpecificationId
                         && v.Status == VersionStatus.Published
                         && !v.IsDeleted)
-            .OrderBy(v => v.PublishedAt)
+            .OrderByDescending(v => v.PublishedAt)
             .Select(v => new { v.Id, v.VersionNumber, v.PublishedAt })
             .FirstOrDefaultAsync(cancellationToken);
 
         // A specification with no published, non-deleted version gets the same no-baseline
         // result as a missing endpoint.
-        if (earliestPublishedVersion is null)
+        if (latestPublishedVersion is null)
             return new LinkedEndpointBaselineDto(false, null!, null, true, false, null);
 
         // A published version is frozen, and this baseline does not come from an environment pin.
         var baseline = await BuildBaselineAsync(
             linked.ApiSpecificationId, linked.Path, linked.Method,
-            earliestPublishedVersion.Id, earliestPublishedVersion.VersionNumber,
+            latestPublishedVersion.Id, latestPublishedVersion.VersionNumber,
             isFrozen: true, fromEnvironmentPin: false,
-            earliestPublishedVersion.PublishedAt, cancellationToken);
+            latestPublishedVersion.PublishedAt, cancellationToken);
 
         return baseline!;
     }
