@@ -79,18 +79,24 @@ public class TestingContractsTests(ProgramHost host)
     }
 
     [Fact]
-    public async Task Drift_is_reported_when_the_endpoint_changed_after_linking()
+    public async Task Drift_is_reported_against_the_latest_published_version_and_counted_in_the_summary()
     {
-        var specId = (await host.Ok("import_spec", new() { ["content"] = Orders.Replace("Orders", "Drift " + Guid.NewGuid().ToString("N")) })).Id("specificationId");
-        var endpointId = (await host.Ok("list_linkable_endpoints", new() { ["specId"] = specId })).GetProperty("endpoints")[0].Id("endpointId");
-        var caseId = await host.NewCase(await host.NewSuite(), "post", "/orders");
-        await host.Ok("link_endpoint", new() { ["testCaseId"] = caseId, ["endpointId"] = endpointId });
+        var specId = await PublishedSpec("Drift");
+        var suiteId = await host.NewSuite();
+        var caseId = await host.NewCase(suiteId, "post", "/orders");
+        await host.Ok("link_endpoint", new() { ["testCaseId"] = caseId, ["endpointId"] = (await host.Ok("list_linkable_endpoints", new() { ["specId"] = specId })).GetProperty("endpoints")[0].Id("endpointId") });
+        var next = (await host.Ok("create_version", new() { ["specId"] = specId, ["versionNumber"] = "1.1.0" })).Id();
+        var endpointId = (await host.Ok("list_endpoints", new() { ["specId"] = specId, ["versionId"] = next })).GetProperty("endpoints")[0].Id();
         await host.Ok("add_response", new() { ["specId"] = specId, ["endpointId"] = endpointId, ["statusCode"] = 422, ["schemaJson"] = """{"type":"object","properties":{"error":{"type":"string"}}}""" });
-        await Publish(specId);
+        await host.Ok("publish_version", new() { ["specId"] = specId, ["versionId"] = next });
 
         var drift = await host.Ok("check_schema_drift", new() { ["testCaseId"] = caseId });
         Assert.True(drift.GetProperty("hasDrift").GetBoolean(), drift.ToString());
+        Assert.Equal("1.1.0", drift.GetProperty("currentVersionNumber").GetString());
         Assert.NotEmpty(drift.GetProperty("changes").EnumerateArray());
+        var summary = await host.Ok("get_contract_summary", new() { ["testSuiteId"] = suiteId });
+        Assert.Equal(1, summary.GetProperty("withDrift").GetInt32());
+        Assert.Equal(100, summary.GetProperty("coveragePercent").GetDouble());
         await host.Ok("delete_spec", new() { ["specId"] = specId });
     }
 
