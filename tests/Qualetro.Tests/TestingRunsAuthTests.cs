@@ -33,6 +33,7 @@ public class TestingRunsAuthTests(ProgramHost host)
         Assert.Equal("application/json", json.GetProperty("contentType").GetString());
         var junit = await host.Ok("export_test_run", new() { ["testRunId"] = runId, ["format"] = "junit" });
         Assert.Contains("<testsuite", junit.GetProperty("content").GetString());
+        Assert.StartsWith("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", junit.GetProperty("content").GetString());
         var status = await host.Ok("get_cli_run_status", new() { ["testRunId"] = runId });
         Assert.Equal(1, status.GetProperty("completedCases").GetInt32());
         Assert.Equal(1, status.GetProperty("passedCases").GetInt32());

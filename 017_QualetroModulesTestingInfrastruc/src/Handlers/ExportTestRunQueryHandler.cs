@@ -169,15 +169,8 @@ public class ExportTestRunQueryHandler : IQueryHandler<ExportTestRunQuery, TestR
             testsuites
         );
 
-        // Saving through a StringWriter makes the output declare UTF-16 encoding rather than the
-        // UTF-8 given in the declaration.
-        var sb = new StringBuilder();
-        using (var writer = new StringWriter(sb))
-        {
-            doc.Save(writer);
-        }
-
-        return sb.ToString();
+        // The declaration is written as given (UTF-8); a StringWriter would declare UTF-16.
+        return doc.Declaration + Environment.NewLine + doc;
     }
 
     /// <summary>
