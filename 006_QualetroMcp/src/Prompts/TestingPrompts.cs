@@ -88,8 +88,8 @@ public class TestingPrompts
                 For each test case, add these assertion types as appropriate:
                 - `status` — Expected HTTP status code
                 - `jsonPath` — JSON path expression to validate response fields
-                - `responseTime` — Maximum acceptable response time in ms
-                - `headerExists` — Required response headers
+                - `latency` — Maximum acceptable response time in ms
+                - `header` — Required response headers
                 """)
         ];
     }
@@ -133,7 +133,7 @@ public class TestingPrompts
                 1. **Identify the root cause**: Is it a test issue or an API issue?
                 2. **Compare expected vs actual**: What was expected and what was received?
                 3. **Suggest fix**: Should the test be updated, or does the API need changes?
-                4. **Apply fix**: Use `update_test_case` to fix test issues, or use API design tools to fix spec issues
+                4. **Apply fix**: Use `set_test_case_request` and `update_assertion` to fix test issues, or use API design tools to fix spec issues
 
                 Common failure patterns to check:
                 - Status code mismatch (API behavior changed)
