@@ -149,13 +149,16 @@ public class ApiSpecToolsTests(McpServerFixture server)
     }
 
     [Fact]
-    public async Task Export_spec_writes_the_paths_as_yaml_and_json() => await WithSpec(async (specId, _) =>
+    public async Task Export_spec_writes_the_paths_as_yaml_json_and_a_postman_collection() => await WithSpec(async (specId, _) =>
     {
         var yaml = await Ok("export_spec", new() { ["specId"] = specId });
         Assert.Contains("/users/{id}", yaml.GetProperty("content").GetString());
         var json = await Ok("export_spec", new() { ["specId"] = specId, ["format"] = "json" });
         var doc = JsonDocument.Parse(json.GetProperty("content").GetString()!).RootElement;
         Assert.True(doc.GetProperty("paths").TryGetProperty("/orders", out JsonElement _), doc.ToString());
+        var postman = JsonDocument.Parse((await Ok("export_spec", new() { ["specId"] = specId, ["format"] = "postman" })).GetProperty("content").GetString()!).RootElement;
+        Assert.StartsWith("Shop", postman.GetProperty("info").GetProperty("name").GetString());
+        Assert.Equal(2, postman.GetProperty("item").GetArrayLength());
         Assert.Contains("format", await Error("export_spec", new() { ["specId"] = specId, ["format"] = "pdf" }));
     }, TwoPaths);
 
@@ -288,10 +291,11 @@ public class ApiSpecToolsTests(McpServerFixture server)
     });
 
     [Fact]
-    public async Task Update_tag_description_changes_what_is_given_and_refuses_a_taken_name() => await WithSpec(async (specId, versionId) =>
+    public async Task Update_tag_description_changes_what_is_given_refuses_a_taken_name_and_renames_the_tag_on_its_endpoints() => await WithSpec(async (specId, versionId) =>
     {
         var tag = await NewTag(specId, versionId, "Users", "Old text");
         await NewTag(specId, versionId, "Admin");
+        await Ok("bulk_update_tags", new() { ["specId"] = specId, ["endpointIds"] = string.Join(',', (await EndpointIds(specId, versionId)).Values), ["tagsToAdd"] = "users,Admin" });
         var id = tag.GetProperty("id").GetString()!;
         var rowVersion = tag.GetProperty("rowVersion").GetString();
         Assert.Contains("already exists", await Error("update_tag_description", Args(specId, versionId, ("tagId", id), ("rowVersion", rowVersion), ("name", "Admin"))));
@@ -300,17 +304,23 @@ public class ApiSpecToolsTests(McpServerFixture server)
         Assert.Equal(("Users", "People"), (after.GetProperty("name").GetString(), after.GetProperty("description").GetString()));
         Assert.Equal(updated.GetProperty("rowVersion").GetString(), after.GetProperty("rowVersion").GetString());
         await Refused("update_tag_description", Args(specId, versionId, ("tagId", id), ("rowVersion", rowVersion), ("description", "Stale")));
-    });
+        await Ok("update_tag_description", Args(specId, versionId, ("tagId", id), ("rowVersion", updated.GetProperty("rowVersion").GetString()), ("name", "People")));
+        Assert.Equal(["Admin", "People"], await EndpointTags(specId, versionId, "/orders"));
+        Assert.Equal(2, ById(await Tags(specId, versionId), id).GetProperty("endpointCount").GetInt32());
+    }, TwoPaths);
 
     [Fact]
-    public async Task Delete_tag_removes_it() => await WithSpec(async (specId, versionId) =>
+    public async Task Delete_tag_removes_it_from_its_endpoints() => await WithSpec(async (specId, versionId) =>
     {
         var doomed = (await NewTag(specId, versionId, "Doomed")).GetProperty("id").GetString();
         var kept = (await NewTag(specId, versionId, "Kept")).GetProperty("id").GetString();
+        await Ok("bulk_update_tags", new() { ["specId"] = specId, ["endpointIds"] = string.Join(',', (await EndpointIds(specId, versionId)).Values), ["tagsToAdd"] = "Doomed,Kept" });
         await Ok("delete_tag", Args(specId, versionId, ("tagId", doomed)));
         Assert.Equal([kept], (await Tags(specId, versionId)).EnumerateArray().Select(t => t.GetProperty("id").GetString()));
         await Error("get_tag", new() { ["specId"] = specId, ["tagId"] = doomed });
-    });
+        Assert.Equal(["Kept"], await EndpointTags(specId, versionId, "/users/{id}"));
+        Assert.DoesNotContain("Doomed", (await Ok("export_spec", new() { ["specId"] = specId })).GetProperty("content").GetString());
+    }, TwoPaths);
 
     [Fact]
     public async Task Reorder_tags_sets_their_display_order() => await WithSpec(async (specId, versionId) =>

@@ -96,10 +96,13 @@ public class DeprecationToolsTests(McpServerFixture server)
     });
 
     [Fact]
-    public async Task A_version_deprecated_without_approval_is_retired_its_sunset_set_and_its_dependents_notified() => await WithPublishedSpec(false, async (specId, versionId, _) =>
+    public async Task A_version_deprecated_without_approval_is_listed_with_the_plan_sunset_retired_its_sunset_set_and_its_dependents_notified() => await WithPublishedSpec(false, async (specId, versionId, _) =>
     {
         var planId = await Plan(specId, "specVersion", versionId);
         Assert.Equal("deprecated", (await Ok("get_version", new() { ["specId"] = specId, ["versionId"] = versionId })).GetProperty("status").GetString(), ignoreCase: true);
+        var row = (await Ok("list_deprecations")).GetProperty("items").EnumerateArray().Single(i => i.ToString().Contains(versionId));
+        Assert.StartsWith(Sunset[..10], row.GetProperty("sunsetAt").GetString());
+        Assert.InRange(row.GetProperty("daysUntilSunset").GetInt32(), 59, 60);
         await Ok("retire_deprecation", new() { ["specId"] = specId, ["planId"] = planId });
         Assert.Equal(JsonValueKind.Null, (await GetPlan(specId, "specVersion", versionId)).ValueKind);
         Assert.Contains("already retired", await Error("retire_deprecation", new() { ["specId"] = specId, ["planId"] = planId }));

@@ -184,6 +184,26 @@ public class SharedLibraryStyleGuideHeaderTests(McpServerFixture server)
     }
 
     [Fact]
+    public async Task Enforce_on_publish_checks_only_the_endpoints_of_the_version_being_published() => await WithSpec(async (specId, v1) =>
+    {
+        var v2 = Id(await Ok("create_version", new() { ["specId"] = specId, ["versionNumber"] = "1.1.0" }));
+        await Ok("create_endpoint", new() { ["specId"] = specId, ["versionId"] = v1, ["path"] = "/Orders", ["method"] = "get" });
+        await Ok("manage_org_style_guide_rule", new() { ["ruleId"] = KebabRule, ["action"] = "set", ["severity"] = "error" });
+        var enforced = (await Ok("get_org_style_guide_settings")).GetProperty("config").GetProperty("enforceOnPublish").GetBoolean();
+        await Ok("update_org_style_guide_config", new() { ["enforceOnPublish"] = true });
+        try
+        {
+            Assert.Contains("1 style guide error", await Refused("publish_version", new() { ["specId"] = specId, ["versionId"] = v1 }));
+            await Ok("publish_version", new() { ["specId"] = specId, ["versionId"] = v2 });
+        }
+        finally
+        {
+            await Ok("update_org_style_guide_config", new() { ["enforceOnPublish"] = enforced });
+            await Ok("manage_org_style_guide_rule", new() { ["ruleId"] = KebabRule, ["action"] = "reset" });
+        }
+    });
+
+    [Fact]
     public async Task Custom_style_guide_rules_are_created_updated_listed_and_deleted()
     {
         var name = Unique("Summary ");
@@ -240,10 +260,12 @@ public class SharedLibraryStyleGuideHeaderTests(McpServerFixture server)
         var policies = (await Ok("list_header_policies", Spec())).GetProperty("items").EnumerateArray().OrderBy(p => p.GetProperty("priority").GetInt32()).ToArray();
         Assert.Equal(["Other", "Trace"], policies.Select(p => p.GetProperty("name").GetString()));
         Assert.False(policies[0].GetProperty("isEnabled").GetBoolean());
+        var endpoint = Id(await Ok("create_endpoint", new() { ["specId"] = specId, ["versionId"] = versionId, ["path"] = "/orders", ["method"] = "get" }));
+        await Ok("add_response", new() { ["specId"] = specId, ["endpointId"] = endpoint, ["statusCode"] = 200 });
         var got = await Ok("get_header_policy", Spec(("policyId", traceId), ("includeImpact", true)));
         var policy = got.GetProperty("policy");
         Assert.Equal(("Tracing", 2, "X-Request-Id"), (policy.GetProperty("description").GetString(), policy.GetProperty("scopes").GetArrayLength(), policy.GetProperty("headers")[0].GetProperty("headerComponentName").GetString()));
-        Assert.Equal(0, got.GetProperty("impact").GetProperty("totalAffectedEndpoints").GetInt32());
+        Assert.Equal(1, got.GetProperty("impact").GetProperty("totalAffectedEndpoints").GetInt32());
 
         await Ok("delete_header_policy", Spec(("policyId", other)));
         await Ok("delete_header_policy", Spec(("policyId", traceId)));

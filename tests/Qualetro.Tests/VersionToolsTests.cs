@@ -133,7 +133,7 @@ public class VersionToolsTests(McpServerFixture server)
     });
 
     [Fact]
-    public async Task Promote_version_pins_an_environment_and_rollback_restores_the_previous_pin() => await WithSpec(async (specId, v1) =>
+    public async Task Promote_version_pins_an_environment_rollback_restores_the_previous_pin_and_a_deprecated_pin_is_frozen() => await WithSpec(async (specId, v1) =>
     {
         var env = (await Ok("create_environment", new() { ["name"] = "Pins " + Guid.NewGuid().ToString("N")[..8], ["type"] = "custom" })).GetProperty("id").GetString()!;
         try
@@ -152,6 +152,10 @@ public class VersionToolsTests(McpServerFixture server)
             Assert.Equal("1.1.0", pin.GetProperty("versionNumber").GetString());
             var rolledBack = await Ok("rollback_environment_pin", new() { ["specId"] = specId, ["environmentId"] = env });
             Assert.Equal(("1.0.0", true), (rolledBack.GetProperty("versionNumber").GetString(), rolledBack.GetProperty("isRollback").GetBoolean()));
+            await Ok("update_deprecation_policy", new() { ["requireApproval"] = false });
+            await Ok("manage_version_status", Args(specId, v1, ("action", "deprecate")));
+            Assert.True((await Ok("get_environment_pins", new() { ["specId"] = specId })).GetProperty("pins").EnumerateArray()
+                .Single(p => p.GetProperty("environmentId").GetString() == env).GetProperty("isFrozen").GetBoolean());
             Assert.Contains("publishTarget", await Error("promote_version", Args(specId, v2, ("environmentId", env), ("publishTarget", "nowhere"))));
         }
         finally { await server.Call("delete_environment", new() { ["environmentId"] = env }); }

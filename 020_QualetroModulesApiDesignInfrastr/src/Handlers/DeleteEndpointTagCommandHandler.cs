@@ -65,8 +65,10 @@ public class DeleteEndpointTagCommandHandler : ICommandHandler<DeleteEndpointTag
 
         if (ep == null) throw new NotFoundException("Tag not found.", "TAG_NOT_FOUND");
 
-        // Records the deleter; nothing is persisted until SaveChangesAsync runs.
+        // Records the deleter and takes the tag off the version's endpoints; nothing is persisted
+        // until SaveChangesAsync runs.
         ep.Delete(request.DeleterUserId);
+        await UpdateEndpointTagCommandHandler.RetagEndpointsAsync(_dbContext, version.Id, ep.Name, null, cancellationToken);
         await _dbContext.SaveChangesAsync(cancellationToken);
     }
 }

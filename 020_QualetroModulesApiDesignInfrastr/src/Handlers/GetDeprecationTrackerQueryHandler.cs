@@ -104,16 +104,16 @@ public class GetDeprecationTrackerQueryHandler
             // each spec was loaded from these project ids.
             var spec = specs.First(s => s.Id == version.ApiSpecificationId);
             var project = projects.First(p => p.Id == spec.ProjectId);
+            // A version can be listed without a plan. In that case the phase and plan id stay
+            // null and the sunset is the version's own; with a plan it is the plan's.
+            planMap.TryGetValue(("specVersion", version.Id), out var plan);
+            var sunsetAt = plan?.SunsetAt.UtcDateTime ?? version.SunsetAt;
             // Converting TotalDays to int truncates toward zero. A sunset 36 hours away gives 1,
             // and one 12 hours past gives 0, so an overdue item shows 0 until a full day has
             // passed.
-            var daysUntilSunset = version.SunsetAt.HasValue
-                ? (int)(version.SunsetAt.Value - DateTime.UtcNow).TotalDays
+            var daysUntilSunset = sunsetAt.HasValue
+                ? (int)(sunsetAt.Value - DateTime.UtcNow).TotalDays
                 : (int?)null;
-
-            // A version can be listed without a plan. In that case the phase and plan id stay
-            // null.
-            planMap.TryGetValue(("specVersion", version.Id), out var plan);
 
             items.Add(new DeprecationItemDto(
                 project.PublicId,
@@ -124,7 +124,7 @@ public class GetDeprecationTrackerQueryHandler
                 null,
                 null,
                 version.VersionNumber,
-                version.SunsetAt,
+                sunsetAt,
                 daysUntilSunset,
                 version.DeprecatedAt ?? version.CreatedAt,
                 plan?.Phase.ToString().ToLowerInvariant(),

@@ -64,10 +64,14 @@ public class GetHeaderPolicyImpactQueryHandler(
             return new HeaderPolicyImpactDto([], 0, 0, conflicting);
         }
 
-        // Only endpoints with no SpecVersionId are counted; endpoints tied to a spec version are
-        // ignored.
+        // Only the endpoints of the spec's current version, its newest live one, are counted.
+        var currentVersionId = await _dbContext.SpecVersions
+            .Where(v => v.ApiSpecificationId == specId && !v.IsDeleted)
+            .OrderByDescending(v => v.CreatedAt).ThenByDescending(v => v.Id)
+            .Select(v => (long?)v.Id)
+            .FirstOrDefaultAsync(cancellationToken);
         var endpointData = await _dbContext.Endpoints
-            .Where(e => e.ApiSpecificationId == specId && e.SpecVersionId == null && !e.IsDeleted)
+            .Where(e => e.ApiSpecificationId == specId && e.SpecVersionId == currentVersionId && !e.IsDeleted)
             .Select(e => new
             {
                 e.Id,

@@ -82,11 +82,11 @@ public class GetSpecEnvironmentPinsQueryHandler(
                 var env = environments[p.EnvironmentId];
                 var specPublicId = spec.PublicId;
 
-                // A version counts as approved when its status is Approved or Published; any other
-                // status reports false.
+                // A version is frozen unless it is still mutable (Draft or Review), as
+                // SpecVersion.IsMutable says.
                 return new EnvironmentPinDto(
                     env.PublicId, env.Name,
-                    specPublicId, p.VersionPublicId, p.VersionNumber, p.Status is VersionStatus.Review or VersionStatus.Published,
+                    specPublicId, p.VersionPublicId, p.VersionNumber, p.Status is not (VersionStatus.Draft or VersionStatus.Review),
                     p.Source, p.PinnedAt);
             })
             .OrderBy(p => p.EnvironmentName)

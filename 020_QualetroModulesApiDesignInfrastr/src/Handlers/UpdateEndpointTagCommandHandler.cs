@@ -80,6 +80,9 @@ public class UpdateEndpointTagCommandHandler(ApiDesignDbContext dbContext, Proje
         var description = request.Description ?? tag.Description;
         var icon = request.Icon ?? tag.Icon;
 
+        // A rename also renames the tag on the version's endpoints, saved with the tag.
+        if (name.Trim() != tag.Name)
+            await RetagEndpointsAsync(_dbContext, version.Id, tag.Name, name.Trim(), cancellationToken);
         tag.Update(name, description, icon);
         tag.SetModified(request.ModifierUserId);
 
@@ -98,6 +101,23 @@ public class UpdateEndpointTagCommandHandler(ApiDesignDbContext dbContext, Proje
             tag.CreatedAt,
             tag.ModifiedAt,
             Convert.ToBase64String(tag.RowVersion));
+    }
+
+    /// <summary>
+    /// Renames the tag (matched ignoring case, as counted) on the endpoints of the version, or
+    /// removes it when <paramref name="newName"/> is null; nothing is saved here.
+    /// </summary>
+    internal static async Task RetagEndpointsAsync(
+        ApiDesignDbContext dbContext, long versionId, string oldName, string? newName, CancellationToken cancellationToken)
+    {
+        foreach (var endpoint in await dbContext.Endpoints.Where(e => e.SpecVersionId == versionId && e.Tags != null).ToListAsync(cancellationToken))
+        {
+            var tags = EndpointDtoMapper.ParseTags(endpoint.Tags) ?? [];
+            if (!tags.Contains(oldName, StringComparer.OrdinalIgnoreCase)) continue;
+            var retagged = tags.Select(t => string.Equals(t, oldName, StringComparison.OrdinalIgnoreCase) ? newName : t).OfType<string>().ToArray();
+            endpoint.Update(endpoint.Path, endpoint.Method, endpoint.Summary, endpoint.Description, endpoint.OperationId,
+                retagged.Length == 0 ? null : JsonSerializer.Serialize(retagged), endpoint.IsDeprecated, endpoint.InternalNotes);
+        }
     }
 
     private async Task<int> CountEndpointsWithTagAsync(

@@ -4,6 +4,8 @@ using System.Text.Json.Nodes;
 using Microsoft.OpenApi;
 using Microsoft.OpenApi.Reader;
 using Microsoft.OpenApi.YamlReader;
+using Qualetro.Modules.ApiDesign.Infrastructure.Services.Insomnia;
+using Qualetro.Modules.ApiDesign.Infrastructure.Services.Postman;
 using OpenApiVersion = Qualetro.Modules.ApiDesign.Domain.Enums.OpenApiVersion;
 using SpecificationFormat = Qualetro.Modules.ApiDesign.Domain.Enums.SpecificationFormat;
 
@@ -13,7 +15,7 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 /// OpenAPI parsing, validation and re-serialization over Microsoft.OpenApi (JSON and YAML, 3.0 and
 /// 3.1 documents).
 /// </summary>
-public class OpenApiService : IOpenApiService
+public class OpenApiService(IPostmanService postmanService, IInsomniaExportService insomniaExportService) : IOpenApiService
 {
     private const string ComponentSchemaPrefix = "#/components/schemas/";
 
@@ -178,12 +180,19 @@ public class OpenApiService : IOpenApiService
             : OpenApiSpecVersion.OpenApi3_0;
 
         using var writer = new StringWriter();
-        IOpenApiWriter openApiWriter = outputFormat == SpecificationFormat.Json
-            ? new OpenApiJsonWriter(writer)
-            : new OpenApiYamlWriter(writer);
+        IOpenApiWriter openApiWriter = outputFormat == SpecificationFormat.Yaml
+            ? new OpenApiYamlWriter(writer)
+            : new OpenApiJsonWriter(writer);
         document.SerializeAs(specVersion, openApiWriter);
         writer.Flush();
-        return writer.ToString();
+        // Postman and Insomnia are converted from the JSON document, named after its title and version.
+        var (title, version) = (document.Info?.Title ?? "", document.Info?.Version ?? "");
+        return outputFormat switch
+        {
+            SpecificationFormat.Postman => await postmanService.ConvertFromOpenApiAsync(writer.ToString(), title, version),
+            SpecificationFormat.Insomnia => await insomniaExportService.ConvertFromOpenApiAsync(writer.ToString(), title, version),
+            _ => writer.ToString()
+        };
     }
 
     public async Task<OpenApiValidationResult> ValidateAsync(string content, SpecificationFormat? format = null)

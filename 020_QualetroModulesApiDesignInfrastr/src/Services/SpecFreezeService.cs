@@ -87,7 +87,7 @@ public class SpecFreezeService : ISpecFreezeService
 
         // Style guide first, impact gate second. Both throw ConflictException before the snapshot
         // is built or any entity is modified, so a blocked publish leaves nothing to roll back.
-        await EnforceStyleGuideAsync(spec, projectId, projectPublicId, organizationId, actorUserId, cancellationToken);
+        await EnforceStyleGuideAsync(spec, version.Id, projectId, projectPublicId, organizationId, actorUserId, cancellationToken);
         await EnforceImpactGateAsync(spec.Id, organizationId, impactAcknowledged, cancellationToken);
 
         // The snapshot is built from the spec's current raw content. The same string is stored on
@@ -239,7 +239,7 @@ public class SpecFreezeService : ISpecFreezeService
         }
     }
 
-    private async Task EnforceStyleGuideAsync(ApiSpecification spec, long projectId, Guid projectPublicId, long organizationId, long? actorUserId, CancellationToken cancellationToken)
+    private async Task EnforceStyleGuideAsync(ApiSpecification spec, long versionId, long projectId, Guid projectPublicId, long organizationId, long? actorUserId, CancellationToken cancellationToken)
     {
         var orgConfig = await _dbContext.OrgStyleGuideConfigs
             .AsNoTracking()
@@ -258,8 +258,9 @@ public class SpecFreezeService : ISpecFreezeService
             .Include(c => c.RuleOverrides)
             .FirstOrDefaultAsync(c => c.ProjectId == projectId, cancellationToken);
 
-        // AsSplitQuery loads each Include collection in its own query. This avoids a cartesian row
-        // blow-up when parameters, responses and security schemes are all loaded together.
+        // Only the endpoints of the version being published are checked. AsSplitQuery loads each
+        // Include collection in its own query. This avoids a cartesian row blow-up when
+        // parameters, responses and security schemes are all loaded together.
         var endpoints = await _dbContext.Endpoints
             .AsNoTracking()
             .Include(e => e.Parameters)
@@ -267,7 +268,7 @@ public class SpecFreezeService : ISpecFreezeService
             .Include(e => e.RequestBody)
             .Include(e => e.SecuritySchemes)
             .AsSplitQuery()
-            .Where(e => e.ApiSpecificationId == spec.Id)
+            .Where(e => e.ApiSpecificationId == spec.Id && e.SpecVersionId == versionId)
             .ToListAsync(cancellationToken);
 
         var schemas = await _dbContext.Schemas
