@@ -156,7 +156,9 @@ public class ApiSpecToolsTests(McpServerFixture server)
         var json = await Ok("export_spec", new() { ["specId"] = specId, ["format"] = "json" });
         var doc = JsonDocument.Parse(json.GetProperty("content").GetString()!).RootElement;
         Assert.True(doc.GetProperty("paths").TryGetProperty("/orders", out JsonElement _), doc.ToString());
-        var postman = JsonDocument.Parse((await Ok("export_spec", new() { ["specId"] = specId, ["format"] = "postman" })).GetProperty("content").GetString()!).RootElement;
+        var postmanExport = await Ok("export_spec", new() { ["specId"] = specId, ["format"] = "postman" });
+        Assert.EndsWith(".postman_collection.json", postmanExport.GetProperty("fileName").GetString());
+        var postman = JsonDocument.Parse(postmanExport.GetProperty("content").GetString()!).RootElement;
         Assert.StartsWith("Shop", postman.GetProperty("info").GetProperty("name").GetString());
         Assert.Equal(2, postman.GetProperty("item").GetArrayLength());
         Assert.Contains("format", await Error("export_spec", new() { ["specId"] = specId, ["format"] = "pdf" }));

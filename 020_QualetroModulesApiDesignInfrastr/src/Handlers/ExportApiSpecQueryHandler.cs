@@ -59,12 +59,14 @@ public class ExportApiSpecQueryHandler(
             output = await openApiService.GenerateAsync(openApiJson, SpecificationFormat.Json, request.OutputFormat);
         }
 
-        // Every format other than Json is labelled and named as YAML.
-        var contentType = request.OutputFormat == SpecificationFormat.Json
-            ? "application/json"
-            : "application/x-yaml";
-
-        var extension = request.OutputFormat == SpecificationFormat.Json ? "json" : "yaml";
+        // YAML is labelled and named as YAML; Postman and Insomnia are JSON, named as in ExportSpecVersion.
+        var (contentType, extension) = request.OutputFormat switch
+        {
+            SpecificationFormat.Yaml => ("application/x-yaml", "yaml"),
+            SpecificationFormat.Postman => ("application/json", "postman_collection.json"),
+            SpecificationFormat.Insomnia => ("application/json", "insomnia_export.json"),
+            _ => ("application/json", "json")
+        };
         var fileName = $"{SanitizeFileName(spec.Name)}-{spec.Version}.{extension}";
 
         return new ExportResultDto(output, request.OutputFormat, contentType, fileName);
