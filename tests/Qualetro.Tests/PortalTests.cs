@@ -133,7 +133,9 @@ public class PortalTests(ProgramHost host)
         await Build(portal, versionId);
         await _docs.Ok("manage_portal", new(version) { ["action"] = "undeploy_version" });
         Assert.DoesNotContain(versionId, await Deployed(portal));
+        await Build(portal, versionId);
         await _docs.Ok("manage_portal", new(portal) { ["action"] = "unpublish" });
+        Assert.Empty(await Deployed(portal));
         Assert.False((await _docs.Ok("get_portal_settings", portal)).GetProperty("settings").GetProperty("portalEnabled").GetBoolean());
         Assert.Contains("already disabled", await _docs.Error("manage_portal", new(portal) { ["action"] = "unpublish" }));
     }

@@ -15,8 +15,8 @@ using Qualetro.Shared.Exceptions;
 namespace Qualetro.Modules.Documentation.Infrastructure.Handlers;
 
 /// <summary>
-/// Turns a portal off and deletes its published and preview files; the documentation record itself
-/// is kept.
+/// Turns a portal off and deletes its deployments and its published and preview files; the
+/// documentation record itself is kept.
 /// </summary>
 public class UnpublishPortalCommandHandler : ICommandHandler<UnpublishPortalCommand>, IRequestHandler<UnpublishPortalCommand>
 {
@@ -87,6 +87,9 @@ public class UnpublishPortalCommandHandler : ICommandHandler<UnpublishPortalComm
             portalShowFullSchemaNames: documentation.PortalShowFullSchemaNames,
             playgroundEnvironmentIds: documentation.PlaygroundEnvironmentIds);
         documentation.SetModified(request.ModifiedByUserId);
+        // The deployment rows go in the same save, as undeploy removes one version's row.
+        _dbContext.PortalDeployments.RemoveRange(await _dbContext.PortalDeployments
+            .Where(d => d.DocumentationId == documentation.Id).ToListAsync(cancellationToken));
 
         // Saved before the files are deleted, so a failure during blob deletion leaves the portal
         // already marked disabled.
