@@ -75,6 +75,11 @@ public class MonitoringToolsTests(McpServerFixture server)
         await Ok("manage_monitor", new() { ["action"] = "toggle_custom_alerts", ["monitorId"] = m.MonitorId, ["useCustomAlerts"] = true });
         var alertId = (await Ok("manage_monitor_alert", create)).GetProperty("alertId").GetString()!;
         await Error("manage_monitor_alert", create);
+        await Ok("manage_alert_policy", new() { ["action"] = "migrate_legacy_alerts" });
+        var policyId = (await Ok("list_alert_policies", new() { ["includeAssignments"] = true })).GetProperty("assignments").EnumerateArray()
+            .Single(a => a.GetProperty("monitorId").GetString() == m.MonitorId).GetProperty("policyId").GetString();
+        Assert.Contains((await Ok("get_alert_policy", new() { ["policyId"] = policyId })).GetProperty("rules").EnumerateArray(), r => r.GetProperty("alertType").GetString() == "latencyThreshold");
+        await Ok("manage_alert_policy", new() { ["action"] = "delete", ["policyId"] = policyId });
         var updated = await Ok("manage_monitor_alert", new() { ["action"] = "update", ["monitorId"] = m.MonitorId, ["alertId"] = alertId, ["isEnabled"] = false });
         Assert.False(updated.GetProperty("isEnabled").GetBoolean());
         var history = (await Ok("get_monitor", new() { ["monitorId"] = m.MonitorId, ["includeAlertHistory"] = true })).GetProperty("alertHistory");
@@ -177,12 +182,15 @@ public class MonitoringToolsTests(McpServerFixture server)
     [Fact]
     public async Task List_maintenance_windows_lists_a_scope_window_and_filters_active_ones() => await WithMonitor(async m =>
     {
-        var windowId = (await Ok("manage_maintenance_window", new() { ["action"] = "create", ["title"] = "Later", ["startsAt"] = "2030-01-01T00:00:00Z", ["endsAt"] = "2030-01-01T01:00:00Z", ["scope"] = "environment", ["environmentId"] = m.EnvironmentId }))
-            .GetProperty("windowId").GetString();
+        var later = new Dictionary<string, object?> { ["action"] = "create", ["title"] = "Later", ["startsAt"] = "2030-01-01T00:00:00Z", ["endsAt"] = "2030-01-01T01:00:00Z", ["scope"] = "environment", ["environmentId"] = m.EnvironmentId };
+        var windowId = (await Ok("manage_maintenance_window", later)).GetProperty("windowId").GetString();
+        // A yearly window out of its occurrence, whose stored StartsAt/EndsAt are placeholders around now.
+        var yearlyId = (await Ok("manage_maintenance_window", new(later) { ["isRecurring"] = true, ["cronExpression"] = "0 3 1 1 *", ["durationMinutes"] = 60 })).GetProperty("windowId").GetString();
         var all = await Ok("list_maintenance_windows");
         Assert.Contains(all.GetProperty("windows").EnumerateArray(), w => w.GetProperty("id").GetString() == windowId && w.GetProperty("environmentId").GetString() == m.EnvironmentId);
-        Assert.DoesNotContain((await Ok("list_maintenance_windows", new() { ["activeOnly"] = true })).GetProperty("windows").EnumerateArray(), w => w.GetProperty("id").GetString() == windowId);
+        Assert.DoesNotContain((await Ok("list_maintenance_windows", new() { ["activeOnly"] = true })).GetProperty("windows").EnumerateArray(), w => w.GetProperty("id").GetString() is var id && (id == windowId || id == yearlyId));
         await Ok("manage_maintenance_window", new() { ["action"] = "delete", ["windowId"] = windowId });
+        await Ok("manage_maintenance_window", new() { ["action"] = "delete", ["windowId"] = yearlyId });
     });
 
     [Fact]

@@ -36,8 +36,7 @@ public class GetProjectMaintenanceWindowsQueryHandler
     public async Task<List<MaintenanceWindowDto>> Handle(GetProjectMaintenanceWindowsQuery request, CancellationToken cancellationToken)
     {
         var projectId = await _projectsDbContext.RequireProjectIdAsync(request.ProjectPublicId, request.OrganizationId, cancellationToken);
-        // Captured once so the active filter and the enrichment judge "active" against the same
-        // instant.
+        // Captured once so every window is judged "active" against the same instant.
         var utcNow = DateTime.UtcNow;
 
         // Windows are stored per organization, not per project, so project scoping happens
@@ -45,17 +44,15 @@ public class GetProjectMaintenanceWindowsQueryHandler
         var query = _dbContext.MaintenanceWindows.AsNoTracking()
             .Where(w => w.OrganizationId == request.OrganizationId && !w.IsDeleted);
 
-        // Both ends are inclusive: a window starting or ending exactly now counts as active.
-        if (request.ActiveOnly)
-            query = query.Where(w => w.StartsAt <= utcNow && w.EndsAt >= utcNow);
-
         var windows = await query.OrderByDescending(w => w.StartsAt).ToListAsync(cancellationToken);
 
         // Filter to only windows for this project's monitors, environments or API specs
         windows = await FilterToProjectAsync(windows, projectId, request.OrganizationId, cancellationToken);
 
-        return await windows.EnrichWindowDtosAsync(utcNow,
+        var dtos = await windows.EnrichWindowDtosAsync(utcNow,
             _dbContext, _projectsDbContext, _apiDesignModule, cancellationToken);
+        // A repeating window holds placeholder StartsAt/EndsAt, so the filter takes the enrichment's IsActive.
+        return request.ActiveOnly ? dtos.Where(d => d.IsActive).ToList() : dtos;
     }
 
     /// <summary>

@@ -111,11 +111,12 @@ public class MigrateAlertsToPolicyCommandHandler : ICommandHandler<MigrateAlerts
 
             foreach (var monitorId in migrationMonitorIds)
             {
-                // policy.Id is read before SaveChangesAsync, so the link relies on the value the
-                // entity holds at this point.
+                // policy.Id is still 0 here, so the assignment is linked to the policy itself and the
+                // save fills in its AlertPolicyId.
                 var assignment = AlertPolicyAssignment.CreateForMonitor(request.OrganizationId, policy.Id, monitorId);
                 assignment.SetCreated(request.UserId);
                 _dbContext.AlertPolicyAssignments.Add(assignment);
+                _dbContext.Entry(assignment).Reference(a => a.Policy).CurrentValue = policy;
 
                 var monitor = monitors.First(m => m.Id == monitorId);
                 // Turning off the monitor's custom alerts means its old rules stop applying once
