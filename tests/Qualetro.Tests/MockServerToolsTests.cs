@@ -208,13 +208,13 @@ public class MockServerToolsTests(McpServerFixture server)
     {
         var created = await Ok("manage_org_smart_mock_rule", new()
         {
-            ["action"] = "create", ["conditionDetails"] = "*_sku", ["conditionType"] = "wildcard",
-            ["fakerType"] = "uuid", ["category"] = "misc",
+            ["action"] = "create", ["conditionDetails"] = "*_sku", ["fakerType"] = "uuid", ["category"] = "misc",
         });
         var id = created.GetProperty("id").GetString()!;
         var list = await Ok("list_org_smart_mock_rules", new() { ["category"] = "misc" });
         var item = list.GetProperty("items").EnumerateArray().Single(i => i.GetProperty("id").GetString() == id);
         Assert.Equal("*_sku", item.GetProperty("conditionDetails").GetString());
+        Assert.Equal("exact any 0", $"{item.GetProperty("conditionType")} {item.GetProperty("dataType")} {item.GetProperty("sortOrder")}", ignoreCase: true);
 
         var updated = await Ok("manage_org_smart_mock_rule", new() { ["action"] = "update", ["ruleId"] = id, ["fakerType"] = "email" });
         Assert.Equal("email", updated.GetProperty("fakerType").GetString());
@@ -328,6 +328,7 @@ public class MockServerToolsTests(McpServerFixture server)
         Assert.False((await Ok("get_mock_rule_diagnostics", new() { ["ruleId"] = rule })).GetProperty("hasDrift").GetBoolean());
         var state = await Ok("get_mock_rule_diagnostics", new() { ["ruleId"] = rule, ["view"] = "state" });
         Assert.Empty(state.GetProperty("state").EnumerateObject());
+        Assert.False(state.GetProperty("isStateful").GetBoolean());
         Assert.Contains("Invalid view", await Error("get_mock_rule_diagnostics", new() { ["ruleId"] = rule, ["view"] = "history" }));
     }
 
@@ -340,10 +341,13 @@ public class MockServerToolsTests(McpServerFixture server)
 
         var created = await Ok("manage_smart_mock_matching_rule", new()
         {
-            ["action"] = "create", ["mockServerId"] = ms, ["conditionDetails"] = "created_on", ["fakerType"] = "date.past",
-            ["category"] = "date_time", ["dataType"] = "string",
+            ["action"] = "create", ["mockServerId"] = ms, ["conditionDetails"] = "ref*", ["fakerType"] = "date.past", ["category"] = "date_time",
         });
         var id = created.GetProperty("id").GetString()!;
+        // Saved as given (exact, any type, first in order): it matches the field "ref*" only.
+        var probe = new Dictionary<string, object?> { ["mockServerId"] = ms, ["fieldName"] = "ref*", ["schemaType"] = "integer" };
+        Assert.Equal("ref*", (await Ok("test_smart_mock", probe)).GetProperty("conditionDetails").GetString());
+        Assert.NotEqual("ref*", (await Ok("test_smart_mock", new(probe) { ["fieldName"] = "reference" })).GetProperty("conditionDetails").ToString());
         var updated = await Ok("manage_smart_mock_matching_rule", new() { ["action"] = "update", ["mockServerId"] = ms, ["ruleId"] = id, ["remark"] = "dates" });
         Assert.Equal("date.past", updated.GetProperty("fakerType").GetString());
         await Ok("manage_smart_mock_matching_rule", new() { ["action"] = "toggle", ["ruleId"] = id, ["isEnabled"] = false });

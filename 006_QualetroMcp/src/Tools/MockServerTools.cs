@@ -1419,10 +1419,11 @@ public class MockServerTools
                 }
             case "state":
                 {
+                    // isStateful is the rule's own flag; a rule that is not stateful still has an
+                    // (empty) state map.
+                    var rule = await mediator.Send(new Qualetro.Modules.MockServer.Application.Queries.GetMockRuleById.GetMockRuleByIdQuery(orgId, ruleGuid), cancellationToken);
                     var state = await mediator.Send(new GetMockRuleStateQuery(orgId, ruleGuid), cancellationToken);
-                    // isStateful is true exactly when the state query returned a value. A null
-                    // result becomes isStateful false alongside a null state.
-                    return JsonSerializer.Serialize(new { view = "state", isStateful = state is not null, state }, McpToolHelper.JsonOptions);
+                    return JsonSerializer.Serialize(new { view = "state", isStateful = rule.IsStateful, state }, McpToolHelper.JsonOptions);
                 }
             default:
                 throw new McpContextException($"Invalid view '{view}'. Use 'drift' or 'state'.");

@@ -28,18 +28,23 @@ public class OrgSmartMockMatchingRuleConfiguration : IEntityTypeConfiguration<Or
             .IsRequired()
             .HasMaxLength(500);
 
+        // Each sentinel equals its column default, so EF writes any other value (Any, Exact, false,
+        // 0) as given instead of leaving the column to its default.
         builder.Property(r => r.DataType)
-            .HasDefaultValue(MatchingDataType.String);
+            .HasDefaultValue(MatchingDataType.String)
+            .HasSentinel(MatchingDataType.String);
 
         builder.Property(r => r.ConditionType)
-            .HasDefaultValue(MatchingConditionType.Wildcard);
+            .HasDefaultValue(MatchingConditionType.Wildcard)
+            .HasSentinel(MatchingConditionType.Wildcard);
 
         builder.Property(r => r.IsEnabled)
-            .HasDefaultValue(true);
+            .HasDefaultValue(true)
+            .HasSentinel(true);
 
-        // New rules default to SortOrder 100, leaving room to place rules before or after it.
         builder.Property(r => r.SortOrder)
-            .HasDefaultValue(100);
+            .HasDefaultValue(100)
+            .HasSentinel(100);
 
         builder.Property(r => r.CaseSensitive)
             .HasDefaultValue(false);
