@@ -53,27 +53,34 @@ public class GetProjectDashboardQueryHandler(
             .FirstOrDefaultAsync(cancellationToken)
             ?? throw new KeyNotFoundException($"Project {projectId} not found");
 
-        // 1. Project Health — run dependent pipelines in parallel for independent query paths.
+        // 1. Project Health — run the pipelines one after another, since several share a context.
 
-        var specIdsQuery = apiDesignDbContext.ApiSpecifications
-            .Where(s => s.ProjectId == projectId && !s.IsDeleted)
-            .Select(s => s.Id);
+        var specIdsQuery = projectsDbContext.Projects
+            .Where(p => p.Id == projectId && !p.IsDeleted)
+            .SelectMany(p => p.ApiSpecifications
+                .Where(s => !s.IsDeleted)
+                .Select(s => s.Id));
 
         var healthTask = CountActiveProjectResourcesAsync(request.ProjectId, cancellationToken);
+        await healthTask;
         var recentEndpointsTask = GetRecentEndpointsAsync(specIdsQuery, cancellationToken);
+        await recentEndpointsTask;
         var environmentsTask = identityDbContext.Environments
             .AsNoTracking()
             .Where(e => e.ProjectId == projectId && !e.IsDeleted)
             .ToListAsync(cancellationToken);
+        await environmentsTask;
         var testSummaryTask = GetTestSummaryAsync(projectId, cancellationToken);
+        await testSummaryTask;
         var topEndpointsTask = GetApiFirstTopEndpointsAsync(projectId, cancellationToken);
+        await topEndpointsTask;
         var recentVersionsTask = GetRecentVersionsAsync(projectId, cancellationToken);
 
-        // Each pipeline's queries await one another, so no single context is ever used by two
-        // operations at once. The pipelines do share contexts, though: the health counts, the
+        // Each pipeline is awaited before the next starts, so no single context is ever used by two
+        // operations at once. The pipelines do share contexts: the health counts, the
         // recent endpoints and the top endpoints all use the projects, monitoring or documentation
-        // contexts while other pipelines run. An EF Core DbContext does not support concurrent
-        // operations, so this overlap needs care when moving queries between pipelines.
+        // contexts. An EF Core DbContext does not support concurrent
+        // operations, so keep this ordering when moving queries between pipelines.
         await Task.WhenAll(
             healthTask,
             recentEndpointsTask,
@@ -123,8 +130,9 @@ public class GetProjectDashboardQueryHandler(
     }
 
     /// <summary>
-    /// Spec and active mock server ids stay as IQueryables, so each count runs as a single SQL
-    /// statement with nested subqueries. This is also why these ids are built from the projects
+    /// Spec and active mock server ids stay as IQueryables for the endpoint count, so it runs as a
+    /// single SQL statement with nested subqueries; the monitoring count, on another context, uses
+    /// them loaded as lists. This is also why these ids are built from the projects
     /// context rather than the API design one.
     /// </summary>
     private async Task<(int EndpointCount, int TestSuiteCount, int MonitoringSuiteCount, int EnvironmentCount)> CountActiveProjectResourcesAsync(
@@ -157,11 +165,14 @@ public class GetProjectDashboardQueryHandler(
             e => !e.IsDeprecated,
             cancellationToken);
 
+        var specIdList = await specIds.ToListAsync(cancellationToken);
+        var activeMockServerIds = await activeMockServer.ToListAsync(cancellationToken);
+
         var monitoringSuiteCount = await monitoringDbContext.MonitoringSuites
             .AsNoTracking()
             .Where(ms =>
-                ((ms.ApiSpecificationId != null && specIds.Contains(ms.ApiSpecificationId.Value))
-                 || (ms.MockServerId != null && activeMockServer.Contains(ms.MockServerId.Value)))
+                ((ms.ApiSpecificationId != null && specIdList.Contains(ms.ApiSpecificationId.Value))
+                 || (ms.MockServerId != null && activeMockServerIds.Contains(ms.MockServerId.Value)))
                 && !ms.IsPaused && !ms.IsDeleted)
             .CountAsync(cancellationToken);
 
@@ -192,8 +203,7 @@ public class GetProjectDashboardQueryHandler(
             .Take(8);
 
         // This subquery reads the testing context, while the outer query reads the projects
-        // context. Composing them into one translated query only works if both map to the same
-        // database.
+        // context, so it runs as its own query once the endpoints are loaded.
         var testCountSubQuery = testingDbContext.TestCases
             .AsNoTracking()
             .Where(tc => tc.EndpointId != null && !tc.IsDeleted)
@@ -211,10 +221,9 @@ public class GetProjectDashboardQueryHandler(
             from tagSet in tagSetGroup.DefaultIfEmpty()
             join t in projectsDbContext.Tags on tagSet.TagId equals t.Id into tagGroup
             from tag in tagGroup.DefaultIfEmpty()
-            join tc in testCountSubQuery on endpoint.Id equals tc.EndpointId into tcGroup
-            from testCount in tcGroup.DefaultIfEmpty()
             select new
             {
+                endpoint.Id,
                 endpoint.PublicId,
                 endpoint.ApiSpecificationId,
                 endpoint.Path,
@@ -222,11 +231,15 @@ public class GetProjectDashboardQueryHandler(
                 endpoint.IsDeprecated,
                 TagName = tag != null ? tag.Name : null,
                 TagColor = tag != null ? tag.Color : null,
-                HasDoc = projectsDbContext.EndpointDocs.Any(d => d.EndpointId == endpoint.Id),
-                TestCaseCount = testCount != null ? testCount.Count : 0
+                HasDoc = projectsDbContext.EndpointDocs.Any(d => d.EndpointId == endpoint.Id)
             };
 
         var rows = await endpointJoin.ToListAsync(cancellationToken);
+
+        var endpointIds = rows.Select(e => e.Id).Distinct().ToList();
+        var testCounts = await testCountSubQuery
+            .Where(tc => endpointIds.Contains(tc.EndpointId))
+            .ToDictionaryAsync(tc => tc.EndpointId, tc => tc.Count, cancellationToken);
 
         return rows.Select(e => new EndpointSummaryDto(
             e.PublicId,
@@ -237,7 +250,7 @@ public class GetProjectDashboardQueryHandler(
             e.TagName,
             e.TagColor,
             e.HasDoc,
-            e.TestCaseCount)).ToList();
+            testCounts.GetValueOrDefault(e.Id))).ToList();
     }
 
     /// <summary>
