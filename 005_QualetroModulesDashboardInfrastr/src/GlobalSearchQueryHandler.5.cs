@@ -190,14 +190,14 @@ public partial class GlobalSearchQueryHandler(
             limit,
             ct);
 
-        // TotalCount is the number of items that were run through this page's helpers, not the
+        // TotalCount is the number of items returned on this page, not the
         // number of all matches in the database.
         var results = new SearchResultsDto
         {
             Specs = includeSpecs ? specs : [],
             Endpoints = includeEndpoints ? endpoints : [],
             MockServers = includeMockServers ? mockServers : [],
-            TotalCount = specs.Count + endpoints.Count + mockServers.Count,
+            TotalCount = (includeSpecs ? specs.Count : 0) + (includeEndpoints ? endpoints.Count : 0) + (includeMockServers ? mockServers.Count : 0),
             Skip = skip,
             Limit = limit
         };
