@@ -65,11 +65,13 @@ public partial class GlobalSearchQueryHandler : IQueryHandler<GlobalSearchQuery,
         IdentityDbContext dbContext, int skip, int limit, CancellationToken ct)
     {
         var pattern = BuildContainsPattern(query);
-        // No OrderBy here, so Skip/Take pages over whatever order the database returns.
+        // Ordered by name, then by id, so Skip/Take pages are stable.
         var docs = await dbContext.OrganizationDocs
             .AsNoTracking()
             .Where(d => !d.IsDeleted && d.OrganizationId == orgId &&
                 EF.Functions.Like(d.Name.ToLower(), pattern, "\\"))
+            .OrderBy(d => d.Name)
+            .ThenBy(d => d.PublicId)
             .Select(d => new
             {
                 d.PublicId, d.Name, d.Slug, d.DocType, d.Version
