@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Text.Json;
 using MediatR;
+using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
 using Qualetro.Mcp.Tools;
@@ -24,8 +25,10 @@ public class OrgResources
         session.RequireOrgContext();
 
         // Rules are read for the session's organization, or else the current user's. The {orgId}
-        // route value appears only in the returned Uri.
+        // route value must be that organization's public id.
         var organizationId = session.OrganizationId ?? currentUser.GetRequiredOrganizationId();
+        if (McpToolHelper.ParseGuid(orgId, nameof(orgId)) != session.OrganizationPublicId)
+            throw new McpException($"Style guide for organization '{orgId}' is not available in this session.");
 
         var result = await mediator.Send(
             new GetOrgStyleGuideRulesQuery(organizationId), cancellationToken);
