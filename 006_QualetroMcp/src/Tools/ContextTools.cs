@@ -67,6 +67,12 @@ public class ContextTools
 
         // The organization context is stored before the project lookup, so a failing project
         // lookup leaves the new organization in place.
+        if (session.OrganizationId != orgId)
+        {
+            session.ProjectId = null;
+            session.ProjectPublicId = null;
+            session.ProjectName = null;
+        }
         session.OrganizationId = orgId;
         session.OrganizationPublicId = org.Id;
         session.OrganizationName = org.Name;
@@ -76,8 +82,8 @@ public class ContextTools
         session.ApiKeyScopes = currentUser.ApiKeyScopes;
         session.LastAccessedAt = DateTime.UtcNow;
 
-        // Omitting projectId leaves any project chosen by an earlier call in the session, and the
-        // response then reports that project.
+        // Omitting projectId leaves any project chosen by an earlier call for the same organization,
+        // and the response then reports that project.
         if (projectId is not null)
         {
             var projGuid = McpToolHelper.ParseGuid(projectId, nameof(projectId));
