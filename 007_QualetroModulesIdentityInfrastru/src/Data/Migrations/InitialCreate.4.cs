@@ -12,6 +12,7 @@ namespace Qualetro.Modules.Identity.Infrastructure.Data.Migrations
         {
             migrationBuilder.CreateTable(
                 name: "ScimGroupMembers",
+                schema: "identity",
                 columns: table => new
                 {
                     ScimGroupId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
