@@ -123,10 +123,10 @@ public class SamlAttributeMapper : ISamlAttributeMapper
                     var collected = new List<string>(array.Count);
                     foreach (var element in array)
                     {
-                        // A non-string element such as a number makes GetValue throw, which is not
-                        // a JsonException and is not caught here.
-                        var value = element?.GetValue<string?>();
-                        if (!string.IsNullOrWhiteSpace(value))
+                        // Non-string elements such as numbers or objects are skipped.
+                        if (element is JsonValue jsonValue
+                            && jsonValue.TryGetValue<string>(out var value)
+                            && !string.IsNullOrWhiteSpace(value))
                         {
                             collected.Add(value.Trim());
                         }
