@@ -18,10 +18,10 @@ public class ScimFilterParser : IScimFilterParser
     /// <summary>
     /// The field group is lazy and may contain brackets, dots, quotes and spaces, so a path like
     /// emails[type eq "work"].value is captured whole; the value must open and close with the same
-    /// quote character.
+    /// quote character, which may appear inside the value only when escaped with a backslash.
     /// </summary>
     private static readonly Regex EqRegex = new(
-        @"^\s*(?<field>[A-Za-z][A-Za-z0-9_.\[\]='""\s]*?)\s+eq\s+(?<quote>['""])(?<value>.*)\k<quote>\s*$",
+        @"^\s*(?<field>[A-Za-z][A-Za-z0-9_.\[\]='""\s]*?)\s+eq\s+(?<quote>['""])(?<value>(?:\\.|(?!\k<quote>)[^\\])*)\k<quote>\s*$",
         RegexOptions.Compiled);
 
     public ScimFilter? Parse(string? filter)
