@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Qualetro.Modules.Identity.Contracts;
 using Qualetro.Modules.Identity.Domain.Entities;
@@ -47,9 +48,10 @@ public class SecurityAuditService : ISecurityAuditService
     {
         // Every failure, including cancellation and save errors, is logged and swallowed so
         // auditing never fails the caller's operation.
+        SecurityAuditLog? auditLog = null;
         try
         {
-            var auditLog = SecurityAuditLog.Create(
+            auditLog = SecurityAuditLog.Create(
                 eventType,
                 action,
                 actor,
@@ -93,6 +95,11 @@ public class SecurityAuditService : ISecurityAuditService
             _logger.LogError(ex,
                 "Failed to log security audit: {EventType} {Action} by {Actor}",
                 eventType, action, actor);
+
+            if (auditLog is not null && _dbContext.Entry(auditLog).State == EntityState.Added)
+            {
+                _dbContext.Entry(auditLog).State = EntityState.Detached;
+            }
         }
     }
 
