@@ -61,7 +61,7 @@ public class GetSpecUsageInDocsQueryHandler : IQueryHandler<GetSpecUsageInDocsQu
                 ? x.version.Status == DocVersionStatus.Draft
                     || x.version.Status == DocVersionStatus.Published
                     || x.version.Status == DocVersionStatus.Archived
-                : x.version.Status == DocVersionStatus.Draft || x.version.Status == DocVersionStatus.Published)
+                : x.version.Status == DocVersionStatus.Draft)
             .Select(x => new SpecUsageDto(
                 DocumentationPublicId: x.doc.PublicId,
                 VersionPublicId: x.version.PublicId,
