@@ -261,17 +261,23 @@ public sealed class PortalBuildJob
                 build.PublicId, stopwatch.ElapsedMilliseconds);
 
             // The message goes into the event and the full exception text into the build record.
+            // Pending changes from the failed step are dropped so only the build record is saved.
+            foreach (var entry in _dbContext.ChangeTracker.Entries().Where(e => !ReferenceEquals(e.Entity, build)).ToList())
+            {
+                entry.State = EntityState.Detached;
+            }
+
             build.Fail(ex.Message, ex.ToString());
             build.SetModified(triggeredByUserId);
-            // This save uses the job's token, so when the job is cancelled the Failed status may
-            // not be stored.
-            await _dbContext.SaveChangesAsync(cancellationToken);
+            // This save does not use the job's token, so the Failed status is stored even when
+            // the job is cancelled.
+            await _dbContext.SaveChangesAsync(CancellationToken.None);
 
             await PublishBuildFailedEventAsync(
                 organizationId, projectId, triggeredByUserId, actorName,
                 build.PublicId, documentation.PublicId, docVersion.PublicId,
                 docVersion.VersionNumber.ToString(), ex.Message,
-                stopwatch.ElapsedMilliseconds, cancellationToken);
+                stopwatch.ElapsedMilliseconds, CancellationToken.None);
         }
     }
 
