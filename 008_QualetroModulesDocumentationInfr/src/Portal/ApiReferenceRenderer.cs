@@ -428,7 +428,7 @@ public class ApiReferenceRenderer : IApiReferenceRenderer
                 IsDeprecated = operation.TryGetProperty(
                                    "deprecated",
                                    out var dep)
-                               && dep.GetBoolean(),
+                               && dep.ValueKind == JsonValueKind.True,
                 FolderPath   = GetStringProperty(
                                operation,
                                "x-qualetro-folder-path"),
@@ -509,6 +509,18 @@ public class ApiReferenceRenderer : IApiReferenceRenderer
         JsonElement param,
         JsonElement root)
     {
+        // Resolve $ref on the parameter object.
+        if (param.TryGetProperty(
+                "$ref",
+                out var refProp)
+            && refProp.GetString() is { } refPath
+            && ResolveRef(
+                root,
+                refPath) is { } secondary)
+        {
+            param = secondary;
+        }
+
         var model = new ParameterModel
         {
             Name = GetStringProperty(param, "name")
@@ -521,7 +533,7 @@ public class ApiReferenceRenderer : IApiReferenceRenderer
             Required = param.TryGetProperty(
                        "required",
                        out var req)
-                       && req.GetBoolean(),
+                       && req.ValueKind == JsonValueKind.True,
         };
 
         if (param.TryGetProperty(
@@ -541,6 +553,18 @@ public class ApiReferenceRenderer : IApiReferenceRenderer
             JsonElement reqBody,
             JsonElement root)
         {
+            // Resolve $ref on the request body object.
+            if (reqBody.TryGetProperty(
+                    "$ref",
+                    out var refProp)
+                && refProp.GetString() is { } refPath
+                && ResolveRef(
+                    root,
+                    refPath) is { } secondary)
+            {
+                reqBody = secondary;
+            }
+
             var model = new RequestBodyModel
             {
                 Description = GetStringProperty(
@@ -549,7 +573,7 @@ public class ApiReferenceRenderer : IApiReferenceRenderer
                 Required = reqBody.TryGetProperty(
                            "required",
                            out var req)
-                           && req.GetBoolean(),
+                           && req.ValueKind == JsonValueKind.True,
             };
 
             if (reqBody.TryGetProperty(
@@ -647,9 +671,7 @@ public class ApiReferenceRenderer : IApiReferenceRenderer
         }
 
         if (schema.ValueKind
-            == JsonValueKind.Undefined
-            || schema.ValueKind
-            == JsonValueKind.Null)
+            != JsonValueKind.Object)
         {
             return new SchemaModel
             {
