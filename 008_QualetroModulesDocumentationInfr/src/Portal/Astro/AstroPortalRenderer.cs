@@ -284,15 +284,16 @@ public partial class AstroPortalRenderer : IPortalRenderer
 
         // Canonical reading order (sidebar traversal) wins; anything outside it keeps its
         // projection order and trails (custom pages, synthesized reference pages).
-        var order = content.Pages
-            .Select((p, i) => (p.Slug, i))
-            .ToDictionary(x => x.Slug, x => x.i + 1, StringComparer.OrdinalIgnoreCase);
+        var order = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         // order.Count + 1 grows as entries are added, so appended ranks stay unique and
         // increasing.
         foreach (var link in content.ReadingOrder)
             if (!order.ContainsKey(link.Slug))
                 order[link.Slug] = order.Count + 1;
+        foreach (var p in content.Pages)
+            if (!order.ContainsKey(p.Slug))
+                order[p.Slug] = order.Count + 1;
 
         // Slugs without a rank sort last at int.MaxValue. An ordinal slug comparison then breaks
         // ties, so the output order is deterministic.
