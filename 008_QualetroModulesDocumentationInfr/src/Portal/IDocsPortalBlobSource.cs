@@ -24,6 +24,9 @@ public abstract record PortalBlobResult
 
     /// <summary>Blob exists but its current ETag matches the caller's `If-None-Match`.</summary>
     public sealed record NotModified(string ETag) : PortalBlobResult;
+
+    /// <summary>Blob has never been materialized; callers fall back to the bundled content.</summary>
+    public sealed record NotFound : PortalBlobResult;
 }
 
 /// <summary>A documentation image resolved out of the file-based blob store.</summary>
