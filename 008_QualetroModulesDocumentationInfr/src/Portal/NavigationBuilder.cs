@@ -87,10 +87,16 @@ public class NavigationBuilder : INavigationBuilder
             .Select(x => x.d.ApiNavigationMode)
             .FirstOrDefaultAsync(ct) ?? "perEndpoint";
 
-        // Page rows whose page is missing are dropped here, so pages in topLevel line up by
-        // position with the menu items BuildChildren returns for the same parent.
+        // Rows whose page, folder or spec is missing are dropped here, so rows in topLevel line up
+        // by position with the menu items BuildChildren returns for the same parent.
         treeItems = treeItems
-            .Where(t => t.Type != DocTreeItemType.Page || pageLookup.ContainsKey(t.ReferenceId))
+            .Where(t => t.Type switch
+            {
+                DocTreeItemType.Page => pageLookup.ContainsKey(t.ReferenceId),
+                DocTreeItemType.Folder => folderLookup.ContainsKey(t.ReferenceId),
+                DocTreeItemType.SpecSnapshot => specLookup.ContainsKey(t.ReferenceId),
+                _ => true
+            })
             .ToList();
 
         var itemsByParent = treeItems.ToLookup(t => t.ParentFolderId);
