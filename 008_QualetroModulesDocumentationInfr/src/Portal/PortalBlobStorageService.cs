@@ -490,7 +490,7 @@ public class PortalBlobStorageService : IPortalBlobStorageService
     {
         var containerClient = _blobServiceClient.GetBlobContainerClient(ContainerName);
         // This deletes every blob whose name starts with the prefix string.
-        var prefix = $"{documentationPublicId}/{versionPrefix}";
+        var prefix = $"{documentationPublicId}/{versionPrefix}/";
 
         await DeleteByPrefixAsync(containerClient, prefix, ct);
 
