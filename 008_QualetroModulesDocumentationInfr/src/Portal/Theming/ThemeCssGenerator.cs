@@ -437,7 +437,7 @@ p { text-wrap: pretty; }
     {
         // The caller only gets here when at least one URL is non-empty; the dark URL stands in as
         // the light image when no light URL is given.
-        var lightUrl = ToThemeCssRelativeUrl(backgroundImageUrl ?? backgroundImageDarkUrl!);
+        var lightUrl = ToThemeCssRelativeUrl(!string.IsNullOrEmpty(backgroundImageUrl) ? backgroundImageUrl : backgroundImageDarkUrl!);
 
         sb.AppendLine($@"/* ══════════════════════════════════════════════════════════════
    E152-041: Background image
@@ -4191,7 +4191,7 @@ div[data-code-group] {
   top: 4.5rem;
   max-height: calc(100vh - 5rem);
   overflow-y: auto;
-  background: var(--rb-code-background);
+  background: var(--rb-code-bg);
   border-radius: var(--rb-border-radius);
   border: 1px solid var(--rb-border);
 }
