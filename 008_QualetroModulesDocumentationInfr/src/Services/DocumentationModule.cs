@@ -107,6 +107,7 @@ public sealed class DocumentationModule : IDocumentationModule
         // Keyed by internal doc version id; ids are unique, so ToDictionary cannot hit a duplicate
         // key.
         var docInfoById = docVersionInfo.ToDictionary(v => v.Id);
+        docsWithSnapshot = docsWithSnapshot.Where(a => docInfoById.ContainsKey(a.DocVersionId)).ToList();
 
         // Source version numbers for the "from" badge, as recorded on the snapshots.
         var specVersionInfo = docsWithSnapshot
