@@ -166,7 +166,7 @@ public record ApiDesignLifecycleEvent : LifecycleEvent
             ActorUserId = actorUserId,
             ActorUserName = actorUserName,
             RelatedEntityId = specPublicId,
-            RelatedEntityType = "SpecVersion",
+            RelatedEntityType = "ApiSpecification",
             SpecPublicId = specPublicId,
             SpecName = specName,
             SpecId = specId,
