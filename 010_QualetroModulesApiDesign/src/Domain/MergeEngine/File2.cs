@@ -406,6 +406,7 @@ public class ThreeWayDiffService
         if (main.ParameterCount != branch.ParameterCount) fields.Add("parameters");
         if (main.ResponseCount != branch.ResponseCount) fields.Add("responses");
         if (main.Path != branch.Path) fields.Add("path");
+        if (main.Method != branch.Method) fields.Add("method");
         return fields;
     }
 
