@@ -53,7 +53,8 @@ public class ExamplesMustValidateAgainstSchemaRule : SchemaRule
         {
             foreach (var prop in props.EnumerateObject())
             {
-                if (prop.Value.TryGetProperty("example", out var propExample))
+                if (prop.Value.ValueKind == JsonValueKind.Object
+                    && prop.Value.TryGetProperty("example", out var propExample))
                 {
                     // Each property is validated against its own subschema text alone, so a $ref
                     // inside it cannot resolve against the enclosing document.
