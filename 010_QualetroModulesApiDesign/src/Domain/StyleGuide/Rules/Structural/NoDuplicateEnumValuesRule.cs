@@ -33,7 +33,8 @@ public class NoDuplicateEnumValuesRule : SchemaRule
         foreach (var v in CheckDuplicateEnums(root, schema))
             yield return v;
 
-        if (root.TryGetProperty("properties", out var props)
+        if (root.ValueKind == JsonValueKind.Object
+            && root.TryGetProperty("properties", out var props)
             && props.ValueKind == JsonValueKind.Object)
         {
             foreach (var prop in props.EnumerateObject())
@@ -48,8 +49,8 @@ public class NoDuplicateEnumValuesRule : SchemaRule
         JsonElement element, Entities.Schema schema, string? propertyName = null)
     {
         // A non-object element makes TryGetProperty throw, so a property whose value is not an
-        // object stops enumeration with an exception.
-        if (element.TryGetProperty("enum", out var enumEl))
+        // object is skipped.
+        if (element.ValueKind == JsonValueKind.Object && element.TryGetProperty("enum", out var enumEl))
         {
             if (enumEl.ValueKind != JsonValueKind.Array) yield break;
 
