@@ -51,9 +51,8 @@ public class TypedEnumRule : SchemaRule
     private IEnumerable<Violation> CheckTypedEnum(
         JsonElement element, Entities.Schema schema, string? propertyName = null)
     {
-        // Like the duplicate-enum rule, this assumes element is an object; a non-object property
-        // value throws here.
-        if (element.TryGetProperty("enum", out var enumEl))
+        // Like the duplicate-enum rule, a non-object property value is skipped here.
+        if (element.ValueKind == JsonValueKind.Object && element.TryGetProperty("enum", out var enumEl))
         {
             if (enumEl.ValueKind != JsonValueKind.Array) yield break;
             if (!element.TryGetProperty("type", out var typeElement)) yield break;
