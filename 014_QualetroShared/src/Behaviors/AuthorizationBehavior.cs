@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Qualetro.Shared.Authorization;
+using Qualetro.Shared.CQRS;
 using Qualetro.Shared.Exceptions;
 using MediatR;
 
@@ -124,6 +125,21 @@ public class AuthorizationBehavior<TRequest, TResponse> : IPipelineBehavior<TReq
             projectAccessAttribute is null && projectAccessViaAttribute is null &&
             orgContextMatchAttribute is null)
         {
+            // A scoped key may only act within its scopes. A user-level command carries no
+            // permission or project to match against, so any scoped key is refused; user-level
+            // queries such as the caller's own organizations stay open.
+            if ((authenticatedUserAttribute is not null || verifiedEmailAttribute is not null) &&
+                request is not IQuery<TResponse> &&
+                _authorizationContext.IsApiKeyAuthenticated &&
+                _authorizationContext.ApiKeyScopes is not null)
+            {
+                _logger.LogWarning(
+                    "API key scope denied: {RequestType} is a user-level operation and the key is scoped",
+                    requestType);
+                throw new ForbiddenException(
+                    "This API key is scoped and cannot perform user-level operations.", "API_KEY_SCOPE_DENIED");
+            }
+
             // [RequireAuthenticatedUser] alone (no org context) is satisfied by any authenticated user.
             if (authenticatedUserAttribute is not null)
             {
