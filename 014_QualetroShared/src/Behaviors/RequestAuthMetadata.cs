@@ -49,6 +49,7 @@ internal sealed class RequestAuthMetadata
                               requestType.GetCustomAttribute<RequireOrgMembershipAttribute>() is not null ||
                               requestType.GetCustomAttribute<RequireProjectAccessAttribute>() is not null ||
                               requestType.GetCustomAttribute<RequireProjectAccessViaAttribute>() is not null ||
+                              requestType.GetCustomAttribute<RequireOrgContextMatchAttribute>() is not null ||
                               requestType.GetCustomAttribute<RequireVerifiedEmailAttribute>() is not null ||
                               requestType.GetCustomAttribute<RequireAuthenticatedUserAttribute>() is not null,
     };
