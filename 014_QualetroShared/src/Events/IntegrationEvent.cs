@@ -28,11 +28,11 @@ public abstract record IntegrationEvent : INotification
     }
 
     /// <summary>
-    /// Get-only with no init, so only the constructors set these; initializers cannot override
-    /// them.
+    /// Init-only, so the constructors set these and a deserializer can restore the original
+    /// values.
     /// </summary>
-    public Guid EventId { get; }
-    public DateTime OccurredAt { get; }
+    public Guid EventId { get; init; }
+    public DateTime OccurredAt { get; init; }
 
     /// <summary>
     /// Derived from the runtime type name, so renaming a subclass changes this value for every
