@@ -66,11 +66,18 @@ public sealed class SpecPublishedMockRuleSyncJob
                 .Select(v => v.Id)
                 .ToListAsync(cancellationToken);
 
-            // With no sibling versions the job returns before clearing stale marks or freezing
-            // rules, so a spec's first version is never frozen here.
+            // With no sibling versions the job returns before clearing stale marks, but rules
+            // following the draft are still frozen for a spec's first version.
             if (otherVersionIds.Count == 0)
             {
                 _logger.LogDebug("No other versions found for spec, nothing to mark stale");
+                var firstFrozenCount = await FreezeLiveFollowingRulesAsync(
+                    publishedVersion.Id, organizationId, actorUserId, cancellationToken);
+                if (firstFrozenCount > 0)
+                {
+                    await _mockServerDbContext.SaveChangesAsync(cancellationToken);
+                }
+                _projectionCache.InvalidateVersion(publishedVersion.Id);
                 return;
             }
 
