@@ -186,7 +186,9 @@ public class SchemaExampleGenerator : ISchemaExampleGenerator
         }
 
         // 7. Infer from "type"
-        var type = schema.TryGetProperty("type", out var typeProp) ? typeProp.GetString() : null;
+        var type = schema.TryGetProperty("type", out var typeProp) && typeProp.ValueKind == JsonValueKind.String
+            ? typeProp.GetString()
+            : null;
         // Without "type", an object or array is inferred from "properties" or "items". Anything
         // else, including a type given as an array of names, falls to the default arm and yields
         // null.
