@@ -191,7 +191,12 @@ public class SmartMockEngine : ISmartMockEngine
 
         // ---- Determine the type
         var type = schema.TryGetProperty("type", out var typeElement)
-            ? typeElement.GetString()
+            ? (typeElement.ValueKind == JsonValueKind.Array
+                ? typeElement.EnumerateArray()
+                    .Where(t => t.ValueKind == JsonValueKind.String)
+                    .Select(t => t.GetString())
+                    .FirstOrDefault(t => t != "null")
+                : typeElement.GetString())
             : null;
 
         // If no type but has properties, treat as object
@@ -338,10 +343,10 @@ public class SmartMockEngine : ISmartMockEngine
             if (!hasMin) min = 1;
             if (!hasMax) max = 1000;
             // Next's upper bound is exclusive, hence max + 1. Clamping min keeps Next from
-            // throwing when min is greater than max. If maximum is int.MaxValue, max + 1
-            // overflows.
+            // throwing when min is greater than max. The bound is computed as a long so that
+            // a maximum of int.MaxValue does not overflow.
             if (min > max) min = max;
-            return JsonValue.Create(Random.Shared.Next(min, max + 1));
+            return JsonValue.Create((int)Random.Shared.NextInt64(min, (long)max + 1));
         }
 
         if (!string.IsNullOrEmpty(propertyName))
