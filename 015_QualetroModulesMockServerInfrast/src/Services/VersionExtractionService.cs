@@ -170,7 +170,7 @@ public class VersionExtractionService : IVersionExtractionService
             var params_ = acceptHeader[(versionParamIndex + 1)..];
             // Matches a version parameter after the first semicolon, e.g. "application/json;
             // version=4.0" gives "4.0".
-            var versionMatch = GetOrCreateRegex(@"(?:^|;)\s*version\s*=\s*(\S+)", RegexOptions.IgnoreCase).Match(params_);
+            var versionMatch = GetOrCreateRegex(@"(?:^|;)\s*version\s*=\s*([^\s;,]+)", RegexOptions.IgnoreCase).Match(params_);
             if (versionMatch.Success)
             {
                 return new VersionExtractionResult(versionMatch.Groups[1].Value.Trim(), null, null);
