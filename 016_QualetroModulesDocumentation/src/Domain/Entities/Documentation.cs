@@ -774,9 +774,14 @@ public class Documentation : AuditableEntity, ISoftDeletable, ITenantEntity
         // Truncation runs before the regexes, which bounds their work. The inserted marker text
         // can make the result slightly longer than 50000 characters.
         if (css.Length > MaxCssLength) css = css[..MaxCssLength];
-        css = Regex.Replace(css, @"</\s*style\s*>", "", RegexOptions.IgnoreCase);
-        css = Regex.Replace(css, @"</\s*script\s*>", "", RegexOptions.IgnoreCase);
-        css = Regex.Replace(css, @"<\s*script[^>]*>", "", RegexOptions.IgnoreCase);
+        string previous;
+        do
+        {
+            previous = css;
+            css = Regex.Replace(css, @"</\s*style\s*>", "", RegexOptions.IgnoreCase);
+            css = Regex.Replace(css, @"</\s*script\s*>", "", RegexOptions.IgnoreCase);
+            css = Regex.Replace(css, @"<\s*script[^>]*>", "", RegexOptions.IgnoreCase);
+        } while (css != previous);
         css = Regex.Replace(css, @"@import\s+", "/* @import disabled */ ", RegexOptions.IgnoreCase);
         css = Regex.Replace(css, @"expression\s*\(", "/* expression disabled */ (", RegexOptions.IgnoreCase);
         css = Regex.Replace(css, @"javascript\s*:", "/* javascript disabled */", RegexOptions.IgnoreCase);
