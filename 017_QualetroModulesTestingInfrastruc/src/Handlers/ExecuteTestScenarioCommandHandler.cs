@@ -417,6 +417,22 @@ public class ExecuteTestScenarioCommandHandler : ICommandHandler<ExecuteTestScen
                     resolvedHeaders: errorResult.ResolvedHeaders is { Count: > 0 } errResolvedHeaders ? JsonSerializer.Serialize(errResolvedHeaders) : null,
                     resolvedBody: errorResult.ResolvedBody);
             }
+            else if (stepResult.ExecutionResult == null)
+            {
+                // An enabled request step whose test case could not be loaded has no execution result.
+                scenarioResult = ScenarioStepResult.CreateError(
+                    scenarioRun.Id,
+                    step.Id,
+                    stepRun,
+                    order,
+                    "Test case not found.",
+                    0,
+                    null,
+                    null,
+                    resolvedUrl: null,
+                    resolvedHeaders: null,
+                    resolvedBody: null);
+            }
             else
             {
                 var testCaseResult = stepResult.ExecutionResult!;
