@@ -71,7 +71,8 @@ public class GetTestSuiteStatsQueryHandler : IQueryHandler<GetTestSuiteStatsQuer
         var allRuns = await _dbContext.TestRuns
             .AsNoTracking()
             .Where(r => r.TestSuiteId == testSuite.Id
-                && completedStatuses.Contains(r.Status))
+                && completedStatuses.Contains(r.Status)
+                && (!targetEnvId.HasValue || r.EnvironmentId == targetEnvId.Value))
             .Select(r => new
             {
                 r.Status,
