@@ -123,17 +123,17 @@ public class AwsSigV4SignatureService : IAwsSigV4SignatureService
     }
 
     /// <summary>
-    /// Percent-encodes everything except the unreserved set, character by character.
+    /// Percent-encodes everything except the unreserved set, one UTF-8 byte at a time.
     /// </summary>
     internal static string UriEncode(string value)
     {
         var sb = new StringBuilder();
-        foreach (var c in value)
+        foreach (var b in Encoding.UTF8.GetBytes(value))
         {
-            if (IsUnreserved(c))
-                sb.Append(c);
+            if (IsUnreserved((char)b))
+                sb.Append((char)b);
             else
-                sb.Append(Uri.EscapeDataString(c.ToString()));
+                sb.Append('%').Append(b.ToString("X2"));
         }
         return sb.ToString();
     }
