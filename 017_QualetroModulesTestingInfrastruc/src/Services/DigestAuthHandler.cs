@@ -57,7 +57,7 @@ public partial class DigestAuthHandler : IDigestAuthHandler
                 // config.
                 realm = challengeParams.GetValueOrDefault("realm") ?? realm;
                 nonce = challengeParams.GetValueOrDefault("nonce") ?? nonce;
-                qop = challengeParams.GetValueOrDefault("qop") ?? qop;
+                qop = SelectQop(challengeParams.GetValueOrDefault("qop"), qop);
                 opaque = challengeParams.GetValueOrDefault("opaque") ?? opaque;
 
                 // An unknown algorithm name becomes MD5 through ParseAlgorithm.
@@ -109,6 +109,20 @@ public partial class DigestAuthHandler : IDigestAuthHandler
             result[key] = value;
         }
         return result;
+    }
+
+    // A challenge may offer several qop options; one is picked, preferring the configured one,
+    // then "auth", then the first offered.
+    private static string? SelectQop(string? offered, string? configured)
+    {
+        if (offered is null)
+            return configured;
+        var options = offered.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        if (options.Length == 0)
+            return offered;
+        return options.FirstOrDefault(o => string.Equals(o, configured, StringComparison.OrdinalIgnoreCase))
+            ?? options.FirstOrDefault(o => string.Equals(o, "auth", StringComparison.OrdinalIgnoreCase))
+            ?? options[0];
     }
 
     internal static string ComputeHA1(DigestAlgorithm algorithm, string username, string realm,
