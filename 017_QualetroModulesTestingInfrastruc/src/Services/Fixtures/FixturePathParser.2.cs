@@ -47,6 +47,7 @@ public sealed partial class FixturePathParser
             {
                 segments.Add(new FixturePathSegment.Property(segMatch.Groups["key"].Value));
                 rest = segMatch.Groups["rest"].Value;
+                if (rest.StartsWith(".")) rest = rest[1..];
                 continue;
             }
 
@@ -56,6 +57,7 @@ public sealed partial class FixturePathParser
                 if (int.TryParse(idxMatch.Groups["idx"].Value, out var idx))
                     segments.Add(new FixturePathSegment.Index(idx));
                 rest = idxMatch.Groups["rest"].Value;
+                if (rest.StartsWith(".")) rest = rest[1..];
                 continue;
             }
 
