@@ -47,6 +47,8 @@ public class HawkAuthService : IHawkAuthService
             timestamp, nonce,
             httpMethod.ToUpperInvariant(), resource, host, port,
             payloadHash, config.Ext);
+        if (!string.IsNullOrEmpty(config.App))
+            normalizedString += config.App + "\n" + (config.Dlg ?? "") + "\n";
 
         // Compute MAC
         var mac = ComputeMac(config.Algorithm, config.HawkAuthKey, normalizedString);
@@ -87,7 +89,8 @@ public class HawkAuthService : IHawkAuthService
     {
         // Hawk payload hash format per spec:
         // hawk.1.payload\n{content-type}\n{body}\n
-        var payload = $"hawk.1.payload\n{contentType}\n{body}\n";
+        var mediaType = contentType.Split(';')[0].Trim().ToLowerInvariant();
+        var payload = $"hawk.1.payload\n{mediaType}\n{body}\n";
         var bytes = Encoding.UTF8.GetBytes(payload);
 
         // Every algorithm value other than Sha1 falls through to SHA-256.
