@@ -127,6 +127,7 @@ public class HttpProxyService : IHttpProxyService
             }
             // Timeout is clamped to 1..120 seconds. Example: 0 becomes 1, 300 becomes 120.
             client.Timeout = TimeSpan.FromSeconds(timeout);
+            using var ownedClient = needsCustomHandler ? client : null;
 
             using var request = new HttpRequestMessage(httpMethod, uri);
 
@@ -147,8 +148,11 @@ public class HttpProxyService : IHttpProxyService
             {
                 // A body without a Content-Type header is sent as JSON. Content-Type is passed
                 // here because it belongs on content headers, not request headers.
-                var contentType = headers?.GetValueOrDefault("Content-Type") ?? "application/json";
-                request.Content = new StringContent(body, System.Text.Encoding.UTF8, contentType);
+                var contentType = headers?.FirstOrDefault(h => h.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)).Value ?? "application/json";
+                var mediaType = MediaTypeHeaderValue.Parse(contentType);
+                mediaType.CharSet ??= System.Text.Encoding.UTF8.WebName;
+                request.Content = new StringContent(body, System.Text.Encoding.UTF8);
+                request.Content.Headers.ContentType = mediaType;
 
                 // Copy content headers
                 if (headers != null)
@@ -386,8 +390,11 @@ public class HttpProxyService : IHttpProxyService
             // Set body when present
             if (!string.IsNullOrEmpty(body))
             {
-                var contentType = headers?.GetValueOrDefault("Content-Type") ?? "application/json";
-                request.Content = new StringContent(body, System.Text.Encoding.UTF8, contentType);
+                var contentType = headers?.FirstOrDefault(h => h.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)).Value ?? "application/json";
+                var mediaType = MediaTypeHeaderValue.Parse(contentType);
+                mediaType.CharSet ??= System.Text.Encoding.UTF8.WebName;
+                request.Content = new StringContent(body, System.Text.Encoding.UTF8);
+                request.Content.Headers.ContentType = mediaType;
 
                 if (headers != null)
                 {
