@@ -44,7 +44,7 @@ public class JwtGenerationService : IJwtGenerationService
         if (!payloadClaims.ContainsKey("iat"))
             descriptor.IssuedAt = DateTime.UtcNow;
 
-        var handler = new JsonWebTokenHandler();
+        var handler = new JsonWebTokenHandler { SetDefaultTimesOnTokenCreation = false };
         var token = handler.CreateToken(descriptor);
 
         return Task.FromResult(token);
