@@ -37,7 +37,8 @@ public static class RequestUrlResolver
         if (!baseUri.AbsolutePath.EndsWith('/'))
             baseUri = new UriBuilder(baseUri) { Path = baseUri.AbsolutePath + "/" }.Uri;
 
-        return new Uri(baseUri, url.TrimStart('/')).ToString();
+        var relative = url.StartsWith("{{baseUrl}}", StringComparison.OrdinalIgnoreCase) ? url["{{baseUrl}}".Length..] : url;
+        return new Uri(baseUri, relative.TrimStart('/')).ToString();
     }
 
     /// <summary>
