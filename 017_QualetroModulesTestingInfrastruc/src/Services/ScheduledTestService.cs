@@ -188,7 +188,7 @@ public class ScheduledTestService : IScheduledTestService
             {
                 environmentPublicId = await projectsDbContext.Environments
                     .Where(e => e.Id == schedule.EnvironmentId.Value)
-                    .Select(e => e.PublicId)
+                    .Select(e => (Guid?)e.PublicId)
                     .FirstOrDefaultAsync();
             }
 
