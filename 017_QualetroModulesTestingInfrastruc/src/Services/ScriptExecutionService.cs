@@ -139,7 +139,7 @@ public class ScriptExecutionService : IScriptExecutionService
                         return null;
                     try
                     {
-                        return System.Text.Json.JsonSerializer.Deserialize<object>(context.Body);
+                        return new Jint.Native.Json.JsonParser(engine).Parse(context.Body);
                     }
                     catch
                     {
@@ -364,6 +364,17 @@ public class ScriptExecutionService : IScriptExecutionService
 
         if (current is JsonValue jsonValue)
         {
+            if (jsonValue.TryGetValue<System.Text.Json.JsonElement>(out var element))
+            {
+                return element.ValueKind switch
+                {
+                    System.Text.Json.JsonValueKind.String => element.GetString(),
+                    System.Text.Json.JsonValueKind.Number => element.GetDouble(),
+                    System.Text.Json.JsonValueKind.True => true,
+                    System.Text.Json.JsonValueKind.False => false,
+                    _ => null
+                };
+            }
             return jsonValue.GetValue<object>();
         }
 
