@@ -56,7 +56,7 @@ public class SeedDryRunService(IVariableSubstitutionService variableSubstitution
                     break;
 
                 case SeedStepType.HttpRequest:
-                    AddResolvedCall(step, envVariables, fixtureCache, planned, errors, warnings, iterationIndex: null);
+                    AddResolvedCall(step, envVariables, fixtureCache, planned, errors, warnings, iterationIndex: null, loopVariables: null);
                     break;
 
                 case SeedStepType.FixtureLoop:
@@ -83,7 +83,9 @@ public class SeedDryRunService(IVariableSubstitutionService variableSubstitution
                         // elements give calls [0], [1] and [2].
                         for (var index = 0; index < loopArray.Count; index++)
                         {
-                            AddResolvedCall(step, envVariables, fixtureCache, planned, errors, warnings, index);
+                            var loopVariables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                            SeedExecutionService.Flatten(string.IsNullOrWhiteSpace(step.LoopVariableName) ? "item" : step.LoopVariableName, loopArray[index], loopVariables);
+                            AddResolvedCall(step, envVariables, fixtureCache, planned, errors, warnings, index, loopVariables);
                         }
                     }
 
@@ -115,14 +117,15 @@ public class SeedDryRunService(IVariableSubstitutionService variableSubstitution
         List<SeedPlannedCallDto> planned,
         List<string> errors,
         List<string> warnings,
-        int? iterationIndex)
+        int? iterationIndex,
+        IReadOnlyDictionary<string, string>? loopVariables)
     {
         // Scope is added to messages to name the loop element, e.g. "Step 4[2]".
         var scope = iterationIndex.HasValue ? $"[{iterationIndex}]" : string.Empty;
         var (substitutedUrl, variableWarnings) = variableSubstitutionService.Substitute(
             step.Url,
             envVariables,
-            null,
+            loopVariables,
             null,
             fixtureCache);
 

@@ -287,7 +287,7 @@ public class SeedExecutionService(
         return captured;
     }
 
-    private static void Flatten(string prefix, JsonNode? node, Dictionary<string, string> target)
+    internal static void Flatten(string prefix, JsonNode? node, Dictionary<string, string> target)
     {
         switch (node)
         {
