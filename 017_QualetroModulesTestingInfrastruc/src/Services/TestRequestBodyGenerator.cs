@@ -81,9 +81,11 @@ public class TestRequestBodyGenerator : ITestRequestBodyGenerator
             return defaultNode?.DeepClone();
         }
 
-        // GetValue throws if "type" is not a string, for example an array of types.
-        var type = schema.TryGetPropertyValue("type", out var typeNode)
-            ? typeNode?.GetValue<string?>()
+        // A "type" that is not a single string, for example an array of types, yields no sample.
+        var type = schema.TryGetPropertyValue("type", out var typeNode) &&
+                   typeNode is JsonValue typeValue &&
+                   typeValue.TryGetValue<string>(out var typeName)
+            ? typeName
             : null;
 
         return type switch
