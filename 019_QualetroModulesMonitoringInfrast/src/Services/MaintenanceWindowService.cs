@@ -53,7 +53,7 @@ public class MaintenanceWindowService : IMaintenanceWindowService
                 // and serializable.
                 return new MaintenanceActiveEntry(activeWindows.Count > 0);
             },
-            new DistributedCacheEntryOptions { SlidingExpiration = CacheDuration },
+            new DistributedCacheEntryOptions { AbsoluteExpirationRelativeToNow = CacheDuration },
             _logger,
             tracker: _cacheHitRateTracker,
             ct: ct);
@@ -189,7 +189,7 @@ public class MaintenanceWindowService : IMaintenanceWindowService
     }
 
     /// <summary>
-    /// Sliding expiration, so each cache hit pushes the five-minute expiry forward.
+    /// Absolute expiration, so a cached status is refreshed at most five minutes after it was stored.
     /// </summary>
     private static readonly TimeSpan CacheDuration = TimeSpan.FromMinutes(5);
     /// <summary>
