@@ -124,6 +124,7 @@ public class CreateDeprecationPlanCommandHandler : ICommandHandler<CreateDepreca
                 throw new ConflictException("Endpoint is already deprecated.", "ENDPOINT_ALREADY_DEPRECATED");
 
             entityId = endpoint.Id;
+            entityPublicId = endpoint.PublicId;
 
             if (!requireApproval)
             {
@@ -137,8 +138,7 @@ public class CreateDeprecationPlanCommandHandler : ICommandHandler<CreateDepreca
             .AnyAsync(d => d.EntityType == request.EntityType &&
                           d.EntityId == entityId &&
                           d.Phase != DeprecationPhase.Retired &&
-                          d.Phase != DeprecationPhase.Rejected &&
-                          d.Phase != DeprecationPhase.PendingApproval,
+                          d.Phase != DeprecationPhase.Rejected,
                 cancellationToken);
 
         if (existingPlan)
