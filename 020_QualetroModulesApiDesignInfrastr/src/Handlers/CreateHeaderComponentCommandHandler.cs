@@ -77,10 +77,10 @@ public class CreateHeaderComponentCommandHandler
         string? resolvedSchemaName = null;
         if (request.SchemaPublicId is { } schemaPublicId)
         {
-            // The schema lookup is scoped to the specification only, not the version, so a header
-            // can link a schema from any version of the same specification.
+            // The schema lookup is scoped to both the specification and the version, so a header
+            // can only link a schema from its own version.
             var linkedSchema = await _dbContext.Schemas
-                .Where(s => s.PublicId == schemaPublicId && s.ApiSpecificationId == spec.Id && !s.IsDeleted)
+                .Where(s => s.PublicId == schemaPublicId && s.ApiSpecificationId == spec.Id && s.SpecVersionId == versionId && !s.IsDeleted)
                 .Select(s => new { s.Id, s.Name })
                 .FirstOrDefaultAsync(cancellationToken)
                 ?? throw new NotFoundException("Linked schema not found.", "SCHEMA_NOT_FOUND");
