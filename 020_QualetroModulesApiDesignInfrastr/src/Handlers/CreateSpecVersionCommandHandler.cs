@@ -101,6 +101,15 @@ public class CreateSpecVersionCommandHandler : ICommandHandler<CreateSpecVersion
             // safe to repeat from the start.
             await using var transaction = await _dbContext.Database.BeginTransactionAsync(cancellationToken);
 
+            // Drop entities tracked by an earlier attempt and build a fresh version entity, so a
+            // rerun does not carry keys or states from a rolled-back transaction.
+            _dbContext.ChangeTracker.Clear();
+            version = SpecVersion.Create(
+                apiSpecificationId: spec.Id,
+                versionNumber: request.VersionNumber,
+                releaseNotes: request.ReleaseNotes);
+            version.SetCreated(request.CreatorUserId);
+
             _dbContext.SpecVersions.Add(version);
             await _dbContext.SaveChangesAsync(cancellationToken);
 
