@@ -38,6 +38,10 @@ public class GetApiDesignAuditLogQueryHandler : IQueryHandler<GetApiDesignAuditL
             {
                 query = query.Where(e => e.ApiSpecificationId == specId);
             }
+            else
+            {
+                query = query.Where(e => false);
+            }
         }
 
         if (!string.IsNullOrWhiteSpace(request.EntityType))
