@@ -47,9 +47,12 @@ public class GetHeaderComponentUsageCountsQueryHandler : IQueryHandler<GetHeader
             .AsNoTracking()
             .Where(hc => hc.ApiSpecificationId == spec.Id && !hc.IsDeleted);
 
-        // A version id that matches no version of this specification leaves VersionId null, so the
-        // filter is skipped and components of every version are counted, the same as when no
-        // version is given.
+        // A version id that matches no version of this specification leaves VersionId null and is
+        // reported as not found. When no version is given, components of every version are
+        // counted.
+        if (request.VersionPublicId != null && spec.VersionId == null)
+            throw new NotFoundException("Specification version not found.", "VERSION_NOT_FOUND");
+
         if (spec.VersionId != null)
             componentsQuery = componentsQuery.Where(hc => hc.SpecVersionId == spec.VersionId);
 
