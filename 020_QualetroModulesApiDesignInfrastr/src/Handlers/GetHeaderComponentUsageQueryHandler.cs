@@ -36,6 +36,9 @@ public class GetHeaderComponentUsageQueryHandler : IQueryHandler<GetHeaderCompon
         if (spec == null)
             throw new NotFoundException("API Specification not found.", "SPEC_NOT_FOUND");
 
+        if (request.VersionPublicId.HasValue && !spec.VersionId.HasValue)
+            throw new NotFoundException("Spec version not found.", "VERSION_NOT_FOUND");
+
         var versionId = spec.VersionId;
 
         // The header must belong to this spec and not be deleted. Otherwise the request reports
