@@ -38,6 +38,9 @@ public class GetParameterComponentUsageCountsQueryHandler : IQueryHandler<GetPar
         if (spec == null)
             throw new NotFoundException("API Specification not found.", "SPEC_NOT_FOUND");
 
+        if (request.VersionPublicId.HasValue && !spec.VersionId.HasValue)
+            throw new NotFoundException("Specification version not found.", "VERSION_NOT_FOUND");
+
         var componentsQuery = _dbContext.ParameterComponents
             .AsNoTracking()
             .Where(p => p.ApiSpecificationId == spec.Id && !p.IsDeleted);
