@@ -37,6 +37,8 @@ public class GetParameterComponentUsageQueryHandler : IQueryHandler<GetParameter
             ?? throw new NotFoundException("API Specification not found.", "SPEC_NOT_FOUND");
 
         var versionId = spec.VersionId;
+        if (request.VersionPublicId.HasValue && !versionId.HasValue)
+            throw new NotFoundException("Specification version not found.", "VERSION_NOT_FOUND");
 
         // A soft-deleted component is reported as not found, even though its row still exists.
         var parameterComponent = await _dbContext.ParameterComponents
