@@ -40,6 +40,8 @@ public class GetResponseComponentUsageQueryHandler : IQueryHandler<GetResponseCo
 
         if (spec == null) throw new NotFoundException("API Specification not found.", "SPEC_NOT_FOUND");
 
+        if (request.VersionPublicId.HasValue && !spec.VersionId.HasValue) throw new NotFoundException("Version not found.", "VERSION_NOT_FOUND");
+
         var versionId = spec.VersionId;
 
         // The component must belong to this same spec and not be soft-deleted.
