@@ -66,26 +66,26 @@ public partial class GetSchemaUsageCountsQueryHandler : IQueryHandler<GetSchemaU
             schemts = schemts.Where(s => s.SpecVersionId == versionId.Value);
 
         var schemaRows = await schemts
-            .Select(s => new { s.Id, s.PublicId, s.Name, s.JsonSchema })
+            .Select(s => new { s.Id, s.PublicId, s.Name, s.JsonSchema, VersionId = (long?)s.SpecVersionId })
             .ToListAsync(cancellationToken);
 
         // Names are matched case-insensitively; when two schemas share a name that differs only in
         // case, references to that name are credited only to the first row returned, so the others
         // get no reference counts.
         var nameToId = schemaRows
-            .GroupBy(s => s.Name, StringComparer.OrdinalIgnoreCase)
+            .GroupBy(s => SchemaKey(s.VersionId, s.Name), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First().Id, StringComparer.OrdinalIgnoreCase);
 
         var jsonRefCounts = new Dictionary<long, int>();
 
         // Each occurrence counts separately: a body that references the same schema three times
         // adds three. Names that are not schemas in the current scope are ignored.
-        void CountJsonRefs(string json, long? excludeSelfId = null)
+        void CountJsonRefs(string json, long? sourceVersionId, long? excludeSelfId = null)
         {
             foreach (Match match in SchemaRefPattern().Matches(json))
             {
                 var name = match.Groups[1].Value;
-                if (!nameToId.TryGetValue(name, out var id) || (excludeSelfId.HasValue && id == excludeSelfId.Value))
+                if (!nameToId.TryGetValue(SchemaKey(sourceVersionId, name), out var id) || (excludeSelfId.HasValue && id == excludeSelfId.Value))
                     continue;
                 jsonRefCounts[id] = jsonRefCounts.GetValueOrDefault(id) + 1;
             }
@@ -96,7 +96,7 @@ public partial class GetSchemaUsageCountsQueryHandler : IQueryHandler<GetSchemaU
         foreach (var row in schemaRows)
         {
             if (!string.IsNullOrEmpty(row.JsonSchema))
-                CountJsonRefs(row.JsonSchema, row.Id);
+                CountJsonRefs(row.JsonSchema, row.VersionId, row.Id);
         }
 
         // A row that has both a schema id and inline JSON contributes once through each path, so
@@ -155,18 +155,20 @@ public partial class GetSchemaUsageCountsQueryHandler : IQueryHandler<GetSchemaU
 
         var reqBodyJsons = _dbContext.EndpointRequestBodies.AsNoTracking()
             .Where(rb => rb.SchemaJson != null && rb.SchemaJson != "" && !rb.IsDeleted && endpointIds.Contains(rb.EndpointId))
-            .Select(rb => rb.SchemaJson!);
+            .Join(_dbContext.Endpoints, rb => rb.EndpointId, e => e.Id,
+                (rb, e) => new { VersionId = (long?)e.SpecVersionId, Json = rb.SchemaJson! });
         var respJsons = _dbContext.EndpointResponses.AsNoTracking()
             .Where(r => r.SchemaJson != null && r.SchemaJson != "" && !r.IsDeleted && endpointIds.Contains(r.EndpointId))
-            .Select(r => r.SchemaJson!);
+            .Join(_dbContext.Endpoints, r => r.EndpointId, e => e.Id,
+                (r, e) => new { VersionId = (long?)e.SpecVersionId, Json = r.SchemaJson! });
         var reqComponentJsons = _dbContext.RequestBodyComponents.AsNoTracking()
             .Where(c => c.SchemaJson != null && c.SchemaJson != "" && !c.IsDeleted && c.ApiSpecificationId == spec.Id
                 && (!versionId.HasValue || c.SpecVersionId == versionId.Value))
-            .Select(c => c.SchemaJson!);
+            .Select(c => new { VersionId = (long?)c.SpecVersionId, Json = c.SchemaJson! });
         var respComponentJsons = _dbContext.ResponseComponents.AsNoTracking()
             .Where(c => c.SchemaJson != null && c.SchemaJson != "" && !c.IsDeleted && c.ApiSpecificationId == spec.Id
                 && (!versionId.HasValue || c.SpecVersionId == versionId.Value))
-            .Select(c => c.SchemaJson!);
+            .Select(c => new { VersionId = (long?)c.SpecVersionId, Json = c.SchemaJson! });
 
         // Parameters and parameter components are not scanned for inline references; they count
         // only through their schema id.
@@ -177,7 +179,7 @@ public partial class GetSchemaUsageCountsQueryHandler : IQueryHandler<GetSchemaU
             .ToListAsync(cancellationToken);
 
         foreach (var jsonStr in allJsons)
-            CountJsonRefs(jsonStr);
+            CountJsonRefs(jsonStr.Json, jsonStr.VersionId);
 
         // Keyed by public id so internal ids are not exposed. Schemas with a total of zero are
         // omitted, so an empty dictionary means nothing in scope is used.
@@ -202,4 +204,6 @@ public partial class GetSchemaUsageCountsQueryHandler : IQueryHandler<GetSchemaU
 
         return new SchemaUsageCountsDto(counts);
     }
+
+    private static string SchemaKey(long? versionId, string name) => $"{versionId}|{name}";
 }
