@@ -27,7 +27,7 @@ public partial class GetSchemaUsageQueryHandler : IQueryHandler<GetSchemaUsageQu
     {
         var projectId = await _projectsDbContext.RequireProjectIdAsync(request.ProjectPublicId, cancellationToken);
         // The version lookup runs inside the spec query. An unknown VersionPublicId gives a null
-        // VersionId rather than an error, so the results are then not limited to any version.
+        // VersionId, which is reported as not found below.
         var spec = await _dbContext.ApiSpecifications.AsNoTracking()
             .Where(s => s.PublicId == request.SpecPublicId && s.ProjectId == projectId)
             .Select(s => new { s.Id, VersionId = request.VersionPublicId.HasValue
@@ -38,6 +38,8 @@ public partial class GetSchemaUsageQueryHandler : IQueryHandler<GetSchemaUsageQu
         // A null versionId means every version, in the endpoint filter, the referencing-schema
         // scan and all three component queries.
         var versionId = spec.VersionId;
+        if (request.VersionPublicId.HasValue && versionId is null)
+            throw new NotFoundException("Spec version not found.", "VERSION_NOT_FOUND");
 
         var schema = await _dbContext.Schemas.AsNoTracking()
             .Where(s => s.PublicId == request.SchemaPublicId && s.ApiSpecificationId == spec.Id && !s.IsDeleted)
