@@ -91,6 +91,12 @@ public class UpdateCustomStyleGuideRuleCommandHandler : ICommandHandler<UpdateCu
             if (!ValidFieldsByTarget.TryGetValue(effectiveTarget, out var validFields) || !validFields.Contains(conditionField))
                 throw new ValidationException($"Invalid condition field '{request.ConditionField}' for target '{effectiveTarget}'.", "INVALID_CONDITION_FIELD");
         }
+        else if (target != null && rule.ConditionField != null
+            && (!ValidFieldsByTarget.TryGetValue(target.Value, out var newTargetFields) || !newTargetFields.Contains(rule.ConditionField.ToLowerInvariant())))
+        {
+            // A target-only change must still suit the stored condition field.
+            throw new ValidationException($"Invalid condition field '{rule.ConditionField}' for target '{target.Value}'.", "INVALID_CONDITION_FIELD");
+        }
 
         rule.Update(
             name: request.Name?.Trim(),
