@@ -106,7 +106,19 @@ public sealed class GovernanceScoreJob
                     // One SaveChanges per organization: a failure here discards that org's
                     // snapshots and skips its alerts, while other orgs continue.
                     _dbContext.GovernanceSnapshots.AddRange(orgSnapshots);
-                    await _dbContext.SaveChangesAsync(cancellationToken);
+                    try
+                    {
+                        await _dbContext.SaveChangesAsync(cancellationToken);
+                    }
+                    catch
+                    {
+                        foreach (var pending in orgSnapshots)
+                        {
+                            _dbContext.Entry(pending).State = EntityState.Detached;
+                        }
+
+                        throw;
+                    }
                 }
 
                 // Evaluate alert rules for each snapshot
