@@ -62,6 +62,11 @@ public sealed class ScheduledPublishJob
         // that row and does not stop the rest.
         foreach (var scheduledPublish in dueScheduledPublishes)
         {
+            if (_dbContext.Entry(scheduledPublish).State == EntityState.Detached)
+            {
+                _dbContext.ScheduledPublishes.Attach(scheduledPublish);
+            }
+
             await ProcessScheduledPublishAsync(scheduledPublish, cancellationToken);
         }
     }
