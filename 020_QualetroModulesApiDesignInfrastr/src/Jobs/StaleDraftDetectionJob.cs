@@ -51,6 +51,7 @@ public sealed class StaleDraftDetectionJob
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error detecting stale drafts for org {OrgId}", orgId);
+                _dbContext.ChangeTracker.Clear();
             }
         }
 
