@@ -22,7 +22,7 @@ namespace Qualetro.Modules.ApiDesign.Infrastructure.Services;
 public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiDesignSpecMetadata, IApiDesignContracts, IApiDesignGovernance, IApiDesignAiContext, IApiDesignAuthoring
 {
     /// <summary>
-    /// Returns the internal endpoint id, or null when nothing matches. A null result does not tell
+    /// Returns the internal specification id, or null when nothing matches. A null result does not tell
     /// callers whether the endpoint is missing or belongs to another project.
     /// </summary>
     public async Task<long?> ResolveApiSpecificationIdAsync(Guid endpointPublicId, long projectId, CancellationToken cancellationToken = default)
@@ -40,7 +40,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
                      && !x.e.IsDeleted
                      && x.s.ProjectId == projectId
                      && !x.s.IsDeleted)
-            .Select(x => (long?)x.e.Id)
+            .Select(x => (long?)x.s.Id)
             .FirstOrDefaultAsync(cancellationToken);
     }
 
