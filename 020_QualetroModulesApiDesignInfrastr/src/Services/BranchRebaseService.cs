@@ -232,6 +232,7 @@ public class BranchRebaseService
             .ToDictionary(f => f.SourceEntityId!.Value, f => f);
 
         var folderReparents = new List<(Folder Main, Folder Clone)>();
+        var folderReplacements = new List<(long OldCloneId, Folder Clone)>();
         foreach (var item in plan.Folders)
         {
             var effective = Effective(item, resolutions);
@@ -246,6 +247,7 @@ public class BranchRebaseService
                     var added = item.Main!.CloneForBranch(branchId);
                     _dbContext.Folders.Add(added);
                     folderReparents.Add((item.Main, added));
+                    if (item.BranchClone != null) folderReplacements.Add((item.BranchClone.Id, added));
                     // Overwrites any older entry so later lookups find the new clone and not the
                     // retired one.
                     folderCloneBySourceId[item.Main!.Id] = added;
@@ -261,6 +263,17 @@ public class BranchRebaseService
         // Saved before re-parenting because the new folder clones need database Ids for MoveTo and
         // for endpoints' folder links.
         await _dbContext.SaveChangesAsync(ct);
+
+        // Move live branch endpoints and child folders of a retired folder clone onto its replacement.
+        foreach (var (oldCloneId, replacement) in folderReplacements)
+        {
+            var movedEndpoints = await _dbContext.Endpoints.IgnoreQueryFilters()
+                .Where(e => e.BranchId == branchId && !e.IsDeleted && e.FolderId == oldCloneId).ToListAsync(ct);
+            foreach (var e in movedEndpoints) e.MoveToFolder(replacement.Id);
+            var movedFolders = await _dbContext.Folders.IgnoreQueryFilters()
+                .Where(f => f.BranchId == branchId && !f.IsDeleted && f.ParentFolderId == oldCloneId).ToListAsync(ct);
+            foreach (var f in movedFolders) f.MoveTo(replacement.Id);
+        }
 
         // Re-parent adopted folders under the branch clone of their main parent.
         foreach (var (main, fClone) in folderReparents)
