@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Text;
 using System.Text.Json;
 
@@ -168,7 +169,7 @@ public sealed class InsomniaExportService : IInsomniaExportService
         // yield no body.
         if (!requestBody.Content.TryGetValue("application/json", out var mediaType)) return null;
 
-        var example = BuildExample(mediaType.Schema as OpenApiSchema);
+        var example = BuildExample(ResolveSchema(mediaType.Schema));
         return new InsomniaBody
         {
             MimeType = "application/json",
@@ -195,7 +196,7 @@ public sealed class InsomniaExportService : IInsomniaExportService
         return baseUrl;
     }
 
-    private static object? BuildExample(OpenApiSchema? schema)
+    private static object? BuildExample(OpenApiSchema? schema, ImmutableHashSet<OpenApiSchema>? expanding = null)
     {
         // With no schema the body is still a valid JSON object ("{}") rather than null.
         if (schema == null) return new Dictionary<string, object?>();
@@ -204,17 +205,21 @@ public sealed class InsomniaExportService : IInsomniaExportService
         // plain CLR values so the serializer writes it as ordinary JSON.
         if (schema.Example != null) return NodeToValue(schema.Example);
 
+        // A schema met again inside its own expansion gives "{}", so a schema that refers back to
+        // itself through a reference stops there instead of descending until the stack runs out.
+        expanding ??= ImmutableHashSet.Create<OpenApiSchema>(ReferenceEqualityComparer.Instance);
+        if (expanding.Contains(schema)) return new Dictionary<string, object?>();
+        expanding = expanding.Add(schema);
+
         switch (SchemaType(schema))
         {
             case "object":
-                // Recursion has no depth limit, so a schema that refers back to itself keeps
-                // descending until the stack runs out.
-                return schema.Properties?.ToDictionary(p => p.Key, p => BuildExample(p.Value as OpenApiSchema)) ??
+                return schema.Properties?.ToDictionary(p => p.Key, p => BuildExample(ResolveSchema(p.Value), expanding)) ??
                        new Dictionary<string, object?>();
             case "array":
                 // Arrays always get exactly one sample element built from the item schema, so the
                 // importing client shows the element's shape.
-                return new List<object?> { BuildExample(schema.Items as OpenApiSchema) };
+                return new List<object?> { BuildExample(ResolveSchema(schema.Items), expanding) };
             case "integer":
                 return 0;
             case "number":
@@ -226,6 +231,12 @@ public sealed class InsomniaExportService : IInsomniaExportService
             default:
                 return null;
         }
+    }
+
+    private static OpenApiSchema? ResolveSchema(IOpenApiSchema? schema)
+    {
+        while (schema is OpenApiSchemaReference reference) schema = reference.Target;
+        return schema as OpenApiSchema;
     }
 
     private static string StringExample(OpenApiSchema schema)
