@@ -370,6 +370,8 @@ public partial class InsomniaImportService : IInsomniaImportService
 
         // Remove host (and port) — first segment up to "/"
         var slashIndex = url.IndexOf('/');
+        if (slashIndex > 0 && schemeIndex < 0 && !url[..slashIndex].Contains('.') && !url[..slashIndex].Contains(':'))
+            return "/" + url;  // Relative path whose first segment is not a host
         if (slashIndex >= 0)
             return url[slashIndex..];
 
