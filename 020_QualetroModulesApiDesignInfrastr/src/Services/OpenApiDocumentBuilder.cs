@@ -391,8 +391,9 @@ public class OpenApiDocumentBuilder : IOpenApiDocumentBuilder
         {
             Info = BuildInfo(spec),
             Servers = BuildServers(spec),
-            Components = BuildComponents(deduplicatedSchemas, responseComponents, parameterComponents,
-                securitySchemeComponents, requestBodyComponents, headerComponents,
+            Components = BuildComponents(deduplicatedSchemas, responseComponentLookup.Values.ToList(),
+                parameterComponentLookup.Values.ToList(),
+                securitySchemeComponents, requestBodyComponentLookup.Values.ToList(), headerComponents,
                 deduplicatedSchemas, sharedSchemas, sharedResponses)
         };
 
