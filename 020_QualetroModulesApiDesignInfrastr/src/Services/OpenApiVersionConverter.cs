@@ -57,7 +57,7 @@ public class OpenApiVersionConverter : IOpenApiVersionConverter
                         continue;
                     var otherLine = lines[j].TrimEnd('\r');
                     var typeMatch = Regex.Match(otherLine, @"^(\s*)type:\s*(\S+)\s*$");
-                    if (typeMatch.Success && typeMatch.Groups[1].Value == indent)
+                    if (typeMatch.Success && typeMatch.Groups[1].Value == indent && IsInSameBlock(lines, j, i, indent.Length))
                     {
                         // Quotes are stripped so "type: 'string'" becomes "- string", while null
                         // is written quoted so YAML keeps it as a string rather than a null value.
@@ -109,7 +109,7 @@ public class OpenApiVersionConverter : IOpenApiVersionConverter
                         continue;
                     var otherLine = lines[j].TrimEnd('\r');
                     var valueMatch = Regex.Match(otherLine, @"^(\s*)" + Regex.Escape(valueProp) + @":\s*(\S+)\s*$");
-                    if (valueMatch.Success && valueMatch.Groups[1].Value == indent)
+                    if (valueMatch.Success && valueMatch.Groups[1].Value == indent && IsInSameBlock(lines, j, i, indent.Length))
                     {
                         var val = valueMatch.Groups[2].Value;
                         // Example: "exclusiveMinimum: true" with "minimum: 5" becomes
@@ -131,6 +131,18 @@ public class OpenApiVersionConverter : IOpenApiVersionConverter
         }
 
         return string.Join("\n", resultLines);
+    }
+
+    private static bool IsInSameBlock(List<string> lines, int a, int b, int indentLength)
+    {
+        for (var k = Math.Min(a, b) + 1; k < Math.Max(a, b); k++)
+        {
+            var text = lines[k].TrimEnd('\r');
+            var trimmed = text.TrimStart();
+            if (trimmed.Length > 0 && !trimmed.StartsWith('#') && text.Length - trimmed.Length < indentLength)
+                return false;
+        }
+        return true;
     }
 
     private static string ConvertJsonFrom30To31(string content)
