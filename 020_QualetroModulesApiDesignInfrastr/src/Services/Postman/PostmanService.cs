@@ -219,7 +219,7 @@ public class PostmanService : IPostmanService
         // URL-encoded; any other type gives no body.
         if (requestBody.Content.TryGetValue("application/json", out var jsonContent))
         {
-            var schemaData = jsonContent.Schema as OpenApiSchema;
+            var schemaData = jsonContent.Schema as OpenApiSchema ?? (jsonContent.Schema as OpenApiSchemaReference)?.Target as OpenApiSchema;
             var exampleJson = GetSchemaExample(schemaData);
             return new PostmanBody
             {
@@ -245,7 +245,7 @@ public class PostmanService : IPostmanService
                     {
                         Key = prop.Key,
                         Value = "",
-                        Type = GetSchemaTypeString(propSchema) == "file" ? "file" : "text",
+                        Type = GetSchemaTypeString(propSchema) == "string" && propSchema?.Format == "binary" ? "file" : "text",
                         Description = propSchema?.Description
                     });
                 }
