@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
@@ -43,10 +44,11 @@ public class AuditTrailService(
     {
         // Audit failures are logged and swallowed, so a failed audit write never fails the change
         // being audited.
+        ApiDesignAuditEntry? entry = null;
         try
         {
             var (actorType, actorApiKeyName) = ResolveActor();
-            var entry = ApiDesignAuditEntry.Create(
+            entry = ApiDesignAuditEntry.Create(
                 organizationId, apiSpecificationId, entityType, entityPublicId,
                 action, actorUserId, actorUserName, changedFields, details,
                 actorType, actorApiKeyName);
@@ -58,6 +60,11 @@ public class AuditTrailService(
             logger.LogError(ex,
                 "Failed to create audit entry: {EntityType} {Action} on spec {SpecId}",
                 entityType, action, apiSpecificationId);
+
+            if (entry is not null && dbContext.Entry(entry).State == EntityState.Added)
+            {
+                dbContext.Entry(entry).State = EntityState.Detached;
+            }
         }
     }
 
@@ -68,16 +75,18 @@ public class AuditTrailService(
         // An empty batch returns before First() below could throw.
         if (entries.Count == 0) return;
 
+        List<ApiDesignAuditEntry>? created = null;
         try
         {
             // One actor is resolved for the whole batch, so every entry gets the same actor type
             // and key name whatever its own ActorUserId.
             var (actorType, actorApiKeyName) = ResolveActor();
-            dbContext.ApiDesignAuditEntries.AddRange(entries.Select(e =>
+            created = entries.Select(e =>
                 ApiDesignAuditEntry.Create(
                     e.OrganizationId, e.ApiSpecificationId, e.EntityType,
                     e.EntityPublicId, e.Action, e.ActorUserId, e.ActorUserName,
-                    e.ChangedFields, e.Details, actorType, actorApiKeyName)));
+                    e.ChangedFields, e.Details, actorType, actorApiKeyName)).ToList();
+            dbContext.ApiDesignAuditEntries.AddRange(created);
             await dbContext.SaveChangesAsync(cancellationToken);
         }
         catch (Exception ex)
@@ -86,6 +95,14 @@ public class AuditTrailService(
             // specifications.
             logger.LogError(ex, "Failed to create {Count} audit entries on spec {SpecId}",
                 entries.Count, entries.First().ApiSpecificationId);
+
+            foreach (var pending in created ?? [])
+            {
+                if (dbContext.Entry(pending).State == EntityState.Added)
+                {
+                    dbContext.Entry(pending).State = EntityState.Detached;
+                }
+            }
         }
     }
 }
