@@ -154,6 +154,7 @@ public class IdentitySsoScimTests(ProgramHost host)
         var memberId = Guid.Parse(created.Resource.Id!);
         Assert.Equal(email, (await host.Send(new GetScimUserQuery(slug, memberId))).UserName);
         Assert.Equal(1, (await host.Send(new ListScimUsersQuery(slug, $"userName eq \"{email}\"", 1, 10))).TotalResults);
+        Assert.Equal(1, (await host.Send(new ListScimUsersQuery(slug, $"emails[type eq \"work\"].value eq \"{email}\"", 1, 10))).TotalResults);
 
         var replaced = await host.Send(new ScimReplaceUserCommand(slug, memberId, write with { Name = new ScimName("Augusta", "King", null) }));
         Assert.Equal("Augusta", replaced.Resource.Name?.GivenName);
