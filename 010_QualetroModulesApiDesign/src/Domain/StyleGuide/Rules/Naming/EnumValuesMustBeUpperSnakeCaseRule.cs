@@ -35,7 +35,7 @@ public class EnumValuesMustBeUpperSnakeCaseRule : SchemaRule
 
     private IEnumerable<Violation> CheckEnum(JsonElement element, Schema schema, string? propertyName = null)
     {
-        if (!element.TryGetProperty("enum", out var enumProp)) yield break;
+        if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty("enum", out var enumProp)) yield break;
         if (enumProp.ValueKind != JsonValueKind.Array) yield break;
 
         // An enum with no "type" keyword is still checked; one whose base type is anything but
