@@ -168,6 +168,39 @@ public class MockServerToolsTests(McpServerFixture server)
     }
 
     [Fact]
+    public async Task Generated_rule_body_of_a_3_1_schema_keeps_the_fields_beside_a_nullable_one()
+    {
+        await MockServerId();
+        var spec = await Ok("import_spec", new()
+        {
+            ["content"] = """
+                openapi: 3.1.0
+                info: { title: Owners, version: 1.0.0 }
+                paths:
+                  /owners:
+                    get:
+                      responses:
+                        '200':
+                          description: ok
+                          content:
+                            application/json:
+                              schema: { type: object, properties: { email: { type: string }, nickname: { type: [string, 'null'] } } }
+                """,
+        });
+        var specId = spec.GetProperty("specificationId").GetString();
+        try
+        {
+            var created = await Ok("generate_rules_from_spec", new() { ["specId"] = specId });
+            var rule = created.GetProperty("createdRules")[0].GetProperty("id").GetString();
+            var body = (await Ok("manage_mock_rule_ops", new() { ["action"] = "regenerate", ["ruleId"] = rule, ["previewOnly"] = true }))
+                .GetProperty("newBody").GetString()!;
+            await Ok("delete_mock_rule", new() { ["ruleId"] = rule });
+            Assert.True(JsonDocument.Parse(body).RootElement.TryGetProperty("email", out _), body);
+        }
+        finally { await server.Call("delete_spec", new() { ["specId"] = specId }); }
+    }
+
+    [Fact]
     public async Task Get_request_logs_of_a_fresh_server_is_empty_and_an_unknown_log_is_an_error()
     {
         var ms = await MockServerId();
