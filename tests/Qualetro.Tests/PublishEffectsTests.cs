@@ -77,6 +77,33 @@ public class PublishEffectsTests(ProgramHost host)
     }, Spec);
 
     [Fact]
+    public async Task Publishing_a_first_version_freezes_its_mock_rules_on_the_schema_it_publishes() => await WithSpec(host, async (specId, v1) =>
+    {
+        var mock = await MockServer();
+        try
+        {
+            var rule = Guid.Parse((await Ok(host, "generate_rules_from_spec", new() { ["specId"] = specId, ["versionId"] = v1 })).GetProperty("createdRules")[0].GetProperty("id").GetString()!);
+            var schema = (await Ok(host, "list_schemas", new() { ["specId"] = specId, ["versionId"] = v1 })).GetProperty("items")[0].GetProperty("id").GetString();
+            var rowVersion = (await Ok(host, "get_schema", new() { ["specId"] = specId, ["schemaId"] = schema })).GetProperty("rowVersion").GetString();
+            await Ok(host, "update_schema", new()
+            {
+                ["specId"] = specId, ["versionId"] = v1, ["schemaId"] = schema, ["rowVersion"] = rowVersion,
+                ["jsonSchema"] = """{"type":"object","properties":{"id":{"type":"string"},"nickname":{"type":"string"}}}""",
+            });
+            await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v1 });
+
+            async Task<string?> Body()
+            {
+                using var scope = host.Services.CreateScope();
+                return (await scope.ServiceProvider.GetRequiredService<MockServerDbContext>().MockRules.IgnoreQueryFilters().SingleAsync(r => r.PublicId == rule)).ResponseBody;
+            }
+            for (var i = 0; i < 100 && (await Body())?.Contains("nickname") != true; i++) await Task.Delay(200);
+            Assert.Contains("nickname", await Body());
+        }
+        finally { await host.Call("delete_mock_server", new() { ["mockServerId"] = mock }); }
+    });
+
+    [Fact]
     public async Task A_draft_change_queues_reviews_for_the_endpoints_mock_rule_and_linked_test_and_drops_the_versions_live_mock_projections() => await WithSpec(host, async (specId, v1) =>
     {
         var mock = await MockServer();
