@@ -89,11 +89,11 @@ public class UpdateHeaderComponentCommandHandler : ICommandHandler<UpdateHeaderC
         long? schemaId = null;
         string? schemaName = null;
         // When no schema id is given, schemaId stays null and Update receives null for the link.
-        // The lookup is scoped to the specification, not the version.
+        // The lookup is scoped to the specification and the version.
         if (request.SchemaPublicId.HasValue)
         {
             var linked = await _dbContext.Schemas
-                .Where(s => s.PublicId == request.SchemaPublicId.Value && s.ApiSpecificationId == spec.Id && !s.IsDeleted)
+                .Where(s => s.PublicId == request.SchemaPublicId.Value && s.ApiSpecificationId == spec.Id && s.SpecVersionId == version.Id && !s.IsDeleted)
                 .Select(s => new { s.Id, s.Name })
                 .FirstOrDefaultAsync(cancellationToken);
             if (linked == null)
