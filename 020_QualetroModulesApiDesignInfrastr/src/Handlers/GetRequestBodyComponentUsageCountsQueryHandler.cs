@@ -46,6 +46,7 @@ public class GetRequestBodyComponentUsageCountsQueryHandler(
             .FirstOrDefaultAsync(cancellationToken);
         // A spec in another project is reported as not found, the same as a missing one.
         if (spec == null) throw new NotFoundException("API Specification not found.", "SPEC_NOT_FOUND");
+        if (request.VersionPublicId.HasValue && spec.VersionId == null) throw new NotFoundException("Version not found.", "VERSION_NOT_FOUND");
 
         // All components in this spec/version
         IQueryable<RequestBodyComponent> components = dbContext.RequestBodyComponents
