@@ -40,6 +40,8 @@ public class GetRequestBodyComponentUsageQueryHandler : IQueryHandler<GetRequest
             throw new NotFoundException("API Specification not found.", "SPEC_NOT_FOUND");
 
         var versionId = spec.VersionId;
+        if (request.VersionPublicId != null && versionId == null)
+            throw new NotFoundException("Version not found.", "VERSION_NOT_FOUND");
 
         // The component must belong to the same spec and be undeleted; otherwise the call fails
         // before any usage lookup.
