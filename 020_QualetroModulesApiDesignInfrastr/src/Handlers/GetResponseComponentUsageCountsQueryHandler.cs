@@ -46,6 +46,11 @@ public class GetResponseComponentUsageCountsQueryHandler : IQueryHandler<GetResp
             throw new NotFoundException("API Specification not found.", "SPEC_NOT_FOUND");
         }
 
+        if (request.VersionPublicId.HasValue && !spec.VersionId.HasValue)
+        {
+            throw new NotFoundException("Version not found.", "VERSION_NOT_FOUND");
+        }
+
         // Narrow the component set to the spec + version.
         var components = _dbContext.ResponseComponents.AsNoTracking()
             .Where(rc => rc.ApiSpecificationId == spec.Id && !rc.IsDeleted);
