@@ -41,6 +41,9 @@ public class GetSecuritySchemeComponentUsageCountsQueryHandler : IQueryHandler<G
         if (spec == null)
             throw new NotFoundException("API Specification not found.", "SPEC_NOT_FOUND");
 
+        if (request.VersionPublicId.HasValue && !spec.VersionId.HasValue)
+            throw new NotFoundException("Version not found.", "VERSION_NOT_FOUND");
+
         var scQuery = _dbContext.SecuritySchemeComponents
             .AsNoTracking()
             .Where(sc => sc.ApiSpecificationId == spec.Id && !sc.IsDeleted);
