@@ -49,9 +49,11 @@ public class GetSecuritySchemeComponentUsageQueryHandler(
         if (spec == null)
             throw new NotFoundException("API Specification not found.", "SPEC_NOT_FOUND");
 
-        // Null both when no version was requested and when the requested version isn't in this
-        // spec; either way the endpoint filter below then spans every version of the spec.
+        // Null only when no version was requested; the endpoint filter below then spans every
+        // version of the spec. A requested version that isn't in this spec is not found.
         long? versionId = spec.VersionId;
+        if (request.VersionPublicId.HasValue && !versionId.HasValue)
+            throw new NotFoundException("Version not found.", "VERSION_NOT_FOUND");
 
         // 3. Resolve security-scheme component
         var securitySchemeComponent = await _dbContext.SecuritySchemeComponents
