@@ -34,8 +34,7 @@ public partial class GetSchemaUsageCountsQueryHandler : IQueryHandler<GetSchemaU
         var projectId = await _projectsDbContext.RequireProjectIdAsync(request.ProjectPublicId, cancellationToken);
 
         // Fetches the specification and the optional version id in one round trip. An unknown or
-        // foreign version id yields null, which then widens the scope to every version instead of
-        // failing.
+        // foreign version id yields null, which is reported as not found below.
         var spec = await _dbContext.ApiSpecifications.AsNoTracking()
             .Where(s => s.PublicId == request.SpecPublicId && s.ProjectId == projectId)
             .Select(s => new
@@ -53,6 +52,8 @@ public partial class GetSchemaUsageCountsQueryHandler : IQueryHandler<GetSchemaU
             throw new NotFoundException("API Specification not found.", "SPEC_NOT_FOUND");
 
         var versionId = spec.VersionId;
+        if (request.VersionPublicId.HasValue && !versionId.HasValue)
+            throw new NotFoundException("Version not found.", "VERSION_NOT_FOUND");
 
         // Left as an unexecuted query so it is inlined into each of the endpoint-based counts
         // below as a subquery.
