@@ -87,6 +87,17 @@ public class DeprecationToolsTests(McpServerFixture server)
     });
 
     [Fact]
+    public async Task A_second_plan_for_an_endpoint_whose_plan_awaits_approval_is_refused() => await WithPublishedSpec(true, async (specId, _, endpointId) =>
+    {
+        await Plan(specId, "endpoint", endpointId);
+        Assert.Contains("already exists", await Error("manage_deprecation_plan", new()
+        {
+            ["specId"] = specId, ["action"] = "create", ["entityType"] = "endpoint", ["entityId"] = endpointId,
+            ["sunsetAt"] = Sunset, ["migrationGuide"] = "Use /v2/users",
+        }));
+    });
+
+    [Fact]
     public async Task A_rejected_plan_leaves_the_endpoint_alone() => await WithPublishedSpec(true, async (specId, _, endpointId) =>
     {
         var planId = await Plan(specId, "endpoint", endpointId);
