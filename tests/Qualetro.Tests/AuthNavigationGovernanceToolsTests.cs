@@ -167,6 +167,13 @@ public class AuthNavigationGovernanceToolsTests(McpServerFixture server)
         Assert.Contains("dateFrom", await Error("get_audit_log", new() { ["dateFrom"] = "yesterday" }));
     });
 
+    [Fact]
+    public async Task Get_audit_log_of_an_unknown_spec_is_empty() => await WithSpec(async (specId, versionId) =>
+    {
+        await Ok("create_endpoint", new() { ["specId"] = specId, ["versionId"] = versionId, ["path"] = "/unlisted", ["method"] = "get" });
+        Assert.Equal(0, (await Ok("get_audit_log", new() { ["specId"] = Guid.NewGuid().ToString() })).GetProperty("totalCount").GetInt32());
+    });
+
     // ── GovernanceTools ──────────────────────────────────────────────────────────
 
     [Fact]
