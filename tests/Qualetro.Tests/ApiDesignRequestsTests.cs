@@ -84,6 +84,20 @@ public class ApiDesignRequestsTests(ProgramHost host)
     });
 
     [Fact]
+    public async Task An_inline_reference_is_counted_for_the_same_named_schema_of_its_own_version() => await WithSpec(async (spec, version) =>
+    {
+        var first = await host.Send(new CreateSchemaCommand(host.OrganizationId, Project, spec, version, "Order", OrderSchema, null, host.UserId));
+        var next = Guid.Parse((await Ok("create_version", new() { ["specId"] = spec, ["versionNumber"] = "1.1.0", ["createEmpty"] = true })).GetProperty("id").GetString()!);
+        var second = await host.Send(new CreateSchemaCommand(host.OrganizationId, Project, spec, next, "Order", OrderSchema, null, host.UserId));
+        var endpointId = (await Ok("create_endpoint", new() { ["specId"] = spec, ["versionId"] = next, ["path"] = "/orders", ["method"] = "get" })).GetProperty("id").GetString();
+        await Ok("add_response", new() { ["specId"] = spec, ["endpointId"] = endpointId, ["statusCode"] = 200, ["schemaJson"] = """{"$ref":"#/components/schemas/Order"}""" });
+
+        var counts = (await host.Send(new GetSchemaUsageCountsQuery(host.OrganizationId, Project, spec, null, host.UserId))).UsageCounts;
+        Assert.Equal(1, counts[second.Id]);
+        Assert.False(counts.ContainsKey(first.Id));
+    });
+
+    [Fact]
     public async Task A_merge_resolution_is_recorded_exported_with_the_audit_log_and_kept_by_the_cleanup() => await WithSpec(async (spec, _) =>
     {
         var entity = Guid.NewGuid();
