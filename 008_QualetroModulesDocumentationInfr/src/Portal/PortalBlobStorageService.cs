@@ -1009,7 +1009,7 @@ public class PortalBlobStorageService : IPortalBlobStorageService
         }
         catch (RequestFailedException ex) when (ex.Status == 404)
         {
-            return null;
+            return new PortalBlobResult.NotFound();
         }
     }
 
