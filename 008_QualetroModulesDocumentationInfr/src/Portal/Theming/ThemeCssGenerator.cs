@@ -4213,7 +4213,7 @@ div[data-code-group] {
   display: flex;
   gap: 0;
   border-bottom: 1px solid color-mix(in srgb, var(--rb-border) 60%, transparent);
-  background: color-mix(in srgb, var(--rb-surface) 80%, var(--rb-code-background));
+  background: color-mix(in srgb, var(--rb-surface) 80%, var(--rb-code-bg));
   position: sticky;
   top: 0;
   z-index: 5;
@@ -4288,7 +4288,7 @@ div[data-code-group] {
   text-transform: uppercase;
   letter-spacing: 0.05em;
   color: var(--rb-text-muted);
-  background: color-mix(in srgb, var(--rb-surface) 80%, var(--rb-code-background));
+  background: color-mix(in srgb, var(--rb-surface) 80%, var(--rb-code-bg));
   border-bottom: 1px solid color-mix(in srgb, var(--rb-border) 40%, transparent);
 }
 .docs-split-response-schema {
