@@ -59,4 +59,21 @@ public class DashboardRequestsTests(ProgramHost host)
         await Ok("delete_spec", new() { ["specId"] = specId });
         await Ok("delete_environment", new() { ["environmentId"] = environmentId });
     }
+
+    [Fact]
+    public async Task A_snapshot_left_in_a_discarded_doc_version_leaves_the_stale_artifacts_of_its_spec_readable()
+    {
+        var specId = (await Ok("create_spec", new() { ["name"] = "Stale docs " + Guid.NewGuid().ToString("N")[..8], ["version"] = "1.0.0" })).GetProperty("specId").GetString()!;
+        var specVersionId = (await Ok("get_spec", new() { ["specId"] = specId })).GetProperty("versions")[0].GetProperty("id").GetString();
+        await Ok("create_endpoint", new() { ["specId"] = specId, ["versionId"] = specVersionId, ["path"] = "/users", ["method"] = "get" });
+        await Ok("publish_version", new() { ["specId"] = specId, ["versionId"] = specVersionId });
+        var version = new Dictionary<string, object?> { ["documentationId"] = await new HostDocs(host).DocumentationId() };
+        version["versionId"] = (await Ok("manage_doc_version", new(version) { ["action"] = "create" })).GetProperty("id").GetString();
+        await Ok("manage_spec_snapshot", new(version) { ["action"] = "add", ["specId"] = specId });
+        await Ok("manage_doc_version", new(version) { ["action"] = "delete" });
+
+        var stale = await host.Send(new GetSpecStaleArtifactsQuery(host.OrganizationId, Guid.Parse(host.ProjectId), Guid.Parse(specId)));
+        Assert.DoesNotContain(stale.Groups, g => g.Surface == "docs");
+        await Ok("delete_spec", new() { ["specId"] = specId });
+    }
 }
