@@ -165,6 +165,29 @@ public class ApiSpecToolsTests(McpServerFixture server)
     }, TwoPaths);
 
     [Fact]
+    public async Task Export_spec_fills_a_request_body_that_refers_to_a_component_schema() => await WithSpec(async (specId, _) =>
+    {
+        var postman = JsonDocument.Parse((await Ok("export_spec", new() { ["specId"] = specId, ["format"] = "postman" })).GetProperty("content").GetString()!).RootElement;
+        Assert.Contains("\"sku\"", postman.GetProperty("item")[0].GetProperty("request").GetProperty("body").GetProperty("raw").GetString());
+        var insomnia = JsonDocument.Parse((await Ok("export_spec", new() { ["specId"] = specId, ["format"] = "insomnia" })).GetProperty("content").GetString()!).RootElement;
+        var request = insomnia.GetProperty("resources").EnumerateArray().Single(r => r.GetProperty("_type").GetString() == "request");
+        var body = JsonDocument.Parse(request.GetProperty("body").GetProperty("text").GetString()!).RootElement;
+        Assert.Equal("string", body.GetProperty("sku").GetString());
+        Assert.Equal("{}", body.GetProperty("parent").GetRawText());
+    }, """
+        openapi: 3.0.3
+        info: { title: Shop, version: 1.0.0 }
+        paths:
+          /orders:
+            post:
+              requestBody: { content: { application/json: { schema: { $ref: '#/components/schemas/Order' } } } }
+              responses: { '201': { description: created } }
+        components:
+          schemas:
+            Order: { type: object, properties: { sku: { type: string }, parent: { $ref: '#/components/schemas/Order' } } }
+        """);
+
+    [Fact]
     public async Task Validate_spec_checks_content_or_a_stored_spec()
     {
         var valid = await Ok("validate_spec", new() { ["content"] = TwoPaths });
