@@ -145,6 +145,20 @@ public class BranchToolsTests(ProgramHost host)
     });
 
     [Fact]
+    public async Task A_rebase_that_takes_a_folder_renamed_on_main_keeps_the_branch_endpoint_in_that_folder() => await WithSpec(async (specId, versionId, endpointId) =>
+    {
+        var folderId = Id(await Ok("create_folder", new() { ["specId"] = specId, ["versionId"] = versionId, ["name"] = "Orders" }));
+        await Ok("move_endpoint_to_folder", new() { ["specId"] = specId, ["endpointId"] = endpointId, ["folderId"] = folderId });
+        var branchId = await NewBranch(specId, versionId, "feature");
+        var rowVersion = (await Ok("list_folders", new() { ["specId"] = specId, ["versionId"] = versionId, ["folderId"] = folderId })).GetProperty("folder").GetProperty("rowVersion").GetString();
+        await Ok("update_folder", new() { ["specId"] = specId, ["versionId"] = versionId, ["folderId"] = folderId, ["rowVersion"] = rowVersion, ["name"] = "Purchases" });
+
+        await Ok("manage_branch", new() { ["specId"] = specId, ["action"] = "rebase", ["branchId"] = branchId });
+        var clone = (await host.Send(new GetEndpointsQuery(host.OrganizationId, Guid.Parse(host.ProjectId), Guid.Parse(specId), Guid.Parse(versionId), host.UserId, Guid.Parse(branchId)))).Items.Single();
+        Assert.NotNull(clone.FolderId);
+    });
+
+    [Fact]
     public async Task Manage_merge_request_closes_and_a_closed_request_takes_no_review() => await WithSpec(async (specId, versionId, _) =>
     {
         var branchId = await NewBranch(specId, versionId, "feature");
