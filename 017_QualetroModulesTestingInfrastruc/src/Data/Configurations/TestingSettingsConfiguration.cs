@@ -17,6 +17,6 @@ public class TestingSettingsConfiguration : IEntityTypeConfiguration<TestingSett
         builder.HasIndex(s => s.OrganizationId);
         // Saved as the enum name in up to 20 characters, so longer member names won't fit; missing
         // values default to AllowNulls.
-        builder.Property(s => s.SchemaNullMode).IsRequired().HasDefaultValue(SchemaNullMode.AllowNulls).HasConversion<string>().HasMaxLength(20);
+        builder.Property(s => s.SchemaNullMode).IsRequired().HasDefaultValue(SchemaNullMode.AllowNulls).ValueGeneratedNever().HasConversion<string>().HasMaxLength(20);
     }
 }
