@@ -54,6 +54,28 @@ public class TestingRequestsTests(ProgramHost host)
     }
 
     [Fact]
+    public async Task A_post_response_script_reads_the_parsed_body_and_json_path_values_as_plain_values()
+    {
+        host.Target.Handle = context => context.Response.WriteAsJsonAsync(new { name = "five", n = 5 });
+        var suiteId = await host.NewSuite();
+        await host.NewCase(suiteId, "get", "/parsed",
+            postResponseScript: "rb.setVariable('read', response.json().name + ':' + (response.jsonPath('$.n') + 1) + ':' + (response.jsonPath('$.name') === 'five'));");
+        await host.NewCase(suiteId, "get", "/read", headers: """[{"name":"X-Read","value":"{{read}}"}]""");
+        await host.Ok("run_test_suite", new() { ["testSuiteId"] = suiteId, ["environmentId"] = await host.TargetEnvironment() });
+        Assert.Equal("five:6:true", host.Received("/read").Last().Headers["X-Read"]);
+    }
+
+    [Fact]
+    public async Task A_body_is_sent_with_a_content_type_that_carries_a_charset()
+    {
+        host.Target.Handle = context => context.Response.WriteAsJsonAsync(new { ok = true });
+        var caseId = await host.NewCase(await host.NewSuite(), "post", "/typed", headers: """[{"name":"Content-Type","value":"application/json; charset=utf-8"}]""", body: """{"a":1}""");
+        var run = await host.Ok("run_test_case", new() { ["testCaseId"] = caseId, ["environmentId"] = await host.TargetEnvironment() });
+        Assert.True(run.GetProperty("passed").GetBoolean(), run.ToString());
+        Assert.Equal("application/json; charset=utf-8", Assert.Single(host.Received("/typed")).Headers["Content-Type"]);
+    }
+
+    [Fact]
     public async Task A_data_set_is_managed_and_a_data_driven_run_sends_one_request_a_row()
     {
         var suiteId = await host.NewSuite();
