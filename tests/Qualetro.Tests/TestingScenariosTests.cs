@@ -67,6 +67,22 @@ public class TestingScenariosTests(ProgramHost host)
     }
 
     [Fact]
+    public async Task A_step_whose_test_case_was_deleted_fails_and_the_run_is_still_recorded()
+    {
+        host.Target.Handle = context => context.Response.WriteAsJsonAsync(new { ok = true });
+        var suiteId = await host.NewSuite();
+        var kept = await host.NewCase(suiteId, "get", "/kept");
+        var gone = await host.NewCase(suiteId, "get", "/gone");
+        var scenario = await host.Ok("create_scenario", new() { ["name"] = "Deleted case", ["steps"] = $$"""[{"testCaseId":"{{kept}}"},{"testCaseId":"{{gone}}"}]""" });
+        await host.Ok("delete_test_case", new() { ["testCaseId"] = gone });
+
+        var run = await host.Ok("run_scenario", new() { ["scenarioId"] = scenario.Id(), ["environmentId"] = await host.TargetEnvironment() });
+        Assert.False(run.GetProperty("allPassed").GetBoolean());
+        var detail = await host.Ok("list_scenario_runs", new() { ["runId"] = run.Id("scenarioRunId") });
+        Assert.Equal(1, detail.GetProperty("run").GetProperty("passedSteps").GetInt32());
+    }
+
+    [Fact]
     public async Task Scenario_steps_are_reordered_and_deleted()
     {
         var suiteId = await host.NewSuite();
