@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Mcp.Cli.Hosting;
 using Qualetro.Modules.Testing.Application.Commands.ProxyRequest;
 using Qualetro.Modules.Testing.Application.Queries.GetSharedReportByToken;
+using Qualetro.Modules.Testing.Application.Queries.GetTestSuiteStats;
 using Qualetro.Modules.Testing.Domain.Entities;
 using Qualetro.Modules.Testing.Domain.Events;
 using Qualetro.Modules.Testing.Infrastructure.Data;
@@ -46,6 +47,21 @@ public class TestingMediatorTests(ProgramHost host)
         Assert.Equal(Guid.Parse(runId), view.Report.Id);
         await host.Ok("manage_shared_report", new() { ["action"] = "revoke", ["sharedReportId"] = report.Id() });
         await Assert.ThrowsAnyAsync<Exception>(() => host.Send(new GetSharedReportByTokenQuery(token)));
+    }
+
+    [Fact]
+    public async Task A_suites_stats_for_an_environment_count_only_that_environments_runs()
+    {
+        host.Target.Handle = context => context.Response.WriteAsJsonAsync(new { ok = true });
+        var suiteId = await host.NewSuite();
+        await host.NewCase(suiteId, "get", "/stats");
+        var ranIn = await host.TargetEnvironment();
+        var other = await host.TargetEnvironment();
+        await host.Ok("run_test_suite", new() { ["testSuiteId"] = suiteId, ["environmentId"] = ranIn });
+
+        GetTestSuiteStatsQuery Stats(string environmentId) => new(host.OrganizationId, Guid.Parse(suiteId), Guid.Parse(environmentId));
+        Assert.Equal(1, (await host.Send(Stats(ranIn))).TotalRuns);
+        Assert.Equal(0, (await host.Send(Stats(other))).TotalRuns);
     }
 
     [Fact]
