@@ -112,6 +112,13 @@ public class TestingFixturesSeedsTests(ProgramHost host)
         Assert.Equal("valid", dry.GetProperty("status").GetString());
         Assert.Contains(TargetApi.Url + path, Assert.Single(dry.GetProperty("plannedCalls").EnumerateArray()).ToString());
         Assert.Empty(host.Received(path));
+
+        var name = "dry" + Guid.NewGuid().ToString("N")[..6];
+        await host.Ok("create_fixture", new() { ["name"] = name, ["contentRaw"] = """[{"name":"ann"}]""", ["format"] = "json" });
+        var loop = await host.Ok("create_seed", new() { ["name"] = "Dry loop", ["preRunSteps"] = $$$"""[{"type":"fixtureLoop","method":"PUT","url":"{{baseUrl}}{{{path}}}/{{person.name}}","loopFixturePath":"{{{name}}}","loopVariableName":"person"}]""" });
+        var dryLoop = await host.Ok("run_seed", new() { ["seedId"] = loop.Id(), ["dryRun"] = true, ["environmentId"] = environmentId });
+        Assert.Equal("valid", dryLoop.GetProperty("status").GetString());
+        Assert.Contains(TargetApi.Url + path + "/ann", Assert.Single(dryLoop.GetProperty("plannedCalls").EnumerateArray()).ToString());
     }
 
     [Fact]
