@@ -490,7 +490,7 @@ public class PortalBlobStorageService : IPortalBlobStorageService
     {
         var containerClient = _blobServiceClient.GetBlobContainerClient(ContainerName);
         // This deletes every blob whose name starts with the prefix string.
-        var prefix = $"{documentationPublicId}/{versionPrefix}";
+        var prefix = $"{documentationPublicId}/{versionPrefix}/";
 
         await DeleteByPrefixAsync(containerClient, prefix, ct);
 
@@ -1009,7 +1009,7 @@ public class PortalBlobStorageService : IPortalBlobStorageService
         }
         catch (RequestFailedException ex) when (ex.Status == 404)
         {
-            return null;
+            return new PortalBlobResult.NotFound();
         }
     }
 

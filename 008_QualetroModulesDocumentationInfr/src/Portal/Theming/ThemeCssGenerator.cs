@@ -437,7 +437,7 @@ p { text-wrap: pretty; }
     {
         // The caller only gets here when at least one URL is non-empty; the dark URL stands in as
         // the light image when no light URL is given.
-        var lightUrl = ToThemeCssRelativeUrl(backgroundImageUrl ?? backgroundImageDarkUrl!);
+        var lightUrl = ToThemeCssRelativeUrl(!string.IsNullOrEmpty(backgroundImageUrl) ? backgroundImageUrl : backgroundImageDarkUrl!);
 
         sb.AppendLine($@"/* ══════════════════════════════════════════════════════════════
    E152-041: Background image
@@ -4191,7 +4191,7 @@ div[data-code-group] {
   top: 4.5rem;
   max-height: calc(100vh - 5rem);
   overflow-y: auto;
-  background: var(--rb-code-background);
+  background: var(--rb-code-bg);
   border-radius: var(--rb-border-radius);
   border: 1px solid var(--rb-border);
 }
@@ -4213,7 +4213,7 @@ div[data-code-group] {
   display: flex;
   gap: 0;
   border-bottom: 1px solid color-mix(in srgb, var(--rb-border) 60%, transparent);
-  background: color-mix(in srgb, var(--rb-surface) 80%, var(--rb-code-background));
+  background: color-mix(in srgb, var(--rb-surface) 80%, var(--rb-code-bg));
   position: sticky;
   top: 0;
   z-index: 5;
@@ -4288,7 +4288,7 @@ div[data-code-group] {
   text-transform: uppercase;
   letter-spacing: 0.05em;
   color: var(--rb-text-muted);
-  background: color-mix(in srgb, var(--rb-surface) 80%, var(--rb-code-background));
+  background: color-mix(in srgb, var(--rb-surface) 80%, var(--rb-code-bg));
   border-bottom: 1px solid color-mix(in srgb, var(--rb-border) 40%, transparent);
 }
 .docs-split-response-schema {
