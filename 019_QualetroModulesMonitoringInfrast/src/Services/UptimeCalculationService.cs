@@ -74,9 +74,8 @@ public class UptimeCalculationService : IUptimeCalculationService
         var p95ResponseTimeMs = Percentile(responseTimes, 95);
         var p99ResponseTimeMs = Percentile(responseTimes, 99);
 
-        // Holds a count of incidents started in the last 90 days, not a timestamp, and it is
-        // passed to the DTO as such.
-        var lastIncidentAt = await _dbContext.Incidents
+        // The number of incidents started in the last 90 days.
+        var incidentCount = await _dbContext.Incidents
             .AsNoTracking()
             .Where(i => i.MonitorId == monitorId && i.StartedAt >= since90d)
             .CountAsync(ct);
@@ -92,7 +91,7 @@ public class UptimeCalculationService : IUptimeCalculationService
             p99ResponseTimeMs,
             aggregate.Total90d,
             aggregate.Failed90d,
-            lastIncidentAt);
+            incidentCount);
     }
 
     private IQueryable<MonitorCheck> ExcludeMaintenanceWindows(
