@@ -114,10 +114,10 @@ public class AcceptSharedComponentUpdateCommandHandler
         
         // The spec version's public id is read before saving; usages with no spec version produce
         // no change event.
-        Guid? publicId2 = null;
+        Guid? specVersionPublicId = null;
         if (usage.SpecVersionId != null)
         {
-            publicId2 = await _dbContext.SpecVersions
+            specVersionPublicId = await _dbContext.SpecVersions
                 .Where(v => v.Id == usage.SpecVersionId.Value)
                 .Select(v => (Guid?)v.PublicId)
                 .FirstOrDefaultAsync(cancellationToken);
@@ -127,14 +127,14 @@ public class AcceptSharedComponentUpdateCommandHandler
         // stored.
         await _dbContext.SaveChangesAsync(cancellationToken);
 
-        if (publicId2 != null)
+        if (specVersionPublicId != null)
         {
             // Other editors receive "schema" or "responseComponent" as the entity type, not the
             // internal kind string.
-            var t2 = kind == "schema" ? "schema" : "responseComponent";
+            var entityType = kind == "schema" ? "schema" : "responseComponent";
             await _publisher.Publish(new EntityChangedIntegrationEvent(
-                publicId2.Value,
-                t2,
+                specVersionPublicId.Value,
+                entityType,
                 usage.PublicId,
                 "updated",
                 _currentUser.SignalRConnectionId), cancellationToken);
