@@ -377,12 +377,12 @@ public class ExecuteTestSuiteCommandHandler : ICommandHandler<ExecuteTestSuiteCo
 
         // Only single-iteration runs (one-off executions) are live-tracked. This avoids
         // incremental events from polluting Test Executor / Test Monitor multi-iteration flows.
-        Guid? progressRunIdV2 = request.ProgressRunId;
+        Guid? progressRunId = request.ProgressRunId;
         // Live progress needs both a caller-supplied run id and exactly one plain iteration.
         // Data-driven runs never report, even when the dataset has a single row.
-        bool enableLiveProgress = progressRunIdV2 != null && !isDataDriven && totalIterations == 1;
+        bool enableLiveProgress = progressRunId != null && !isDataDriven && totalIterations == 1;
 
-        string? progressRunIdString = progressRunIdV2?.ToString();
+        string? progressRunIdString = progressRunId?.ToString();
 
         // Resolve schema null mode for this project once, so all iterations of the run use the same mode.
         var schemaNullMode = await _requestPreparationService.GetSchemaNullModeAsync(projectId, cancellationToken);
