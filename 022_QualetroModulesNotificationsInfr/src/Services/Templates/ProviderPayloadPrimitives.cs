@@ -88,7 +88,7 @@ internal static class ProviderPayloadPrimitives
     /// </summary>
     internal static JsonObject AdaptiveCard(JsonArray body, string? actionTitle, string? actionUrl)
     {
-        var body1 = new JsonObject
+        var card = new JsonObject
         {
             ["type"] = "AdaptiveCard",
             ["$schema"] = "http://adaptivecards.io/schemas/adaptive-card.json",
@@ -98,7 +98,7 @@ internal static class ProviderPayloadPrimitives
 
         if (actionTitle is not null && actionUrl is not null)
         {
-            body1["actions"] = new JsonArray
+            card["actions"] = new JsonArray
             {
                 new JsonObject
                 {
@@ -117,7 +117,7 @@ internal static class ProviderPayloadPrimitives
                 new JsonObject
                 {
                     ["contentType"] = "application/vnd.microsoft.card.adaptive",
-                    ["content"] = body1
+                    ["content"] = card
                 }
             }
         };
