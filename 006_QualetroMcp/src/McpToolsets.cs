@@ -7,7 +7,7 @@ namespace Qualetro.Mcp;
 /// <summary>
 /// One MCP toolset: a coherent group of tools backed by a single service class
 /// (e.g. testing → test suite/case/run tools). Tool classes marked
-/// [McpServerToolType] are mapped to one by class name so tools/list tokens are spent on demand (#2733).
+/// [McpServerToolType] are mapped to one by class name so tools/list tokens are spent on demand.
 /// <see cref="IsCore"/>: core toolsets are always visible (project context,
 /// navigation, spec + endpoint CRUD); all others start hidden and are unlocked
 /// per session via the enable_toolsets tool.
@@ -200,7 +200,7 @@ public static class McpToolsets
 
 /// <summary>
 /// Declares the exact API-key permissions an MCP tool requires. Replaces
-/// fragile namespace/prefix inference (Declared-over-Inferred, #2627).
+/// fragile namespace/prefix inference (Declared-over-Inferred).
 /// Multiple permissions = all required (AND).
 /// </summary>
 [AttributeUsage(AttributeTargets.Method)]

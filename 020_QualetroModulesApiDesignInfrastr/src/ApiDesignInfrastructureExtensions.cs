@@ -116,13 +116,13 @@ public static class ApiDesignInfrastructureExtensions
         // JSON Schema Inferrer (feature 004-api-request-response-documentation)
         services.AddSingleton<IJsonSchemaInferrer, JsonSchemaInferrer>();
 
-        // Import Format Detector (feature 004-api-request-response-documentation, FR-087)
+        // Import Format Detector
         services.AddSingleton<IImportFormatDetector, ImportFormatDetector>();
 
-        // Postman Import Service (feature 004-api-request-response-documentation, FR-001)
+        // Postman Import Service
         services.AddSingleton<IPostmanImportService, PostmanImportService>();
 
-        // Insomnia Import Service (feature 004-api-request-response-documentation, FR-002)
+        // Insomnia Import Service
         services.AddSingleton<IInsomniaImportService, InsomniaImportService>();
 
         // Version Resolver (feature 004-spec-lifecycle-governance)
@@ -138,10 +138,10 @@ public static class ApiDesignInfrastructureExtensions
         services.AddScoped<MergeExecutor>();
         services.AddScoped<BranchRebaseService>();
 
-        // Header Policy Resolver (feature 004-http-headers-management, Phase 3 built-in)
+        // Header Policy Resolver
         services.AddScoped<IHeaderPolicyResolver, HeaderPolicyResolver>();
 
-        // Cross-instance cache invalidation (Phase 3)
+        // Cross-instance cache invalidation
         services.TryAddSingleton<ICacheInvalidationBus, InProcessCacheInvalidationBus>();
         // TryAddSingleton lets a host that registered another invalidation bus beforehand keep it;
         // the in-process bus applies only when none exists. The subscriber is a hosted service and
@@ -185,8 +185,7 @@ public static class ApiDesignInfrastructureExtensions
         // its constructor and must resolve it from a scope.
         services.AddScoped<IDeprecationUsageTracker, DeprecationUsageTracker>();
 
-        // Schema search index backfill (feature 006-project-resource-search-index,
-        // spec FR-016 / FR-043) — populates SearchableProperties on existing
+        // Schema search index backfill: populates SearchableProperties on existing
         // SchemaDefinition rows once at startup.
         services.AddHostedService<SchemaSearchablePropertiesBackfillService>();
         // Both backfills start with the host, and hosted services start in registration order.

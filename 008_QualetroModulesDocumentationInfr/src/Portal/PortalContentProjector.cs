@@ -91,7 +91,7 @@ public class PortalContentProjector : IPortalContentProjector
         var apiReferences = new List<PortalApiReferenceDto>(version.SpecSnapshots.Count);
         foreach (var snapshot in version.SpecSnapshots)
         {
-            // E66-071: project deprecation annotations only when the
+            // Project deprecation annotations only when the
             // documentation author has elected to surface them in the portal.
             IReadOnlyList<PortalDeprecationDto> deprecations = Array.Empty<PortalDeprecationDto>();
             // When the flag is off, no deprecation lookup is made and each reference carries an
@@ -110,7 +110,7 @@ public class PortalContentProjector : IPortalContentProjector
             apiReferences.Add(MapApiReference(snapshot, deprecations));
         }
 
-        // Resolve public environments for the Try It widget (E80-007).
+        // Resolve public environments for the Try It widget.
         // Only environments with a concrete BaseUrl are exposed.
         IReadOnlyList<PortalEnvironmentDto> publicEnvironments = Array.Empty<PortalEnvironmentDto>();
         // With the playground off or no environments selected, the project module is never called

@@ -1,8 +1,8 @@
 namespace Qualetro.Shared.Authorization;
 
 /// <summary>
-/// A permission carried by an API-key caller, optionally narrowed to one project (Phase 3,
-/// plan-deep-carve/02). Shared so the shell-side API-key scope source ships in the gateway
+/// A permission carried by an API-key caller, optionally narrowed to one project.
+/// Shared so the shell-side API-key scope source ships in the gateway
 /// image while the lift resolves the same type in every host.
 /// </summary>
 public record ApiKeyScopeInfo(string Permission, long? ProjectId);

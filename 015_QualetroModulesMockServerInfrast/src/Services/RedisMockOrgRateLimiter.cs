@@ -154,7 +154,7 @@ return {1, count, 0}
         }
     }
 
-    /// <summary>MOCK-81: rate-limited warning — at most once per interval — so a Redis blip can't flood logs.</summary>
+    /// <summary>Rate-limited warning — at most once per interval — so a Redis blip can't flood logs.</summary>
     private void LogDegraded(RedisException ex, string operation, long organizationId)
     {
         using (_logLock.EnterScope())

@@ -98,7 +98,7 @@ public class SyncFromSpecCommandHandler : ICommandHandler<SyncFromSpecCommand>
         await _dbContext.SaveChangesAsync(cancellationToken);
 
         // A successful sync clears any "baseline deleted" pending-review item - the
-        // test case is tracking a current baseline again (Feature #645).
+        // test case is tracking a current baseline again.
         await _reviewQueue.ResolveForArtifactAsync(
             ArtifactSurface.TestCase, testCase.PublicId, request.UserId, cancellationToken);
     }

@@ -125,7 +125,7 @@ public class TestAuthConfigCommandHandler : ICommandHandler<TestAuthConfigComman
             authConfig = _authConfigSerializer.DeserializeAndDecrypt(storedAuthJson);
         }
 
-        // Substitute {{variable}} placeholders with values from the resolved environment (Bug #545)
+        // Substitute {{variable}} placeholders with values from the resolved environment
         authConfig = await _authResolutionService.SubstituteVariablesAsync(
             authConfig,
             request.EnvironmentPublicId,
@@ -142,7 +142,7 @@ public class TestAuthConfigCommandHandler : ICommandHandler<TestAuthConfigComman
         {
             if (authConfig is OAuth2AuthConfig oauth2Config)
             {
-                // Bug #544: Refresh expired tokens before testing, same as live execution
+                // Refresh expired tokens before testing, same as live execution
                 long envId = 0;
                 // Same lookup as above; an unknown environment leaves envId at 0 and skips the
                 // refresh path.

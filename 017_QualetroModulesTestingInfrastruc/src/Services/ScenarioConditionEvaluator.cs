@@ -4,9 +4,9 @@ using System.Text.RegularExpressions;
 namespace Qualetro.Modules.Testing.Infrastructure.Services;
 
 /// <summary>
-/// Evaluates TC-040a conditional execution conditions.
+/// Evaluates conditional execution conditions.
 /// Supports: {{variable}} == value, &gt;, &lt;, &gt;=, &lt;=, !=
-/// Unresolved variables or syntax errors default to execute (fail-safe; TC-051).
+/// Unresolved variables or syntax errors default to execute (fail-safe).
 /// </summary>
 public partial class ScenarioConditionEvaluator : IScenarioConditionEvaluator
 {

@@ -248,7 +248,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         }
     }
 
-    // Phase 5.21 Batch B — translation persistence
+    // Translation persistence
     public async Task SaveSpecTranslationAsync(
         long specId,
         string locale,
@@ -333,7 +333,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         return JsonSerializer.Serialize(schemaObj, new JsonSerializerOptions { WriteIndented = false });
     }
 
-    // Phase 5.25 Domain B Batch B.5 — Cross-spec refs detector. Looks for "$ref": "<url-or-path>"
+    // Cross-spec refs detector. Looks for "$ref": "<url-or-path>"
     // patterns in the raw JsonSchema blob. Internal component refs ("#/components/schemas/X")
     // are excluded because those point inside the same spec.
     private static IEnumerable<string> ExtractCrossProjectRefs(string? schemaJson)
@@ -353,7 +353,7 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         }
     }
 
-    // Phase 5.19 Batch B.2 — Batch endpoint-count surface for solution canvas hydrator.
+    // Batch endpoint-count surface for solution canvas hydrator.
     // Counts every endpoint across the latest spec version of each requested spec.
     // Specs without endpoints are absent from the result dictionary.
     public async Task<IReadOnlyDictionary<long, int>> GetEndpointCountsBySpecAsync(IEnumerable<long> specIds, CancellationToken cancellationToken = default)

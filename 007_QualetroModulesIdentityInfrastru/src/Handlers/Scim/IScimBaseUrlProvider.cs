@@ -3,7 +3,7 @@ using Qualetro.Modules.Identity.Infrastructure.Configuration;
 namespace Qualetro.Modules.Identity.Infrastructure.Handlers.Scim;
 
 /// <summary>
-/// BE-15 — Resolves the public SCIM base URL for an organization.
+/// Resolves the public SCIM base URL for an organization.
 /// </summary>
 public interface IScimBaseUrlProvider
 {

@@ -1,7 +1,7 @@
 namespace Qualetro.Modules.Identity.Infrastructure.Services.Scim;
 
 /// <summary>
-/// BE-15 — De-/Re-Provisioning eines SCIM-Members.
+/// De-/Re-Provisioning eines SCIM-Members.
 /// </summary>
 public interface IMemberDeprovisioningService
 {

@@ -1,7 +1,7 @@
 namespace Qualetro.Modules.Identity.Infrastructure.Services.Scim;
 
 /// <summary>
-/// BE-15 — SCIM filter parser for GET /Users?filter=...
+/// SCIM filter parser for GET /Users?filter=...
 /// </summary>
 public interface IScimFilterParser
 {

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace Qualetro.Modules.Documentation.Domain.Theming;
 
 /// <summary>
-/// The catalog of per-surface theme overrides that the visual theme editor (E154) may set.
+/// The catalog of per-surface theme overrides that the visual theme editor may set.
 /// The stored JSON is <c>{ "surface": { "property": { "light": "…", "dark": "…" } } }</c>; a plain
 /// string value stands for the light (or only) value. Only surfaces and properties listed here are
 /// kept, and every value is checked against its property's kind, since the portal CSS writer emits

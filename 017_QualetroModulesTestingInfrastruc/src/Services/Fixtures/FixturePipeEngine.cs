@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace Qualetro.Modules.Testing.Infrastructure.Services.Fixtures;
 
 /// <summary>
-/// SPEC-03 F-4 — pure-function engine applied after extraction (REQUIRED for stdlib cases).
+/// Pure-function engine applied after extraction (REQUIRED for stdlib cases).
 /// No I/O, no statics that change runtime state — the same input + chain
 /// always yields the same output (modulo <c>random</c>). Unknown pipes throw instead of
 /// silently falling back to <c>toJson</c>, which would mask typos.

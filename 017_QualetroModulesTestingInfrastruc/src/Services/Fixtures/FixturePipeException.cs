@@ -1,7 +1,7 @@
 namespace Qualetro.Modules.Testing.Infrastructure.Services.Fixtures;
 
 /// <summary>
-/// SPEC-03 F-4 — thrown when a notation pipe is malformed or unknown.
+/// Thrown when a notation pipe is malformed or unknown.
 /// </summary>
 public class FixturePipeException : Exception
 {

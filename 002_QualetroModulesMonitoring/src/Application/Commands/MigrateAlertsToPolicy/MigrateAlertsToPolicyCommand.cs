@@ -4,7 +4,7 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.Monitoring.Application.Commands.MigrateAlertsToPolicy;
 
 /// <summary>
-/// Phase 3 migration (step 7, first half): convert the existing per-monitor <c>monitor_alert</c>
+/// Converts the existing per-monitor <c>monitor_alert</c>
 /// rules in a project into per-monitor auto-policies — one policy (draft v1) per monitor with at
 /// least one legacy rule, containing all of that monitor's thresholds. Idempotent; rules with an
 /// invalid condition shape are skipped and left on the legacy path (dropped under consolidated

@@ -3,7 +3,7 @@ using Qualetro.Shared.CQRS;
 
 namespace Qualetro.Modules.Testing.Application.Commands.DeleteTestSchedule;
 
-// SEC-5: project resolved from the owning TestSchedule.
+// Project resolved from the owning TestSchedule.
 [RequirePermission("tests:write")]
 [RequireProjectAccessVia(ProjectScopedResource.TestSchedule, "SchedulePublicId", TeamProjectRole.Editor)]
 public record DeleteTestScheduleCommand(long OrganizationId, Guid SchedulePublicId, long DeleterUserId) : ICommand;

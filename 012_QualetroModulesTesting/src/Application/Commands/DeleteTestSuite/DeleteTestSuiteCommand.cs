@@ -3,7 +3,7 @@ using Qualetro.Shared.CQRS;
 
 namespace Qualetro.Modules.Testing.Application.Commands.DeleteTestSuite;
 
-// SEC-5: project resolved from the owning TestSuite.
+// Project resolved from the owning TestSuite.
 [RequirePermission("tests:write")]
 [RequireProjectAccessVia(ProjectScopedResource.TestSuite, "TestSuitePublicId", TeamProjectRole.Editor)]
 public record DeleteTestSuiteCommand(long OrganizationId, Guid TestSuitePublicId, long DeleterUserId) : ICommand;

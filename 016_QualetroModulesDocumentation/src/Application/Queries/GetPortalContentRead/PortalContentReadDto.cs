@@ -21,7 +21,7 @@ public record PortalContentReadDto(
 public record PortalImageDimensionsDto(int Width, int Height);
 
 /// <summary>
-/// Thin page link used by the reading-order navigation (E117): title + slug
+/// Thin page link used by the reading-order navigation: title + slug
 /// relative to `currentVersion`. Distinct from the shared NavigationNodeDto
 /// (mapped from strongly-typed links) because this progression is derived
 /// from DocumentationPages.

@@ -59,11 +59,11 @@ public record PortalNavItemDto(
 );
 
 /// <summary>
-/// Phase 7.11 (2026-05-06) — one entry from the <c>documentation.deprecations</c>
+/// One entry from the <c>documentation.deprecations</c>
 /// extension block, projected for the My API Docs sidebar.
 /// <para>
 /// Why this exists: previously a deprecated endpoint was only visually annotated
-/// (a Deprecated badge) when the Phase 7.9 push ran with
+/// (a Deprecated badge) when the push ran with
 /// <c>deprecated_mode: mark</c>. The badge survives a re-push but lives in the
 /// upstream-overlap DocsContentRead row, not on the My API Docs entity, so a
 /// rename-style migration leaves the old path rendering as if it had no sunset

@@ -37,7 +37,7 @@ public record UpdateMockRuleCommand(
     bool IsStateful,
     string? InitialStateJson,
     long ModifierUserId,
-    /// <summary>"file" / "pipe" — DEC Binary FE Sprint 6. Null → DB (silent default Inline) sabit kalır.</summary>
+    /// <summary>"file" / "pipe". Null → DB (silent default Inline) sabit kalır.</summary>
     ResponseBodyMode? ResponseBodyMode = null,
     /// <summary>File-mode dosya adı. Null/empty → mevcut FixtureName sabit kalır (Q-5 state).
     /// Backend SingleLine validator (FixtureName) inbound — control char/newline 422.</summary>
