@@ -393,7 +393,7 @@ public partial class AstroPortalRenderer : IPortalRenderer
 
     /// <summary>
     /// Extracts the human page title from rendered HTML — mirrors the legacy renderer's
-    /// title extraction (E125-035), including the site-title suffix strip.
+    /// title extraction, including the site-title suffix strip.
     /// </summary>
     internal static string? ExtractPageTitle(string html, string? siteTitle)
     {

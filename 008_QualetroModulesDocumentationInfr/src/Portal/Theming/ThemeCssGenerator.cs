@@ -162,8 +162,8 @@ public class ThemeCssGenerator : IThemeCssGenerator
         // Reset + base styles
         WriteResetStyles(sb);
 
-        // E152-041: background image (per-theme; dark override via data-theme-mode).
-        // E152-040: otherwise known decoration keywords render a stock pattern.
+        // Background image (per-theme; dark override via data-theme-mode).
+        // Otherwise known decoration keywords render a stock pattern.
         if (!string.IsNullOrEmpty(backgroundImageUrl) || !string.IsNullOrEmpty(backgroundImageDarkUrl))
             WriteBackgroundImageStyles(sb, backgroundImageUrl, backgroundImageDarkUrl, enableDarkMode);
         else
@@ -285,21 +285,21 @@ public class ThemeCssGenerator : IThemeCssGenerator
         // appended; see WithGenericFallback.
         sb.AppendLine($"{indent}--rb-font-family: {WithGenericFallback(customFont ?? theme.FontFamily, SansFallbackStack)};");
         sb.AppendLine($"{indent}--rb-code-font-family: {WithGenericFallback(customCodeFont ?? theme.CodeFontFamily, "monospace")};");
-        // E152-010: only emitted when set, so unset keeps the body-font fallback chain.
+        // Only emitted when set, so unset keeps the body-font fallback chain.
         if (!string.IsNullOrWhiteSpace(headingFont))
             sb.AppendLine($"{indent}--rb-heading-font-family: {WithGenericFallback(headingFont, SansFallbackStack)};");
 
-        // E152-011: overrides only — omitting them keeps the 400/700/600 chain.
+        // Overrides only — omitting them keeps the 400/700/600 chain.
         if (bodyFontWeight.HasValue)
             sb.AppendLine($"{indent}--rb-body-font-weight: {bodyFontWeight.Value};");
         if (headingFontWeight.HasValue)
             sb.AppendLine($"{indent}--rb-heading-font-weight: {headingFontWeight.Value};");
 
-        // E152-012: base size in px overrides the theme default (px-override allowed).
+        // Base size in px overrides the theme default (px-override allowed).
         var fontSizeBase = baseFontSize.HasValue ? $"{baseFontSize.Value}px" : theme.FontSizeBase;
         sb.AppendLine($"{indent}--rb-font-size-base: {fontSizeBase};");
 
-        // E152-013: heading scale — theme headings consume it as a multiplier.
+        // Heading scale — theme headings consume it as a multiplier.
         if (headingScalePercent.HasValue)
         {
             // InvariantCulture keeps the decimal point a dot under any server locale; a comma
@@ -313,7 +313,7 @@ public class ThemeCssGenerator : IThemeCssGenerator
         sb.AppendLine($"{indent}--rb-line-height: {theme.LineHeight};");
     }
 
-    // E152-010: bare family names get an explicit generic-family fallback.
+    // Bare family names get an explicit generic-family fallback.
     private static string WithGenericFallback(string fontFamily, string fallbackStack)
     {
         // A comma means the value is already a stack, so it is passed through untouched.
@@ -429,7 +429,7 @@ p { text-wrap: pretty; }
 
     // ── Layout ──────────────────────────────────────────────────────
 
-    // E152-041: background image. The dark override is only emitted when a distinct dark
+    // Background image. The dark override is only emitted when a distinct dark
     // variant exists; otherwise the light image applies in both modes. The url is made
     // relative to /assets/ (the theme.css location).
     private static void WriteBackgroundImageStyles(StringBuilder sb, string? backgroundImageUrl,
@@ -489,7 +489,7 @@ html {{
         return relative.Replace("'", "%27");
     }
 
-    // E152-040: stock background decorations. The known keywords render a stock
+    // Stock background decorations. The known keywords render a stock
     // pattern; any other value renders nothing.
     private static void WriteBackgroundDecorationStyles(StringBuilder sb, string backgroundDecoration)
     {
@@ -3010,7 +3010,7 @@ a.docs-deprecation-banner__successor:hover {
 }");
     }
 
-    // ── Doc Components (E63 Sprint 11) ──────────────────────────────
+    // ── Doc Components ──────────────────────────────
 
     private static void WriteDocComponentStyles(StringBuilder sb)
     {
