@@ -61,12 +61,12 @@ public partial class GetSchemaUsageCountsQueryHandler : IQueryHandler<GetSchemaU
             .Where(e => e.ApiSpecificationId == spec.Id && !e.IsDeleted && (!versionId.HasValue || e.SpecVersionId == versionId.Value))
             .Select(e => e.Id);
 
-        var schemts = _dbContext.Schemas.AsNoTracking()
+        var schemas = _dbContext.Schemas.AsNoTracking()
             .Where(s => s.ApiSpecificationId == spec.Id && !s.IsDeleted);
         if (versionId.HasValue)
-            schemts = schemts.Where(s => s.SpecVersionId == versionId.Value);
+            schemas = schemas.Where(s => s.SpecVersionId == versionId.Value);
 
-        var schemaRows = await schemts
+        var schemaRows = await schemas
             .Select(s => new { s.Id, s.PublicId, s.Name, s.JsonSchema, VersionId = (long?)s.SpecVersionId })
             .ToListAsync(cancellationToken);
 
