@@ -201,14 +201,15 @@ public class PublishEffectsTests(ProgramHost host)
     }
 
     /// <summary>Waits for the notifications' fan-out job of an event of <paramref name="eventType"/>:
-    /// the warning goes to the organization's other members (the actor is left out).</summary>
+    /// the warning goes to the organization's other members (the actor is left out). The drift job
+    /// waits for a poll of the SQLite job queue (every 15 s), a slow machine for more than one.</summary>
     private async Task FannedOut(string eventType)
     {
         var jobs = host.Services.GetRequiredService<JobStorage>().GetMonitoringApi();
         bool Found() => jobs.SucceededJobs(0, 5000).Select(j => j.Value.Job).Concat(jobs.ProcessingJobs(0, 100).Select(j => j.Value.Job))
             .Concat(jobs.EnqueuedJobs("default", 0, 1000).Select(j => j.Value.Job))
             .Any(j => j?.Args.Any(a => a?.ToString()?.Contains($"\"{eventType}\"") == true) == true);
-        for (var i = 0; i < 150 && !Found(); i++) await Task.Delay(200);
+        for (var i = 0; i < 450 && !Found(); i++) await Task.Delay(200);
         Assert.True(Found(), host.Log);
     }
 
