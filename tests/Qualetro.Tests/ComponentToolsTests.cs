@@ -78,11 +78,12 @@ public class ComponentToolsTests(McpServerFixture server)
     [Fact]
     public async Task Manage_parameter_component_creates_updates_keeping_what_is_not_given_and_deletes() => await WithSpec(async (specId, versionId) =>
     {
-        var created = await NewParameter(specId, versionId, "page");
+        var created = await Ok("manage_parameter_component", Args(specId, versionId, ("action", "create"), ("name", "page"), ("location", "query"), ("schemaType", "integer"), ("required", true), ("isDeprecated", true)));
         var id = Id(created);
         await Ok("manage_parameter_component", Args(specId, versionId, ("action", "update"), ("componentId", id), ("rowVersion", Id(created, "rowVersion")), ("description", "Page number")));
         var component = (await Ok("get_parameter_component", Args(specId, null, ("componentId", id)))).GetProperty("component");
         Assert.Equal(("page", "Page number"), (component.GetProperty("name").GetString(), component.GetProperty("description").GetString()));
+        Assert.True(component.GetProperty("required").GetBoolean() && component.GetProperty("isDeprecated").GetBoolean());
         await Refused("manage_parameter_component", Args(specId, versionId, ("action", "update"), ("componentId", id), ("rowVersion", Id(created, "rowVersion")), ("description", "Stale")));
         await Refused("manage_parameter_component", Args(specId, versionId, ("action", "create"), ("name", "x")));
         await Ok("manage_parameter_component", Args(specId, versionId, ("action", "delete"), ("componentId", id)));
@@ -115,11 +116,11 @@ public class ComponentToolsTests(McpServerFixture server)
     [Fact]
     public async Task Manage_response_component_creates_updates_and_deletes() => await WithSpec(async (specId, versionId) =>
     {
-        var created = await NewResponse(specId, versionId, "NotFound");
+        var created = await Ok("manage_response_component", Args(specId, versionId, ("action", "create"), ("name", "NotFound"), ("contentType", "application/json"), ("isDeprecated", true)));
         var id = Id(created);
         await Ok("manage_response_component", Args(specId, versionId, ("action", "update"), ("componentId", id), ("rowVersion", Id(created, "rowVersion")), ("description", "Missing")));
         var component = (await Ok("get_response_component", Args(specId, null, ("componentId", id)))).GetProperty("component");
-        Assert.Equal(("NotFound", "Missing"), (component.GetProperty("name").GetString(), component.GetProperty("description").GetString()));
+        Assert.Equal(("NotFound", "Missing", true), (component.GetProperty("name").GetString(), component.GetProperty("description").GetString(), component.GetProperty("isDeprecated").GetBoolean()));
         await Refused("manage_response_component", Args(specId, versionId, ("action", "update"), ("componentId", id), ("rowVersion", Id(created, "rowVersion")), ("description", "Stale")));
         await Ok("manage_response_component", Args(specId, versionId, ("action", "delete"), ("componentId", id)));
         Assert.Equal(0, (await Ok("list_response_components", Args(specId, versionId))).GetProperty("totalCount").GetInt32());

@@ -119,12 +119,12 @@ public class ComponentTools
         [Description("Parameter name (e.g. 'pageSize') — required for 'create'")] string? name = null,
         [Description("Where it goes: 'path', 'query', 'header' or 'cookie' — required for 'create'")] string? location = null,
         [Description("Schema type: 'string', 'integer', 'number', 'boolean', 'array' or 'object' — required for 'create'")] string? schemaType = null,
-        [Description("Whether the parameter is required (default false)")] bool required = false,
+        [Description("Whether the parameter is required. Defaults to false on create, unchanged on update.")] bool? required = null,
         [Description("Optional description")] string? description = null,
         [Description("Optional schema format (e.g. 'date-time')")] string? schemaFormat = null,
         [Description("Optional example value")] string? example = null,
         [Description("Optional default value")] string? defaultValue = null,
-        [Description("Mark the parameter as deprecated (default false)")] bool isDeprecated = false,
+        [Description("Mark the parameter as deprecated. Defaults to false on create, unchanged on update.")] bool? isDeprecated = null,
         CancellationToken cancellationToken = default)
     {
         // versionId is a required string here, so Resolve always parses it and VersionGuid has a
@@ -147,8 +147,8 @@ public class ComponentTools
                     RequiredText(name, nameof(name), action),
                     RequiredText(location, nameof(location), action),
                     RequiredText(schemaType, nameof(schemaType), action),
-                    required, description, schemaFormat, null,
-                    example, defaultValue, isDeprecated, userId), cancellationToken);
+                    required ?? false, description, schemaFormat, null,
+                    example, defaultValue, isDeprecated ?? false, userId), cancellationToken);
                 return JsonSerializer.Serialize(new { status = "created", id = created.Id, name = created.Name, rowVersion = created.RowVersion }, McpToolHelper.JsonOptions);
 
             case "update":
@@ -170,9 +170,9 @@ public class ComponentTools
                     name ?? current.Name,
                     location ?? current.Location,
                     schemaType ?? current.SchemaType,
-                    required, description ?? current.Description, schemaFormat ?? current.SchemaFormat,
+                    required ?? current.Required, description ?? current.Description, schemaFormat ?? current.SchemaFormat,
                     current.SchemaId, example ?? current.Example, defaultValue ?? current.DefaultValue,
-                    isDeprecated, userId,
+                    isDeprecated ?? current.IsDeprecated, userId,
                     Convert.FromBase64String(RequiredText(rowVersion, nameof(rowVersion), action))), cancellationToken);
                 return JsonSerializer.Serialize(new { status = "updated", id = updated.Id, rowVersion = updated.RowVersion }, McpToolHelper.JsonOptions);
 
@@ -271,7 +271,7 @@ public class ComponentTools
         [Description("Optional description")] string? description = null,
         [Description("Optional inline JSON schema for the body")] string? schemaJson = null,
         [Description("Optional example value")] string? example = null,
-        [Description("Mark the component as deprecated (default false)")] bool isDeprecated = false,
+        [Description("Mark the component as deprecated. Defaults to false on create, unchanged on update.")] bool? isDeprecated = null,
         CancellationToken cancellationToken = default)
     {
         var (session, userId, orgId, specGuid, versionGuid) = Resolve(server, sessionStore, currentUser, specId, versionId);
@@ -290,7 +290,7 @@ public class ComponentTools
                     orgId, projectId, specGuid, versionGuid!.Value,
                     RequiredText(name, nameof(name), action), description,
                     RequiredText(contentType, nameof(contentType), action),
-                    schemaJson, null, null, example, userId, isDeprecated), cancellationToken);
+                    schemaJson, null, null, example, userId, isDeprecated ?? false), cancellationToken);
                 return JsonSerializer.Serialize(new { status = "created", id = created.Id, name = created.Name, rowVersion = created.RowVersion }, McpToolHelper.JsonOptions);
 
             case "update":
@@ -311,7 +311,7 @@ public class ComponentTools
                     contentType ?? current.ContentType, schemaJson ?? current.SchemaJson,
                     current.SchemaId, current.Headers, example ?? current.Example,
                     userId, Convert.FromBase64String(RequiredText(rowVersion, nameof(rowVersion), action)),
-                    isDeprecated), cancellationToken);
+                    isDeprecated ?? current.IsDeprecated), cancellationToken);
                 // updated.RowVersion is encoded as Base64 so the returned value can be passed
                 // straight back as rowVersion in the next update. The id returned is the parsed
                 // componentGuid, not a field of the result.
