@@ -283,20 +283,22 @@ public class ComponentToolsTests(McpServerFixture server)
     [Fact]
     public async Task Manage_header_component_updates_carrying_over_what_is_not_given_at_both_levels() => await WithSpec(async (specId, versionId) =>
     {
-        var created = await NewHeader(specId, versionId, "X-Request-Id");
+        var created = await Ok("manage_header_component", Args(specId, versionId, ("level", "spec"), ("action", "create"), ("name", "X-Request-Id"), ("schemaType", "string"), ("schemaFormat", "uuid"), ("required", true), ("isDeprecated", true)));
         var id = Id(created, "componentId");
         await Ok("manage_header_component", Args(specId, versionId, ("level", "spec"), ("action", "update"), ("componentId", id), ("rowVersion", Id(created, "rowVersion")), ("description", "Trace")));
         var component = (await Ok("get_header_component", Args(specId, null, ("componentId", id), ("level", "spec")))).GetProperty("component");
         Assert.Equal(("X-Request-Id", "uuid", "Trace"), (component.GetProperty("name").GetString(), component.GetProperty("schemaFormat").GetString(), component.GetProperty("description").GetString()));
+        Assert.True(component.GetProperty("required").GetBoolean() && component.GetProperty("isDeprecated").GetBoolean());
         await Refused("manage_header_component", Args(specId, versionId, ("level", "spec"), ("action", "update"), ("componentId", id), ("rowVersion", Id(created, "rowVersion")), ("description", "Stale")));
 
-        var project = await Ok("manage_header_component", new() { ["level"] = "project", ["action"] = "create", ["name"] = "X-Tenant", ["schemaType"] = "string" });
+        var project = await Ok("manage_header_component", new() { ["level"] = "project", ["action"] = "create", ["name"] = "X-Tenant", ["schemaType"] = "string", ["required"] = true, ["isDeprecated"] = true });
         var projectId = Id(project, "componentId");
         try
         {
             await Ok("manage_header_component", new() { ["level"] = "project", ["action"] = "update", ["componentId"] = projectId, ["rowVersion"] = Id(project, "rowVersion"), ["description"] = "Tenant" });
             var got = (await Ok("get_header_component", new() { ["componentId"] = projectId, ["level"] = "project" })).GetProperty("component");
             Assert.Equal(("X-Tenant", "Tenant"), (got.GetProperty("name").GetString(), got.GetProperty("description").GetString()));
+            Assert.True(got.GetProperty("required").GetBoolean() && got.GetProperty("isDeprecated").GetBoolean());
         }
         finally { await server.Call("delete_header_component", new() { ["componentId"] = projectId, ["level"] = "project" }); }
     });
@@ -341,11 +343,12 @@ public class ComponentToolsTests(McpServerFixture server)
     [Fact]
     public async Task Manage_org_header_component_updates_carrying_over_what_is_not_given_and_deletes()
     {
-        var id = await NewOrgHeader("X-Org-Manage");
+        var id = Id(await Ok("manage_org_header_component", new() { ["action"] = "create", ["name"] = "X-Org-Manage", ["schemaType"] = "string", ["required"] = true, ["isDeprecated"] = true }), "componentId");
         var rowVersion = (await Ok("get_org_header_component", new() { ["componentId"] = id })).GetProperty("component").GetProperty("rowVersion").GetString();
         await Ok("manage_org_header_component", new() { ["action"] = "update", ["componentId"] = id, ["rowVersion"] = rowVersion, ["description"] = "Org wide" });
         var component = (await Ok("get_org_header_component", new() { ["componentId"] = id })).GetProperty("component");
         Assert.Equal(("X-Org-Manage", "Org wide"), (component.GetProperty("name").GetString(), component.GetProperty("description").GetString()));
+        Assert.True(component.GetProperty("required").GetBoolean() && component.GetProperty("isDeprecated").GetBoolean());
         await Refused("manage_org_header_component", new() { ["action"] = "update", ["componentId"] = id, ["rowVersion"] = rowVersion, ["description"] = "Stale" });
         await Ok("manage_org_header_component", new() { ["action"] = "delete", ["componentId"] = id });
         Assert.DoesNotContain("X-Org-Manage", Names((await Ok("list_org_header_components")).GetProperty("items")));

@@ -179,14 +179,14 @@ public class HeaderComponentTools
         [Description("Header name as it appears on the wire (e.g. 'X-Request-Id') — required for 'create'")] string? name = null,
         [Description("Schema type: 'string', 'integer', 'number', 'boolean', 'array' or 'object' — required for 'create'")]
         string? schemaType = null,
-        [Description("Whether the header is required (default false)")] bool required = false,
+        [Description("Whether the header is required. Defaults to false on create, unchanged on update.")] bool? required = null,
         [Description("Optional description")] string? description = null,
         [Description("Optional schema format (e.g. 'uuid', 'date-time')")] string? schemaFormat = null,
         [Description("Optional ID (GUID) of a spec schema to link instead of an inline type — spec level only")]
         string? schemaId = null,
         [Description("Optional example value")] string? example = null,
         [Description("Optional default value")] string? defaultValue = null,
-        [Description("Mark the header as deprecated (default false)")] bool isDeprecated = false,
+        [Description("Mark the header as deprecated. Defaults to false on create, unchanged on update.")] bool? isDeprecated = null,
         CancellationToken cancellationToken = default)
     {
         HeaderPolicyTools.LevelContext levelContext =
@@ -212,12 +212,12 @@ public class HeaderComponentTools
                     ? await mediator.Send(new CreateHeaderComponentCommand(
                         levelContext.OrgId, levelContext.ProjectId, levelContext.SpecId!.Value,
                         McpToolHelper.RequiredGuid(versionId, "versionId", level),
-                        createName, createSchemaType, required, description,
-                        schemaFormat, schemaGuid, example, defaultValue, isDeprecated, levelContext.UserId), cancellationToken)
+                        createName, createSchemaType, required ?? false, description,
+                        schemaFormat, schemaGuid, example, defaultValue, isDeprecated ?? false, levelContext.UserId), cancellationToken)
                     : await mediator.Send(new CreateProjectHeaderComponentCommand(
                         levelContext.OrgId, levelContext.ProjectId,
-                        createName, createSchemaType, required, description,
-                        schemaFormat, example, defaultValue, isDeprecated, levelContext.UserId), cancellationToken);
+                        createName, createSchemaType, required ?? false, description,
+                        schemaFormat, example, defaultValue, isDeprecated ?? false, levelContext.UserId), cancellationToken);
 
                 return Created(created);
             }
@@ -253,13 +253,13 @@ public class HeaderComponentTools
                         McpToolHelper.RequiredGuid(versionId, "versionId", level), componentGuid,
                         name ?? current.Name,
                         schemaType ?? current.SchemaType,
-                        required,
+                        required ?? current.Required,
                         description ?? current.Description,
                         schemaFormat ?? current.SchemaFormat,
                         schemaGuid ?? current.SchemaId,
                         example ?? current.Example,
                         defaultValue ?? current.DefaultValue,
-                        isDeprecated, levelContext.UserId, expected), cancellationToken);
+                        isDeprecated ?? current.IsDeprecated, levelContext.UserId, expected), cancellationToken);
 
                     // The spec command returns the updated component, so its row version is used
                     // directly with no second read.
@@ -271,12 +271,12 @@ public class HeaderComponentTools
                     levelContext.OrgId, levelContext.ProjectId, componentGuid,
                     name ?? current.Name,
                     schemaType ?? current.SchemaType,
-                    required,
+                    required ?? current.Required,
                     description ?? current.Description,
                     schemaFormat ?? current.SchemaFormat,
                     example ?? current.Example,
                     defaultValue ?? current.DefaultValue,
-                    isDeprecated, levelContext.UserId, expected), cancellationToken);
+                    isDeprecated ?? current.IsDeprecated, levelContext.UserId, expected), cancellationToken);
 
                 // The command returns no row version, so re-read to hand back the new one
                 // for chaining.
@@ -389,12 +389,12 @@ public class HeaderComponentTools
         [Description("Header name as it appears on the wire — required for 'create'")] string? name = null,
         [Description("Schema type: 'string', 'integer', 'number', 'boolean', 'array' or 'object' — required for 'create'")]
         string? schemaType = null,
-        [Description("Whether the header is required (default false)")] bool required = false,
+        [Description("Whether the header is required. Defaults to false on create, unchanged on update.")] bool? required = null,
         [Description("Optional description")] string? description = null,
         [Description("Optional schema format (e.g. 'uuid', 'date-time')")] string? schemaFormat = null,
         [Description("Optional example value")] string? example = null,
         [Description("Optional default value")] string? defaultValue = null,
-        [Description("Mark the header as deprecated (default false)")] bool isDeprecated = false,
+        [Description("Mark the header as deprecated. Defaults to false on create, unchanged on update.")] bool? isDeprecated = null,
         CancellationToken cancellationToken = default)
     {
         (_, long userId, long orgId) = HeaderPolicyTools.ResolveOrg(server, sessionStore, currentUser);
@@ -406,7 +406,7 @@ public class HeaderComponentTools
                 HeaderComponentDetailDto created = await mediator.Send(new CreateOrgHeaderComponentCommand(
                     orgId, McpToolHelper.RequiredText(name, "name", action),
                     McpToolHelper.RequiredText(schemaType, "schemaType", action),
-                    required, description, schemaFormat, example, defaultValue, isDeprecated, userId),
+                    required ?? false, description, schemaFormat, example, defaultValue, isDeprecated ?? false, userId),
                     cancellationToken);
 
                 return Created(created);
@@ -427,9 +427,9 @@ public class HeaderComponentTools
                 // current.RowVersion, drives the concurrency check.
                 await mediator.Send(new UpdateOrgHeaderComponentCommand(
                     orgId, componentGuid, name ?? current.Name, schemaType ?? current.SchemaType,
-                    required, description ?? current.Description, schemaFormat ?? current.SchemaFormat,
+                    required ?? current.Required, description ?? current.Description, schemaFormat ?? current.SchemaFormat,
                     example ?? current.Example, defaultValue ?? current.DefaultValue,
-                    isDeprecated, userId, expected), cancellationToken);
+                    isDeprecated ?? current.IsDeprecated, userId, expected), cancellationToken);
 
                 // The command returns no row version, so re-read for the new one.
                 HeaderComponentDetailDto afterUpdate = await mediator.Send(
