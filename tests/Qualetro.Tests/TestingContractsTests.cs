@@ -1,5 +1,8 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
+using Qualetro.Modules.Billing.Domain.Enums;
+using Qualetro.Modules.Identity.Application.Commands.RemoveMember;
+using Qualetro.Modules.Testing.Application.Queries.CheckBatchSchemaDrift;
 using Xunit;
 
 namespace Qualetro.Tests;
@@ -97,6 +100,24 @@ public class TestingContractsTests(ProgramHost host)
         var summary = await host.Ok("get_contract_summary", new() { ["testSuiteId"] = suiteId });
         Assert.Equal(1, summary.GetProperty("withDrift").GetInt32());
         Assert.Equal(100, summary.GetProperty("coveragePercent").GetDouble());
+        await host.Ok("delete_spec", new() { ["specId"] = specId });
+    }
+
+    [Fact]
+    public async Task A_member_without_a_role_on_the_specs_project_is_refused_the_batch_drift()
+    {
+        var specId = await PublishedSpec("Members");
+        host.PutOnPaidPlan(PlanTier.Enterprise);
+        var (member, principal) = await Identity.JoinAsync(host);
+        var owner = host.Principal;
+        try
+        {
+            host.Principal = principal;
+            await Identity.Refused("PROJECT_ACCESS_DENIED", () => host.Send(new CheckBatchSchemaDriftQuery(host.OrganizationId, Guid.Parse(specId))));
+        }
+        finally { host.Principal = owner; }
+        await host.Send(new RemoveMemberCommand(Guid.Parse(host.OrganizationPublicId), member.Id, host.UserId));
+        host.PutOnPaidPlan(PlanTier.Free);
         await host.Ok("delete_spec", new() { ["specId"] = specId });
     }
 

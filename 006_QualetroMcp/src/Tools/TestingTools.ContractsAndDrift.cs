@@ -154,15 +154,14 @@ public partial class TestingTools
             }, McpToolHelper.JsonOptions);
         }
 
-        // Batch mode — resolve specId to internal ID
+        // Batch mode
         var specGuid = McpToolHelper.ParseGuid(specId!, "specId");
-        // The batch query takes the internal spec ID, so the public GUID is resolved first. An
-        // unknown spec fails here with SPEC_NOT_FOUND before any drift check runs.
-        var specInternalId = await apiDesignModule.GetSpecIdByPublicIdAsync(specGuid, cancellationToken)
+        // An unknown spec fails here with SPEC_NOT_FOUND before any drift check runs.
+        _ = await apiDesignModule.GetSpecIdByPublicIdAsync(specGuid, cancellationToken)
             ?? throw new NotFoundException($"Spec '{specId}' not found.", "SPEC_NOT_FOUND");
 
         var batchResult = await mediator.Send(
-            new CheckBatchSchemaDriftQuery(orgId, specInternalId), cancellationToken);
+            new CheckBatchSchemaDriftQuery(orgId, specGuid), cancellationToken);
 
         return JsonSerializer.Serialize(new
         {

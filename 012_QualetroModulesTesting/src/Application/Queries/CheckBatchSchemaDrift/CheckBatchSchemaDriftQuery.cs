@@ -5,9 +5,10 @@ using Qualetro.Modules.Testing.Contracts.Dtos;
 namespace Qualetro.Modules.Testing.Application.Queries.CheckBatchSchemaDrift;
 
 /// <summary>
-/// Only the tests:read permission is required here; no project role is checked for SpecId.
+/// Project access is resolved through the spec named by SpecPublicId.
 /// </summary>
 [RequirePermission("tests:read")]
+[RequireProjectAccessVia(ProjectScopedResource.ApiSpecification, nameof(SpecPublicId))]
 public record CheckBatchSchemaDriftQuery(
     long OrganizationId,
-    long SpecId) : IQuery<BatchSchemaDriftResultDto>;
+    Guid SpecPublicId) : IQuery<BatchSchemaDriftResultDto>;
