@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Mcp.Cli.Hosting;
 using Qualetro.Modules.Billing.Domain.Enums;
+using Qualetro.Modules.Documentation.Application.Commands.SetCustomDomain;
 using Qualetro.Modules.Documentation.Application.Commands.SubmitPageFeedback;
 using Qualetro.Modules.Documentation.Application.Commands.TrackPageView;
 using Qualetro.Modules.Documentation.Application.Commands.TrackSearchQuery;
@@ -14,6 +15,15 @@ using Qualetro.Modules.Documentation.Application.Queries.GetPortalContentRead;
 using Qualetro.Modules.Documentation.Domain.Entities;
 using Qualetro.Modules.Documentation.Infrastructure.Data;
 using Qualetro.Modules.Documentation.Infrastructure.Jobs;
+using Qualetro.Modules.Identity.Application.Commands.AddTeamMember;
+using Qualetro.Modules.Identity.Application.Commands.AssignCustomRole;
+using Qualetro.Modules.Identity.Application.Commands.AssignProjectToTeam;
+using Qualetro.Modules.Identity.Application.Commands.CreateCustomRole;
+using Qualetro.Modules.Identity.Application.Commands.CreateTeam;
+using Qualetro.Modules.Identity.Application.Commands.DeleteCustomRole;
+using Qualetro.Modules.Identity.Application.Commands.DeleteTeam;
+using Qualetro.Modules.Identity.Application.Commands.RemoveMember;
+using Qualetro.Shared.Authorization;
 using Qualetro.Shared.Events;
 using Xunit;
 
@@ -146,6 +156,34 @@ public class PortalTests(ProgramHost host)
         var (docId, _) = await EnabledPortal();
         host.PutOnPaidPlan(PlanTier.Free);
         Assert.Contains("limit", await _docs.Error("manage_custom_domain", new() { ["documentationId"] = docId, ["action"] = "set", ["domain"] = "docs.free.example" }), StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Fact]
+    public async Task A_project_editor_with_the_portal_permission_cannot_set_a_custom_domain()
+    {
+        var (docId, _) = await EnabledPortal();
+        host.PutOnPaidPlan(PlanTier.Enterprise);
+        var (org, suffix) = (Guid.Parse(host.OrganizationPublicId), Guid.NewGuid().ToString("N")[..8]);
+        var role = await host.Send(new CreateCustomRoleCommand(host.OrganizationId, "Portal " + suffix, null, null, [Permissions.DocsManagePortal], host.UserId));
+        var team = await host.Send(new CreateTeamCommand(org, "Editors " + suffix, null, host.UserId));
+        var (member, principal) = await Identity.JoinAsync(host);
+        await host.Send(new AssignCustomRoleCommand(member.Id, role.Id, host.OrganizationId, host.UserId));
+        await host.Send(new AddTeamMemberCommand(org, team.Id, member.UserId, host.UserId));
+        await host.Send(new AssignProjectToTeamCommand(org, team.Id, Guid.Parse(host.ProjectId), TeamProjectRole.Editor, host.UserId));
+        var (owner, memberUserId) = (host.Principal, await Identity.UserIdOf(host, member.Email));
+        try
+        {
+            host.Principal = principal;
+            await Identity.Refused("PROJECT_ACCESS_DENIED", () => host.Send(new SetCustomDomainCommand(
+                Guid.Parse(host.ProjectId), Guid.Parse(docId), $"docs-{suffix}.example", memberUserId)));
+        }
+        finally
+        {
+            host.Principal = owner;
+            await host.Send(new RemoveMemberCommand(org, member.Id, host.UserId));
+            await host.Send(new DeleteTeamCommand(org, team.Id, host.UserId));
+            await host.Send(new DeleteCustomRoleCommand(role.Id, host.OrganizationId, host.UserId));
+        }
     }
 
     [Fact]

@@ -6,10 +6,10 @@ namespace Qualetro.Modules.Documentation.Application.Commands.SetCustomDomain
 {
     /// <summary>
     /// Attaches a custom domain to a documentation portal. Needs the portal-management permission
-    /// and Editor access to the project that ProjectPublicId names.
+    /// and Admin access to the project that ProjectPublicId names.
     /// </summary>
     [RequirePermission("docs:manage-portal")]
-    [RequireProjectAccess(TeamProjectRole.Editor)]
+    [RequireProjectAccess(TeamProjectRole.Admin)]
     public record SetCustomDomainCommand(
         Guid ProjectPublicId,
         Guid DocumentationPublicId,
