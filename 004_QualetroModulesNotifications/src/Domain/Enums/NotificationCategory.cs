@@ -60,7 +60,7 @@ public static class NotificationCategory
             Portal or "snapshot" => Portal,
             "monitor" or "gateway" => Monitoring,
             Security => Security,
-            "dependency" => ApiDesign,
+            "dependency" or "architecture" => ApiDesign,
             Deprecation => Deprecation,
             Billing => Billing,
             _ => throw new ArgumentException($"Unknown event namespace: {prefix}")
