@@ -103,6 +103,11 @@ public class SeedDryRunService(IVariableSubstitutionService variableSubstitution
                         null,
                         $"Run TestCase {step.TestCasePublicId}"));
                     break;
+
+                default:
+                    // Grpc and Plugin steps (and unknown values) have no runner, so a real run fails on them.
+                    errors.Add($"Step {step.Order}: seed step type '{step.Type}' cannot be executed; only HttpRequest, DelayMs, FixtureLoop and TestCaseRef steps run.");
+                    break;
             }
         }
 
