@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Modules.Billing.Domain.Enums;
 using Qualetro.Modules.Identity.Application.Commands.AddDomain;
 using Qualetro.Modules.Identity.Application.Commands.CreateCustomRole;
@@ -39,6 +41,7 @@ using Qualetro.Modules.Identity.Application.Queries.Scim.ListScimUsers;
 using Qualetro.Modules.Identity.Application.Queries.ValidateScimBearerToken;
 using Qualetro.Modules.Identity.Contracts.Dtos;
 using Qualetro.Modules.Identity.Domain.Enums;
+using Qualetro.Modules.Identity.Infrastructure.Data;
 using Qualetro.Shared.Authorization;
 using Xunit;
 
@@ -75,6 +78,29 @@ public class IdentitySsoScimTests(ProgramHost host)
         finally { host.DnsServer.Set(name, "TXT"); }
         await host.Send(new DeleteDomainCommand(Org, domain.Id, host.UserId));
         Assert.DoesNotContain(await host.Send(new GetVerifiedDomainsQuery(Org, host.UserId)), d => d.Id == domain.Id);
+    }
+
+    /// <summary>A member who signs in with a password under a domain made SSO-only keeps a grace period to move over.</summary>
+    [Fact]
+    public async Task Enforcing_sso_on_a_domain_gives_its_password_members_a_grace_period()
+    {
+        var (member, _) = await Identity.JoinAsync(host);
+        var userId = await Identity.UserIdOf(host, member.Email);
+        var domain = await host.Send(new AddDomainCommand(Org, "example.com", host.UserId));
+        host.DnsServer.Set("example.com", "TXT", domain.VerificationRecordValue!);
+        try
+        {
+            await host.Send(new VerifyDomainCommand(Org, domain.Id, host.UserId));
+            await host.Send(new UpdateDomainCommand(Org, domain.Id, true, host.UserId));
+        }
+        finally { host.DnsServer.Set("example.com", "TXT"); }
+        using (var scope = host.Services.CreateScope())
+        {
+            var state = await scope.ServiceProvider.GetRequiredService<IdentityDbContext>().SsoMigrationStates.IgnoreQueryFilters().SingleAsync(s => s.UserId == userId);
+            Assert.True(state.GracePeriodEndsAt > DateTime.UtcNow, $"grace period ends {state.GracePeriodEndsAt:O}");
+        }
+        await host.Send(new DeleteDomainCommand(Org, domain.Id, host.UserId));
+        await host.Send(new RemoveMemberCommand(Org, member.Id, host.UserId));
     }
 
     [Fact]

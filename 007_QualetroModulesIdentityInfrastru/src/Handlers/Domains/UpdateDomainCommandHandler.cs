@@ -142,7 +142,7 @@ public class UpdateDomainCommandHandler : ICommandHandler<UpdateDomainCommand, V
             if (existing.Contains(userId))
                 continue;
 
-            var state = SsoMigrationState.Start(organizationId, userId, domain.Id, gracePeriodEndsAt: now);
+            var state = SsoMigrationState.Start(organizationId, userId, domain.Id, gracePeriodEndsAt: now.AddDays(7));
             state.SetCreated(userId);
             _dbContext.SsoMigrationStates.Add(state);
             created++;
