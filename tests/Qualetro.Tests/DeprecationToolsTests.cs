@@ -64,6 +64,8 @@ public class DeprecationToolsTests(McpServerFixture server)
         await Ok("update_deprecation_policy", new() { ["preset"] = "relaxed" });
         var relaxed = (await Ok("get_deprecation_policy")).GetProperty("policy");
         Assert.True(strict.GetProperty("minGracePeriodDays").GetInt32() > relaxed.GetProperty("minGracePeriodDays").GetInt32(), $"{strict} {relaxed}");
+        await Ok("update_deprecation_policy", new() { ["preset"] = "standard" });
+        Assert.True((await Ok("get_deprecation_policy")).GetProperty("policy").GetProperty("requireApproval").GetBoolean());
         Assert.Contains("preset", await Error("update_deprecation_policy", new() { ["preset"] = "lenient" }));
     }
 

@@ -103,14 +103,13 @@ public class OrgDeprecationPolicy : AuditableEntity, ITenantEntity
                 this.RequireSuccessorLink = false;
                 this.RequireApproval = false;
                 break;
+            // Standard matches the defaults of a fresh policy.
             case "standard":
                 this.MinGracePeriodDays = 90;
                 this.SunsetPhaseDays = 14;
                 this.RequireMigrationGuide = true;
                 this.RequireSuccessorLink = false;
-                // Standard leaves approval off even though the property default is true, so
-                // applying "standard" to a fresh policy changes RequireApproval.
-                this.RequireApproval = false;
+                this.RequireApproval = true;
                 break;
             case "strict":
                 this.MinGracePeriodDays = 180;
