@@ -100,12 +100,14 @@ public class DeprecationToolsTests(McpServerFixture server)
     });
 
     [Fact]
-    public async Task A_rejected_plan_leaves_the_endpoint_alone() => await WithPublishedSpec(true, async (specId, _, endpointId) =>
+    public async Task A_rejected_plan_leaves_the_endpoint_alone_and_a_later_plan_is_shown_instead() => await WithPublishedSpec(true, async (specId, _, endpointId) =>
     {
         var planId = await Plan(specId, "endpoint", endpointId);
         await Ok("review_deprecation_plan", new() { ["specId"] = specId, ["planId"] = planId, ["action"] = "reject", ["comment"] = "Still needed" });
         var plan = await GetPlan(specId, "endpoint", endpointId);
         Assert.Equal(("rejected", "Still needed"), (plan.GetProperty("phase").GetString()!.ToLowerInvariant(), plan.GetProperty("rejectionComment").GetString()));
+        var later = await Plan(specId, "endpoint", endpointId);
+        Assert.Equal(later, (await GetPlan(specId, "endpoint", endpointId)).GetProperty("id").GetString());
     });
 
     [Fact]

@@ -1,3 +1,5 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 using Qualetro.Modules.ApiDesign.Application.Commands.PromoteSpecVersion;
 using Qualetro.Modules.ApiDesign.Application.Commands.UpdateDocSettings;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetAuthenticatedDocumentationBySlug;
@@ -6,11 +8,14 @@ using Qualetro.Modules.ApiDesign.Application.Queries.GetBreakingChangesByCategor
 using Qualetro.Modules.ApiDesign.Application.Queries.GetBreakingChangeTrends;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetContributorAnalytics;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetDocumentation;
+using Qualetro.Modules.ApiDesign.Application.Queries.GetDeprecationUsage;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetDocumentationBySlug;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetOrgSpecQualityAggregate;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetPublicApis;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetPublicVersions;
+using Qualetro.Modules.ApiDesign.Domain.Entities;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
+using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Xunit;
 using static Qualetro.Tests.VersionSchedulersTests;
 
@@ -52,6 +57,33 @@ public class VersionRequestsTests(ProgramHost host)
         }
         finally { await host.Call("delete_environment", new() { ["environmentId"] = env }); }
     }, VersionToolsTests.Users.Replace("title: Versioned", "title: Jobs"));
+
+    [Fact]
+    public async Task The_usage_of_a_version_in_its_sunset_phase_is_read_from_its_live_plan_not_from_an_earlier_rejected_one() =>
+        await WithSpec(host, async (specId, v1) =>
+    {
+        await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v1 });
+        async Task<string> Plan() => (await Ok(host, "manage_deprecation_plan", new()
+        {
+            ["specId"] = specId, ["action"] = "create", ["entityType"] = "specVersion", ["entityId"] = v1,
+            ["sunsetAt"] = DateTime.UtcNow.Date.AddDays(40).ToString("yyyy-MM-ddT00:00:00Z"), ["migrationGuide"] = "Move to 2.0.0",
+        })).GetProperty("id").GetString()!;
+        await Ok(host, "update_deprecation_policy", new() { ["minGracePeriodDays"] = 30, ["requireSuccessorLink"] = false, ["requireApproval"] = true });
+        await Ok(host, "review_deprecation_plan", new() { ["specId"] = specId, ["planId"] = await Plan(), ["action"] = "reject", ["comment"] = "Not yet" });
+        await Ok(host, "update_deprecation_policy", new() { ["requireApproval"] = false });
+        var live = Guid.Parse(await Plan());
+        using (var scope = host.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>();
+            var plan = await db.DeprecationPlans.IgnoreQueryFilters().SingleAsync(p => p.PublicId == live);
+            plan.AdvanceToGracePeriod();
+            plan.AdvanceToSunsetPhase();
+            db.Add(DeprecationUsageLog.Create(plan.Id, DateOnly.FromDateTime(DateTime.UtcNow), 5, 2, null, host.OrganizationId));
+            await db.SaveChangesAsync();
+        }
+
+        Assert.Equal(5, (await host.Send(new GetDeprecationUsageQuery(Guid.Parse(host.ProjectId), Guid.Parse(specId), Guid.Parse(v1), "specVersion"))).TotalRequests);
+    });
 
     [Fact]
     public async Task The_organization_analytics_read_the_governance_snapshots_the_audit_trail_and_the_specs_quality() =>

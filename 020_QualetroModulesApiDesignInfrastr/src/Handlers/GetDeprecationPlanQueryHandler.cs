@@ -65,7 +65,7 @@ public class GetDeprecationPlanQueryHandler
         }
 
         // Only an open plan is returned: completed, cancelled and rolled-back plans are ignored.
-        // If several open plans exist, which one comes back is not ordered.
+        // The newest comes first, so a live plan wins over an earlier rejected one.
         var plan = await _dbContext.DeprecationPlans
             .Include(d => d.SuccessorEndpoint)
             .Where(d => d.EntityType == request.EntityType
@@ -73,6 +73,7 @@ public class GetDeprecationPlanQueryHandler
                 && d.Phase != DeprecationPhase.Retired
                 && d.Phase != DeprecationPhase.Cancelled
                 && d.Phase != DeprecationPhase.Cancelled)
+            .OrderByDescending(d => d.Id)
             .FirstOrDefaultAsync(cancellationToken);
 
         if (plan == null) return null;

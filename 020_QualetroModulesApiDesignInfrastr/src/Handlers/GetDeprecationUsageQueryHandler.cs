@@ -50,10 +50,10 @@ public class GetDeprecationUsageQueryHandler : IQueryHandler<GetDeprecationUsage
         // Find active plan for this entity
         var plan = await _dbContext.DeprecationPlans
             .Where(d => d.EntityType == request.EntityType && d.EntityId == entityId
-                && d.Phase != DeprecationPhase.SunsetPhase && d.Phase != DeprecationPhase.Retired)
+                && d.Phase != DeprecationPhase.Retired && d.Phase != DeprecationPhase.Cancelled && d.Phase != DeprecationPhase.Rejected)
             .FirstOrDefaultAsync(cancellationToken);
 
-        // With no plan in Deprecation or the phases before Sunset, the result is empty and zero
+        // With no live plan (only retired, cancelled or rejected ones), the result is empty and zero
         // usage is reported as true.
         if (plan is null)
             return new DeprecationUsageDto([], 0, 0, "stable", [], null, true);
