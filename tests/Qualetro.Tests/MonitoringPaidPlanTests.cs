@@ -4,6 +4,7 @@ using Hangfire.Storage;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using ModelContextProtocol.Protocol;
 using Qualetro.Modules.Billing.Domain.Enums;
 using Qualetro.Modules.Monitoring.Infrastructure.Data;
 using Qualetro.Shared.Tenancy;
@@ -96,6 +97,32 @@ public class MonitoringPaidPlanTests(ProgramHost host)
         jobs.Trigger("monitor-check-retention");
         await Checks(monitorId, count => count == 1);
         await Ok("manage_monitor", new() { ["action"] = "delete", ["monitorId"] = monitorId });
+    }
+
+    [Fact]
+    public async Task The_monitoring_resource_lists_a_projects_incident_behind_a_hundred_newer_ones_of_the_organization()
+    {
+        host.PutOnPaidPlan(PlanTier.Enterprise);
+        Task Down(HttpContext context) { context.Response.StatusCode = 503; return Task.CompletedTask; }
+        await host.SetContext(null);
+        var projectId = (await Ok("create_project", new() { ["name"] = "Busy " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
+        await host.SetContext(projectId);
+        var monitors = new List<string> { (await NewMonitor(Down)).Id };
+        await host.SetContext(host.ProjectId);
+        for (var i = 0; i < 100; i++)
+            monitors.Add((await NewMonitor(Down)).Id);
+        foreach (var monitorId in monitors)
+            for (var i = 0; i < 3; i++)
+                await Trigger(monitorId);
+
+        var read = await host.Client.ReadResourceAsync($"qualetro://projects/{projectId}/monitoring");
+        var incidents = JsonDocument.Parse(((TextResourceContents)read.Contents[0]).Text).RootElement.GetProperty("activeIncidents");
+        Assert.Equal(monitors[0], Assert.Single(incidents.EnumerateArray()).GetProperty("monitorId").GetString());
+        foreach (var monitorId in monitors)
+            await Ok("manage_monitor", new() { ["action"] = "delete", ["monitorId"] = monitorId });
+        await host.SetContext(null);
+        await Ok("delete_project", new() { ["projectId"] = projectId });
+        await host.SetContext(host.ProjectId);
     }
 
     /// <summary>Waits up to 30 s for the monitor's check count that the job server's runs give.</summary>

@@ -198,12 +198,12 @@ public class ProjectResources
         var stats = await mediator.Send(new GetMonitorListStatsQuery(orgId, projectGuid), cancellationToken);
 
         // Incidents are fetched for the whole organization, not the project, and then filtered by
-        // monitorIds below. Each status is capped at 100 per request, so a project's incident can
-        // be cut off before the filter sees it when the organization has more.
+        // monitorIds below. No page cap applies, so a project's incident is not cut off before the
+        // filter sees it when the organization has many.
         var openIncidents = await mediator.Send(
-            new GetIncidentsQuery(orgId, Status: "Open", Skip: 0, Take: 100), cancellationToken);
+            new GetIncidentsQuery(orgId, Status: "Open", Skip: 0, Take: int.MaxValue), cancellationToken);
         var ackedIncidents = await mediator.Send(
-            new GetIncidentsQuery(orgId, Status: "Acknowledged", Skip: 0, Take: 100), cancellationToken);
+            new GetIncidentsQuery(orgId, Status: "Acknowledged", Skip: 0, Take: int.MaxValue), cancellationToken);
 
         // GetMonitors is paged and MonitorDto carries no status timestamp or rollups, so the monitor
         // health view joins against the per-monitor stats; incidents are only in scope when their
