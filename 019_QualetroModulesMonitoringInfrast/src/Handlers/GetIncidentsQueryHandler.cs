@@ -271,10 +271,11 @@ public class GetIncidentsQueryHandler : IQueryHandler<GetIncidentsQuery, Inciden
                 }
             }
 
-            // The fallback takes the first enabled assignment whose policy is a default,
-            // regardless of its scope. A monitor with no match at any level gets no entry, and its
-            // DTO carries a null policy name.
-            var defaultMatch = allAssignments.FirstOrDefault(a => a.Policy!.IsDefault);
+            // The fallback takes the first enabled assignment whose policy is a default of the
+            // monitor's project, regardless of its scope. A monitor with no match at any level gets
+            // no entry, and its DTO carries a null policy name.
+            var defaultMatch = allAssignments.FirstOrDefault(a =>
+                a.Policy!.IsDefault && a.Policy.ProjectId == incident.Monitor.ProjectId);
             if (defaultMatch != null)
             {
                 result[incident.MonitorId] = defaultMatch.Policy!.Name;
