@@ -164,6 +164,15 @@ public class EndpointToolsTests(McpServerFixture server)
         Assert.Contains("action", await Error("bulk_update_endpoints", Args(specId, ("action", "copy"), ("endpointIds", a))));
     });
 
+    [Fact]
+    public async Task Bulk_update_endpoints_refuses_to_reorder_a_published_version() => await WithSpec(async (specId, versionId) =>
+    {
+        var a = await NewEndpoint(specId, versionId, "/a");
+        var b = await NewEndpoint(specId, versionId, "/b");
+        await Ok("publish_version", Args(specId, ("versionId", versionId)));
+        await Error("bulk_update_endpoints", Args(specId, ("action", "reorder"), ("endpointIds", $"{b},{a}")));
+    });
+
     // ── Parameters ───────────────────────────────────────────────────────────────
 
     private async Task<JsonElement> NewParameter(string specId, string endpointId, string name = "page") =>

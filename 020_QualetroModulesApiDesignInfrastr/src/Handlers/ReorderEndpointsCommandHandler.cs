@@ -1,6 +1,7 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
 using Qualetro.Modules.ApiDesign.Application.Commands.ReorderEndpoints;
+using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Domain.Events;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.Identity.Contracts;
@@ -46,6 +47,16 @@ public class ReorderEndpointsCommandHandler : ICommandHandler<ReorderEndpointsCo
             .IgnoreQueryFilters(new[] { "Branch" })
             .Where(e => e.ApiSpecificationId == spec.Id)
             .ToListAsync(cancellationToken);
+
+        // Published and deprecated versions are immutable, so one listed endpoint of such a version
+        // refuses the whole reorder before anything is saved.
+        var listedVersionIds = allEndpoints
+            .Where(e => e.SpecVersionId.HasValue && request.EndpointPublicIds.Contains(e.PublicId))
+            .Select(e => e.SpecVersionId!.Value)
+            .Distinct()
+            .ToList();
+        if (await _dbContext.SpecVersions.AnyAsync(v => listedVersionIds.Contains(v.Id) && v.Status != VersionStatus.Draft && v.Status != VersionStatus.Review, cancellationToken))
+            throw new ConflictException("Published or deprecated versions cannot be modified.", "VERSION_IMMUTABLE");
 
         var updatedEndpoints = new List<Domain.Entities.Endpoint>();
         // The index in the request list becomes the sort order, so positions start at 0 and follow
