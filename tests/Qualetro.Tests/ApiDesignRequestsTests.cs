@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Qualetro.Mcp.Cli.Hosting;
 using Qualetro.Modules.ApiDesign.Application.Commands.CleanupApiDesignAuditEntries;
 using Qualetro.Modules.ApiDesign.Application.Commands.CreateSchema;
 using Qualetro.Modules.ApiDesign.Application.Commands.MigrateSchemaLinks;
@@ -12,6 +13,7 @@ using Qualetro.Modules.ApiDesign.Application.Queries.GetProjectSchemasOverview;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetSchemaById;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetSchemaUsage;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetSchemaUsageCounts;
+using Qualetro.Modules.ApiDesign.Contracts;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Xunit;
 
@@ -96,6 +98,36 @@ public class ApiDesignRequestsTests(ProgramHost host)
         Assert.Equal(1, counts[second.Id]);
         Assert.False(counts.ContainsKey(first.Id));
     });
+
+    [Fact]
+    public async Task An_endpoint_contract_carries_the_component_schemas_its_request_body_refers_to()
+    {
+        var specId = (await Ok("import_spec", new() { ["content"] = $$"""
+            openapi: 3.0.3
+            info: { title: Orders {{Guid.NewGuid():N}}, version: 1.0.0 }
+            paths:
+              /orders:
+                post:
+                  requestBody: { content: { application/json: { schema: { type: array, items: { $ref: '#/components/schemas/Order' } } } } }
+                  responses: { '204': { description: done } }
+            components:
+              schemas:
+                Order: { type: object, properties: { id: { type: string } } }
+            """ })).GetProperty("specificationId").GetString()!;
+        try
+        {
+            DirectModeCaller.SignIn(host.Services, host.Principal);
+            using var scope = host.Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>();
+            var id = await db.Endpoints.IgnoreQueryFilters().Where(e => db.ApiSpecifications.Any(s => s.Id == e.ApiSpecificationId && s.PublicId == Guid.Parse(specId))).Select(e => e.Id).SingleAsync();
+            var contract = await scope.ServiceProvider.GetRequiredService<IApiDesignContracts>().GetEndpointContractAsync(id);
+            Assert.Contains("Order", contract.ComponentSchemasJson);
+        }
+        finally
+        {
+            await host.Call("delete_spec", new() { ["specId"] = specId });
+        }
+    }
 
     [Fact]
     public async Task A_merge_resolution_is_recorded_exported_with_the_audit_log_and_kept_by_the_cleanup() => await WithSpec(async (spec, _) =>

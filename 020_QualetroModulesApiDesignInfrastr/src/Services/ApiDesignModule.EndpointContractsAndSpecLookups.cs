@@ -73,11 +73,12 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         string? componentSchemasJson = null;
         // Ordinal matching is enough because the prefix is a fixed literal; a null schema counts
         // as "no reference".
-        if (responseSchemas.Any(r => r.SchemaJson?.Contains(ComponentSchemaRefPrefix, StringComparison.Ordinal) == true))
+        if (requestBodySchemaJson?.Contains(ComponentSchemaRefPrefix, StringComparison.Ordinal) == true
+            || responseSchemas.Any(r => r.SchemaJson?.Contains(ComponentSchemaRefPrefix, StringComparison.Ordinal) == true))
         {
-            // Only response schemas that reference a shared component trigger this extra per-spec
-            // lookup; contracts with no such reference return a null component payload and skip
-            // the query.
+            // Only a request body or response schema that references a shared component triggers
+            // this extra per-spec lookup; contracts with no such reference return a null component
+            // payload and skip the query.
             componentSchemasJson = await BuildComponentSchemasJsonAsync(endpoint.ApiSpecificationId, cancellationToken);
         }
 

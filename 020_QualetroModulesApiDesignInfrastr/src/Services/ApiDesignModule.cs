@@ -267,15 +267,14 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
             r.Schema?.JsonSchema ?? r.SchemaJson,
             r.Schema?.PublicId)).ToList();
 
-        // When any response references #/components/schemas/, include the
+        // When the request body or any response references #/components/schemas/, include the
         // spec-level component map so consumers don't have to fetch
         // the snapshot again to resolve $refs.
         string? componentSchemasJson = null;
-        // The check is a plain ordinal substring match on the raw JSON text, so any response whose
-        // schema text contains the prefix triggers the extra component query. The request body is
-        // not inspected here, so a $ref that appears only in the request body does not trigger it,
-        // and the component map stays null.
-        if (responseSchemas.Any(r => r.SchemaJson?.Contains(ComponentSchemaRefPrefix, StringComparison.Ordinal) == true))
+        // The check is a plain ordinal substring match on the raw JSON text, so any request body or
+        // response whose schema text contains the prefix triggers the extra component query.
+        if (requestBodySchemaJson?.Contains(ComponentSchemaRefPrefix, StringComparison.Ordinal) == true
+            || responseSchemas.Any(r => r.SchemaJson?.Contains(ComponentSchemaRefPrefix, StringComparison.Ordinal) == true))
         {
             // The component map is built at the spec level, so it can include schemas that this
             // endpoint does not reference.
