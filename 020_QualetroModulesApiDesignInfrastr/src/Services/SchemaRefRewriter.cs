@@ -19,16 +19,15 @@ internal static class SchemaRefRewriter
     /// </summary>
     public static string? RewriteRefs(string? json, IReadOnlyDictionary<string, string> renameMap)
     {
-        // An empty map returns the input untouched without parsing it, even if it is not valid
-        // JSON.
-        if (renameMap.Count == 0)
+        // An empty map or a null json returns the input untouched without parsing it, even if it
+        // is not valid JSON.
+        if (renameMap.Count == 0 || json is null)
             return json;
 
         JsonNode? root;
         try
         {
-            // A null json with a non-empty map is passed to the parser as is.
-            root = JsonNode.Parse(json!);
+            root = JsonNode.Parse(json);
         }
         catch (JsonException)
         {
@@ -87,13 +86,13 @@ internal static class SchemaRefRewriter
     /// </summary>
     public static string? RewriteDocumentSchemas(string? documentJson, IReadOnlyDictionary<string, string> renameMap)
     {
-        if (renameMap.Count == 0)
+        if (renameMap.Count == 0 || documentJson is null)
             return documentJson;
 
         JsonNode? root;
         try
         {
-            root = JsonNode.Parse(documentJson!);
+            root = JsonNode.Parse(documentJson);
         }
         catch (JsonException)
         {
