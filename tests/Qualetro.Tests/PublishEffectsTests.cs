@@ -46,9 +46,11 @@ public class PublishEffectsTests(ProgramHost host)
         return (await scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>().SpecVersions.IgnoreQueryFilters().SingleAsync(v => v.PublicId == Guid.Parse(versionId))).Id;
     }
 
+    /// <summary>Waits up to 2 minutes: two jobs that change the same rules at once make the later one
+    /// retry after 15 to 45 s, and the retry waits for a poll of the job queue.</summary>
     private async Task UntilRules(string specId, Func<List<(bool Stale, long Version)>, bool> done)
     {
-        for (var i = 0; i < 100 && !done(await Rules(specId)); i++) await Task.Delay(200);
+        for (var i = 0; i < 600 && !done(await Rules(specId)); i++) await Task.Delay(200);
         Assert.True(done(await Rules(specId)), host.Log);
     }
 
@@ -202,12 +204,13 @@ public class PublishEffectsTests(ProgramHost host)
 
     /// <summary>Waits for the notifications' fan-out job of an event of <paramref name="eventType"/>:
     /// the warning goes to the organization's other members (the actor is left out). The drift job
-    /// waits for a poll of the SQLite job queue (every 15 s), a slow machine for more than one.</summary>
+    /// waits for a poll of the SQLite job queue (every 15 s), a slow machine for more than one. A
+    /// fan-out job that failed once is counted while it waits for its retry.</summary>
     private async Task FannedOut(string eventType)
     {
         var jobs = host.Services.GetRequiredService<JobStorage>().GetMonitoringApi();
         bool Found() => jobs.SucceededJobs(0, 5000).Select(j => j.Value.Job).Concat(jobs.ProcessingJobs(0, 100).Select(j => j.Value.Job))
-            .Concat(jobs.EnqueuedJobs("default", 0, 1000).Select(j => j.Value.Job))
+            .Concat(jobs.EnqueuedJobs("default", 0, 1000).Select(j => j.Value.Job)).Concat(jobs.ScheduledJobs(0, 1000).Select(j => j.Value.Job))
             .Any(j => j?.Args.Any(a => a?.ToString()?.Contains($"\"{eventType}\"") == true) == true);
         for (var i = 0; i < 450 && !Found(); i++) await Task.Delay(200);
         Assert.True(Found(), host.Log);
