@@ -115,6 +115,42 @@ public class VersionSchedulersTests(ProgramHost host)
     });
 
     [Fact]
+    public async Task Usage_aggregated_over_two_runs_of_one_day_keeps_every_consumer_of_that_day() => await WithSpec(host, async (specId, versionId) =>
+    {
+        await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = versionId });
+        var planId = (await Ok(host, "manage_deprecation_plan", new()
+        {
+            ["specId"] = specId, ["action"] = "create", ["entityType"] = "specVersion", ["entityId"] = versionId,
+            ["sunsetAt"] = DateTime.UtcNow.Date.AddDays(120).ToString("yyyy-MM-ddT00:00:00Z"), ["migrationGuide"] = "Move to 2.0.0",
+        })).GetProperty("id").GetString()!;
+        long plan = 0;
+        var noon = new DateTimeOffset(DateTime.UtcNow.Date.AddDays(-3).AddHours(12), TimeSpan.Zero);
+        async Task RunOn(params string[] consumers)
+        {
+            await Update(async db =>
+            {
+                plan = (await db.DeprecationPlans.IgnoreQueryFilters().SingleAsync(p => p.PublicId == Guid.Parse(planId))).Id;
+                foreach (var consumer in consumers)
+                {
+                    var entry = DeprecationUsageEntry.Create(plan, consumer, host.OrganizationId);
+                    db.Entry(entry).Property(e => e.Timestamp).CurrentValue = noon;
+                    db.Add(entry);
+                }
+                await db.SaveChangesAsync();
+            });
+            Trigger("apidesign-deprecation-usage-aggregation-daily");
+            await Eventually(host, async db => !await db.DeprecationUsageEntries.IgnoreQueryFilters().AnyAsync(e => e.DeprecationPlanId == plan));
+        }
+
+        await RunOn("key-a", "key-a", "key-b");
+        await RunOn("key-c", "key-c", "key-c");
+        using var scope = host.Services.CreateScope();
+        var log = await scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>().DeprecationUsageLogs.IgnoreQueryFilters().SingleAsync(l => l.DeprecationPlanId == plan);
+        Assert.Equal((6, 3), (log.RequestCount, log.UniqueConsumerCount));
+        Assert.Equal("""[{"consumer":"key-c","count":3},{"consumer":"key-a","count":2},{"consumer":"key-b","count":1}]""", log.TopConsumersJson);
+    });
+
+    [Fact]
     public async Task A_scheduled_publish_that_came_due_is_published_by_its_job() => await WithSpec(host, async (specId, versionId) =>
     {
         var scheduled = await Ok(host, "schedule_publish", new() { ["specId"] = specId, ["versionId"] = versionId, ["scheduledFor"] = DateTime.UtcNow.AddDays(1).ToString("O") });

@@ -83,15 +83,28 @@ public sealed class DeprecationUsageAggregationJob(
                 {
                     // Removing and re-adding the tracked row replaces the summary; existing counts
                     // are carried into the new one, so a rerun over the same day adds to the
-                    // totals.
+                    // totals. Earlier runs' raw entries are gone, so the day's consumers so far are
+                    // known only from the stored top list: its counts are added to this batch's, and
+                    // the unique count is the most that the list and the batch show (exact while
+                    // the day has at most five consumers).
                     dbContext.DeprecationUsageLogs.Remove(existing);
+
+                    var consumerCounts = group.GroupBy(e => e.ConsumerIdentifier).ToDictionary(g => g.Key, g => g.Count());
+                    foreach (var stored in existing.TopConsumersJson is null ? [] : System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement[]>(existing.TopConsumersJson)!)
+                    {
+                        var consumer = stored.GetProperty("consumer").GetString()!;
+                        consumerCounts[consumer] = consumerCounts.GetValueOrDefault(consumer) + stored.GetProperty("count").GetInt32();
+                    }
 
                     var updated = DeprecationUsageLog.Create(
                         group.Key.DeprecationPlanId,
                         group.Key.Date,
                         existing.RequestCount + requestCount,
-                        Math.Max(existing.UniqueConsumerCount, uniqueConsumerCount),
-                        topConsumersJson ?? existing.TopConsumersJson,
+                        Math.Max(existing.UniqueConsumerCount, consumerCounts.Count),
+                        System.Text.Json.JsonSerializer.Serialize(consumerCounts
+                            .OrderByDescending(c => c.Value)
+                            .Take(TopConsumerCount)
+                            .Select(c => new { consumer = c.Key, count = c.Value })),
                         orgId);
 
                     dbContext.DeprecationUsageLogs.Add(updated);
