@@ -5,6 +5,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Qualetro.Modules.ApiDesign.Domain.Entities;
+using Qualetro.Modules.ApiDesign.Application.Queries.GetDeprecationUsage;
 using Qualetro.Modules.ApiDesign.Domain.Enums;
 using Qualetro.Modules.ApiDesign.Infrastructure.Data;
 using Qualetro.Modules.ApiDesign.Infrastructure.Jobs;
@@ -144,10 +145,9 @@ public class VersionSchedulersTests(ProgramHost host)
 
         await RunOn("key-a", "key-a", "key-b");
         await RunOn("key-c", "key-c", "key-c");
-        using var scope = host.Services.CreateScope();
-        var log = await scope.ServiceProvider.GetRequiredService<ApiDesignDbContext>().DeprecationUsageLogs.IgnoreQueryFilters().SingleAsync(l => l.DeprecationPlanId == plan);
-        Assert.Equal((6, 3), (log.RequestCount, log.UniqueConsumerCount));
-        Assert.Equal("""[{"consumer":"key-c","count":3},{"consumer":"key-a","count":2},{"consumer":"key-b","count":1}]""", log.TopConsumersJson);
+        var usage = await host.Send(new GetDeprecationUsageQuery(Guid.Parse(host.ProjectId), Guid.Parse(specId), Guid.Parse(versionId), "specVersion"));
+        Assert.Equal((6, 3), (usage.TotalRequests, usage.TotalUniqueConsumers));
+        Assert.Equal([new("key-c", 3), new("key-a", 2), new("key-b", 1)], usage.TopConsumers);
     });
 
     [Fact]

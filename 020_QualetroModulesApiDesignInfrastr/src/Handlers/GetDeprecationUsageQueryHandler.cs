@@ -152,9 +152,9 @@ public class GetDeprecationUsageQueryHandler : IQueryHandler<GetDeprecationUsage
 
                 foreach (var consumer in consumers)
                 {
-                    // A null id is counted under "unknown", so several null ids merge into one
-                    // entry.
-                    var id = consumer.GetProperty("id").GetString() ?? "unknown";
+                    // A null consumer is counted under "unknown", so several null consumers merge
+                    // into one entry.
+                    var id = consumer.GetProperty("consumer").GetString() ?? "unknown";
                     var count = consumer.GetProperty("count").GetInt32();
                     if (allConsumers.TryGetValue(id, out var existing))
                         allConsumers[id] = existing + count;
