@@ -59,6 +59,21 @@ public class VersionRequestsTests(ProgramHost host)
     }, VersionToolsTests.Users.Replace("title: Versioned", "title: Jobs"));
 
     [Fact]
+    public async Task A_member_lists_the_internal_versions_whose_documentation_it_can_read_and_not_an_export_only_one() =>
+        await WithSpec(host, async (specId, v1) =>
+    {
+        await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v1, ["publishTarget"] = "internal" });
+        var v2 = (await Ok(host, "create_version", new() { ["specId"] = specId, ["versionNumber"] = "2.0.0" })).GetProperty("id").GetString()!;
+        await Ok(host, "publish_version", new() { ["specId"] = specId, ["versionId"] = v2, ["publishTarget"] = "exportOnly" });
+        var slug = "members-" + Guid.NewGuid().ToString("N")[..8];
+        var rowVersion = Convert.FromBase64String((await Ok(host, "get_spec", new() { ["specId"] = specId })).GetProperty("rowVersion").GetString()!);
+        await host.Send(new UpdateDocSettingsCommand(host.OrganizationId, Guid.Parse(host.ProjectId), Guid.Parse(specId), null, null, null, null, DocAccessLevel.Public, slug, rowVersion));
+
+        Assert.Equal(v1, (await host.Send(new GetAuthenticatedDocumentationBySlugQuery(host.OrganizationId, slug, "1.0.0"))).VersionId.ToString());
+        Assert.Equal("1.0.0", Assert.Single((await host.Send(new GetAuthenticatedVersionsQuery(host.OrganizationId, slug))).Versions).VersionNumber);
+    }, VersionToolsTests.Users.Replace("title: Versioned", "title: Jobs"));
+
+    [Fact]
     public async Task The_usage_of_a_version_in_its_sunset_phase_is_read_from_its_live_plan_not_from_an_earlier_rejected_one() =>
         await WithSpec(host, async (specId, v1) =>
     {

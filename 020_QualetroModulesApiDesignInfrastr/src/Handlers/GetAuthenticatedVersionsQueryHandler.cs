@@ -10,8 +10,8 @@ using Qualetro.Shared.Exceptions;
 namespace Qualetro.Modules.ApiDesign.Infrastructure.Handlers;
 
 /// <summary>
-/// Lists an API's public versions for an organization; the API is found by its public slug within
-/// the organization's non-deleted projects.
+/// Lists an API's versions that have hosted documentation (internal or public, not export-only) for
+/// an organization; the API is found by its public slug within the organization's non-deleted projects.
 /// </summary>
 public class GetAuthenticatedVersionsQueryHandler : IQueryHandler<GetAuthenticatedVersionsQuery, PublicVersionListDto>
 {
@@ -55,7 +55,7 @@ public class GetAuthenticatedVersionsQueryHandler : IQueryHandler<GetAuthenticat
             .Where(v => v.ApiSpecificationId == spec.Id &&
                         (v.Status == VersionStatus.Published || v.Status == VersionStatus.Deprecated) &&
                         v.PublishTarget != null &&
-                        v.PublishTarget != PublishTarget.Internal)
+                        v.PublishTarget != PublishTarget.ExportOnly)
             .OrderByDescending(v => v.PublishedAt)
             .Select(v => new
             {

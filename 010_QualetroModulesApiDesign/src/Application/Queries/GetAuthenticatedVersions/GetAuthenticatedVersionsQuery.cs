@@ -5,7 +5,8 @@ using Qualetro.Shared.CQRS;
 namespace Qualetro.Modules.ApiDesign.Application.Queries.GetAuthenticatedVersions;
 
 /// <summary>
-/// Returns public versions for the authenticated portal experience.
+/// Returns the versions with hosted documentation (internal or public) for the authenticated
+/// portal experience.
 /// </summary>
 [RequireOrgMembership]
 public record GetAuthenticatedVersionsQuery(
