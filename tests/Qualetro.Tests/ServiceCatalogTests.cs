@@ -158,6 +158,13 @@ public class ServiceCatalogRequestTests(ProgramHost host)
     });
 
     [Fact]
+    public async Task A_service_counts_the_endpoints_of_its_latest_version_not_those_copied_into_each_version() => await WithSpecs(async s =>
+    {
+        await Ok("create_version", new() { ["specId"] = s.A.ToString(), ["versionNumber"] = "1.1.0" });
+        Assert.Equal(1, (await host.Send(new GetSpecServiceDetailQuery(Org, s.A))).EndpointCount);
+    });
+
+    [Fact]
     public async Task Dependencies_their_status_flow_and_the_graph() => await WithSpecs(async s =>
     {
         var dependency = await Depend(s.B, s.A);

@@ -361,14 +361,19 @@ public partial class ApiDesignModule : IApiDesignModule, IApiDesignLookup, IApiD
         var ids = specIds?.ToList() ?? new List<long>();
         if (ids.Count == 0) return new Dictionary<long, int>();
 
-        // This counts endpoints across every version of each spec, not just the latest, and it
-        // does not filter out deleted endpoints or versions.
+        // Only the newest version by CreatedAt is counted, since a new version copies the endpoints
+        // of the one before it; deleted endpoints and versions are left out by the query filters.
         var counts = await _dbContext.Endpoints
             .Join(_dbContext.SpecVersions,
                 e => e.SpecVersionId,
                 v => v.Id,
                 (e, v) => new { e, v })
-            .Where(x => ids.Contains(x.v.ApiSpecificationId))
+            .Where(x => ids.Contains(x.v.ApiSpecificationId)
+                && x.v.Id == _dbContext.SpecVersions
+                    .Where(l => l.ApiSpecificationId == x.v.ApiSpecificationId)
+                    .OrderByDescending(l => l.CreatedAt)
+                    .Select(l => l.Id)
+                    .FirstOrDefault())
             .GroupBy(x => x.v.ApiSpecificationId)
             .Select(g => new { SpecId = g.Key, Count = g.Count() })
             .ToListAsync(cancellationToken);
