@@ -10,6 +10,7 @@ using Qualetro.Modules.ApiDesign.Application.Queries.GetContributorAnalytics;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetDocumentation;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetDeprecationUsage;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetDocumentationBySlug;
+using Qualetro.Modules.ApiDesign.Application.Queries.GetOrganizationApis;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetOrgSpecQualityAggregate;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetPublicApis;
 using Qualetro.Modules.ApiDesign.Application.Queries.GetPublicVersions;
@@ -71,6 +72,7 @@ public class VersionRequestsTests(ProgramHost host)
 
         Assert.Equal(v1, (await host.Send(new GetAuthenticatedDocumentationBySlugQuery(host.OrganizationId, slug, "1.0.0"))).VersionId.ToString());
         Assert.Equal("1.0.0", Assert.Single((await host.Send(new GetAuthenticatedVersionsQuery(host.OrganizationId, slug))).Versions).VersionNumber);
+        Assert.Equal("1.0.0", (await host.Send(new GetOrganizationApisQuery(host.OrganizationId, Take: 1000))).Items.Single(a => a.SpecId == Guid.Parse(specId)).LatestVersion);
     }, VersionToolsTests.Users.Replace("title: Versioned", "title: Jobs"));
 
     [Fact]

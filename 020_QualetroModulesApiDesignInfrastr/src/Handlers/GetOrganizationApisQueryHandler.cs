@@ -40,7 +40,7 @@ public class GetOrganizationApisQueryHandler(
             v.ApiSpecificationId == s.Id &&
             v.Status == Qualetro.Modules.ApiDesign.Domain.Enums.VersionStatus.Published &&
             v.PublishTarget != null &&
-            v.PublishTarget != Qualetro.Modules.ApiDesign.Domain.Enums.PublishTarget.Internal &&
+            v.PublishTarget != Qualetro.Modules.ApiDesign.Domain.Enums.PublishTarget.ExportOnly &&
             (publishTargetFilter == null ||
              v.PublishTarget == publishTargetFilter)));
 
@@ -69,7 +69,7 @@ public class GetOrganizationApisQueryHandler(
                     .Where(v => v.ApiSpecificationId == s.Id &&
                                 v.Status == Qualetro.Modules.ApiDesign.Domain.Enums.VersionStatus.Published &&
                                 v.PublishTarget != null &&
-                                v.PublishTarget != Qualetro.Modules.ApiDesign.Domain.Enums.PublishTarget.Internal &&
+                                v.PublishTarget != Qualetro.Modules.ApiDesign.Domain.Enums.PublishTarget.ExportOnly &&
                                 (publishTargetFilter == null ||
                                  v.PublishTarget == publishTargetFilter))
                     .OrderByDescending(v => v.PublishedAt)
@@ -101,7 +101,7 @@ public class GetOrganizationApisQueryHandler(
             // Without a stored slug, one is built from the name, e.g. "Pet Store" becomes
             // "pet-store".
             var slug = p.PublicSlug ?? p.Name.ToLowerInvariant().Replace(' ', '-');
-            // Private never reaches here because of the filter; any other target falls back to
+            // Export-only never reaches here because of the filter; any other target falls back to
             // "internal".
             var publishTargetStr = version.PublishTarget switch
             {
