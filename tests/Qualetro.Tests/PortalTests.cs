@@ -1,3 +1,4 @@
+using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -18,13 +19,17 @@ using Qualetro.Modules.Documentation.Infrastructure.Jobs;
 using Qualetro.Modules.Identity.Application.Commands.AddTeamMember;
 using Qualetro.Modules.Identity.Application.Commands.AssignCustomRole;
 using Qualetro.Modules.Identity.Application.Commands.AssignProjectToTeam;
+using Qualetro.Modules.Identity.Application.Commands.CompleteSignup;
+using Qualetro.Modules.Identity.Application.Commands.CreateApiKey;
 using Qualetro.Modules.Identity.Application.Commands.CreateCustomRole;
 using Qualetro.Modules.Identity.Application.Commands.CreateTeam;
 using Qualetro.Modules.Identity.Application.Commands.DeleteCustomRole;
 using Qualetro.Modules.Identity.Application.Commands.DeleteTeam;
 using Qualetro.Modules.Identity.Application.Commands.RemoveMember;
+using Qualetro.Modules.Projects.Application.Commands.CreateProject;
 using Qualetro.Shared.Authorization;
 using Qualetro.Shared.Events;
+using Qualetro.Shared.Text;
 using Xunit;
 
 namespace Qualetro.Tests;
@@ -299,6 +304,42 @@ public class PortalTests(ProgramHost host)
 
         var resources = await host.Send(new GetMcpResourcesQuery(doc));
         Assert.NotEmpty(resources.Resources);
+    }
+
+    [Fact]
+    public async Task A_portal_is_found_by_its_organization_and_project_slug_when_another_organization_took_the_slug_first()
+    {
+        host.PutOnPaidPlan(PlanTier.Pro);
+        var (owner, subject) = (host.Principal, "local|" + Guid.NewGuid().ToString("N"));
+        var (email, name) = ($"other-{subject[6..18]}@example.com", "Shared " + subject[6..18]);
+        try
+        {
+            host.Principal = Identity.Local(subject, email);
+            var other = await host.Send(new CompleteSignupCommand(subject, email, "Other", null, true, "Other " + subject[6..18], null,
+                SlugGenerator.Generate("Other " + subject[6..18], "organization")));
+            var userId = await Identity.UserIdOf(host, email);
+            host.Principal = (await DirectModeCaller.ResolveAsync(host.Services, (await host.Send(new CreateApiKeyCommand(other.Id, "Other", userId))).ApiKey)).Principal!;
+            await host.Send(new CreateProjectCommand(long.Parse(host.Principal.FindFirstValue("organization_id")!), name, "", userId));
+        }
+        finally { host.Principal = owner; }
+
+        await host.SetContext(null);
+        var project = await _docs.Ok("create_project", new() { ["name"] = name });
+        try
+        {
+            await host.SetContext(project.GetProperty("id").GetString());
+            var docId = (await _docs.Ok("create_documentation")).GetProperty("id").GetString()!;
+            await _docs.Ok("manage_portal", new() { ["documentationId"] = docId, ["action"] = "update_settings", ["values"] = """{"portalEnabled":true}""" });
+            var orgSlug = (await _docs.Ok("list_organizations")).GetProperty("organizations")[0].GetProperty("slug").GetString()!;
+            var found = await host.Send(new GetPortalByDomainQuery("", orgSlug, project.GetProperty("slug").GetString()));
+            Assert.Equal(docId, found?.DocumentationPublicId.ToString());
+        }
+        finally
+        {
+            await host.SetContext(null);
+            await host.Call("delete_project", new() { ["projectId"] = project.GetProperty("id").GetString() });
+            await host.SetContext(host.ProjectId);
+        }
     }
 
     private async Task RunJob<TJob>(Func<TJob, Task> run) where TJob : class

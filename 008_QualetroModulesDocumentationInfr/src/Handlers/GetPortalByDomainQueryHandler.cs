@@ -139,20 +139,25 @@ public class GetPortalByDomainQueryHandler : IQueryHandler<GetPortalByDomainQuer
         string projectSlug,
         CancellationToken ct)
     {
-        var project = await _projectsDbContext.Projects
+        var projects = await _projectsDbContext.Projects
             .AsNoTracking()
             .IgnoreQueryFilters()
             .Where(p => p.Slug == projectSlug && !p.IsDeleted)
             .Select(p => new { p.Id, p.OrganizationId })
-            .FirstOrDefaultAsync(ct);
+            .ToListAsync(ct);
+
+        // Only a project whose organization's slug matches, ignoring case, resolves; project slugs
+        // are unique only within an organization, so every project with this slug is tried.
+        var project = projects.FirstOrDefault();
+        foreach (var candidate in projects)
+        {
+            var orgSlugMatch = await _identityModule.GetOrganizationSlugAsync(candidate.OrganizationId, ct);
+            project = string.Equals(orgSlugMatch, orgSlug, StringComparison.OrdinalIgnoreCase) ? candidate : null;
+            if (project is not null)
+                break;
+        }
 
         if (project is null)
-            return null;
-
-        var orgSlugMatch = await _identityModule.GetOrganizationSlugAsync(project.OrganizationId, ct);
-        // Only a project whose organization's slug matches, ignoring case, resolves; the project
-        // is found by slug alone, so the first match is checked and no other candidate is tried.
-        if (!string.Equals(orgSlugMatch, orgSlug, StringComparison.OrdinalIgnoreCase))
             return null;
 
         // If the project has several enabled, non-deleted documentation entries, the first one the
