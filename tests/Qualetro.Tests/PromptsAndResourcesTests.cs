@@ -255,6 +255,18 @@ public class PromptsAndResourcesTests(McpServerFixture server)
     }
 
     [Fact]
+    public async Task Project_test_summary_counts_the_suites_and_cases_behind_the_first_hundred() => await WithProject(async projectId =>
+    {
+        var suiteIds = new List<string>();
+        for (var i = 0; i <= 100; i++)
+            suiteIds.Add((await Ok("create_test_suite", new() { ["name"] = $"PR {i:D3}" })).GetProperty("id").GetString()!);
+        await Ok("create_test_case", new() { ["testSuiteId"] = suiteIds[100], ["name"] = "one" });
+        var summary = (await ReadJson($"qualetro://projects/{projectId}/test-summary")).GetProperty("summary");
+        Assert.Equal(101, summary.GetProperty("totalSuites").GetInt32());
+        Assert.Equal(1, summary.GetProperty("totalTestCases").GetInt32());
+    });
+
+    [Fact]
     public async Task Project_mock_server_reads_it_or_says_none() => await WithProject(async projectId =>
     {
         Assert.True((await ReadJson($"qualetro://projects/{projectId}/mock-server")).TryGetProperty("error", out _));

@@ -97,10 +97,10 @@ public class ProjectResources
         // An organization id on the session takes precedence over the current user's.
         var orgId = session.OrganizationId ?? currentUser.GetRequiredOrganizationId();
 
-        // Only the first page of up to 100 suites is read. totalSuites is the page's item count,
-        // not a total: with 150 suites it reports 100, and totalTestCases sums only those 100.
+        // Every suite is read in one unbounded page, so totalSuites and totalTestCases cover all
+        // suites of the project, not only the first 100.
         var suites = await mediator.Send(
-            new GetTestSuitesQuery(orgId, projectGuid, Skip: 0, Take: 100),
+            new GetTestSuitesQuery(orgId, projectGuid, Skip: 0, Take: int.MaxValue),
             cancellationToken);
 
         var totalCases = suites.Items.Sum(s => s.TestCaseCount);
