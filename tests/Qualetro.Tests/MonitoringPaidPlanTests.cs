@@ -125,6 +125,34 @@ public class MonitoringPaidPlanTests(ProgramHost host)
         await host.SetContext(host.ProjectId);
     }
 
+    [Fact]
+    public async Task The_monitoring_resource_covers_a_projects_monitors_behind_the_first_hundred()
+    {
+        host.PutOnPaidPlan(PlanTier.Enterprise);
+        Task Down(HttpContext context) { context.Response.StatusCode = 503; return Task.CompletedTask; }
+        await host.SetContext(null);
+        var projectId = (await Ok("create_project", new() { ["name"] = "Many " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
+        await host.SetContext(projectId);
+        var monitors = new List<(string Id, string Name)>();
+        for (var i = 0; i <= 100; i++)
+            monitors.Add(await NewMonitor(Down));
+        // The monitor listed last (by name) goes down and opens an incident.
+        var last = monitors.MaxBy(m => m.Name, StringComparer.Ordinal).Id;
+        for (var i = 0; i < 3; i++)
+            await Trigger(last);
+
+        var read = await host.Client.ReadResourceAsync($"qualetro://projects/{projectId}/monitoring");
+        var root = JsonDocument.Parse(((TextResourceContents)read.Contents[0]).Text).RootElement;
+        Assert.Equal(101, root.GetProperty("summary").GetProperty("activeMonitors").GetInt32());
+        Assert.Equal(1, root.GetProperty("summary").GetProperty("failingMonitors").GetInt32());
+        Assert.Equal(last, Assert.Single(root.GetProperty("activeIncidents").EnumerateArray()).GetProperty("monitorId").GetString());
+        foreach (var (monitorId, _) in monitors)
+            await Ok("manage_monitor", new() { ["action"] = "delete", ["monitorId"] = monitorId });
+        await host.SetContext(null);
+        await Ok("delete_project", new() { ["projectId"] = projectId });
+        await host.SetContext(host.ProjectId);
+    }
+
     /// <summary>Waits up to 30 s for the monitor's check count that the job server's runs give.</summary>
     private async Task<JsonElement> Checks(string monitorId, Func<int, bool> expected)
     {

@@ -191,7 +191,7 @@ public class ProjectResources
         var orgId = session.OrganizationId ?? currentUser.GetRequiredOrganizationId();
 
         var monitors = await mediator.Send(
-            new GetMonitorsQuery(OrganizationId: orgId, ProjectPublicId: projectGuid, IsEnabled: null, Skip: 0, Take: 100),
+            new GetMonitorsQuery(OrganizationId: orgId, ProjectPublicId: projectGuid, IsEnabled: null, Skip: 0, Take: int.MaxValue),
             cancellationToken);
         // The stats query takes no page arguments. ToDictionary throws if two stats share a
         // MonitorId.
@@ -207,7 +207,7 @@ public class ProjectResources
 
         // GetMonitors is paged and MonitorDto carries no status timestamp or rollups, so the monitor
         // health view joins against the per-monitor stats; incidents are only in scope when their
-        // monitor is in this project's first page of monitors.
+        // monitor is one of this project's monitors, all of which are read in one page with no cap.
         var statsById = stats.Items.ToDictionary(s => s.MonitorId);
         var monitorIds = monitors.Items.Select(m => m.Id).ToHashSet();
 
@@ -263,9 +263,8 @@ public class ProjectResources
             })
             .ToList();
 
-        // totalMonitors comes from TotalCount and so covers every page, while activeMonitors and
-        // failingMonitors count only the first 100 returned. With 130 monitors, totalMonitors is
-        // 130 but the other two are at most 100. The "down" match ignores case.
+        // totalMonitors comes from TotalCount, and activeMonitors and failingMonitors count the
+        // monitors returned, which are all of them. The "down" match ignores case.
         var result = new TextResourceContents
         {
             Uri = $"qualetro://projects/{projectId}/monitoring",
