@@ -255,7 +255,7 @@ public class PromptsAndResourcesTests(McpServerFixture server)
     }
 
     [Fact]
-    public async Task Project_test_summary_counts_the_suites_and_cases_behind_the_first_hundred() => await WithProject(async projectId =>
+    public async Task Project_test_summary_and_onboarding_count_the_suites_and_cases_behind_the_first_hundred() => await WithProject(async projectId =>
     {
         var suiteIds = new List<string>();
         for (var i = 0; i <= 100; i++)
@@ -264,6 +264,7 @@ public class PromptsAndResourcesTests(McpServerFixture server)
         var summary = (await ReadJson($"qualetro://projects/{projectId}/test-summary")).GetProperty("summary");
         Assert.Equal(101, summary.GetProperty("totalSuites").GetInt32());
         Assert.Equal(1, summary.GetProperty("totalTestCases").GetInt32());
+        Assert.Contains("Total Test Suites: 101\n- Total Test Cases: 1\n", await Prompt("onboard_project", new() { ["projectId"] = projectId }));
     });
 
     [Fact]

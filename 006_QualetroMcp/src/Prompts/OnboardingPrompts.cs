@@ -38,8 +38,8 @@ public class OnboardingPrompts
         // At most 10 specs are listed, but the header uses TotalCount. With 25 specs the prompt
         // says "25 total" and shows 10.
         var specs = await mediator.Send(new GetApiSpecsQuery(orgId, resolvedProjectId, userId, Take: 10), cancellationToken);
-        // Suite count and case sum cover only the up to 100 suites loaded here.
-        var testSuites = await mediator.Send(new GetTestSuitesQuery(orgId, resolvedProjectId, Take: 100), cancellationToken);
+        // Every suite is loaded in one unbounded page, so the suite count and case sum cover them all.
+        var testSuites = await mediator.Send(new GetTestSuitesQuery(orgId, resolvedProjectId, Take: int.MaxValue), cancellationToken);
         // A null result is reported as "Not configured".
         var mockServer = await mediator.Send(new GetMockServerByProjectQuery(orgId, resolvedProjectId, null), cancellationToken);
 
