@@ -212,8 +212,9 @@ public class PublishEffectsTests(ProgramHost host)
         bool Found() => jobs.SucceededJobs(0, 5000).Select(j => j.Value.Job).Concat(jobs.ProcessingJobs(0, 100).Select(j => j.Value.Job))
             .Concat(jobs.EnqueuedJobs("default", 0, 1000).Select(j => j.Value.Job)).Concat(jobs.ScheduledJobs(0, 1000).Select(j => j.Value.Job))
             .Any(j => j?.Args.Any(a => a?.ToString()?.Contains($"\"{eventType}\"") == true) == true);
-        for (var i = 0; i < 450 && !Found(); i++) await Task.Delay(200);
-        Assert.True(Found(), host.Log);
+        var found = false; // kept from the loop: a job moving between two lists while they are read is missed by that one read
+        for (var i = 0; i < 450 && !(found = Found()); i++) await Task.Delay(200);
+        Assert.True(found, host.Log);
     }
 
     [Fact]
