@@ -100,53 +100,32 @@ public class MonitoringPaidPlanTests(ProgramHost host)
     }
 
     [Fact]
-    public async Task The_monitoring_resource_lists_a_projects_incident_behind_a_hundred_newer_ones_of_the_organization()
+    public async Task The_monitoring_resource_covers_a_projects_monitors_behind_the_first_hundred_and_its_incident_behind_a_hundred_newer_ones_of_the_organization()
     {
         host.PutOnPaidPlan(PlanTier.Enterprise);
         Task Down(HttpContext context) { context.Response.StatusCode = 503; return Task.CompletedTask; }
         await host.SetContext(null);
         var projectId = (await Ok("create_project", new() { ["name"] = "Busy " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
         await host.SetContext(projectId);
-        var monitors = new List<string> { (await NewMonitor(Down)).Id };
-        await host.SetContext(host.ProjectId);
-        for (var i = 0; i < 100; i++)
-            monitors.Add((await NewMonitor(Down)).Id);
-        foreach (var monitorId in monitors)
-            for (var i = 0; i < 3; i++)
-                await Trigger(monitorId);
-
-        var read = await host.Client.ReadResourceAsync($"qualetro://projects/{projectId}/monitoring");
-        var incidents = JsonDocument.Parse(((TextResourceContents)read.Contents[0]).Text).RootElement.GetProperty("activeIncidents");
-        Assert.Equal(monitors[0], Assert.Single(incidents.EnumerateArray()).GetProperty("monitorId").GetString());
-        foreach (var monitorId in monitors)
-            await Ok("manage_monitor", new() { ["action"] = "delete", ["monitorId"] = monitorId });
-        await host.SetContext(null);
-        await Ok("delete_project", new() { ["projectId"] = projectId });
-        await host.SetContext(host.ProjectId);
-    }
-
-    [Fact]
-    public async Task The_monitoring_resource_covers_a_projects_monitors_behind_the_first_hundred()
-    {
-        host.PutOnPaidPlan(PlanTier.Enterprise);
-        Task Down(HttpContext context) { context.Response.StatusCode = 503; return Task.CompletedTask; }
-        await host.SetContext(null);
-        var projectId = (await Ok("create_project", new() { ["name"] = "Many " + Guid.NewGuid().ToString("N")[..8] })).GetProperty("id").GetString()!;
-        await host.SetContext(projectId);
         var monitors = new List<(string Id, string Name)>();
         for (var i = 0; i <= 100; i++)
             monitors.Add(await NewMonitor(Down));
-        // The monitor listed last (by name) goes down and opens an incident.
+        // The project's monitor listed last (by name) goes down first, then a hundred of another project.
         var last = monitors.MaxBy(m => m.Name, StringComparer.Ordinal).Id;
-        for (var i = 0; i < 3; i++)
-            await Trigger(last);
+        await host.SetContext(host.ProjectId);
+        var others = new List<string>();
+        for (var i = 0; i < 100; i++)
+            others.Add((await NewMonitor(Down)).Id);
+        foreach (var monitorId in others.Prepend(last))
+            for (var i = 0; i < 3; i++)
+                await Trigger(monitorId);
 
         var read = await host.Client.ReadResourceAsync($"qualetro://projects/{projectId}/monitoring");
         var root = JsonDocument.Parse(((TextResourceContents)read.Contents[0]).Text).RootElement;
         Assert.Equal(101, root.GetProperty("summary").GetProperty("activeMonitors").GetInt32());
         Assert.Equal(1, root.GetProperty("summary").GetProperty("failingMonitors").GetInt32());
         Assert.Equal(last, Assert.Single(root.GetProperty("activeIncidents").EnumerateArray()).GetProperty("monitorId").GetString());
-        foreach (var (monitorId, _) in monitors)
+        foreach (var monitorId in monitors.Select(m => m.Id).Concat(others))
             await Ok("manage_monitor", new() { ["action"] = "delete", ["monitorId"] = monitorId });
         await host.SetContext(null);
         await Ok("delete_project", new() { ["projectId"] = projectId });
