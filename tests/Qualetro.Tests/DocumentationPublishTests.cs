@@ -62,6 +62,9 @@ public class DocumentationPublishTests(ProgramHost host)
             var node = await Snapshot();
             Assert.Equal((snapshotId, 1, true), (node.GetProperty("id").GetString(), node.GetProperty("endpointCount").GetInt32(), node.GetProperty("playgroundEnabled").GetBoolean()));
             Assert.True((await docs.Ok("get_spec_usage_in_docs", new() { ["specId"] = specId })).GetProperty("isUsedInDocs").GetBoolean());
+            await docs.Ok("manage_doc_version", new(version) { ["action"] = "set_status", ["status"] = "review" });
+            Assert.True((await docs.Ok("get_spec_usage_in_docs", new() { ["specId"] = specId })).GetProperty("isUsedInDocs").GetBoolean());
+            await docs.Ok("manage_doc_version", new(version) { ["action"] = "set_status", ["status"] = "draft" });
 
             var snapshot = new Dictionary<string, object?>(version) { ["snapshotId"] = snapshotId };
             await docs.Ok("manage_snapshot_content", new(snapshot) { ["action"] = "set_folder_description", ["folderPath"] = "Users", ["content"] = "Who signs in." });

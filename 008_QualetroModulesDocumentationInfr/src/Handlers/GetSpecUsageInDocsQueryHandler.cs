@@ -59,9 +59,10 @@ public class GetSpecUsageInDocsQueryHandler : IQueryHandler<GetSpecUsageInDocsQu
                 (sv, doc) => new { sv.snapshot, sv.version, doc })
             .Where(x => request.IncludePublished
                 ? x.version.Status == DocVersionStatus.Draft
+                    || x.version.Status == DocVersionStatus.Review
                     || x.version.Status == DocVersionStatus.Published
                     || x.version.Status == DocVersionStatus.Archived
-                : x.version.Status == DocVersionStatus.Draft)
+                : x.version.Status == DocVersionStatus.Draft || x.version.Status == DocVersionStatus.Review)
             .Select(x => new SpecUsageDto(
                 DocumentationPublicId: x.doc.PublicId,
                 VersionPublicId: x.version.PublicId,
